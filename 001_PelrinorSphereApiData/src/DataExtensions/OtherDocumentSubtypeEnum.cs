@@ -1,0 +1,16 @@
+using System.ComponentModel;
+
+namespace Pelrinor.Sphere.Api.Data.DataExtensions
+{
+    /// <summary>
+    /// Типы иных документов (подтипы внутренних документов)
+    /// </summary>
+    public enum OtherDocumentSubtypeEnum
+    {
+        /// <summary>
+        /// Охрана труда
+        /// </summary>
+        [Description("Охрана труда")]
+        LaborProtection = 1
+    }
+}

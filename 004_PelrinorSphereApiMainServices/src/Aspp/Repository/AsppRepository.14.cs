@@ -1,0 +1,4 @@
+namespace Pelrinor.Sphere.Api.Main.Services.Aspp.Repository;
+
+public partial class AsppRepository {
+}

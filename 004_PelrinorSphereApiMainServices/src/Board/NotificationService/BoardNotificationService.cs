@@ -1,0 +1,9 @@
+namespace Pelrinor.Sphere.Api.Main.Services.Board.NotificationService;
+
+public class BoardNotificationService
+{
+    public BoardNotificationService()
+    {
+        
+    }       
+}

@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Pelrinor.Sphere.Api.Data.CalendarEvents;
+using Pelrinor.Sphere.Api.Data.DataExtensions;
+using Pelrinor.Sphere.Api.Data.Interfaces.SphereContext;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using Pelrinor.Sphere.Api.Main.Services.Roles;
+using Pelrinor.Sphere.Api.Main.Services.Substitutions;
+
+namespace Pelrinor.Sphere.Api.Main.Services.CalendarEvents.Repository;
+
+public partial class CalendarEventsRepository
+{
+	/// <summary>
+	/// Возвращает список календарей для пользователя
+	/// </summary>
+	/// <param name="userUid">Uid пользователя</param>
+	/// <param name="accessMode">Режим доступа(<see cref="EventCalendarRoleAccessModeTypes"/>)</param>
+	public async Task<IEnumerable<Data.CalendarEvents.Calendar>> GetCalendarListForUserAsync(Guid userUid, int accessMode, CancellationToken ct = default)
+	{
+		try
+		{
+			// Roles are gathered for the user together with the users they substitute for in
+			// calendars, so calendars reachable only through a substituted user are included.
+			var subUsers = await _substitutionsService.GetForSubUsersList(userUid, SubstitutionTypes.Calendars, ct);
+
+			var roles = await _rolesService.GetRolesForUsers(subUsers, ct);
+
+			// The accessMode value is split into its enum flags and None is dropped, so a value of
+			// 0 matches no calendar role and the result is empty.
+			var accessModes = accessMode
+				.GetEnumList<EventCalendarRoleAccessModeTypes>()
+				.Where(x => x != (int)EventCalendarRoleAccessModeTypes.None);
+
+			// The join yields one row per matching role, so a calendar reachable through several
+			// roles or access modes appears once per match; nothing here removes duplicates.
+			var calendars = await
+				(
+					from calendar in _sphereContext.CalCalendar
+					.AsNoTracking()
+
+					join role in _sphereContext.CalCalendarRole on calendar.Id equals role.CalendarId
+
+					where roles.Contains(role.RoleUid) && accessModes.Contains(role.AccessMode)
+
+					select new Data.CalendarEvents.Calendar
+					{
+						Id = calendar.Id,
+						Name = calendar.Name,
+						Comment = calendar.Comment
+					}
+				).ToArrayAsync(ct);
+
+			return calendars;
+		}
+		catch (Exception ex)
+		{
+			_logger.LogError(ex, $"Ошибка получения списка календарей для пользователя {userUid} с доступом {accessMode}");
+			// On any failure the error is logged and null is returned instead of an empty list, so
+			// callers must check for null.
+			return null;
+		}
+	}
+
+	/// <summary>
+	/// Возвращает список комментариев для события по ID
+	/// </summary>
+	/// <param name="eventId">ID события</param>
+	public async Task<IEnumerable<EventComment>> GetEventCommentsList(int eventId, CancellationToken ct = default)
+	{
+		try
+		{
+			var comments = await
+			(
+				from comment in _sphereContext.CalEventComment
+				.AsNoTracking()
+
+				where comment.EventId == eventId
+
+				select new EventComment
+				{
+					Id = comment.Id,
+					Comment = comment.Comment,
+					DateAdd = comment.DateAdd,
+					AuthorTypeId = comment.AuthorTypeId,
+					Author = new EventMember
+					{
+						UserUid = comment.AuthorUid ?? default,
+						UserName = comment.AuthorU == null ? "Автоматическая система" : comment.AuthorU.Displaytxt,
+					},
+				}
+			).ToArrayAsync(ct);
+
+			return comments;
+		}
+		catch (Exception ex)
+		{
+			_logger.LogError(ex, $"Ошибка получения списка комментариев для события {eventId}");
+			return null;
+		}
+	}
+
+	/// <summary>
+	/// Возвращает событие по ID
+	/// </summary>
+	/// <param name="eventId">ID события</param>
+	public async Task<CalendarEvent> GetEventById(int eventId, CancellationToken ct = default)
+	{
+		try
+		{
+			// The inner join drops an event whose calendar row is missing, so such an event
+			// returns null just like an unknown ID.
+			var calendarEvent = await
+			(
+				from eventCalendar in _sphereContext.CalEvent
+
+				join cal in _sphereContext.CalCalendar on eventCalendar.CalendarId equals cal.Id
+
+				where eventCalendar.Id == eventId
+				
+				select new CalendarEvent
+				{
+					// DateDeleted is copied without filtering, so deleted events are still
+					// returned.
+					Id                 = eventCalendar.Id,
+					CalendarId         = eventCalendar.CalendarId,
+					CalendarName       = cal.Name,
+					Title              = eventCalendar.Title,
+					Description        = eventCalendar.Description,
+					DateStart          = eventCalendar.DateStart,
+					DateEnd            = eventCalendar.DateEnd,
+					DateCreated        = eventCalendar.DateCreated,
+					DateUpdated        = eventCalendar.DateUpdated,
+					DateDeleted        = eventCalendar.DateDeleted,
+					EvenStatus         = eventCalendar.EvenStatus,
+					Place              = eventCalendar.Place,
+					PlaceMap           = eventCalendar.PlaceMap,
+					PlaceMarker        = eventCalendar.PlaceMarker,
+					EventCode          = eventCalendar.EventCode,
+					DisplaytxtCreated  = eventCalendar.DisplaytxtCreated,
+					DisplaytxtUpdated  = eventCalendar.DisplaytxtUpdated,
+					DisplaytxtDeleted  = eventCalendar.DisplaytxtDeleted,
+					TimeStart          = eventCalendar.TimeStart,
+					TimeEnd            = eventCalendar.TimeEnd,
+					DateChangeStatus   = eventCalendar.DateChangeStatus,
+					EventAuthorUserUid = eventCalendar.AuthorUserUid
+				}
+			).FirstOrDefaultAsync(ct);
+
+			return calendarEvent;
+		}
+		catch (Exception ex)
+		{
+			_logger.LogError(ex, "Ошибка получения события {eventId}", eventId);
+			return null;
+		}
+	}
+}

@@ -1,0 +1,192 @@
+using Pelrinor.Sphere.Api.Data;
+using Pelrinor.Sphere.Api.Data.Models;
+using Pelrinor.Sphere.Api.Data.Repository.General;
+using Pelrinor.Sphere.Api.Main.Services.ActionsQueue.Actions;
+using Pelrinor.Sphere.Api.Main.Services.Documents.Repository.Models.Matrix;
+using Pelrinor.Sphere.Api.Main.Services.Principals.Services;
+using Pelrinor.Sphere.Api.Main.Utils;
+using Microsoft.EntityFrameworkCore;
+
+namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository;
+
+public partial class DocumentsRepository
+{
+    /// <summary>
+    /// Withdraws the version's publication and rebuilds its workflow. It returns the refreshed view
+    /// row, or null when the publisher is missing, the version is unknown or any step throws.
+    /// </summary>
+    public async Task<DocDocumentVersionViewBase?> UnpublishDocument(
+        int docVersionId,
+        SecUser? publisher,
+        CancellationToken ct)
+    {
+        try
+        {
+            // Checked before any query, so a call without a publisher touches nothing.
+            if (publisher is null)
+            {
+                return null;
+            }
+
+            var docId = await this._sphereContext.DocDocumentVersionViewBase
+                .AsNoTracking()
+                .Where(x => x.VersId == docVersionId)
+                .Select(x => x.Id)
+                .FirstOrDefaultAsync(ct);
+
+            // The id is nullable, and FirstOrDefaultAsync gives null when no view row has this
+            // version id.
+            if (!docId.HasValue)
+            {
+                this._logger.LogInformation("Попытка снятия с публикации несуществующего документа");
+                return null;
+            }
+
+            DocDocument doc = await this._sphereContext.DocDocument
+                .Where(x => x.Id == docId.Value)
+                .FirstAsync(ct);
+            doc.IsReady = false;
+
+            //версия
+            DocDocumentVersion docVersion = new DocDocumentVersion()
+            {
+                Id = docVersionId
+            };
+            // A stub carrying only the key is attached, so only the properties flagged as modified
+            // below are written. Other columns of the version row keep their stored values.
+            this._sphereContext.DocDocumentVersion.Attach(docVersion);
+
+            //Требуется наличие издателя как минимум в документах, созданных до 26.05.2023
+            docVersion.PublisherUid = publisher.Uid;
+            this._sphereContext.Entry(docVersion).Property(x => x.PublisherUid).IsModified = true;
+            docVersion.PublisherTxt = publisher.Displaytxt;
+            this._sphereContext.Entry(docVersion).Property(x => x.PublisherTxt).IsModified = true;
+            docVersion.DatePublished = null;
+            this._sphereContext.Entry(docVersion).Property(x => x.DatePublished).IsModified = true;
+            docVersion.IsReady = false;
+            this._sphereContext.Entry(docVersion).Property(x => x.IsReady).IsModified = true;
+
+            // Publication state is committed here. A failure in the workflow or notification steps
+            // after this does not roll it back.
+            await this._sphereContext.SaveChangesAsync(ct);
+
+            // Detaching keeps later queries on this context from reusing these tracked instances
+            // instead of the values now in the database.
+            this._sphereContext.Entry(doc!).State = EntityState.Detached;
+            this._sphereContext.Entry(docVersion).State = EntityState.Detached;
+
+            //бизнес-процесс
+            await this._actionsService.CreateActionsForDocFromRoles(docVersion.Id, CancellationToken.None);
+
+            //закрытие и удаление действий документов в очереди для новой версии
+            await this._actionsService.UnPublishedDocumentUpdateActions(
+                docVersion.Id,
+                publisher.Uid,
+                CancellationToken.None);
+
+            // The token is not honoured from here on, so once the state is saved the rebuild and
+            // notifications run to the end.
+            DocDocumentVersionViewBase? document = await this._sphereContext.DocDocumentVersionViewBase
+                .Where(x => x.VersId == docVersionId)
+                .FirstAsync(CancellationToken.None);
+
+            IEnumerable<DocVersionActionView>? actions =
+                await this._actionsService.GetActions(docVersionId, CancellationToken.None);
+
+            if (actions is not null)
+            {
+                foreach (DocVersionActionView action in actions)
+                {
+                    // A missing initiator, responsible or action uid is passed on as Guid.Empty.
+                    bool sended = await this._notificationsService.UnPublishLetterNotification(
+                        action.InitiatorUid.GetValueOrDefault(),
+                        action.ResponsibleUid.GetValueOrDefault(),
+                        action.Uid.GetValueOrDefault(),
+                        action.Name,
+                        document.Name,
+                        document.TypeId,
+                        document.SubtypeId,
+                        CancellationToken.None);
+
+                    // A failed notification is only logged. The loop goes on and the result is
+                    // unchanged.
+                    if (!sended)
+                    {
+                        this._logger.LogWarning(
+                            $"Не удалось оповестить ответственного {action.ResponsibleName} о новом поручении при публикации документа {doc.Name}");
+                    }
+                }
+            }
+
+            return document;
+        }
+        catch (Exception e)
+        {
+            // Exceptions are turned into null, which looks the same to the caller as an unknown
+            // version.
+            this._logger.LogError(e, $"Ошибка снятия с публикации версии документа {docVersionId}");
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Replaces orgUid with newOrgUid in the contract's parties and in the participants of its
+    /// linked letters. It returns false on any exception.
+    /// </summary>
+    public async Task<bool> ChangeContractor(
+        Guid docUid,
+        Guid orgUid,
+        Guid newOrgUid,
+        CancellationToken ct)
+    {
+        try
+        {
+            // First() below throws when no id is found for the new organisation. That exception is
+            // caught and the method returns false.
+            dk<Guid, int>[] newIds =
+                await this._refCachedService.GetUuidsArrByOids(new List<int> { newOrgUid.ToOid() }, ct);
+
+            // Only rows whose contract version also has a relation targeting orgUid are included.
+            // Distinct collapses duplicates that the relation join multiplies.
+            DocContractParty[] contractParties =
+                await (from cont in this._sphereContext.DocContract
+                    join part in this._sphereContext.DocContractParty on cont.ReferenceId equals part.ContractId
+                    join vers in this._sphereContext.DocDocumentVersion on cont.ReferenceId equals vers.ReferenceId
+                    join rels in this._sphereContext.DocDocumentVersion on vers.Id equals rels.SourceId
+                    where cont.ReferenceUid == docUid
+                          && part.PartyUid == orgUid
+                          && rels.TargetReferenceUid == orgUid
+                    select new DocContractParty(part.ContractId, newOrgUid, newIds.First().K2, part.PartyRoleName))
+                .Distinct()
+                .ToArrayAsync(ct);
+
+            DocLetterParticipant[] letterPartcipants =
+                await (from cont in this._sphereContext.DocContract
+                    join link in this._sphereContext.DocLetterContractLink on cont.ReferenceId equals link.ContractId
+                    join vers in this._sphereContext.DocDocumentVersion on cont.ReferenceId equals vers.ReferenceId
+                    join rels in this._sphereContext.DocDocumentVersion on vers.Id equals rels.SourceId
+                    join part in this._sphereContext.DocLetterParticipant
+                        on link.LetterId equals part.LetterId
+                    where cont.ReferenceUid == docUid
+                          && part.Uid == orgUid
+                          && rels.TargetReferenceUid == orgUid
+                    select new DocLetterParticipant(link.LetterId, newOrgUid, part.RoleCode!))
+                .Distinct()
+                .ToArrayAsync(ct);
+
+            this._sphereContext.RemoveRange(contractParties);
+            this._sphereContext.RemoveRange(letterPartcipants);
+            await this._sphereContext.AddRangeAsync(contractParties, ct);
+            await this._sphereContext.AddRangeAsync(letterPartcipants, ct);
+            // Removals and additions are sent in a single SaveChangesAsync call.
+            int n = await this._sphereContext.SaveChangesAsync(ct);
+            return true;
+        }
+        catch (Exception e)
+        {
+            this._logger.LogError(e,
+                "Ошибка при смене подрядчиков");
+            return false;
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository;
+
+public partial class DocumentsRepository
+{
+}
