@@ -1,6 +1,7 @@
 using Pelrinor.Sphere.Api.Data.Models;
 using System;
 using Microsoft.EntityFrameworkCore;
+using AppDomain = Pelrinor.Sphere.Api.Data.Models.AppDomain;
 
 namespace Pelrinor.Sphere.Api.Data.Context;
 

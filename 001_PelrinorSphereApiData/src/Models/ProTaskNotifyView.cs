@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using static Pelrinor.Sphere.Api.Data.DataExtensions.DataExtensions;
 
 namespace Pelrinor.Sphere.Api.Data.Models
 {

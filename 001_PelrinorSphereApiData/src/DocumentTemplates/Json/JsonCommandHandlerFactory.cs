@@ -255,7 +255,7 @@ internal static class JsonCommandHandlerFactory
         IEnumerable<ITemplateCommand> commands = TemplateCommandsBuilderFactory.CreateBuilder(sphereUser!).GetCommands();
 
         foreach (var command in commands)
-            yield return new TemplateCommand<string>(GetPropertyName(parentName, command.Name), command.Parameter!);
+            yield return new TemplateCommand<string>(GetPropertyName(parentName, command.Name), (string)command.Parameter!);
     }
     #endregion
 

@@ -1,6 +1,5 @@
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Models.Base;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 

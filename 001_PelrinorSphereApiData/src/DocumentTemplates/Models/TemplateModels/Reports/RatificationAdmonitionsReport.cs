@@ -64,7 +64,7 @@ namespace Pelrinor.Sphere.Api.Data.DocumentTemplates.Models.TemplateModels.Repor
             {
                 // Expense contracts show the contractor and every other subtype shows the
                 // customer, so the counterparty is always the other side.
-                DocContractPartyView contractParty = processContract.SubtypeId != (int)DataExtensions.ContractTypeEnum.Расходный ? processContract.Customer : processContract.Contractor;
+                DocContractPartyView contractParty = processContract.SubtypeId != (int)DataExtensions.ContractTypeEnum.Customers ? processContract.Customer : processContract.Contractor;
 
                 string counteragent = string.Empty;
                 string contractParams = string.Empty;
@@ -132,9 +132,9 @@ namespace Pelrinor.Sphere.Api.Data.DocumentTemplates.Models.TemplateModels.Repor
             {
                 Counteragent = processLetter.SubtypeId switch
                 {
-                    (int)DataExtensions.LetterTypeEnum.Входящее => processLetter.Sender?.OrgName + " (" + processLetter.Sender?.EmployeeName + ")",
-                    (int)DataExtensions.LetterTypeEnum.ВходящееВнутреннее => string.Join(Environment.NewLine, processLetter.Receivers.Select(x => $"{x.ParticipantType}: {x.OrgName} ({x.EmployeeName})")),
-                    (int)DataExtensions.LetterTypeEnum.Внутреннее => processLetter.Sender?.UnitName + " (" + processLetter.Sender?.EmployeeName + ")" + " >> " + string.Join(Environment.NewLine, processLetter.Receivers.Select(x => $"{x.UnitName} ({x.EmployeeName})")),
+                    (int)DataExtensions.LetterTypeEnum.Incoming => processLetter.Sender?.OrgName + " (" + processLetter.Sender?.EmployeeName + ")",
+                    (int)DataExtensions.LetterTypeEnum.Outgoing => string.Join(Environment.NewLine, processLetter.Receivers.Select(x => $"{x.ParticipantType}: {x.OrgName} ({x.EmployeeName})")),
+                    (int)DataExtensions.LetterTypeEnum.Memorandum => processLetter.Sender?.UnitName + " (" + processLetter.Sender?.EmployeeName + ")" + " >> " + string.Join(Environment.NewLine, processLetter.Receivers.Select(x => $"{x.UnitName} ({x.EmployeeName})")),
                     _ => string.Empty,
                 };
             }

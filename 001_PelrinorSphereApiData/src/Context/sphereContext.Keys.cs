@@ -1,0 +1,26 @@
+using Pelrinor.Sphere.Api.Data.Models;
+using Microsoft.EntityFrameworkCore;
+
+namespace Pelrinor.Sphere.Api.Data.Context;
+
+/// <summary>
+/// Keys of the entities that have no "Id" column: a row is told apart by its columns together, or
+/// the entity is a view and has no key.
+/// </summary>
+public partial class sphereContext
+{
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        modelBuilder.Entity<AppObject>().HasKey(x => x.Uid);
+        modelBuilder.Entity<Faq>().HasKey(x => x.Uid);
+        modelBuilder.Entity<FavouriteDocs>().HasKey(x => new { x.UserUid, x.ObjUid });
+        modelBuilder.Entity<GroupBoardProject>().HasKey(x => new { x.ProjectUid, x.GroupUid });
+        modelBuilder.Entity<GroupSecUser>().HasKey(x => new { x.GroupUid, x.UserUid });
+        modelBuilder.Entity<LpPmoListDepartment>().HasKey(x => new { x.ListId, x.LpDepartmentId });
+        modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
+        modelBuilder.Entity<DocFileAuditView>().HasNoKey();
+        modelBuilder.Entity<DocFileView>().HasNoKey();
+        modelBuilder.Entity<MonActivityUnique>().HasNoKey();
+        ConfigureRelations(modelBuilder);
+    }
+}

@@ -1,0 +1,16 @@
+#!/bin/bash
+# Starts the local PostgreSQL cluster (Debian's postgresql package), creates the databases the
+# settings files name and applies the schema of each. Run as root; safe to run again.
+set -euo pipefail
+cd "$(dirname "$0")"
+pg_ctlcluster "$(ls /usr/lib/postgresql | sort -n | tail -1)" main start 2>/dev/null || true
+until su postgres -c "pg_isready -q"; do sleep 1; done
+su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD 'postgres'\""
+for db in SphereDB:sphere.sql AuditDB:audit.sql; do
+  name=${db%%:*}; schema=${db#*:}
+  [ -f "$schema" ] || continue
+  if [ "$(su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname='$name'\"")" != "1" ]; then
+    su postgres -c "createdb '$name'"
+    su postgres -c "psql -q -v ON_ERROR_STOP=1 -d '$name'" < "$schema"
+  fi
+done
