@@ -14,3 +14,8 @@ for db in SphereDB:sphere.sql AuditDB:audit.sql; do
     su postgres -c "psql -q -v ON_ERROR_STOP=1 -d '$name'" < "$schema"
   fi
 done
+# A SphereDB made while AppObjectListTagView was a table gets the view of sphere.sql instead.
+if [ "$(su postgres -c "psql -d SphereDB -tAc \"SELECT 1 FROM pg_tables WHERE tablename='AppObjectListTagView'\"")" = "1" ]; then
+  { echo 'DROP TABLE "AppObjectListTagView";'; sed -n '/^CREATE VIEW "AppObjectListTagView"/,/;$/p' sphere.sql; } |
+    su postgres -c "psql -q -v ON_ERROR_STOP=1 -d SphereDB"
+fi

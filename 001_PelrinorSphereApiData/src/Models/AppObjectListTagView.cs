@@ -12,6 +12,7 @@ namespace Pelrinor.Sphere.Api.Data.Models
         public int? Id { get; set; }
         public Guid? ObjUid { get; set; }
         public Guid? TagUid { get; set; }
+        public int? TagId { get; set; }
         /// <summary>
         ///  Наименование тега
         /// </summary>

@@ -3,7 +3,6 @@ using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.LaborProtection.Sout;
 using Pelrinor.Sphere.Api.Data.LaborProtection.Sout.Import;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Attributes.SphereServices;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;

@@ -17,7 +17,6 @@ using Pelrinor.Sphere.Api.Main.Services.Roles;
 using DocumentFormat.OpenXml.Bibliography;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
-using SphereService = Pelrinor.Sphere.Api.Main.Services.Attrubutes.SphereService;
 
 namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
 {

@@ -32,7 +32,7 @@ public class EncryptedKey
 /// Сервис безопасности от подмены данных OpenApi
 /// </summary>
 [SphereService( ServiceLifetime.Scoped )]
-public class OpenApiSecurityService
+public partial class OpenApiSecurityService
 {
 	private readonly byte[] _jwtTokenKey;
 	private RSACryptoServiceProvider _rsa = null;
@@ -139,6 +139,10 @@ public class OpenApiSecurityService
 		{
 			var handler = new JwtSecurityTokenHandler();
 			var jwtsecurityToken = handler.ReadJwtToken( token );
+			if( HasRepeatedClaims( jwtsecurityToken.Claims.ToList() ) )
+			{
+				return Task.FromResult<OpenApiKey>( null );
+			}
 			Guid.TryParse( jwtsecurityToken.Claims.FirstOrDefault( x => x.Type == ClaimTypes.Sid )?.Value, out var _uid );
 			DateTime.TryParse( jwtsecurityToken.Claims.FirstOrDefault( x => x.Type == ClaimTypes.DateOfBirth )?.Value, out var _apiKeyUpdateDate );
 

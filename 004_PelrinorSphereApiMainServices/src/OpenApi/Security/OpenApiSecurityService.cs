@@ -11,127 +11,18 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Pelrinor.Sphere.Api.Main.Services.OpenApi.Security
 {
-    [SphereService(ServiceLifetime.Scoped)]
-    public class OpenApiSecurityService
+    /// <summary>
+    /// Вторая часть OpenApiSecurityService (основная в OpenApiSecurityService.2.cs)
+    /// </summary>
+    public partial class OpenApiSecurityService
     {
-        #region Fields
-        
-        private readonly IDistributedCache _distributedCache;
-        
-        #endregion
-
-        #region Properties
-        
-        #endregion
-
-        #region Constructor
-
-        public OpenApiSecurityService(IDistributedCache distributedCache)
-        {
-            _distributedCache = distributedCache;
-        }
-        
-        #endregion
-
-        #region JWT
-
-        private List<Claim> CreateClaimsList(OpenApiKey key, string role)
-        {
-            if (key == null || !key.CheckIntegrity())
-            {
-                return null;
-            }
-
-            var guidKeyClaim = new Claim("guid", key.ApiKeyGuid.ToString(), ClaimValueTypes.String);
-
-            var claims = new List<Claim> { guidKeyClaim };
-
-            if (!string.IsNullOrEmpty(role))
-            {
-                claims.Add(new Claim(ClaimTypes.Role, role));
-            }
-
-            return claims;
-        }
-        
         /// <summary>
-        /// Создание токена безопасности c помощью JwtSecurityTokenHandler
+        /// Claims, повторяющиеся по издателю, значению и типу значения: такой токен не читается
         /// </summary>
-        public async Task<string> CreateJwtToken(OpenApiKey key, string role = null)
+        private static bool HasRepeatedClaims(List<Claim> claims)
         {
-            var claims = CreateClaimsList(key, role);
-            if (claims == null || !claims.Any())
-            {
-                return null;
-            }
-
-            var keyExpiration = DateTime.Now.AddMonths(3);
-
-            var identity = new ClaimsIdentity(claims, "JWT");
-
-            var handler = new JwtSecurityTokenHandler();
-            var token = handler.CreateJwtSecurityToken(
-                issuer: null,
-                audience: null,
-                subject: identity,
-                expires: keyExpiration);
-
-            var result = handler.WriteToken(token);
-            
-            return result;
+            return claims == null || (claims.Distinct(new ClaimsEqualityComparer()).Count() != claims.Count);
         }
-
-        /// <summary>
-        /// Чтение JWT токена
-        /// </summary>
-        public async Task<OpenApiKey> ReadJwtToken(string token)
-        {
-            if (string.IsNullOrEmpty(token))
-            {
-                return null;
-            }
-
-            try
-            {
-                var handler = new JwtSecurityTokenHandler();
-                var readToken = handler.ReadJwtToken(token);
-                var claims = readToken.Claims.ToList();
-                
-                var ret = ReadClaims(claims);
-
-                return ret;
-            }
-            catch (Exception)
-            {
-                return null;
-            }
-        }
-
-        /// <summary>
-        /// Чтение Claims для информации о клиенте
-        /// </summary>
-        private OpenApiKey ReadClaims(List<Claim> claims)
-        {
-            if (claims == null || (claims.Distinct(new ClaimsEqualityComparer()).Count() != claims.Count))
-            {
-                return null;
-            }
-
-            var keyGuidClaim = claims.FirstOrDefault(x => x != null && x.Type == "guid");
-            if (keyGuidClaim == null)
-            {
-                return null;
-            }
-            
-            var guid = new Guid(keyGuidClaim.Value);
-            var result = new OpenApiKey()
-            {
-                ApiKeyGuid = guid
-            };
-
-            return result;
-        }
-        #endregion
     }
 }
 

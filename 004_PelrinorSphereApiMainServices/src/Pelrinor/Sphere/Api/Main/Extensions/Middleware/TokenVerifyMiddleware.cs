@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
 using Pelrinor.Sphere.Api.Main.Services.OpenApi;
-using Pelrinor.Sphere.Api.Main.Services.Users;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
