@@ -4,8 +4,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace Pelrinor.Sphere.Api.File.Controllers
+namespace Pelrinor.Sphere.Api
 {
+    /// <summary>
+    /// Results of the controllers of both programs: the Main API's (Pelrinor.Sphere.Api.Main.Controllers)
+    /// and the File API's (Pelrinor.Sphere.Api.File.Controllers) reach it from this parent namespace.
+    /// </summary>
     public static class ControllersExt
     {
         /// <summary>
