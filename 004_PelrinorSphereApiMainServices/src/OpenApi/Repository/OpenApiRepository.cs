@@ -162,9 +162,9 @@ public class OpenApiRepository
 
             _sphereContext.OpenApiKey.Add(tokenInfo);
             await _sphereContext.SaveChangesAsync(ct);
-            // Marks the saved entity unchanged so a later SaveChanges on the same scoped context
-            // does not write it again.
-            _sphereContext.Entry(tokenInfo).State = EntityState.Unchanged;
+            // Stops tracking the saved entity, so a later SaveChanges on the same scoped context
+            // does not write it again, and UpdateJwtToken can attach its stub with the same id.
+            _sphereContext.Entry(tokenInfo).State = EntityState.Detached;
 
             await _cache.UpdateTokenInfo(tokenInfo);
             return tokenInfo;
