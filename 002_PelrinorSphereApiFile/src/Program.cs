@@ -1,4 +1,5 @@
 using System.Globalization;
+using Pelrinor.Sphere.Api.Logging;
 using Pelrinor.Sphere.Api.Logging.RabbitMq;
 using Pelrinor.Sphere.Api.RabbitMq;
 

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.Json.Serialization;
 using Pelrinor.Sphere.Api.Data.Context;
+using Pelrinor.Sphere.Api.DataProtection;
 using Pelrinor.Sphere.Api.File.Services;
 using Pelrinor.Sphere.Api.File.Services.File;
 using Microsoft.AspNetCore.DataProtection;

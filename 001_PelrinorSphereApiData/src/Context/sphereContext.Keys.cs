@@ -22,5 +22,10 @@ public partial class sphereContext
         modelBuilder.Entity<DocFileView>().HasNoKey();
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
         ConfigureRelations(modelBuilder);
+        // A file is registered without its Uid and folder: the database gives them.
+        modelBuilder.Entity<DocFile>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");
+        modelBuilder.Entity<DocFile>().HasMany(x => x.AppObjectFiles).WithOne()
+            .HasForeignKey(x => x.FileUid).HasPrincipalKey(x => x.Uid);
     }
 }

@@ -387,4 +387,6 @@ public partial class sphereContext : DbContext
     public virtual DbSet<PmCpeList> PmCpeList { get; set; }
 
     public virtual DbSet<PmDateByTask> PmDateByTask { get; set; }
+
+    public virtual DbSet<SecUser> SecUser { get; set; }
 }

@@ -32,5 +32,10 @@ namespace Pelrinor.Sphere.Api.Data.Models
         ///  Целочисленный Id типа файла
         /// </summary>
         public AppFileTypes? FileTypeId { get; set; }
+        public int? CreatedByMap { get; set; }
+        /// <summary>
+        ///  Uid организации автора
+        /// </summary>
+        public Guid? OrganizationUid { get; set; }
     }
 }

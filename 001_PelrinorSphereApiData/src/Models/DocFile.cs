@@ -100,4 +100,12 @@ public class DocFile : IContainsPrivateData
 	public int? Approval { get; set; }
 	public string Approver { get; set; }
 	public bool? IsTemplate { get; set; }
+	public bool? Deleted { get; set; }
+	public bool IsOtherObject { get; set; }
+	public bool? IsArchived { get; set; }
+	public int? KindId { get; set; }
+	/// <summary>
+	/// Links of the file to its objects (AppObjectFile.FileUid).
+	/// </summary>
+	public virtual ICollection<AppObjectFile> AppObjectFiles { get; set; }
 }

@@ -55,6 +55,11 @@ namespace Pelrinor.Sphere.Api.Data.Models
         public bool ChangePassRequired { get; set; }
 
         /// <summary>
+        /// Uid of the user's main organization.
+        /// </summary>
+        public Guid? MainOrg { get; set; }
+
+        /// <summary>
         /// Strips the hash and salt before the object leaves the server.
         /// </summary>
         void IContainsPrivateData.ClearPrivateData()

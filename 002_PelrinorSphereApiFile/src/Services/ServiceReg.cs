@@ -1,3 +1,4 @@
+using Pelrinor.Sphere.Api.DataProtection;
 using Pelrinor.Sphere.Api.File.Services.CDA;
 using Pelrinor.Sphere.Api.File.Services.CDA.Repository;
 using Pelrinor.Sphere.Api.File.Services.Converting;

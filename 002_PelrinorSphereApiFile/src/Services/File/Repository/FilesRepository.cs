@@ -3,8 +3,10 @@ using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
+using Pelrinor.Sphere.Api.File.DataAccess;
 using Pelrinor.Sphere.Api.File.Services.File.Repository.Cache;
 using Pelrinor.Sphere.Api.File.Services.Users;
+using Pelrinor.Sphere.Api.LazyLoad;
 using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.File.Services.File.Repository;
@@ -25,7 +27,7 @@ public class FilesRepository
         _logger = logger;
     }
 
-    public async Task<DocFile?> GetFileInfo(Guid fileUid, bool? isReady, CancellationToken ct)
+    public async Task<DocFile?> GetFileInfo(Guid fileUid, bool? isReady, CancellationToken ct = default)
     {
         var file = await _db.DocFile.FirstOrDefaultAsync(x => x.Uid == fileUid && (isReady == null || x.IsReady == isReady), cancellationToken: ct);
 
@@ -40,12 +42,12 @@ public class FilesRepository
     public async Task<IEnumerable<DocFile>> GetFilesForTypeLazy(LazyLoadArgs args, AppObjectTypes? objectType,
         CancellationToken ct)
     {
-        // Comparing with (int?)objectType makes a null type match only links whose ObjectType is
+        // Comparing with objectType makes a null type match only links whose ObjectTypeId is
         // null.
         return await _db.DocFile.Where(x =>
                 x.Deleted != true && !x.IsOtherObject && x.IsReady == true && x.IsArchived != true &&
-                x.AppObjectFiles.Any(z => z.ObjectType == (int?)objectType))
-            .LazyLoadBy(args)
+                x.AppObjectFiles.Any(z => z.ObjectTypeId == objectType))
+            .HandleLazyArgs(args)
             .ToArrayAsync(cancellationToken: ct);
     }
 
@@ -54,8 +56,8 @@ public class FilesRepository
     {
         return await _db.DocFile.Where(x =>
                 x.Deleted != true && !x.IsOtherObject && x.IsReady == true && x.IsArchived != true &&
-                x.AppObjectFiles.Any(z => z.ObjectType == (int?)objectType))
-            .LazyLoadBy(args)
+                x.AppObjectFiles.Any(z => z.ObjectTypeId == objectType))
+            .HandleLazyArgs(args)
             .CountAsync(cancellationToken: ct);
     }
 
@@ -69,7 +71,7 @@ public class FilesRepository
         {
             // A cache hit is taken as is, so the file is listed even when it is not ready; only
             // the database path below applies the readiness filter.
-            var docfile = await _cache.GetCachedFile(fileUid);
+            var docfile = await _cache.GetEntry(fileUid, ct);
 
             if (docfile is not null)
             {
@@ -105,7 +107,7 @@ public class FilesRepository
                 
                 // The cache write is not awaited, so the result is returned without waiting for
                 // the cache, and an error from that write does not reach this method.
-                _ = _cache.SaveFiles(docFile);
+                _ = _cache.SetEntry(docFile.Uid, docFile);
                 files.Add(docFile);
             }
         }
@@ -121,7 +123,7 @@ public class FilesRepository
         var files = new List<DocFile>();
         foreach (var fileUid in ids)
         {
-            var docfile = await _cache.GetCachedFile(fileUid);
+            var docfile = await _cache.GetEntry(fileUid, ct);
 
             if (docfile is not null)
             {
@@ -148,7 +150,7 @@ public class FilesRepository
                     continue;
                 }
                 
-                _ = _cache.SaveFiles(docFile);
+                _ = _cache.SetEntry(docFile.Uid, docFile);
                 files.Add(docFile);
             }
         }
@@ -176,8 +178,8 @@ public class FilesRepository
 
             _db.AppObjectFile.Add(new AppObjectFile
             {
-                FileUid = fileInfo.Uid, ObjectUid = objUid, CreatedByMap = 1, CreateDate = DateTime.Now,
-                CreatedByUser = Guid.Empty, ObjectType = (int?)objectTypeId, FileType = (int?)fileTypeId,
+                FileUid = fileInfo.Uid, ObjectUid = objUid, CreatedByMap = 1, DateCreate = DateTime.Now,
+                AuthorUid = Guid.Empty, ObjectTypeId = objectTypeId, FileTypeId = fileTypeId,
                 OrganizationUid = user?.MainOrg
             });
             
@@ -187,7 +189,7 @@ public class FilesRepository
 
             // The cache is filled only after commit, so a rolled back file never reaches the
             // cache.
-            _ = _cache.SaveFiles(fileInfo);
+            _ = _cache.SetEntry(fileInfo.Uid, fileInfo);
 
             return fileInfo;
         }
@@ -200,7 +202,7 @@ public class FilesRepository
         }
     }
 
-    public async Task<DocFile?> UpdateFileInfo(DocFile fileInfo, CancellationToken ct)
+    public async Task<DocFile?> UpdateFileInfo(DocFile fileInfo, CancellationToken ct = default)
     {
         try
         {
