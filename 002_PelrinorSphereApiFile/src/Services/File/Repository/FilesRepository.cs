@@ -29,7 +29,8 @@ public class FilesRepository
 
     public async Task<DocFile?> GetFileInfo(Guid fileUid, bool? isReady, CancellationToken ct = default)
     {
-        var file = await _db.DocFile.FirstOrDefaultAsync(x => x.Uid == fileUid && (isReady == null || x.IsReady == isReady), cancellationToken: ct);
+        // Read untracked: UpdateStatus attaches its own copy of the same row in this context.
+        var file = await _db.DocFile.AsNoTracking().FirstOrDefaultAsync(x => x.Uid == fileUid && (isReady == null || x.IsReady == isReady), cancellationToken: ct);
 
         if (file is null)
         {
