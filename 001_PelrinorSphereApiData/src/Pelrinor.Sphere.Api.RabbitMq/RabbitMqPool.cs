@@ -61,8 +61,7 @@ public class RabbitMqPool : IRabbitMqPool, IDisposable
                 return _connection.CreateModel();
             }
         }, ct);
-        task.Wait(ct);
-        return task.Result;
+        return task.WaitAsync(ct).GetAwaiter().GetResult();
     }
 
     public void Return(IModel model)
