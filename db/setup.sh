@@ -6,16 +6,10 @@ cd "$(dirname "$0")"
 pg_ctlcluster "$(ls /usr/lib/postgresql | sort -n | tail -1)" main start 2>/dev/null || true
 until su postgres -c "pg_isready -q"; do sleep 1; done
 su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD 'postgres'\""
-for db in SphereDB:sphere.sql AuditDB:audit.sql; do
-  name=${db%%:*}; schema=${db#*:}
-  [ -f "$schema" ] || continue
+for db in "SphereDB:sphere.sql views.sql" "AuditDB:audit.sql"; do
+  name=${db%%:*}
   if [ "$(su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname='$name'\"")" != "1" ]; then
     su postgres -c "createdb '$name'"
-    su postgres -c "psql -q -v ON_ERROR_STOP=1 -d '$name'" < "$schema"
+    cat ${db#*:} | su postgres -c "psql -q -v ON_ERROR_STOP=1 -d '$name'"
   fi
 done
-# A SphereDB made while AppObjectListTagView was a table gets the view of sphere.sql instead.
-if [ "$(su postgres -c "psql -d SphereDB -tAc \"SELECT 1 FROM pg_tables WHERE tablename='AppObjectListTagView'\"")" = "1" ]; then
-  { echo 'DROP TABLE "AppObjectListTagView";'; sed -n '/^CREATE VIEW "AppObjectListTagView"/,/;$/p' sphere.sql; } |
-    su postgres -c "psql -q -v ON_ERROR_STOP=1 -d SphereDB"
-fi

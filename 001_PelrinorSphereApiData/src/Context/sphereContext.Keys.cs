@@ -17,6 +17,15 @@ public partial class sphereContext
         modelBuilder.Entity<GroupBoardProject>().HasKey(x => new { x.ProjectUid, x.GroupUid });
         modelBuilder.Entity<GroupSecUser>().HasKey(x => new { x.GroupUid, x.UserUid });
         modelBuilder.Entity<LpPmoListDepartment>().HasKey(x => new { x.ListId, x.LpDepartmentId });
+        modelBuilder.Entity<RatProcessObject>().HasKey(x => new { x.ProcUid, x.ObjUid });
+        modelBuilder.Entity<RatProcessStepXtResponsiblelist>().HasKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplateXtResponsiblelist>().HasKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplateXtStep>().HasKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplateXtStepResponsiblelist>().HasKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessXtResponsiblelist>().HasKey(x => x.Uid);
+        modelBuilder.Entity<SecRight>().HasKey(x => new { x.CatId, x.NRule });
+        modelBuilder.Entity<Video>().HasKey(x => x.Uid);
+        modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();

@@ -23,9 +23,25 @@ public partial class sphereContext
 
     private static void ConfigureRelations(ModelBuilder modelBuilder)
     {
-        var entityTypes = modelBuilder.Model.GetEntityTypes().Select(x => x.ClrType).ToHashSet();
+        var entityTypes = typeof(sphereContext).GetProperties()
+            .Where(x => x.PropertyType.IsGenericType && x.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>))
+            .Select(x => x.PropertyType.GetGenericArguments()[0]).ToHashSet();
         var inverses = new HashSet<(Type, string)>();
         var unclaimed = new List<(Type, string)>();
+
+        // Lists of view rows and other classes that have no set of their own are not navigations
+        foreach (var type in entityTypes)
+        {
+            foreach (var property in type.GetProperties().Where(x => x.PropertyType != typeof(string) && x.PropertyType != typeof(byte[])))
+            {
+                var element = property.PropertyType.IsArray ? property.PropertyType.GetElementType()!
+                    : property.PropertyType.IsGenericType && property.PropertyType.GetGenericArguments().Length == 1
+                              && typeof(System.Collections.IEnumerable).IsAssignableFrom(property.PropertyType)
+                    ? property.PropertyType.GetGenericArguments()[0] : property.PropertyType;
+                if (element.IsClass && element != typeof(string) && !entityTypes.Contains(element) || element.IsGenericType && element.GetGenericArguments().Length > 1)
+                    modelBuilder.Entity(type).Ignore(property.Name);
+            }
+        }
 
         foreach (var type in entityTypes)
         {

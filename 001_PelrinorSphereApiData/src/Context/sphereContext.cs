@@ -389,4 +389,102 @@ public partial class sphereContext : DbContext
     public virtual DbSet<PmDateByTask> PmDateByTask { get; set; }
 
     public virtual DbSet<SecUser> SecUser { get; set; }
+
+    public virtual DbSet<DocDocumentVersionView> DocDocumentVersionView { get; set; }
+
+    public virtual DbSet<OrgStructureDepartment> OrgStructureDepartment { get; set; }
+
+    public virtual DbSet<PpChangeHistory> PpChangeHistory { get; set; }
+
+    public virtual DbSet<PpCorrection> PpCorrection { get; set; }
+
+    public virtual DbSet<PpDailyRaport> PpDailyRaport { get; set; }
+
+    public virtual DbSet<PpManufactoryComprasion> PpManufactoryComprasion { get; set; }
+
+    public virtual DbSet<PpParserAction> PpParserAction { get; set; }
+
+    public virtual DbSet<PpProdPlan> PpProdPlan { get; set; }
+
+    public virtual DbSet<PpProdPlanKit> PpProdPlanKit { get; set; }
+
+    public virtual DbSet<PpProdPlanKitComponent> PpProdPlanKitComponent { get; set; }
+
+    public virtual DbSet<PpProduct> PpProduct { get; set; }
+
+    public virtual DbSet<PpRawChange> PpRawChange { get; set; }
+
+    public virtual DbSet<PpRawRaport> PpRawRaport { get; set; }
+
+    public virtual DbSet<ProProject> ProProject { get; set; }
+
+    public virtual DbSet<ProProjectCat> ProProjectCat { get; set; }
+
+    public virtual DbSet<ProProjectRight> ProProjectRight { get; set; }
+
+    public virtual DbSet<ProTask> ProTask { get; set; }
+
+    public virtual DbSet<ProTaskCat> ProTaskCat { get; set; }
+
+    public virtual DbSet<ProTaskComment> ProTaskComment { get; set; }
+
+    public virtual DbSet<ProTaskCommentView> ProTaskCommentView { get; set; }
+
+    public virtual DbSet<ProTaskNotify> ProTaskNotify { get; set; }
+
+    public virtual DbSet<ProTaskNotifyView> ProTaskNotifyView { get; set; }
+
+    public virtual DbSet<ProTaskRelation> ProTaskRelation { get; set; }
+
+    public virtual DbSet<ProTaskResource> ProTaskResource { get; set; }
+
+    public virtual DbSet<ProTaskResourceView> ProTaskResourceView { get; set; }
+
+    public virtual DbSet<ProTaskView> ProTaskView { get; set; }
+
+    public virtual DbSet<RatProcStepView> RatProcStepView { get; set; }
+
+    public virtual DbSet<RatProcView> RatProcView { get; set; }
+
+    public virtual DbSet<RatProcess> RatProcess { get; set; }
+
+    public virtual DbSet<RatProcessAdmonition> RatProcessAdmonition { get; set; }
+
+    public virtual DbSet<RatProcessObject> RatProcessObject { get; set; }
+
+    public virtual DbSet<RatProcessStep> RatProcessStep { get; set; }
+
+    public virtual DbSet<RatProcessStepXtResponsiblelist> RatProcessStepXtResponsiblelist { get; set; }
+
+    public virtual DbSet<RatProcessTemplate> RatProcessTemplate { get; set; }
+
+    public virtual DbSet<RatProcessTemplateXtResponsiblelist> RatProcessTemplateXtResponsiblelist { get; set; }
+
+    public virtual DbSet<RatProcessTemplateXtStep> RatProcessTemplateXtStep { get; set; }
+
+    public virtual DbSet<RatProcessTemplateXtStepResponsiblelist> RatProcessTemplateXtStepResponsiblelist { get; set; }
+
+    public virtual DbSet<RatProcessXtResponsiblelist> RatProcessXtResponsiblelist { get; set; }
+
+    public virtual DbSet<SecRight> SecRight { get; set; }
+
+    public virtual DbSet<SecRightCat> SecRightCat { get; set; }
+
+    public virtual DbSet<SecRole> SecRole { get; set; }
+
+    public virtual DbSet<SecRoleRightCat> SecRoleRightCat { get; set; }
+
+    public virtual DbSet<SecUserRole> SecUserRole { get; set; }
+
+    public virtual DbSet<SecUserSendersList> SecUserSendersList { get; set; }
+
+    public virtual DbSet<SupportRequest> SupportRequest { get; set; }
+
+    public virtual DbSet<SupportRequestView> SupportRequestView { get; set; }
+
+    public virtual DbSet<Templates> Templates { get; set; }
+
+    public virtual DbSet<TemplatesData> TemplatesData { get; set; }
+
+    public virtual DbSet<Video> Video { get; set; }
 }
