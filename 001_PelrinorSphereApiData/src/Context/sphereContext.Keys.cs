@@ -30,6 +30,8 @@ public partial class sphereContext
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
+        modelBuilder.Entity<SecUserSubActualView>().HasNoKey().ToView("SecUserSubActualView");
+        modelBuilder.Entity<SecUserSubActualWithTypeView>().HasNoKey().ToView("SecUserSubActualWithTypeView");
         ConfigureRelations(modelBuilder);
         // A file is registered without its Uid and folder: the database gives them.
         modelBuilder.Entity<DocFile>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");

@@ -478,6 +478,12 @@ public partial class sphereContext : DbContext
 
     public virtual DbSet<SecUserSendersList> SecUserSendersList { get; set; }
 
+    public virtual DbSet<SecUserSub> SecUserSub { get; set; }
+
+    public virtual DbSet<SecUserSubActualView> SecUserSubActualView { get; set; }
+
+    public virtual DbSet<SecUserSubActualWithTypeView> SecUserSubActualWithTypeView { get; set; }
+
     public virtual DbSet<SupportRequest> SupportRequest { get; set; }
 
     public virtual DbSet<SupportRequestView> SupportRequestView { get; set; }

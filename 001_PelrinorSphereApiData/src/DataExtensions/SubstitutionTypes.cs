@@ -35,6 +35,41 @@ namespace Pelrinor.Sphere.Api.Data.DataExtensions
 		/// Все
 		/// </summary>
 		[Description("Все")]
-		All = Ratifications | Documents | Tasks
+		All = Ratifications | Documents | Tasks,
+
+		// Имена, под которыми разделы программы спрашивают замещения; каждое из них - один из видов выше.
+
+		/// <summary>
+		/// Согласования: процессы согласования, ответственные в них и утверждение документов
+		/// </summary>
+		Ratification = Ratifications,
+		RatificationRes = Ratifications,
+		Agreement = Ratifications,
+		ApproveDocuments = Ratifications,
+
+		/// <summary>
+		/// Документооборот: письма, поручения, исполнение, контроль и действия по документам
+		/// </summary>
+		Letters = Documents,
+		LetterRead = Documents,
+		LetterReview = Documents,
+		MyCorrespondence = Documents,
+		Execution = Documents,
+		Control = Documents,
+		Prepare = Documents,
+		Directives = Documents,
+		Viewing = Documents,
+		Assignment = Documents,
+		Staff = Documents,
+		Action = Documents,
+		Actions = Documents,
+
+		/// <summary>
+		/// Задачи: задачи и проекты, календари
+		/// </summary>
+		PRO_TASKS = Tasks,
+		Projects = Tasks,
+		Calendars = Tasks,
+		CalendarRole = Tasks
 	}
 }

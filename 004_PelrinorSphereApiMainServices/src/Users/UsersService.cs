@@ -1,4 +1,3 @@
-using Pelrinor.Sphere.Api.Data.Exceptions;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Data.Users;
@@ -70,7 +69,7 @@ public class UsersService
     /// <returns>Список пользователей</returns>
     public async Task<IEnumerable<SecUser>?> GetAllUsers(bool? isActive, CancellationToken ct = default)
     {
-        var users = await _repository.GetAllUsers(isActive, ct);
+        var users = await _repository.GetUsersAsync(isActive, ct);
 
         return users;
     }
@@ -87,7 +86,7 @@ public class UsersService
         if (args == null)
             return null;
 
-        var users = await _repository.GetAllUsersLazy(args, ct);
+        var users = await _repository.GetUsersListAsync(args, ct);
 
         return users;
     }
@@ -109,7 +108,7 @@ public class UsersService
             return null;
         }
 
-        var users = await _repository.FindUsers(searchPattern, isActive, ct);
+        var users = await _repository.GetUsersAsync(isActive, searchPattern, ct);
 
         return users;
     }
@@ -128,7 +127,7 @@ public class UsersService
         if (args == null || !domainUid.HasValue)
             return null;
 
-        var userList = await _repository.GetUsersFromDomainLazy(args, domainUid.Value, ct);
+        var userList = await _repository.GetUsersForDomainAsync(domainUid.Value, args, ct);
         
         return userList;
     }
@@ -146,7 +145,7 @@ public class UsersService
         if (!domainUid.HasValue)
             return null;
 
-        var userCount = await _repository.GetUsersCountFromDomain(domainUid.Value, ct);
+        var userCount = await _repository.GetAllUsersCountAsync(domainUid.Value, ct);
 
         return userCount;
     }
@@ -237,7 +236,7 @@ public class UsersService
         // The creation date is always set by the service, so any CreateDate the caller sent is
         // replaced before the user is saved.
         user.CreateDate = DateTime.Now;
-        var outUser = await _repository.AddUser(user, ct);
+        var outUser = await _repository.AddUserAsync(user, ct);
 
         return outUser;
     }
@@ -297,7 +296,7 @@ public class UsersService
         
         // The repository result is returned as it stands, so false here can also come from the
         // write itself.
-        var res = await _repository.UpdateUserPwd(userUid, newPwd, ct);
+        var res = await _repository.UpdatePassword(userUid, newPwd, ct);
         return res;
     }
 
@@ -344,7 +343,7 @@ public class UsersService
             return false;
         }
 
-        var removalResult = await _repository.UpdateUserDomain(userUid, domainUid, ct);
+        var removalResult = await _repository.UpdateUserDomainUid(userUid, domainUid, ct);
         return removalResult;
     }
 
@@ -364,7 +363,7 @@ public class UsersService
             return false;
         }
         
-        var removalResult = await _repository.UpdateDateContact(userUid, ct);
+        var removalResult = await _repository.FixLastConnectionDate(userUid, ct);
         return removalResult;
     }
 
@@ -383,7 +382,7 @@ public class UsersService
             return null;
         }
         
-        var users = await _repository.GetUsersForRole(roleUid, ct);
+        var users = await _repository.GetUsersForRoleAsync(roleUid, ct);
 
         return users;
     }
@@ -402,7 +401,7 @@ public class UsersService
             return null;
         }
         
-        var users = await _repository.GetUsersForOrgUnit(orgUnitUid, ct);
+        var users = await _repository.GetUsersByOrgUnitAsync(orgUnitUid, ct);
 
         return users;
     }
@@ -421,7 +420,7 @@ public class UsersService
             return null;
         }
         
-        var users = await _repository.GetUsersForDepartment(departmentUid, ct);
+        var users = await _repository.GetUsersByDepartmentUidAsync(departmentUid, ct);
 
         return users;
     }
@@ -448,7 +447,7 @@ public class UsersService
 
         // currentUserUid is passed on without an empty check here, unlike userUid. The exceptions
         // listed in the summary come from the repository and are not caught in this method.
-        var createdUser = await _repository.CloneUser(userUid, currentUserUid, ct);
+        var createdUser = await _repository.DuplicateUser(userUid, currentUserUid, ct);
         return createdUser;
     }
 
@@ -471,7 +470,7 @@ public class UsersService
         }
 
         // createNew is passed on unchanged; only the two Guids are checked before the call.
-        var updatedUser = await _repository.TransferUserToSubdivision(userUid, sampleUserUid, createNew, ct);
+        var updatedUser = await _repository.SetUserFromSampleUser(userUid, sampleUserUid, createNew, ct);
         return updatedUser;
     }
 
@@ -492,7 +491,7 @@ public class UsersService
             return false;
         }
 
-        var dismissionResult = await _repository.DismissUser(userUid, actionAuthor, ct);
+        var dismissionResult = await _repository.DismissUserAsync(userUid, actionAuthor, ct);
         // As with removal, a false result stops the method before substitutions are touched.
         if (!dismissionResult)
             return false;
@@ -522,7 +521,7 @@ public class UsersService
             return null;
         }
 
-        var users = await _repository.GetDelegateList(userUid, withDisabled, ct);
+        var users = await _repository.GetForDelegatesAsync(userUid, withDisabled, ct);
 
         return users;
     }
@@ -544,7 +543,7 @@ public class UsersService
             return false;
         }
 
-        var addResult = await _repository.AddDelegate(mainUid, subUid, ct);
+        var addResult = await _repository.AddDelegateAsync(mainUid, subUid, ct);
 
         return addResult;
     }
@@ -565,7 +564,7 @@ public class UsersService
             return false;
         }
 
-        var removalResult = await _repository.RemoveDelegate(mainUid, subUid, ct);
+        var removalResult = await _repository.DeleteDelegateAsync(mainUid, subUid, ct);
 
         return removalResult;
     }
@@ -586,7 +585,7 @@ public class UsersService
             return null;
         }
 
-        var users = await _repository.GetTrustUsers(userUid, withDisabled, ct);
+        var users = await _repository.GetTrustUsersList(userUid, withDisabled, ct);
         return users;
     }
     
@@ -607,7 +606,7 @@ public class UsersService
             return null;
         }
 
-        var users = await _repository.GetTrustingUsers(userUid, withDisabled, ct);
+        var users = await _repository.GetTrustUsersAsync(userUid, withDisabled, ct);
         return users;
     }
     
@@ -629,7 +628,7 @@ public class UsersService
             return false;
         }
 
-        var addResult = await _repository.AddTrustUser(userUid, mainUid, canSignDocs, ct);
+        var addResult = await _repository.AddUserToSendersListAsync(mainUid, userUid, canSignDocs, ct);
         return addResult;
     }
     
@@ -649,7 +648,7 @@ public class UsersService
             return false;
         }
 
-        var removeResult = await _repository.RemoveTrustUser(userUid, mainUid, ct);
+        var removeResult = await _repository.DeleteUserSenderAsync(mainUid, userUid, ct);
         return removeResult;
     }
 }

@@ -1,11 +1,7 @@
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.DataProtection;
-using Pelrinor.Sphere.Api.Logging.RabbitMq.Services;
 using Pelrinor.Sphere.Api.Main.Controllers;
-using Pelrinor.Sphere.Api.Main.Model.Users;
-using Pelrinor.Sphere.Api.Main.Utils;
 using Microsoft.EntityFrameworkCore;
-using LogLevel = Pelrinor.Sphere.Api.Logging.RabbitMq.Models.LogLevel;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Users.Repository;
 

@@ -3,14 +3,8 @@ using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.RabbitMq;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Logging;
-using Pelrinor.Sphere.Api.Main.Services.Users.Models.Dto;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http.Features;
-using Pelrinor.Sphere.Api.Main.Services.Rating.Models.Dto.Departments;
-using Pelrinor.Sphere.Api.Main.Services.Users.Models.Dto.List;
-using DocumentFormat.OpenXml.Drawing.Diagrams;
-using Pelrinor.Sphere.Api.Main.Services.Files.Services;
-using DocumentFormat.OpenXml.Office2010.Excel;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Users.Repository;
 

@@ -1,10 +1,6 @@
 using Pelrinor.Sphere.Api.Data;
 using Microsoft.EntityFrameworkCore;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.IocWrapper;
-using Pelrinor.Sphere.Api.Main.Services.Reports.Models.ArchivesContainers;
-using Pelrinor.Sphere.Api.Main.Services.SecUserRoles.Models;
-using Pelrinor.Sphere.Api.Main.Services.Users.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -101,95 +97,4 @@ public partial class UsersRepository
             return null;
         }
     }
-    /// <summary>
-    /// Удаление пользователя. При невозможности удаления откат всех изменений.
-    /// </summary>
-    /// <param name="userUid">Id пользователя, которого нужно удалить</param>
-    /// <param name="currentUserUid">Id пользователя от имени которого осуществляется операция, для удаления из контрагентов</param>
-    /// <param name="ct"></param>
-    /// <returns></returns>
-    public async Task<SecUser?> DeleteUserAsync(Guid userUid, Guid currentUserUid, CancellationToken ct = default)
-    {
-        try
-        {
-            // The user is loaded with tracking, because it is passed to Remove and detached after
-            // the commit.
-            var user = await _sphereContext.SecUser.FirstOrDefaultAsync(x => x.Uid == userUid, ct);
-            if (user == null)
-                return null;
-            var transaction = await _sphereContext.Database.BeginTransactionAsync(ct);
-            var userRoles = await _sphereContext.SecUserRole.Where(x => x.UserUid == userUid)
-                .ToArrayAsync(ct);
-            var unitUsers = await _sphereContext.OrgUnitUser.Where(x => x.UserUid == userUid)
-                .ToArrayAsync(ct);
-            // Both directions are collected: rows where the user is the owner of a senders list
-            // and rows where the user is listed in another user's list.
-            var userSenders = await _sphereContext.SecUserSendersList
-                .Where(x => x.SubUid == userUid || x.MainUid == userUid)
-                .ToArrayAsync(ct);
-            // Savepoint is set after the reads and before any writes, so rolling back to it
-            // discards only the monitor point deletions made below, not the transaction itself.
-            transaction.CreateSavepoint("DeleteUser");
-            // Unit ids are captured before the unit links are removed, because they are needed for
-            // cache eviction after the commit.
-            var orgId = unitUsers.Select(x => x.OrgunitUid).ToArray();
-            try
-            {
-                var agent = user.SecUserAgent;
-                if (agent != null)
-                {
-                    var monitorPoints = await _contractsRepository.GetMonitorPointByAgentUidAsync(agent.AgnAgent, ct);
-                    foreach (var monitorPoint in monitorPoints)
-                    {
-                        var message =
-                            "Удаление контрагента пользователя " + user + ".\n" +
-                            $"   Пробирка {monitorPoint.Tube}, уровень мониторинга {monitorPoint.MonitLevel}";
-                        var result =
-                            await _contractsRepository.DeleteAgentFromMonitorPointAsync(monitorPoint.MonitKey,
-                                agent.AgnAgent,
-                                currentUserUid,
-                                message, ct);
-                        if (result.HasError)
-                        {
-                            // One failed monitor point removal aborts the whole deletion; removals
-                            // already done for earlier monitor points in this loop are undone by
-                            // the rollback.
-                            transaction.RollbackToSavepoint("DeleteUser");
-                            await transaction.DisposeAsync();
-                            return null;
-                        }
-                    }
-                }
-
-                _sphereContext.SecUserRole.RemoveRange(userRoles);
-                _sphereContext.OrgUnitUser.RemoveRange(unitUsers);
-                _sphereContext.SecUserSendersList.RemoveRange(userSenders);
-                _sphereContext.SecUser.Remove(user);
-                await _sphereContext.SaveChangesAsync(ct);
-                // The commit comes before the cache eviction, so units are only removed from the
-                // cache once the unit links are really gone.
-                await transaction.CommitAsync(ct);
-                // The returned user is detached so that callers can use it without the context
-                // still tracking a deleted entity.
-                _sphereContext.Entry(user).State = EntityState.Detached;
-                foreach (var o in orgId)
-                    await _orgUnitsRepository.RemoveUnitFromCacheAsync(o);
-
-                return user;
-            }
-            catch (Exception e)
-            {
-                _logger.LogError(e, $"Ошибка удаления пользователя {user.Displaytxt} Id = {user.Uid}");
-                transaction.RollbackToSavepoint("DeleteUser");
-                await transaction.DisposeAsync();
-                return null;
-            }
-        }
-        catch (Exception e)
-        {
-            // Failures before the transaction starts, such as loading the user, are logged and
-            // reported as null, the same as a missing user.
-            _logger.LogError(e, $"Ошибка при удалении пользователя {userUid}");
-            return null;
-        }    }
 }

@@ -1,14 +1,7 @@
 using System.Text.Json;
-using Pelrinor.Sphere.Api.ActionsQueue.Services;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Logging.RabbitMq.Models;
-using Pelrinor.Sphere.Api.Main.Infrastructure.Users;
-using Pelrinor.Sphere.Api.Main.Services.Infrastructure.Cryptography.Services;
-using Pelrinor.Sphere.Api.Main.Services.Infrastructure.OrgStructure.Services;
-using Pelrinor.Sphere.Api.Main.Services.Users.Exceptions;
-using Pelrinor.Sphere.Api.Main.Services.Users.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;

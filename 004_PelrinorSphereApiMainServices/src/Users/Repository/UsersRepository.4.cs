@@ -1,6 +1,4 @@
-using Pelrinor.Sphere.Api.Data.Contexts;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.Logins;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

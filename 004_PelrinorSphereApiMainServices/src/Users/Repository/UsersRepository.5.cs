@@ -1,4 +1,3 @@
-using Pelrinor.Sphere.Api.Data.Exceptions;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Data.Users;

@@ -1,7 +1,6 @@
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Options;
 using Pelrinor.Sphere.Api.Data.Users;
 using Pelrinor.Sphere.Api.LazyLoad;
 using Pelrinor.Sphere.Api.Logging;

@@ -1,6 +1,5 @@
 namespace Pelrinor.Sphere.Api.Main.Services.Users.Repository;
 
-using Data.Contexts;
 using Data.Models;
 using Microsoft.EntityFrameworkCore;
 

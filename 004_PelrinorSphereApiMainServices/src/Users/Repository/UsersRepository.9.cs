@@ -2,13 +2,6 @@ using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.HttpExceptions;
-using Pelrinor.Sphere.Api.Main.Services.AzureAd.Groups;
-using Pelrinor.Sphere.Api.Main.Services.AzureAd.RelationRoleAzureGroup;
-using Pelrinor.Sphere.Api.Main.Services.OrgUnits;
-using Pelrinor.Sphere.Api.Main.Services.RoResponsibilities;
-using Pelrinor.Sphere.Api.Main.Services.Users.Repository.Models;
-using Pelrinor.Sphere.Api.Main.Services.Users.Repository.Models.Responses;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Caching.Memory;
@@ -17,10 +10,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
-using Pelrinor.Sphere.Api.Main.Services.Users.Controllers.Models;
 using Microsoft.Extensions.Caching.Distributed;
-using Pelrinor.Sphere.Api.Main.Services.AzureAd.Users;
-using Pelrinor.Sphere.Api.Main.Jobs;
 
 // ReSharper disable MethodOverloadWithOptionalParameter
 
