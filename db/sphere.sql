@@ -2079,6 +2079,7 @@ CREATE TABLE "SecRole" (
     "Uid" uuid NOT NULL,
     "AcceptMsg" integer NOT NULL,
     "CatUid" uuid,
+    "Alias" text,
     CONSTRAINT "PK_SecRole" PRIMARY KEY ("Id"),
     CONSTRAINT "AK_SecRole_Uid" UNIQUE ("Uid")
 );

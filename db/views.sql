@@ -6,3 +6,11 @@ SELECT ot."Id", ot."ObjUid", ot."TagUid", t."Id" AS "TagId", t."Name" AS "TagNam
     ot."UserAddUid", ot."UserAddTxt"
 FROM "AppObjectTag" ot
 JOIN "AppListTag" t ON t."Uid" = ot."TagUid";
+
+-- A view: the domains a user reaches through the roles SecUserRole gives him, AppDomainRole's
+-- blocked links left out.
+CREATE VIEW "AppDomainUser" AS
+SELECT DISTINCT ur."UserUid", dr."DomainUid" AS "AppDomainUid"
+FROM "SecUserRole" ur
+JOIN "AppDomainRole" dr ON dr."RoleUid" = ur."RoleUid"
+WHERE ur."UserUid" IS NOT NULL AND NOT dr."IsBlock";

@@ -25,6 +25,7 @@ public partial class sphereContext
         modelBuilder.Entity<RatProcessXtResponsiblelist>().HasKey(x => x.Uid);
         modelBuilder.Entity<SecRight>().HasKey(x => new { x.CatId, x.NRule });
         modelBuilder.Entity<Video>().HasKey(x => x.Uid);
+        modelBuilder.Entity<AppDomainUser>().HasNoKey().ToView("AppDomainUser");
         modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();

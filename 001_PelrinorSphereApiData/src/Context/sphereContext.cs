@@ -49,6 +49,8 @@ public partial class sphereContext : DbContext
 
     public virtual DbSet<AppDomainRole> AppDomainRole { get; set; }
 
+    public virtual DbSet<AppDomainUser> AppDomainUser { get; set; }
+
     public virtual DbSet<AppListTag> AppListTag { get; set; }
 
     public virtual DbSet<AppListTagOrgUnitView> AppListTagOrgUnitView { get; set; }

@@ -14,5 +14,6 @@ namespace Pelrinor.Sphere.Api.Data.Models
         /// </summary>
         public int AcceptMsg { get; set; }
         public Guid? CatUid { get; set; }
+        public string? Alias { get; set; }
     }
 }

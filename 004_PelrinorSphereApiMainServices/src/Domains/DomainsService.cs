@@ -66,7 +66,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Domains
             return domains;
         }
 
-        public async Task<IEnumerable<AppDomain>?> GetDomainsForUser(Guid userUid, SubstitutionTypes subType = SubstitutionTypes.Available, CancellationToken ct = default)
+        public async Task<IEnumerable<AppDomain>?> GetDomainsForUser(Guid userUid, SubstitutionTypes subType = SubstitutionTypes.None, CancellationToken ct = default)
         {
             // Same rule as for roles: Guid.Empty gives null and a log entry, and the repository is
             // not called.
@@ -79,7 +79,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Domains
             return domains;
         }
 
-        public async Task<IEnumerable<Guid>?> GetDomainsUidsForUser(Guid userUid, SubstitutionTypes subType = SubstitutionTypes.Available, CancellationToken ct = default)
+        public async Task<IEnumerable<Guid>?> GetDomainsUidsForUser(Guid userUid, SubstitutionTypes subType = SubstitutionTypes.None, CancellationToken ct = default)
         {
             // Guid.Empty gives null, not an empty sequence, so callers that enumerate the result
             // directly need a null check.

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Models.CategoryModels;
 using Pelrinor.Sphere.Api.Main.Services.OrgUnits.Repository;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,6 +1,5 @@
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Extensions.ModelsExtesions;
-using Pelrinor.Sphere.Api.Main.Services.Rights.Models;
 using Pelrinor.Sphere.Api.Main.Services.Rights.Repository;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -1,3 +1,6 @@
+using Pelrinor.Sphere.Api.Data.Context;
+using Pelrinor.Sphere.Api.Data.Models;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Departments.Repository;

@@ -5,7 +5,7 @@ using Pelrinor.Sphere.Api.LazyLoad;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using static Pelrinor.Sphere.Api.Data.DataExtensions;
+using Pelrinor.Sphere.Api.Data.DataExtensions;
 using AppDomain = Pelrinor.Sphere.Api.Data.Models.AppDomain;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Domains.Repository
@@ -137,16 +137,11 @@ namespace Pelrinor.Sphere.Api.Main.Services.Domains.Repository
             IEnumerable<Guid> subs = new List<Guid>() { userUid };
             switch (subType)
             {
-                // WithSubs and Byme make the same call to GetSubsForUser, so the two values
-                // currently give the same result.
-                case SubstitutionTypes.WithSubs:
+                // SubstitutionTypes names kinds of substitution, not WithSubs/Byme: any kind adds
+                // the users this user stands in for, None keeps the user's own areas.
+                case not SubstitutionTypes.None:
                     var withSubs = await _substitutionsService.GetSubsForUser(userUid, ct);
                     subs = subs.Union(withSubs);
-                    break;
-
-                case SubstitutionTypes.Byme:
-                    var subsByMe = await _substitutionsService.GetSubsForUser(userUid, ct);
-                    subs = subs.Union(subsByMe);
                     break;
             }
             // Unlike the other methods this has no try/catch, so database and substitution-service
@@ -168,14 +163,9 @@ namespace Pelrinor.Sphere.Api.Main.Services.Domains.Repository
             IEnumerable<Guid> subs = new List<Guid>() { userUid };
             switch (subType)
             {
-                case SubstitutionTypes.WithSubs:
+                case not SubstitutionTypes.None:
                     var withSubs = await _substitutionsService.GetSubsForUser(userUid, ct);
                     subs = subs.Union(withSubs);
-                    break;
-
-                case SubstitutionTypes.Byme:
-                    var subsByMe = await _substitutionsService.GetSubsForUser(userUid, ct);
-                    subs = subs.Union(subsByMe);
                     break;
             }
             var domainUids = await _sphereContext.AppDomainUser.AsNoTracking().Where(au => subs.Contains(au.UserUid)).Select(au => au.AppDomainUid).ToArrayAsync(ct);

@@ -2,7 +2,6 @@ using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.LazyLoad;
-using Pelrinor.Sphere.Api.Main.Services.HandleUnitTypes.Repository;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;
 
 using Microsoft.EntityFrameworkCore;
