@@ -106,7 +106,7 @@ public class RightsRepository
     {
         try
         {
-            var withSubs = await _substitutionsService.GetForSubUsersList(userUid, cancellationToken: ct);
+            var withSubs = await _substitutionsService.GetForSubUsersList(userUid, ct: ct);
             var group = new Dictionary<int, SecRoleRightCat>();
 
 
