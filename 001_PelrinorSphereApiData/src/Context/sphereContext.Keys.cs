@@ -12,6 +12,8 @@ public partial class sphereContext
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<AppObject>().HasKey(x => x.Uid);
+        modelBuilder.Entity<BoardProjectBoardTaskState>().HasKey(x => new { x.ProjectUid, x.TaskStateId });
+        modelBuilder.Entity<BoardTaskWatcher>().HasKey(x => new { x.BoardTaskUid, x.UserUid });
         modelBuilder.Entity<Faq>().HasKey(x => x.Uid);
         modelBuilder.Entity<FavouriteDocs>().HasKey(x => new { x.UserUid, x.ObjUid });
         modelBuilder.Entity<GroupBoardProject>().HasKey(x => new { x.ProjectUid, x.GroupUid });
@@ -31,6 +33,10 @@ public partial class sphereContext
         modelBuilder.Entity<DocFileView>().HasNoKey();
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
         ConfigureRelations(modelBuilder);
+        // Board projects, tasks and groups are added without a Uid as well.
+        modelBuilder.Entity<BoardProject>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<BoardTask>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<Group>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         // A file is registered without its Uid and folder: the database gives them.
         modelBuilder.Entity<DocFile>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");

@@ -111,9 +111,15 @@ public partial class sphereContext : DbContext
     /// The property name is plural while the entity type is singular. Under the default convention
     /// the table name follows the property name, so changing either name can move the mapping.
     /// </summary>
+    public virtual DbSet<BoardFieldValue> BoardFieldValue { get; set; }
+
     public virtual DbSet<BoardLog> BoardLogs { get; set; }
 
     public virtual DbSet<BoardProject> BoardProject { get; set; }
+
+    public virtual DbSet<BoardProjectBoardTaskState> BoardProjectBoardTaskState { get; set; }
+
+    public virtual DbSet<BoardSprintHistory> BoardSprintHistory { get; set; }
 
     public virtual DbSet<BoardTask> BoardTask { get; set; }
 
@@ -123,6 +129,8 @@ public partial class sphereContext : DbContext
     public virtual DbSet<BoardTaskLogs> BoardTaskLogs { get; set; }
 
     public virtual DbSet<BoardTaskState> BoardTaskState { get; set; }
+
+    public virtual DbSet<BoardTaskWatcher> BoardTaskWatcher { get; set; }
 
     public virtual DbSet<CalCalendar> CalCalendar { get; set; }
 

@@ -19,6 +19,12 @@ namespace Pelrinor.Sphere.Api.Data.Models
         /// Flag for a closed project; it does not remove the tasks.
         /// </summary>
         public bool IsClosed { get; set; }
+        public DateTime DateCreate { get; set; }
+        public Guid CreatorUid { get; set; }
+        /// <summary>
+        /// Group the project is kept to; without it every user sees the project.
+        /// </summary>
+        public Guid? GroupUid { get; set; }
 
         public virtual ICollection<BoardTaskState> BoardTaskStates { get; set; }
         public virtual ICollection<BoardTask> BoardTasks { get; set; }

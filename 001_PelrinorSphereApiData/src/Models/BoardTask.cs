@@ -35,6 +35,10 @@ namespace Pelrinor.Sphere.Api.Data.Models
         public DateTime? UpdateDate { get; set; }
         public DateTime? EndDate { get; set; }
         public DateTimeOffset? CloseDate { get; set; }
+        /// <summary>
+        /// System kind of the task: BoardTaskValue.SprintSystem marks a sprint.
+        /// </summary>
+        public string System { get; set; }
 
         /// <summary>
         /// Left out of JSON, so that serializing a task does not walk back into its project.
@@ -47,6 +51,10 @@ namespace Pelrinor.Sphere.Api.Data.Models
         [JsonIgnore]
         public virtual BoardTaskState State { get; set; }
         public virtual ICollection<BoardLog> BoardLogs { get; set; }
+        /// <summary>
+        /// Values of the project's fields, given with a new task; stored by TaskUid.
+        /// </summary>
+        public virtual ICollection<BoardFieldValue> BoardFieldValue { get; set; }
 
         /// <summary>
         /// Not a column; it has to be filled separately from State after loading.

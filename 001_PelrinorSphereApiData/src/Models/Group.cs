@@ -16,6 +16,8 @@ public partial class Group
 
     public int? TypeId { get; set; }
 
+    public string TabeNumber { get; set; }
+
     public virtual ICollection<GroupBoardProject> GroupBoardProject { get; set; } = new HashSet<GroupBoardProject>();
 
     public virtual ICollection<GroupSecUser> GroupSecUser { get; set; } = new HashSet<GroupSecUser>();

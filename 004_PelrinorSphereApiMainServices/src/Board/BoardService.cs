@@ -1,5 +1,4 @@
 using Pelrinor.Sphere.Api.Data;
-using Pelrinor.Sphere.Api.Data.Board;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Services.Board.Repository;
@@ -240,7 +239,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board
         {
             // Both sprints are given by their int Id, the one being closed first and the one
             // receiving its tasks second.
-            return await _repository.CloseSprint(closingTaskId, receivingTaskId, userUid, ct);
+            return await _repository.CloseSprintAsync(closingTaskId, receivingTaskId, ct);
         }
 
         /// <summary>
@@ -250,7 +249,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board
         {
             // Unlike CloseSprint, no receiving sprint is given, and the tasks are left where they
             // are.
-            return await _repository.CloseSprintWithoutMoving(closingTaskId, userUid, ct);
+            return await _repository.CloseSprintAsyncOld(closingTaskId, ct);
         }
 
         /// <summary>
@@ -308,7 +307,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board
         public async Task<IEnumerable<BoardTaskState>> GetTaskStatesForProject(Guid projectUid, CancellationToken ct)
         {
             // States here take no user UID. Only the project UID selects them.
-            return await _repository.GetTaskStatesForProject(projectUid, ct);
+            return await _repository.GetStatesForProject(projectUid, ct);
         }
 
         /// <summary>
@@ -442,14 +441,14 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board
         public async Task<IEnumerable<BoardLog>> GetLogsForUser(Guid userUid, CancellationToken ct)
         {
             // Logs are selected by the UID of the user who performed the actions.
-            return await _repository.GetLogsForUser(userUid, ct);
+            return await _repository.GetLogs(userUid, ct);
         }
 
         /// <summary>
         /// Получение логов по задаче
         /// </summary>
         /// <param name="taskId">Id задачи</param>
-        public async Task<IEnumerable<BoardTaskLog>> GetLogsForTaskById(int taskId, CancellationToken ct)
+        public async Task<IEnumerable<BoardTaskLogs>> GetLogsForTaskById(int taskId, CancellationToken ct)
         {
             // The task is given by its local int Id, not by its UID.
             return await _repository.GetLogsForTaskById(taskId, ct);

@@ -72,7 +72,7 @@ public partial class BoardRepository
             {
                 throw new Exception("У пользователя нет прав на редактирование");
             }
-            await AddTaskLog(task, ct,userUid);
+            await AddTaskLog(task, userUid, ct);
 			var taskEntity = _sphereContext.Entry(taskToUpdate);
               
 			taskEntity.CurrentValues.SetValues(task);

@@ -1,5 +1,4 @@
 using Pelrinor.Sphere.Api.Data;
-using Pelrinor.Sphere.Api.Data.Board;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -28,14 +27,14 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository
         {
             try
             {
-                var groupUser = await _sphereContext.GroupUser.FirstOrDefaultAsync(
+                var groupUser = await _sphereContext.GroupSecUser.FirstOrDefaultAsync(
                     x => x.GroupUid == groupUid && x.UserUid == userUid, ct)
                 .ConfigureAwait(false);
 
                 // A missing link is not an error. The save still runs and true is returned, so
                 // repeated calls are harmless.
                 if (groupUser != null)
-                    _sphereContext.GroupUser.Remove(groupUser);
+                    _sphereContext.GroupSecUser.Remove(groupUser);
 
                 await _sphereContext.SaveChangesAsync(ct).ConfigureAwait(false);
                 return true;
@@ -72,54 +71,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Ошибка удаления пользователя из группы");
-                return false;
-            }
-        }
-
-        /// <summary>
-        /// Добавить группу
-        /// </summary>
-        /// <param name="group"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<Group?> AddGroup(Group group, CancellationToken ct)
-        {
-            try
-            {
-                // Returns the tracked entity, whose generated key values are filled in after the
-                // save.
-                var entity = _sphereContext.Group.Add(group);
-                await _sphereContext.SaveChangesAsync(ct).ConfigureAwait(false);
-                return entity.Entity;
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Ошибка добавления группы");
-                // Null signals failure. The cause is only in the log.
-                return null;
-            }
-        }
-
-        /// <summary>
-        /// Добавить группу к проекту
-        /// </summary>
-        /// <param name="groupUid"></param>
-        /// <param name="projectUid"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<bool> AddGroupToProject(Guid groupUid, Guid projectUid, CancellationToken ct)
-        {
-            try
-            {
-                // Adding a link that already exists, or one that points to a missing group or
-                // project, fails on save and returns false.
-                _sphereContext.GroupBoardProject.Add(new GroupBoardProject { GroupUid = groupUid, ProjectUid = projectUid });
-                await _sphereContext.SaveChangesAsync(ct).ConfigureAwait(false);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Ошибка добавления группы в проект");
                 return false;
             }
         }
@@ -207,10 +158,10 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository
                 if (project is null)
                     return null;
 
-                return await _sphereContext.BoardLog
-                    .Include(x => x.Author)
-                    .Where(x => x.ProjectUid == project.Uid)
-                    .OrderBy(x => x.CreateDate)
+                return await _sphereContext.BoardLogs
+                    .Include(x => x.Task)
+                    .Where(x => x.Task.ProjectUid == project.Uid)
+                    .OrderBy(x => x.DateStarted)
                     .ToListAsync(ct);
             }
             catch (Exception ex)
@@ -221,12 +172,23 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository
         }
 
         /// <summary>
+        /// The latest project the user made.
+        /// </summary>
+        private async Task<BoardProject?> GetProjectFromUid(Guid userUid, CancellationToken ct)
+        {
+            return await _sphereContext.BoardProject
+                .Where(x => x.CreatorUid == userUid)
+                .OrderByDescending(x => x.DateCreate)
+                .FirstOrDefaultAsync(ct);
+        }
+
+        /// <summary>
         /// Получить логи для задачи
         /// </summary>
         /// <param name="taskId"></param>
         /// <param name="ct"></param>
         /// <returns></returns>
-        public async Task<IEnumerable<BoardTaskLog>?> GetLogsForTaskById(int taskId, CancellationToken ct)
+        public async Task<IEnumerable<BoardTaskLogs>?> GetLogsForTaskById(int taskId, CancellationToken ct)
         {
             try
             {
@@ -244,13 +206,14 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository
 
                 var userUids = taskLogs.Select(x => x.AuthorUid);
                 // Loads the authors of all log rows in one query instead of one query per row.
-                var users = await _sphereContext.BoardUser.Where(x => userUids.Contains(x.Uid)).ToListAsync(ct)
+                var users = await _sphereContext.SecUser.Where(x => userUids.Contains(x.Uid))
+                    .Select(x => new SecUser { Uid = x.Uid, Login = x.Login, Displaytxt = x.Displaytxt }).ToListAsync(ct)
                     .ConfigureAwait(false);
 
-                return taskLogs.Select(x => new BoardTaskLog
+                return taskLogs.Select(x => new BoardTaskLogs
                 {
                     PropertyName = x.PropertyName,
-                    Author = users.FirstOrDefault(y => y.Uid == x.AuthorUid),
+                    AuthorU = users.FirstOrDefault(y => y.Uid == x.AuthorUid),
                     ChangeDate = x.ChangeDate,
                     NewValue = x.NewValue,
                     OldValue = x.OldValue,
@@ -288,9 +251,9 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository
                     // whole batch is dropped and logged.
                     entity.AuthorUid = authorUid!.Value;
                     entity.PropertyName = changedValue.ValueName;
-                    entity.OldValue = await GetStringValue(changedValue.OldValue, changedValue.ValueName, ct)
+                    entity.OldValue = await GetRusTaskPropValue(changedValue.OldValue, changedValue.ValueName, ct)
                         .ConfigureAwait(false);
-                    entity.NewValue = await GetStringValue(changedValue.NewValue, changedValue.ValueName, ct)
+                    entity.NewValue = await GetRusTaskPropValue(changedValue.NewValue, changedValue.ValueName, ct)
                         .ConfigureAwait(false);
                     entity.ChangeDate = DateTime.Now;
                     table.Add(entity);
@@ -310,22 +273,22 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository
         /// </summary>
         private async Task<string?> GetStringValue(object obj, string propName, CancellationToken ct)
         {
-            if (propName == $"{nameof(BoardTask.AttachedFileName)}")
+            if (propName == "AttachedFileName")
                 return obj as string;
 
-            if (propName == nameof(BoardTask.Date))
+            if (propName == "Date")
                 return obj is DateTime dt ? dt.ToShortDateString() : null;
 
-            if (propName == nameof(BoardTask.Responsible) || propName == $"{nameof(BoardTask.Responsible)}Uid")
+            if (propName == "Responsible" || propName == "ResponsibleUid")
             {
                 if (obj is not Guid userUid)
                     return null;
 
-                var user = await _sphereContext.BoardUser.FirstOrDefaultAsync(x => x.Uid == userUid, ct)
+                var user = await _sphereContext.SecUser.FirstOrDefaultAsync(x => x.Uid == userUid, ct)
                     .ConfigureAwait(false);
                 // Trim drops the trailing space when the last name is empty, so "Name" plus ""
                 // gives "Name", not "Name ".
-                return user is null ? null : $"{user.Name} {user.LastName}".Trim();
+                return user is null ? null : $"{user.Firstname} {user.Lastname}".Trim();
             }
 
             if (propName == nameof(BoardTask.State) || propName == $"{nameof(BoardTask.State)}Id" || propName == $"{nameof(BoardTask.StateName)}")
@@ -340,26 +303,23 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository
                 return state?.Name;
             }
 
-            if (propName == nameof(BoardTask.Priority) || propName == $"{nameof(BoardTask.Priority)}Id" || propName == nameof(BoardTask.PriorityName))
+            if (propName == "Priority" || propName == "PriorityId" || propName == "PriorityName")
             {
                 if (obj is not int stateId)
                     return null;
 
-                // The priority key is cast to int so it can be compared with the int from the
-                // change record.
-                var priority = await _sphereContext.BoardTaskPriority.FirstOrDefaultAsync(x => (int)x.Id == stateId, ct)
-                    .ConfigureAwait(false);
-                return priority?.Name;
+                // Priorities are the values of TaskState.
+                return Enum.IsDefined(typeof(TaskState), stateId) ? ((TaskState)stateId).GetEnumDescription() : null;
             }
 
-            if (propName == nameof(BoardTask.Author) || propName == $"{nameof(BoardTask.Author)}Uid")
+            if (propName == "Author" || propName == "AuthorUid")
             {
                 if (obj is not Guid userUid)
                     return null;
 
-                var user = await _sphereContext.BoardUser.FirstOrDefaultAsync(x => x.Uid == userUid, ct)
+                var user = await _sphereContext.SecUser.FirstOrDefaultAsync(x => x.Uid == userUid, ct)
                     .ConfigureAwait(false);
-                return user is null ? null : $"{user.Name} {user.LastName}".Trim();
+                return user is null ? null : $"{user.Firstname} {user.Lastname}".Trim();
             }
 
             // This is the fallback for every other property. A null value stays null instead of

@@ -154,49 +154,5 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository
                 return null;
             }
         }
-
-        /// <summary>
-        /// Добавить задачу
-        /// </summary>
-        /// <param name="task"></param>
-        /// <param name="userUid"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<BoardTask?> AddTask(BoardTask task, Guid userUid, CancellationToken ct)
-        {
-            try
-            {
-                // ProjectUid must be set; a null value throws here and ends in the logged null
-                // result.
-                if (!CanEdit(task.ProjectUid!.Value, userUid))
-                {
-                    throw new Exception("У пользователя нет прав на редактирование");
-                }
-                // Takes the highest IdInProject in the project; with existing numbers 0, 1, 2 the
-                // new task gets 3, and the first task of a project gets 0.
-                var lastIdInProject = (await _sphereContext
-                    .BoardTask
-                    .Where(x => x.ProjectUid == task.ProjectUid)
-                    .OrderBy(x => x.IdInProject)
-                    .LastOrDefaultAsync(ct))
-                    ?.IdInProject;
-                // Identity, dates and closed flag from the caller are overwritten; new tasks
-                // always start open.
-                task.Id = 0;
-                task.Uid = Guid.Empty;
-                task.CreateDate = DateTime.Now;
-                task.UpdateDate = DateTime.Now;
-                task.IsClosed = false;
-                task.IdInProject = lastIdInProject == null ? 0 : lastIdInProject + 1;
-                task = _sphereContext.BoardTask.Add(task).Entity;
-                await _sphereContext.SaveChangesAsync(ct);
-                return task;
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Ошибка добавления задачи");
-                return null;
-            }
-        }
     }
 }

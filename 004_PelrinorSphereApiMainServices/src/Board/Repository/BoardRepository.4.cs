@@ -9,7 +9,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository;
 
 public partial class BoardRepository
 {
-    public async Task UpdateTask(
+    public async Task AddTaskLog(
         BoardTask newValue,
         Guid? authorUid,
         CancellationToken ct)
@@ -117,64 +117,5 @@ public partial class BoardRepository
         }
 
         return null;
-    }
-
-    public async Task<bool> AddUserToGroup(
-        Guid groupUid,
-        Guid userUid,
-        CancellationToken ct)
-    {
-        try
-        {
-            // A duplicate membership or invalid key fails on save, and this method then returns
-            // false.
-            _sphereContext.GroupSecUser.Add(new()
-            {
-                GroupUid = groupUid,
-                UserUid = userUid
-            });
-
-            await _sphereContext.SaveChangesAsync(ct);
-
-            return true;
-        }
-        catch (Exception e)
-        {
-            _logger.LogError(e, "Ошибка добавления пользователя в группу");
-        }
-
-        return false;
-    }
-
-    public async Task<bool> CloseProject(Guid projectUid, CancellationToken ct)
-    {
-        try
-        {
-            BoardProject? project = await _sphereContext.BoardProject
-                .FirstOrDefaultAsync(x => x.Uid == projectUid);
-
-            if (project is not null)
-            {
-                project.IsClosed = true;
-
-                // Only IsClosed is marked modified, so no other project column is written.
-                _sphereContext.BoardProject.Attach(project);
-
-                _sphereContext.Entry(project)
-                    .Property(x => x.IsClosed)
-                    .IsModified = true;
-
-                await _sphereContext.SaveChangesAsync(ct);
-            }
-
-            // This also returns true when no project has that uid.
-            return true;
-        }
-        catch (Exception e)
-        {
-            _logger.LogError(e, "Ошибка закрытия проекта");
-        }
-
-        return false;
     }
 }

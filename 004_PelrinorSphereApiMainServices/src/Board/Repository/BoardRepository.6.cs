@@ -1,3 +1,4 @@
+using Pelrinor.Sphere.Api.Cache;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
@@ -9,6 +10,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository;
 [SphereService(ServiceLifetime.Scoped)]
 public partial class BoardRepository
 {
+    private static readonly LocalCache _localCache = new();
+
     /// <summary>
     /// Удаляет группу
     /// </summary>

@@ -109,17 +109,16 @@ public partial class BoardRepository
         }
     }
 
-    public async Task<IEnumerable<Data.Board.BoardTaskLog>> GetBoardTaskLogsAsync(int taskId, CancellationToken ct = default)
+    public async Task<IEnumerable<BoardTaskLogs>> GetBoardTaskLogsAsync(int taskId, CancellationToken ct = default)
     {
         try
         {
-            // Only active log entries are returned, newest first; an unknown taskId gives an empty
-            // array, not null.
+            // Log entries are returned newest first; an unknown taskId gives an empty array, not
+            // null.
             return await _sphereContext.BoardTaskLogs
                .AsNoTracking()
                .Where(x => x.TaskId == taskId)
-               .Where(x => x.Active)
-               .OrderByDescending(x => x.CreateDate)
+               .OrderByDescending(x => x.ChangeDate)
                .ToArrayAsync(ct);
         }
         catch (Exception e)

@@ -1,25 +1,14 @@
 using System.Collections;
 using System.Linq.Expressions;
-using Pelrinor.Sphere.Api.Data.Board;
-using Pelrinor.Sphere.Api.Data.Documents;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.DatabaseContext.ActivityDb;
-using Pelrinor.Sphere.Api.Main.Services.Actions;
-using Pelrinor.Sphere.Api.Main.Services.Activity;
-using Pelrinor.Sphere.Api.Main.Services.Event.Services;
-using Pelrinor.Sphere.Api.Main.Services.Files.Services;
-using Pelrinor.Sphere.Api.Main.Services.Forms;
-using Pelrinor.Sphere.Api.Main.Services.Forms.Services;
-using Pelrinor.Sphere.Api.Main.Services.Sec.Services;
-using Pelrinor.Sphere.Classes.Managers.Board;
 using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository;
 
 public partial class BoardRepository
 {
-	public async Task<IEnumerable<BoardTaskLog>> GetLogs(int taskId, CancellationToken ct)
+	public async Task<IEnumerable<BoardTaskLogs>> GetLogs(int taskId, CancellationToken ct)
 	{
 		try
 		{
@@ -30,13 +19,13 @@ public partial class BoardRepository
 				.Join(_sphereContext.SecUser.AsNoTracking(), Logs => Logs.AuthorUid, Author => Author.Uid,
 					(Logs, Author) => new { Logs, Author })
 				.Where(joined => joined.Logs.TaskId == taskId)
-				.Select(joined => new BoardTaskLog
+				.Select(joined => new BoardTaskLogs
 				{
 					OldValue = joined.Logs.OldValue,
 					NewValue = joined.Logs.NewValue,
-					Field = joined.Logs.PropertyName,
-					Date = joined.Logs.ChangeDate,
-					Author = joined.Author.Displaytxt
+					PropertyName = joined.Logs.PropertyName,
+					ChangeDate = joined.Logs.ChangeDate,
+					AuthorU = new SecUser { Uid = joined.Author.Uid, Displaytxt = joined.Author.Displaytxt }
 				})
 				.ToArrayAsync(ct);
 			return logs;
@@ -119,13 +108,13 @@ public partial class BoardRepository
 	{
 		try
 		{
-			// Only tasks of projects where the caller is the responsible user or a member count,
-			// so a caller without access gets an empty array, not null. Distinct keeps a user
-			// assigned to several tasks from appearing more than once.
+			// Only tasks of projects the caller sees count, so a caller without access gets an
+			// empty array, not null. Distinct keeps a user responsible for several tasks from
+			// appearing more than once.
 			var users = await _sphereContext.BoardTask.Where(task => task.ProjectUid == projectUid)
-				.Where(task => task.Project.ResponsibleUid == userUid ||
-				               task.Project.Members.Any(user => user.Uid == userUid))
-				.SelectMany(task => task.Assign).Distinct().AsNoTracking().ToArrayAsync(ct);
+				.Where(task => GetProjectsQuery(userUid).Any(project => project.Uid == task.ProjectUid))
+				.Join(_sphereContext.SecUser, task => task.ResponsibleUid, user => user.Uid, (task, user) => user)
+				.Distinct().AsNoTracking().ToArrayAsync(ct);
 			return users;
 		}
 		catch (Exception e)
@@ -140,11 +129,9 @@ public partial class BoardRepository
 		try
 		{
 			var tasks = await _sphereContext.BoardTask.AsNoTracking()
-				.Include(x => x.Project.ResponsibleUid)
-				.Include(x => x.Project.Members)
-				.Where(t => t.Project.Name == projectName)
-				.Where(project => project.Project.ResponsibleUid == userUid ||
-				                  project.Project.Members.Any(user => user.Uid == userUid))
+				.Include(x => x.ProjectU)
+				.Where(t => t.ProjectU.Name == projectName)
+				.Where(task => GetProjectsQuery(userUid).Any(project => project.Uid == task.ProjectUid))
 				.ToArrayAsync(ct);
 			return tasks;
 		}
@@ -161,16 +148,15 @@ public partial class BoardRepository
 	{
 		try
 		{
-			// The page window from args.Skip and args.Take is applied after the name and access
+			// The page window from args.Offset and args.Count is applied after the name and access
 			// filters, so it counts only the tasks the user may see.
 			var tasks = await _sphereContext.BoardTask.AsNoTracking()
-				.Where(t => t.Project.Name == projectName)
-				.Where(project => project.Project.ResponsibleUid == userUid ||
-				                  project.Project.Members.Any(user => user.Uid == userUid))
-				.Offset(args.Skip)
-				.Take(args.Take)
+				.Where(t => t.ProjectU.Name == projectName)
+				.Where(task => GetProjectsQuery(userUid).Any(project => project.Uid == task.ProjectUid))
+				.Skip(args.Offset ?? 0)
+				.Take(args.Count ?? int.MaxValue)
 				.AsNoTracking()
-				.Segregate()
+				.AsSplitQuery()
 				.ToArrayAsync(ct);
 			return tasks;
 		}

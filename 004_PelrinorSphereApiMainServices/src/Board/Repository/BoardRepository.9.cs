@@ -99,7 +99,7 @@ public partial class BoardRepository
             
             // The watcher query runs only when the user is not the creator, because && stops at
             // the first false.
-            if (res.CreatorUid != userUid && 
+            if (res.AuthorUid != userUid && 
                 !await _sphereContext.BoardTaskWatcher.AnyAsync(x=>x.BoardTaskUid == res.Uid && x.UserUid == userUid, ct))
                 throw new Exception("Задача не доступна на чтение для пользователя");
 
@@ -125,7 +125,7 @@ public partial class BoardRepository
                 .FirstOrDefaultAsync(ct);
             if (res == null)
                 throw new Exception($@"Бессмысленный запрос отсутстсующей задачи - id{taskId}");
-            if (res.CreatorUid != userUid &&
+            if (res.AuthorUid != userUid &&
                 !await _sphereContext.BoardTaskWatcher.AnyAsync(x =>
                     x.BoardTaskUid == res.Uid && x.UserUid == userUid, ct))
                 throw new Exception("Задача не доступна на чтение для пользователя");
@@ -138,22 +138,20 @@ public partial class BoardRepository
     }
 
     /// <summary>
-    /// Matches the task by project display text and its number within the project. Only Open or
-    /// Closed tasks are found. Unlike the other overloads, the returned entity is tracked by the
-    /// context.
+    /// Matches the task by project name and its number within the project. Unlike the other
+    /// overloads, the returned entity is tracked by the context.
     /// </summary>
     public async Task<BoardTask> GetTaskForRead(int idInProject, string projectName, Guid userUid, CancellationToken ct)
     {
         try
         {
             var res = await (from task in _sphereContext.BoardTask
-                where (task.State == TaskState.Open || task.State == TaskState.Closed) &&
-                      task.Project.Displaytxt == projectName && task.IdInProject == idInProject
+                where task.ProjectU.Name == projectName && task.IdInProject == idInProject
                 select task).FirstOrDefaultAsync(ct);
             
             if (res == null)
                 throw new Exception("Несуществующая задача");
-            if (res.CreatorUid != userUid && 
+            if (res.AuthorUid != userUid && 
                 !await _sphereContext.BoardTaskWatcher.AnyAsync(x=>x.BoardTaskUid == res.Uid && x.UserUid == userUid, ct))
                 throw new Exception("Задача не доступна на чтение для пользователя");
             
@@ -189,7 +187,7 @@ public partial class BoardRepository
             var states = await GetStatesForProject(projectUid, ct);
             var taskStateIds = states.Select(x => x.Id).ToArray();
             var initStaff = await _sphereContext.BoardTask.Where(x => x.ProjectUid == projectUid)
-                .Where(x => taskStateIds.Contains(x.State)).ToArrayAsync(ct);
+                .Where(x => taskStateIds.Contains((int)x.StateId)).ToArrayAsync(ct);
             return initStaff;
         } catch (Exception ex)
         {
@@ -205,7 +203,7 @@ public partial class BoardRepository
             // Returns direct children only, not deeper descendants. The creator-or-watcher filter
             // is part of the same database query.
             var res = await _sphereContext.BoardTask.Where(x => x.ParentId == rootTaskId)
-                .Where(x => x.CreatorUid == userUid ||
+                .Where(x => x.AuthorUid == userUid ||
                             _sphereContext.BoardTaskWatcher.Any(w => w.BoardTaskUid == x.Uid && w.UserUid == userUid))
                 .ToArrayAsync(ct);
 

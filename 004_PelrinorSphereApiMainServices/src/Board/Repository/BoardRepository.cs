@@ -7,11 +7,10 @@ using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Pelrinor.Sphere.Api.Data.Abstract;
 using Pelrinor.Sphere.Api.Data.Extensions;
-using Pelrinor.Sphere.Api.Main.Dto.Users;
+using Pelrinor.Sphere.Api.LazyLoad;
 using Microsoft.Extensions.Logging;
-using Pelrinor.Sphere.RabbitMq;
+using Pelrinor.Sphere.Api.RabbitMq;
 using Pelrinor.Sphere.Api.Main.Services.Notifications;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository;
@@ -33,7 +32,7 @@ public partial class BoardRepository
     public async Task<BoardProject> GetProject(Guid projectUid, Guid userUid, CancellationToken ct)
     {
         var project = await _sphereContext.BoardProject
-            .FirstOrDefaultAsync(x => x.Uid == projectUid && (!x.GroupUid.HasValue || x.BoardProjectGroup.Any(y => y.Group.BoardProjectUserGroup.Any(x => x.UserUid == userUid))));
+            .FirstOrDefaultAsync(x => x.Uid == projectUid && (!x.GroupUid.HasValue || x.GroupBoardProjects.Any(y => y.GroupU.GroupSecUser.Any(x => x.UserUid == userUid))));
 
         return project;
     }
@@ -41,7 +40,7 @@ public partial class BoardRepository
     public async Task<BoardProject> GetProjectByName(string projectName, Guid userUid, CancellationToken ct)
     {
         var project = await _sphereContext.BoardProject
-            .FirstOrDefaultAsync(x => x.Name == projectName && (!x.GroupUid.HasValue || x.BoardProjectGroup.Any(y => y.Group.BoardProjectUserGroup.Any(x => x.UserUid == userUid))));
+            .FirstOrDefaultAsync(x => x.Name == projectName && (!x.GroupUid.HasValue || x.GroupBoardProjects.Any(y => y.GroupU.GroupSecUser.Any(x => x.UserUid == userUid))));
 
         return project;
     }
@@ -55,26 +54,16 @@ public partial class BoardRepository
 
     public async Task<IEnumerable<BoardProject>> GetProjects(Guid userUid, CancellationToken ct)
     {
-        var user = await _sphereContext.SecUsers
+        var user = await _sphereContext.SecUser
             .FirstOrDefaultAsync(x => x.Uid == userUid, cancellationToken: ct);
 
         if (user == null)
             return new List<BoardProject>();
 
-        IQueryable<BoardProject> q;
-        if (user.Role == SecRole.Admin)
-        {
-            q = _sphereContext.BoardProject;
-        }
-        else
-        {
-            q = _sphereContext.BoardProject
-                .Where(x => _sphereContext.AvailableBoardProjectsBySecUser.Where(y => y.UserUid == userUid).Select(y => y.Uid)
-                    .Contains(x.Uid));
-        }
+        IQueryable<BoardProject> q = GetProjectsQuery(userUid);
 
         var projects = await q.AsNoTracking()
-            .OrderByDescending(x => x.OnHistory)
+            .OrderByDescending(x => x.IsClosed)
             .ThenByDescending(x => x.DateCreate)
             .ToListAsync(cancellationToken: ct);
 
@@ -100,10 +89,9 @@ public partial class BoardRepository
 
         if (project.GroupUid.HasValue)
         {
-            await _sphereContext.BoardProject_Group.AddAsync(new()
+            await _sphereContext.GroupBoardProject.AddAsync(new()
             {
-                Uid = Guid.NewGuid(),
-                BoardProjectUid = project.Uid,
+                ProjectUid = project.Uid,
                 GroupUid = project.GroupUid.Value
             }, cancellationToken: ct);
         }
@@ -148,11 +136,11 @@ public partial class BoardRepository
     public async Task<bool> CloseProject(Guid projectUid, CancellationToken ct)
     {
         var badTask = await _sphereContext.BoardTask
-            .Where(x => x.ProjectUid == projectUid && x.BoardTaskState.State != "Closed" && x.BoardTaskState.State != "Shutdown")
+            .Where(x => x.ProjectUid == projectUid && x.IsClosed != true)
             .FirstOrDefaultAsync(cancellationToken: ct);
 
         var openSprintCount = await _sphereContext.BoardTask
-            .Where(x => x.ProjectUid == projectUid && x.BoardTaskState.State != "Closed" && x.BoardTaskState.State != "Shutdown" && x.System == BoardTaskValue.SprintSystem)
+            .Where(x => x.ProjectUid == projectUid && x.IsClosed != true && x.System == BoardTaskValue.SprintSystem)
             .CountAsync(ct);
 
         if (badTask != null || openSprintCount > 0)
@@ -162,7 +150,7 @@ public partial class BoardRepository
         if (project == null)
             return false;
 
-        project.OnHistory = true;
+        project.IsClosed = true;
         await _sphereContext.TrySaveChangesAsync(ct);
 
         return true;
@@ -171,12 +159,12 @@ public partial class BoardRepository
     public async Task<BoardTask> GetTask(Guid taskUid, Guid userUid, CancellationToken ct)
     {
         var task = await _sphereContext.BoardTask
-            .OrderByDescending(x => x.DateCreate)
+            .OrderByDescending(x => x.CreateDate)
             .ThenByDescending(x => x.Id)
             .FirstOrDefaultAsync(x => x.Uid == taskUid &&
                                       (
-                                        (x.Project != null && (!x.Project.GroupUid.HasValue ||
-                                            x.Project.BoardProjectGroup.Any(y => y.Group.BoardProjectUserGroup.Any(x => x.UserUid == userUid))))
+                                        (x.ProjectU != null && (!x.ProjectU.GroupUid.HasValue ||
+                                            x.ProjectU.GroupBoardProjects.Any(y => y.GroupU.GroupSecUser.Any(x => x.UserUid == userUid))))
                                       )
         , cancellationToken: ct);
 
@@ -186,12 +174,12 @@ public partial class BoardRepository
     public async Task<BoardTask> GetTask(int taskId, Guid userUid, CancellationToken ct)
     {
         var task = await _sphereContext.BoardTask
-            .OrderByDescending(x => x.DateCreate)
+            .OrderByDescending(x => x.CreateDate)
             .ThenByDescending(x => x.Id)
             .FirstOrDefaultAsync(x => x.Id == taskId &&
                                            (
-                                                (x.Project != null && (!x.Project.GroupUid.HasValue ||
-                                                    x.Project.BoardProjectGroup.Any(y => y.Group.BoardProjectUserGroup.Any(x => x.UserUid == userUid))))
+                                                (x.ProjectU != null && (!x.ProjectU.GroupUid.HasValue ||
+                                                    x.ProjectU.GroupBoardProjects.Any(y => y.GroupU.GroupSecUser.Any(x => x.UserUid == userUid))))
                                            )
             , cancellationToken: ct);
 
@@ -201,11 +189,11 @@ public partial class BoardRepository
     public async Task<BoardTask> GetTask(string projectName, int idInProject, Guid userUid, CancellationToken ct)
     {
         var task = await _sphereContext.BoardTask
-            .OrderByDescending(x => x.DateCreate)
+            .OrderByDescending(x => x.CreateDate)
             .ThenByDescending(x => x.Id)
-            .FirstOrDefaultAsync(x => x.IdInProject == idInProject && x.Project != null &&
-                                      x.Project.Name == projectName && (!x.Project.GroupUid.HasValue ||
-                                                  x.Project.BoardProjectGroup.Any(y => y.Group.BoardProjectUserGroup.Any(x => x.UserUid == userUid))), cancellationToken: ct);
+            .FirstOrDefaultAsync(x => x.IdInProject == idInProject && x.ProjectU != null &&
+                                      x.ProjectU.Name == projectName && (!x.ProjectU.GroupUid.HasValue ||
+                                                  x.ProjectU.GroupBoardProjects.Any(y => y.GroupU.GroupSecUser.Any(x => x.UserUid == userUid))), cancellationToken: ct);
 
         return task;
     }
@@ -214,7 +202,7 @@ public partial class BoardRepository
     {
         var tasks = await _sphereContext.BoardTask.Where(x => x.ProjectUid == projectUid &&
                                                                         (
-                                                                           (x.Project != null && (!x.Project.GroupUid.HasValue || x.Project.BoardProjectGroup.Any(y => y.Group.BoardProjectUserGroup.Any(x => x.UserUid == userUid))))
+                                                                           (x.ProjectU != null && (!x.ProjectU.GroupUid.HasValue || x.ProjectU.GroupBoardProjects.Any(y => y.GroupU.GroupSecUser.Any(x => x.UserUid == userUid))))
                                                                         ))
                                                     .ToListAsync(cancellationToken: ct);
 
@@ -223,10 +211,10 @@ public partial class BoardRepository
 
     public async Task<IEnumerable<BoardTask>> GetTasksForRootTask(int rootTaskId, Guid userUid, CancellationToken ct)
     {
-        var tasks = await _sphereContext.BoardTask.Where(x => x.RootTaskId == rootTaskId &&
+        var tasks = await _sphereContext.BoardTask.Where(x => x.RootId == rootTaskId &&
                                                                         (
-                                                                           (x.Project != null && (!x.Project.GroupUid.HasValue ||
-                                                                                                       x.Project.BoardProjectGroup.Any(y => y.Group.BoardProjectUserGroup.Any(x => x.UserUid == userUid))))
+                                                                           (x.ProjectU != null && (!x.ProjectU.GroupUid.HasValue ||
+                                                                                                       x.ProjectU.GroupBoardProjects.Any(y => y.GroupU.GroupSecUser.Any(x => x.UserUid == userUid))))
                                                                         ))
                                                     .ToListAsync(cancellationToken: ct);
 
@@ -236,11 +224,11 @@ public partial class BoardRepository
     public async Task<IEnumerable<BoardTask>> GetSprintsForProject(string projectName, Guid userUid, CancellationToken ct)
     {
         var tasks = await _sphereContext.BoardTask.Where(x =>
-                                            x.BoardTaskState.State != BoardTaskStateType.Closed &&
+                                            x.IsClosed != true &&
                                             x.System == BoardTaskValue.SprintSystem &&
-                                            x.Project != null &&
-                                            x.Project.Name == projectName &&
-                                            (!x.Project.GroupUid.HasValue || x.Project.BoardProjectGroup.Any(y => y.Group.BoardProjectUserGroup.Any(x => x.UserUid == userUid)))
+                                            x.ProjectU != null &&
+                                            x.ProjectU.Name == projectName &&
+                                            (!x.ProjectU.GroupUid.HasValue || x.ProjectU.GroupBoardProjects.Any(y => y.GroupU.GroupSecUser.Any(x => x.UserUid == userUid)))
                                             )
                                                 .ToListAsync(cancellationToken: ct);
 
@@ -251,12 +239,12 @@ public partial class BoardRepository
     {
         var tasksq = _sphereContext.BoardTask.Where(x =>
                                             x.System == BoardTaskValue.SprintSystem &&
-                                            x.Project != null &&
-                                            x.Project.Name == projectName &&
-                                            (!x.Project.GroupUid.HasValue || x.Project.BoardProjectGroup.Any(y => y.Group.BoardProjectUserGroup.Any(x => x.UserUid == userUid)))
+                                            x.ProjectU != null &&
+                                            x.ProjectU.Name == projectName &&
+                                            (!x.ProjectU.GroupUid.HasValue || x.ProjectU.GroupBoardProjects.Any(y => y.GroupU.GroupSecUser.Any(x => x.UserUid == userUid)))
                                             );
 
-        tasksq = LazyOptionsApplier.Apply(tasksq, args);
+        tasksq = tasksq.HandleLazyArgs(args);
         var tasks = await tasksq.ToListAsync(ct);
 
         return tasks;
@@ -266,11 +254,10 @@ public partial class BoardRepository
     {
         task.Id = 0;
 
-        if (!task.ProjectUid.HasValue && task.RootTaskId.HasValue && !task.ProjectId.HasValue)
+        if (!task.ProjectUid.HasValue && task.RootId.HasValue)
         {
-            var rootTask = await _sphereContext.BoardTask.FirstOrDefaultAsync(x => x.Id == task.RootTaskId.Value);
+            var rootTask = await _sphereContext.BoardTask.FirstOrDefaultAsync(x => x.Id == task.RootId.Value);
             task.ProjectUid = rootTask.ProjectUid;
-            task.ProjectId = rootTask.ProjectId;
         }
 
         if (!CanEdit(task.ProjectUid.Value, userUid))
@@ -278,30 +265,21 @@ public partial class BoardRepository
             throw new Exception("У пользователя нет прав на редактирование");
         }
 
-        if (!task.ProjectId.HasValue)
-        {
-            var project = await _sphereContext.BoardProject.FirstOrDefaultAsync(x => x.Uid == task.ProjectUid, ct);
-            if (project == null)
-                throw new Exception("Не найден проект");
-            task.ProjectId = project.Id;
-        }
+        var project = await _sphereContext.BoardProject.FirstOrDefaultAsync(x => x.Uid == task.ProjectUid, ct);
+        if (project == null)
+            throw new Exception("Не найден проект");
 
-        task.DateCreate = DateTime.Now.RemoveTimezone();
-        task.DateUpdate = DateTime.Now.RemoveTimezone();
-        task.CreatorUid = userUid;
+        task.CreateDate = DateTime.Now.RemoveTimezone();
+        task.UpdateDate = DateTime.Now.RemoveTimezone();
+        task.AuthorUid = userUid;
 
-        var maxInProject = await _sphereContext.BoardTask.Where(x => x.ProjectId == task.ProjectId).MaxAsync(x => (int?)x.IdInProject);
+        var maxInProject = await _sphereContext.BoardTask.Where(x => x.ProjectUid == task.ProjectUid).MaxAsync(x => (int?)x.IdInProject);
         task.IdInProject = maxInProject.HasValue ? maxInProject.Value + 1 : 1;
 
         var fieldValues = task.BoardFieldValue;
         task.BoardFieldValue = null;
-        task.ChildTasks = null;
-        task.BoardTaskState = null;
-        task.BoardTaskType = null;
-        task.Parent = null;
-        task.Executor = null;
-        task.Initiator = null;
-        task.Project = null;
+        task.State = null;
+        task.ProjectU = null;
 
         var entry = await _sphereContext.BoardTask.AddAsync(task, cancellationToken: ct);
         await _sphereContext.TrySaveChangesAsync(ct);
@@ -329,7 +307,7 @@ public partial class BoardRepository
 
     public async Task<BoardTask> UpdateTask(BoardTask task, Guid userUid, CancellationToken ct)
     {
-        task.DateUpdate = DateTime.Now.RemoveTimezone();
+        task.UpdateDate = DateTime.Now.RemoveTimezone();
 
         var storedProjectUid = await GetStoredProjectUid(task.Id, ct);
         if (!storedProjectUid.HasValue || !CanEdit(storedProjectUid.Value, userUid) ||
@@ -338,11 +316,12 @@ public partial class BoardRepository
             throw new Exception("У пользователя нет прав на редактирование");
         }
 
+        await AddTaskLog(task, userUid, ct);
         _sphereContext.BoardTask.Update(task);
         await _sphereContext.TrySaveChangesAsync(ct);
 
         task = await _sphereContext.BoardTask
-            .OrderByDescending(x => x.DateCreate)
+            .OrderByDescending(x => x.CreateDate)
             .ThenByDescending(x => x.Id)
             .FirstOrDefaultAsync(x => x.Id == task.Id);
 
@@ -372,7 +351,7 @@ public partial class BoardRepository
             throw new Exception("Список задач не совпадает с количеством задач из проекта");
 
         var currentTimestamp = DateTime.Now.RemoveTimezone();
-        tasks.AsParallel().ForAll(x => { x.DateUpdate = currentTimestamp; });
+        tasks.AsParallel().ForAll(x => { x.UpdateDate = currentTimestamp; });
 
         _sphereContext.BoardTask.UpdateRange(tasks);
         await _sphereContext.TrySaveChangesAsync(ct);
@@ -422,23 +401,40 @@ public partial class BoardRepository
             .FirstOrDefaultAsync(ct);
     }
 
+    /// <summary>
+    /// Projects the user sees: those kept to no group, and those of a group the user is in.
+    /// </summary>
+    private IQueryable<BoardProject> GetProjectsQuery(Guid userUid)
+    {
+        return _sphereContext.BoardProject
+            .Where(x => !x.GroupUid.HasValue || x.GroupBoardProjects.Any(y => y.GroupU.GroupSecUser.Any(z => z.UserUid == userUid)));
+    }
+
+    /// <summary>
+    /// A new project (no uid) may be made by anyone; a project is edited by those who see it.
+    /// </summary>
+    private bool CanEdit(Guid? projectUid, Guid userUid)
+    {
+        return !projectUid.HasValue || GetProjectsQuery(userUid).Any(x => x.Uid == projectUid.Value);
+    }
+
     public async Task<bool> CloseSprint(int closingTaskId, int receivingTaskId, Guid userUid, CancellationToken ct)
     {
         if (receivingTaskId <= 0)
             return false;
 
-        var receivingTask = await _sphereContext.BoardTask.FirstOrDefaultAsync(x => x.Id == receivingTaskId && !x.RootTaskId.HasValue, cancellationToken: ct);
+        var receivingTask = await _sphereContext.BoardTask.FirstOrDefaultAsync(x => x.Id == receivingTaskId && !x.RootId.HasValue, cancellationToken: ct);
         if (receivingTask == null)
             return false;
 
         var tasksToMove = await _sphereContext.BoardTask
-            .Include(x => x.BoardTaskState)
-            .Where(x => x.RootTaskId == closingTaskId ||
-                (x.RootTaskId.HasValue && _sphereContext.BoardTask.Any(y => y.Id == x.RootTaskId.Value && y.RootTaskId == closingTaskId)))
-            .Where(x => x.BoardTaskState.State != BoardTaskStateType.Closed)
+            .Include(x => x.State)
+            .Where(x => x.RootId == closingTaskId ||
+                (x.RootId.HasValue && _sphereContext.BoardTask.Any(y => y.Id == x.RootId.Value && y.RootId == closingTaskId)))
+            .Where(x => x.IsClosed != true)
             .ToListAsync(cancellationToken: ct);
 
-        tasksToMove.ForEach(x => { x.RootTaskId = receivingTaskId; });
+        tasksToMove.ForEach(x => { x.RootId = receivingTaskId; });
 
         await _sphereContext.TrySaveChangesAsync(ct);
 
@@ -476,12 +472,12 @@ public partial class BoardRepository
 
     public async Task<IEnumerable<BoardTaskState>> GetTaskStatesForProject(Guid projectUid, CancellationToken ct)
     {
-        var projectTaskStateUids = _sphereContext.BoardProject_TaskState
+        var projectTaskStateUids = _sphereContext.BoardProjectBoardTaskState
             .Where(x => x.ProjectUid == projectUid)
-            .Select(x => x.TaskStateUid);
+            .Select(x => x.TaskStateId);
 
         var taskStates = await _sphereContext.BoardTaskState
-            .Where(x => projectTaskStateUids.Contains(x.Uid))
+            .Where(x => projectTaskStateUids.Contains(x.Id))
             .ToListAsync(cancellationToken: ct);
 
         return taskStates;
@@ -493,9 +489,6 @@ public partial class BoardRepository
         {
             throw new Exception("У пользователя нет прав на редактирование");
         }
-
-        if (state.Uid == Guid.Empty)
-            state.Uid = Guid.NewGuid();
 
         var entry = await _sphereContext.BoardTaskState.AddAsync(state, cancellationToken: ct);
         await _sphereContext.TrySaveChangesAsync(ct);
@@ -510,7 +503,7 @@ public partial class BoardRepository
             throw new Exception("У пользователя нет прав на редактирование");
         }
 
-        if (state.Uid == Guid.Empty)
+        if (state.Id == 0)
             throw new Exception("Пустой Uid");
 
         var entry = _sphereContext.Update(state);
@@ -545,7 +538,7 @@ public partial class BoardRepository
             throw new Exception("У пользователя нет прав на редактирование");
         }
 
-        if (state.Uid == Guid.Empty)
+        if (state.Id == 0)
         {
             return await AddTaskState(state, userUid, ct);
         }
@@ -560,7 +553,7 @@ public partial class BoardRepository
             throw new Exception("У пользователя нет прав на редактирование");
         }
 
-        if (taskState.Uid == Guid.Empty)
+        if (taskState.Id == 0)
             throw new Exception("Пустой Uid");
 
         _sphereContext.BoardTaskState.Remove(taskState);
@@ -572,52 +565,45 @@ public partial class BoardRepository
 
     public async Task<IEnumerable<Group>> GetAllGroups(CancellationToken ct)
     {
-        var groups = await _sphereContext.Groups.ToListAsync(cancellationToken: ct);
+        var groups = await _sphereContext.Group.ToListAsync(cancellationToken: ct);
 
         return groups;
     }
 
     public async Task<IEnumerable<Group>> GetAllGroupsLazy(LazyLoadArgs args, CancellationToken ct)
     {
-        var groups = LazyOptionsApplier.Apply(_sphereContext.Groups, args);
+        var groups = _sphereContext.Group.HandleLazyArgs(args);
 
         return await groups.ToListAsync(ct);
     }
 
     public async Task<Group> GetGroup(Guid uid, CancellationToken ct)
     {
-        var group = await _sphereContext.Groups.FirstOrDefaultAsync(x => x.Uid == uid);
+        var group = await _sphereContext.Group.FirstOrDefaultAsync(x => x.Uid == uid);
 
         return group;
     }
 
     public async Task<IEnumerable<Group>> GetGroupsForProject(Guid projectUid, CancellationToken ct)
     {
-        var availGroupUids = _sphereContext.BoardProject_Group
-            .Where(x => x.BoardProjectUid == projectUid)
+        var availGroupUids = _sphereContext.GroupBoardProject
+            .Where(x => x.ProjectUid == projectUid)
             .Select(x => x.GroupUid);
 
-        var groups = await _sphereContext.Groups
+        var groups = await _sphereContext.Group
             .Where(x => availGroupUids.Contains(x.Uid))
             .ToListAsync(cancellationToken: ct);
 
         return groups;
     }
-    public async Task<IEnumerable<SecUser>> GetUsersForGroup(Guid groupUid, CancellationToken ct)
-    {
-        var users = await _sphereContext.BoardProjectUserGroup
-            .Where(x => x.GroupUid == groupUid)
-            .Select(x => x.User)
-            .ToListAsync(cancellationToken: ct);
-
-        return users;
-    }
 
     public async Task<IEnumerable<SecUser>> GetUsersForBoardProject(Guid projectUid, CancellationToken ct)
     {
-        var users = await _sphereContext.AvailableBoardProjectsBySecUser
-            .Where(x => x.Uid == projectUid)
-            .Select(x => x.SecUser)
+        var users = await _sphereContext.GroupBoardProject
+            .Where(x => x.ProjectUid == projectUid)
+            .SelectMany(x => x.GroupU.GroupSecUser)
+            .Join(_sphereContext.SecUser, x => x.UserUid, y => y.Uid, (x, y) => y)
+            .Distinct()
             .ToListAsync(cancellationToken: ct);
 
         return users;
@@ -625,9 +611,12 @@ public partial class BoardRepository
 
     public async Task<IEnumerable<SecUser>> GetReceiversForBoardProject(Guid projectUid, Guid userUid, CancellationToken ct)
     {
-        var users = await _sphereContext.AvailableReceiversByBoardProject
-            .Where(x => x.Uid == projectUid && x.SecUserUid == userUid)
-            .Select(x => new SecUser { Name = x.Name, Uid = x.Uid, Login = x.Login })
+        var users = await GetProjectsQuery(userUid)
+            .Where(x => x.Uid == projectUid)
+            .SelectMany(x => x.GroupBoardProjects.Where(y => y.IsReceivingAgentMessages == true))
+            .SelectMany(x => x.GroupU.GroupSecUser)
+            .Join(_sphereContext.SecUser, x => x.UserUid, y => y.Uid, (x, y) => y)
+            .Select(x => new SecUser { Displaytxt = x.Displaytxt, Uid = x.Uid, Login = x.Login })
             .ToListAsync(cancellationToken: ct);
 
         return users;
@@ -638,10 +627,10 @@ public partial class BoardRepository
         if (group.Uid == Guid.Empty)
             group.Uid = Guid.NewGuid();
 
-        if (group.ParentUid == Guid.Empty)
-            group.ParentUid = null;
+        if (group.ParentId == 0)
+            group.ParentId = null;
 
-        var entry = await _sphereContext.Groups.AddAsync(group, cancellationToken: ct);
+        var entry = await _sphereContext.Group.AddAsync(group, cancellationToken: ct);
         await _sphereContext.TrySaveChangesAsync(ct);
 
         return entry.Entity;
@@ -649,12 +638,11 @@ public partial class BoardRepository
 
     public async Task<bool> AddUserToGroup(Guid groupUid, Guid userUid, CancellationToken ct)
     {
-        if (_sphereContext.BoardProjectUserGroup.Any(x => x.UserUid == userUid && x.GroupUid == groupUid))
+        if (_sphereContext.GroupSecUser.Any(x => x.UserUid == userUid && x.GroupUid == groupUid))
             return true;
 
-        await _sphereContext.BoardProjectUserGroup.AddAsync(new()
+        await _sphereContext.GroupSecUser.AddAsync(new()
         {
-            Uid = Guid.NewGuid(),
             GroupUid = groupUid,
             UserUid = userUid
         }, cancellationToken: ct);
@@ -666,14 +654,13 @@ public partial class BoardRepository
 
     public async Task<bool> AddGroupToProject(Guid groupUid, Guid projectUid, CancellationToken ct)
     {
-        if (_sphereContext.BoardProject_Group.Any(x => x.BoardProjectUid == projectUid && x.GroupUid == groupUid))
+        if (_sphereContext.GroupBoardProject.Any(x => x.ProjectUid == projectUid && x.GroupUid == groupUid))
             return true;
 
-        await _sphereContext.BoardProject_Group.AddAsync(new()
+        await _sphereContext.GroupBoardProject.AddAsync(new()
         {
-            Uid = Guid.NewGuid(),
             GroupUid = groupUid,
-            BoardProjectUid = projectUid
+            ProjectUid = projectUid
         }, cancellationToken: ct);
 
         await _sphereContext.TrySaveChangesAsync(ct);
@@ -681,34 +668,23 @@ public partial class BoardRepository
         return true;
     }
 
-    public async Task<Group> UpdateGroup(Group group, CancellationToken ct)
-    {
-        if (group.ParentUid == Guid.Empty)
-            group.ParentUid = null;
-
-        var entry = _sphereContext.Update(group);
-        await _sphereContext.TrySaveChangesAsync(ct);
-
-        return entry.Entity;
-    }
-
     public async Task<bool> DeleteGroup(Guid groupUid, CancellationToken ct)
     {
-        var boardProjectGroups = await _sphereContext.BoardProject_Group
+        var boardProjectGroups = await _sphereContext.GroupBoardProject
             .Where(x => x.GroupUid == groupUid)
             .ToListAsync();
 
-        _sphereContext.BoardProject_Group.RemoveRange(boardProjectGroups);
+        _sphereContext.GroupBoardProject.RemoveRange(boardProjectGroups);
 
-        var boardProjectUserGroups = await _sphereContext.BoardProjectUserGroup
+        var boardProjectUserGroups = await _sphereContext.GroupSecUser
             .Where(x => x.GroupUid == groupUid)
             .ToListAsync();
 
-        _sphereContext.BoardProjectUserGroup.RemoveRange(boardProjectUserGroups);
+        _sphereContext.GroupSecUser.RemoveRange(boardProjectUserGroups);
         await _sphereContext.TrySaveChangesAsync();
 
-        var childGroups = await _sphereContext.Groups
-            .Where(x => x.ParentUid == groupUid)
+        var childGroups = await _sphereContext.Group
+            .Where(x => _sphereContext.Group.Any(y => y.Uid == groupUid && y.Id == x.ParentId))
             .Select(x => x.Uid)
             .ToListAsync(cancellationToken: ct);
 
@@ -726,7 +702,7 @@ public partial class BoardRepository
         if (group == null)
             return false;
 
-        _sphereContext.Groups.Remove(group);
+        _sphereContext.Group.Remove(group);
         await _sphereContext.TrySaveChangesAsync(ct);
 
         return true;

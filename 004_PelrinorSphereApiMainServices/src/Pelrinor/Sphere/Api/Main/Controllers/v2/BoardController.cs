@@ -11,7 +11,6 @@ using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Main.Services.Board;
 using Pelrinor.Sphere.Api.Main.Services.Users;
-using Pelrinor.Sphere.Api.Data.Board;
 
 namespace Pelrinor.Sphere.Api.Main.Controllers.v2;
 
@@ -467,7 +466,7 @@ public class BoardController : ControllerBase
     }
 
     [HttpGet, Route("GetLogsForTaskById")]
-    public async Task<ActionResult<IEnumerable<BoardTaskLog>>> GetLogsForTaskById(int taskId, CancellationToken ct)
+    public async Task<ActionResult<IEnumerable<BoardTaskLogs>>> GetLogsForTaskById(int taskId, CancellationToken ct)
     {
         var result = await this.GetResultAsync(_boardService.GetLogsForTaskById(taskId, ct));
         return result;
