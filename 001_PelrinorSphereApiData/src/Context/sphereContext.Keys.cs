@@ -32,6 +32,8 @@ public partial class sphereContext
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
+        modelBuilder.Entity<SecUserSubActualView>().HasNoKey().ToView("SecUserSubActualView");
+        modelBuilder.Entity<SecUserSubActualWithTypeView>().HasNoKey().ToView("SecUserSubActualWithTypeView");
         ConfigureRelations(modelBuilder);
         // Board projects, tasks and groups are added without a Uid as well.
         modelBuilder.Entity<BoardProject>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
