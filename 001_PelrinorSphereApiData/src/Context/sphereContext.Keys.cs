@@ -11,6 +11,8 @@ public partial class sphereContext
 {
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
+        // ManufacturingRepository finds classifier codes by trigram similarity.
+        modelBuilder.HasPostgresExtension("pg_trgm");
         modelBuilder.Entity<AppObject>().HasKey(x => x.Uid);
         modelBuilder.Entity<Faq>().HasKey(x => x.Uid);
         modelBuilder.Entity<FavouriteDocs>().HasKey(x => new { x.UserUid, x.ObjUid });

@@ -58,7 +58,7 @@ namespace Pelrinor.Sphere.Api.Data.DataExtensions
             return result;
         }
 
-        public static IEnumerable<IChangedValue> GetChangedValues<T>(T oldValue, T newValue,
+        public static IEnumerable<IChangedValue> GetChangedValues<T>(this T oldValue, T newValue,
             params ChangedPropertyInfo<T>[] propsInfo)
             where T : class
         {

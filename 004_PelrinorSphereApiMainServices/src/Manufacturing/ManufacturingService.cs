@@ -1,4 +1,3 @@
-using Pelrinor.Sphere.Api.Main.Extensions.DI;
 using Pelrinor.Sphere.Api.Main.Services.Manufacturing.Repository;
 using Microsoft.Extensions.DependencyInjection;
 using Pelrinor.Sphere.Api.Data.Models;

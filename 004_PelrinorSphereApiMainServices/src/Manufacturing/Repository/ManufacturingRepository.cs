@@ -42,13 +42,13 @@ namespace Pelrinor.Sphere.Api.Main.Services.Manufacturing.Repository
                     .AsNoTracking()
                     .Where(x => x.IsSelect == true 
                                 && (EF.Functions.TrigramsSimilarity(x.Name, searchPattern) > 0.1f 
-                                    || EF.Functions.TrigramsSimilarity(x.CodeId, searchPattern) > 0.1f)
+                                    || EF.Functions.TrigramsSimilarity(x.Code, searchPattern) > 0.1f)
                     )
                     .Select(x => new
                     {
                         mo = x,
                         nameSimilar = EF.Functions.TrigramsSimilarity(x.Name, searchPattern),
-                        codeSimilar = EF.Functions.TrigramsSimilarity(x.CodeId, searchPattern)
+                        codeSimilar = EF.Functions.TrigramsSimilarity(x.Code, searchPattern)
                     })
                     .OrderByDescending(x => x.nameSimilar)
                     .ThenByDescending(x => x.codeSimilar)

@@ -81,7 +81,8 @@ public partial class ProductionPlanningRepository
                 .Select(x => new PpReceipt
                 {
                     Id = x.Id,
-                    Code = x.KitComp.Kit.ProdPlan.OrderNumber,
+                    Order = x.KitComp.Kit.ProdPlan.OrderNumber,
+                    Code = x.KitComp.Product.Code,
                     Count = x.Count,
                     Date = x.Date.ToDateTime(TimeOnly.MinValue),
                     Transit = x.Transit

@@ -1,7 +1,7 @@
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Data.ProductionPlanning;
-using Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.ErpIntegration;
+using Pelrinor.Sphere.Api.Data.Context;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -12,14 +12,20 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
     [SphereService(ServiceLifetime.Scoped)]
     public partial class ProductionPlanningRepository
     {
-        private readonly SphereContext _sphereContext;
+        private readonly sphereContext _sphereContext;
         private readonly ILogger<ProductionPlanningRepository> _logger;
+
+        public ProductionPlanningRepository(sphereContext sphereContext, ILogger<ProductionPlanningRepository> logger)
+        {
+            _sphereContext = sphereContext;
+            _logger = logger;
+        }
 
         /// <summary>
         /// Stores message plus exception text as the action's Comment when the action exists; an
         /// unknown actionId does nothing, and any failure is only logged, never thrown.
         /// </summary>
-        public async Task LogParserError(int actionId, string message, Exception exception)
+        public async Task LogParserError(int actionId, string message, Exception exception = null)
         {
             try
             {

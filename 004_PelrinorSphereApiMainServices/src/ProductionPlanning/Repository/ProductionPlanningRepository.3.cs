@@ -12,7 +12,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
         /// <summary>
         /// Добавить изменения производственного плана
         /// </summary>
-        public async Task<bool> AddProdPlanChangesAsync(PpPlanChange changes, Guid actionId, CancellationToken ct)
+        public async Task<bool> AddProdPlanChangesAsync(PpPlanChange changes, int actionId, CancellationToken ct)
         {
             try
             {
@@ -37,7 +37,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
                     // has already been cancelled.
                     await transaction.RollbackAsync(CancellationToken.None);
                     //Оставляем сообщение об ошибке
-                    await AddActionErrorLog(actionId,
+                    await LogParserError(actionId,
                         $"Указанного в ВИЗ комплекта нет в базе. Заказ {changes.OrderNumber}, ПЗ {changes.PlanCode}, комплект {changes.Number}");
                     return false;
                 }
@@ -111,6 +111,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
                     {
                         //Если такой компонент уже был
                         await transaction.RollbackAsync(ct);
+                        // Only the raw change is saved: what the notice had added or changed so far is dropped.
+                        _sphereContext.ChangeTracker.Clear();
                         var logItem = new PpRawChange()
                         {
                             Code = comp.Code,
@@ -133,7 +135,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
                         _logger.LogWarning("Повторение при попытке добавления компонента из ВИЗ. Заказ {order}, ПЗ {plan}, комплект {kit}. Изделие {comp}, Цех - {manf} ",
                             changes.OrderNumber, changes.PlanCode, changes.Number, existsProducts[comp.Code.Trim()].Code, comp.RespManufacturing);
 
-                        await transaction.CommitAsync(ct);
+                        await _sphereContext.SaveChangesAsync(ct);
                         return false;
                     }
 
@@ -142,7 +144,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
 
                     _sphereContext.PpChangeHistory.Add(new PpChangeHistory()
                     {
-                        KitCompId = newComp.Id,
+                        KitComp = newComp,
                         Field = "Добавление",
                         OldValue = "Компонента не было",
                         NewValue = "Компонент добавлен"
@@ -207,6 +209,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
                         if (comp.RespManufacturing != "37" && comp.RespManufacturing != "00")
                         {
                             await transaction.RollbackAsync(ct);
+                            // Only the raw change is saved: what the notice had added or changed so far is dropped.
+                            _sphereContext.ChangeTracker.Clear();
                             var logItem = new PpRawChange()
                             {
                                 Code = comp.Code,
@@ -233,7 +237,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
                             _logger.LogWarning("Изменение для компонента, которого нет. Заказ {order}, ПЗ {plan}, комплект {kit}. Изделие {comp}, Цех - {manf} ",
                                 changes.OrderNumber, changes.PlanCode, changes.Number, comp.Code, comp.RespManufacturing);
 
-                            await transaction.CommitAsync(ct);
+                            await _sphereContext.SaveChangesAsync(ct);
 
                             return false;
                         }
@@ -299,7 +303,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Не удалось записать изменения для заказа {order}, ПЗ {plan}, комплект {kit}", changes.OrderNumber, changes.PlanCode, changes.Number);
-                await AddActionErrorLog(actionId, $"Не удалось записать изменения для заказа {changes.OrderNumber}, ПЗ {changes.PlanCode}, комплект {changes.Number}", ex);
+                await LogParserError(actionId, $"Не удалось записать изменения для заказа {changes.OrderNumber}, ПЗ {changes.PlanCode}, комплект {changes.Number}", ex);
                 return false;
             }
         }

@@ -1,4 +1,3 @@
-using Pelrinor.Sphere.Api.ActionsQueue;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.DataProtection;
@@ -20,7 +19,7 @@ public partial class ProductionPlanningRepository
     /// <param name="plan">ПЗ для записи</param>
     /// <param name="actionId">Идентификатор действия</param>
     /// <param name="ct">Токен отмены</param>
-    public async Task<bool> AddProductionPlanAsync(ProdPlan plan, long actionId, CancellationToken ct)
+    public async Task<bool> AddProductionPlanAsync(ProdPlan plan, int actionId, CancellationToken ct)
     {
         await using var transaction = await _sphereContext.Database.BeginTransactionAsync(ct);
         try
@@ -95,7 +94,7 @@ public partial class ProductionPlanningRepository
                     // Rolling back also discards the products and plan saved earlier in this
                     // transaction.
                     await transaction.RollbackAsync();
-                    await AddActionErrorLog(actionId,
+                    await LogParserError(actionId,
                         $"Превышение кол-ва комплектов для заказа {prodPlan.OrderNumber}, ПЗ {plan.Code}");
                     return false;
                 }
@@ -107,7 +106,7 @@ public partial class ProductionPlanningRepository
                     _logger.LogError("Заказ {order}, ПЗ {plan}. Комплект уже существует {kitNumber}",
                         prodPlan.OrderNumber, plan.Code, kit.Number);
                     await transaction.RollbackAsync();
-                    await AddActionErrorLog(actionId,
+                    await LogParserError(actionId,
                         $"Заказ {prodPlan.OrderNumber}, ПЗ {plan.Code}. Комплект уже существует {kit.Number}");
                     return false;
                 }
@@ -129,8 +128,8 @@ public partial class ProductionPlanningRepository
                 // responsibility, ToDictionary throws and the catch block handles it.
                 var dictProdCopm = kit.Components.ToDictionary(x =>
                     new ProdPlanComponentKey(
-                        ProductId: existsProds[x.Code].Id,
-                        Applicability: x.Node,
+                        existsProds[x.Code].Id,
+                        x.Node,
                         (int)x.TypeId,
                         x.RespManufacturing));
                 // Plan-level components are added to the kit only when the kit does not already
@@ -138,8 +137,8 @@ public partial class ProductionPlanningRepository
                 foreach (var item in plan.Components)
                 {
                     if (!dictProdCopm.ContainsKey(new ProdPlanComponentKey(
-                            ProductId: existsProds[item.Code].Id,
-                            Applicability: item.Node,
+                            existsProds[item.Code].Id,
+                            item.Node,
                             (int)item.TypeId,
                             item.RespManufacturing)))
                     {
@@ -151,8 +150,8 @@ public partial class ProductionPlanningRepository
                             ProductId = existsProds[item.Code].Id,
                             ResponsibleManufacturing = item.RespManufacturing,
                             TypeId = (int)item.TypeId,
-                            UnitCount = item.ForNodeCount,
-                            UnitCountPerNode = item.ForFullCount
+                            UnitCount = item.ForFullCount,
+                            UnitCountPerNode = item.ForNodeCount
                         };
                         _sphereContext.PpProdPlanKitComponent.Add(kitComponent);
                     }
@@ -172,7 +171,7 @@ public partial class ProductionPlanningRepository
             // work.
             _logger.LogError(e,
                 "Ошибка записи ПЗ. Заказ {order} ПЗ {plan}", plan.Order, plan.Code);
-            await AddActionErrorLog(actionId, $"Ошибка записи ПЗ. Заказ {plan.Order} ПЗ {plan.Code}", e);
+            await LogParserError(actionId, $"Ошибка записи ПЗ. Заказ {plan.Order} ПЗ {plan.Code}", e);
             return false;
         }
     }

@@ -12,7 +12,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository;
 
 public partial class ProductionPlanningRepository
 {
-    public async Task<bool> ImportRaportAsync(Guid actionId, RaportAddition raport, CancellationToken ct)
+    public async Task<bool> ImportRaportAsync(int actionId, Raport raport, CancellationToken ct)
     {
         try
         {
@@ -133,7 +133,7 @@ public partial class ProductionPlanningRepository
             _logger.LogError(ex, "Не удалось записать рапорт");
             // The failure is attached to the queued action so the caller can see why the import
             // returned false.
-            await AddActionErrorLog(actionId, "Не удалось записать рапорт", ex);
+            await LogParserError(actionId, "Не удалось записать рапорт", ex);
             return false;
         }
     }

@@ -1,8 +1,7 @@
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Data.ProductionPlanning;
-using Pelrinor.Sphere.Api.Data.ProductionPlanning.Models;
-using Pelrinor.Sphere.Api.Ef;
+using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.LazyLoad;
 using Microsoft.EntityFrameworkCore;
 
@@ -10,7 +9,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository;
 
 public partial class ProductionPlanningRepository
 {
-    public async Task<ProdPlanSummary?> GetProdPlanSummaryAsync(ProdComponentsArgs args,
+    public async Task<ProdPlanSummary?> GetProdPlanSummaryAsync(LazyLoadArgs args,
         CancellationToken ct)
     {
         try
