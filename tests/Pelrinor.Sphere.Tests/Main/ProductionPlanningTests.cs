@@ -62,8 +62,12 @@ public class ProductionPlanningTests : IClassFixture<MainApiFactory>
         .OrderBy(x => x.Product.Code)
         .ToArrayAsync());
 
+    /// <summary>
+    /// Rows whose field equals the value, sorted by that field (some projections have no Id to sort by).
+    /// </summary>
     private static LazyLoadArgs Where(string field, string value) => new()
     {
+        SortField = field,
         Filters = new() { [field] = new LazyLoadFilter { ConditionName = "equals", Value = value } }
     };
 
@@ -101,15 +105,20 @@ public class ProductionPlanningTests : IClassFixture<MainApiFactory>
         Assert.Equal(1, await Repo(r => r.GetCountDailyRaportsByKitComp(c1, default)));
         var receipts = await Repo(r => r.GetReceiptsRaportsAsync(Where("order", Order), default));
         Assert.Equal(new[] { (Code("C1"), 10), (Code("C2"), 1) }, receipts.Select(x => (x.Code, x.Count)).OrderBy(x => x.Item1));
+        receipts = await Repo(r => r.GetReceiptsLazy(Where("order", Order), default));
+        Assert.Equal(new[] { (Code("C1"), 10), (Code("C2"), 1) }, receipts.Select(x => (x.Code, x.Count)).OrderBy(x => x.Item1));
+        Assert.Equal(2, await Repo(r => r.GetReceiptsCount(Where("order", Order), default)));
 
         Assert.Equal(2, Assert.Single(await Repo(r => r.GetRemains(Where("code", Code("C1")), default))).Count);
+        Assert.Equal(7, Assert.Single(await Repo(r => r.GetRemainsLazy(Where("code", Code("X")), default))).Count);
         Assert.Equal(7, Assert.Single(await Repo(r => r.GetRemainsSum(Where("code", Code("X")), default))).Count);
         Assert.Equal(1, await Repo(r => r.GetRemainsCount(Where("code", Code("X")), default)));
 
-        // A correction of 3 on C1 takes 3 off its planned 10.
+        // Corrections of 2 and 1 on C1 take 3 off its planned 10.
         var user = new SecUser { Uid = Guid.NewGuid(), Login = $"pp-{_suffix}" };
         await Db(db => { db.SecUser.Add(user); return db.SaveChangesAsync(); });
-        Assert.True(await Repo(r => r.SaveCorrection(new PpCorrection { KitCompId = c1.Id, Count = 3, AuthorUid = user.Uid }, default)));
+        Assert.True(await Repo(r => r.SaveCorrection(new PpCorrection { KitCompId = c1.Id, Count = 2, AuthorUid = user.Uid }, default)));
+        Assert.True(await Repo(r => r.AddCorr(new PpCorrection { KitCompId = c1.Id, Count = 1, AuthorUid = user.Uid }, default)));
 
         var summary = await Repo(r => r.GetProdPlanSummaryAsync(Where("mainProductCode", Code("P")), default));
         Assert.Equal(new[] { ("10", 7, 10, -3), ("20", 4, 1, 3) }, summary.Components.OrderBy(x => x.RespManf)

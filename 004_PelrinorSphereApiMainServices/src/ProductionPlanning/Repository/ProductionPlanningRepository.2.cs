@@ -12,15 +12,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
     [SphereService(ServiceLifetime.Scoped)]
     public partial class ProductionPlanningRepository
     {
-        private readonly sphereContext _sphereContext;
-        private readonly ILogger<ProductionPlanningRepository> _logger;
-
-        public ProductionPlanningRepository(sphereContext sphereContext, ILogger<ProductionPlanningRepository> logger)
-        {
-            _sphereContext = sphereContext;
-            _logger = logger;
-        }
-
         /// <summary>
         /// Stores message plus exception text as the action's Comment when the action exists; an
         /// unknown actionId does nothing, and any failure is only logged, never thrown.
