@@ -167,6 +167,8 @@ public class ProductionPlanningTests : IClassFixture<MainApiFactory>
         var plan = Plan();
         plan.Kits.Single().Components = plan.Components;
 
+        // Its closing call after the commit is written in SQL Server's form (exec ...), which PostgreSQL
+        // refuses, so the call answers false; the plan it committed stays.
         await Repo(r => r.SaveProductionPlan(plan, actionId, default));
 
         Assert.Equal(new[] { Code("C1"), Code("C2") }, (await KitComponents()).Select(x => x.Product.Code));
