@@ -11,6 +11,8 @@ public partial class sphereContext
 {
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
+        // ManufacturingRepository finds classifier codes by trigram similarity.
+        modelBuilder.HasPostgresExtension("pg_trgm");
         modelBuilder.Entity<AppObject>().HasKey(x => x.Uid);
         modelBuilder.Entity<BoardProjectBoardTaskState>().HasKey(x => new { x.ProjectUid, x.TaskStateId });
         modelBuilder.Entity<BoardTaskWatcher>().HasKey(x => new { x.BoardTaskUid, x.UserUid });
