@@ -63,6 +63,7 @@ namespace Pelrinor.Sphere.Api.Data.DataExtensions
 		Staff = Documents,
 		Action = Documents,
 		Actions = Documents,
+		OnlyAsDelegate = Documents,
 
 		/// <summary>
 		/// Задачи: задачи и проекты, календари

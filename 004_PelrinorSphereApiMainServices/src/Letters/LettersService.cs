@@ -10,7 +10,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
     /// Сервис работы с письмами
     /// </summary>
     [SphereService(Microsoft.Extensions.DependencyInjection.ServiceLifetime.Scoped)]
-    public class LettersService
+    public partial class LettersService
     {
         /// <summary>
         /// This field is assigned only in the constructor, so every call in this class delegates to
@@ -33,24 +33,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
         }
 
         /// <summary>
-        /// Получение списка версий письма
-        /// </summary>
-        /// <param name="letterUid"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<IEnumerable<DocLetterView>> GetVersionsForLetter(Guid letterUid, CancellationToken ct = default)
-        {
-            // An empty letter Guid returns null rather than an empty sequence, so callers must
-            // check for null before enumerating.
-            if (letterUid == Guid.Empty)
-            {
-                _logger.LogInformation("Попытка получения версий письма без указания Guid письма");
-                return null;
-            }
-            return await _repository.GetVersionsForLetter(letterUid, ct);
-        }
-
-        /// <summary>
         /// Получение версии письма
         /// </summary>
         /// <param name="letterVersId"></param>
@@ -60,7 +42,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
         {
             // The version id is passed as given. Whether a missing version yields null is decided
             // by the repository.
-            var letter = await _repository.GetLetterVersion(letterVersId, ct);
+            var letter = await _repository.GetLetterByVersId(letterVersId, ct);
             return letter;
         }
 
@@ -74,7 +56,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
         {
             // Unlike the letter-Guid methods, this overload does not check for Guid.Empty, and
             // passes the value straight to the repository.
-            var letter = await _repository.GetLetterVersion(letterVersUid, ct);
+            var letter = await _repository.GetLetterByVersUid(letterVersUid, ct);
             return letter;
         }
 
@@ -88,7 +70,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
         {
             // The repository takes ct before forUserUid. The letterId is an int and is passed on
             // without any check, so zero or a negative id reaches the repository unchanged.
-            var letter = await _repository.GetActualVersionForLetter(letterId, ct, forUserUid);
+            var letter = await _repository.GetLetterById(letterId, ct, forUserUid);
             return letter;
         }
 
@@ -108,7 +90,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
             // This uses the same argument order as the int overload. It runs only after the
             // Guid.Empty check, so the repository always receives a non-empty letter Guid from
             // here.
-            var letter = await _repository.GetActualVersionForLetter(letterUid, ct, forUserUid);
+            var letter = await _repository.GetLetterByUid(letterUid, ct, forUserUid);
             return letter;
         }
 
@@ -128,27 +110,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка добавления несуществующего письма");
                 return null;
             }
-            return await _repository.CreateNewVersion(letter, creator, ct);
-        }
-
-        /// <summary>
-        /// Получение списка писем
-        /// </summary>
-        /// <param name="filter"></param>
-        /// <param name="userUid"></param>
-        /// <param name="isDone"></param>
-        /// <param name="isRead"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<IEnumerable<DocLetterView>> GetLettersForUser(DocLetterFilter filter, Guid userUid, bool? isDone, bool? isRead, CancellationToken ct = default)
-        {
-            // A null filter or an empty user Guid returns null, not an empty list.
-            if (filter == null || userUid == Guid.Empty)
-            {
-                _logger.LogInformation("Попытка получения списка писем по несуществующему фильтру или без указания Guid пользователя");
-                return null;
-            }
-            return await _repository.GetLettersForUser(filter, userUid, isDone, isRead, ct);
+            return await _repository.CreateNewVersion(creator, letter, ct);
         }
 
         /// <summary>
@@ -170,7 +132,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка получения списка писем по несуществующему фильтру или без указания Guid пользователя");
                 return null;
             }
-            return await _repository.GetLettersForUserLazy(args, filter, userUid, isDone, isRead, ct);
+            return await _repository.GetAsync(args, filter, userUid, ct);
         }
 
         /// <summary>
@@ -186,7 +148,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
         {
             // Nothing is validated here. A null filter or an empty userUid reaches the repository
             // as given, unlike the list variants above, which return null for those inputs.
-            return await _repository.GetLettersForUserCount(filter, userUid, isDone, isRead, ct);
+            return await _repository.GetCountAsync(filter, userUid, ct);
         }
 
         /// <summary>
@@ -206,7 +168,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка получения списка писем с просроченными поручениями без указания Guid пользователя");
                 return null;
             }
-            return await _repository.GetExpiredLettersForUser(userUid, limit, offset, ct);
+            return await _repository.GetListForSubstitution(userUid, ct, limit, offset);
         }
 
         /// <summary>
@@ -225,7 +187,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка получения списка неназначенных писем без указания Guid пользователя");
                 return null;
             }
-            return await _repository.GetUnassignedLettersForUser(userUid, filter, ct);
+            return await _repository.GetNotAssignment(userUid, filter, ct);
         }
 
         /// <summary>
@@ -244,7 +206,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка получения списка неназначенных писем без указания Guid пользователя");
                 return null;
             }
-            return await _repository.GetUnassignedLettersForUserLazy(args, userUid, filter, ct);
+            return await _repository.GetUnappointedLetters(args, filter, userUid, ct);
         }
 
         /// <summary>
@@ -262,7 +224,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка получения списка неназначенных писем без указания Guid пользователя");
                 return null;
             }
-            return await _repository.GetUnassignedLettersForUserCount(userUid, filter, ct);
+            return await _repository.GetUnassignedCount(userUid, filter, ct);
         }
 
         /// <summary>
@@ -280,7 +242,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка получения списка писем на контроле без указания Guid пользователя");
                 return null;
             }
-            return await _repository.GetOnControlLettersForUser(userUid, filter, ct);
+            return await _repository.GetControlledLettersAsync(filter, userUid, ct);
         }
 
         /// <summary>
@@ -299,7 +261,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка получения списка писем на контроле без указания Guid пользователя");
                 return null;
             }
-            return await _repository.GetOnControlLettersForUserLazy(args, userUid, filter, ct);
+            return await _repository.GetInControlDocumentsAsync(userUid, filter, args, ct);
         }
 
         /// <summary>
@@ -313,7 +275,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
         {
             // The count is forwarded without checking userUid or filter. The list variants of this
             // query do check both.
-            return await _repository.GetOnControlLettersForUserCount(userUid, filter, ct);
+            return await _repository.GetControlledLettersTotalCountAsync(filter, userUid, ct);
         }
 
         /// <summary>
@@ -334,68 +296,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка получения списка писем с выполненными поручениями для пользователя без указания Guid пользователя");
                 return null;
             }
-            return await _repository.GetReadyLettersForUser(userUid, directiveType, limit, offset, ct);
-        }
-
-        /// <summary>
-        /// Получение списка писем с поручениями от пользователя
-        /// </summary>
-        /// <param name="userUid"></param>
-        /// <param name="filter"></param>
-        /// <param name="directiveType"></param>
-        /// <param name="isDone"></param>
-        /// <param name="onControl"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<IEnumerable<DocLetterView>> GetLettersFromUser(Guid userUid, DocLetterFilter filter, int? directiveType, bool? isDone, bool? onControl, CancellationToken ct = default)
-        {
-            // The nullable directiveType, isDone and onControl values are forwarded as given. Only
-            // the user and the filter are validated.
-            if (userUid == Guid.Empty || filter == null)
-            {
-                _logger.LogInformation("Попытка получения списка писем с поручениями от пользователя без указания Guid пользователя");
-                return null;
-            }
-            return await _repository.GetLettersFromUser(userUid, filter, directiveType, isDone, onControl, ct);
-        }
-
-        /// <summary>
-        /// Получение списка писем с поручениями от пользователя. Ленивая подгрузка
-        /// </summary>
-        /// <param name="args"></param>
-        /// <param name="userUid"></param>
-        /// <param name="filter"></param>
-        /// <param name="directiveType"></param>
-        /// <param name="isDone"></param>
-        /// <param name="onControl"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<IEnumerable<DocLetterView>> GetLettersFromUserLazy(LazyLoadArgs args, Guid userUid, DocLetterFilter filter, int? directiveType, bool? isDone, bool? onControl, CancellationToken ct = default)
-        {
-            // The same checks as GetLettersFromUser apply, and args is not checked.
-            if (userUid == Guid.Empty || filter == null)
-            {
-                _logger.LogInformation("Попытка получения списка писем с поручениями от пользователя без указания Guid пользователя");
-                return null;
-            }
-            return await _repository.GetLettersFromUserLazy(args, userUid, filter, directiveType, isDone, onControl, ct);
-        }
-
-        /// <summary>
-        /// Получение количества писем с поручениями от пользователя
-        /// </summary>
-        /// <param name="userUid"></param>
-        /// <param name="filter"></param>
-        /// <param name="directiveType"></param>
-        /// <param name="isDone"></param>
-        /// <param name="onControl"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<int?> GetLettersFromUserCount(Guid userUid, DocLetterFilter filter, int? directiveType, bool? isDone, bool? onControl, CancellationToken ct = default)
-        {
-            // The arguments are forwarded unchecked, so the result for a null filter or an empty
-            // Guid depends entirely on the repository.
-            return await _repository.GetLettersFromUserCount(userUid, filter, directiveType, isDone, onControl, ct);
+            return await _repository.GetDoneLettersForUserAsync(directiveType, userUid, ct, limit, offset);
         }
 
         /// <summary>
@@ -417,7 +318,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка получения списка писем с просроченными поручениями от пользователя без указания Guid пользователя");
                 return null;
             }
-            return await _repository.GetExpiredLettersFromUser(userUid, directiveType, onControl, limit, offset, ct);
+            return await _repository.GetLettersWithOverdueTracks(userUid, directiveType, onControl, limit, offset, ct);
         }
 
         /// <summary>
@@ -437,7 +338,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка получения списка писем с готовыми, но не закрытыми поручениями от пользователя без указания Guid пользователя");
                 return null;
             }
-            return await _repository.GetReadyLettersFromUser(userUid, directiveType, limit, offset, ct);
+            return await _repository.GetDoneLettersForUserAsync(directiveType, userUid, ct, limit, offset);
         }
 
         /// <summary>
@@ -460,63 +361,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
             // Here ct comes before the optional userUid in the repository call, the reverse of
             // this method's own parameter order, so keep the argument positions as they are when
             // editing.
-            return await _repository.GetLettersForSimpleFilter(filter, ct, userUid);
-        }
-
-        /// <summary>
-        /// Получение списка писем по простому фильтру. Связанные документы
-        /// </summary>
-        /// <param name="filter"></param>
-        /// <param name="userUid"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<IEnumerable<DocLetterView>> GetLettersForSimpleFilterWithSubs(DocLetterFilter filter, Guid userUid, CancellationToken ct = default)
-        {
-            // In this overload userUid is a non-nullable Guid, so any value is compared directly
-            // and an empty one is rejected.
-            if (filter == null || userUid == Guid.Empty)
-            {
-                _logger.LogInformation("Попытка получения списка документов по несуществующему фильтру или без указания Guid пользователя");
-                return null;
-            }
-            return await _repository.GetLettersForSimpleFilterWithSubs(filter, userUid, ct);
-        }
-
-        /// <summary>
-        /// Получение списка писем по простому фильтру. Связанные документы. Ленивая подгрузка
-        /// </summary>
-        /// <param name="args"></param>
-        /// <param name="filter"></param>
-        /// <param name="userUid"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<IEnumerable<DocLetterView>> GetLettersForSimpleFilterWithSubsLazy(LazyLoadArgs args, DocLetterFilter filter, Guid userUid, CancellationToken ct = default)
-        {
-            // Filter and user are checked, while args is passed through unchecked.
-            if (filter == null || userUid == Guid.Empty)
-            {
-                _logger.LogInformation("Попытка получения списка документов по несуществующему фильтру или без указания Guid пользователя");
-                return null;
-            }
-            return await _repository.GetLettersForSimpleFilterWithSubsLazy(args, filter, userUid, ct);
-        }
-
-        /// <summary>
-        /// Получение количества писем по простому фильтру. Связанные документы
-        /// </summary>
-        /// <param name="filter"></param>
-        /// <param name="userUid"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<int?> GetLettersForSimpleFilterWithSubsCount(DocLetterFilter filter, Guid userUid, CancellationToken ct = default)
-        {
-            // This count returns null, not zero, when the filter or user is missing.
-            if (filter == null || userUid == Guid.Empty)
-            {
-                _logger.LogInformation("Попытка получения списка документов по несуществующему фильтру или без указания Guid пользователя");
-                return null;
-            }
-            return await _repository.GetLettersForSimpleFilterWithSubsCount(filter, userUid, ct);
+            return await _repository.GetList(filter, ct, userUid);
         }
 
         /// <summary>
@@ -538,7 +383,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
 
             // The argument order is filter, ct, userUid, matching the repository overload rather
             // than this method's signature.
-            return await _repository.GetLettersForFilter(filter, ct, userUid);
+            return await _repository.GetLetters(userUid, filter, ct);
         }
 
         /// <summary>
@@ -556,7 +401,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 return null;
             }
 
-            return await _repository.GetLettersForAdminFilter(filter, ct);
+            return await _repository.SearchLetters(filter, ct);
         }
 
         /// <summary>
@@ -568,7 +413,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
         public async Task<DocLetterView> GetLetterByAction(int actionId, CancellationToken ct = default)
         {
             // The action id is not range-checked before the lookup.
-            return await _repository.GetLetterByAction(actionId, ct);
+            return await _repository.GetLetterForCorrespondenceAsync(actionId, ct);
         }
 
         /// <summary>
@@ -587,44 +432,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
             }
 
             return await _repository.GetLetterByAction(actionUid, ct);
-        }
-
-        /// <summary>
-        /// Получение писем - признанных дефективными для пользователя
-        /// </summary>
-        /// <param name="filter"></param>
-        /// <param name="userUid"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<IEnumerable<DocLetterView>> GetDefectiveLetters(DocLetterFilter filter, Guid userUid, CancellationToken ct = default)
-        {
-            // Only the filter is checked here. An empty userUid is still passed to the repository.
-            if (filter == null)
-            {
-                _logger.LogInformation("Попытка получения списка документов по несуществующему фильтру");
-                return null;
-            }
-
-            return await _repository.GetDefectiveLetters(filter, userUid, ct);
-        }
-
-        /// <summary>
-        /// Получение списка писем по простому фильтру. Ленивая подгрузка
-        /// </summary>
-        /// <param name="args"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<IEnumerable<DocLetterView>> GetSimpleFilteredDocuments(LazyLoadArgs args, CancellationToken ct = default)
-        {
-            // A null args returns null. Its contents, such as paging values, are not inspected
-            // here.
-            if (args == null)
-            {
-                _logger.LogInformation("Попытка получения списка документов 'пройстой поиск'");
-                return null;
-            }
-
-            return await _repository.GetSimpleFilteredDocuments(args, ct);
         }
 
         /// <summary>
@@ -648,27 +455,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка поиска существующих писем без указания необходимых параметров");
                 return null;
             }
-            return await _repository.GetExistsLetters(letterType, letterDirection, letterNum, dateCreate, senderUid, ct);
-        }
-
-        /// <summary>
-        /// Получение существующих писем с определенным входящим номером, датой создания и подразделением для отметок о получении
-        /// </summary>
-        /// <param name="receiveNum"></param>
-        /// <param name="dateCreate"></param>
-        /// <param name="departmentName"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<IEnumerable<DocLetterView>> GetExistsLettersForMarks(string receiveNum, DateTime dateCreate, string departmentName = null, CancellationToken ct = default)
-        {
-            // The same rule as GetExistsLetters applies. receiveNum must be non-empty and
-            // dateCreate must not be DateTime.MinValue, and departmentName may stay null.
-            if (string.IsNullOrEmpty(receiveNum) || dateCreate == DateTime.MinValue)
-            {
-                _logger.LogInformation("Попытка поиска существующих писем для отметок о получении без указания необходимых параметров");
-                return null;
-            }
-            return await _repository.GetExistsLettersForMarks(receiveNum, dateCreate, departmentName, ct);
+            return await _repository.GetLetterByRegParams(letterDirection, letterNum, dateCreate, senderUid, letterType, ct);
         }
 
         /// <summary>
@@ -685,7 +472,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка получения списка избранных писем для пользователя без указания Guid пользователя");
                 return null;
             }
-            return await _repository.GetFavoriteLettersForUser(userUid, ct);
+            return await _repository.GetFavouriteLettersAsync(userUid, ct);
         }
 
         /// <summary>
@@ -703,7 +490,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка получения списка избранных писем для пользователя без указания Guid пользователя");
                 return null;
             }
-            return await _repository.GetFavoriteLettersForUserLazy(args, userUid, ct);
+            return await _repository.GetFavouriteLettersAsync(userUid, args, ct);
         }
 
         /// <summary>
@@ -722,7 +509,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка добавления несуществующего письма");
                 return null;
             }
-            return await _repository.AddLetter(letter, creator, ct);
+            return await _repository.AddLetterRepositoryAsync(creator, letter, ct);
         }
 
         /// <summary>
@@ -741,28 +528,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка обновления несуществующего письма");
                 return null;
             }
-            return await _repository.UpdateLetter(letter, creator, ct);
-        }
-
-        /// <summary>
-        /// Замена сотрудника контрагента в документах
-        /// </summary>
-        /// <param name="oldUid">Заменяемый сотрудник контрагента</param>
-        /// <param name="newUid">На кого заменяемый сотрудник контрагента</param>
-        /// <param name="newName">Новое имя сотрудника контрагента</param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        public async Task<bool> ReplacePartnerUser(Guid oldUid, Guid newUid, string newName, CancellationToken ct = default)
-        {
-            // All three values are required, and on any missing one the method returns false
-            // instead of null. oldUid equal to newUid is not rejected here. The log message
-            // interpolates all three values, so the rejected input shows up in the log.
-            if (oldUid == Guid.Empty || newUid == Guid.Empty || string.IsNullOrEmpty(newName))
-            {
-                _logger.LogInformation($"Ошибка замены сотрудника контрагента в документах - {oldUid} на {newUid} {newName}. Один из параметров не указан");
-                return false;
-            }
-            return await _repository.ReplacePartnerUser(oldUid, newUid, newName, ct);
+            return await _repository.UpdateLetterAsync(letter, creator, ct);
         }
 
         /// <summary>

@@ -1,15 +1,10 @@
-using Pelrinor.Sphere.Api.Data.DataContext;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.RedisCache.CacheKey;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.DependencyInjection;
 using System.IO.Compression;
 using System.Text;
 using Microsoft.Extensions.Logging;
-using Pelrinor.Sphere.Api.Data.DataProtection.DataProtect;
-using Pelrinor.Sphere.Api.Main.Misc.DataProtect;
-using Pelrinor.Sphere.Api.Main.Misc.Cache.LocalCache;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository;
 

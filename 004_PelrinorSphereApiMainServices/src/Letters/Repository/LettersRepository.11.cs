@@ -71,7 +71,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
                 fAggregator = fAggregator.TagsSearch(filter.Tags);
                 
                 //Вхлдящие и исходящие письма
-                if ((filter.Direction & DocLetterDirectionEnum.IncomingOutgoing) > 0)
+                if ((filter.Direction & DocLetterDirection.IncomingOutgoing) > 0)
                 {
                     var isPersonFilter = filter.SenderOrgUnitUid != null && filter.SenderOrgUnitUid != Guid.Empty
                                          || filter.SenderPersonUid != null && filter.SenderPersonUid != Guid.Empty;

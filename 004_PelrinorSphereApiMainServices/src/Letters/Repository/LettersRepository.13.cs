@@ -7,10 +7,7 @@ using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Ingots.Sphere;
-using Pelrinor.Sphere.Api.ActionsQueue.Defaults.Annotations;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;
-using Pelrinor.Sphere.Api.Main.Utils;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.DependencyInjection;
@@ -88,44 +85,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
             catch (Exception e)
             {
                 _logger.LogError(e, "Ошибка получения списка писем");
-                return null;
-            }
-        }
-
-        public async Task<IEnumerable<DocLetterView>> Summary(DocLetterFilter filter, Guid userUid, CancellationToken ct, bool? isRead = null, bool? isDone = null)
-        {
-            try
-            {
-                var query = CreateLettersQuery();
-                query = FilterBuilder.DirectionSearch(query, filter.Direction, filter.SearchOrders, filter.SearchDirectives);
-                // The summary filters the period by registration date. The other queries use the
-                // default date selector of DateSearch.
-                query = FilterBuilder.DateSearch(query, filter.Direction, filter.PeriodDates, ss => (DateTime)ss.docLetter.RegDate);
-                var subs = await _substitutionsService.GetForSubUsersList(userUid, SubstitutionTypes.Letters, ct);
-                // Unlike the count and list queries, the summary only matches letters whose
-                // preparer is in the substitution list. Authors and role-1 participants are not
-                // matched.
-                query = query.Where(x => subs.Contains((Guid)x.docLetter.PreparerUserUid));
-                var sequence = FilterBuilder.Execute(query, filter.Limit, filter.Offset);
-                var actualVersionslist = await FilterBuilder.GetActualVersionsForLetters(_sphereContext.DocLetterView, sequence, ct);
-                var resultList = await FillLetterData(actualVersionslist, ct, userUid);
-
-                // The read and done filters run in memory after paging, so a page can hold fewer
-                // than Limit letters.
-                if (isRead != null)
-                {
-                    resultList = resultList.Where(l => l.IsRead == isRead);
-                }
-
-                if (isDone != null)
-                {
-                    resultList = resultList.Where(l => l.IsDone == isDone);
-                }
-                return resultList;
-            }
-            catch (Exception e)
-            {
-                _logger.LogError(e, "Ошибка получения сводной таблицы писем");
                 return null;
             }
         }

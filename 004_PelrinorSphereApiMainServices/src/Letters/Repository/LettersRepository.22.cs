@@ -1,6 +1,4 @@
-using Pelrinor.Sphere.Api.Data.Constants;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
-using Pelrinor.Sphere.Api.Data.Helpers;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Extensions;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;

@@ -1,17 +1,6 @@
-using Pelrinor.Sphere.Api.ActionsDebounce;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Linq;
-using Pelrinor.Sphere.Api.Main.Services.Assignees.Repository.Dto;
-using Pelrinor.Sphere.Api.Main.Services.Cache;
-using Pelrinor.Sphere.Api.Main.Services.Letters.Main;
-using Pelrinor.Sphere.Api.Main.Services.Letters.Repository.Dto;
-using Pelrinor.Sphere.Api.Main.Services.Letters.Repository.Filter;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;
-using Pelrinor.Sphere.Api.RabbitMq.Configuration;
-using Pelrinor.Sphere.Api.RabbitMq.Configuration.Models;
-using Pelrinor.Sphere.Api.Sql.Bulk;
-using Pelrinor.Sphere.Api.Users.Users;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

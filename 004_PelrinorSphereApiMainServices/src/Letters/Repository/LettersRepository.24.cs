@@ -10,10 +10,9 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository;
 
 using Data;
 using Data.DataExtensions;
+using Data.Extensions;
 using Data.Models;
-using Filter;
 using Microsoft.EntityFrameworkCore;
-using Restrictions;
 using Substitutions;
 
 /// <summary>
@@ -24,7 +23,7 @@ public partial class LettersRepository
     /// <summary>
     /// Неназначенные письма
     /// </summary>
-    public async Task<IEnumerable<DocLetterView>> GetUnappointedLetters(FilterParams args, DocFilter filter, Guid userUid, CancellationToken ct)
+    public async Task<IEnumerable<DocLetterView>> GetUnappointedLetters(LazyLoadArgs args, DocFilter filter, Guid userUid, CancellationToken ct)
     {
         try
         {

@@ -1,5 +1,4 @@
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.Token;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;
@@ -21,7 +20,7 @@ public partial class LettersRepository
     /// Updates the letter in one transaction: document, version, letter row, receipt marks and
     /// participants. Returns null for a non-positive Id or on any exception, which is logged.
     /// </summary>
-    public async Task<DocLetterView?> UpdateLetterAsync(DocLetterView letter, UserInfo creator, CancellationToken ct = default)
+    public async Task<DocLetterView?> UpdateLetterAsync(DocLetterView letter, SecUser creator, CancellationToken ct = default)
     {
         if (letter.Id <= 0) return null;
         try

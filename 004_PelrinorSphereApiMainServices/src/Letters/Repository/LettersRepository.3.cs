@@ -4,12 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Models.Requests.Letters;
-using Pelrinor.Sphere.Api.Main.Attributes;
 using Pelrinor.Sphere.Api.Main.Configuration;
-using Pelrinor.Sphere.Api.Main.Proto;
-using Pelrinor.Sphere.Api.Main.Services.Files;
-using Pelrinor.Sphere.Api.Main.Services.Rabbit;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
@@ -27,7 +22,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
         /// transaction, then rereads the stored view. Returns null on any failure, whether inside
         /// the transaction or while rereading.
         /// </summary>
-        private async Task<DocLetterView?> AddLetterRepositoryAsync(SecUser creator, DocLetterView letter, CancellationToken ct)
+        public async Task<DocLetterView?> AddLetterRepositoryAsync(SecUser creator, DocLetterView letter, CancellationToken ct)
         {
             try
             {
@@ -125,7 +120,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
                         {
                             x.Id = default;
                             x.Uid = default;
-                            x.LetterUid = docLetter.Uid;
+                            x.LetterUid = docLetter.Uid!.Value;
                         });
 
                         _sphereContext.DocLetterReceiveMark.AddRange(newMarks);
@@ -153,7 +148,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
                         {
                             x.Id = default;
                             x.Uid = default;
-                            x.LetterUid = docLetter.Uid;
+                            x.LetterUid = docLetter.Uid!.Value;
                         });
 
                         _sphereContext.DocLetterParticipant.AddRange(newSender);
@@ -167,7 +162,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
                         {
                             x.Id = default;
                             x.Uid = default;
-                            x.LetterUid = docLetter.Uid;
+                            x.LetterUid = docLetter.Uid!.Value;
                         });
 
                         _sphereContext.DocLetterParticipant.AddRange(newApprovers);

@@ -1,10 +1,5 @@
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.Letters.Repository.DTO;
-using DocumentFormat.OpenXml.EMMA;
-using DocumentFormat.OpenXml.Office2010.Excel;
-using DocumentFormat.OpenXml.Spreadsheet;
-using DocumentFormat.OpenXml.Wordprocessing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.VisualBasic;
@@ -21,19 +16,11 @@ using DocLetterReceiveMark = Pelrinor.Sphere.Api.Data.Models.DocLetterReceiveMar
 using DocLetterView = Pelrinor.Sphere.Api.Data.Models.DocLetterView;
 using AppObjectDomain = Pelrinor.Sphere.Api.Data.Models.AppObjectDomain;
 using SecUser = Pelrinor.Sphere.Api.Data.Models.SecUser;
-using AccessModes = Pelrinor.Sphere.Api.Data.Models.AccessModes;
 using DocLetterParticipantView = Pelrinor.Sphere.Api.Data.Models.DocLetterParticipantView;
 using DocLetterReceiveMarkView = Pelrinor.Sphere.Api.Data.Models.DocLetterReceiveMarkView;
 using DocDocumentVersion = Pelrinor.Sphere.Api.Data.Models.DocDocumentVersion;
 using DocDocumentView = Pelrinor.Sphere.Api.Data.Models.DocDocumentView;
-using DocDocumentVerComponent = Pelrinor.Sphere.Api.Data.Models.DocDocumentVerComponent;
-using DocDocumentVerComponentType = Pelrinor.Sphere.Api.Data.Models.DocDocumentVerComponentType;
-using DocDocumentVerFileStatus = Pelrinor.Sphere.Api.Data.Models.DocDocumentVerFileStatus;
 using Microsoft.Extensions.DependencyInjection;
-using DocumentFormat.OpenXml.Drawing;
-using DocumentFormat.OpenXml.Office.CoverPageProps;
-using DocumentFormat.OpenXml.Math;
-using DocDocumentVerStoredFile = Pelrinor.Sphere.Api.Data.Models.DocDocumentVerStoredFile;
 using Microsoft.AspNetCore.StaticFiles;
 using static Pelrinor.Sphere.Api.Main.Services.Letters.Repository.LettersRepository;
 
@@ -142,7 +129,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
                         {
                             var doc = (DocLetterParticipant)letter.Sender;
                             // The sender is stored with role 1. FillLetterData reads the sender
-                            // back using DocLetterParticipantRoleTypes.Sender, so the two values
+                            // back as ParticipantRoleType.Sender, so the two values
                             // must stay equal.
                             short roleId = 1;
                             doc.RoleTypeId = roleId;
@@ -156,7 +143,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
                             var arr = letter.Receivers?.Select(x => (DocLetterParticipant)x)?.ToArray();
                             arr?.AsParallel().ForAll(x =>
                             {
-                                x.RoleTypeId = (short)DocLetterParticipantRoleTypes.Recipient;
+                                x.RoleTypeId = (short)ParticipantRoleType.Recipient;
                                 x.LetterUid = docLetter.Uid.Value;
                             });
 
@@ -168,7 +155,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
                             var arr = letter.Approvers?.Select(x => (DocLetterParticipant)x)?.ToArray();
                             arr?.AsParallel().ForAll(x =>
                             {
-                                x.RoleTypeId = (short)DocLetterParticipantRoleTypes.Approver;
+                                x.RoleTypeId = (short)ParticipantRoleType.Approver;
                                 x.LetterUid = docLetter.Uid.Value;
                             });
 
@@ -208,87 +195,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
 
                 return null;
             }
-        }
-
-        /// <summary>
-        /// Fills in favourites, participants, receipt marks and the pending-approval flag on each
-        /// view, and returns the same instances. docs is enumerated several times, so a lazy
-        /// sequence is evaluated again each time.
-        /// </summary>
-        public async Task<IEnumerable<DocLetterView>> FillLetterData(IEnumerable<DocLetterView> docs, Guid? isFavoritesForUser, CancellationToken ct)
-        {
-            // Подготовка избранных писем по документам из выборки
-            IQueryable<Favourites>? favourites = isFavoritesForUser.HasValue
-                ? _sphereContext.Favourites.AsNoTracking()
-                    .Where(x => x.UserUid == isFavoritesForUser
-                                && docs.Any(g => x.AppObjectUid == g.VersUid))
-                : null;
-
-            // Подготовка участниов писем по документам из выборки
-            var docLetterParticipants = docs.Select(x => x.Uid).Distinct().ToArray();
-            // Participants for all letters are loaded in one query and grouped by letter. The
-            // dictionary stays null when nothing is found, and each lookup below checks for that.
-            var letterParticipantsArr = await _sphereContext.DocLetterParticipantView
-                .AsNoTracking()
-                .Where(x => docLetterParticipants.Contains(x.LetterUid!.Value))
-                .ToArrayAsync(ct);
-            Dictionary<Guid, IGrouping<Guid, DocLetterParticipantView>>? letterParticipants = letterParticipantsArr
-                .Any() ? letterParticipantsArr.GroupBy(x => x.LetterUid!.Value).ToDictionary(x => x.Key, x => x) : null;
-
-            // Подготовка отметок о приеме писем по документам из выборки
-            var docLetterReceiveMark = docs.Select(x => x.Uid).Distinct().ToArray();
-            // Receive marks use the same one-query-and-group pattern as participants.
-            var letterReceiveMarkArr = await _sphereContext.DocLetterReceiveMarkView
-                .AsNoTracking()
-                .Where(x => docLetterReceiveMark.Contains(x.LetterUid!.Value))
-                .ToArrayAsync(ct);
-            Dictionary<Guid, IGrouping<Guid, DocLetterReceiveMarkView>>? letterReceiveMarks = letterReceiveMarkArr
-                .Any() ? letterReceiveMarkArr.GroupBy(x => x.LetterUid!.Value)
-                    .ToDictionary(x => x.Key, x => x) : null;
-
-            // Подготовка состава заявки для согласования
-
-            var forApprovementArr = await _sphereContext.DocDocumentVersion.AsNoTracking()
-                .Include(x => x.ForApprovement)
-                .Where(x => docs.Any(d => d.Uid == x.Uid)
-                            && x.ForApprovement!.FinishDate == null)
-                .Select(x => x.Uid)
-                .ToArrayAsync(ct);
-
-
-            // Letters with no participants or no marks keep whatever Sender, Receivers, Approvers
-            // and ReceiveMarks they already had. Those fields are not cleared.
-            foreach (var docLetterView in docs)
-            {
-                if (isFavoritesForUser != null)
-                {
-                    // favourites is a deferred query, so this runs one database query per letter.
-                    docLetterView.IsFavourites = favourites?.Any(x => x.AppObjectUid == docLetterView.VersUid) == true;
-                }
-                if (letterParticipants?.ContainsKey(docLetterView.Uid!.Value) == true)
-                {
-                    var p = letterParticipants[docLetterView.Uid!.Value];
-                    // Only the first sender is taken. Any further sender rows are ignored.
-                    docLetterView.Sender = p.FirstOrDefault(x => x.RoleTypeId == (short)DocLetterParticipantRoleTypes.Sender);
-                    docLetterView.Receivers = p.Where(x => x.RoleTypeId == (short)DocLetterParticipantRoleTypes.Recipient)
-                        .Select(x => (DocLetterParticipantView)x).ToList();
-                    docLetterView.Approvers = p.Where(x => x.RoleTypeId == (short)DocLetterParticipantRoleTypes.Approver)
-                        .Select(x => (DocLetterParticipantView)x).ToList();
-                }
-                if (letterReceiveMarks?.ContainsKey(docLetterView.Uid!.Value) == true)
-                {
-                    docLetterView.ReceiveMarks = letterReceiveMarks[docLetterView.Uid!.Value].Select(x => (DocLetterReceiveMarkView)x).ToList();
-                }
-
-                // A letter is flagged when one of its versions has a ForApprovement with no
-                // FinishDate, meaning the approval is still open.
-                if (docLetterView.Uid.HasValue && forApprovementArr.Contains(docLetterView.Uid.Value))
-                {
-                    docLetterView.ForApprovementExists = true;
-                }
-            }
-
-            return docs;
         }
     }
 }

@@ -1,8 +1,7 @@
 using System.Linq.Expressions;
 using Pelrinor.Sphere.Api.Data;
-using Pelrinor.Sphere.Api.Data.Enums;
+using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.DnsLdap;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using LogLevel = Microsoft.Extensions.Logging.LogLevel;
@@ -39,7 +38,7 @@ public partial class LettersRepository
 
             // Without an explicit document type, only Native letters are searched.
             if (docType == null)
-                letterType = (int) DocLetterViewTypeEnum.Native;
+                letterType = (int) DocumentTypeEnum.Letter;
             else
                 letterType = docType.Value;
 
@@ -57,7 +56,7 @@ public partial class LettersRepository
                                       docVersions.DateSend.Value.Date == dateCreate.Date);
 
             //Если исходящее, дополнительно ищем по отправителю
-            if (letterDirection == (int) LetterDirectionEnum.Out && senderOrgUid.HasValue && senderOrgUid != Guid.Empty)
+            if (letterDirection == (int) LetterTypeEnum.Outgoing && senderOrgUid.HasValue && senderOrgUid != Guid.Empty)
             {
                 // The inner join keeps only letters that have a Sender participant from the given
                 // organisation; a letter with several matching sender rows can appear more than
@@ -68,7 +67,7 @@ public partial class LettersRepository
                         participants => participants.LetterUid,
                         (letters, participants) => new { letters, participants }
                         )
-                    .Where(x => x.participants.RoleTypeId == (int)ParticipantRoleTypeEnum.Sender &&
+                    .Where(x => x.participants.RoleTypeId == (int)ParticipantRoleType.Sender &&
                                 x.participants.OrgUid == senderOrgUid)
                     .Select(x => x.letters);
             }
@@ -148,48 +147,6 @@ public partial class LettersRepository
         catch (Exception ex)
         {
             _logger.Log(LogLevel.Error, ex, $"Ошибка получения актуальной версии письма {letterUid}");
-            return null;
-        }
-    }
-
-    /// <summary>
-    /// Получение писем, ожидающих подписания
-    /// </summary>
-    /// <param name="userUid">Идентификатор пользователя</param>
-    /// <param name="ct">Токен отмены</param>
-    /// <param name="limit">Количество</param>
-    /// <param name="offset">Смещение</param>
-    /// <returns>Письма, ожидающие подписания</returns>
-    public async Task<IEnumerable<DocLetterView>?> GetLettersForSigning(Guid userUid, CancellationToken ct, int limit,
-        int offset)
-    {
-        try
-        {
-            var lettersForSigning = FilterBuilder.GetLetterIdsForSign(_sphereContext, userUid);
-
-            // Ordering by the participant's change time happens before paging, so offset and limit
-            // apply to the newest changes first.
-            var letters = await lettersForSigning
-                .Select(l => new {
-                    Letter = _sphereContext.DocLetterView.AsNoTracking().First(x => x.Id == l.Id),
-                    SignInfo = l.DocLetterParticipant
-                })
-                .OrderByDescending(x => x.SignInfo.InfoChange)
-                .Skip(offset)
-                .Take(limit)
-                .ToListAsync(ct);
-
-            // DateGetSign is copied from the participant row onto the view object after loading,
-            // so it is not read from the letter view itself.
-            letters.ForEach(x => x.Letter.DateGetSign = x.SignInfo.DateGetSign);
-
-            var result = await FillLetterData(letters.Select(x => x.Letter), ct);
-
-            return result;
-        }
-        catch (Exception ex)
-        {
-            _logger.Log(LogLevel.Error, ex, "Ошибка получения писем на подпись");
             return null;
         }
     }

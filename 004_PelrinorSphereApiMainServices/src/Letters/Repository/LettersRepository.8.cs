@@ -1,10 +1,7 @@
 using System.Linq.Expressions;
 using Pelrinor.Sphere.Api.Data;
-using Pelrinor.Sphere.Api.Data.DataProvider.BL;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Models.DTO;
-using Pelrinor.Sphere.Api.Main.ObjectsStorage;
 using Pelrinor.Sphere.Api.RabbitMq;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -152,7 +149,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
                 // The cast to int? makes a missing row give null instead of 0, so "not found" is
                 // not confused with an id.
                 var actionId = await _sphereContext.DocDocumentVersionAction.AsNoTracking()
-                        .Where(x => x.DocumentVersionUid == actionUid)
+                        .Where(x => x.Uid == actionUid)
                         .Select(x => (int?)x.Id)
                         .FirstOrDefaultAsync(ct);
                 

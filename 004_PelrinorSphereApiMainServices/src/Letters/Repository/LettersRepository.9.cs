@@ -21,15 +21,17 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
 		{
 			try {
 				// The id is projected as a nullable int so that a missing action gives null rather
-				// than zero, which keeps "not found" apart from a real id.
+				// than zero, which keeps "not found" apart from a real id. Actions of type 21 lead to
+				// no letter.
 				int? letterVersId = await _sphereContext.DocDocumentVersionAction.AsNoTracking()
+					.Where(x => x.TypeId != 21)
 					.Where(x => x.Uid == actionUid)
-					.Select(x => x.Id)
+					.Select(x => (int?)x.Id)
 					.FirstOrDefaultAsync(ct);
 				if (letterVersId == null)
 					return null;
-				// This calls the int overload with the id just read, not this Guid method again.
-				var model = await GetLetterByAction(letterVersId.Value, ct);
+				// This calls the action-id lookup with the id just read, not this Guid method again.
+				var model = await GetLetterForCorrespondenceAsync(letterVersId.Value, ct);
 				return model;
 			}
 			catch (Exception ex) {

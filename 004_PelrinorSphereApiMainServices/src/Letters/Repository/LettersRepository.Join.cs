@@ -1,6 +1,4 @@
-using Pelrinor.Sphere.Api.Data.Enumerations;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.Letters.BusinessModels;
 using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository;
@@ -109,4 +107,13 @@ public partial class LettersRepository
 
         return docs;
     }
+
+    /// <summary>
+    /// Заполнение доп данных для писем: участники, отметки о получении, избранное пользователя
+    /// </summary>
+    public Task<IEnumerable<DocLetterView>?> FillLetterData(IEnumerable<DocLetterView>? docs, CancellationToken ct,
+        Guid? userUid = null) => JoinLettersWithParticipantsAsync(docs, ct, userUid);
+
+    private async Task<DocLetterView?> FillLetterData(DocLetterView? doc, CancellationToken ct, Guid? userUid = null) =>
+        doc is null ? null : (await JoinLettersWithParticipantsAsync(new[] { doc }, ct, userUid))!.First();
 }
