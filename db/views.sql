@@ -34,3 +34,62 @@ CREATE VIEW "SecUserSubActualView" AS
 SELECT "Id", "MainUid", "MainName", "SubUid", "SubName", "DateBegin", "DateEnd", "IsActive", "IsActual",
     "MainId", "SubId"
 FROM "SecUserSubActualWithTypeView";
+
+-- Views: documents with each of their versions and the counts of the versions' actions
+-- (DocDocumentVersionViewBase), and letters the same way with the letter of the version
+-- (DocLetterView); a row's "Id" and "Uid" are the document's, its "Vers..." columns the version's.
+CREATE VIEW "DocDocumentVersionViewBase" AS
+SELECT d."Id", d."Uid", d."StateId", d."DateCreate", d."Comment", d."AuthorUid", a."Displaytxt" AS "AuthorName",
+    d."ActualVersionId", d."Name", d."IsReady", d."TypeId", d."SubtypeId", d."KindId", d."RatState",
+    v."Id" AS "VersId", v."Uid" AS "VersUid", v."DateCreate" AS "VersDateCreate", v."DateBegin" AS "VersDateBegin",
+    v."DateEnd" AS "VersDateEnd", v."AuthorUid" AS "VersAuthorUid", v."StateId" AS "VersStateId",
+    v."Comment" AS "VersComment", v."IsReady" AS "VersIsReady", v."DatePublished" AS "VersDatePublished",
+    v."PublisherTxt" AS "VersPublisherTxt", v."PublisherUid" AS "VersPublisherUid",
+    (SELECT count(*) FROM "DocDocumentVersionAction" x WHERE x."DocumentVersionId" = v."Id") AS "ActionTotal",
+    (SELECT count(*) FROM "DocDocumentVersionAction" x WHERE x."DocumentVersionId" = v."Id" AND x."IsRead") AS "ActionRead",
+    (SELECT count(*) FROM "DocDocumentVersionAction" x WHERE x."DocumentVersionId" = v."Id" AND x."IsDone") AS "ActionDone",
+    v."IsTemplate" AS "VersIsTemplate"
+FROM "DocDocument" d
+JOIN "DocDocumentVersion" v ON v."DocumentId" = d."Id"
+LEFT JOIN "SecUser" a ON a."Uid" = d."AuthorUid";
+
+CREATE VIEW "DocLetterView" AS
+SELECT b."Id", b."Uid", b."StateId", b."DateCreate", b."Comment", b."AuthorUid", b."AuthorName", b."ActualVersionId",
+    b."Name", b."IsReady", b."TypeId", b."SubtypeId", b."KindId", b."RatState", b."VersId", b."VersUid",
+    b."VersDateCreate", b."VersDateBegin", b."VersDateEnd", b."VersAuthorUid", b."VersStateId", b."VersComment",
+    b."VersIsReady", b."VersDatePublished", b."VersPublisherTxt", b."VersPublisherUid", b."ActionTotal",
+    b."ActionRead", b."ActionDone", l."Subject", l."DateSend", l."ControlUserUid", c."Displaytxt" AS "ControlUserName",
+    l."NumberPages", l."NumberSend", l."PreparerUserUid", l."PreparerUserName", l."LetterPriority",
+    l."LetterDirection", l."TempNumberSend", l."UnitUid", b."VersIsTemplate"
+FROM "DocDocumentVersionViewBase" b
+JOIN "DocLetter" l ON l."Id" = b."VersId"
+LEFT JOIN "SecUser" c ON c."Uid" = l."ControlUserUid";
+
+-- Views: participants and receive marks of letters, with the names of their organisation, unit
+-- and department.
+CREATE VIEW "DocLetterParticipantView" AS
+SELECT p."Id", p."Uid", p."LetterUid", p."RoleTypeId", p."OrgUid", o."Name" AS "OrgName", p."UnitUid",
+    u."Name" AS "UnitName", p."EmployeeUid", p."EmployeeName", p."ParticipantType", p."BsoNum", p."DeliveryType"
+FROM "DocLetterParticipant" p
+LEFT JOIN "CrmPartner" o ON o."Uid" = p."OrgUid"
+LEFT JOIN "OrgUnit" u ON u."Uid" = p."UnitUid";
+
+CREATE VIEW "DocLetterReceiveMarkView" AS
+SELECT m."Id", m."Uid", m."LetterUid", m."NumberReceive", m."DateReceive", m."DepartmentUid",
+    d."Name" AS "DepartmentName", m."ReceiverName"
+FROM "DocLetterReceiveMark" m
+LEFT JOIN "DocDepartment" d ON d."Uid" = m."DepartmentUid";
+
+-- Views: links between documents with the names of both documents (no list names the link types),
+-- and links of documents to projects with the project's name.
+CREATE VIEW "DocDocumentDocumentLinkView" AS
+SELECT k."Id", k."PdocUid", k."CdocUid", k."LinkTypeId", p."Name" AS "Docname", c."Name" AS "Cdocname",
+    NULL::text AS "Linkname"
+FROM "DocDocumentDocumentLink" k
+LEFT JOIN "DocDocument" p ON p."Uid" = k."PdocUid"
+LEFT JOIN "DocDocument" c ON c."Uid" = k."CdocUid";
+
+CREATE VIEW "DocDocumentProjectView" AS
+SELECT dp."Id", dp."DocUid", dp."ProUid", p."Name" AS "Projectname"
+FROM "DocDocumentProject" dp
+LEFT JOIN "ProProject" p ON p."Uid" = dp."ProUid";

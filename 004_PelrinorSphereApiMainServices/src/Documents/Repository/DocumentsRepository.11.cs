@@ -1,10 +1,5 @@
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Repository.General;
-using Pelrinor.Sphere.Api.Main.Services.ActionsQueue.Actions;
-using Pelrinor.Sphere.Api.Main.Services.Documents.Repository.Models.Matrix;
-using Pelrinor.Sphere.Api.Main.Services.Principals.Services;
-using Pelrinor.Sphere.Api.Main.Utils;
 using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository;
@@ -126,67 +121,6 @@ public partial class DocumentsRepository
             // version.
             this._logger.LogError(e, $"Ошибка снятия с публикации версии документа {docVersionId}");
             return null;
-        }
-    }
-
-    /// <summary>
-    /// Replaces orgUid with newOrgUid in the contract's parties and in the participants of its
-    /// linked letters. It returns false on any exception.
-    /// </summary>
-    public async Task<bool> ChangeContractor(
-        Guid docUid,
-        Guid orgUid,
-        Guid newOrgUid,
-        CancellationToken ct)
-    {
-        try
-        {
-            // First() below throws when no id is found for the new organisation. That exception is
-            // caught and the method returns false.
-            dk<Guid, int>[] newIds =
-                await this._refCachedService.GetUuidsArrByOids(new List<int> { newOrgUid.ToOid() }, ct);
-
-            // Only rows whose contract version also has a relation targeting orgUid are included.
-            // Distinct collapses duplicates that the relation join multiplies.
-            DocContractParty[] contractParties =
-                await (from cont in this._sphereContext.DocContract
-                    join part in this._sphereContext.DocContractParty on cont.ReferenceId equals part.ContractId
-                    join vers in this._sphereContext.DocDocumentVersion on cont.ReferenceId equals vers.ReferenceId
-                    join rels in this._sphereContext.DocDocumentVersion on vers.Id equals rels.SourceId
-                    where cont.ReferenceUid == docUid
-                          && part.PartyUid == orgUid
-                          && rels.TargetReferenceUid == orgUid
-                    select new DocContractParty(part.ContractId, newOrgUid, newIds.First().K2, part.PartyRoleName))
-                .Distinct()
-                .ToArrayAsync(ct);
-
-            DocLetterParticipant[] letterPartcipants =
-                await (from cont in this._sphereContext.DocContract
-                    join link in this._sphereContext.DocLetterContractLink on cont.ReferenceId equals link.ContractId
-                    join vers in this._sphereContext.DocDocumentVersion on cont.ReferenceId equals vers.ReferenceId
-                    join rels in this._sphereContext.DocDocumentVersion on vers.Id equals rels.SourceId
-                    join part in this._sphereContext.DocLetterParticipant
-                        on link.LetterId equals part.LetterId
-                    where cont.ReferenceUid == docUid
-                          && part.Uid == orgUid
-                          && rels.TargetReferenceUid == orgUid
-                    select new DocLetterParticipant(link.LetterId, newOrgUid, part.RoleCode!))
-                .Distinct()
-                .ToArrayAsync(ct);
-
-            this._sphereContext.RemoveRange(contractParties);
-            this._sphereContext.RemoveRange(letterPartcipants);
-            await this._sphereContext.AddRangeAsync(contractParties, ct);
-            await this._sphereContext.AddRangeAsync(letterPartcipants, ct);
-            // Removals and additions are sent in a single SaveChangesAsync call.
-            int n = await this._sphereContext.SaveChangesAsync(ct);
-            return true;
-        }
-        catch (Exception e)
-        {
-            this._logger.LogError(e,
-                "Ошибка при смене подрядчиков");
-            return false;
         }
     }
 }

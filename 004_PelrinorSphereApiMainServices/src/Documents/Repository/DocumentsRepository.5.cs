@@ -4,14 +4,8 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Pelrinor.Sphere.Api.Data.ActionsQueue;
-using Pelrinor.Sphere.Api.Data.Constants;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Models.Documents;
-using Pelrinor.Sphere.Api.Data.Models.References;
-using Pelrinor.Sphere.Api.Data.Services.BaseDownloader;
-using Pelrinor.Sphere.Api.Data.Services.RequestService.Filter;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -140,7 +134,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
         /// <summary>
         /// Counts every row of the view; the request filter does not take part in the count.
         /// </summary>
-        public async Task<int?> GetCountTasksAsync(FilterRequest request, CancellationToken ct = default)
+        public async Task<int?> GetCountTasksAsync(DocFilter request, CancellationToken ct = default)
         {
             try
             {

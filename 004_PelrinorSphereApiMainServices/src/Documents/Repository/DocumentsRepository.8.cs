@@ -1,3 +1,4 @@
+using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -96,12 +97,12 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                     {
                         // Non-contract documents get a task notice. Contracts get an offer notice
                         // only when KindId is a defined offer type; other contracts get no notice.
-                        if (doc.TypeId != (int)ТипыДокументов.Договор)
+                        if (doc.TypeId != (int)DocumentTypeEnum.Contract)
                         {
                             bool res = await _notificationsService.ActionAddNotification(action.InitiatorUid.GetValueOrDefault(), action.ResponsibleUid.GetValueOrDefault(), action, doc.Name, version.TypeId, version.SubtypeId, priority);
                             if (!res) _logger.LogWarning($"Не удалось оповестить ответственного {action.ResponsibleName} о новом поручении при публикации документа {doc.Name}");
                         }
-                        else if (Enum.IsDefined(typeof(Типы_оферт), doc.KindId))
+                        else if (Enum.IsDefined(typeof(OfferTypeEnum), doc.KindId))
                         {
                             // If no contract view row exists, the offer notice is sent with
                             // Guid.Empty and null details.
@@ -130,45 +131,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                 // publish.
                 _logger.LogError(e, $"Ошибка публикации версии документа {docVersionId}");
                 return default;
-            }
-        }
-
-        /// <summary>
-        /// Публикация связи между документами по Uid документов
-        /// </summary>
-        /// <param name="pDocUid">Uid документа - родителя</param>
-        /// <param name="cDocUid">Uid документа - ребёнка</param>
-        /// <param name="linkTypeId">Id типа связи</param>
-        /// <param name="ct">Токен отмены</param>
-        /// <returns></returns>
-        public async Task<bool> PublishLink(Guid pDocUid, Guid cDocUid, int linkTypeId, CancellationToken ct)
-        {
-            try
-            {
-                var obl = await _sphereContext.OblObligation.FirstOrDefaultAsync(x => x.DocUid == cDocUid, ct);
-                if (obl is not null)
-                {
-                    obl.PDocUid = pDocUid;
-                    obl.LinkTypeId = linkTypeId;
-                    _sphereContext.Entry(obl).State = EntityState.Detached;
-                }
-                else
-                {
-                    _sphereContext.OblObligation.Add(new OblObligation
-                    {
-                        DocUid = cDocUid,
-                        PDocUid = pDocUid,
-                        LinkTypeId = linkTypeId
-                    });
-                }
-                int res = await _sphereContext.SaveChangesAsync(ct);
-                // True only when at least one row was written.
-                return res > 0;
-            }
-            catch (Exception e)
-            {
-                _logger.LogError(e, "Ошибка публикации связи документов {p} {c}", pDocUid, cDocUid);
-                return false;
             }
         }
     }

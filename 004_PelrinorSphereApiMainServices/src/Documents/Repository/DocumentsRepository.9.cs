@@ -62,8 +62,15 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
         {
             try
             {
-                _sphereContext.DocDocument.RemoveRange(_sphereContext.DocDocument.Where(x => x.Id == docId));
-                // Succeeds and returns true even when no document has this id.
+                // Versions are loaded with the document so that they are removed in the same save. A
+                // missing document returns false and nothing is deleted.
+                var document = await _sphereContext.DocDocument
+                    .Include(x => x.DocDocumentVersion)
+                    .FirstOrDefaultAsync(x => x.Id == docId, ct);
+                if (document == null)
+                    return false;
+                _sphereContext.DocDocumentVersion.RemoveRange(document.DocDocumentVersion);
+                _sphereContext.DocDocument.Remove(document);
                 await _sphereContext.SaveChangesAsync(ct);
                 return true;
             }

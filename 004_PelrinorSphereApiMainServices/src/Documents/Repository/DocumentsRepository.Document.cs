@@ -1,7 +1,4 @@
-using Pelrinor.Sphere.Api.Data.DataContext;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Service.Common;
-using Pelrinor.Sphere.Api.Main.Services.Documents.SphereContext;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System;
