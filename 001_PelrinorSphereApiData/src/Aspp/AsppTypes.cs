@@ -18,6 +18,8 @@ namespace Pelrinor.Sphere.Api.Data.Aspp
         public string Number { get; set; }
         public AsppOrder Order { get; set; }
         public DateTime DateCreate { get; set; }
+        public IEnumerable<AsppTechProcess> Processes { get; set; }
+        public IEnumerable<AsppComponent> Components { get; set; }
     }
 
     /// <summary>
@@ -54,6 +56,8 @@ namespace Pelrinor.Sphere.Api.Data.Aspp
         public bool Customizable { get; set; }
         public AsppUnit Unit { get; set; }
         public double? UnitCount { get; set; }
+        public IEnumerable<AsppMaterial> Materials { get; set; }
+        public bool Expanded { get; set; }
     }
 
     /// <summary>
@@ -65,5 +69,7 @@ namespace Pelrinor.Sphere.Api.Data.Aspp
         public string Code { get; set; }
         public string Name { get; set; }
         public AsppUnit Unit { get; set; }
+        public double? UnitCount { get; set; }
+        public IEnumerable<AsppMaterial> Materials { get; set; }
     }
 }

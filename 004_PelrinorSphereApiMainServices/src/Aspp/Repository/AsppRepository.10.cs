@@ -106,28 +106,21 @@ public partial class AsppRepository
         try
         {
             IQueryable<AsppMaterial> queryable = this._sphereContext.AsppMaterials.AsNoTracking()
-                .Where(material => processId == null || material.AsppProcComponents.Any(x => x.ProcId == processId.Value))
+                .Where(material => processId == null || material.AsppProcessMaterials.Any(x => x.ProcessId == processId.Value))
                 .Where(material => EF.Functions.ILike(material.Code, string.Format("%{0}%", searchPattern)) || EF.Functions.ILike(material.Name, string.Format("%{0}%", searchPattern)))
                 .Select(material => new AsppMaterial
                 {
                     Id = material.Id,
                     Code = material.Code,
                     Name = material.Name,
-                    Dims = material.Dims,
-                    Category = new AsppMaterialCategory
-                    {
-                        Id = material.Category.Id,
-                        Code = material.Category.Code,
-                        Name = material.Category.Name,
-                    },
-                    Gost = material.Gost,
+                    RegulationDoc = material.RegulationDoc,
                     Unit = new AsppUnit
                     {
                         Id = material.Unit.Id,
                         Code = material.Unit.Code,
                         Name = material.Unit.Name,
                     },
-                    MaterialCount = null
+                    UnitCount = null
                 });
 
             // Same paging rule as the other searches: limit enables newest-first paging, offset

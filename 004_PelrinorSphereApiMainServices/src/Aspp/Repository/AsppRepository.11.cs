@@ -137,16 +137,17 @@ namespace Pelrinor.Sphere.Api.Main.Services.Aspp.Repository
             {
                 searchPattern = searchPattern.Trim();
                 
-                // Results carry only Id, Number and Name.
-                var techProcesses = _sphereContext.AsppTechProcesses.AsNoTracking()
+                // Results carry only Id, Code and Name. A documentId narrows the results to the
+                // processes of that document, as in the material search.
+                var techProcesses = _sphereContext.AsppProcesses.AsNoTracking()
                     .Where(process => 
-                        documentId == null || process.Documents.Any(x => x.Id == documentId.Value) ||
-                        EF.Functions.ILike(process.Number, string.Format($"%{searchPattern}%")) ||
-                        EF.Functions.ILike(process.Name, string.Format($"%{searchPattern}%")))
+                        (documentId == null || process.AsppDocProcesses.Any(x => x.DocId == documentId.Value)) &&
+                        (EF.Functions.ILike(process.Code, $"%{searchPattern}%") ||
+                        EF.Functions.ILike(process.Name, $"%{searchPattern}%")))
                     .Select(process => new AsppTechProcess
                     {
                         Id = process.Id,
-                        Number = process.Number,
+                        Code = process.Code,
                         Name = process.Name
                     });
                 

@@ -5,8 +5,6 @@ using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Aspp;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Logging.RabbitMq;
-using Pelrinor.Sphere.Api.Main.DependencyInjection;
-using Pelrinor.Sphere.Api.RabbitMq.RabbitMqParts;
 
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
@@ -149,6 +147,6 @@ public partial class AsppRepository
         }
 
         // Reached only after a commit, so the reload reads the saved state.
-        return await GetDocument(document.Id);
+        return await GetDocumentAsync(document.Id, CancellationToken.None);
     }
 }

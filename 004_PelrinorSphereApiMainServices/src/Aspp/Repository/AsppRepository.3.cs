@@ -83,7 +83,7 @@ public partial class AsppRepository
 
             // Takes the saved entity so the outer document.Id holds the generated key used by
             // GetDocument below.
-            document = db;
+            document = (AsppDocument)db;
 
             transaction.Commit();
         }
@@ -101,7 +101,7 @@ public partial class AsppRepository
         // Reads the document back outside the transaction and without the caller's token, so a
         // cancellation after commit cannot lose the result. On failure the method returns null
         // before reaching this line.
-        return await GetDocument(document.Id, CancellationToken.None);
+        return await GetDocumentAsync(document.Id, CancellationToken.None);
     }
 
     /// <summary>
@@ -156,7 +156,7 @@ public partial class AsppRepository
             // Detaching after the save means later work on this context does not track or re-save
             // the returned order.
             _sphereContext.Entry(dbEntity).State = EntityState.Detached;
-            return dbEntity;
+            return (AsppOrder)dbEntity;
         }
         catch (Exception e)
         {
@@ -227,7 +227,7 @@ public partial class AsppRepository
             var audit = new AsppAuditDocuments
             {
                 DocumentId = docId,
-                ActionType = AsppAuditActionTypes.AddDocumentComponent,
+                ActionType = (int)AsppAuditDocActionTypes.AddComponent,
                 UserUid = userUid,
                 Changes = JsonSerializer.Serialize(component, _auditSerializerOptions)
             };
@@ -260,7 +260,7 @@ public partial class AsppRepository
             var audit = new AsppAuditDocuments
             {
                 DocumentId = docId,
-                ActionType = AsppAuditActionTypes.AddDocumentTechProcess,
+                ActionType = (int)AsppAuditDocActionTypes.AddProcess,
                 UserUid = userUid,
                 Changes = JsonSerializer.Serialize(process, _auditSerializerOptions)
             };
@@ -288,7 +288,7 @@ public partial class AsppRepository
             var audit = new AsppAuditDocuments
             {
                 DocumentId = document.Id,
-                ActionType = AsppAuditActionTypes.AddDocument,
+                ActionType = (int)AsppAuditDocActionTypes.Add,
                 UserUid = userUid,
                 Changes = JsonSerializer.Serialize(document, _auditSerializerOptions)
             };

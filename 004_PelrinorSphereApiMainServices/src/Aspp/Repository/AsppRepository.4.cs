@@ -166,7 +166,7 @@ public partial class AsppRepository
         {
             foreach (AsppUnit unitS in units.Values)
             {
-                AsppUnits unit = unitS;
+                AsppUnits unit = (AsppUnits)unitS;
                 this._sphereContext.AsppUnits.Add(unit);
                 await _sphereContext.SaveChangesAsync();
                 // The generated id is copied back into the dictionary entry so later lookups by
@@ -176,10 +176,10 @@ public partial class AsppRepository
 
             foreach (AsppTechProcess process in processes)
             {
-                // First throws when no collected unit matches, which sends the whole batch to
-                // rollback.
-                process.Unit.Id = units.Values.First(u => u.Id == process.Unit.Id).Id;
-                AsppProcesses novProcess = process;
+                // The process takes the stored unit of its unit code. First throws when no collected
+                // unit has that code, which sends the whole batch to rollback.
+                process.Unit.Id = units.Values.First(u => u.Code == process.Unit.Code).Id;
+                AsppProcesses novProcess = (AsppProcesses)process;
                 _sphereContext.AsppProcesses.Add(novProcess);
                 await _sphereContext.SaveChangesAsync();
                 process.Id = novProcess.Id;
@@ -196,7 +196,7 @@ public partial class AsppRepository
                     if (existingMaterial == null)
                     {
                         material.Unit.Id = units[material.Unit.Code].Id;
-                        AsppMaterials newMaterial = material;
+                        AsppMaterials newMaterial = (AsppMaterials)material;
                         _sphereContext.AsppMaterials.Add(newMaterial);
                         await _sphereContext.SaveChangesAsync();
                         material.Id = newMaterial.Id;

@@ -1,6 +1,5 @@
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Aspp;
-using Pelrinor.Sphere.Api.Data.Aspp.Component;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
 using System;

@@ -3,20 +3,12 @@ using Pelrinor.Sphere.Api.Data.Aspp;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.LazyLoad;
-using Pelrinor.Sphere.Api.Main.Models.Aspp;
-using Pelrinor.Sphere.Api.Main.Models.Aspp.C22;
-using Pelrinor.Sphere.Api.Main.Models.Aspp.ProcessChangeStatuses;
-using Pelrinor.Sphere.Api.Main.Services.Aspp.Repository.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using ao = Pelrinor.Sphere.Api.Data.Aspp.AsppOrder;
 using tp = Pelrinor.Sphere.Api.Data.Aspp.AsppTechProcess;
-using Mat = Pelrinor.Sphere.Api.Main.Services.Aspp.Repository.Models.ReportAsppMaterial;
-using AsppProcess = Pelrinor.Sphere.Api.Main.Models.Aspp.AsppProcesses.AsppProcess;
 using Pelrinor.Sphere.Api.Data.Aspp.Reports;
-using Pelrinor.Sphere.Api.Main.Infrastructure;
-using Pelrinor.Sphere.Api.Main.Models.Aspp.ShortAsppOrder;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -24,67 +16,23 @@ using Microsoft.EntityFrameworkCore.Update;
 using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json;
 using Npgsql;
-using Pelrinor.Sphere.Api.Main.Services.E2.Repository;
-using Pelrinor.Sphere.Api.Data.E2;
-using Pelrinor.Sphere.Api.Data.Aspp.Files;
-using Pelrinor.Sphere.Api.Main.Services.Encryption.Repository;
-using Pelrinor.Sphere.Api.Data.SearchModels;
-using Pelrinor.Sphere.Api.Main.Services.CachedRepository;
-using Pelrinor.Sphere.Api.Main.Services.Files.Repository;
 using Microsoft.Extensions.Caching.Memory;
-using Pelrinor.Sphere.Api.Main.Infrastructure.Configuration;
 using System.Threading;
 using Microsoft.AspNetCore.Mvc.Routing;
-using Aspp = Pelrinor.Sphere.Api.Main.Models.Aspp;
-using File = Pelrinor.Sphere.Api.Main.Models.Aspp.File;
-using File1 = Pelrinor.Sphere.Api.Data.Aspp.Files.File;
-using Pelrinor.Sphere.Api.Main.Infrastructure.Auth;
-using Pelrinor.Sphere.Api.Main.Services.Aspp.Repository.Models.Routes;
-using Pelrinor.Sphere.Api.Main.Infrastructure.ActionMessages;
-using ExtDetail = Pelrinor.Sphere.Api.Main.Models.Aspp.ExtensionDetails.ExtDetail;
-using Pelrinor.Sphere.Api.Data.ExtensionDetails;
-using Pelrinor.Sphere.Api.Main.Infrastructure.Primitives;
-using Pelrinor.Sphere.Api.Main.Services.Aspp.Repository.Models.View.Settings;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
 using Microsoft.EntityFrameworkCore.ChangeTracking.Internal;
-using Pelrinor.Sphere.Api.Main.Services.Encryption.Api;
-using DocumentFormat.OpenXml.Wordprocessing;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
-using Pelrinor.Sphere.Api.Main.Infrastructure.ActionsQueue;
 using System.Data;
-using DocumentFormat.OpenXml.Drawing.Wordprocessing;
 using Npgsql.Internal.Postgres;
 using System.Data.SqlTypes;
-using Pelrinor.Sphere.Api.Main.Services.XmlModels;
 using DbType = System.Data.DbType;
-using struct2.DataComponents;
-using struct2;
-using struct2.Dto;
-using Pelrinor.Sphere.Api.Main.Services.JsonModels;
-using Pelrinor.Sphere.Api.Main.Services.Files.Api;
-using Pelrinor.Sphere.Api.Main.Services.Files.Api.Security;
-using Pelrinor.Sphere.Api.Main.Services.Integration;
-using struct2.Versioning;
-using Pelrinor.Sphere.Api.Main.Services.Support.Repository;
-using Pelrinor.Sphere.Api.Main.Services.Support.Repository.Models;
-using Pelrinor.Sphere.Api.Main.Services.BackgroundTasks.Model;
-using Pelrinor.Sphere.Api.Data.Aspp.Module.MaterialsOperations;
-using Pelrinor.Sphere.Api.Main.Services.Settings;
 using System.Data.Common;
-using Pelrinor.Sphere.Api.Data.Aspp.Module;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Security.Claims;
-using Pelrinor.Sphere.Api.Main.Services.Aspp.Repository.Models.DirectoriesVersions;
-using Pelrinor.Sphere.Api.Main.Infrastructure.Auth.PermissionActions;
-using Pelrinor.Sphere.Api.Main.Services.Aspp.Repository.Models.Filters;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Diagnostics.Internal;
-using Pelrinor.Sphere.Api.Data.Aspp.v2;
-using Pelrinor.Sphere.Api.Main.Models.Aspp.ExtensionDetails;
-using Pelrinor.Sphere.Api.Main.Models.Aspp.D11;
-using Pelrinor.Sphere.Api.Main.Services.Sequence;
 namespace Pelrinor.Sphere.Api.Main.Services.Aspp.Repository;
 
 public partial class AsppRepository
@@ -173,16 +121,8 @@ public partial class AsppRepository
             // below.
             var processes = await _sphereContext.AsppProcesses
                 .AsNoTracking()
-                .Where(x => x.DocumentId == docId)
-                .Include(x => x.Services)
-                .ThenInclude(x => x.MaterialRequirements)
-                .ThenInclude(x => x.Material.UnitDimensionState.Unit.UnitDimention)
-                .Include(x => x.Services)
-                .ThenInclude(x => x.MaterialRequirements)
-                .ThenInclude(x => x.Material.UnitDimensionState.UnitState)
+                .Where(x => x.AsppDocProcesses.Any(docProcess => docProcess.DocId == docId))
                 .Include(processes => processes.Unit)
-                .Include(x => x.Services)
-                .ThenInclude(data => data.Service.Name)
                 .Select(processes => new AsppTechProcess
                 {
                     Id = processes.Id,
@@ -197,10 +137,20 @@ public partial class AsppRepository
                     },
                     UnitCount = null,
                     Expanded = false,
-                    Materials = processes.Services.SelectMany(x => x.MaterialRequirements)
-                        .Select(x => new AsppMaterial(x.Material)
+                    Materials = processes.AsppProcessMaterials
+                        .Select(x => new AsppMaterial
                         {
-                            Count = x.Count
+                            Id = x.Material.Id,
+                            Code = x.Material.Code,
+                            Name = x.Material.Name,
+                            RegulationDoc = x.Material.RegulationDoc,
+                            Unit = new AsppUnit
+                            {
+                                Id = x.Material.Unit.Id,
+                                Code = x.Material.Unit.Code,
+                                Name = x.Material.Unit.Name
+                            },
+                            UnitCount = x.MaterialUnitCount
                         })
                 })
                 .ToArrayAsync(ct);
