@@ -47,5 +47,8 @@ public partial class sphereContext
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");
         modelBuilder.Entity<DocFile>().HasMany(x => x.AppObjectFiles).WithOne()
             .HasForeignKey(x => x.FileUid).HasPrincipalKey(x => x.Uid);
+        // An audit entry of an Aspp order or document is written without its date: the database gives it.
+        modelBuilder.Entity<AsppAuditDocuments>().Property(x => x.ActionDate).HasDefaultValueSql("now()");
+        modelBuilder.Entity<AsppAuditOrders>().Property(x => x.ActionDate).HasDefaultValueSql("now()");
     }
 }
