@@ -6,3 +6,14 @@ SELECT ot."Id", ot."ObjUid", ot."TagUid", t."Id" AS "TagId", t."Name" AS "TagNam
     ot."UserAddUid", ot."UserAddTxt"
 FROM "AppObjectTag" ot
 JOIN "AppListTag" t ON t."Uid" = ot."TagUid";
+
+-- A view: the partners of CRM with their type's names before their own and their author's name.
+CREATE VIEW "CrmPartnerView" AS
+SELECT p."Id", p."Uid", p."Name", p."FullName", concat_ws(' ', t."Name", p."Name") AS "NameView",
+    concat_ws(' ', t."FullName", p."FullName") AS "FullNameView", p."Inn", p."Kpp", p."Uadress",
+    p."Fadress", p."Location", p."Email", p."Webadress", p."Contacts", p."Comments", p."Tel", p."Fax",
+    p."Okpo", p."Ogrn", p."Okved", p."Misp", p."IntegrationUid", p."MispCheckDate", p."MispComments",
+    p."ExternalUid", p."IsActive", p."AuthorUid", u."Displaytxt" AS "AuthorName", p."DateAdd", p."OrgTypeId"
+FROM "CrmPartner" p
+LEFT JOIN "CrmPartnerType" t ON t."Id" = p."OrgTypeId"
+LEFT JOIN "SecUser" u ON u."Uid" = p."AuthorUid";

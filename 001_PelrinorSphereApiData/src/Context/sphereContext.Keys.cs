@@ -26,6 +26,7 @@ public partial class sphereContext
         modelBuilder.Entity<SecRight>().HasKey(x => new { x.CatId, x.NRule });
         modelBuilder.Entity<Video>().HasKey(x => x.Uid);
         modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
+        modelBuilder.Entity<CrmPartnerView>().ToView("CrmPartnerView");
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
@@ -36,5 +37,7 @@ public partial class sphereContext
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");
         modelBuilder.Entity<DocFile>().HasMany(x => x.AppObjectFiles).WithOne()
             .HasForeignKey(x => x.FileUid).HasPrincipalKey(x => x.Uid);
+        // A partner's employee is added without its Uid: the database gives it.
+        modelBuilder.Entity<CrmPartnerUser>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
     }
 }

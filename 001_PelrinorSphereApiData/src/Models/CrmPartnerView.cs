@@ -108,7 +108,7 @@ namespace Pelrinor.Sphere.Api.Data.Models
         /// false, and a missing Uid becomes Guid.Empty. NameView, FullNameView and AuthorName have
         /// no counterpart and are dropped.
         /// </summary>
-        public static explicit operator CrmPartner(CrmPartnerView partnerView)
+        public static implicit operator CrmPartner(CrmPartnerView partnerView)
         {
             if (partnerView == null)
             {

@@ -1,5 +1,4 @@
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Modules;
 using Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

@@ -115,6 +115,33 @@ public class MonitoringService
 	}
 
 	/// <summary>
+	/// внести в действия изменение задачи
+	/// </summary>
+	/// <param name="taskId">id задачи</param>
+	/// <param name="title">название задачи</param>
+	public Task<MonActivity?> EditTask(int taskId, string? title) =>
+		AddUserAction(TaskActivity(taskId, title, "Изменение задачи", DateTime.Now));
+
+	/// <summary>
+	/// внести в действия смену статуса задачи
+	/// </summary>
+	/// <param name="taskId">id задачи</param>
+	/// <param name="title">название задачи</param>
+	/// <param name="acceptDate">дата смены статуса</param>
+	public Task<MonActivity?> ChangeTaskStatus(int taskId, string? title, DateTimeOffset acceptDate) =>
+		AddUserAction(TaskActivity(taskId, title, "Изменение статуса задачи", acceptDate.LocalDateTime));
+
+	/// <summary>
+	/// внести в действия удаление задачи
+	/// </summary>
+	/// <param name="taskId">id задачи</param>
+	public Task<MonActivity?> RemoveTask(int taskId) =>
+		AddUserAction(TaskActivity(taskId, null, "Удаление задачи", DateTime.Now));
+
+	private static MonActivity TaskActivity(int taskId, string? title, string actionName, DateTime date) =>
+		new() { Name = title ?? $"{taskId}", ActionName = actionName, TypeName = "ProTask", Comment = $"{taskId}", DateAdd = date };
+
+	/// <summary>
 	/// добавить лог из клиентской части
 	/// </summary>
 	/// <param name="log">лог сообщения</param>

@@ -2,6 +2,9 @@ using Pelrinor.Sphere.Api.Main.Services.CRM.Repository.Cache;
 using System.Collections;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.LazyLoad;
+using Pelrinor.Sphere.Api.Data.Context;
+using Pelrinor.Sphere.Api.Data.Models;
+using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.CRM.Repository;
 

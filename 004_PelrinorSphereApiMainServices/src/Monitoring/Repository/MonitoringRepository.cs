@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Pelrinor.Sphere.Api.DataProtection.ServiceAttribute;
+using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Monitoring.Repository

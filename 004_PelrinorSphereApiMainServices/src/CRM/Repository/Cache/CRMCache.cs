@@ -1,6 +1,6 @@
 using System.Collections;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.Caching;
+using Pelrinor.Sphere.Api.Main.Services;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.Caching.Distributed;
 

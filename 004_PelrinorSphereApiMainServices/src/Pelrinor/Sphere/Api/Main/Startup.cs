@@ -79,6 +79,10 @@ namespace Pelrinor.Sphere.Api.Main
                 opt.BaseAddress = new Uri(Configuration.GetConnectionString("ConvertingServer"));
                 opt.Timeout = TimeSpan.FromSeconds(30);
             });
+            services.AddHttpClient("CryptoServer", opt =>
+            {
+                opt.BaseAddress = new Uri(Configuration.GetConnectionString("CryptoServer"));
+            });
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.
