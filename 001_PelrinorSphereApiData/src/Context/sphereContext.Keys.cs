@@ -37,7 +37,8 @@ public partial class sphereContext
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");
         modelBuilder.Entity<DocFile>().HasMany(x => x.AppObjectFiles).WithOne()
             .HasForeignKey(x => x.FileUid).HasPrincipalKey(x => x.Uid);
-        // A partner's employee is added without its Uid: the database gives it.
+        // A partner and its employee are added without their Uid: the database gives it.
+        modelBuilder.Entity<CrmPartner>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<CrmPartnerUser>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
     }
 }

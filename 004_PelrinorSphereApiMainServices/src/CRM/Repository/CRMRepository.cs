@@ -102,9 +102,9 @@ public class CRMRepository
     {
         try
         {
-            // Id 0 or below means the record was never saved; updating it would have no row to
+            // Id null, 0 or below means the record was never saved; updating it would have no row to
             // match, so the call returns null instead.
-            if (partner.Id <= 0)
+            if (partner.Id.GetValueOrDefault() <= 0)
                 return default;
 
             CrmPartner updatePartner = partner;

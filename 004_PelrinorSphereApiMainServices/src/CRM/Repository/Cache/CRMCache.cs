@@ -53,6 +53,8 @@ public class CRMCache : CacheService
             // A partner without a Uid is stored under the Guid.Empty key, which GetPartnerByUid
             // refuses to read.
             await SetEntry(CacheKeys.PartnerByUid(partner.Uid.GetValueOrDefault()), partner);
+            // DeletePartner finds the entry by the partner's Id through this mapping.
+            await SetEntry(CacheKeys.PartnerUidById(partner.Id.GetValueOrDefault()), partner.Uid.GetValueOrDefault());
             return partner;
         }
         catch (Exception e)
