@@ -67,11 +67,13 @@ namespace Pelrinor.Sphere.Api.Main.Services
 
         /// <summary>
         /// Camel-case names on write, case-insensitive names on read; nulls are left out and
-        /// non-ASCII text is written without escaping.
+        /// non-ASCII text is written without escaping. A navigation back to an entity already being
+        /// written (news -> its role -> the news) is left out, so entities with children can be stored.
         /// </summary>
         private static JsonSerializerOptions JsonOptions => new JsonSerializerOptions
         {
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+            ReferenceHandler = ReferenceHandler.IgnoreCycles,
             PropertyNameCaseInsensitive = true,
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             Encoder = JavaScriptEncoder.Create(UnicodeRanges.All)

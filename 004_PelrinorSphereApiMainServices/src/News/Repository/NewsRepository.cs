@@ -176,7 +176,32 @@ namespace Pelrinor.Sphere.Api.Main.Services.News.Repository
         {
             try
             {
-                return Array.Empty<MsgNews>();
+                // Mandatory news, published and current, sent to one of the user's roles or to the
+                // user himself, that he has not read yet. Like the lists above, without bodies.
+                Guid[] roleUids = (await _rolesService.GetRolesForUser(userUid, ct) ?? Array.Empty<SecRole>())
+                    .Where(x => x != null)
+                    .Select(x => x.Uid)
+                    .ToArray();
+
+                return await _sphereContext.MsgNews
+                    .AsNoTracking()
+                    .Where(x => x.IsMandatory && x.IsPublished == true && (x.DateActual == null || x.DateActual.Value.Date >= DateTime.Now.Date))
+                    .Where(x => x.MsgNewsRole.Any(r => roleUids.Contains(r.RoleUid.Value)) || x.MsgNewsUser.Any(u => u.UserUid == userUid))
+                    .Where(x => !x.MsgNewsUser.Any(u => u.UserUid == userUid && u.DateRead != null))
+                    .OrderByDescending(x => x.Id)
+                    .Select(news => new MsgNews
+                    {
+                        Id = news.Id,
+                        DateActual = news.DateActual,
+                        DateAdd = news.DateAdd,
+                        IsMandatory = news.IsMandatory,
+                        IsPinned = news.IsPinned,
+                        IsPublished = news.IsPublished,
+                        Name = news.Name,
+                        UserAddName = news.UserAddName,
+                        UserAddUid = news.UserAddUid
+                    })
+                    .ToArrayAsync(ct);
             }
             catch (Exception ex)
             {
@@ -367,6 +392,9 @@ namespace Pelrinor.Sphere.Api.Main.Services.News.Repository
                     .FirstOrDefaultAsync(ct);
                 if (newsMessage != null)
                 {
+                    // The news item's role and user rows hold it by a key, so they go with it.
+                    _sphereContext.MsgNewsRole.RemoveRange(_sphereContext.MsgNewsRole.Where(x => x.NewsId == newsMessageId));
+                    _sphereContext.MsgNewsUser.RemoveRange(_sphereContext.MsgNewsUser.Where(x => x.NewsId == newsMessageId));
                     _sphereContext.MsgNews.Remove(newsMessage);
                     await _sphereContext.SaveChangesAsync(ct);
                     // The cache entry is dropped only after the row is gone from the database. A
