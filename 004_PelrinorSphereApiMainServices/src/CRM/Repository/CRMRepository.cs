@@ -2,6 +2,9 @@ using Pelrinor.Sphere.Api.Main.Services.CRM.Repository.Cache;
 using System.Collections;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.LazyLoad;
+using Pelrinor.Sphere.Api.Data.Context;
+using Pelrinor.Sphere.Api.Data.Models;
+using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.CRM.Repository;
 
@@ -99,9 +102,9 @@ public class CRMRepository
     {
         try
         {
-            // Id 0 or below means the record was never saved; updating it would have no row to
+            // Id null, 0 or below means the record was never saved; updating it would have no row to
             // match, so the call returns null instead.
-            if (partner.Id <= 0)
+            if (partner.Id.GetValueOrDefault() <= 0)
                 return default;
 
             CrmPartner updatePartner = partner;
