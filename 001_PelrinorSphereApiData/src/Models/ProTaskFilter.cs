@@ -1,8 +1,9 @@
 using System;
+using Pelrinor.Sphere.Api.Data.Extensions;
 
 namespace Pelrinor.Sphere.Api.Data.Models
 {
-    public class ProTaskFilter
+    public class ProTaskFilter : LazyLoadArgs
     {
         private FilterPeriod _periodVal;
 

@@ -1,5 +1,4 @@
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Common;
 using Pelrinor.Sphere.Api.Main.Services.Projects.Repository;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -12,14 +12,6 @@ using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 
-using Pelrinor.Sphere.Api.Main.Hubs;
-using Pelrinor.Sphere.Api.Main.Services.Ai;
-using Pelrinor.Sphere.Api.Main.Services.Data;
-using Pelrinor.Sphere.Api.Main.Services.ProTasks.ViewModels;
-using Pelrinor.Sphere.Api.Main.Services.ExchangeHq.FilesRepository;
-using Pelrinor.Sphere.Api.Main.Services.ExchangeHq.Actions;
-using Pelrinor.Sphere.Api.ActionsQueue;
-
 
 namespace Pelrinor.Sphere.Api.Main.Services.ProTasks.Repository
 {
@@ -51,42 +43,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProTasks.Repository
             }
         }
 
-
-        public async Task<bool> RemoveRelation(int relationId, CancellationToken ct)
-        {
-            try
-            {
-                // The link is read before the delete so its task ids are still available for the
-                // workflow cleanup and the flag reset; a missing id yields null here and the
-                // failure is caught below.
-                var delRel = _sphereContext.ProTaskRelationView.AsNoTracking().FirstOrDefault(x => x.Id == relationId)!;
-
-                // Wf
-                await RemoveWfTaskRelation(delRel, _wfProc.WfMessageQueue, _wfProc.CancelWfCommandTokenSource.Token);
-
-                // удаляем
-                var res = _sphereContext.Database.ExecuteSqlInterpolated($"DELETE FROM ProTaskRelation WHERE Id = {relationId}");
-
-                // The dependent task is only updated when a row was actually deleted.
-                if (res > 0)
-                {
-                    var dbTask = _sphereContext.ProTask.FirstOrDefault(x => x.Id == delRel.HasTaskId)!;
-                    dbTask.IsWf = false;
-                    dbTask.EditDate = DateTime.Now;
-                }
-
-                // Raw SQL already ran on its own; this save persists only the task flag and edit
-                // time.
-                await _sphereContext.SaveChangesAsync(ct);
-                return res > 0;
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Ошибка удаления связи объекта БД с задачей");
-                return false;
-            }
-
-        }
 
         #endregion
     }

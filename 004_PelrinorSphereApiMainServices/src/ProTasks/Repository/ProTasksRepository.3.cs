@@ -1,10 +1,6 @@
-using Pelrinor.Sphere.Api.ActionsQueue;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Models.Devices;
-using Pelrinor.Sphere.Api.Extensions;
 using Pelrinor.Sphere.Api.Logging;
 using Pelrinor.Sphere.Api.Logging.RabbitMq;
-using Pelrinor.Sphere.Api.Organization;
 using Pelrinor.Sphere.Api.RabbitMq;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,4 +1,5 @@
 using Pelrinor.Sphere.Api.Data;
+using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -70,12 +71,12 @@ public partial class ProTasksRepository
     /// Compiled once per process and shared by all instances, so the query is translated a single
     /// time; the context is passed per call, which keeps the scoped context out of static state.
     /// </summary>
-    private static readonly Func<SphereContext, int, CancellationToken, Task<ProTaskView>> _getTaskById
-        = EF.CompileAsyncQuery((SphereContext context, int taskId, CancellationToken _)
+    private static readonly Func<sphereContext, int, CancellationToken, Task<ProTaskView>> _getTaskById
+        = EF.CompileAsyncQuery((sphereContext context, int taskId, CancellationToken _)
             => context.ProTaskView.AsNoTracking().SingleOrDefault(x => x.Id == taskId));
 
-    private static readonly Func<SphereContext, Guid, CancellationToken, Task<ProTaskView>> _getTaskByUid
-       = EF.CompileAsyncQuery((SphereContext context, Guid taskUid, CancellationToken _)
+    private static readonly Func<sphereContext, Guid, CancellationToken, Task<ProTaskView>> _getTaskByUid
+       = EF.CompileAsyncQuery((sphereContext context, Guid taskUid, CancellationToken _)
            => context.ProTaskView.AsNoTracking().SingleOrDefault(x => x.Uid == taskUid));
 
     public async Task<ProTaskView> GetTaskById(int taskId, CancellationToken ct = default)

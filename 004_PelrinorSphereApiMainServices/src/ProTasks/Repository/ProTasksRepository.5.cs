@@ -17,7 +17,7 @@ public partial class ProTasksRepository
     /// Returns an unexecuted query. Each filter set narrows it further, and all filters must match.
     /// A null, zero, empty or Guid.Empty value applies no filter.
     /// </summary>
-    public async Task<IQueryable<ProTaskView>> BuildUserQuery(
+    public async Task<IQueryable<ProTaskView>> GetTasksForFilter(
         ProTaskFilter filter,
         bool includeResponsibleSubs = false,
         bool includeInitiatorSubs = false)
@@ -43,7 +43,7 @@ public partial class ProTasksRepository
                 // user, not just the user.
                 var responsibleSubs =
                     await _substitutionsService.GetForSubUsersList(filter.ResponsibleUid.Value,
-                        SubstitutionTypes.PRO_TASKS);
+                        SubstitutionTypes.Tasks);
 
                 qw1 = qw1.Where(x => x.Resources.Any(y => y.ResourceUid != null && y.ResourceType == resType &&
                                                           responsibleSubs.Contains(y.ResourceUid!.Value)));
@@ -59,7 +59,7 @@ public partial class ProTasksRepository
             {
                 var initiatorSubs =
                     await _substitutionsService.GetForSubUsersList(filter.InitiatorUid.Value,
-                        SubstitutionTypes.PRO_TASKS);
+                        SubstitutionTypes.Tasks);
 
                 qw1 = qw1.Where(x =>
                     x.InitiatorUid != null && initiatorSubs.Contains(x.InitiatorUid!.Value));
@@ -73,7 +73,7 @@ public partial class ProTasksRepository
         {
             // The Status value is turned into a list of statuses with GetEnumList. A task matches
             // if its status is any one of them.
-            var statuses = filter.Status.GetEnumList<TaskStatusEnum>();
+            var statuses = EnumExt.GetEnumList<TaskStatusEnum>(filter.Status);
             qw1 = qw1.Where(x => x.StatusId != null && statuses.Contains(x.StatusId.Value));
         }
 
@@ -84,13 +84,13 @@ public partial class ProTasksRepository
 
         if (filter.Type > 0)
         {
-            var types = filter.Type.GetEnumList<TaskTypeEnum>();
+            var types = EnumExt.GetEnumList<TaskTypeEnum>(filter.Type);
             qw1 = qw1.Where(x => x.TypeId != null && types.Contains(x.TypeId.Value));
         }
 
         if (filter.State > 0)
         {
-            var types = filter.State.GetEnumList<TaskStateEnum>();
+            var types = EnumExt.GetEnumList<TaskStateEnum>(filter.State);
             qw1 = qw1.Where(x => x.StateId != null && types.Contains(x.StateId.Value));
         }
 

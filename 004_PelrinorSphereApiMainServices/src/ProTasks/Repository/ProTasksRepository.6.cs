@@ -1,11 +1,5 @@
-using Pelrinor.Sphere.Api.Data.Contexts;
 using Pelrinor.Sphere.Api.Data.Extensions;
-using Pelrinor.Sphere.Api.Data.Interfaces;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Data.Contexts;
-using Pelrinor.Sphere.Api.Main.Helpers;
-using Pelrinor.Sphere.Api.Main.Services.Logger;
-using Pelrinor.Sphere.Api.Main.Services.ProTasks.Services.ExternalTasksImport;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -20,38 +14,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProTasks.Repository
     [SphereService(ServiceLifetime.Scoped)]
     public partial class ProTasksRepository
     {
-        /// <summary>
-        /// Builds the query without running it; WhereIf applies a condition only when its flag is
-        /// true, so an empty or null list adds no restriction. categoryFilter drops the category
-        /// and object filters; userFilter is not read here.
-        /// </summary>
-        public async Task<IQueryable<ProTaskView>> GetTasksForFilter(ProTaskFilter filter, bool categoryFilter = true, bool userFilter = true)
-        {
-            // True when the text is empty or whitespace, yet it gates the branch that searches by
-            // that text; the two narrower text filters run only when this is false.
-            bool isSearchFilter = string.IsNullOrWhiteSpace(filter.Text);
-
-            var query = _sphereContext.ProTaskView
-                .AsNoTracking()
-                .WhereIf(filter.Uids?.Any() ?? false, x => filter.Uids.Contains(x.Uid))
-                .WhereIf(categoryFilter && (filter.Categories?.Any() ?? false), x => filter.Categories.Contains((TaskCategories)x.CategoryTypeId))
-                .WhereIf(categoryFilter && (filter.ObjectIds?.Any() ?? false), x => filter.ObjectIds.Contains(x.ObjectId ?? 0))
-                .WhereIf(filter.Statuses?.Any() ?? false, x => filter.Statuses.Contains(x.Status))
-                .WhereIf(filter.Importance?.Any() ?? false, x => filter.Importance.Contains((ImportanceTypes)x.Importance))
-                .WhereIf(filter.LifecycleStatus?.Any() ?? false, x => filter.LifecycleStatus.Contains(x.Lifecycle))
-                .WhereIf(Activation.Plan.ToString().Equals(filter.ActivationSelected), x => x.Activation == (int)Activation.Plan)
-                .WhereIf(Activation.Fact.ToString().Equals(filter.ActivationSelected), x => x.Activation == (int)Activation.Fact)
-                .WhereIf(filter.CompletionFrom != null, x => x.CompletionPlan >= filter.CompletionFrom)
-                .WhereIf(filter.CompletionTo != null, x => x.CompletionPlan <= filter.CompletionTo)
-                .WhereIf(isSearchFilter, x => x.UserName.Contains(filter.Text) || x.UserName.ToLower().Contains(filter.Text.ToLower()) ||
-                                               x.Name.Contains(filter.Text) || x.Name.ToLower().Contains(filter.Text.ToLower()) ||
-                                               x.Uid.ToString().Contains(filter.Text))
-                .WhereIf(!isSearchFilter && filter.Responsible, x => x.UserName.Contains(filter.Text))
-                .WhereIf(!isSearchFilter && filter.Product, x => x.Name.Contains(filter.Text));
-
-            return await Task.FromResult(query);
-        }
-
         /// <summary>
         /// Category and object filters are left off for this list. Returns null rather than
         /// throwing when the query fails.
@@ -155,10 +117,9 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProTasks.Repository
         }
 
         /// <summary>
-        /// Deletes the task's comments, subscriptions, links in either direction, resources,
-        /// external-import rows and then the task itself, archives it, commits, and only after the
-        /// commit announces the deletion. Returns false on any error; all deletes run inside one
-        /// transaction.
+        /// Deletes the task's comments, subscriptions, links in either direction, resources and
+        /// then the task itself, and commits. Returns false on any error; all deletes run inside
+        /// one transaction.
         /// </summary>
         public async Task<bool> RemoveTask(int taskId, CancellationToken ct)
         {
@@ -170,20 +131,14 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProTasks.Repository
                 // ExecuteDeleteAsync runs straight against the database and bypasses the change
                 // tracker, so tracked entities in this context are not updated; the dependent rows
                 // go first so the task row is deleted last.
-                var r = await _sphereContext.ProTaskComment.Where(x => x.TaskId == taskId).ExecuteDeleteAsync();
+                var r = await _sphereContext.ProTaskComment.Where(x => x.ElemId == taskId).ExecuteDeleteAsync();
                 r = await _sphereContext.ProTaskNotify.Where(x => x.TaskId == taskId).ExecuteDeleteAsync();
                 // A link can name the task on either side, so both columns are matched.
-                r = await _sphereContext.ProTaskRelation.Where(x => x.Task1Id == taskId || x.Task2Id == taskId).ExecuteDeleteAsync();
+                r = await _sphereContext.ProTaskRelation.Where(x => x.TaskId == taskId || x.RelationParentId == taskId).ExecuteDeleteAsync();
                 r = await _sphereContext.ProTaskResource.Where(x => x.TaskId == taskId).ExecuteDeleteAsync();
-                r = await _sphereContext.ExternalProTask.Where(x => x.TaskId == taskId).ExecuteDeleteAsync();
                 r = await _sphereContext.ProTask.Where(x => x.Id == taskId).ExecuteDeleteAsync();
 
-                // Archiving runs before the commit so it belongs to the same transaction.
-                await ArchiveTask(taskId, ct);
                 await tran.CommitAsync(ct);
-                // The event is sent only after a successful commit, so listeners never hear of a
-                // deletion that was rolled back; when _taskImport is null, nothing is sent.
-                await _taskImport?.SendToStomp(tran.TransactionId.ToString(), taskId.ToString(), Data.Enums.SphereEvents.ProTask.DELETE);
 
                 return true;
             }

@@ -2,15 +2,9 @@ using System.Linq.Expressions;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Models.Extensions;
 using Pelrinor.Sphere.Api.Data.ModelsAudit;
-using Pelrinor.Sphere.Api.Main.Extensions;
-using Pelrinor.Sphere.Api.Main.Services.Audit;
-using Pelrinor.Sphere.Api.Main.Services.Loaders;
 using Pelrinor.Sphere.Api.Main.Services.Projects;
-using Pelrinor.Sphere.Api.Main.Services.Session;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;
-using Pelrinor.Sphere.Api.Main.Services.Tasks.ViewModels.Base;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.Extensions.Caching.Distributed;
@@ -84,7 +78,7 @@ public partial class ProTasksRepository
                 Id = taskId
             };
             _sphereContext.ProTask.Attach(dbTask);
-            dbTask.StatusId = (int)TaskStatuses.Draft;
+            dbTask.StatusId = (int)TaskStatusEnum.Draft;
             _sphereContext.Entry(dbTask).Property(x => x.StatusId).IsModified = true;
             
             await _sphereContext.SaveChangesAsync(ct);

@@ -47,7 +47,7 @@ public partial class ProTasksRepository
             await _sphereContext.SaveChangesAsync(ct);
             
             //check change
-            var changes = origTask.GetChangedValues(newTask).Where(x => x.ValueName != "CheckList");
+            var changes = ChangesDetector.GetChangedValues(origTask, newTask).Where(x => x.ValueName != "CheckList");
             
             if (changes.Any())
             {

@@ -189,17 +189,5 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProTasks.Repository
                 return null;
             }
         }
-
-        public async Task<CheckList?> GetCheckListAsync(CancellationToken ct = default)
-        {
-            // There is no try/catch here, unlike the other methods, so database errors reach the
-            // caller instead of becoming null.
-            var query = _sphereContext.CheckList
-                .AsNoTracking();
-
-            // No ordering is applied, so with several checklist rows, which one is returned is up
-            // to the database.
-            return await query.FirstOrDefaultAsync(ct);
-        }
     }
 }
