@@ -26,3 +26,39 @@ CREATE VIEW "SecUserSubActualView" AS
 SELECT "Id", "MainUid", "MainName", "SubUid", "SubName", "DateBegin", "DateEnd", "IsActive", "IsActual",
     "MainId", "SubId"
 FROM "SecUserSubActualWithTypeView";
+
+-- Views of the tasks area: each row of ProTask, ProTaskResource, ProTaskComment and ProTaskNotify
+-- with the names of the project, category and users it refers to.
+CREATE VIEW "ProTaskView" AS
+SELECT p."Name" AS "Projectname", t."Id", t."Name", t."Comment", t."Progress", t."ProjectId", t."Uid",
+    t."StrongDateBegin", t."StrongDateEnd", t."BaseDateBegin", t."BaseDateEnd", t."PlanDateBegin",
+    t."PlanDateEnd", t."FactDateBegin", t."FactDateEnd", t."TypeId", t."StateId", t."FluentId",
+    t."PriorityId", t."ModeId", t."TaskId", t."IsSaved", t."DateSaved", t."Taskcode", t."InitiatorUid",
+    t."IsDone", t."CloseModeId", t."DateDone", t."AcceptorUid", t."SourceUid",
+    i."Displaytxt" AS "InitiatorName", a."Displaytxt" AS "AcceptorName", t."ResolutionId", t."StatusId",
+    t."CheckList", t."CatId", c."Name" AS "Category", t."ParentTaskId", t."CreatorUid",
+    u."Displaytxt" AS "CreatorName", t."Postponement"
+FROM "ProTask" t
+LEFT JOIN "ProProject" p ON p."Id" = t."ProjectId"
+LEFT JOIN "ProTaskCat" c ON c."Id" = t."CatId"
+LEFT JOIN "SecUser" i ON i."Uid" = t."InitiatorUid"
+LEFT JOIN "SecUser" a ON a."Uid" = t."AcceptorUid"
+LEFT JOIN "SecUser" u ON u."Uid" = t."CreatorUid";
+
+CREATE VIEW "ProTaskResourceView" AS
+SELECT r."Id", r."ResourceType", r."ResourceUid", r."RoleId", r."InitiatorUid", r."TaskId",
+    NULL::text AS "RoleName", u."Displaytxt" AS "ResourceName", r."Progress", r."StateId", r."TaskUid",
+    r."DateRead", r."WhoRead", i."Displaytxt" AS "InitiatorName"
+FROM "ProTaskResource" r
+LEFT JOIN "SecUser" u ON u."Uid" = r."ResourceUid"
+LEFT JOIN "SecUser" i ON i."Uid" = r."InitiatorUid";
+
+CREATE VIEW "ProTaskCommentView" AS
+SELECT m."Id", m."ElemId", m."Name", m."DateSaved", m."AuthorUid", u."Displaytxt" AS "AuthorName", m."TypeId"
+FROM "ProTaskComment" m
+LEFT JOIN "SecUser" u ON u."Uid" = m."AuthorUid";
+
+CREATE VIEW "ProTaskNotifyView" AS
+SELECT n."Id", n."TaskId", n."SubscUid", n."TypeId", NULL::text AS "TypeName", u."Displaytxt" AS "SubscriberName"
+FROM "ProTaskNotify" n
+LEFT JOIN "SecUser" u ON u."Uid" = n."SubscUid";

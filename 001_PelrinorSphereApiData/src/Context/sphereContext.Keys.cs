@@ -26,6 +26,10 @@ public partial class sphereContext
         modelBuilder.Entity<SecRight>().HasKey(x => new { x.CatId, x.NRule });
         modelBuilder.Entity<Video>().HasKey(x => x.Uid);
         modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
+        modelBuilder.Entity<ProTaskCommentView>().ToView("ProTaskCommentView");
+        modelBuilder.Entity<ProTaskNotifyView>().ToView("ProTaskNotifyView");
+        modelBuilder.Entity<ProTaskResourceView>().ToView("ProTaskResourceView");
+        modelBuilder.Entity<ProTaskView>().ToView("ProTaskView");
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
@@ -38,5 +42,7 @@ public partial class sphereContext
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");
         modelBuilder.Entity<DocFile>().HasMany(x => x.AppObjectFiles).WithOne()
             .HasForeignKey(x => x.FileUid).HasPrincipalKey(x => x.Uid);
+        // A task's resources: the rows of ProTaskResourceView that name it by TaskId.
+        modelBuilder.Entity<ProTaskView>().HasMany(x => x.Resources).WithOne().HasForeignKey(x => x.TaskId);
     }
 }

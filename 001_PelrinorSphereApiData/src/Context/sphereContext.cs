@@ -388,6 +388,12 @@ public partial class sphereContext : DbContext
 
     public virtual DbSet<PmDateByTask> PmDateByTask { get; set; }
 
+    public virtual DbSet<PmProject> PmProject { get; set; }
+
+    public virtual DbSet<PmProjectReadMark> PmProjectReadMark { get; set; }
+
+    public virtual DbSet<PmTask> PmTask { get; set; }
+
     public virtual DbSet<SecUser> SecUser { get; set; }
 
     public virtual DbSet<DocDocumentVersionView> DocDocumentVersionView { get; set; }

@@ -290,9 +290,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Projects
         /// <returns>Задачи</returns>
         public async Task<IEnumerable<PmTaskPlusProjectNameView>?> TasksGetDateNotSpecifiedAsync(CancellationToken ct = default)
         {
-            // This method's result comes from TasksGetRespNotSpecified, the same repository call
-            // used by TasksGetRespNotSpecifiedAsync.
-            var result = await _repository.TasksGetRespNotSpecified(ct);
+            var result = await _repository.TasksGetDateNotSpecified(ct);
             return result;
         }
 
