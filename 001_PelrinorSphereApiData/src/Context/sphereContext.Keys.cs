@@ -26,6 +26,7 @@ public partial class sphereContext
         modelBuilder.Entity<SecRight>().HasKey(x => new { x.CatId, x.NRule });
         modelBuilder.Entity<Video>().HasKey(x => x.Uid);
         modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
+        modelBuilder.Entity<CrmPartnerView>().ToView("CrmPartnerView");
         modelBuilder.Entity<ProTaskCommentView>().ToView("ProTaskCommentView");
         modelBuilder.Entity<ProTaskNotifyView>().ToView("ProTaskNotifyView");
         modelBuilder.Entity<ProTaskResourceView>().ToView("ProTaskResourceView");
@@ -44,5 +45,8 @@ public partial class sphereContext
             .HasForeignKey(x => x.FileUid).HasPrincipalKey(x => x.Uid);
         // A task's resources: the rows of ProTaskResourceView that name it by TaskId.
         modelBuilder.Entity<ProTaskView>().HasMany(x => x.Resources).WithOne().HasForeignKey(x => x.TaskId);
+        // A partner and its employee are added without their Uid: the database gives it.
+        modelBuilder.Entity<CrmPartner>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<CrmPartnerUser>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
     }
 }

@@ -6,6 +6,7 @@ using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Data.ModelsAudit;
+using AppObjectChange = Pelrinor.Sphere.Api.Data.ModelsAudit.AppObjectChange;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -192,7 +192,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProTasks.Repository
         /// <returns>Просроченные задачи проекта. Где пользователь является инициатором.</returns>
         public async Task<IEnumerable<ProTaskView>> GetExpiredTasksFromUser(ProTaskFilter filter, CancellationToken ct)
         {
-            var query = await GetTasksForFilter(filter);
+            var query = await GetTasksForFilter(filter, includeInitiatorSubs: false);
             var data = await query.ToArrayAsync(ct);
             var dateTimeNow = DateTime.UtcNow;
             // The same expiry rule applies here, but without the initiator or responsible

@@ -26,7 +26,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProTasks.Repository
                 // LazyLoad before anything is sent to the database.
                 var query = _sphereContext.ProTaskView
                     .AsNoTracking()
-                    .LazyLoad(filter);
+                    .HandleLazyArgs(filter);
 
                 return await query.ToArrayAsync(ct);
             }
@@ -66,7 +66,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProTasks.Repository
             try
             {
                 var query = GetQueryOpenTasksForAdmin(_sphereContext)
-                    .LazyLoad(filter);
+                    .HandleLazyArgs(filter);
 
                 return await query.ToArrayAsync(ct);
             }

@@ -1,6 +1,6 @@
 using System.Collections;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.Caching;
+using Pelrinor.Sphere.Api.Main.Services;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.Caching.Distributed;
 
@@ -53,6 +53,8 @@ public class CRMCache : CacheService
             // A partner without a Uid is stored under the Guid.Empty key, which GetPartnerByUid
             // refuses to read.
             await SetEntry(CacheKeys.PartnerByUid(partner.Uid.GetValueOrDefault()), partner);
+            // DeletePartner finds the entry by the partner's Id through this mapping.
+            await SetEntry(CacheKeys.PartnerUidById(partner.Id.GetValueOrDefault()), partner.Uid.GetValueOrDefault());
             return partner;
         }
         catch (Exception e)
