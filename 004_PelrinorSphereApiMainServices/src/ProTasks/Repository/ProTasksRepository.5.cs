@@ -43,7 +43,7 @@ public partial class ProTasksRepository
                 // user, not just the user.
                 var responsibleSubs =
                     await _substitutionsService.GetForSubUsersList(filter.ResponsibleUid.Value,
-                        SubstitutionTypes.Tasks);
+                        SubstitutionTypes.PRO_TASKS);
 
                 qw1 = qw1.Where(x => x.Resources.Any(y => y.ResourceUid != null && y.ResourceType == resType &&
                                                           responsibleSubs.Contains(y.ResourceUid!.Value)));
@@ -59,7 +59,7 @@ public partial class ProTasksRepository
             {
                 var initiatorSubs =
                     await _substitutionsService.GetForSubUsersList(filter.InitiatorUid.Value,
-                        SubstitutionTypes.Tasks);
+                        SubstitutionTypes.PRO_TASKS);
 
                 qw1 = qw1.Where(x =>
                     x.InitiatorUid != null && initiatorSubs.Contains(x.InitiatorUid!.Value));

@@ -14,8 +14,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProTasks.Repository
 {
 #pragma warning disable IDE1006
     /// <summary>
-    /// This repository is scoped, so it shares the request's DbContext. The monitoring calls below
-    /// are not awaited.
+    /// This repository is scoped, so it shares the request's DbContext.
     /// </summary>
     [SphereService(ServiceLifetime.Scoped)]
     public partial class ProTasksRepository

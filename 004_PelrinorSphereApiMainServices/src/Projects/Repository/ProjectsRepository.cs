@@ -48,7 +48,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Projects.Repository
             {
                 // subs holds the requesting staff member and those they stand in for; only rights
                 // held by one of them count, so a user with no matching right gets an empty array.
-                var subs = await _substitutionsService.GetForSubUsersList(userUid, SubstitutionTypes.Tasks, ct);
+                var subs = await _substitutionsService.GetForSubUsersList(userUid, SubstitutionTypes.Projects, ct);
                 // One project row is returned per qualifying right, so a project shared by two
                 // users in subs appears twice. Only rights with AccessMode above 1 grant a
                 // listing; modes 0 and 1 are left out.
