@@ -32,6 +32,10 @@ public partial class sphereContext
         modelBuilder.Entity<AppDomainUser>().HasNoKey().ToView("AppDomainUser");
         modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
         modelBuilder.Entity<CrmPartnerView>().ToView("CrmPartnerView");
+        modelBuilder.Entity<ProTaskCommentView>().ToView("ProTaskCommentView");
+        modelBuilder.Entity<ProTaskNotifyView>().ToView("ProTaskNotifyView");
+        modelBuilder.Entity<ProTaskResourceView>().ToView("ProTaskResourceView");
+        modelBuilder.Entity<ProTaskView>().ToView("ProTaskView");
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
@@ -51,6 +55,8 @@ public partial class sphereContext
         // An audit entry of an Aspp order or document is written without its date: the database gives it.
         modelBuilder.Entity<AsppAuditDocuments>().Property(x => x.ActionDate).HasDefaultValueSql("now()");
         modelBuilder.Entity<AsppAuditOrders>().Property(x => x.ActionDate).HasDefaultValueSql("now()");
+        // A task's resources: the rows of ProTaskResourceView that name it by TaskId.
+        modelBuilder.Entity<ProTaskView>().HasMany(x => x.Resources).WithOne().HasForeignKey(x => x.TaskId);
         // A partner and its employee are added without their Uid: the database gives it.
         modelBuilder.Entity<CrmPartner>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<CrmPartnerUser>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");

@@ -26,7 +26,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProTasks.Repository
                 // LazyLoad before anything is sent to the database.
                 var query = _sphereContext.ProTaskView
                     .AsNoTracking()
-                    .LazyLoad(filter);
+                    .HandleLazyArgs(filter);
 
                 return await query.ToArrayAsync(ct);
             }
@@ -66,7 +66,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProTasks.Repository
             try
             {
                 var query = GetQueryOpenTasksForAdmin(_sphereContext)
-                    .LazyLoad(filter);
+                    .HandleLazyArgs(filter);
 
                 return await query.ToArrayAsync(ct);
             }
@@ -188,18 +188,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProTasks.Repository
                 _logger.LogError(e, $"Ошибка получения связей задачи {taskUid}");
                 return null;
             }
-        }
-
-        public async Task<CheckList?> GetCheckListAsync(CancellationToken ct = default)
-        {
-            // There is no try/catch here, unlike the other methods, so database errors reach the
-            // caller instead of becoming null.
-            var query = _sphereContext.CheckList
-                .AsNoTracking();
-
-            // No ordering is applied, so with several checklist rows, which one is returned is up
-            // to the database.
-            return await query.FirstOrDefaultAsync(ct);
         }
     }
 }
