@@ -8,11 +8,14 @@ namespace Pelrinor.Sphere.Api.Data.CalendarEvents
     public class CalendarEvent
     {
         public int Id { get; set; }
+        public Guid Uid { get; set; }
         public string Subject { get; set; }
         public string Comment { get; set; }
         public Period Period { get; set; }
         public EventMember Initiator { get; set; }
         public int StatusId { get; set; }
+        public IEnumerable<EventMember> Members { get; set; }
+        public IEnumerable<EventMember> Subscribers { get; set; }
     }
 
     /// <summary>
@@ -21,7 +24,10 @@ namespace Pelrinor.Sphere.Api.Data.CalendarEvents
     public class EventMember
     {
         public int Id { get; set; }
+        public int EventId { get; set; }
         public Guid UserUid { get; set; }
+        public string UserName { get; set; }
+        public bool IsResponsible { get; set; }
     }
 
     /// <summary>

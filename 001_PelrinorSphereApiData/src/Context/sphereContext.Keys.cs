@@ -42,6 +42,9 @@ public partial class sphereContext
         modelBuilder.Entity<BoardProject>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<BoardTask>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<Group>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // An event is added without its Uid and a comment without its date: the database gives them.
+        modelBuilder.Entity<CalEvent>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<CalEventComment>().Property(x => x.DateAdd).HasDefaultValueSql("now()");
         // A file is registered without its Uid and folder: the database gives them.
         modelBuilder.Entity<DocFile>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");

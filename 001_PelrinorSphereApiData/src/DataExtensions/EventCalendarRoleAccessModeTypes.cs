@@ -9,6 +9,11 @@ namespace Pelrinor.Sphere.Api.Data.DataExtensions
     public enum EventCalendarRoleAccessModeTypes
     {
         /// <summary>
+        ///     Нет доступа
+        /// </summary>
+        None = 0,
+
+        /// <summary>
         ///     Чтение
         /// </summary>
         Read = 1,

@@ -1,8 +1,6 @@
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.CalendarEvents;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.DataProtection.TypesProtection;
-using Pelrinor.Sphere.Api.Main.Services.MapperService;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -37,7 +35,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.CalendarEvents.Repository
                 _sphereContext.Entry(editableEvent).State = EntityState.Detached;
                 // The save has already been committed at this point, so the reload is not tied to
                 // the caller's token and a late cancellation cannot lose the result.
-                var updatedEvent = await GetEvent(editableEvent.Id, CancellationToken.None);
+                var updatedEvent = await GetEventById(editableEvent.Id, CancellationToken.None);
                 return updatedEvent;
             }
             catch (Exception ex)

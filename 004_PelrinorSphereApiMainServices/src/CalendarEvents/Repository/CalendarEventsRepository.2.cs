@@ -3,11 +3,11 @@ using Pelrinor.Sphere.Api.Data.CalendarEvents;
 using Pelrinor.Sphere.Api.Data.Logging;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Extensions;
-using Pelrinor.Sphere.Api.Main.Services.CalendarEvents.Models;
 
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using CalendarRole = Pelrinor.Sphere.Api.Data.Models.CalCalendarRole;
 
 namespace Pelrinor.Sphere.Api.Main.Services.CalendarEvents.Repository;
 
@@ -148,18 +148,18 @@ public partial class CalendarEventsRepository
                         .Select(x => new CalEventSubscriber()
                         {
                             EventId = dbEvent.Id,
-                            SubscrId = x.UserUid,
+                            UserUid = x.UserUid,
                         });
 
                     this._sphereContext.CalEventSubscriber.AddRange(subscribers);
                     await this._sphereContext.SaveChangesAsync(ct);
                 }
 
-                // Commit before reading the event back, so that GetEvent sees the saved rows. An
+                // Commit before reading the event back, so that GetEventById sees the saved rows. An
                 // exception thrown after this point still returns null, even though the event
                 // stays saved.
                 await transaction.CommitAsync(ct);
-                var newEvent = await this.GetEvent(dbEvent.Id);
+                var newEvent = await this.GetEventById(dbEvent.Id, CancellationToken.None);
 
                 return newEvent;
             }
@@ -236,7 +236,7 @@ public partial class CalendarEventsRepository
             var dbSubscriber = new CalEventSubscriber()
             {
                 EventId = eventId,
-                SubscrId = subscriber.UserUid,
+                UserUid = subscriber.UserUid,
             };
 
             this._sphereContext.CalEventSubscriber.Add(dbSubscriber);
@@ -250,8 +250,8 @@ public partial class CalendarEventsRepository
                 .Select(x => new EventMember()
                 {
                     Id = x.Id,
-                    UserUid = x.SubscrId,
-                    UserName = x.Subscr.Displaytxt
+                    UserUid = x.UserUid,
+                    UserName = x.UserU.Displaytxt
                 })
                 .FirstAsync();
 

@@ -5,15 +5,12 @@ using Microsoft.Extensions.DependencyInjection;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Main.Services.Roles;
-using Pelrinor.Sphere.Api.Main.Services.UsersProfiles;
 using Microsoft.Extensions.Logging;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.Common.Config;
 using Microsoft.Extensions.Options;
-using Minio;
-using Pelrinor.Sphere.Api.Main.Services.Files;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
-using Pelrinor.Sphere.Api.Main.Forms.CalendarEvents;
+using Calendar = Pelrinor.Sphere.Api.Data.Models.CalCalendar;
+using CalendarRole = Pelrinor.Sphere.Api.Data.Models.CalCalendarRole;
 
 namespace Pelrinor.Sphere.Api.Main.Services.CalendarEvents.Repository;
 

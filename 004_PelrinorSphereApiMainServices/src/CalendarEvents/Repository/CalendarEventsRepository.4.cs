@@ -5,11 +5,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data.CalendarEvents;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
-using Pelrinor.Sphere.Api.Data.Interfaces.SphereContext;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Pelrinor.Sphere.Api.Main.Services.Roles;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;
+using Calendar = Pelrinor.Sphere.Api.Data.Models.CalCalendar;
 
 namespace Pelrinor.Sphere.Api.Main.Services.CalendarEvents.Repository;
 
@@ -20,7 +20,7 @@ public partial class CalendarEventsRepository
 	/// </summary>
 	/// <param name="userUid">Uid пользователя</param>
 	/// <param name="accessMode">Режим доступа(<see cref="EventCalendarRoleAccessModeTypes"/>)</param>
-	public async Task<IEnumerable<Data.CalendarEvents.Calendar>> GetCalendarListForUserAsync(Guid userUid, int accessMode, CancellationToken ct = default)
+	public async Task<IEnumerable<Calendar>> GetCalendarListForUserAsync(Guid userUid, int accessMode, CancellationToken ct = default)
 	{
 		try
 		{
@@ -32,8 +32,8 @@ public partial class CalendarEventsRepository
 
 			// The accessMode value is split into its enum flags and None is dropped, so a value of
 			// 0 matches no calendar role and the result is empty.
-			var accessModes = accessMode
-				.GetEnumList<EventCalendarRoleAccessModeTypes>()
+			var accessModes = EnumExt
+				.GetEnumList<EventCalendarRoleAccessModeTypes>(accessMode)
 				.Where(x => x != (int)EventCalendarRoleAccessModeTypes.None);
 
 			// The join yields one row per matching role, so a calendar reachable through several
@@ -47,7 +47,7 @@ public partial class CalendarEventsRepository
 
 					where roles.Contains(role.RoleUid) && accessModes.Contains(role.AccessMode)
 
-					select new Data.CalendarEvents.Calendar
+					select new Calendar
 					{
 						Id = calendar.Id,
 						Name = calendar.Name,
@@ -100,62 +100,6 @@ public partial class CalendarEventsRepository
 		catch (Exception ex)
 		{
 			_logger.LogError(ex, $"Ошибка получения списка комментариев для события {eventId}");
-			return null;
-		}
-	}
-
-	/// <summary>
-	/// Возвращает событие по ID
-	/// </summary>
-	/// <param name="eventId">ID события</param>
-	public async Task<CalendarEvent> GetEventById(int eventId, CancellationToken ct = default)
-	{
-		try
-		{
-			// The inner join drops an event whose calendar row is missing, so such an event
-			// returns null just like an unknown ID.
-			var calendarEvent = await
-			(
-				from eventCalendar in _sphereContext.CalEvent
-
-				join cal in _sphereContext.CalCalendar on eventCalendar.CalendarId equals cal.Id
-
-				where eventCalendar.Id == eventId
-				
-				select new CalendarEvent
-				{
-					// DateDeleted is copied without filtering, so deleted events are still
-					// returned.
-					Id                 = eventCalendar.Id,
-					CalendarId         = eventCalendar.CalendarId,
-					CalendarName       = cal.Name,
-					Title              = eventCalendar.Title,
-					Description        = eventCalendar.Description,
-					DateStart          = eventCalendar.DateStart,
-					DateEnd            = eventCalendar.DateEnd,
-					DateCreated        = eventCalendar.DateCreated,
-					DateUpdated        = eventCalendar.DateUpdated,
-					DateDeleted        = eventCalendar.DateDeleted,
-					EvenStatus         = eventCalendar.EvenStatus,
-					Place              = eventCalendar.Place,
-					PlaceMap           = eventCalendar.PlaceMap,
-					PlaceMarker        = eventCalendar.PlaceMarker,
-					EventCode          = eventCalendar.EventCode,
-					DisplaytxtCreated  = eventCalendar.DisplaytxtCreated,
-					DisplaytxtUpdated  = eventCalendar.DisplaytxtUpdated,
-					DisplaytxtDeleted  = eventCalendar.DisplaytxtDeleted,
-					TimeStart          = eventCalendar.TimeStart,
-					TimeEnd            = eventCalendar.TimeEnd,
-					DateChangeStatus   = eventCalendar.DateChangeStatus,
-					EventAuthorUserUid = eventCalendar.AuthorUserUid
-				}
-			).FirstOrDefaultAsync(ct);
-
-			return calendarEvent;
-		}
-		catch (Exception ex)
-		{
-			_logger.LogError(ex, "Ошибка получения события {eventId}", eventId);
 			return null;
 		}
 	}

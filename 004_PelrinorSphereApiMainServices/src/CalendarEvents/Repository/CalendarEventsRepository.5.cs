@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data.CalendarEvents;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Domain.Common.SpherePart;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

@@ -5,7 +5,6 @@ using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using SubstitutionsService = Pelrinor.Sphere.Api.Main.Services.Substitutions.SubstitutionsService;
-using SubstitutionsExt = Pelrinor.Sphere.Api.Main.Services.Substitutions.SubstitutionsExt;
 
 namespace Pelrinor.Sphere.Api.Main.Services.CalendarEvents.Repository;
 
