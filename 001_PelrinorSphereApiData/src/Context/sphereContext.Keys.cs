@@ -31,6 +31,7 @@ public partial class sphereContext
         modelBuilder.Entity<Video>().HasKey(x => x.Uid);
         modelBuilder.Entity<AppDomainUser>().HasNoKey().ToView("AppDomainUser");
         modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
+        modelBuilder.Entity<CrmPartnerView>().ToView("CrmPartnerView");
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
@@ -50,5 +51,11 @@ public partial class sphereContext
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");
         modelBuilder.Entity<DocFile>().HasMany(x => x.AppObjectFiles).WithOne()
             .HasForeignKey(x => x.FileUid).HasPrincipalKey(x => x.Uid);
+        // An audit entry of an Aspp order or document is written without its date: the database gives it.
+        modelBuilder.Entity<AsppAuditDocuments>().Property(x => x.ActionDate).HasDefaultValueSql("now()");
+        modelBuilder.Entity<AsppAuditOrders>().Property(x => x.ActionDate).HasDefaultValueSql("now()");
+        // A partner and its employee are added without their Uid: the database gives it.
+        modelBuilder.Entity<CrmPartner>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<CrmPartnerUser>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
     }
 }
