@@ -34,3 +34,21 @@ CREATE VIEW "SecUserSubActualView" AS
 SELECT "Id", "MainUid", "MainName", "SubUid", "SubName", "DateBegin", "DateEnd", "IsActive", "IsActual",
     "MainId", "SubId"
 FROM "SecUserSubActualWithTypeView";
+
+-- A view: links of objects (ObjLink) with the names AppObject gives their two ends; the sub-types
+-- are kept by no table, so they stay empty.
+CREATE VIEW "ObjLinkView" AS
+SELECT l."Id", l."UidS", s."Name" AS "NameS", l."TypeS", NULL::integer AS "SubTypeS", l."UidD",
+    d."Name" AS "NameD", l."TypeD", NULL::integer AS "SubTypeD", l."LinkTypeId", l."Comment", l."DateAdd",
+    l."UserAdd", l."UserAddText"
+FROM "ObjLink" l
+LEFT JOIN "AppObject" s ON s."Uid" = l."UidS"
+LEFT JOIN "AppObject" d ON d."Uid" = l."UidD";
+
+-- A view: support requests (SupportRequest) with the names of their initiator and responsible.
+CREATE VIEW "SupportRequestView" AS
+SELECT r."Id", r."Topic", r."TypeId", r."StatusId", r."InitiatorUid", i."Displaytxt" AS "InitiatorName",
+    r."ResponsibleUid", p."Displaytxt" AS "ResponsibleName", r."DateAdd", r."Comment"
+FROM "SupportRequest" r
+LEFT JOIN "SecUser" i ON i."Uid" = r."InitiatorUid"
+LEFT JOIN "SecUser" p ON p."Uid" = r."ResponsibleUid";

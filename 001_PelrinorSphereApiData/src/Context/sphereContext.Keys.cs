@@ -31,8 +31,10 @@ public partial class sphereContext
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
+        modelBuilder.Entity<ObjLinkView>().ToView("ObjLinkView");
         modelBuilder.Entity<SecUserSubActualView>().HasNoKey().ToView("SecUserSubActualView");
         modelBuilder.Entity<SecUserSubActualWithTypeView>().HasNoKey().ToView("SecUserSubActualWithTypeView");
+        modelBuilder.Entity<SupportRequestView>().ToView("SupportRequestView");
         ConfigureRelations(modelBuilder);
         // A file is registered without its Uid and folder: the database gives them.
         modelBuilder.Entity<DocFile>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
