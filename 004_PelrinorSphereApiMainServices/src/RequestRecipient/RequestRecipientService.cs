@@ -13,7 +13,8 @@ public class RequestRecipientService
     private readonly Repository.RequestRecipientRepository _repository;
     private readonly ILogger<RequestRecipientService> _logger;
     
-    public RequestRecipientService(Repository.RequestRecipientRepository repository) => _repository = repository;
+    public RequestRecipientService(Repository.RequestRecipientRepository repository, ILogger<RequestRecipientService> logger) =>
+        (_repository, _logger) = (repository, logger);
 
     /// <summary>
     /// Получить количество записей в представлении SupportRequestView
