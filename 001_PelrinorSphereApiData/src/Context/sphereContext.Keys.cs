@@ -11,7 +11,11 @@ public partial class sphereContext
 {
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
+        // ManufacturingRepository finds classifier codes by trigram similarity.
+        modelBuilder.HasPostgresExtension("pg_trgm");
         modelBuilder.Entity<AppObject>().HasKey(x => x.Uid);
+        modelBuilder.Entity<BoardProjectBoardTaskState>().HasKey(x => new { x.ProjectUid, x.TaskStateId });
+        modelBuilder.Entity<BoardTaskWatcher>().HasKey(x => new { x.BoardTaskUid, x.UserUid });
         modelBuilder.Entity<Faq>().HasKey(x => x.Uid);
         modelBuilder.Entity<FavouriteDocs>().HasKey(x => new { x.UserUid, x.ObjUid });
         modelBuilder.Entity<GroupBoardProject>().HasKey(x => new { x.ProjectUid, x.GroupUid });
@@ -27,6 +31,7 @@ public partial class sphereContext
         modelBuilder.Entity<Video>().HasKey(x => x.Uid);
         modelBuilder.Entity<AppDomainUser>().HasNoKey().ToView("AppDomainUser");
         modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
+        modelBuilder.Entity<CrmPartnerView>().ToView("CrmPartnerView");
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
@@ -36,10 +41,20 @@ public partial class sphereContext
         modelBuilder.Entity<SecUserSubActualWithTypeView>().HasNoKey().ToView("SecUserSubActualWithTypeView");
         modelBuilder.Entity<SupportRequestView>().ToView("SupportRequestView");
         ConfigureRelations(modelBuilder);
+        // Board projects, tasks and groups are added without a Uid as well.
+        modelBuilder.Entity<BoardProject>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<BoardTask>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<Group>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         // A file is registered without its Uid and folder: the database gives them.
         modelBuilder.Entity<DocFile>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");
         modelBuilder.Entity<DocFile>().HasMany(x => x.AppObjectFiles).WithOne()
             .HasForeignKey(x => x.FileUid).HasPrincipalKey(x => x.Uid);
+        // An audit entry of an Aspp order or document is written without its date: the database gives it.
+        modelBuilder.Entity<AsppAuditDocuments>().Property(x => x.ActionDate).HasDefaultValueSql("now()");
+        modelBuilder.Entity<AsppAuditOrders>().Property(x => x.ActionDate).HasDefaultValueSql("now()");
+        // A partner and its employee are added without their Uid: the database gives it.
+        modelBuilder.Entity<CrmPartner>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<CrmPartnerUser>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
     }
 }
