@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Services.ApplicationObjects;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
@@ -25,6 +25,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Files
     public class FilesService
     {
         private readonly IHttpClientFactory _httpClientFactory;
+        private readonly IHttpContextAccessor _httpContextAccessor;
         private readonly ILogger<FilesService> _logger;
 
         private readonly string _serverName = "FileServer";
@@ -36,9 +37,11 @@ namespace Pelrinor.Sphere.Api.Main.Services.Files
         private static readonly int FILE_BUFFER_SIZE = 20*1024*1024;
 
 
-        public FilesService(IHttpClientFactory httpClientFactory, ILogger<FilesService> logger)
+        public FilesService(IHttpClientFactory httpClientFactory, IHttpContextAccessor httpContextAccessor,
+            ILogger<FilesService> logger)
         {
             _httpClientFactory = httpClientFactory;
+            _httpContextAccessor = httpContextAccessor;
             _logger = logger;
         }
 
@@ -338,11 +341,18 @@ namespace Pelrinor.Sphere.Api.Main.Services.Files
         
         /// <summary>
         /// Named client "FileServer"; its base address and handlers come from the HttpClientFactory
-        /// registration.
+        /// registration. The file server wants a signed-in user, so the caller's sign-in (its
+        /// cookie or bearer token) is handed on.
         /// </summary>
         private HttpClient CreateClient()
         {
-            return _httpClientFactory.CreateClient(_serverName);
+            var client = _httpClientFactory.CreateClient(_serverName);
+            var headers = _httpContextAccessor.HttpContext?.Request.Headers;
+            if (headers != null)
+                foreach (var name in new[] { "Cookie", "Authorization" })
+                    if (headers.TryGetValue(name, out var value))
+                        client.DefaultRequestHeaders.TryAddWithoutValidation(name, value.ToArray());
+            return client;
         }
         
         

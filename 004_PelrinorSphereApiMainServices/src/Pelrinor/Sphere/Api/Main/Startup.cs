@@ -70,6 +70,8 @@ namespace Pelrinor.Sphere.Api.Main
             services.AddOptionsServices(Configuration);
             services.AddRabbitMqServices(Configuration);
 
+            // FilesService hands the caller's sign-in on to the File API.
+            services.AddHttpContextAccessor();
             services.AddHttpClient("FileServer", opt =>
             {
                 opt.BaseAddress = new Uri(Configuration.GetConnectionString("FileServer"));
