@@ -1,6 +1,7 @@
 using System.Reflection;
 using Pelrinor.Sphere.Api.Logging.RabbitMq;
 using Pelrinor.Sphere.Api.Main.Configuration;
+using Pelrinor.Sphere.Api.Main.Services.DocTemplates.Files.Engine;
 using Pelrinor.Sphere.Api.RabbitMq;
 
 namespace Pelrinor.Sphere.Api.Main.Services;
@@ -19,6 +20,9 @@ public static class ServiceReg
             if (attribute != null)
                 services.Add(new ServiceDescriptor(type, type, attribute.Lifetime));
         }
+
+        // OfficeEngine fills Word templates through this engine
+        services.AddSingleton<IWordEngine, WordEngine>();
 
         return services;
     }

@@ -12,6 +12,7 @@ public partial class sphereContext
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<AppObject>().HasKey(x => x.Uid);
+        modelBuilder.Entity<DocActionsView>().HasKey(x => x.DocActionId);
         modelBuilder.Entity<Faq>().HasKey(x => x.Uid);
         modelBuilder.Entity<FavouriteDocs>().HasKey(x => new { x.UserUid, x.ObjUid });
         modelBuilder.Entity<GroupBoardProject>().HasKey(x => new { x.ProjectUid, x.GroupUid });
@@ -31,6 +32,8 @@ public partial class sphereContext
         modelBuilder.Entity<DocFileView>().HasNoKey();
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
         ConfigureRelations(modelBuilder);
+        // The card of a document is kept in the document's row
+        modelBuilder.Entity<Documents>().OwnsOne(x => x.Document);
         // A file is registered without its Uid and folder: the database gives them.
         modelBuilder.Entity<DocFile>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");

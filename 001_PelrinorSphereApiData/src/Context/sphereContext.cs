@@ -160,6 +160,8 @@ public partial class sphereContext : DbContext
 
     public virtual DbSet<DocActionsFix> DocActionsFix { get; set; }
 
+    public virtual DbSet<DocActionsView> DocActionsView { get; set; }
+
     public virtual DbSet<DocContract> DocContract { get; set; }
 
     public virtual DbSet<DocContractNomenclature> DocContractNomenclature { get; set; }
@@ -243,6 +245,8 @@ public partial class sphereContext : DbContext
     public virtual DbSet<DocNumerationView> DocNumerationView { get; set; }
 
     public virtual DbSet<DocVersionActionView> DocVersionActionView { get; set; }
+
+    public virtual DbSet<Documents> Documents { get; set; }
 
     public virtual DbSet<ExportSecUser> ExportSecUser { get; set; }
 

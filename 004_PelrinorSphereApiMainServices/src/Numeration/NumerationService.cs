@@ -134,7 +134,7 @@ public class NumerationService
             }
 
             docNumeration.Template.CounterId = docNumeration.Counter.Id;
-            var template = await _repository.AddNewTemplate(docNumeration.Template);
+            var template = await _repository.AddNewTemplate(docNumeration.Template, ct);
             docNumeration.Template = template;
 
             return docNumeration;
@@ -170,15 +170,15 @@ public class NumerationService
                     var templatesCount = await _repository.GetTemplatesByCouterId(docNumeration.Template.CounterId, ct);
                     
                     if (templatesCount is null || templatesCount.Count() < 2)
-                        await _repository.RemoveCounterById(docNumeration.Template.CounterId);
+                        await _repository.RemoveCounterById(docNumeration.Template.CounterId, ct);
                     
                     docNumeration.Template.CounterId = docNumeration.Counter.Id;
                 }
 
-                counterResult = await _repository.UpdateDocNumerationCounter(docNumeration.Counter);
+                counterResult = await _repository.UpdateDocNumerationCounter(docNumeration.Counter, ct);
             }
 
-            var template = await _repository.UpdateDocNumerationTemplate(docNumeration.Template);
+            var template = await _repository.UpdateDocNumerationTemplate(docNumeration.Template, ct);
             var result = new DocNumeration(template, counterResult);
 
             return result;
@@ -201,9 +201,9 @@ public class NumerationService
             var templatesCount = await _repository.GetTemplatesByCouterId(template.CounterId, ct);
             
             if (templatesCount is null || templatesCount.Count() < 2)
-                await _repository.RemoveCounterById(template.CounterId);
+                await _repository.RemoveCounterById(template.CounterId, ct);
             
-            var result = await _repository.RemoveTemplateById(templateId);
+            var result = await _repository.RemoveTemplateById(templateId, ct);
             
             return result;
         }
@@ -244,12 +244,12 @@ public class NumerationService
         GetNumerationRegistry(int? type, int? subtype, int? kind, DateTime? date_generated, 
                 CancellationToken ct = default)
         => date_generated == null
-            ? await _repository.GetNumerationRegistry(type, subtype, kind, skipped: false, ct)
-            : await _repository.GetNumerationRegistry(type, subtype, kind, date_generated.Value, skipped: false, ct);
+            ? await _repository.GetNumerationRegistry(type, subtype, kind, skippedOnly: false, ct)
+            : await _repository.GetNumerationRegistry(type, subtype, kind, date_generated.Value, skippedOnly: false, ct);
 
     public async Task<IEnumerable<AppNumerationRegistry>?> GetSkippedNumerationRegistry(
         int? type, int? subtype, int? kind, DateTime? date_generated, CancellationToken ct = default)
         => date_generated == null
-            ? await _repository.GetNumerationRegistry(type, subtype, kind, skipped: true, ct)
-            : await _repository.GetNumerationRegistry(type, subtype, kind, date_generated.Value, skipped: true, ct);
+            ? await _repository.GetNumerationRegistry(type, subtype, kind, skippedOnly: true, ct)
+            : await _repository.GetNumerationRegistry(type, subtype, kind, date_generated.Value, skippedOnly: true, ct);
 }

@@ -1,9 +1,7 @@
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.DI;
 using Pelrinor.Sphere.Api.LazyLoad;
-using Pelrinor.Sphere.Api.Main.Repositories;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

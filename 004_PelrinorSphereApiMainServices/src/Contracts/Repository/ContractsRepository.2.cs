@@ -1,26 +1,7 @@
-using Pelrinor.Sphere.Api.ActionsQueue.Exceptions;
-using Pelrinor.Sphere.Api.ActionsQueue.MongoDb;
-using Pelrinor.Sphere.Api.Content;
 using Pelrinor.Sphere.Api.Data;
-using Pelrinor.Sphere.Api.Data.Constants.Roles;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Models.Helpers;
-using Pelrinor.Sphere.Api.Data.Models.Projects;
 using Pelrinor.Sphere.Api.Main.Services.Contracts;
-using Pelrinor.Sphere.Api.Main.Services.ContractTemplates;
-using Pelrinor.Sphere.Api.Main.Services.ContractTemplates.Generator;
-using Pelrinor.Sphere.Api.Main.Services.DadataService;
-using Pelrinor.Sphere.Api.Main.Services.FilesStorage;
-using Pelrinor.Sphere.Api.Main.Services.Finance;
-using Pelrinor.Sphere.Api.Main.Services.Logging;
-using Pelrinor.Sphere.Api.Main.Services.Searches;
-using Pelrinor.Sphere.Api.Main.Services.TextProcessing;
 using Pelrinor.Sphere.Api.Main.Services.Users;
-using Pelrinor.Sphere.Api.SendContent;
-using Pelrinor.Sphere.Api.SendContent.Helpers;
-using Pelrinor.Sphere.Api.SendContent.Model.Contract;
-using Pelrinor.Sphere.Api.SendContent.Model.Queue;
-using Pelrinor.Sphere.Api.SendContent.Services;
 using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Contracts.Repository;

@@ -1,9 +1,7 @@
 #pragma warning disable CS1998
 
-using Pelrinor.Sphere.Api.Core.Exceptions;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Services.Search;
 using Pelrinor.Sphere.Api.LazyLoad;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

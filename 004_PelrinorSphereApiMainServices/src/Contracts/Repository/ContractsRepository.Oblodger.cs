@@ -1,7 +1,6 @@
 using Pelrinor.Sphere.Api.Data.Models;
 using System.Threading;
 using System.Threading.Tasks;
-using Pelrinor.Sphere.Api.Main.Services.Contracts.Repository.Model;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System;

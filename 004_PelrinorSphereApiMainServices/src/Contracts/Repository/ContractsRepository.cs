@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Repository;
 using Pelrinor.Sphere.Api.Main.Services.Users;
 using Pelrinor.Sphere.Api.Main.Services.Users.Repository;
 using Microsoft.EntityFrameworkCore;

@@ -19,7 +19,6 @@ public class DocTemplatesRepository
     /// </summary>
     private static readonly Func<sphereContext, int, CancellationToken, Task<Templates?>> _getTemplateById =
         EF.CompileAsyncQuery((sphereContext context, int templateId, CancellationToken ct) => context.Templates
-            .Include(x => x.Files)
             .AsNoTracking()
             .FirstOrDefault(x => x.Id == templateId && x.IsEnabled == true)
         );
@@ -29,7 +28,6 @@ public class DocTemplatesRepository
     /// </summary>
     private static readonly Func<sphereContext, int, CancellationToken, Task<TemplatesData?>> _getTemplateDataById =
         EF.CompileAsyncQuery((sphereContext context, int templateDataId, CancellationToken ct) => context.TemplatesData
-            .Include(x => x.Files)
             .AsNoTracking()
             .FirstOrDefault(x => x.Id == templateDataId)
         );
@@ -40,7 +38,6 @@ public class DocTemplatesRepository
     /// </summary>
     private static readonly Func<sphereContext, Guid, CancellationToken, Task<TemplatesData?>> _getTemplateDataByUid =
         EF.CompileAsyncQuery((sphereContext context, Guid docVersUid, CancellationToken ct) => context.TemplatesData
-            .Include(x => x.Files)
             .AsNoTracking()
             .FirstOrDefault(x => x.DocumentVersUid == docVersUid)
         );

@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DocumentTemplates.Models.TemplateModels.Reports;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.Reports.Repository.Infrastructure;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Reports.Repository
 {

@@ -1,6 +1,5 @@
+using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.RepositoryInterfaces;
-using Pelrinor.Sphere.Api.Data.Repository;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -16,14 +15,18 @@ namespace Pelrinor.Sphere.Api.Main.Services.Reports.Repository
     {
         #region Конструктор
 
+        private readonly sphereContext _sphereContext;
+        private readonly ILogger<ReportsRepository> _logger;
+        private bool _disposed;
+
         /// <summary>
         /// Конструктор.
         /// </summary>
         /// <param name="sphereContext">Контекст подключения к БД.</param>
         /// <param name="logger">Логгер.</param>
         public ReportsRepository(
-            IReportsDataContext sphereContext,
-            ILogger logger
+            sphereContext sphereContext,
+            ILogger<ReportsRepository> logger
             )
         {
             _sphereContext = sphereContext;

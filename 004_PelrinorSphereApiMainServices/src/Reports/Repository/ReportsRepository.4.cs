@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DocumentTemplates.Models.TemplateModels.Reports;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.Reports.Extensions;
 
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

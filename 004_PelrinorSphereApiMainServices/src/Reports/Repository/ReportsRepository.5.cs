@@ -1,16 +1,8 @@
 using Pelrinor.Sphere.Api.Data;
-using Pelrinor.Sphere.Api.Data.Dtos;
-using Pelrinor.Sphere.Api.Data.Dtos.ApiActionResults;
 using Pelrinor.Sphere.Api.Data.DocumentTemplates;
-using Pelrinor.Sphere.Api.Data.DocumentTemplates.Models.Enums;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
-using Pelrinor.Sphere.Api.Utils;
 using Microsoft.AspNetCore.Http;
-using Pelrinor.Sphere.Api.Main.Services.Infrastructure;
-using Pelrinor.Sphere.Api.Data.Models.Users;
-using Pelrinor.Sphere.Api.Main.Logic.Claims;
-using Pelrinor.Sphere.Api.Main.Services.Reports.Infrastructure;
 using Microsoft.Extensions.Primitives;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;

@@ -6,6 +6,49 @@ namespace Pelrinor.Sphere.Api.Data.DocumentTemplates.Models.TemplateModels.Repor
 
     public class DocActionsExpiredReport
     {
+        public DocActionsExpiredReport()
+        {
+        }
+
+        /// <summary>
+        /// Поручение документа; имена ответственного и инициатора находят по их Uid
+        /// </summary>
+        public DocActionsExpiredReport(int? docId, string docName, string docNum, Guid? responsibleUid, Guid? initiatorUid,
+            DateTime? dateReady, DateTime? dateDone, DateTime dateBegin, DateTime dateEnd)
+        {
+            DocId = docId.GetValueOrDefault();
+            DocName = docName;
+            DocNum = docNum;
+            ResponsibleUid = responsibleUid;
+            InitiatorUid = initiatorUid;
+            DateReady = dateReady;
+            DateDone = dateDone;
+            DateBegin = dateBegin;
+            DateEnd = dateEnd;
+        }
+
+        public Guid? ResponsibleUid { get; set; }
+
+        public Guid? InitiatorUid { get; set; }
+
+        /// <summary>
+        /// Идентификатор поручения (0 - срок истек у самого документа)
+        /// </summary>
+        [TemplateValue]
+        public int Actionid { get; set; }
+
+        /// <summary>
+        /// Истекший срок исполнения
+        /// </summary>
+        [TemplateValue(Format = "dd.MM.yyyy HH:mm")]
+        public DateTime? DateExpired { get; set; }
+
+        /// <summary>
+        /// Регистрационный номер документа
+        /// </summary>
+        [TemplateValue]
+        public string DocRegNumber { get; set; }
+
         /// <summary>
         /// ФИО ответственного исполнителя
         /// </summary>
