@@ -31,6 +31,8 @@ public partial class sphereContext
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
+        modelBuilder.Entity<SecUserSubActualView>().HasNoKey().ToView("SecUserSubActualView");
+        modelBuilder.Entity<SecUserSubActualWithTypeView>().HasNoKey().ToView("SecUserSubActualWithTypeView");
         ConfigureRelations(modelBuilder);
         // The card of a document is kept in the document's row
         modelBuilder.Entity<Documents>().OwnsOne(x => x.Document);
