@@ -7,6 +7,14 @@ SELECT ot."Id", ot."ObjUid", ot."TagUid", t."Id" AS "TagId", t."Name" AS "TagNam
 FROM "AppObjectTag" ot
 JOIN "AppListTag" t ON t."Uid" = ot."TagUid";
 
+-- A view: the domains a user reaches through the roles SecUserRole gives him, AppDomainRole's
+-- blocked links left out.
+CREATE VIEW "AppDomainUser" AS
+SELECT DISTINCT ur."UserUid", dr."DomainUid" AS "AppDomainUid"
+FROM "SecUserRole" ur
+JOIN "AppDomainRole" dr ON dr."RoleUid" = ur."RoleUid"
+WHERE ur."UserUid" IS NOT NULL AND NOT dr."IsBlock";
+
 -- Views: substitutions (SecUserSub) with the names of their users; IsActual says that a substitution
 -- is in force now: switched on, and today within its dates (an empty date leaves that side open).
 CREATE VIEW "SecUserSubActualWithTypeView" AS
