@@ -34,3 +34,46 @@ CREATE VIEW "SecUserSubActualView" AS
 SELECT "Id", "MainUid", "MainName", "SubUid", "SubName", "DateBegin", "DateEnd", "IsActive", "IsActual",
     "MainId", "SubId"
 FROM "SecUserSubActualWithTypeView";
+
+-- Views: contracts as AddContract registers them (DocDocument, its version DocDocumentVersion and the
+-- DocContract row that shares the version's key), their parties with the partner's name, and their
+-- nomenclature with the OKPD code; names of users and units are joined, actions of a version counted.
+CREATE VIEW "DocContractPartyView" AS
+SELECT p."Id", p."Uid", p."ContractUid", p."OrgUid", o."Name" AS "OrgName", o."Misp" AS "OrgIsMisp",
+    o."Inn" AS "OrgInn", p."Role", p."ContractDate", p."ContractNumber"
+FROM "DocContractParty" p
+LEFT JOIN "CrmPartner" o ON o."Uid" = p."OrgUid";
+
+CREATE VIEW "DocContractView" AS
+SELECT d."Id", d."Uid", d."StateId", d."DateCreate", d."Comment", d."AuthorUid", a."Displaytxt" AS "AuthorName",
+    d."ActualVersionId", d."Name", d."IsReady", d."TypeId", d."SubtypeId", d."KindId", d."RatState",
+    v."Id" AS "VersId", v."Uid" AS "VersUid", v."DateCreate" AS "VersDateCreate", v."DateBegin" AS "VersDateBegin",
+    v."DateEnd" AS "VersDateEnd", v."AuthorUid" AS "VersAuthorUid", v."StateId" AS "VersStateId",
+    v."Comment" AS "VersComment", v."IsReady" AS "VersIsReady", v."DatePublished" AS "VersDatePublished",
+    v."PublisherTxt" AS "VersPublisherTxt", v."PublisherUid" AS "VersPublisherUid",
+    (SELECT count(*) FROM "DocDocumentVersionAction" x WHERE x."DocumentVersionId" = v."Id") AS "ActionTotal",
+    (SELECT count(*) FROM "DocDocumentVersionAction" x WHERE x."DocumentVersionId" = v."Id" AND x."IsRead") AS "ActionRead",
+    (SELECT count(*) FROM "DocDocumentVersionAction" x WHERE x."DocumentVersionId" = v."Id" AND x."IsDone") AS "ActionDone",
+    c."Subject", c."CustomerUid", c."ContractorUid", c."ContractNumber", c."SignedDate", c."RecieveDate",
+    c."ContractDate", c."IsAllDone", c."IsSmallBusiness", c."IsOpenOrderPlacementProcedure",
+    c."OrderPlacementProcedureType", c."ContractAdditionalType", c."OrderPlacementPurchaseDepartmentNumber",
+    c."StatusId", c."ContractEndDate", c."Price", c."PriceCurrencyId", c."CountResponsibleEmployeeUid",
+    cr."Displaytxt" AS "CountResponsibleEmployeeName", c."ResponsibleEmployeeUid",
+    r."Displaytxt" AS "ResponsibleEmployeeName", c."OkpdUid", k."Code", c."IsOpen", c."OrgUnitUid",
+    u."Name" AS "OrgUnitName", c."IsPlanned", c."ZakupEPId", c."RegulationParagraph", c."ReportPeriod",
+    c."ProtokolNeeded", c."IsOpenProcedure", c."ConcernNumber", c."OneCNumber", c."OrderNumber", c."TaxTypeId",
+    c."Tax", c."TaxAmount", v."IsTemplate" AS "VersIsTemplate"
+FROM "DocDocument" d
+JOIN "DocDocumentVersion" v ON v."DocumentId" = d."Id"
+JOIN "DocContract" c ON c."Id" = v."Id"
+LEFT JOIN "SecUser" a ON a."Uid" = d."AuthorUid"
+LEFT JOIN "SecUser" cr ON cr."Uid" = c."CountResponsibleEmployeeUid"
+LEFT JOIN "SecUser" r ON r."Uid" = c."ResponsibleEmployeeUid"
+LEFT JOIN "ManOkpd" k ON k."Uid" = c."OkpdUid"
+LEFT JOIN "OrgUnit" u ON u."Uid" = c."OrgUnitUid";
+
+CREATE VIEW "DocContractNomenclatureView" AS
+SELECT n."Id", n."Uid", n."ContractUid", n."Name", n."OkpdUid", k."Code" AS "OkpdCode", n."ApproveId",
+    n."TaxTypeId", n."Amount", n."Comment", n."MispOk", NULL::integer AS "DocContractViewId"
+FROM "DocContractNomenclature" n
+LEFT JOIN "ManOkpd" k ON k."Uid" = n."OkpdUid";

@@ -28,6 +28,9 @@ public partial class sphereContext
         modelBuilder.Entity<Video>().HasKey(x => x.Uid);
         modelBuilder.Entity<AppDomainUser>().HasNoKey().ToView("AppDomainUser");
         modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
+        modelBuilder.Entity<DocContractNomenclatureView>().ToView("DocContractNomenclatureView");
+        modelBuilder.Entity<DocContractPartyView>().ToView("DocContractPartyView");
+        modelBuilder.Entity<DocContractView>().ToView("DocContractView");
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
@@ -37,6 +40,10 @@ public partial class sphereContext
         ConfigureRelations(modelBuilder);
         // The card of a document is kept in the document's row
         modelBuilder.Entity<Documents>().OwnsOne(x => x.Document);
+        // A contract is registered without the Uids of its document, version and parties: the database gives them.
+        modelBuilder.Entity<DocContractParty>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocDocument>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocDocumentVersion>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         // A file is registered without its Uid and folder: the database gives them.
         modelBuilder.Entity<DocFile>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");

@@ -39,7 +39,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
         public async Task<DocContractView?> GetContractVersion(int contractVersId,
                                                                CancellationToken ct = default)
         {
-            var contract = await _repository.GetContractVersion(contractVersId, ct);
+            var contract = await _repository.Get(contractVersId, ct);
             return contract;
         }
 
@@ -61,7 +61,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
             
-            var contract = await _repository.GetContractVersion(contractVersUid, ct);
+            var contract = await _repository.Get(contractVersUid, ct);
             return contract;
         }
 
@@ -74,7 +74,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
         public async Task<IEnumerable<DocContractView>?> GetVersionsForContract(int contractId,
                                                                                 CancellationToken ct = default)
         {
-            var contractVersions = await _repository.GetVersionsForContract(contractId, ct);
+            var contractVersions = await _repository.GetContractVersionsAsync(contractId, ct);
             return contractVersions;
         }
 
@@ -95,7 +95,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
             
-            var contractVersions = await _repository.GetVersionsForContract(contractUid, ct);
+            var contractVersions = await _repository.GetContractVersionsAsync(contractUid, ct);
             return contractVersions;
         }
 
@@ -112,7 +112,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
         {
             // The int overload has no guard: any id, including zero or a negative value, goes
             // straight to the repository, unlike the Guid overload below.
-            var contract = await _repository.GetActualVersionForContract(contractId, forUserUid, ct);
+            var contract = await _repository.GetActual(contractId, ct, forUserUid);
             return contract;
         }
 
@@ -135,7 +135,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
             
-            var contract = await _repository.GetActualVersionForContract(contractUid, forUserUid, ct);
+            var contract = await _repository.GetActual(contractUid, ct, forUserUid);
             return contract;
         }
 
@@ -160,7 +160,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
             
-            var createdContract = await _repository.CreateNewVersion(contract, creator, ct);
+            var createdContract = await _repository.CreateNewVersion(creator, contract, ct);
             return createdContract;
         }
         
@@ -186,7 +186,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
 
-            var contractVersions = await _repository.GetContractsLazy(args, userUid, withoutDomains, ct);
+            var contractVersions = await _repository.GetAsync(withoutDomains, userUid, ct, args);
             return contractVersions;
         }
         
@@ -212,7 +212,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
 
-            var contractVersions = await _repository.GetContractsCountLazy(args, userUid, withoutDomains, ct);
+            var contractVersions = await _repository.GetCountAsync(withoutDomains, userUid, ct, args);
             return contractVersions;
         }
 
@@ -237,7 +237,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
 
-            var contractVersions = await _repository.GetContracts(filter, userUid, ct);
+            var contractVersions = await _repository.SelectDocsByFilter(filter, ct, userUid);
             return contractVersions;
         }
 
@@ -264,7 +264,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
 
-            var contractVersions = await _repository.GetMyContractsLazy(args, filter, userUid, ct);
+            var contractVersions = await _repository.FindContacts(filter, args, ct, userUid);
             return contractVersions;
         }
 
@@ -289,7 +289,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
 
-            var contractVersions = await _repository.GetMyContractsCount(filter, userUid, ct);
+            var contractVersions = await _repository.ContractsSearch(userUid, filter, ct);
             return contractVersions;
         }
 
@@ -311,7 +311,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
 
-            var contracts = await _repository.GetFavoriteContractsForUser(userUid, ct);
+            var contracts = await _repository.GetFavouritesContractsAsync(userUid, ct);
             return contracts;
         }
 
@@ -335,7 +335,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
 
-            var contracts = await _repository.GetFavoriteContractsForUserLazy(args, userUid, ct);
+            var contracts = await _repository.GetFavouritesContractsAsync(userUid, args, ct);
             return contracts;
         }
 
@@ -356,7 +356,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
 
-            var count = await _repository.GetFavoriteContractsForUserCount(userUid, ct);
+            var count = await _repository.GetFavouritesContractsCountAsync(userUid, ct);
             return count;
         }
 
@@ -377,7 +377,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
             // to the repository, even though the documentation calls the responsible user
             // required.
             var contractVersionsCount =
-                await _repository.GetVersionsCount(responsibleUid, authorUid, period, ct);
+                await _repository.CountContractsAsync(period, responsibleUid, authorUid, ct);
 
             return contractVersionsCount;
         }
@@ -428,7 +428,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
 
-            var updatedContract = await _repository.UpdateContract(contract, creator, ct);
+            var updatedContract = await _repository.UpstarteContractAsync(contract, creator, ct);
             
             return updatedContract;
         }
@@ -451,9 +451,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
             
-            // The service method name uses "Exists" while the repository method is
-            // CheckOfferExist; both refer to the same check.
-            var contractVersions = await _repository.CheckOfferExist(offer, ct);
+            var contractVersions = await _repository.GetOfferAsync(offer, ct);
             
             return contractVersions;
         }
@@ -484,7 +482,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
             
             // The dates may be null and are passed on unchanged; isApproved selects between the
             // approved and the potential customer pricing.
-            var price = await _repository.GetOfferPrice(isApproved, okpdCode, dateBegin, dateEnd, ct);
+            var price = await _repository.GetPriceByOkpdAsync(isApproved, okpdCode, dateBegin, dateEnd, ct);
             return price;
         }
 
@@ -508,7 +506,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
             }
 
             // contractUid.Value is safe here because the null case has already returned.
-            var profit = await _repository.GetProfitForContract(contractUid.Value, ct);
+            var profit = await _repository.GetPayInfoForContract(contractUid.Value, ct);
             return profit;
         }
 
@@ -546,7 +544,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return null;
             }
 
-            var updateProfit = await _repository.UpdateProfit(profit, ct);
+            var updateProfit = await _repository.UpdateProfitAsync(profit, ct);
             return updateProfit;
         }
 
@@ -566,7 +564,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
                 return false;
             }
 
-            var result = await _repository.RemoveProfit(profitId.Value,ct);
+            var result = await _repository.DeleteOblProfitAsync(profitId.Value,ct);
             return result;
         }
 

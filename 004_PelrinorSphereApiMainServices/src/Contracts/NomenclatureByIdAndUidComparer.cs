@@ -26,7 +26,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts
 
 			// Rows without a real Uid are never equal, even with matching Ids; only same-instance
 			// references still match.
-			if (x.Uid is null or Guid.Empty || y.Uid is null or Guid.Empty)
+			if (x.Uid is null || x.Uid == Guid.Empty || y.Uid is null || y.Uid == Guid.Empty)
 			{
 				return false;
 			}

@@ -1,4 +1,5 @@
 using Pelrinor.Sphere.Api.Data;
+using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Services.Domains;
 using DocumentFormat.OpenXml;
@@ -15,7 +16,7 @@ public partial class ContractsRepository
     /// when the user's area lookup yields null or when any exception is thrown. A null userUid
     /// skips area restriction entirely, so the count then covers all areas.
     /// </summary>
-    public async Task<int?> ContractsSearch(int? userUid, DocContractFilter filter, 
+    public async Task<int?> ContractsSearch(Guid? userUid, DocContractFilter filter, 
         CancellationToken ct)
     {
         try
@@ -36,7 +37,7 @@ public partial class ContractsRepository
                 // once per area here.
                 query = query.DomainsJoin(_sphereContext.AppObjectDomain);
                 var userDomains = await _domainsService.GetDomainsUidsForUser(userUid.Value, 
-                    SubstitutionTypes.DomainTransfer, ct);
+                    SubstitutionTypes.Documents, ct);
                 // Null from the area lookup means the whole search returns null. An empty list, by
                 // contrast, lets the search continue and simply matches nothing.
                 if (userDomains is null)
@@ -70,22 +71,22 @@ public partial class ContractsRepository
             // on the server's local clock.
             switch (filter.Period)
             {
-                case FilterPeriod.Current:
+                case FilterPeriod.СЕГОДНЯ:
                     var date = DateTime.Now.Date;
                     query = query.Where(x => x.docContract.VersDateBegin != null 
                                              && x.docContract.VersDateBegin.Value.Date >= date);
                     break;
-                case FilterPeriod.Day:
+                case FilterPeriod.ВЧЕРА:
                     var date_day = DateTime.Now.AddDays(-1).Date;
                     query = query.Where(x => x.docContract.VersDateBegin != null 
                                              && x.docContract.VersDateBegin.Value.Date >= date_day);
                     break;
-                case FilterPeriod.Week:
+                case FilterPeriod.ДЕНЬ_7:
                     var date_week = DateTime.Now.AddDays(-7).Date;
                     query = query.Where(x => x.docContract.VersDateBegin != null 
                                              && x.docContract.VersDateBegin.Value.Date >= date_week);
                     break;
-                case FilterPeriod.Month:
+                case FilterPeriod.ДЕНЬ_30:
                     var date_month = DateTime.Now.AddMonths(-1).Date;
                     query = query.Where(x => x.docContract.VersDateBegin != null 
                                              && x.docContract.VersDateBegin.Value.Date >= date_month);

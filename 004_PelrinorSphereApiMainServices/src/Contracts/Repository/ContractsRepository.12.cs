@@ -1,5 +1,6 @@
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
+using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.LazyLoad;
 using Microsoft.AspNetCore.Identity;
@@ -21,7 +22,7 @@ public partial class ContractsRepository
     /// <param name="args">Аргументы подгрузки</param>
     /// <param name="userUid">Uid пользователя берем доступные домены для поиска</param>
     /// <returns>Договора</returns>
-    public async Task<IEnumerable<DocContractView>?> FindContacts(DocContractFilter filter, LazyLoadArgs[] args, CancellationToken ct, Guid? userUid = null)
+    public async Task<IEnumerable<DocContractView>?> FindContacts(DocContractFilter filter, LazyLoadArgs args, CancellationToken ct, Guid? userUid = null)
     {
         try
         {
@@ -48,7 +49,7 @@ public partial class ContractsRepository
                 // The domain join comes before every other filter, so all later joins and
                 // conditions run only over contracts in the user's domains.
                 query = _query.DomainsJoin(_sphereContext.AppObjectDomain);
-                var userDomains = await _domainsService.GetDomainsUidsForUser(userUid!.Value, SubstitutionTypes.Domain, ct);
+                var userDomains = await _domainsService.GetDomainsUidsForUser(userUid!.Value, SubstitutionTypes.Documents, ct);
                 if (userDomains == null)
                     return null;
                 // An empty domain list keeps the query going but matches nothing, so the result is
@@ -85,7 +86,7 @@ public partial class ContractsRepository
             //фильтр по периоду
             switch (filter.Period)
             {
-                case FilterPeriod.Today:
+                case FilterPeriod.СЕГОДНЯ:
                     // Every period is an open range that starts at a date and has no upper end.
                     // Week goes back 7 days from today's date, and Month goes back one calendar
                     // month. DateTime.Now uses the server's local time, so "today" is the server's
@@ -94,17 +95,17 @@ public partial class ContractsRepository
                     query = query.Where(x => x.docContract.VersDateBegin != null && x.docContract.VersDateBegin.Value.Date >= today);
                     break;
 
-                case FilterPeriod.Yesterday:
+                case FilterPeriod.ВЧЕРА:
                     DateTime yesterday = DateTime.Now.AddDays(-1).Date;
                     query = query.Where(x => x.docContract.VersDateBegin != null && x.docContract.VersDateBegin.Value.Date >= yesterday);
                     break;
 
-                case FilterPeriod.Week:
+                case FilterPeriod.ДЕНЬ_7:
                     DateTime week = DateTime.Now.AddDays(-7).Date;
                     query = query.Where(x => x.docContract.VersDateBegin != null && x.docContract.VersDateBegin.Value.Date >= week);
                     break;
 
-                case FilterPeriod.Month:
+                case FilterPeriod.ДЕНЬ_30:
                     DateTime month = DateTime.Now.AddMonths(-1).Date;
                     query = query.Where(x => x.docContract.VersDateBegin != null && x.docContract.VersDateBegin.Value.Date >= month);
                     break;

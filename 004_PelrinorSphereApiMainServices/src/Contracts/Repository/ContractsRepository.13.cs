@@ -6,6 +6,7 @@ using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data;
+using Pelrinor.Sphere.Api.Data.Enums;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
@@ -38,7 +39,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts.Repository
                 // or dateEnd makes that comparison false and no rows match.
                 var amount = await CreateContractsQuery()
                     .Where(x => x.docContract.IsReady == isApproved &&
-                                x.docContract.StateId != (int) DocContractState.Rejected &&
+                                x.docContract.StateId != (int) Статусы_договора_enum.Отклонен &&
                                 x.nomenclature.OkpdCode == okpdCode && 
                                 x.docContract.ReportPeriod != null &&
                                 x.docContract.ReportPeriod.Value.Date >= dateBegin &&

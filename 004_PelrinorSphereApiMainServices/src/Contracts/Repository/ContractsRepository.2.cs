@@ -163,7 +163,7 @@ public partial class ContractsRepository
             // values, not the caller's input.
             contract = await _sphereContext.DocContractView.AsNoTracking()
                 .FirstAsync(x => x.VersId == contract.VersId);
-            contract = await FillContractData(contract);
+            contract = await FillContractData(contract, ct);
             return contract;
         }
         catch (Exception ex)

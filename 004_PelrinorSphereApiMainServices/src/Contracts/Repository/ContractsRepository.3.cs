@@ -8,7 +8,6 @@ using System.Transactions;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
-using OpenXmlExtensions=Pelrinor.Sphere.Api.DataProtection.Algorithms.OpenXmlExtensions;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Contracts.Repository;
 

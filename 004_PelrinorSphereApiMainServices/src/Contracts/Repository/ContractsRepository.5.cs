@@ -7,7 +7,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts.Repository;
 
 public partial class ContractsRepository
 {
-    public async Task<IEnumerable<DocContractView>> GetDocumentsAsync(IEnumerable<DocContractView> docs, CancellationToken ct, Guid? isFavoritesForUser)
+    public async Task<IEnumerable<DocContractView>> FillContractData(IEnumerable<DocContractView> docs, CancellationToken ct, Guid? isFavoritesForUser = null)
     {
         // A null or empty docs is returned as is, without querying.
         if (docs != null && docs.Any())

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
 using Pelrinor.Sphere.Api.Data;
+using Pelrinor.Sphere.Api.Data.DataExtensions;
 using System.Linq.Expressions;
 using System.Collections.Generic;
 using System;
@@ -37,7 +38,7 @@ public partial class ContractsRepository
             {
                 // добавляем к запросу Org, parent, Personal
                 query = query.DomainsJoin(_sphereContext.AppObjectDomain);
-                var domains = await _domainsService.GetDomainsUidsForUser(userUid.Value, SubstitutionTypes.Role, ct);
+                var domains = await _domainsService.GetDomainsUidsForUser(userUid.Value, SubstitutionTypes.Documents, ct);
                 // When no domain list comes back, the method returns null instead of an empty set.
                 if (domains == null) return null;
                 query = query.Where(x => domains.Contains((Guid)x.domainUid));
@@ -64,24 +65,24 @@ public partial class ContractsRepository
             switch (filter.Period)
             {
                 // За сегодня
-                case FilterPeriod.Today:
+                case FilterPeriod.СЕГОДНЯ:
                     var currDayMin = DateTime.Now.Date;
                     // DateTime.Now is the server's local time. There is no upper bound, so later
                     // dates also pass.
                     query = query.Where(x => x.docContract.VersDateBegin != null && x.docContract.VersDateBegin.Value.Date >= currDayMin);
                     break;
                 // За вчера
-                case FilterPeriod.BackDay:
+                case FilterPeriod.ВЧЕРА:
                     var prevDayMin = DateTime.Now.AddDays(-1).Date;
                     query = query.Where(x => x.docContract.VersDateBegin != null && x.docContract.VersDateBegin.Value.Date >= prevDayMin);
                     break;
                 // За неделю
-                case FilterPeriod.Week:
+                case FilterPeriod.ДЕНЬ_7:
                     var weekMin = DateTime.Now.AddDays(-7).Date;
                     query = query.Where(x => x.docContract.VersDateBegin != null && x.docContract.VersDateBegin.Value.Date >= weekMin);
                     break;
                 // За месяц
-                case FilterPeriod.Month:
+                case FilterPeriod.ДЕНЬ_30:
                     // AddMonths clamps to the month's length, so 31 March gives 28 or 29 February.
                     var monthMin = DateTime.Now.AddMonths(-1).Date;
                     query = query.Where(x => x.docContract.VersDateBegin != null && x.docContract.VersDateBegin.Value.Date >= monthMin);

@@ -1,4 +1,5 @@
 using Pelrinor.Sphere.Api.Data;
+using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
@@ -29,7 +30,7 @@ public partial class ContractsRepository
 
             if (withoutDomains == false)
             {
-                var userDomains = await _domainsService.GetDomainsUidsForUser(userUid, DataExtensions.SubstitutionTypes.SortPlan, ct);
+                var userDomains = await _domainsService.GetDomainsUidsForUser(userUid, SubstitutionTypes.Documents, ct);
 
                 // A null domain list ends the search with null, the same result as an error,
                 // rather than an empty list.
@@ -64,7 +65,7 @@ public partial class ContractsRepository
 
             if (withoutDomains == false)
             {
-                var userDomains = await _domainsService.GetDomainsUidsForUser(userUid, DataExtensions.SubstitutionTypes.SortPlan, ct);
+                var userDomains = await _domainsService.GetDomainsUidsForUser(userUid, SubstitutionTypes.Documents, ct);
 
                 if (userDomains is null)
                     return null;
