@@ -40,6 +40,15 @@ public partial class sphereContext
         ConfigureRelations(modelBuilder);
         // The card of a document is kept in the document's row
         modelBuilder.Entity<Documents>().OwnsOne(x => x.Document);
+        // NumerationRepository locks a counter by SQL that names its table and columns so.
+        modelBuilder.Entity<DocNumerationCounters>(counter =>
+        {
+            counter.ToTable("doc_numeration_counters");
+            counter.Property(x => x.Id).HasColumnName("id");
+            counter.Property(x => x.Counter).HasColumnName("counter");
+            counter.Property(x => x.MacroType).HasColumnName("macro_type");
+            counter.Property(x => x.DateGenerated).HasColumnName("date_generated");
+        });
         // A contract is registered without the Uids of its document, version and parties: the database gives them.
         modelBuilder.Entity<DocContractParty>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocDocument>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
