@@ -6,9 +6,12 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data;
+using Pelrinor.Sphere.Api.Data.Dbo.Aggregators;
 using Pelrinor.Sphere.Api.Data.Enums;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
+using Pelrinor.Sphere.Api.Main.Constants;
+using Pelrinor.Sphere.Api.Main.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 

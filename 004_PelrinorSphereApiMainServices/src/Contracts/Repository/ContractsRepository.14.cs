@@ -1,5 +1,6 @@
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
+using Pelrinor.Sphere.Api.Data.Models.Helpers;
 using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Contracts.Repository

@@ -5,9 +5,16 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Unicode;
 using System.Transactions;
+using Pelrinor.Sphere.Api.ActionsQueue;
 using Pelrinor.Sphere.Api.Data;
+using Pelrinor.Sphere.Api.Data.Exceptions;
 using Pelrinor.Sphere.Api.Data.Models;
+using Pelrinor.Sphere.Api.Main.Handlers;
+using Pelrinor.Sphere.Api.Main.Handlers.Contracts;
+using Pelrinor.Sphere.Api.Main.Helpers;
+using Pelrinor.Sphere.Api.Main.Interfaces;
 using Microsoft.EntityFrameworkCore;
+using OpenXmlExtensions=Pelrinor.Sphere.Api.DataProtection.Algorithms.OpenXmlExtensions;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Contracts.Repository;
 

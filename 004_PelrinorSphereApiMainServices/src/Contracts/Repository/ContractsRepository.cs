@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Models;
+using Pelrinor.Sphere.Api.Data.Repository;
 using Pelrinor.Sphere.Api.Main.Services.Users;
 using Pelrinor.Sphere.Api.Main.Services.Users.Repository;
 using Microsoft.EntityFrameworkCore;
@@ -292,6 +293,81 @@ public partial class ContractsRepository
     }
 
     /// <summary>
+    /// Добавление контракта с добавлением нового ID и Uid
+    /// </summary>
+    public async Task<DocContractView> AddContract(DocContractView contract, SecUser creator, CancellationToken ct)
+    {
+        if (contract.DocVersNote == null)
+            throw new Exception("Договор должен содержать наименование");
+        
+        if (contract.DocVersNote.Length > 128)
+            throw new Exception("Длина наименования не должна превышать 128 символов");
+
+        if (string.IsNullOrEmpty(contract.ContractNumber))
+        {
+            var innPartyUidGuid = contract.Parties.First(x => x.IsBuyer).ContractingPartyUid;
+            var innPartyUid = innPartyUidGuid.GetValueOrDefault();
+            contract.GenerateContractNumber(_sphereContext, innPartyUid, contract.DateBegin);
+            // Same free-number search as in CreateNewVersion. It only runs when the caller
+            // supplied no number.
+            var isExist = false;
+            var i = 0;
+            while (isExist == false)
+            {
+                var current = contract.ContractNumber + $"/{i}";
+                var previousVersion = _sphereContext.DocContractView
+                    .Where(x =>
+                        x.ContractNumber == current && x.ManagerUid != null && x.QualityManagerUid != null &&
+                        x.DetailsUid != null && x.DetailsUid.Value != Guid.Empty).ToList();
+                isExist = !previousVersion.Any();
+                if (!isExist)
+                {
+                    i++;
+                    continue;
+                }
+                isExist = true;
+                contract.ContractNumber = current;
+                contract.Addendum = (previousVersion.LastOrDefault()?.Addendum ?? 0) + 1;
+            }
+        }
+
+        // Runs before any field is overwritten, so the check sees the parties and nomenclatures as
+        // submitted. The returned conflicts are not used here; only the exceptions it throws stop
+        // the insert.
+        await CheckOfferExist(contract, ct);
+        
+        contract.DocVersAuthorUid = creator.UserUid;
+        contract.DocVersDateCreate = DateTime.Now;
+        contract.DeleteMark = DeleteMark.ActualMark;
+        contract.DocHeadUid = System.Guid.NewGuid();
+        contract.DocVersUid = System.Guid.NewGuid();
+        contract.VersUid = null;
+        // CauseId and CauseUid must be copied before Id and Uid are reset below, or the link to
+        // the source row is lost.
+        contract.CauseId = contract.Id;
+        contract.CauseUid = contract.Uid;
+
+        // The keys are cleared so the insert creates a new row instead of updating the source one.
+        contract.Id = default;
+        contract.Uid = default;
+        // If the save throws, the transaction is rolled back and the exception is rethrown.
+        await using var transaction = await _sphereContext.Database.BeginTransactionAsync(ct);
+        try
+        {
+            _sphereContext.Add(contract);
+
+            await _sphereContext.SaveChangesAsync(ct);
+            await transaction.CommitAsync(ct);
+            return contract;
+        }
+        catch
+        {
+            await transaction.RollbackAsync(ct);
+            throw;
+        }
+    }
+
+    /// <summary>
     /// Обновление документа договора
     /// </summary>
     public async Task<DocContractView> UpdateContract(DocContractView contract, SecUser creator, CancellationToken ct)
@@ -509,6 +585,74 @@ public partial class ContractsRepository
             }).ToArray();
 
         return result;
+    }
+
+    /// <summary>
+    /// Добавление в план выполнения контракта
+    /// </summary>
+    public async Task<OblProfit> AddProfit(OblProfit profit, CancellationToken ct)
+    {
+        profit.Id = default;
+        profit.Uid = default;
+        // The record is saved first, so the totals read below already include it.
+        _sphereContext.Add(profit);
+        await _sphereContext.SaveChangesAsync(ct);
+
+        // The contract is only recalculated when the record carries an execution part.
+        if (profit.ExecutionPart != 0 || profit.SummaExecutionPart != 0)
+        {
+            // The contract version is matched by DetailsUid equal to profit.ContractUid, and the
+            // newest version by creation time is used.
+            var document = _sphereContext.DocContractView
+                .Where(x => x.DetailsUid == profit.ContractUid)
+                .OrderByDescending(x => x.DocVersDateCreate)
+                .FirstOrDefault();
+
+            if (document == null)
+                throw new Exception($"Документ договора {profit.ContractUid} не найден");
+
+            var allProfits = _sphereContext.OblProfit
+                .Where(x => x.ContractUid == profit.ContractUid)
+                .ToArray();
+
+            // DistinctBy keeps the first record of each nomenclature, so only one ExecutionSumma
+            // per nomenclature enters the total.
+            var profitForDoc = allProfits
+                .DistinctBy(x => x.ContractNomenclatureUid)
+                .Sum(x => x.ExecutionSumma);
+
+            document.ExecutionPart = profitForDoc;
+            // Stage rule: Signing, Signed, Planned and Executing become Executed when the contract
+            // is fully planned and the total reaches ContractSumma, or reaches
+            // ContractPriceWithNds minus ContractPriceWithNdsFact. Otherwise Planned becomes
+            // Executing, and every other stage is left unchanged. For example, with ContractSumma
+            // 100 and a total of 100, a fully planned Signed contract becomes Executed.
+            document.Stage = (document.Stage == Stage.Executing
+                              || document.Stage == Stage.Planned
+                              || document.Stage == Stage.Signed
+                              || document.Stage == Stage.Signing)
+                ? ((profitForDoc >= document.ContractSumma
+                    || (profitForDoc >= (document.ContractPriceWithNds - document.ContractPriceWithNdsFact))) &&
+                   document.Stage != Stage.Executed) && document.IsFullyPlanned
+                    ? Stage.Executed
+                    : document.Stage == Stage.Planned
+                        ? Stage.Executing
+                        : document.Stage
+                : document.Stage;
+
+            // Records of this contract that match this filter are linked to the version uid of the
+            // document found above.
+            await _sphereContext.OblProfit
+                .Where(x => x.ContractUid == profit.ContractUid
+                            && x.Id == null
+                            && x.Uid != Guid.Empty
+                            && x.Uid != null)
+                .ForEachAsync(x => x.DocVersUid = document.DocVersUid, ct);
+
+            await _sphereContext.SaveChangesAsync(ct);
+        }
+
+        return profit;
     }
 
     /// <summary>
