@@ -7,6 +7,17 @@ SELECT ot."Id", ot."ObjUid", ot."TagUid", t."Id" AS "TagId", t."Name" AS "TagNam
 FROM "AppObjectTag" ot
 JOIN "AppListTag" t ON t."Uid" = ot."TagUid";
 
+-- A view: the partners of CRM with their type's names before their own and their author's name.
+CREATE VIEW "CrmPartnerView" AS
+SELECT p."Id", p."Uid", p."Name", p."FullName", concat_ws(' ', t."Name", p."Name") AS "NameView",
+    concat_ws(' ', t."FullName", p."FullName") AS "FullNameView", p."Inn", p."Kpp", p."Uadress",
+    p."Fadress", p."Location", p."Email", p."Webadress", p."Contacts", p."Comments", p."Tel", p."Fax",
+    p."Okpo", p."Ogrn", p."Okved", p."Misp", p."IntegrationUid", p."MispCheckDate", p."MispComments",
+    p."ExternalUid", p."IsActive", p."AuthorUid", u."Displaytxt" AS "AuthorName", p."DateAdd", p."OrgTypeId"
+FROM "CrmPartner" p
+LEFT JOIN "CrmPartnerType" t ON t."Id" = p."OrgTypeId"
+LEFT JOIN "SecUser" u ON u."Uid" = p."AuthorUid";
+
 -- A view: the domains a user reaches through the roles SecUserRole gives him, AppDomainRole's
 -- blocked links left out.
 CREATE VIEW "AppDomainUser" AS
@@ -34,6 +45,103 @@ CREATE VIEW "SecUserSubActualView" AS
 SELECT "Id", "MainUid", "MainName", "SubUid", "SubName", "DateBegin", "DateEnd", "IsActive", "IsActual",
     "MainId", "SubId"
 FROM "SecUserSubActualWithTypeView";
+
+-- Views of the tasks area: each row of ProTask, ProTaskResource, ProTaskComment and ProTaskNotify
+-- with the names of the project, category and users it refers to.
+CREATE VIEW "ProTaskView" AS
+SELECT p."Name" AS "Projectname", t."Id", t."Name", t."Comment", t."Progress", t."ProjectId", t."Uid",
+    t."StrongDateBegin", t."StrongDateEnd", t."BaseDateBegin", t."BaseDateEnd", t."PlanDateBegin",
+    t."PlanDateEnd", t."FactDateBegin", t."FactDateEnd", t."TypeId", t."StateId", t."FluentId",
+    t."PriorityId", t."ModeId", t."TaskId", t."IsSaved", t."DateSaved", t."Taskcode", t."InitiatorUid",
+    t."IsDone", t."CloseModeId", t."DateDone", t."AcceptorUid", t."SourceUid",
+    i."Displaytxt" AS "InitiatorName", a."Displaytxt" AS "AcceptorName", t."ResolutionId", t."StatusId",
+    t."CheckList", t."CatId", c."Name" AS "Category", t."ParentTaskId", t."CreatorUid",
+    u."Displaytxt" AS "CreatorName", t."Postponement"
+FROM "ProTask" t
+LEFT JOIN "ProProject" p ON p."Id" = t."ProjectId"
+LEFT JOIN "ProTaskCat" c ON c."Id" = t."CatId"
+LEFT JOIN "SecUser" i ON i."Uid" = t."InitiatorUid"
+LEFT JOIN "SecUser" a ON a."Uid" = t."AcceptorUid"
+LEFT JOIN "SecUser" u ON u."Uid" = t."CreatorUid";
+
+CREATE VIEW "ProTaskResourceView" AS
+SELECT r."Id", r."ResourceType", r."ResourceUid", r."RoleId", r."InitiatorUid", r."TaskId",
+    NULL::text AS "RoleName", u."Displaytxt" AS "ResourceName", r."Progress", r."StateId", r."TaskUid",
+    r."DateRead", r."WhoRead", i."Displaytxt" AS "InitiatorName"
+FROM "ProTaskResource" r
+LEFT JOIN "SecUser" u ON u."Uid" = r."ResourceUid"
+LEFT JOIN "SecUser" i ON i."Uid" = r."InitiatorUid";
+
+CREATE VIEW "ProTaskCommentView" AS
+SELECT m."Id", m."ElemId", m."Name", m."DateSaved", m."AuthorUid", u."Displaytxt" AS "AuthorName", m."TypeId"
+FROM "ProTaskComment" m
+LEFT JOIN "SecUser" u ON u."Uid" = m."AuthorUid";
+
+CREATE VIEW "ProTaskNotifyView" AS
+SELECT n."Id", n."TaskId", n."SubscUid", n."TypeId", NULL::text AS "TypeName", u."Displaytxt" AS "SubscriberName"
+FROM "ProTaskNotify" n
+LEFT JOIN "SecUser" u ON u."Uid" = n."SubscUid";
+
+-- A view: links of objects (ObjLink) with the names AppObject gives their two ends; the sub-types
+-- are kept by no table, so they stay empty.
+CREATE VIEW "ObjLinkView" AS
+SELECT l."Id", l."UidS", s."Name" AS "NameS", l."TypeS", NULL::integer AS "SubTypeS", l."UidD",
+    d."Name" AS "NameD", l."TypeD", NULL::integer AS "SubTypeD", l."LinkTypeId", l."Comment", l."DateAdd",
+    l."UserAdd", l."UserAddText"
+FROM "ObjLink" l
+LEFT JOIN "AppObject" s ON s."Uid" = l."UidS"
+LEFT JOIN "AppObject" d ON d."Uid" = l."UidD";
+
+-- A view: support requests (SupportRequest) with the names of their initiator and responsible.
+CREATE VIEW "SupportRequestView" AS
+SELECT r."Id", r."Topic", r."TypeId", r."StatusId", r."InitiatorUid", i."Displaytxt" AS "InitiatorName",
+    r."ResponsibleUid", p."Displaytxt" AS "ResponsibleName", r."DateAdd", r."Comment"
+FROM "SupportRequest" r
+LEFT JOIN "SecUser" i ON i."Uid" = r."InitiatorUid"
+LEFT JOIN "SecUser" p ON p."Uid" = r."ResponsibleUid";
+
+-- Views: contracts as AddContract registers them (DocDocument, its version DocDocumentVersion and the
+-- DocContract row that shares the version's key), their parties with the partner's name, and their
+-- nomenclature with the OKPD code; names of users and units are joined, actions of a version counted.
+CREATE VIEW "DocContractPartyView" AS
+SELECT p."Id", p."Uid", p."ContractUid", p."OrgUid", o."Name" AS "OrgName", o."Misp" AS "OrgIsMisp",
+    o."Inn" AS "OrgInn", p."Role", p."ContractDate", p."ContractNumber"
+FROM "DocContractParty" p
+LEFT JOIN "CrmPartner" o ON o."Uid" = p."OrgUid";
+
+CREATE VIEW "DocContractView" AS
+SELECT d."Id", d."Uid", d."StateId", d."DateCreate", d."Comment", d."AuthorUid", a."Displaytxt" AS "AuthorName",
+    d."ActualVersionId", d."Name", d."IsReady", d."TypeId", d."SubtypeId", d."KindId", d."RatState",
+    v."Id" AS "VersId", v."Uid" AS "VersUid", v."DateCreate" AS "VersDateCreate", v."DateBegin" AS "VersDateBegin",
+    v."DateEnd" AS "VersDateEnd", v."AuthorUid" AS "VersAuthorUid", v."StateId" AS "VersStateId",
+    v."Comment" AS "VersComment", v."IsReady" AS "VersIsReady", v."DatePublished" AS "VersDatePublished",
+    v."PublisherTxt" AS "VersPublisherTxt", v."PublisherUid" AS "VersPublisherUid",
+    (SELECT count(*) FROM "DocDocumentVersionAction" x WHERE x."DocumentVersionId" = v."Id") AS "ActionTotal",
+    (SELECT count(*) FROM "DocDocumentVersionAction" x WHERE x."DocumentVersionId" = v."Id" AND x."IsRead") AS "ActionRead",
+    (SELECT count(*) FROM "DocDocumentVersionAction" x WHERE x."DocumentVersionId" = v."Id" AND x."IsDone") AS "ActionDone",
+    c."Subject", c."CustomerUid", c."ContractorUid", c."ContractNumber", c."SignedDate", c."RecieveDate",
+    c."ContractDate", c."IsAllDone", c."IsSmallBusiness", c."IsOpenOrderPlacementProcedure",
+    c."OrderPlacementProcedureType", c."ContractAdditionalType", c."OrderPlacementPurchaseDepartmentNumber",
+    c."StatusId", c."ContractEndDate", c."Price", c."PriceCurrencyId", c."CountResponsibleEmployeeUid",
+    cr."Displaytxt" AS "CountResponsibleEmployeeName", c."ResponsibleEmployeeUid",
+    r."Displaytxt" AS "ResponsibleEmployeeName", c."OkpdUid", k."Code", c."IsOpen", c."OrgUnitUid",
+    u."Name" AS "OrgUnitName", c."IsPlanned", c."ZakupEPId", c."RegulationParagraph", c."ReportPeriod",
+    c."ProtokolNeeded", c."IsOpenProcedure", c."ConcernNumber", c."OneCNumber", c."OrderNumber", c."TaxTypeId",
+    c."Tax", c."TaxAmount", v."IsTemplate" AS "VersIsTemplate"
+FROM "DocDocument" d
+JOIN "DocDocumentVersion" v ON v."DocumentId" = d."Id"
+JOIN "DocContract" c ON c."Id" = v."Id"
+LEFT JOIN "SecUser" a ON a."Uid" = d."AuthorUid"
+LEFT JOIN "SecUser" cr ON cr."Uid" = c."CountResponsibleEmployeeUid"
+LEFT JOIN "SecUser" r ON r."Uid" = c."ResponsibleEmployeeUid"
+LEFT JOIN "ManOkpd" k ON k."Uid" = c."OkpdUid"
+LEFT JOIN "OrgUnit" u ON u."Uid" = c."OrgUnitUid";
+
+CREATE VIEW "DocContractNomenclatureView" AS
+SELECT n."Id", n."Uid", n."ContractUid", n."Name", n."OkpdUid", k."Code" AS "OkpdCode", n."ApproveId",
+    n."TaxTypeId", n."Amount", n."Comment", n."MispOk", NULL::integer AS "DocContractViewId"
+FROM "DocContractNomenclature" n
+LEFT JOIN "ManOkpd" k ON k."Uid" = n."OkpdUid";
 
 -- Views: documents with each of their versions and the counts of the versions' actions
 -- (DocDocumentVersionViewBase), and letters the same way with the letter of the version

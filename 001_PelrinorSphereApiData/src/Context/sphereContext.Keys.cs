@@ -16,6 +16,7 @@ public partial class sphereContext
         modelBuilder.Entity<AppObject>().HasKey(x => x.Uid);
         modelBuilder.Entity<BoardProjectBoardTaskState>().HasKey(x => new { x.ProjectUid, x.TaskStateId });
         modelBuilder.Entity<BoardTaskWatcher>().HasKey(x => new { x.BoardTaskUid, x.UserUid });
+        modelBuilder.Entity<DocActionsView>().HasKey(x => x.DocActionId);
         modelBuilder.Entity<Faq>().HasKey(x => x.Uid);
         modelBuilder.Entity<FavouriteDocs>().HasKey(x => new { x.UserUid, x.ObjUid });
         modelBuilder.Entity<GroupBoardProject>().HasKey(x => new { x.ProjectUid, x.GroupUid });
@@ -31,6 +32,14 @@ public partial class sphereContext
         modelBuilder.Entity<Video>().HasKey(x => x.Uid);
         modelBuilder.Entity<AppDomainUser>().HasNoKey().ToView("AppDomainUser");
         modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
+        modelBuilder.Entity<CrmPartnerView>().ToView("CrmPartnerView");
+        modelBuilder.Entity<ProTaskCommentView>().ToView("ProTaskCommentView");
+        modelBuilder.Entity<ProTaskNotifyView>().ToView("ProTaskNotifyView");
+        modelBuilder.Entity<ProTaskResourceView>().ToView("ProTaskResourceView");
+        modelBuilder.Entity<ProTaskView>().ToView("ProTaskView");
+        modelBuilder.Entity<DocContractNomenclatureView>().ToView("DocContractNomenclatureView");
+        modelBuilder.Entity<DocContractPartyView>().ToView("DocContractPartyView");
+        modelBuilder.Entity<DocContractView>().ToView("DocContractView");
         modelBuilder.Entity<DocDocumentDocumentLinkView>().ToView("DocDocumentDocumentLinkView");
         modelBuilder.Entity<DocDocumentProjectView>().ToView("DocDocumentProjectView");
         // A row a version of a document: the document's Id repeats.
@@ -42,23 +51,48 @@ public partial class sphereContext
         modelBuilder.Entity<DocLetterReceiveMarkView>().ToView("DocLetterReceiveMarkView");
         modelBuilder.Entity<DocLetterView>().HasNoKey().ToView("DocLetterView");
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
+        modelBuilder.Entity<ObjLinkView>().ToView("ObjLinkView");
         modelBuilder.Entity<SecUserSubActualView>().HasNoKey().ToView("SecUserSubActualView");
         modelBuilder.Entity<SecUserSubActualWithTypeView>().HasNoKey().ToView("SecUserSubActualWithTypeView");
+        modelBuilder.Entity<SupportRequestView>().ToView("SupportRequestView");
         ConfigureRelations(modelBuilder);
         // Board projects, tasks and groups are added without a Uid as well.
         modelBuilder.Entity<BoardProject>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<BoardTask>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<Group>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
-        // Documents, their versions and the participants and receive marks of letters are added
-        // without a Uid: the database gives it.
-        modelBuilder.Entity<DocDocument>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
-        modelBuilder.Entity<DocDocumentVersion>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // The participants and receive marks of letters are added without a Uid: the database gives it.
         modelBuilder.Entity<DocLetterParticipant>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocLetterReceiveMark>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // An event is added without its Uid and a comment without its date: the database gives them.
+        modelBuilder.Entity<CalEvent>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<CalEventComment>().Property(x => x.DateAdd).HasDefaultValueSql("now()");
+        // The card of a document is kept in the document's row
+        modelBuilder.Entity<Documents>().OwnsOne(x => x.Document);
+        // NumerationRepository locks a counter by SQL that names its table and columns so.
+        modelBuilder.Entity<DocNumerationCounters>(counter =>
+        {
+            counter.ToTable("doc_numeration_counters");
+            counter.Property(x => x.Id).HasColumnName("id");
+            counter.Property(x => x.Counter).HasColumnName("counter");
+            counter.Property(x => x.MacroType).HasColumnName("macro_type");
+            counter.Property(x => x.DateGenerated).HasColumnName("date_generated");
+        });
+        // A contract is registered without the Uids of its document, version and parties: the database gives them.
+        modelBuilder.Entity<DocContractParty>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocDocument>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocDocumentVersion>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         // A file is registered without its Uid and folder: the database gives them.
         modelBuilder.Entity<DocFile>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");
         modelBuilder.Entity<DocFile>().HasMany(x => x.AppObjectFiles).WithOne()
             .HasForeignKey(x => x.FileUid).HasPrincipalKey(x => x.Uid);
+        // An audit entry of an Aspp order or document is written without its date: the database gives it.
+        modelBuilder.Entity<AsppAuditDocuments>().Property(x => x.ActionDate).HasDefaultValueSql("now()");
+        modelBuilder.Entity<AsppAuditOrders>().Property(x => x.ActionDate).HasDefaultValueSql("now()");
+        // A task's resources: the rows of ProTaskResourceView that name it by TaskId.
+        modelBuilder.Entity<ProTaskView>().HasMany(x => x.Resources).WithOne().HasForeignKey(x => x.TaskId);
+        // A partner and its employee are added without their Uid: the database gives it.
+        modelBuilder.Entity<CrmPartner>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<CrmPartnerUser>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
     }
 }

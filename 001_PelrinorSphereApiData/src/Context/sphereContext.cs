@@ -170,6 +170,8 @@ public partial class sphereContext : DbContext
 
     public virtual DbSet<DocActionsFix> DocActionsFix { get; set; }
 
+    public virtual DbSet<DocActionsView> DocActionsView { get; set; }
+
     public virtual DbSet<DocContract> DocContract { get; set; }
 
     public virtual DbSet<DocContractNomenclature> DocContractNomenclature { get; set; }
@@ -253,6 +255,8 @@ public partial class sphereContext : DbContext
     public virtual DbSet<DocNumerationView> DocNumerationView { get; set; }
 
     public virtual DbSet<DocVersionActionView> DocVersionActionView { get; set; }
+
+    public virtual DbSet<Documents> Documents { get; set; }
 
     public virtual DbSet<ExportSecUser> ExportSecUser { get; set; }
 
@@ -397,6 +401,12 @@ public partial class sphereContext : DbContext
     public virtual DbSet<PmCpeList> PmCpeList { get; set; }
 
     public virtual DbSet<PmDateByTask> PmDateByTask { get; set; }
+
+    public virtual DbSet<PmProject> PmProject { get; set; }
+
+    public virtual DbSet<PmProjectReadMark> PmProjectReadMark { get; set; }
+
+    public virtual DbSet<PmTask> PmTask { get; set; }
 
     public virtual DbSet<SecUser> SecUser { get; set; }
 

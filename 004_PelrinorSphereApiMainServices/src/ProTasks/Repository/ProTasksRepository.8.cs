@@ -6,6 +6,7 @@ using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Data.ModelsAudit;
+using AppObjectChange = Pelrinor.Sphere.Api.Data.ModelsAudit.AppObjectChange;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -47,7 +48,7 @@ public partial class ProTasksRepository
             await _sphereContext.SaveChangesAsync(ct);
             
             //check change
-            var changes = origTask.GetChangedValues(newTask).Where(x => x.ValueName != "CheckList");
+            var changes = ChangesDetector.GetChangedValues(origTask, newTask).Where(x => x.ValueName != "CheckList");
             
             if (changes.Any())
             {
