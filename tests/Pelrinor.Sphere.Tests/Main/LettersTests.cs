@@ -73,5 +73,41 @@ public class LettersTests : IClassFixture<MainApiFactory>
         Assert.Equal(receiver.Uid, Assert.Single(updated.Receivers).EmployeeUid);
         var read = await Letters(s => s.GetActualVersionForLetter(added.Uid.Value));
         Assert.Equal(added.Subject, read.Subject);
+}
+
+    [Fact]
+    public async Task The_filters_find_a_letter_by_its_number_participants_and_registration_data()
+    {
+        var (creator, sender, receiver) = await AddUsers(3) is var u ? (u[0], u[1], u[2]) : default;
+        var added = await Letters(s => s.AddLetter(NewLetter(sender, receiver), creator));
+
+        var simple = new DocLetterFilter { LetterNum = added.NumberSend, IsExactly = true, Direction = 1, SenderPersonUid = sender.Uid };
+        Assert.Equal(added.Uid, Assert.Single(await Letters(s => s.GetLettersForSimpleFilter(simple))).Uid);
+        var both = new DocLetterFilter { LetterNum = added.NumberSend[..^4], Direction = 3, SenderPersonUid = sender.Uid, RecieverPersonUid = receiver.Uid };
+        Assert.Equal(added.Uid, Assert.Single(await Letters(s => s.GetLettersForFilter(both))).Uid);
+        both.RecieverPersonUid = sender.Uid;
+        Assert.Empty(await Letters(s => s.GetLettersForFilter(both)));
+
+        Assert.Equal(added.Uid, Assert.Single(await Letters(s => s.GetExistsLetters(2, 1, added.NumberSend, DateTime.Today))).Uid);
+        Assert.Empty(await Letters(s => s.GetExistsLetters(2, 1, added.NumberSend, DateTime.Today.AddDays(-1))));
+        Assert.Empty(await Letters(s => s.GetExistsLetters(2, 1, "б/н", DateTime.Today)));
+    }
+
+    [Fact]
+    public async Task Letters_are_refused_without_a_letter_creator_user_or_stored_preparer()
+    {
+        var (creator, sender, receiver) = await AddUsers(3) is var u ? (u[0], u[1], u[2]) : default;
+
+        Assert.Null(await Letters(s => s.AddLetter(null, creator)));
+        Assert.Null(await Letters(s => s.AddLetter(NewLetter(sender, receiver), null)));
+        var unknownPreparer = NewLetter(sender, receiver);
+        unknownPreparer.PreparerUserUid = Guid.NewGuid();
+        Assert.Null(await Letters(s => s.AddLetter(unknownPreparer, creator)));
+        Assert.Null(await Letters(s => s.UpdateLetter(NewLetter(sender, receiver), creator)));
+
+        Assert.Null(await Letters(s => s.GetActualVersionForLetter(Guid.Empty)));
+        Assert.Null(await Letters(s => s.GetLettersForUserLazy(new LazyLoadArgs(), null, sender.Uid, null, null)));
+        Assert.Null(await Letters(s => s.GetExistsLetters(2, 1, "", DateTime.Today)));
+        Assert.Null(await Letters(s => s.GetLetterByAction(Guid.NewGuid())));
     }
 }

@@ -1,11 +1,7 @@
-using System.Linq.Expressions;
-using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.Substitutions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using System.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository;

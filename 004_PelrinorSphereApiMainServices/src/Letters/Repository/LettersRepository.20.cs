@@ -1,9 +1,6 @@
-using System.Linq.Expressions;
-using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.LazyLoad;
-using Pelrinor.Sphere.Api.Main.Services.Substitutions;
 using Microsoft.EntityFrameworkCore;
 using static Pelrinor.Sphere.Api.Data.DataExtensions.SubstitutionTypes;
 

@@ -8,12 +8,10 @@ using Microsoft.Extensions.Logging;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository;
 
-using Data;
 using Data.DataExtensions;
 using Data.Extensions;
 using Data.Models;
 using Microsoft.EntityFrameworkCore;
-using Substitutions;
 
 /// <summary>
 /// Репозиторий писем

@@ -4,9 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Configuration;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository

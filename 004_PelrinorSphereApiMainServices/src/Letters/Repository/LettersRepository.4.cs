@@ -1,12 +1,7 @@
-using Pelrinor.Sphere.Api.Data;
-using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Microsoft.VisualBasic;
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -19,10 +14,7 @@ using SecUser = Pelrinor.Sphere.Api.Data.Models.SecUser;
 using DocLetterParticipantView = Pelrinor.Sphere.Api.Data.Models.DocLetterParticipantView;
 using DocLetterReceiveMarkView = Pelrinor.Sphere.Api.Data.Models.DocLetterReceiveMarkView;
 using DocDocumentVersion = Pelrinor.Sphere.Api.Data.Models.DocDocumentVersion;
-using DocDocumentView = Pelrinor.Sphere.Api.Data.Models.DocDocumentView;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.AspNetCore.StaticFiles;
-using static Pelrinor.Sphere.Api.Main.Services.Letters.Repository.LettersRepository;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
 {

@@ -1,4 +1,3 @@
-using Pelrinor.Sphere.Api.Main.Services.Substitutions;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
 

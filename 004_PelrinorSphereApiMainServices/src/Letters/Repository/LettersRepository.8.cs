@@ -1,14 +1,9 @@
-using System.Linq.Expressions;
-using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.RabbitMq;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Options;
-using Npgsql;
 using Pelrinor.Sphere.Api.LazyLoad;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository

@@ -1,16 +1,11 @@
 using Pelrinor.Sphere.Api.Data.Context;
-using Pelrinor.Sphere.Api.Data.Extensions;
-using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Services.Domains;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
