@@ -140,3 +140,30 @@ CREATE VIEW "DocDocumentProjectView" AS
 SELECT dp."Id", dp."DocUid", dp."ProUid", p."Name" AS "Projectname"
 FROM "DocDocumentProject" dp
 LEFT JOIN "ProProject" p ON p."Uid" = dp."ProUid";
+
+-- Views: actions of document versions (DocDocumentVersionAction) with the names of their users (a
+-- responsible may be an org unit) and of their type (AppDict); DocVersionActionView also gives the
+-- version's Uid where the action has none.
+CREATE VIEW "DocVersionActionView" AS
+SELECT a."Id", coalesce(r."Displaytxt", ru."Name") AS "ResponsibleName", i."Displaytxt" AS "InitiatorName",
+    a."ResponsibleUid", a."InitiatorUid", a."TypeId", a."IsRead", a."IsDone", a."DocumentVersionId" AS "DocVersionId",
+    coalesce(a."DocVersionUid", v."Uid") AS "DocVersionUid", a."DateRead", a."DateDone", a."DateSaved",
+    t."Name", a."DateBegin", a."AuthorUid", au."Displaytxt" AS "AuthorName", a."Comment", a."DateEnd",
+    a."TrackTypeId", a."AcceptorUid", ac."Displaytxt" AS "AcceptorName", a."Uid", a."IsReady", a."DateReady",
+    a."CommentReady", a."ParentActionId", a."ParentActionUid", a."Postponement", a."ControlTypeId",
+    a."ResponsibleTypeId", a."Marker"
+FROM "DocDocumentVersionAction" a
+LEFT JOIN "DocDocumentVersion" v ON v."Id" = a."DocumentVersionId"
+LEFT JOIN "AppDict" t ON t."Id" = a."TypeId"
+LEFT JOIN "SecUser" r ON r."Uid" = a."ResponsibleUid"
+LEFT JOIN "OrgUnit" ru ON ru."Uid" = a."ResponsibleUid"
+LEFT JOIN "SecUser" i ON i."Uid" = a."InitiatorUid"
+LEFT JOIN "SecUser" au ON au."Uid" = a."AuthorUid"
+LEFT JOIN "SecUser" ac ON ac."Uid" = a."AcceptorUid";
+
+CREATE VIEW "DocDocumentVersionActionView" AS
+SELECT "ResponsibleName", "InitiatorName", "Id", "ResponsibleUid", "InitiatorUid", "TypeId", "IsRead", "IsDone",
+    "DocVersionId" AS "DocumentVersionId", "DateRead", "DateDone", "DateSaved", "Name", "DateBegin", "AuthorUid",
+    "AuthorName", "Comment", "DateEnd", "TrackTypeId", "AcceptorUid", "AcceptorName", "Uid", "IsReady",
+    "DateReady", "CommentReady", "ParentActionId", "ControlTypeId", "ResponsibleTypeId"
+FROM "DocVersionActionView";

@@ -34,6 +34,7 @@ public partial class sphereContext
         modelBuilder.Entity<CrmPartnerView>().ToView("CrmPartnerView");
         modelBuilder.Entity<DocDocumentDocumentLinkView>().ToView("DocDocumentDocumentLinkView");
         modelBuilder.Entity<DocDocumentProjectView>().ToView("DocDocumentProjectView");
+        modelBuilder.Entity<DocDocumentVersionActionView>().ToView("DocDocumentVersionActionView");
         // A row a version of a document: the document's Id repeats.
         modelBuilder.Entity<DocDocumentVersionViewBase>().HasNoKey().ToView("DocDocumentVersionViewBase");
         modelBuilder.Entity<ProTaskCommentView>().ToView("ProTaskCommentView");
@@ -46,6 +47,7 @@ public partial class sphereContext
         modelBuilder.Entity<DocLetterParticipantView>().ToView("DocLetterParticipantView");
         modelBuilder.Entity<DocLetterReceiveMarkView>().ToView("DocLetterReceiveMarkView");
         modelBuilder.Entity<DocLetterView>().HasNoKey().ToView("DocLetterView");
+        modelBuilder.Entity<DocVersionActionView>().ToView("DocVersionActionView");
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
         modelBuilder.Entity<SecUserSubActualView>().HasNoKey().ToView("SecUserSubActualView");
         modelBuilder.Entity<SecUserSubActualWithTypeView>().HasNoKey().ToView("SecUserSubActualWithTypeView");
@@ -58,6 +60,8 @@ public partial class sphereContext
         // without a Uid: the database gives it.
         modelBuilder.Entity<DocDocument>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocDocumentVersion>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // Actions too: a copy clears its Uid to get a new one.
+        modelBuilder.Entity<DocDocumentVersionAction>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocLetterParticipant>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocLetterReceiveMark>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         // A file is registered without its Uid and folder: the database gives them.

@@ -1,7 +1,5 @@
-using Pelrinor.Sphere.Api.ActionsQueue.Messases;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.DataProtection.Services;
 using Pelrinor.Sphere.Api.Main.Services.Actions.Repository;
 using Pelrinor.Sphere.Api.RabbitMq;
 
@@ -29,14 +27,14 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions
         /// </summary>
         /// <param name="docVersId">ID документа</param>
         public async Task<IEnumerable<DocVersionActionView>> GetActions(int docVersId, CancellationToken ct = default) =>
-            await _repository.GetActions(docVersId, ct);
+            await _repository.GetByDocVerId(docVersId, ct);
 
         /// <summary>
         /// Получить поручение для указанного ID
         /// </summary>
         /// <param name="actionId">ID поручения</param>
         public async Task<DocVersionActionView> GetAction(int actionId, CancellationToken ct = default) =>
-            await _repository.GetAction(actionId, ct);
+            await _repository.Get(actionId, ct);
 
         /// <summary>
         /// Получение списка поручений для лент поручений с пагинацией
@@ -58,7 +56,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions
                 return null;
             }
 
-            return await _repository.GetAllMyActionsLazy(args, userUid, isDone, isRead, ct);
+            return await _repository.GetUserActionsAsync(userUid, isDone, isRead, args, ct);
         }
 
         /// <summary>
@@ -116,7 +114,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions
         /// <param name="isDone">признак закрытого поручения</param>
         /// <param name="isRead">признак прочитанного поручения</param>
         public async Task<int?> GetMyActionsCountLazy(LazyLoadArgs args, Guid userUid, bool? isDone, bool? isRead, CancellationToken ct = default) =>
-            await _repository.GetMyActionsCountLazy(args, userUid, isDone, isRead, ct);
+            await _repository.GetInProgressCount(isDone, isRead, userUid, ct, args);
 
         /// <summary>
         /// Добавление нового поручения
@@ -134,7 +132,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions
                 return action;
             }
 
-            return await _repository.AddAction(action, notify, ct);
+            return await _repository.AddActionAsync(action, ct, notify);
         }
 
         /// <summary>
@@ -166,7 +164,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions
         /// <param name="notify">признак необходимости отправлять уведомления</param>
         public async Task<DocVersionActionView> CopyAction(int actionId, string comment, DateTime? dateEnd,
             bool closeOld, bool notify, CancellationToken ct = default) =>
-            await _repository.CopyAction(actionId, comment, dateEnd, closeOld, notify, ct);
+            await _repository.CopyAction(actionId, closeOld, dateEnd, comment, notify, ct);
 
         /// <summary>
         /// Установка для поручения признака прочитанного поручения
@@ -219,7 +217,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions
         /// </summary>
         /// <param name="actionId">ID удаляемого поручения</param>
         public async Task<bool> DeleteAction(int actionId, CancellationToken ct = default) =>
-            await _repository.DeleteAction(actionId, ct);
+            await _repository.DeleteActionAsync(actionId, ct);
 
         /// <summary>
         /// Удаление поручений по списку ID
@@ -285,7 +283,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions
                 return null;
             }
 
-            return await _repository.ReturnToInitiatorNotDoneActionsForUser(userUid, ct);
+            return await _repository.ReturnAllActionsNotDoneToInitiators(userUid, ct);
         }
 
         /// <summary>
@@ -345,7 +343,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions
         /// </summary>
         /// <param name="docVersionId">ID версии документа</param>
         public async Task<bool> CreateActionsForDocFromRoles(int docVersionId, CancellationToken ct = default) =>
-            await _repository.CreateDocActionsForRoles(docVersionId, ct);
+            await _repository.CreateActionsByRolesForDocVersion(docVersionId, ct);
         
         /// <summary>
         /// При публикации документа происходит обновления согласованной версии документа и их поручений
@@ -354,7 +352,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions
         /// <param name="date">дата публикации</param>
         public async Task<int?> PublishedDocumentUpdateActions(int docVersionId, DateTime date,
             CancellationToken ct = default) =>
-            await _repository.PublishedDocumentUpdateActions(docVersionId, date, ct);
+            await _repository.UpdateDateBeginByVersionId(docVersionId, date, ct);
 
         /// <summary>
         /// При снятии с публикации документа происходит обновления согласованной версии документа и их поручений
@@ -380,7 +378,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions
                 return null;
             }
 
-            return await _repository.GetLettersWithNotDoneActionsFromUserLazy(args, userUid, ct);
+            return await _repository.GetForWorkspaceListAsync(userUid, args, ct);
         }
 
         /// <summary>
@@ -399,7 +397,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions
                 return null;
             }
 
-            return await _repository.GetLettersWithNotDoneActionsFromUserCountLazy(args, userUid, ct);
+            return await _repository.GetActionsCountAsync(userUid, args, ct);
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Services.OrgUnits.Repository;
+using Pelrinor.Sphere.Api.Main.Services.Roles;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -297,4 +298,9 @@ public class OrgUnitsService
 
 		return result;
 	}
+
+	/// <summary>
+	///     Уровень ролей, держатели которых ведут документы области: администраторы области
+	/// </summary>
+	public Task<SecRoleLevel> GetOrgRoleLevelForDocs() => Task.FromResult(SecRoleLevel.MiddleAdmin);
 }

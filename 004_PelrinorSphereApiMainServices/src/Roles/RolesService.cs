@@ -12,6 +12,22 @@ using Pelrinor.Sphere.Api.Data.Extensions;
 namespace Pelrinor.Sphere.Api.Main.Services.Roles
 {
     /// <summary>
+    /// Уровни ролей администрирования: уровень держит роль (SecRole), чей Alias равен имени уровня
+    /// </summary>
+    public enum SecRoleLevel
+    {
+        /// <summary>
+        /// Полный администратор
+        /// </summary>
+        FullAdmin,
+
+        /// <summary>
+        /// Администратор области (ведет ее документы)
+        /// </summary>
+        MiddleAdmin
+    }
+
+    /// <summary>
     /// Registered as scoped, so each request scope gets its own instance and shares one repository
     /// with the other scoped services in that scope.
     /// </summary>
@@ -87,6 +103,29 @@ namespace Pelrinor.Sphere.Api.Main.Services.Roles
             var result = await _repository.GetRolesForDomain(domainUid, ct);
 
             return result;
+        }
+
+        /// <summary>
+        /// Роль уровня level, связанная с областью domainUid (null, если у области такой нет)
+        /// </summary>
+        public async Task<SecRole?> GetOrgRole(SecRoleLevel level, Guid domainUid, CancellationToken ct = default)
+        {
+            var roles = await GetRolesForDomain(domainUid, ct);
+            return roles?.FirstOrDefault(x => x?.Alias == level.ToString());
+        }
+
+        /// <summary>
+        /// Область документа: та, куда он попал первой (null, если ни в одной)
+        /// </summary>
+        public async Task<Guid?> OrgRoleUidForDocUid(Guid docUid, CancellationToken ct = default)
+        {
+            if (docUid == Guid.Empty)
+            {
+                _logger.LogInformation("Попытка получения области документа без указания Guid документа");
+                return null;
+            }
+
+            return await _repository.GetDomainUidForDocument(docUid, ct);
         }
 
         public async Task<IEnumerable<SecRole?>?> GetRolesForUser(Guid userUid, CancellationToken ct = default)

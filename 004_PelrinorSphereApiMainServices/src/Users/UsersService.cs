@@ -1,6 +1,7 @@
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Data.Users;
+using Pelrinor.Sphere.Api.Main.Services.Roles;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;
 using Pelrinor.Sphere.Api.Main.Services.Users.Repository;
 
@@ -18,6 +19,10 @@ public class UsersService
     private readonly UsersRepository _repository;
 
     private readonly SubstitutionsService _subsService;
+
+    private readonly RolesService _rolesService;
+
+    private readonly IHttpContextAccessor _httpContextAccessor;
     
     private readonly ILogger<UsersService> _logger;
 
@@ -26,11 +31,16 @@ public class UsersService
     /// </summary>
     /// <param name="repository">Репозиторий пользователей</param>
     /// <param name="substitutionsService">Сервис замещений</param>
+    /// <param name="rolesService">Сервис ролей</param>
+    /// <param name="httpContextAccessor">Запрос, в котором работает сервис</param>
     /// <param name="logger">Логировщик сервиса</param>
-    public UsersService(UsersRepository repository, SubstitutionsService substitutionsService, ILogger<UsersService> logger)
+    public UsersService(UsersRepository repository, SubstitutionsService substitutionsService, RolesService rolesService,
+        IHttpContextAccessor httpContextAccessor, ILogger<UsersService> logger)
     {
         _repository = repository;
         _subsService = substitutionsService;
+        _rolesService = rolesService;
+        _httpContextAccessor = httpContextAccessor;
         _logger = logger;
     }
 
@@ -650,5 +660,28 @@ public class UsersService
 
         var removeResult = await _repository.DeleteUserSenderAsync(mainUid, userUid, ct);
         return removeResult;
+    }
+
+    /// <summary>
+    /// Пользователь текущего запроса (по логину, с которым он вошел)
+    /// </summary>
+    /// <param name="ct">Токен задачи</param>
+    /// <returns>Данные пользователя или null вне запроса и для неизвестного логина</returns>
+    public async Task<SecUser?> GetCurrentUser(CancellationToken ct = default) =>
+        await GetUser(_httpContextAccessor.HttpContext?.User.Identity?.Name, ct);
+
+    /// <summary>
+    /// Есть ли у пользователя текущего запроса роль уровня level (сам или по замещению)
+    /// </summary>
+    /// <param name="level">Уровень</param>
+    /// <param name="ct">Токен задачи</param>
+    public async Task<bool> CheckUserLevel(SecRoleLevel level, CancellationToken ct = default)
+    {
+        var user = await GetCurrentUser(ct);
+        if (user == null)
+            return false;
+
+        var roles = await _rolesService.GetRolesForUser(user.Uid, ct);
+        return roles?.Any(x => x?.Alias == level.ToString()) == true;
     }
 }

@@ -1,14 +1,6 @@
 using System.Linq.Expressions;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Models.Api;
-using Pelrinor.Sphere.Api.Main.Models.Api.Dirs;
-using Pelrinor.Sphere.Api.Main.Models.Api.Docs;
-using Pelrinor.Sphere.Api.Main.Models.Api.Dto.Page;
-using Pelrinor.Sphere.Api.Main.Models.Api.Helpers;
-using Pelrinor.Sphere.Api.Main.Models.Api.Storage;
-using Pelrinor.Sphere.Api.Main.Models.Api.Users;
-using Pelrinor.Sphere.Api.Main.Services.Settings;
 using Pelrinor.Sphere.Api.RabbitMq;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http;

@@ -5,9 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Pelrinor.Sphere.Api.Main.Services.Users;
-using Pelrinor.Sphere.Api.Main.Services.Role;
-using Pelrinor.Sphere.Api.Main.Services.Actions.Queue;
-using Pelrinor.Sphere.Api.DataAccess;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -1,8 +1,5 @@
 using System.Data;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.Actions.Filter;
-using Pelrinor.Sphere.Api.Main.Services.Actions.Models;
-using Pelrinor.Sphere.Api.Main.Services.Files.Tools;
 using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Actions.Repository;
@@ -76,15 +73,5 @@ public partial class ActionsRepository
             _logger.LogError(ex, $"Ошибка удаления поручения {actionId}");
             return false;
         }
-    }
-
-    public async Task<DocVersionActionView?> GetActionAsync(int actionId, CancellationToken ct)
-    {
-        DocVersionActionView? action = await _sphereContext.DocVersionActionView
-            .AddExecuteUserFilter(_usersService.User, _sphereContext)
-            .AsNoTracking()
-            .FirstOrDefaultAsync(act => act.Id == actionId, ct);
-
-        return action;
     }
 }

@@ -6,7 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Extensions;
-using Pelrinor.Sphere.Api.Data.Caching.Context;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Actions.Repository;
 

@@ -7,13 +7,8 @@ using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.InternalRequests.Services.Actions;
 using Pelrinor.Sphere.Api.LazyLoad;
-using Pelrinor.Sphere.Api.Main.Services.Actions.Tracker;
-using Pelrinor.Sphere.Api.Main.Services.Rollup;
-using Pelrinor.Sphere.Api.Main.Services.Rollup.Interfaces;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;
-using Pelrinor.Sphere.Api.Models.Dto;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -55,7 +50,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions.Repository
 
                     // The ready counter applies only to plan-type tracks; other track types marked
                     // ready leave it alone.
-                    if (action.IsReady && action.TrackTypeId == (int)TrackTypes.Plan)
+                    if (action.IsReady && action.TrackTypeId == (int)ActionControlType.Instruct)
                     {
                         yield return _rollUpService.InvalidateDocRollUp(action.ResponsibleUid.Value, x => x.UnHandledLettersForMeReady);
                     }
@@ -69,25 +64,25 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions.Repository
                 {
                     // At most one of these three counters is invalidated per action; other track
                     // types invalidate none of them.
-                    if (action.TrackTypeId == (int)TrackTypes.Delegate)
+                    if (action.TrackTypeId == (int)ActionControlType.Delegate)
                     {
                         yield return _rollUpService.InvalidateDocRollUp(action.InitiatorUid.Value, x => x.UnHandledLettersFromMeDelegate);
                     }
-                    else if (action.TrackTypeId == (int)TrackTypes.Plan)
+                    else if (action.TrackTypeId == (int)ActionControlType.Instruct)
                     {
                         yield return _rollUpService.InvalidateDocRollUp(action.InitiatorUid.Value, x => x.UnHandledLettersFromMe);
                     }
-                    else if (action.TrackTypeId == (int)TrackTypes.Info)
+                    else if (action.TrackTypeId == (int)ActionControlType.Familiarize)
                     {
                         yield return _rollUpService.InvalidateDocRollUp(action.InitiatorUid.Value, x => x.UnHandledLettersFromMeInform);
                     }
 
-                    if (action.IsReady && action.TrackTypeId == (int)TrackTypes.Plan)
+                    if (action.IsReady && action.TrackTypeId == (int)ActionControlType.Instruct)
                     {
                         yield return _rollUpService.InvalidateDocRollUp(action.InitiatorUid.Value, x => x.UnHandledLettersFromMeReady);
                     }
 
-                    if (action.DateEnd.HasValue && action.DateEnd.Value.Date <= DateTime.Now.Date && action.TrackTypeId == (int)TrackTypes.Plan)
+                    if (action.DateEnd.HasValue && action.DateEnd.Value.Date <= DateTime.Now.Date && action.TrackTypeId == (int)ActionControlType.Instruct)
                     {
                         yield return _rollUpService.InvalidateDocRollUp(action.InitiatorUid.Value, x => x.UnHandledLettersFromMeExpires);
                     }

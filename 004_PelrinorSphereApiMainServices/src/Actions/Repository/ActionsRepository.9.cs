@@ -1,8 +1,8 @@
 using Pelrinor.Sphere.Api.Data;
+using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.LazyLoad;
-using Pelrinor.Sphere.Api.Main.Services.Letters.FillLetterData;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;
 using Microsoft.EntityFrameworkCore;
 

@@ -171,6 +171,29 @@ public class RolesRepository
 
 
     /// <summary>
+    /// Получить область документа: его первую связь с областью
+    /// </summary>
+    /// <param name="docUid">Уникальный id документа</param>
+    /// <param name="ct">Токен отмены</param>
+    /// <returns>Уникальный id области или null</returns>
+    public async Task<Guid?> GetDomainUidForDocument(Guid docUid, CancellationToken ct)
+    {
+        try
+        {
+            return await _sphereContext.AppObjectDomain.AsNoTracking()
+                .Where(x => x.ObjectUid == docUid)
+                .OrderBy(x => x.Id)
+                .Select(x => x.DomainUid)
+                .FirstOrDefaultAsync(ct);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, $"Ошибка получения области документа {docUid}");
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Получить роли пользоватлея
     /// </summary>
     /// <param name="userUid">Уникальный id пользователя</param>

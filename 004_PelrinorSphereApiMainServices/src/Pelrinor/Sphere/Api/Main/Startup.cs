@@ -66,6 +66,7 @@ namespace Pelrinor.Sphere.Api.Main
             if (string.IsNullOrEmpty(issuer)) throw new NullReferenceException("Issuer");
             services.AddSphereAuthentication(Configuration.GetValue<string>("ProtectedData:WebDomain"), issuer);
 
+            services.AddHttpContextAccessor();
             services.AddSphereServices();
             services.AddOptionsServices(Configuration);
             services.AddRabbitMqServices(Configuration);

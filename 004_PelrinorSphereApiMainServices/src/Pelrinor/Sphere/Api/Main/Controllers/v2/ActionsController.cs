@@ -1,8 +1,6 @@
-using Pelrinor.Sphere.Api.Data.DataContext;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Controllers.v2;
-using Pelrinor.Sphere.Api.Main.Processors.v2;
 using Pelrinor.Sphere.Api.Main.Services.Actions;
 using Pelrinor.Sphere.Api.Main.Services.Users;
 using Microsoft.AspNetCore.Authorization;
