@@ -2,7 +2,6 @@ using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Controllers;
 using Pelrinor.Sphere.Api.Main.Services.ConstructionDocumentation;
-using Pelrinor.Sphere.Api.Main.Services.ConstructionDocumentation.Models;
 using Pelrinor.Sphere.Api.Main.Services.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -201,7 +200,7 @@ public class ConstructionDocumentationController : ControllerBase
     /// </summary>
     [HttpGet]
     [Route(nameof(GetFilesForProject))]
-    public async Task<ActionResult<IEnumerable<CdaFile>>> GetFilesForProject(int projectId)
+    public async Task<ActionResult<IEnumerable<DocFile>>> GetFilesForProject(int projectId)
     {        
         var user = await _usersService.GetUser(HttpContext.User?.Identity?.Name);
         
@@ -217,7 +216,7 @@ public class ConstructionDocumentationController : ControllerBase
     /// </summary>
     [HttpGet]
     [Route(nameof(GetFilesForSection))]
-    public async Task<ActionResult<IEnumerable<CdaFile>>> GetFilesForSection(int projectId, int sectionId)
+    public async Task<ActionResult<IEnumerable<DocFile>>> GetFilesForSection(int projectId, int sectionId)
     {        
         var user = await _usersService.GetUser(HttpContext.User?.Identity?.Name);
         
@@ -233,7 +232,7 @@ public class ConstructionDocumentationController : ControllerBase
     /// </summary>
     [HttpGet]
     [Route(nameof(GetFile))]
-    public async Task<ActionResult<CdaFile>> GetFile(Guid uid)
+    public async Task<ActionResult<DocFile>> GetFile(Guid uid)
     {
         return await ControllersExt.GetResultAsync(this, _service.GetFile(uid));
     }
