@@ -16,6 +16,7 @@ public partial class sphereContext
         modelBuilder.Entity<AppObject>().HasKey(x => x.Uid);
         modelBuilder.Entity<BoardProjectBoardTaskState>().HasKey(x => new { x.ProjectUid, x.TaskStateId });
         modelBuilder.Entity<BoardTaskWatcher>().HasKey(x => new { x.BoardTaskUid, x.UserUid });
+        modelBuilder.Entity<DocActionsView>().HasKey(x => x.DocActionId);
         modelBuilder.Entity<Faq>().HasKey(x => x.Uid);
         modelBuilder.Entity<FavouriteDocs>().HasKey(x => new { x.UserUid, x.ObjUid });
         modelBuilder.Entity<GroupBoardProject>().HasKey(x => new { x.ProjectUid, x.GroupUid });
@@ -36,17 +37,40 @@ public partial class sphereContext
         modelBuilder.Entity<ProTaskNotifyView>().ToView("ProTaskNotifyView");
         modelBuilder.Entity<ProTaskResourceView>().ToView("ProTaskResourceView");
         modelBuilder.Entity<ProTaskView>().ToView("ProTaskView");
+        modelBuilder.Entity<DocContractNomenclatureView>().ToView("DocContractNomenclatureView");
+        modelBuilder.Entity<DocContractPartyView>().ToView("DocContractPartyView");
+        modelBuilder.Entity<DocContractView>().ToView("DocContractView");
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
+        modelBuilder.Entity<ObjLinkView>().ToView("ObjLinkView");
         modelBuilder.Entity<SecUserSubActualView>().HasNoKey().ToView("SecUserSubActualView");
         modelBuilder.Entity<SecUserSubActualWithTypeView>().HasNoKey().ToView("SecUserSubActualWithTypeView");
+        modelBuilder.Entity<SupportRequestView>().ToView("SupportRequestView");
         ConfigureRelations(modelBuilder);
         // Board projects, tasks and groups are added without a Uid as well.
         modelBuilder.Entity<BoardProject>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<BoardTask>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<Group>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // An event is added without its Uid and a comment without its date: the database gives them.
+        modelBuilder.Entity<CalEvent>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<CalEventComment>().Property(x => x.DateAdd).HasDefaultValueSql("now()");
+        // The card of a document is kept in the document's row
+        modelBuilder.Entity<Documents>().OwnsOne(x => x.Document);
+        // NumerationRepository locks a counter by SQL that names its table and columns so.
+        modelBuilder.Entity<DocNumerationCounters>(counter =>
+        {
+            counter.ToTable("doc_numeration_counters");
+            counter.Property(x => x.Id).HasColumnName("id");
+            counter.Property(x => x.Counter).HasColumnName("counter");
+            counter.Property(x => x.MacroType).HasColumnName("macro_type");
+            counter.Property(x => x.DateGenerated).HasColumnName("date_generated");
+        });
+        // A contract is registered without the Uids of its document, version and parties: the database gives them.
+        modelBuilder.Entity<DocContractParty>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocDocument>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocDocumentVersion>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         // A file is registered without its Uid and folder: the database gives them.
         modelBuilder.Entity<DocFile>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");

@@ -1,26 +1,7 @@
-using Pelrinor.Sphere.Api.ActionsQueue.Exceptions;
-using Pelrinor.Sphere.Api.ActionsQueue.MongoDb;
-using Pelrinor.Sphere.Api.Content;
 using Pelrinor.Sphere.Api.Data;
-using Pelrinor.Sphere.Api.Data.Constants.Roles;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Models.Helpers;
-using Pelrinor.Sphere.Api.Data.Models.Projects;
 using Pelrinor.Sphere.Api.Main.Services.Contracts;
-using Pelrinor.Sphere.Api.Main.Services.ContractTemplates;
-using Pelrinor.Sphere.Api.Main.Services.ContractTemplates.Generator;
-using Pelrinor.Sphere.Api.Main.Services.DadataService;
-using Pelrinor.Sphere.Api.Main.Services.FilesStorage;
-using Pelrinor.Sphere.Api.Main.Services.Finance;
-using Pelrinor.Sphere.Api.Main.Services.Logging;
-using Pelrinor.Sphere.Api.Main.Services.Searches;
-using Pelrinor.Sphere.Api.Main.Services.TextProcessing;
 using Pelrinor.Sphere.Api.Main.Services.Users;
-using Pelrinor.Sphere.Api.SendContent;
-using Pelrinor.Sphere.Api.SendContent.Helpers;
-using Pelrinor.Sphere.Api.SendContent.Model.Contract;
-using Pelrinor.Sphere.Api.SendContent.Model.Queue;
-using Pelrinor.Sphere.Api.SendContent.Services;
 using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Contracts.Repository;
@@ -182,7 +163,7 @@ public partial class ContractsRepository
             // values, not the caller's input.
             contract = await _sphereContext.DocContractView.AsNoTracking()
                 .FirstAsync(x => x.VersId == contract.VersId);
-            contract = await FillContractData(contract);
+            contract = await FillContractData(contract, ct);
             return contract;
         }
         catch (Exception ex)
