@@ -1,6 +1,5 @@
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Models.Helpers;
 using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Contracts.Repository
@@ -64,44 +63,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts.Repository
             {
                 _logger.LogError(ex, $"Ошибка получения версий договора {contractUid}");
                 return null;
-            }
-        }
-
-        public async Task<bool> UpdateContractDocumentKindsAsync(int profitId, CancellationToken ct)
-        {
-            try
-            {
-                var projectUids =
-                    await _sphereContext.B2bProjectManagerView.AsNoTracking()
-                        .Where(x => x.ProfitFundId == profitId)
-                        .Select(x => x.Uid)
-                        .ToArrayAsync(ct);
-
-                // With no projects for the profit centre nothing is updated and false is returned
-                // without a second query.
-                if (projectUids.Any())
-                {
-                    // Bulk update runs as one SQL statement against the database and bypasses the
-                    // change tracker, so entities already loaded in this context keep their old
-                    // ContractKind. Null contractor uids are passed as Guid.Empty.
-                    var updated = await _sphereContext.DocContractView
-                        .Where(x => x.SubjectProjectUid != null && projectUids.Contains(x.SubjectProjectUid.Value))
-                        .ExecuteUpdateAsync((x) => x
-                            .SetProperty(c => c.ContractKind, c => AppQueryableExtensions.GetContractKind(
-                                c.SupContractorUid ?? default, c.SupEntKind, c.ProjectUid, c.ContractorUid ?? default,
-                                c.ContractorEntKind,
-                                ProjectsExtions.PelrinorProfitUid, c.ResponsibleEmployeeUid, c.VersAuthorUid))
-                        , ct);
-                    // False also when matching projects exist but no version row referenced them.
-                    return updated > 0;
-                }
-
-                return false;
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, $"Ошибка обновления типов организаций в версиях договоров");
-                return false;
             }
         }
     }

@@ -73,13 +73,13 @@ public partial class ContractsRepository
                     });
                 }
                 
-                DocDocumentVersion docDocumentVersion = contract;
+                var docDocumentVersion = (DocDocumentVersion)contract;
                 _sphereContext.DocDocumentVersion.Add(docDocumentVersion);
                 // The version row is saved first so that its generated Id and Uid exist before the
                 // contract row needs them.
                 await _sphereContext.SaveChangesAsync(ct);
                 
-                DocContract docContract = contract;
+                var docContract = (DocContract)contract;
                 // The contract row reuses the Id and Uid of the version row, so the two rows share
                 // one identity.
                 docContract.Id = docDocumentVersion.Id;
@@ -90,7 +90,7 @@ public partial class ContractsRepository
                 // Устанавливаем UID контрагентов после обновления опорного договора
                 if (contract.Customer is not null)
                 {
-                    DocContractParty customer = contract.Customer!;
+                    var customer = (DocContractParty)contract.Customer!;
                     // Parties need the new contract's Uid, so they can only be added after the
                     // contract row has been saved.
                     customer.ContractUid = docContract.Uid!.Value;
@@ -103,7 +103,7 @@ public partial class ContractsRepository
                 }
                 if (contract.Contractor is not null)
                 {
-                    DocContractParty contractor = contract.Contractor!;
+                    var contractor = (DocContractParty)contract.Contractor!;
                     contractor.ContractUid = docContract.Uid!.Value;
                     _sphereContext.DocContractParty.Add(contractor);
                     await _sphereContext.SaveChangesAsync(ct);
@@ -130,7 +130,7 @@ public partial class ContractsRepository
 
             // Повторное получение представления из БД, так как обновление уже созданного объекта не приводит к обновлению его представления
             contract = await _sphereContext.DocContractView.AsNoTracking().FirstAsync(x => x.VersId == contract.VersId);
-            contract = await FillContractData(contract);
+            contract = await FillContractData(contract, ct);
             return contract;
         }
         catch (Exception e)
@@ -140,111 +140,5 @@ public partial class ContractsRepository
             _logger.LogError(e, "Ошибка при создании новой версии договора");
             return null;
         }
-    }
-
-    /// <summary>
-    /// This fills parties, line items and the favourite flag on the given contracts in place and
-    /// returns the same sequence. Each contract must have a non-null Uid.
-    /// </summary>
-    private async Task<IEnumerable<DocContractView>> GetContracts(IEnumerable<DocContractView> docs, CancellationToken ct, Guid? isFavoritesForUser = null)
-    {
-        // Выполняем запросы к связанным таблицам параллельно
-        var contractorsTask = _sphereContext
-            .DocContractPartyView
-            .AsNoTracking()
-            .Where(x => x.ContractorUid != null &&
-                        x.ContractorUid != Guid.Empty &&
-                        docs
-                            .Select(y => y.Uid)
-                            .Any(y => y == x.ContractUid))
-            .ToArrayAsync(ct);
-        
-        var customersTask = _sphereContext
-            .DocContractPartyView
-            .AsNoTracking()
-            .Where(x => x.CustomerUid != null &&
-                        x.CustomerUid != Guid.Empty &&
-                        docs
-                            .Select(y => y.Uid)
-                            .Any(y => y == x.ContractUid))
-            .ToArrayAsync(ct);
-        
-        var nomenclaturesTask = _sphereContext
-            .DocContractNomenclatureView
-            .AsNoTracking()
-            .Where(x => x.ContractUid != null &&
-                        docs
-                            .Select(y => y.Uid)
-                            .Any(y => y == x.ContractUid))
-            .ToArrayAsync(ct);
-
-        Task<Guid[]>? favoritesTask = null;
-        if (isFavoritesForUser is not null)
-        {
-            IQueryable<Favourites> favoritesQuery = _sphereContext
-                .Favourites
-                .AsNoTracking()
-                .Where(x => x.ObjectUid != null &&
-                            docs
-                                .Select(y => y.Uid)
-                                .Any(y => y == x.ObjectUid));
-        
-            // Only favourites added by the given user count. When no user is given, IsFavorite is
-            // left unchanged.
-            favoritesQuery = favoritesQuery.Where(x => x.AuthorUid == isFavoritesForUser);
-        
-            favoritesTask = favoritesQuery.Select(x => x.ObjectUid!.Value)
-                .ToArrayAsync(ct);
-        }
-        
-        // Ожидаем и сохраняем результаты запроса контрагентов, номенклатуры и избранного
-        var contractors = (await contractorsTask)
-            .GroupBy(x => (Guid)x.ContractUid!)
-            .ToDictionary(x => x.Key, x => x);
-        
-        // Rows are grouped by contract, so a contract with no matching rows keeps whatever values
-        // it already had.
-        var customers = (await customersTask)
-            .GroupBy(x => (Guid)x.ContractUid!)
-            .ToDictionary(x => x.Key, x => x);
-        
-        var nomenclatures = (await nomenclaturesTask)
-            .GroupBy(x => (Guid)x.ContractUid!)
-            .ToDictionary(x => x.Key, x => x);
-        
-        Guid[]? favorites = null;
-        if (isFavoritesForUser is not null)
-        {
-            favorites = await favoritesTask!;
-        }
-
-        // Подставляем связанные сущности в возвращаемые договоры (при их наличии)
-        foreach (var contract in docs)
-        {
-            if (contractors.TryGetValue(contract.Uid!.Value, out var contractor))
-            {
-                // Only the first matching party row is used when a contract has several.
-                contract.Contractor = contractor.First();
-            }
-
-            if (customers.TryGetValue(contract.Uid!.Value, out var customer))
-            {
-                contract.Customer = customer.First();
-            }
-
-            if (nomenclatures.TryGetValue(contract.Uid!.Value, out var nomenclature))
-            {
-                contract.Nomenclature = nomenclature.ToList();
-            }
-
-            if (favorites is not null)
-            {
-                // For example, if the query returned the Uids of contracts A and C, then A and C
-                // are marked as favourites and B is set to false.
-                contract.IsFavorite = favorites.Contains(contract.Uid!.Value);
-            }
-        }
-        
-        return docs;
     }
 }

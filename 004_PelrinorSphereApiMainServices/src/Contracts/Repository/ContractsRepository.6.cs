@@ -81,25 +81,4 @@ public partial class ContractsRepository
             return null;
         }
     }
-    
-    public async Task<IEnumerable<DocContractView>> GetLast(DocContractFilter? filter, Guid? userUid, CancellationToken ct)
-    {
-        try
-        {
-            var query = _sphereContext.DocContractView.AsNoTracking().ApplyFilter(filter);
-            
-            // Rows come back newest StatusDt first; every matching row is loaded, since no limit
-            // is applied.
-            var entities = await query.OrderByDescending(x => x.StatusDt).ToArrayAsync(ct);
-            
-            return await FillContractData(entities, ct, userUid);
-        }
-        catch (Exception e)
-        {
-            // A null filter logs as an empty value instead of throwing inside the handler.
-            _logger.LogError(e, $"Ошибка получения последних версий договоров по фильтру {filter?.SerializeToJsonString()}");
-            // On failure callers get an empty sequence, never null.
-            return Enumerable.Empty<DocContractView>();
-        }
-    }
 }
