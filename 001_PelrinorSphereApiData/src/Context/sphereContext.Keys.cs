@@ -33,6 +33,11 @@ public partial class sphereContext
         modelBuilder.Entity<AppDomainUser>().HasNoKey().ToView("AppDomainUser");
         modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
         modelBuilder.Entity<CrmPartnerView>().ToView("CrmPartnerView");
+        modelBuilder.Entity<DocDocumentDocumentLinkView>().ToView("DocDocumentDocumentLinkView");
+        modelBuilder.Entity<DocDocumentProjectView>().ToView("DocDocumentProjectView");
+        modelBuilder.Entity<DocDocumentVersionActionView>().ToView("DocDocumentVersionActionView");
+        // A row a version of a document: the document's Id repeats.
+        modelBuilder.Entity<DocDocumentVersionViewBase>().HasNoKey().ToView("DocDocumentVersionViewBase");
         modelBuilder.Entity<ProTaskCommentView>().ToView("ProTaskCommentView");
         modelBuilder.Entity<ProTaskNotifyView>().ToView("ProTaskNotifyView");
         modelBuilder.Entity<ProTaskResourceView>().ToView("ProTaskResourceView");
@@ -40,16 +45,13 @@ public partial class sphereContext
         modelBuilder.Entity<DocContractNomenclatureView>().ToView("DocContractNomenclatureView");
         modelBuilder.Entity<DocContractPartyView>().ToView("DocContractPartyView");
         modelBuilder.Entity<DocContractView>().ToView("DocContractView");
-        modelBuilder.Entity<DocDocumentDocumentLinkView>().ToView("DocDocumentDocumentLinkView");
-        modelBuilder.Entity<DocDocumentProjectView>().ToView("DocDocumentProjectView");
-        // A row a version of a document: the document's Id repeats.
-        modelBuilder.Entity<DocDocumentVersionViewBase>().HasNoKey().ToView("DocDocumentVersionViewBase");
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
         modelBuilder.Entity<DocLetterParticipantView>().ToView("DocLetterParticipantView");
         modelBuilder.Entity<DocLetterReceiveMarkView>().ToView("DocLetterReceiveMarkView");
         modelBuilder.Entity<DocLetterView>().HasNoKey().ToView("DocLetterView");
+        modelBuilder.Entity<DocVersionActionView>().ToView("DocVersionActionView");
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
         modelBuilder.Entity<ObjLinkView>().ToView("ObjLinkView");
         modelBuilder.Entity<SecUserSubActualView>().HasNoKey().ToView("SecUserSubActualView");
@@ -60,7 +62,9 @@ public partial class sphereContext
         modelBuilder.Entity<BoardProject>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<BoardTask>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<Group>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
-        // The participants and receive marks of letters are added without a Uid: the database gives it.
+        // Actions, and the participants and receive marks of letters, are added without a Uid: the
+        // database gives it (a copy of an action clears its Uid to get a new one).
+        modelBuilder.Entity<DocDocumentVersionAction>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocLetterParticipant>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocLetterReceiveMark>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         // An event is added without its Uid and a comment without its date: the database gives them.

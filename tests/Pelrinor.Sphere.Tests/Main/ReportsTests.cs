@@ -33,7 +33,7 @@ public class ReportsTests : IClassFixture<MainApiFactory>
 
     private async Task<DocDocumentVersion> AddReadyVersion()
     {
-        var document = new DocDocument { Name = "Report document", TypeId = 1, SubtypeId = 1, KindId = 1 };
+        var document = new DocDocument { Name = "Report document", TypeId = 1, SubtypeId = 1, KindId = 1, IsReady = true };
         await Add(document);
         var version = new DocDocumentVersion { DocumentId = document.Id, DateCreate = _now, IsReady = true };
         await Add(version);
@@ -44,12 +44,11 @@ public class ReportsTests : IClassFixture<MainApiFactory>
     public async Task Discipline_reports_count_the_actions_steps_and_tasks_of_the_responsible()
     {
         var version = await AddReadyVersion();
-        var id = Random.Shared.Next(1_000_000, int.MaxValue - 10);
         // One action done by the responsible himself in 4 hours, one done as the acceptor, late
-        await Add(new DocVersionActionView { Id = id, DocVersionId = version.Id, ResponsibleUid = _responsible, IsDone = true, IsReady = true,
-                DateBegin = _now.AddHours(-6), DateDone = _now.AddHours(-2), DateEnd = _now.AddDays(1) },
-            new DocVersionActionView { Id = id + 1, DocVersionId = version.Id, AcceptorUid = _responsible, IsDone = true,
-                DateBegin = _now.AddDays(-3), DateDone = _now.AddHours(-1), DateEnd = _now.AddDays(-2) });
+        await Add(new DocDocumentVersionAction { DocumentVersionId = version.Id, ResponsibleUid = _responsible, IsDone = true, IsReady = true,
+                DateSaved = _now, DateBegin = _now.AddHours(-6), DateDone = _now.AddHours(-2), DateEnd = _now.AddDays(1) },
+            new DocDocumentVersionAction { DocumentVersionId = version.Id, AcceptorUid = _responsible, IsDone = true,
+                DateSaved = _now, DateBegin = _now.AddDays(-3), DateDone = _now.AddHours(-1), DateEnd = _now.AddDays(-2) });
         var actions = await Reports(r => r.GetDocActionsDisciplineReportTemplate(_period, _responsible, CancellationToken.None));
         Assert.Equal((2, 2, 1, 1, 1), (actions.DocActionsTotal, actions.DocActionsDone, actions.DocActionsDoneSelfCount,
             actions.DocActionsDoneSubstituteCount, actions.DocActionsTotalExpired));
@@ -82,12 +81,8 @@ public class ReportsTests : IClassFixture<MainApiFactory>
     [Fact]
     public async Task Expired_reports_list_the_late_documents_actions_and_steps_of_the_responsible()
     {
+        var version = await AddReadyVersion();
         var letterId = Random.Shared.Next(1_000_000, int.MaxValue);
-        // A ready letter: its document, version and letter rows, which DocLetterView shows together
-        var letter = new DocDocument { Name = "Late letter", TypeId = 2, IsReady = true };
-        await Add(letter);
-        var version = new DocDocumentVersion { DocumentId = letter.Id, DateCreate = _now, IsReady = true };
-        await Add(version);
         await Add(new DocLetter { Id = version.Id, Uid = version.Uid, NumberSend = "L-1" },
             new DocDocumentVersionAction { DocumentVersionId = version.Id, TrackTypeId = 2, ResponsibleUid = _responsible, DateSaved = _now,
                 DateBegin = _now.AddDays(-4), DateEnd = _now.AddDays(-3), DateReady = _now.AddDays(-1) },
@@ -97,7 +92,7 @@ public class ReportsTests : IClassFixture<MainApiFactory>
                 DateExpired = _now.AddDays(-1), DocName = "Late action", DocRegNumber = "R-2" });
 
         var lateAction = Assert.Single(await Reports(r => r.GetDocActionsExpiredReport(2, _period, _responsible, CancellationToken.None)));
-        Assert.Equal((letter.Id, "L-1", _responsible), (lateAction.DocId, lateAction.DocNum, lateAction.ResponsibleUid));
+        Assert.Equal((version.DocumentId.Value, "L-1", _responsible), (lateAction.DocId, lateAction.DocNum, lateAction.ResponsibleUid));
         Assert.Equal(1, await Reports(r => r.GetDocExpiredCount(_responsible, _period, CancellationToken.None)));
         Assert.Equal("R-1", Assert.Single(await Reports(r => r.GetDocExpired(_responsible, _period, CancellationToken.None))).DocRegNumber);
         Assert.Equal((letterId, "R-2"), Assert.Single(await Reports(r => r.GetDocActionsExpiredCount(_responsible, _period, CancellationToken.None)))
