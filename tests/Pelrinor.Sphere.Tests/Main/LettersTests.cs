@@ -1,6 +1,7 @@
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
+using Pelrinor.Sphere.Api.Main.Services.Documents.Repository;
 using Pelrinor.Sphere.Api.Main.Services.Letters;
 using Xunit;
 
@@ -43,7 +44,7 @@ public class LettersTests : IClassFixture<MainApiFactory>
     };
 
     [Fact]
-    public async Task A_letter_is_added_listed_for_its_participants_marked_received_and_updated()
+    public async Task A_letter_is_added_listed_for_its_participants_marked_received_updated_published_and_removed()
     {
         var (creator, sender, receiver, stranger) = await AddUsers(4) is var u ? (u[0], u[1], u[2], u[3]) : default;
         var added = await Letters(s => s.AddLetter(NewLetter(sender, receiver), creator));
@@ -73,6 +74,16 @@ public class LettersTests : IClassFixture<MainApiFactory>
         Assert.Equal(receiver.Uid, Assert.Single(updated.Receivers).EmployeeUid);
         var read = await Letters(s => s.GetActualVersionForLetter(added.Uid.Value));
         Assert.Equal(added.Subject, read.Subject);
+
+        // Published by the creator, as a document; the number stays
+        var published = await _factory.InScope<DocumentsRepository, DocDocumentVersionViewBase>(r => r.Publish(read.VersId.Value, creator, DateTime.Today, false, default));
+        Assert.Equal((true, true, creator.Uid, DateTime.Today), (published.IsReady, published.VersIsReady, published.VersPublisherUid, published.VersDatePublished?.Date));
+        read = await Letters(s => s.GetActualVersionForLetter(updated.Id.Value, sender.Uid));
+        Assert.Equal((true, added.NumberSend), (read.VersIsReady, read.NumberSend));
+
+        Assert.True(await _factory.InScope<DocumentsRepository, bool>(r => r.RemoveDocument(updated.Id.Value, default)));
+        Assert.Null(await Letters(s => s.GetActualVersionForLetter(added.Uid.Value)));
+        Assert.Equal(0, await Letters(s => s.GetLettersForUserCount(filter, sender.Uid, null, null)));
 }
 
     [Fact]

@@ -1,17 +1,8 @@
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Logging.RabbitMq;
-using Pelrinor.Sphere.Api.RabbitMq;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Caching.Distributed;
-using Microsoft.Extensions.Http;
-using Microsoft.Extensions.Primitives;
 using System;
 using System.Linq;
-using System.Text.Json;
 using System.Threading.Tasks;
-using System.Runtime.CompilerServices;
-using System.Transactions;
 using System.Threading;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

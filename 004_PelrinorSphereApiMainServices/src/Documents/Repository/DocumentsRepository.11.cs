@@ -1,4 +1,3 @@
-using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Models;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository;

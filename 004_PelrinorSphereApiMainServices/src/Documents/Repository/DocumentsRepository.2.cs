@@ -16,7 +16,7 @@ public partial class DocumentsRepository
     /// <param name="cDocUid"></param>
     /// <param name="linkTypeId"></param>
     /// <param name="ct"></param>
-    private async Task<DocDocumentDocumentLinkView?> AddDocumentDocumentLinkAsync(Guid pDocUid, Guid cDocUid, int linkTypeId, CancellationToken ct)
+    public async Task<DocDocumentDocumentLinkView?> AddDocumentDocumentLinkAsync(Guid pDocUid, Guid cDocUid, int linkTypeId, CancellationToken ct)
     {
         try
         {

@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Options;
 using Pelrinor.Sphere.Api.LazyLoad;
 using Microsoft.EntityFrameworkCore;
 
@@ -122,7 +120,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                 // one database query, and ActualVersionId equality keeps one row per document.
                 return await _sphereContext.DocDocumentVersionViewBase
                     .AsNoTracking()
-                    .Where(x => uids.Contains(x.Uid) && x.Id == x.ActualVersionId)
+                    .Where(x => uids.Contains(x.Uid) && x.VersId == x.ActualVersionId)
                     .ToArrayAsync(ct);
             }
             catch (Exception e)

@@ -1,4 +1,3 @@
-using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.LazyLoad;

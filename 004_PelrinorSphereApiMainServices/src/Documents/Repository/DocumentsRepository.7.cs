@@ -1,17 +1,6 @@
-using Pelrinor.Sphere.Api.Data;
-using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.Roles.Repository;
-using Pelrinor.Sphere.Api.Main.Services.Tags.Repository;
-using Pelrinor.Sphere.Api.Main.Services.Users.Repository;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Identity;
-using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Configuration;
-using System.Runtime.InteropServices;
-using System.Security.Claims;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
 {

@@ -69,9 +69,15 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                     .FirstOrDefaultAsync(x => x.Id == docId, ct);
                 if (document == null)
                     return false;
+                // The document points at its actual version and the versions at the document, so the
+                // link to the actual version is cleared first, in the same transaction.
+                await using var transaction = await _sphereContext.Database.BeginTransactionAsync(ct);
+                document.ActualVersionId = null;
+                await _sphereContext.SaveChangesAsync(ct);
                 _sphereContext.DocDocumentVersion.RemoveRange(document.DocDocumentVersion);
                 _sphereContext.DocDocument.Remove(document);
                 await _sphereContext.SaveChangesAsync(ct);
+                await transaction.CommitAsync(ct);
                 return true;
             }
             catch (Exception e)

@@ -1,13 +1,9 @@
 using Pelrinor.Sphere.Api.Data.Context;
-using Pelrinor.Sphere.Api.Data.Extensions;
-using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Services.Actions;
 using Pelrinor.Sphere.Api.Main.Services.Domains;
 using Pelrinor.Sphere.Api.Main.Services.Notifications;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using System.Text.Json;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
 {
