@@ -1,7 +1,9 @@
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
+using Pelrinor.Sphere.Api.Main.Services.Actions;
 using Pelrinor.Sphere.Api.Main.Services.Documents.Repository;
+using Pelrinor.Sphere.Api.Main.Services.Favorites;
 using Pelrinor.Sphere.Api.Main.Services.Letters;
 using Xunit;
 
@@ -102,6 +104,15 @@ public class LettersTests : IClassFixture<MainApiFactory>
         Assert.Equal(added.Uid, Assert.Single(await Letters(s => s.GetExistsLetters(2, 1, added.NumberSend, DateTime.Today))).Uid);
         Assert.Empty(await Letters(s => s.GetExistsLetters(2, 1, added.NumberSend, DateTime.Today.AddDays(-1))));
         Assert.Empty(await Letters(s => s.GetExistsLetters(2, 1, "б/н", DateTime.Today)));
+
+        // An outgoing letter is found by its sending organisation too
+        var partner = new CrmPartner { Uid = Guid.NewGuid(), Name = $"Partner {Guid.NewGuid():N}" };
+        await _factory.InScope<sphereContext, int>(db => { db.Add(partner); return db.SaveChangesAsync(); });
+        var outgoing = NewLetter(sender, receiver);
+        (outgoing.LetterDirection, outgoing.Sender.OrgUid) = (2, partner.Uid);
+        outgoing = await Letters(s => s.AddLetter(outgoing, creator));
+        Assert.Equal(outgoing.Uid, Assert.Single(await Letters(s => s.GetExistsLetters(2, 2, outgoing.NumberSend, DateTime.Today, partner.Uid))).Uid);
+        Assert.Empty(await Letters(s => s.GetExistsLetters(2, 2, outgoing.NumberSend, DateTime.Today, Guid.NewGuid())));
     }
 
     [Fact]
@@ -120,5 +131,46 @@ public class LettersTests : IClassFixture<MainApiFactory>
         Assert.Null(await Letters(s => s.GetLettersForUserLazy(new LazyLoadArgs(), null, sender.Uid, null, null)));
         Assert.Null(await Letters(s => s.GetExistsLetters(2, 1, "", DateTime.Today)));
         Assert.Null(await Letters(s => s.GetLetterByAction(Guid.NewGuid())));
+    }
+
+    [Fact]
+    public async Task A_letter_gets_a_new_version_and_an_overdue_action_that_puts_it_in_the_lists_of_its_users()
+    {
+        var (creator, sender, receiver) = await AddUsers(3) is var u ? (u[0], u[1], u[2]) : default;
+        var letter = NewLetter(sender, receiver);
+        letter.IsReady = true;
+        var added = await Letters(s => s.AddLetter(letter, creator));
+
+        var version = await Letters(s => s.CreateNewVersion(added, creator));
+        Assert.NotEqual(added.ActualVersionId, version.VersId);
+        Assert.Equal((added.Id, sender.Uid), (version.Id, version.Sender.EmployeeUid));
+        Assert.Equal(version.VersId, (await Letters(s => s.GetLetterVersion(version.VersUid.Value))).VersId);
+        Assert.Equal(version.VersUid, (await Letters(s => s.GetLetterVersion(version.VersId.Value))).VersUid);
+        var actual = await Letters(s => s.GetActualVersionForLetter(added.Uid.Value));
+
+        var action = await _factory.InScope<ActionsService, DocVersionActionView>(s => s.AddAction(new DocVersionActionView
+        {
+            DocVersionId = actual.VersId, InitiatorUid = sender.Uid, ResponsibleUid = receiver.Uid, TrackTypeId = 2, ControlTypeId = 1,
+            DateBegin = DateTime.Today.AddDays(-2), DateEnd = DateTime.Today.AddDays(-1)
+        }, false));
+        Assert.Equal(actual.VersId, (await Letters(s => s.GetLetterByAction(action.Id.Value))).VersId);
+        Assert.Equal(actual.VersId, (await Letters(s => s.GetLetterByAction(action.Uid.Value))).VersId);
+
+        var filter = new DocLetterFilter();
+        var page = new LazyLoadArgs { Count = 10 };
+        Assert.Equal(added.Uid, Assert.Single(await Letters(s => s.GetOnControlLettersForUser(receiver.Uid, filter))).Uid);
+        Assert.Equal(1, await Letters(s => s.GetOnControlLettersForUserCount(receiver.Uid, filter)));
+        Assert.Equal(added.Uid, Assert.Single(await Letters(s => s.GetOnControlLettersForUserLazy(page, receiver.Uid, filter))).Uid);
+        Assert.Equal(added.Uid, Assert.Single(await Letters(s => s.GetExpiredLettersForUser(receiver.Uid, 10))).Uid);
+        Assert.Equal(added.Uid, Assert.Single(await Letters(s => s.GetExpiredLettersFromUser(sender.Uid, 2, true, 10))).Uid);
+        Assert.Equal(added.Uid, Assert.Single(await Letters(s => s.GetUnassignedLettersForUser(receiver.Uid, filter))).Uid);
+        Assert.Equal(1, await Letters(s => s.GetUnassignedLettersForUserCount(receiver.Uid, filter)));
+        Assert.Equal(added.Uid, Assert.Single(await Letters(s => s.GetUnassignedLettersForUserLazy(page, receiver.Uid, filter))).Uid);
+        Assert.Empty(await Letters(s => s.GetOnControlLettersForUser(sender.Uid, filter)));
+
+        Assert.True(await _factory.InScope<FavoritesService, bool>(s => s.AddToFavorites(creator.Uid, added.Uid.Value, 1, default)));
+        var favourite = Assert.Single(await Letters(s => s.GetFavoriteLettersForUser(creator.Uid)));
+        Assert.True(favourite.IsFavorite);
+        Assert.Equal(added.Uid, Assert.Single(await Letters(s => s.GetFavoriteLettersForUserLazy(page, creator.Uid))).Uid);
     }
 }

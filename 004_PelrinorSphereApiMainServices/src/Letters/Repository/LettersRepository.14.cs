@@ -1,5 +1,6 @@
 using Pelrinor.Sphere.Api.Common.Aspects;
 using Pelrinor.Sphere.Api.Data;
+using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -7,11 +8,11 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository;
 
 [SphereService(ServiceLifetime.Scoped)]
-public class LettersRepository
+public partial class LettersRepository
 {
-    private PelrinorSphereDbContext _context;
+    private sphereContext _context;
 
-    public LettersRepository(PelrinorSphereDbContext context)
+    public LettersRepository(sphereContext context)
     {
         _context = context;
     }

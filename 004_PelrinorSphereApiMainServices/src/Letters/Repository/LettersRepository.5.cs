@@ -61,7 +61,7 @@ public partial class LettersRepository
                 // once here.
                 docsByNumber = docsByNumber
                     .Join(_sphereContext.DocLetterParticipant.AsNoTracking(),
-                        letters => letters.Uid,
+                        letters => letters.VersUid,
                         participants => participants.LetterUid,
                         (letters, participants) => new { letters, participants }
                         )
