@@ -16,6 +16,7 @@ public partial class sphereContext
         modelBuilder.Entity<AppObject>().HasKey(x => x.Uid);
         modelBuilder.Entity<BoardProjectBoardTaskState>().HasKey(x => new { x.ProjectUid, x.TaskStateId });
         modelBuilder.Entity<BoardTaskWatcher>().HasKey(x => new { x.BoardTaskUid, x.UserUid });
+        modelBuilder.Entity<DocActionsView>().HasKey(x => x.DocActionId);
         modelBuilder.Entity<Faq>().HasKey(x => x.Uid);
         modelBuilder.Entity<FavouriteDocs>().HasKey(x => new { x.UserUid, x.ObjUid });
         modelBuilder.Entity<GroupBoardProject>().HasKey(x => new { x.ProjectUid, x.GroupUid });
@@ -31,6 +32,9 @@ public partial class sphereContext
         modelBuilder.Entity<Video>().HasKey(x => x.Uid);
         modelBuilder.Entity<AppDomainUser>().HasNoKey().ToView("AppDomainUser");
         modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
+        modelBuilder.Entity<DocContractNomenclatureView>().ToView("DocContractNomenclatureView");
+        modelBuilder.Entity<DocContractPartyView>().ToView("DocContractPartyView");
+        modelBuilder.Entity<DocContractView>().ToView("DocContractView");
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
@@ -42,6 +46,21 @@ public partial class sphereContext
         modelBuilder.Entity<BoardProject>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<BoardTask>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<Group>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // The card of a document is kept in the document's row
+        modelBuilder.Entity<Documents>().OwnsOne(x => x.Document);
+        // NumerationRepository locks a counter by SQL that names its table and columns so.
+        modelBuilder.Entity<DocNumerationCounters>(counter =>
+        {
+            counter.ToTable("doc_numeration_counters");
+            counter.Property(x => x.Id).HasColumnName("id");
+            counter.Property(x => x.Counter).HasColumnName("counter");
+            counter.Property(x => x.MacroType).HasColumnName("macro_type");
+            counter.Property(x => x.DateGenerated).HasColumnName("date_generated");
+        });
+        // A contract is registered without the Uids of its document, version and parties: the database gives them.
+        modelBuilder.Entity<DocContractParty>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocDocument>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocDocumentVersion>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         // A file is registered without its Uid and folder: the database gives them.
         modelBuilder.Entity<DocFile>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");
