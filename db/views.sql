@@ -77,3 +77,105 @@ SELECT n."Id", n."Uid", n."ContractUid", n."Name", n."OkpdUid", k."Code" AS "Okp
     n."TaxTypeId", n."Amount", n."Comment", n."MispOk", NULL::integer AS "DocContractViewId"
 FROM "DocContractNomenclature" n
 LEFT JOIN "ManOkpd" k ON k."Uid" = n."OkpdUid";
+
+-- Views of labor protection. The place of an employment: its workplace with the org branch, the
+-- department and the department's domain; a PMO list takes the departments added to it.
+CREATE VIEW "LpUserEmploymentView" AS
+SELECT w."Id" AS "WorkplaceId", w."JobTitle" AS "WorkplaceJobTitle", w."IsHead" AS "WorkplaceIsHead",
+    w."Number" AS "WorkplaceNumber", w."PhoneNumber" AS "WorkplacePhoneNumber", w."OrgBranchId",
+    o."Name" AS "OrgBranchName", o."Address" AS "OrgBranchAddress", w."DepartmentId",
+    d."Code" AS "DepartmentCode", d."Name" AS "DepartmentName", w."DomainId" AS "DepDomainId",
+    dd."Code" AS "DepDomainCode", dd."Name" AS "DepDomainName", u."Id", u."FirstName", u."LastName",
+    u."MiddleName", u."IsMale", u."DateOfBirth", u."Snils", u."MedPolicyNumber", u."RegistrationAddress",
+    e."Id" AS "EmploymentId", e."PersonnelNumber" AS "EmploymentPersonnelNumber",
+    e."IsPrimary" AS "EmploymentIsPrimary", e."EmploymentDate"
+FROM "LpUser" u
+LEFT JOIN "LpUserEmployment" e ON e."UserId" = u."Id"
+LEFT JOIN "LpWorkplace" w ON w."Id" = e."WorkplaceId"
+LEFT JOIN "LpOrgBranch" o ON o."Id" = w."OrgBranchId"
+LEFT JOIN "LpDepartment" d ON d."Id" = w."DepartmentId"
+LEFT JOIN "LpDepDomain" dd ON dd."Id" = w."DomainId";
+
+-- SOUT of a workplace, one row for each employment on it (or one without an employee).
+CREATE VIEW "LpSoutView" AS
+SELECT s.*, w."JobTitle" AS "WorkplaceJobTitle", w."IsHead" AS "WorkplaceIsHead",
+    w."Number" AS "WorkplaceNumber", w."OldNumber" AS "WorkplaceOldNumber",
+    w."PhoneNumber" AS "WorkplacePhoneNumber", w."OrgBranchId", o."Name" AS "OrgBranchName",
+    o."Address" AS "OrgBranchAddress", w."DepartmentId", d."Code" AS "DepartmentCode",
+    d."Name" AS "DepartmentName", w."DomainId" AS "DepDomainId", dd."Code" AS "DepDomainCode",
+    dd."Name" AS "DepDomainName", u."Id" AS "UserId", u."FirstName" AS "UserFirstName",
+    u."LastName" AS "UserLastName", u."MiddleName" AS "UserMiddleName", u."IsMale" AS "UserIsMale",
+    u."DateOfBirth" AS "UserDateOfBirth", u."Snils" AS "UserSnils", u."MedPolicyNumber" AS "UserMedPolicyNumber",
+    u."RegistrationAddress" AS "UserRegistrationAddress", e."Id" AS "UserEmploymentId",
+    e."PersonnelNumber" AS "UserEmploymentPersonnelNumber", e."IsPrimary" AS "UserEmploymentIsPrimary",
+    e."EmploymentDate" AS "UserEmploymentDate"
+FROM "LpSout" s
+JOIN "LpWorkplace" w ON w."Id" = s."WorkplaceId"
+JOIN "LpOrgBranch" o ON o."Id" = w."OrgBranchId"
+JOIN "LpDepartment" d ON d."Id" = w."DepartmentId"
+LEFT JOIN "LpDepDomain" dd ON dd."Id" = w."DomainId"
+LEFT JOIN "LpUserEmployment" e ON e."WorkplaceId" = w."Id"
+LEFT JOIN "LpUser" u ON u."Id" = e."UserId";
+
+-- Training of an employment.
+CREATE VIEW "LpUserEmplTrainingView" AS
+SELECT t."Id", t."CertificationDate", w."Id" AS "WorkplaceId", w."JobTitle" AS "WorkplaceJobTitle",
+    w."IsHead" AS "WorkplaceIsHead", w."Number" AS "WorkplaceNumber", w."PhoneNumber" AS "WorkplacePhoneNumber",
+    w."OrgBranchId" AS "OrgId", o."Name" AS "OrgName", o."Address" AS "OrgBranchAddress", w."DepartmentId",
+    d."Code" AS "DepartmentCode", d."Name" AS "DepartmentName", w."DomainId" AS "DepDomainId",
+    dd."Code" AS "DepDomainCode", dd."Name" AS "DepDomainName", u."Id" AS "UserId",
+    u."FirstName" AS "UserFirstName", u."LastName" AS "UserLastName", u."MiddleName" AS "UserMiddleName",
+    u."IsMale" AS "UserIsMale", u."DateOfBirth" AS "UserDateOfBirth", u."Snils" AS "UserSnils",
+    u."MedPolicyNumber" AS "UserMedPolicyNumber", u."RegistrationAddress" AS "UserRegistrationAddress",
+    e."Id" AS "UserEmploymentId", e."PersonnelNumber" AS "UserEmploymentPersonnelNumber",
+    e."IsPrimary" AS "UserEmploymentIsPrimary", e."EmploymentDate" AS "UserEmploymentDate", t."HasChanges"
+FROM "LpUserEmplTraining" t
+JOIN "LpUserEmployment" e ON e."Id" = t."EmploymentId"
+JOIN "LpUser" u ON u."Id" = e."UserId"
+JOIN "LpWorkplace" w ON w."Id" = e."WorkplaceId"
+JOIN "LpOrgBranch" o ON o."Id" = w."OrgBranchId"
+JOIN "LpDepartment" d ON d."Id" = w."DepartmentId"
+LEFT JOIN "LpDepDomain" dd ON dd."Id" = w."DomainId";
+
+-- Every employment with its PMO (empty when it has none) and the PMO list of its department.
+CREATE VIEW "LpPmoView" AS
+SELECT p."Id", p."Uid", p."Comment", p."IsActive", p."WorkExp", p."MedContraindicationId",
+    p."NeedSpaTreatment", p."NeedAddMedExam", p."PmoOnceYear", p."NeedMedExam", e."Id" AS "EmploymentId",
+    p."PmoDates", p."NextPmoDate", w."Id" AS "WorkplaceId", w."JobTitle" AS "WorkplaceJobTitle",
+    w."IsHead" AS "WorkplaceIsHead", w."Number" AS "WorkplaceNumber", w."PhoneNumber" AS "WorkplacePhoneNumber",
+    w."OrgBranchId", o."Name" AS "OrgBranchName", o."Address" AS "OrgBranchAddress", w."DepartmentId",
+    d."Code" AS "DepartmentCode", d."Name" AS "DepartmentName", w."DomainId" AS "DepDomainId",
+    dd."Code" AS "DepDomainCode", dd."Name" AS "DepDomainName", u."Id" AS "UserId",
+    u."FirstName" AS "UserFirstName", u."LastName" AS "UserLastName", u."MiddleName" AS "UserMiddleName",
+    u."IsMale" AS "UserIsMale", u."DateOfBirth" AS "UserDateOfBirth", u."Snils" AS "UserSnils",
+    e."PersonnelNumber" AS "UserEmploymentPersonnelNumber", e."IsPrimary" AS "UserEmploymentIsPrimary",
+    e."EmploymentDate" AS "UserEmploymentDate", ld."ListId", l."StateId" AS "ListStateId"
+FROM "LpUserEmployment" e
+JOIN "LpUser" u ON u."Id" = e."UserId"
+JOIN "LpWorkplace" w ON w."Id" = e."WorkplaceId"
+JOIN "LpOrgBranch" o ON o."Id" = w."OrgBranchId"
+JOIN "LpDepartment" d ON d."Id" = w."DepartmentId"
+LEFT JOIN "LpDepDomain" dd ON dd."Id" = w."DomainId"
+LEFT JOIN "LpPmo" p ON p."EmploymentId" = e."Id"
+LEFT JOIN "LpPmoListDepartment" ld ON ld."LpDepartmentId" = d."Id"
+LEFT JOIN "LpPmoList" l ON l."Id" = ld."ListId";
+
+-- The harmful factors of a row of LpPmoView (by its employment).
+CREATE VIEW "LpPmoViewFactor" AS
+SELECT p."EmploymentId", l."FactorId"
+FROM "LpPmoLpPmoFactor" l
+JOIN "LpPmo" p ON p."Id" = l."PmoId";
+
+-- PMO lists with their author's name.
+CREATE VIEW "LpPmoListView" AS
+SELECT l."Id", l."Uid", l."Name", l."StateId", l."AuthorUid", u."Lastname" AS "UserLastname",
+    u."Firstname" AS "UserFirstname", u."Middlename" AS "UserMiddlename"
+FROM "LpPmoList" l
+LEFT JOIN "SecUser" u ON u."Uid" = l."AuthorUid";
+
+-- Changes of labor protection objects with their author's name.
+CREATE VIEW "LpChangeLogsView" AS
+SELECT c."Id", c."ObjId", c."ObjTypeId", c."PropertyName", c."OldValue", c."NewValue", c."AuthorUid",
+    c."DateAdd", c."ProviderTypeId", u."Displaytxt" AS "AuthorName"
+FROM "LpChangeLogs" c
+LEFT JOIN "SecUser" u ON u."Uid" = c."AuthorUid";

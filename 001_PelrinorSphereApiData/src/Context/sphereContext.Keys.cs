@@ -21,6 +21,8 @@ public partial class sphereContext
         modelBuilder.Entity<FavouriteDocs>().HasKey(x => new { x.UserUid, x.ObjUid });
         modelBuilder.Entity<GroupBoardProject>().HasKey(x => new { x.ProjectUid, x.GroupUid });
         modelBuilder.Entity<GroupSecUser>().HasKey(x => new { x.GroupUid, x.UserUid });
+        // A row of LpPmoView is an employment, with its PMO when it has one.
+        modelBuilder.Entity<LpPmoView>().HasKey(x => x.EmploymentId);
         modelBuilder.Entity<LpPmoListDepartment>().HasKey(x => new { x.ListId, x.LpDepartmentId });
         modelBuilder.Entity<RatProcessObject>().HasKey(x => new { x.ProcUid, x.ObjUid });
         modelBuilder.Entity<RatProcessStepXtResponsiblelist>().HasKey(x => x.Uid);
@@ -38,10 +40,24 @@ public partial class sphereContext
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
+        modelBuilder.Entity<LpChangeLogsView>().ToView("LpChangeLogsView");
+        modelBuilder.Entity<LpPmoListView>().ToView("LpPmoListView");
+        modelBuilder.Entity<LpPmoView>().ToView("LpPmoView");
+        modelBuilder.Entity<LpSoutView>().ToView("LpSoutView");
+        modelBuilder.Entity<LpUserEmplTrainingView>().ToView("LpUserEmplTrainingView");
+        modelBuilder.Entity<LpUserEmploymentView>().ToView("LpUserEmploymentView");
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
         modelBuilder.Entity<SecUserSubActualView>().HasNoKey().ToView("SecUserSubActualView");
         modelBuilder.Entity<SecUserSubActualWithTypeView>().HasNoKey().ToView("SecUserSubActualWithTypeView");
         ConfigureRelations(modelBuilder);
+        // Harmful factors of a PMO, many to many through the table LpPmoLpPmoFactor; a row of
+        // LpPmoView reads those of its PMO through the view LpPmoViewFactor over that table.
+        modelBuilder.Entity<LpPmo>().HasMany(x => x.Factor).WithMany(x => x.Pmo);
+        modelBuilder.Entity<LpPmoView>().HasMany(x => x.Factor).WithMany().UsingEntity<Dictionary<string, object>>(
+            "LpPmoViewFactor",
+            r => r.HasOne<LpPmoFactor>().WithMany().HasForeignKey("FactorId"),
+            l => l.HasOne<LpPmoView>().WithMany().HasForeignKey("EmploymentId"),
+            j => j.ToView("LpPmoViewFactor"));
         // Board projects, tasks and groups are added without a Uid as well.
         modelBuilder.Entity<BoardProject>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<BoardTask>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");

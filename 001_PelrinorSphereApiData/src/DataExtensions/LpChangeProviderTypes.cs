@@ -19,6 +19,26 @@ namespace Pelrinor.Sphere.Api.Data.DataExtensions
 		/// 1С
 		/// </summary>
 		[Description("1С")]
-		OneS = 1
+		OneS = 1,
+
+		/// <summary>
+		/// Автоматический процесс
+		/// </summary>
+		[Description("Автоматически")]
+		AutomaticProcess = 2,
+
+		/// <summary>
+		/// Имена, под которыми репозитории пишут изменения, сделанные человеком через программы
+		/// </summary>
+		[Description("Вручную")]
+		User = Handmade,
+		[Description("Вручную")]
+		Edm = Handmade,
+		[Description("Вручную")]
+		Partner = Handmade,
+		[Description("Вручную")]
+		Clients = Handmade,
+		[Description("Вручную")]
+		LpPmoService = Handmade
 	}
 }

@@ -29,6 +29,19 @@ namespace Pelrinor.Sphere.Api.Data.DataExtensions
 		/// Списки ПМО
 		/// </summary>
 		[Description("Списки ПМО")]
-		PmoLists = 8
+		PmoLists = 8,
+
+		/// <summary>
+		/// Имена, под которыми репозитории ПМО пишут изменения: добавление и обновление ПМО
+		/// записываются на ПМО, изменения сотрудника в списке - на список
+		/// </summary>
+		[Description("ПМО")]
+		Add = Pmo,
+		[Description("ПМО")]
+		Updated = Pmo,
+		[Description("Списки ПМО")]
+		Update = PmoLists,
+		[Description("Списки ПМО")]
+		Employee = PmoLists
 	}
 }

@@ -29,6 +29,21 @@ namespace Pelrinor.Sphere.Api.Data.DataExtensions
 		/// Одобрен
 		/// </summary>
 		[Description("Одобрен")]
-		Approved = 3
+		Approved = 3,
+
+		/// <summary>
+		/// Имена, под которыми состояния спрашивают репозитории ПМО: созданный, формируемый и
+		/// редактируемый список подготавливается, поданный ждёт проверки, завершённый одобрен
+		/// </summary>
+		[Description("Подготавливается")]
+		Created = Preparing,
+		[Description("Подготавливается")]
+		Form = Preparing,
+		[Description("Подготавливается")]
+		Edited = Preparing,
+		[Description("Готов к проверке")]
+		WaitingForProcess = ReadyForCheck,
+		[Description("Одобрен")]
+		Completion = Approved
     }
 }

@@ -1,12 +1,24 @@
 namespace Pelrinor.Sphere.Api.Data.LaborProtection.OneS
 {
     /// <summary>
+    /// Виды объектов событий из 1С
+    /// </summary>
+    public enum ActionObjTypes
+    {
+        Department,
+        DepDomain,
+        User
+    }
+
+    /// <summary>
     /// Виды событий пользователя из 1С
     /// </summary>
     public enum UsersActionTypes
     {
         EditInfo,
-        AddWork
+        AddWork,
+        Transfer,
+        Dismissal
     }
 
     /// <summary>
@@ -14,6 +26,8 @@ namespace Pelrinor.Sphere.Api.Data.LaborProtection.OneS
     /// </summary>
     public enum DepartmentActionTypes
     {
+        Add,
+        Delete
     }
 
     /// <summary>
@@ -21,5 +35,7 @@ namespace Pelrinor.Sphere.Api.Data.LaborProtection.OneS
     /// </summary>
     public enum DepDomainActionTypes
     {
+        Add,
+        Delete
     }
 }

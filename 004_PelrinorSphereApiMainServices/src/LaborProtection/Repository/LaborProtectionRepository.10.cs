@@ -1,14 +1,10 @@
 using System.Linq.Expressions;
 using System.Security.Principal;
 using Pelrinor.Sphere.Api.ActionsQueue;
-using Pelrinor.Sphere.Api.Common;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.DataProtection;
-using Pelrinor.Sphere.Api.Main.Services.LaborProtection.ActionsQueue;
-using Pelrinor.Sphere.Api.Main.Services.LaborProtection.Models;
-using Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;

@@ -1,7 +1,6 @@
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.LaborProtection.Sout;
-using Pelrinor.Sphere.Api.Data.LaborProtection.Sout.Import;
 using Pelrinor.Sphere.Api.Data.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

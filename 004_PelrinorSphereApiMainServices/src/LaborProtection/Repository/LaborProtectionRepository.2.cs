@@ -2,7 +2,6 @@ using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.LaborProtection.OneS.Users;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Authorization;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 
@@ -14,7 +13,7 @@ public partial class LaborProtectionRepository
     /// Removes one employment after an HR leave event. Returns false on null input or any failed
     /// lookup, logging each failure against actionId. Returns true only after the commit.
     /// </summary>
-    public async Task<bool> AddOutAsync(Guid actionId, Guid userId, UserInfo? userInfo, UserEmployment? fromDepartment,
+    public async Task<bool> AddOutAsync(int actionId, Guid userId, UserInfo? userInfo, UserEmployment? fromDepartment,
         CancellationToken ct)
     {
         if (userInfo is null || fromDepartment is null)

@@ -1,9 +1,5 @@
-using Pelrinor.Sphere.Api.Data.LaborProtection.OneS.Organization;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
-using Pelrinor.Sphere.Api.Main.Options;
-using Pelrinor.Sphere.Api.RabbitMq.Producer;
-using DocumentFormat.OpenXml.Drawing;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -12,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Pelrinor.Sphere.Api.Data.LaborProtection.OneS.Users;
-using Pelrinor.Sphere.Api.Main.Services.LaborProtection.Emplyees;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository

@@ -23,16 +23,16 @@ public partial class LaborProtectionRepository
     {
         try
         {
-            // DepDomainId is nullable, so a null argument matches only workplaces whose
-            // DepDomainId is null. When several rows match, the first one the database returns is
+            // DomainId is nullable, so a null argument matches only workplaces whose
+            // DomainId is null. When several rows match, the first one the database returns is
             // used.
             return await _sphereContext.LpWorkplace
                 .AsNoTracking()
                 .FirstOrDefaultAsync(
                     x => x.OrgBranchId == orgBranchId
                          && x.DepartmentId == departmentId
-                         && x.DepDomainId == depDomainId
-                         && x.JobTitleName == jobTitle, ct);
+                         && x.DomainId == depDomainId
+                         && x.JobTitle == jobTitle, ct);
         }
         catch (Exception ex)
         {

@@ -1,15 +1,8 @@
 using Pelrinor.Sphere.Api.Data;
-using Pelrinor.Sphere.Api.Data.AppealsDocument;
-using Pelrinor.Sphere.Api.Data.AppealsDocument.Kktr;
 using Pelrinor.Sphere.Api.Data.LaborProtection;
 using Pelrinor.Sphere.Api.Data.LaborProtection.Sout;
-using Pelrinor.Sphere.Api.Data.LaborProtection.Sout.Calculation;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Models.LpSout;
-using Pelrinor.Sphere.Api.Data.NeedsDocument;
-using Pelrinor.Sphere.Api.Extensions;
 using Pelrinor.Sphere.Api.Data.Extensions;
-using Pelrinor.Sphere.Api.Generators.Models.LaborProtection;
 using System.Linq.Expressions;
 using Microsoft.Extensions.Logging;
 using Pelrinor.Sphere.Api.LazyLoad;
@@ -152,71 +145,5 @@ public partial class LaborProtectionRepository
             _logger.LogError(ex, $"Ошибка получения списка площадок для списка ролей");
             return null;
         }
-    }
-    
-    /// <summary>
-    /// Results are cached per the attribute for 60 units. Totals can therefore lag behind data
-    /// changes for up to that time.
-    /// </summary>
-    [Cacheable(60)]
-
-    public async Task<LpSoutTotals> GetTotalsInfoAsync(IEnumerable<int> orgBranches, LazyLoadArgs args, CancellationToken ct)
-    {
-        var result = new LpSoutTotals();
-
-            // An assessment counts as current when its end year is within the last four calendar
-            // years relative to now. For example, in 2024 an end year of 2020 is current and 2019
-            // is outdated. Only the year is compared, not the full date.
-            var queryNotOldData = _sphereContext.LpSoutView
-                .AsNoTracking()
-                .Where(x => orgBranches.Contains(x.OrgBranchId) && 
-                            x.DateEnd.Year > DateTime.Now.Year - 5)
-                .OrderBy(x => x.Id);
-
-            var queryOldData = _sphereContext.LpSoutView
-                .AsNoTracking()
-                .Where(x => orgBranches.Contains(x.OrgBranchId) &&
-                            x.DateEnd.Year <= DateTime.Now.Year - 5)
-                .OrderBy(x => x.Id);
-
-        // The outdated count is taken regardless of the branch list, unlike the current totals
-        // below.
-        result.OldAssessesCount = await queryOldData
-                .CountAsync(ct);
-        
-            // With no branches, the current counts, workplace sum and class breakdown keep the
-            // defaults of a new LpSoutTotals.
-            if (orgBranches.Count() > 0)
-            {
-                result.AssessesCount = await queryNotOldData
-                    .CountAsync(ct);
-
-                result.WorkplacesCount = await queryNotOldData
-                    .SumAsync(x => x.WorkplacesCount, ct);
-                
-                // Workplaces are summed per hazard class, not counted per assessment, so one
-                // assessment adds all its workplaces to its class.
-                result.WorkplacesByClass = await queryNotOldData
-                    .GroupBy(x => x.ConditionClassKindId).Select(x => new WorkplacesByClass
-                    {
-                        ConditionClassKindId = x.Key,
-                        Count = x.Sum(s => s.WorkplacesCount)
-                    })
-                    .ToArrayAsync(ct);
-            }
-
-            // Any() runs a separate synchronous query before the grouped one. With an empty branch
-            // list the filter matches nothing, so CheckedByYear stays at its default.
-            if (queryNotOldData.Any())
-            {
-                result.CheckedByYear = await queryNotOldData.GroupBy(x => x.DateEnd.Year).Select(x => new CheckedByYear
-                {
-                    Date = x.Key,
-                    Count = x.Count()
-                }).ToArrayAsync(ct);
- 
-            }
-
-            return result;
     }
 }

@@ -1,6 +1,7 @@
 #region
 
 using Pelrinor.Sphere.Api.Data;
+using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.LaborProtection;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.LazyLoad;

@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Providers.LaborProtection;
-using Pelrinor.Sphere.Api.Main.Services.LaborProtection.NotificationService;
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,16 +1,11 @@
-using Pelrinor.Sphere.Api.CustomAttributes;
 using Microsoft.AspNetCore.Connections;
 using Microsoft.EntityFrameworkCore.Design;
-using Pelrinor.Sphere.Api.Data.DataExtensions.ChangesDetector;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion.Internal;
 using Pelrinor.Sphere.Api.Data;
-using DocumentFormat.OpenXml.Office2010.Excel;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Microsoft.Extensions.DependencyInjection;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Data.Extensions;
-using Pelrinor.Sphere.Api.Data.Extensions.DataServices;
-using Pelrinor.Sphere.Api.Data.ProductionCalendar;
 using System.Security.Policy;
 using System.Data.Common;
 using Microsoft.EntityFrameworkCore;

@@ -3,8 +3,6 @@ using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.LazyLoad;
-using Pelrinor.Sphere.Http.Error.Extensions;
-using static Pelrinor.Sphere.Api.Data.CommonResponses.InternetServicesResponseExtensions;
 
 namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository;
 
@@ -147,7 +145,7 @@ public partial class LpPmoRepository
             // A record is counted only when its list is in the Form state and IsActive is true; a
             // null IsActive does not count.
             return await _createPmoViewQuery()
-                .Where(pmo => pmo.ListStateId == DataExtensions.LpPmoListState.Form &&
+                .Where(pmo => pmo.ListStateId == Data.DataExtensions.LpPmoListState.Form &&
                              pmo.IsActive == true)
                 .LazyGetCountAsync(args, ct);
         }

@@ -1,11 +1,9 @@
 using System.ComponentModel.DataAnnotations;
 using System.IO.Compression;
-using Pelrinor.Sphere.Api.CasheServices;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.LazyLoad;
-using Pelrinor.Sphere.Api.Main.Services.LaborProtection.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository;
@@ -21,7 +19,7 @@ public partial class LpPmoRepository
         try
         {
             var cache = await _createPmoViewQuery()
-                .Where(pmo => pmo.ListStateId == DataExtensions.LpPmoListState.Edited && pmo.IsActive == true)
+                .Where(pmo => pmo.ListStateId == Data.DataExtensions.LpPmoListState.Edited && pmo.IsActive == true)
                 .LazyLoadAsync(args, ct);
 
             return cache;
@@ -70,21 +68,6 @@ public partial class LpPmoRepository
             return null;        }
       
     }
-    /// <summary>
-    /// Unlike the other methods, this one has no try/catch, so query failures propagate to the
-    /// caller. Returns null when no snapshot entry is in the Success state.
-    /// </summary>
-    public async Task<int?> GetNumberLastSuccessListAsync(CancellationToken ct)
-    {
-        
-       // Ordering by ListId descending treats the highest ListId as the most recent successful
-       // list; e.g. Success rows with ListId 3 and 7 give 7.
-       return (await _sphereContext.LpPmoListSnapshot.AsNoTracking()
-            .Where(x=>x.ListStateId == (int) DataExtensions.LpPmoListSnapshotState.Success)
-            .OrderByDescending(x=> x.ListId).FirstOrDefaultAsync(ct))?.ListId;
-        
-    }
-
     public async Task<bool?> ExistsDepartmentInList(int departmentId, CancellationToken ct)
     {
         try
@@ -124,31 +107,6 @@ public partial class LpPmoRepository
         catch (Exception e)
         {
             _logger.LogError(e, "Ошибка добавления подразделения в списко");
-            return null;
-        }
-    }
-
-    /// <summary>
-    /// The examination row is not deleted. Clearing ListStateId takes it off the list, which also
-    /// drops it from GetPmoAsync, since that method requires the Edited state.
-    /// </summary>
-    public async Task<bool?> DeleteFromPmoList(int pmoId, CancellationToken ct)
-    {
-        try
-        {
-            var record = await _sphereContext.LpPmo.FirstOrDefaultAsync(x => x.Id == pmoId, ct);
-            if (record is null)
-                return null;
-
-            record.ListStateId = null;
-            var result = await _sphereContext.SaveChangesAsync(ct);
-
-            return result > 0;
-
-        }
-        catch (Exception e)
-        {
-            _logger.LogError(e,"Ошибка добавления ПМО в список");
             return null;
         }
     }

@@ -99,7 +99,7 @@ public partial class LpPmoRepository
             await transaction.CommitAsync(ct);
 
             // The change log is written after commit, outside the transaction.
-            await AddPmoChangeLog(oldPmo, newPmoView, LpChangeProviderTypes.LpPmoService, userUid);
+            await _addPmoChangesAsync(oldPmo, newPmoView, LpChangeProviderTypes.LpPmoService, userUid);
 
             return newPmoView;
         }

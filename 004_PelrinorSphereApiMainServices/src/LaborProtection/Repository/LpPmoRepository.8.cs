@@ -1,8 +1,6 @@
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Models.LaborProtection.GetLpPmoListView;
-using Pelrinor.Sphere.Api.Services.WorkflowFolder.Repositories;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Linq;
@@ -78,7 +76,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
         {
             try
             {
-                _sphereContext.LpPmoFactors.Add(pmoFactor);
+                _sphereContext.LpPmoFactor.Add(pmoFactor);
                 await _sphereContext.SaveChangesAsync(ct);
 
                 return pmoFactor;

@@ -3,13 +3,8 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Data.Common;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Extensions;
-using Pelrinor.Sphere.Api.Data.Extensions.FileServices;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.ProductionCalendar;
-using Pelrinor.Sphere.Api.CustomAttributes;
-using Pelrinor.Sphere.Api.Data.DataExtensions.ChangesDetector;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
-using DocumentFormat.OpenXml.Office2010.Excel;
 using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository

@@ -1,5 +1,4 @@
 using Pelrinor.Sphere.Api.Data.Context;
-using Pelrinor.Sphere.Api.Services.WorkflowFolder.Repositories;
 using Microsoft.Extensions.Logging;
 
 namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository

@@ -1,7 +1,4 @@
 using Pelrinor.Sphere.Api.Data.Context;
-using Pelrinor.Sphere.Api.Main.Models.LaborProtection.LpUsers;
-using Pelrinor.Sphere.Api.Main.Services.DAL;
-using Pelrinor.Sphere.Api.Services.WorkflowFolder.Repositories;
 using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository

@@ -1,9 +1,12 @@
 using System.Linq;
 using System.Text.Json.Serialization;
+using Pelrinor.Sphere.Api.ActionsQueue;
 using Pelrinor.Sphere.Api.Data.Context;
+using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.DataProtection;
 using Pelrinor.Sphere.Api.Main.Extensions.Middleware;
 using Pelrinor.Sphere.Api.Main.Services;
+using Pelrinor.Sphere.Api.Main.Services.OneS;
 using Microsoft.AspNetCore.HttpOverrides;
 using Microsoft.EntityFrameworkCore;
 
@@ -67,6 +70,8 @@ namespace Pelrinor.Sphere.Api.Main
             services.AddSphereAuthentication(Configuration.GetValue<string>("ProtectedData:WebDomain"), issuer);
 
             services.AddSphereServices();
+            // 1C actions are handled one by one in the background, as OneSActionsService queues them.
+            services.AddActionsQueue<OneSAction, OneSSyncService>();
             services.AddOptionsServices(Configuration);
             services.AddRabbitMqServices(Configuration);
 
