@@ -141,7 +141,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection
             await _pmoRepository.GetPmoFactListAsync(listId, ct);
 
         /// <summary>
-        /// Количество ПМО; isUnique ничего не меняет: у трудоустройства одно ПМО
+        /// Количество активных ПМО; репозиторий считает их по трудоустройствам, isUnique он не принимает
         /// </summary>
         public async Task<int?> GetPmoCount(LazyLoadArgs args, bool? isUnique, CancellationToken ct = default) =>
             await _pmoRepository.GetPmoCountByUserIdAsync(args, ct);

@@ -162,7 +162,7 @@ public class LaborProtectionTests : IClassFixture<DocTemplatesFixture>
     }
 
     [Fact]
-    public async Task A_pmo_list_gets_a_department_and_a_pmo_with_a_factor_then_is_submitted_and_rejected()
+    public async Task A_pmo_list_gets_a_department_and_an_edited_pmo_with_a_factor_then_is_submitted_and_rejected()
     {
         var staff = await DepartmentWithTwoEmployees();
         var factor = await Post<LpPmoFactor>(staff.Client, "AddPmoFactor", new LpPmoFactor { Code = "4.1-" + Guid.NewGuid().ToString("N")[..6], Name = "Шум" });
@@ -182,6 +182,10 @@ public class LaborProtectionTests : IClassFixture<DocTemplatesFixture>
         Assert.Equal(list.Id, pmo.ListId);
         Assert.Equal(factor.Code, Assert.Single(pmo.Factor).Code);
         Assert.Single(await Get<LpPmoView[]>(staff.Client, $"GetPmoForList?listId={list.Id}"), x => x.Id == pmo.Id);
+        pmo.WorkExp = 5;
+        Assert.Equal(5, (await Post<LpPmoView>(staff.Client, "UpdatePmo", pmo)).WorkExp);
+        Assert.Contains(await Get<LpChangeLogsView[]>(staff.Client, $"GetChangeLog?objId={pmo.Id}&objTypeId={(int)LpChangeType.Pmo}"),
+            x => x.OldValue == "3" && x.NewValue == "5");
 
         var submitted = await Post<LpPmoListView>(staff.Client, "UpdatePmoList",
             new LpPmoList { Id = list.Id!.Value, Name = "Список цеха", StateId = LpPmoListState.ReadyForCheck, AuthorUid = staff.User.Uid });
