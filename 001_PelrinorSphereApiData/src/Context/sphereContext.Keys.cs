@@ -34,6 +34,11 @@ public partial class sphereContext
         modelBuilder.Entity<Video>().HasKey(x => x.Uid);
         modelBuilder.Entity<AppDomainUser>().HasNoKey().ToView("AppDomainUser");
         modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
+        modelBuilder.Entity<CrmPartnerView>().ToView("CrmPartnerView");
+        modelBuilder.Entity<ProTaskCommentView>().ToView("ProTaskCommentView");
+        modelBuilder.Entity<ProTaskNotifyView>().ToView("ProTaskNotifyView");
+        modelBuilder.Entity<ProTaskResourceView>().ToView("ProTaskResourceView");
+        modelBuilder.Entity<ProTaskView>().ToView("ProTaskView");
         modelBuilder.Entity<DocContractNomenclatureView>().ToView("DocContractNomenclatureView");
         modelBuilder.Entity<DocContractPartyView>().ToView("DocContractPartyView");
         modelBuilder.Entity<DocContractView>().ToView("DocContractView");
@@ -47,8 +52,10 @@ public partial class sphereContext
         modelBuilder.Entity<LpUserEmplTrainingView>().ToView("LpUserEmplTrainingView");
         modelBuilder.Entity<LpUserEmploymentView>().ToView("LpUserEmploymentView");
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
+        modelBuilder.Entity<ObjLinkView>().ToView("ObjLinkView");
         modelBuilder.Entity<SecUserSubActualView>().HasNoKey().ToView("SecUserSubActualView");
         modelBuilder.Entity<SecUserSubActualWithTypeView>().HasNoKey().ToView("SecUserSubActualWithTypeView");
+        modelBuilder.Entity<SupportRequestView>().ToView("SupportRequestView");
         ConfigureRelations(modelBuilder);
         // Harmful factors of a PMO, many to many through the table LpPmoLpPmoFactor; a row of
         // LpPmoView reads those of its PMO through the view LpPmoViewFactor over that table.
@@ -62,6 +69,9 @@ public partial class sphereContext
         modelBuilder.Entity<BoardProject>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<BoardTask>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<Group>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // An event is added without its Uid and a comment without its date: the database gives them.
+        modelBuilder.Entity<CalEvent>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<CalEventComment>().Property(x => x.DateAdd).HasDefaultValueSql("now()");
         // The card of a document is kept in the document's row
         modelBuilder.Entity<Documents>().OwnsOne(x => x.Document);
         // NumerationRepository locks a counter by SQL that names its table and columns so.
@@ -82,5 +92,13 @@ public partial class sphereContext
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");
         modelBuilder.Entity<DocFile>().HasMany(x => x.AppObjectFiles).WithOne()
             .HasForeignKey(x => x.FileUid).HasPrincipalKey(x => x.Uid);
+        // An audit entry of an Aspp order or document is written without its date: the database gives it.
+        modelBuilder.Entity<AsppAuditDocuments>().Property(x => x.ActionDate).HasDefaultValueSql("now()");
+        modelBuilder.Entity<AsppAuditOrders>().Property(x => x.ActionDate).HasDefaultValueSql("now()");
+        // A task's resources: the rows of ProTaskResourceView that name it by TaskId.
+        modelBuilder.Entity<ProTaskView>().HasMany(x => x.Resources).WithOne().HasForeignKey(x => x.TaskId);
+        // A partner and its employee are added without their Uid: the database gives it.
+        modelBuilder.Entity<CrmPartner>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<CrmPartnerUser>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
     }
 }
