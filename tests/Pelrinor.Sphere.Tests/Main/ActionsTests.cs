@@ -122,6 +122,51 @@ public class ActionsTests : IClassFixture<MainApiFactory>
     }
 
     [Fact]
+    public async Task Actions_are_updated_found_marked_copied_closed_handed_on_and_deleted()
+    {
+        var (initiator, responsible, other) = await AddUsers(3) is var u ? (u[0], u[1], u[2]) : default;
+        var letter = await AddLetter(initiator);
+        var client = Client(initiator);
+        var action = await AddAction(client, letter, initiator, responsible);
+        Task<int[]> NotDone(SecUser user) => Ok<DocVersionActionView[]>(client.GetAsync($"{Api}/GetNotDoneActionsForUser?userUid={user.Uid}"))
+            .ContinueWith(x => x.Result.Select(a => a.Id.Value).ToArray());
+
+        action.Comment = $"Comment {Guid.NewGuid():N}";
+        Assert.Equal(action.Comment, (await Ok<DocVersionActionView>(client.PutAsJsonAsync($"{Api}/UpdateAction", action))).Comment);
+        var byComment = new LazyLoadArgs { Count = 10, Filters = new() { ["comment"] = new LazyLoadFilter { ConditionName = "equals", Value = action.Comment } } };
+        Assert.Equal(action.Id, Assert.Single(await Ok<DocVersionActionView[]>(client.PostAsJsonAsync($"{Api}/GetActionsLazy", byComment))).Id);
+        Assert.Equal(1, await Ok<int>(client.PostAsJsonAsync($"{Api}/GetActionsCount", byComment)));
+        Assert.Equal(action.Id, Assert.Single(await Ok<DocVersionActionView[]>(client.PostAsJsonAsync($"{Api}/GetActionsForFilter",
+            new DocActionFilter { ResponsibleUid = responsible.Uid, IsDone = false }))).Id);
+
+        Assert.True(await Ok<bool>(Patch(Client(responsible), $"SetRead?actionId={action.Id}&isRead=true")));
+        var marked = await Ok<DocVersionActionView>(Patch(client, $"SetMarker?actionId={action.Id}&color=green"));
+        Assert.Equal(("green", true), (marked.Marker, marked.IsRead));
+
+        // A copy closes the old action
+        var copy = await Ok<DocVersionActionView>(client.PutAsJsonAsync($"{Api}/CopyAction?actionId={action.Id}&comment=Again&closeOld=true",
+            DateTime.Today.AddDays(5)));
+        Assert.Equal(("Again", responsible.Uid, false), (copy.Comment, copy.ResponsibleUid.Value, copy.IsRead.Value));
+        Assert.Equal(new[] { copy.Id.Value }, await NotDone(responsible));
+
+        // All of a user's not-done actions: handed on, closed, returned to their initiator
+        Assert.Equal(1, await Ok<int>(Patch(client, $"TransferToUserNotDoneActionsForUser?fromUser={responsible.Uid}&toUser={other.Uid}")));
+        Assert.Equal(new[] { copy.Id.Value }, await NotDone(other));
+        Assert.Equal(1, await Ok<int>(Patch(client, $"SetDoneActionsForUser?userUid={other.Uid}")));
+        Assert.Empty(await NotDone(other));
+        var third = await AddAction(client, letter, initiator, other);
+        Assert.Equal(1, await Ok<int>(Patch(client, $"ReturnToInitiatorNotDoneActionsForUser?userUid={other.Uid}")));
+        var returned = Assert.Single(await NotDone(initiator));
+        Assert.True(await Ok<bool>(Patch(client, $"SetDoneAction?actionId={returned}")));
+        Assert.Empty(await NotDone(initiator));
+
+        Assert.True(await Ok<bool>(client.DeleteAsync($"{Api}/DeleteAction?actionId={copy.Id}")));
+        Assert.Equal(2, await Ok<int>(client.PutAsJsonAsync($"{Api}/DeleteActions", new[] { action.Id.Value, third.Id.Value })));
+        Assert.Equal(new[] { returned }, (await Ok<DocVersionActionView[]>(client.GetAsync($"{Api}/GetActions?docVersId={letter.VersId}")))
+            .Select(x => x.Id.Value));
+    }
+
+    [Fact]
     public async Task Unknown_actions_users_and_callers_are_refused()
     {
         var (initiator, responsible, stranger) = await AddUsers(3) is var u ? (u[0], u[1], u[2]) : default;
