@@ -35,6 +35,11 @@ public partial class sphereContext
         modelBuilder.Entity<AppDomainUser>().HasNoKey().ToView("AppDomainUser");
         modelBuilder.Entity<AppObjectListTagView>().ToView("AppObjectListTagView");
         modelBuilder.Entity<CrmPartnerView>().ToView("CrmPartnerView");
+        modelBuilder.Entity<DocDocumentDocumentLinkView>().ToView("DocDocumentDocumentLinkView");
+        modelBuilder.Entity<DocDocumentProjectView>().ToView("DocDocumentProjectView");
+        modelBuilder.Entity<DocDocumentVersionActionView>().ToView("DocDocumentVersionActionView");
+        // A row a version of a document: the document's Id repeats.
+        modelBuilder.Entity<DocDocumentVersionViewBase>().HasNoKey().ToView("DocDocumentVersionViewBase");
         modelBuilder.Entity<ProTaskCommentView>().ToView("ProTaskCommentView");
         modelBuilder.Entity<ProTaskNotifyView>().ToView("ProTaskNotifyView");
         modelBuilder.Entity<ProTaskResourceView>().ToView("ProTaskResourceView");
@@ -51,6 +56,10 @@ public partial class sphereContext
         modelBuilder.Entity<LpSoutView>().ToView("LpSoutView");
         modelBuilder.Entity<LpUserEmplTrainingView>().ToView("LpUserEmplTrainingView");
         modelBuilder.Entity<LpUserEmploymentView>().ToView("LpUserEmploymentView");
+        modelBuilder.Entity<DocLetterParticipantView>().ToView("DocLetterParticipantView");
+        modelBuilder.Entity<DocLetterReceiveMarkView>().ToView("DocLetterReceiveMarkView");
+        modelBuilder.Entity<DocLetterView>().HasNoKey().ToView("DocLetterView");
+        modelBuilder.Entity<DocVersionActionView>().ToView("DocVersionActionView");
         modelBuilder.Entity<MonActivityUnique>().HasNoKey();
         modelBuilder.Entity<ObjLinkView>().ToView("ObjLinkView");
         modelBuilder.Entity<SecUserSubActualView>().HasNoKey().ToView("SecUserSubActualView");
@@ -69,6 +78,14 @@ public partial class sphereContext
         modelBuilder.Entity<BoardProject>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<BoardTask>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<Group>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // Documents, their versions and the participants and receive marks of letters are added
+        // without a Uid: the database gives it.
+        modelBuilder.Entity<DocDocument>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocDocumentVersion>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // Actions too: a copy clears its Uid to get a new one.
+        modelBuilder.Entity<DocDocumentVersionAction>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocLetterParticipant>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocLetterReceiveMark>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         // An event is added without its Uid and a comment without its date: the database gives them.
         modelBuilder.Entity<CalEvent>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<CalEventComment>().Property(x => x.DateAdd).HasDefaultValueSql("now()");
@@ -83,10 +100,8 @@ public partial class sphereContext
             counter.Property(x => x.MacroType).HasColumnName("macro_type");
             counter.Property(x => x.DateGenerated).HasColumnName("date_generated");
         });
-        // A contract is registered without the Uids of its document, version and parties: the database gives them.
+        // A contract is registered without the Uids of its parties (its document and version: above).
         modelBuilder.Entity<DocContractParty>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
-        modelBuilder.Entity<DocDocument>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
-        modelBuilder.Entity<DocDocumentVersion>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         // A file is registered without its Uid and folder: the database gives them.
         modelBuilder.Entity<DocFile>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");

@@ -69,6 +69,7 @@ namespace Pelrinor.Sphere.Api.Main
             if (string.IsNullOrEmpty(issuer)) throw new NullReferenceException("Issuer");
             services.AddSphereAuthentication(Configuration.GetValue<string>("ProtectedData:WebDomain"), issuer);
 
+            services.AddHttpContextAccessor();
             services.AddSphereServices();
             // 1C actions are handled one by one in the background, as OneSActionsService queues them.
             services.AddActionsQueue<OneSAction, OneSSyncService>();
