@@ -81,3 +81,59 @@ CREATE VIEW "ProTaskNotifyView" AS
 SELECT n."Id", n."TaskId", n."SubscUid", n."TypeId", NULL::text AS "TypeName", u."Displaytxt" AS "SubscriberName"
 FROM "ProTaskNotify" n
 LEFT JOIN "SecUser" u ON u."Uid" = n."SubscUid";
+
+-- Views: approval processes (RatProcess) and their steps (RatProcessStep) with the names of their
+-- users and responsible unit; FavouriteAuthorUid, which GetFavoriteProcesses matches with the user
+-- whose favourites it reads, is the process's author.
+CREATE VIEW "RatProcView" AS
+SELECT p."Id", p."Uid", p."Name", p."DateAdd", p."AuthorUid", p."TypeId", p."StateId", p."Comment", p."TemplateUid",
+    a."Displaytxt" AS "AuthorName", p."IsArchive", p."ParentUid", p."PrevProcUid", p."PriorityId", p."UserCloseUid",
+    p."DateClose", p."UserCloseDisplaytxt", p."AuthorUid" AS "FavouriteAuthorUid", p."Isnewtypeprocess", p."WhatsNew",
+    p."DocVersionUid", p."IsProcessUrgent", p."ResponsibleOrgunitUid", o."Name" AS "ResponsibleOrgunitName",
+    p."ProcessCloseComment", p."UserRestartedContinuedProcess"
+FROM "RatProcess" p
+LEFT JOIN "SecUser" a ON a."Uid" = p."AuthorUid"
+LEFT JOIN "OrgUnit" o ON o."Uid" = p."ResponsibleOrgunitUid";
+
+CREATE VIEW "RatProcStepView" AS
+SELECT s."Id", s."Uid", s."ProcUid", s."DateAdd", s."AuthorUid", s."OrderFlow", s."Name", s."StateId", s."InitiatorUid",
+    s."ResponsibleUid", s."BlockTypeId", s."Resolution", s."DateClose", s."AcceptorUid", s."DateRead", s."DateEnd",
+    s."TypeId", a."Displaytxt" AS "AuthorName", i."Displaytxt" AS "InitiatorName", r."Displaytxt" AS "ResponsibleName",
+    c."Displaytxt" AS "AcceptorName", s."WaitForAll", s."UsersBefore", s."Iscontinued", s."ParentStepUid", s."StepTag",
+    s."IsLastStep", s."DateStepReceived", s."ToRatificationList", s."ActualUserHandledUid",
+    h."Displaytxt" AS "ActualUserHandledName", s."TempTimeLeftToRespond", s."TempTimePassedFromBeginning",
+    s."IsFromTemplate"
+FROM "RatProcessStep" s
+LEFT JOIN "SecUser" a ON a."Uid" = s."AuthorUid"
+LEFT JOIN "SecUser" i ON i."Uid" = s."InitiatorUid"
+LEFT JOIN "SecUser" r ON r."Uid" = s."ResponsibleUid"
+LEFT JOIN "SecUser" c ON c."Uid" = s."AcceptorUid"
+LEFT JOIN "SecUser" h ON h."Uid" = s."ActualUserHandledUid";
+
+-- Views: the responsible lists of processes and steps, and of templates and their steps with the
+-- names of their users.
+CREATE VIEW "RatProcessXtResponsiblelistView" AS
+SELECT x."Uid", x."ProcUid", x."ResponsibleUid", x."DisplayTxt", x."IsNotify"
+FROM "RatProcessXtResponsiblelist" x;
+
+CREATE VIEW "RatProcessStepXtResponsiblelistView" AS
+SELECT x."Uid", x."StepUid", x."ResponsibleUid", x."DisplayTxt", x."SubOrderFlow", x."DaysToRespond",
+    x."TimeToRespond", x."HoursToRespond", x."IsCurrentlyInWork"
+FROM "RatProcessStepXtResponsiblelist" x;
+
+CREATE VIEW "RatProcessTemplateXtResponsiblelistView" AS
+SELECT x."Uid", x."TemplUid", x."ResponsibleUid", u."Displaytxt" AS "DisplayTxt", x."IsNotify"
+FROM "RatProcessTemplateXtResponsiblelist" x
+LEFT JOIN "SecUser" u ON u."Uid" = x."ResponsibleUid";
+
+CREATE VIEW "RatProcessTemplateXtStepView" AS
+SELECT x."Uid", x."TemplUid", x."StepTag", x."TypeId", x."IsLastStep", x."OrderFlow", x."BlockTypeId",
+    x."ResponsibleUid", u."Displaytxt" AS "ResponsibleName", x."ToRatificationList"
+FROM "RatProcessTemplateXtStep" x
+LEFT JOIN "SecUser" u ON u."Uid" = x."ResponsibleUid";
+
+CREATE VIEW "RatProcessTemplateXtStepResponsiblelistView" AS
+SELECT x."Uid", x."StepTemplUid", x."ResponsibleUid", u."Displaytxt" AS "DisplayTxt", x."SubOrderFlow",
+    x."DaysToRespond", x."TimeToRespond", x."HoursToRespond", x."IsCurrentlyInWork"
+FROM "RatProcessTemplateXtStepResponsiblelist" x
+LEFT JOIN "SecUser" u ON u."Uid" = x."ResponsibleUid";

@@ -36,6 +36,13 @@ public partial class sphereContext
         modelBuilder.Entity<ProTaskNotifyView>().ToView("ProTaskNotifyView");
         modelBuilder.Entity<ProTaskResourceView>().ToView("ProTaskResourceView");
         modelBuilder.Entity<ProTaskView>().ToView("ProTaskView");
+        modelBuilder.Entity<RatProcStepView>().ToView("RatProcStepView");
+        modelBuilder.Entity<RatProcView>().ToView("RatProcView");
+        modelBuilder.Entity<RatProcessStepXtResponsiblelistView>().ToView("RatProcessStepXtResponsiblelistView").HasKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplateXtResponsiblelistView>().ToView("RatProcessTemplateXtResponsiblelistView").HasKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplateXtStepResponsiblelistView>().ToView("RatProcessTemplateXtStepResponsiblelistView").HasKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplateXtStepView>().ToView("RatProcessTemplateXtStepView").HasKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessXtResponsiblelistView>().ToView("RatProcessXtResponsiblelistView").HasKey(x => x.Uid);
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
@@ -60,5 +67,22 @@ public partial class sphereContext
         // A partner and its employee are added without their Uid: the database gives it.
         modelBuilder.Entity<CrmPartner>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<CrmPartnerUser>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // The lists of processes, steps and templates are views of their rows, keyed by their owner's Uid.
+        modelBuilder.Entity<RatProcView>().HasMany(x => x.RatProcessXtResponsiblelist).WithOne()
+            .HasForeignKey(x => x.ProcUid).HasPrincipalKey(x => x.Uid);
+        modelBuilder.Entity<RatProcView>().HasMany(x => x.RatProcessSteps).WithOne()
+            .HasForeignKey(x => x.ProcUid).HasPrincipalKey(x => x.Uid);
+        modelBuilder.Entity<RatProcStepView>().HasMany(x => x.StepResponsibleList).WithOne()
+            .HasForeignKey(x => x.StepUid).HasPrincipalKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplate>().HasMany(x => x.ResponsibleList).WithOne()
+            .HasForeignKey(x => x.TemplUid).HasPrincipalKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplate>().HasMany(x => x.ListOfSteps).WithOne()
+            .HasForeignKey(x => x.TemplUid).HasPrincipalKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplateXtStepView>().HasMany(x => x.StepResponsibleList).WithOne()
+            .HasForeignKey(x => x.StepTemplUid);
+        modelBuilder.Entity<RatProcessTemplateXtStep>().HasMany(x => x.StepResponsibleList).WithOne()
+            .HasForeignKey(x => x.StepTemplUid);
+        // A process step is not continued until a new step continues it.
+        modelBuilder.Entity<RatProcessStep>().Property(x => x.Iscontinued).HasDefaultValue(false);
     }
 }

@@ -472,15 +472,25 @@ public partial class sphereContext : DbContext
 
     public virtual DbSet<RatProcessStepXtResponsiblelist> RatProcessStepXtResponsiblelist { get; set; }
 
+    public virtual DbSet<RatProcessStepXtResponsiblelistView> RatProcessStepXtResponsiblelistView { get; set; }
+
     public virtual DbSet<RatProcessTemplate> RatProcessTemplate { get; set; }
 
     public virtual DbSet<RatProcessTemplateXtResponsiblelist> RatProcessTemplateXtResponsiblelist { get; set; }
+
+    public virtual DbSet<RatProcessTemplateXtResponsiblelistView> RatProcessTemplateXtResponsiblelistView { get; set; }
 
     public virtual DbSet<RatProcessTemplateXtStep> RatProcessTemplateXtStep { get; set; }
 
     public virtual DbSet<RatProcessTemplateXtStepResponsiblelist> RatProcessTemplateXtStepResponsiblelist { get; set; }
 
+    public virtual DbSet<RatProcessTemplateXtStepResponsiblelistView> RatProcessTemplateXtStepResponsiblelistView { get; set; }
+
+    public virtual DbSet<RatProcessTemplateXtStepView> RatProcessTemplateXtStepView { get; set; }
+
     public virtual DbSet<RatProcessXtResponsiblelist> RatProcessXtResponsiblelist { get; set; }
+
+    public virtual DbSet<RatProcessXtResponsiblelistView> RatProcessXtResponsiblelistView { get; set; }
 
     public virtual DbSet<SecRight> SecRight { get; set; }
 

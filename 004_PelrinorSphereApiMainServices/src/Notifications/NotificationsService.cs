@@ -100,6 +100,15 @@ public class NotificationsService
     }
 
     /// <summary>
+    /// Замечание или комментарий к процессу согласования: уведомляет участника процесса
+    /// </summary>
+    public Task<bool> ProcessMessageNotification(Guid senderUid, Guid receiverUid, Guid? procUid, string subject,
+        string body, CancellationToken ct)
+    {
+        return Send(senderUid, receiverUid, NotificationType.Process, subject, body, procUid, 0, ct);
+    }
+
+    /// <summary>
     /// Изменение задачи доски: уведомляет исполнителя; текст берётся из шаблона
     /// </summary>
     public Task<bool> SendNotificationWithTemplate(BoardTaskUpdateNotificationModel template, BoardTask task)

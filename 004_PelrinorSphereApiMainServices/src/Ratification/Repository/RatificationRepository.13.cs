@@ -5,7 +5,6 @@ using Pelrinor.Sphere.Api.Main.Services.Substitutions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Pelrinor.Sphere.Api.SphereAttribute;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
 {

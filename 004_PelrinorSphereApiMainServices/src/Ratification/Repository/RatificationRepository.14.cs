@@ -35,7 +35,7 @@ public partial class RatificationRepository
 
 			// Only processes whose author appears in this list can be returned. An empty list
 			// yields an empty result.
-			IEnumerable<Guid> subst = await _substitutionsService.GetForSubUsersList(userUid, SubstitutionTypes.Согласование, ct);
+			IEnumerable<Guid> subst = await _substitutionsService.GetForSubUsersList(userUid, SubstitutionTypes.Ratification, ct);
 
 			// The join gives one row per matching step, so Distinct keeps a process with several
 			// such steps from appearing more than once.

@@ -6,15 +6,9 @@ using Microsoft.Extensions.Caching.Memory;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Main.Services.Planning.Repository;
-using Pelrinor.Sphere.Api.Main.Services.Ratification.Model;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Pelrinor.Sphere.Api.DataProtection;
-using Pelrinor.Sphere.Api.Data.DataAccess;
-using Pelrinor.Sphere.Api.CommonModels;
 using Pelrinor.Sphere.Api.Main.Services.Substitutions;
-using Pelrinor.Sphere.Api.Main.Services.Ratification.Constants;
-using Pelrinor.Sphere.Api.Main.Services.Ratification.Extensions;
 using System.IO.Compression;
 
 #endregion

@@ -2,18 +2,10 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Pelrinor.Sphere.Api.Business;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.ObjectFileHelpers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Pelrinor.Sphere.Api.Data.Models.Enums;
-using Pelrinor.Sphere.Api.Main.Services.Ratification.Model;
-using Pelrinor.Sphere.Api.Main.Services.Ratification.Repository.ModelRequest;
-using Pelrinor.Sphere.Api.Main.Services.Ratification.Repository.ModelResult;
-using Pelrinor.Sphere.Api.Main.Services.Ratification.Request;
-using SphereAttributes;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
 {
@@ -157,7 +149,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
                 await _sphereContext.SaveChangesAsync(ct);
 
                 // notify
-                await StepsNotify(steps, proc.Name, ct);
+                await AddNextStepNotifications(steps, proc.Name, ct);
 
                 // The view is read back only after the save, because it can only show the rows
                 // once they are committed.

@@ -1,7 +1,4 @@
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Models.Temp;
-using Pelrinor.Sphere.Api.Main.Abstractions.Domain;
-using Pelrinor.Sphere.Api.Main.Services.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -107,30 +104,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
             {
                 _logger.LogError(ex, $"Ошибка присвоения parentUid {parentUid} шаблону процесса {templUid}");
                 return null;
-            }
-        }
-
-        public async Task CreateProcStepsSuperLoop(
-            IEnumerable<RatProcessStep> steps,
-            string? processName,
-            CancellationToken ct)
-        {
-            foreach (var item in steps)
-            {
-                // FirstAsync throws when no view matches both the step uid and the user name, and
-                // nothing here catches it, so one unmatched step stops the loop for every later
-                // step.
-                var view = await _sphereContext.RatProcStepView.FirstAsync(v =>
-                    v.Uid == item.RatProcStepUid &&
-                    v.FiosName == item.UserFiosName,
-                    ct);
-
-                // Each step is only queued with AddAsync; nothing here calls SaveChangesAsync, so
-                // the steps are not written until the caller saves the context.
-                if (await CreateProcStepAndAlarm(view, processName, ct))
-                    await _sphereContext.RatProcessStep.AddAsync(item, ct);
-                else
-                    _logger.LogWarning("Отмена создания этапа согласования " + view.StepName + " пользователя " + view.FiosName);
             }
         }
     }

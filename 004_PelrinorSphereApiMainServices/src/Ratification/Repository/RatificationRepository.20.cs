@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Extensions;
-using Pelrinor.Sphere.Api.Main.Helpers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -48,9 +47,9 @@ public partial class RatificationRepository
                 if (step.IsLastStep == true)
                     continue;
                 // The deadline is the latest TimeToRespond among the step's responsible entries
-                // whose Uid equals its ResponsibleUid.
+                // of its responsible.
                 step.DateEnd = step.RatProcessStepXtResponsiblelist
-                    .Where(x => x.Uid == step.ResponsibleUid)
+                    .Where(x => x.ResponsibleUid == step.ResponsibleUid)
                     .Max(y => y.TimeToRespond);
                 var wasNotified = false;
                 // Only a step not yet received is stamped and notified, so running this again on

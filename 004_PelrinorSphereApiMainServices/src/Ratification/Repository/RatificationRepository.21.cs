@@ -166,7 +166,7 @@ public partial class RatificationRepository
                         step.ProcUid = process.Uid;
                         step.Uid = Guid.NewGuid();
 
-                        await _sphereContext.RatProcessStep.AddAsync(step, ct);
+                        await _sphereContext.RatProcessStep.AddAsync((RatProcessStep)step, ct);
                     }
                 }
             }

@@ -1,9 +1,5 @@
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Models.DicsModels;
-using Pelrinor.Sphere.Api.Main.Services.Ratification.Services;
-using Pelrinor.Sphere.Api.Main.Services.Ratification.Views;
-using Pelrinor.Sphere.Api.Main.Services.Ratification.Views.Api;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System;
@@ -15,27 +11,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
 {
     public partial class RatificationRepository
     {
-        /// <summary>
-        /// Finds the template mapped to a goods category; if the category has no mapping, the
-        /// template coded "default" is used. Both lookups skip global query filters, and each
-        /// throws if no row matches.
-        /// </summary>
-        public async Task<RatProcessTemplate> GetAppropriateTemplate(Guid tmcCategory)
-        {
-            var appTemplateUid = await _sphereContext
-                .RatProcessDettmcAppropriateTemplateList
-                .IgnoreQueryFilters()
-                .Where(rdtat => rdtat.TmcCategoryUid == tmcCategory)
-                .Select(rdtat => (Guid?)rdtat.RatProcTemplateUid)
-                .FirstOrDefaultAsync();
-
-            var template = appTemplateUid is null
-            ? await _sphereContext.RatProcessTemplate.IgnoreQueryFilters().FirstAsync(rt => rt.Code == "default")
-            : await _sphereContext.RatProcessTemplate.IgnoreQueryFilters().FirstAsync(rt => rt.Uid == appTemplateUid);
-
-            return template;
-        }
-
         public async Task<RatProcView?> PartialUpdate(RatProcView process, CancellationToken ct = default)
         {
             try

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Pelrinor.Sphere.Api.Data;
 using Pelrinor.Sphere.Api.Data.Models;
-using Pelrinor.Sphere.Api.Data.Repositories;
 using Pelrinor.Sphere.Api.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Distributed;
@@ -39,8 +38,20 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
                 templ.Uid = Guid.NewGuid();
                 templ.Name += " Копия";
                 
-                var templXtResponsibles = templ.ResponsibleList.Select(rl => new RatProcessTemplateXtResponsiblelist());
-                var templXtSteps = templ.ListOfSteps.Select(sl => new RatProcessTemplateXtStep());
+                // The copy's responsibles and steps are the template's rows under new keys.
+                var templXtResponsibles = templ.ResponsibleList.Select(rl => (RatProcessTemplateXtResponsiblelist)rl).ToArray();
+                var templXtSteps = templ.ListOfSteps.Select(sl => (RatProcessTemplateXtStep)sl).ToArray();
+                foreach (var rl in templXtResponsibles)
+                {
+                    rl.Uid = Guid.NewGuid();
+                    rl.TemplUid = templ.Uid;
+                }
+                foreach (var sl in templXtSteps)
+                {
+                    sl.Uid = Guid.NewGuid();
+                    sl.TemplUid = templ.Uid;
+                    sl.StepResponsibleList?.ForEach(r => r.Uid = Guid.NewGuid());
+                }
 
                 await _sphereContext.RatProcessTemplateXtResponsiblelist.AddRangeAsync(templXtResponsibles, ct);
                 await _sphereContext.RatProcessTemplateXtStep.AddRangeAsync(templXtSteps, ct);
@@ -98,7 +109,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
                     }
                 }
 
-                var res = await _sphereContext.RatProcess.AddAsync(process, ct);
+                var res = await _sphereContext.RatProcess.AddAsync((RatProcess)process, ct);
 
                 var obj = new RatProcessObject()
                 {

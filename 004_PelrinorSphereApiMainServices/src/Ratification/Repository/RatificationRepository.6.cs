@@ -36,8 +36,20 @@ public partial class RatificationRepository
 				step.Uid = Guid.NewGuid();
 			}
 
+			// The lists are views of their tables: the rows are written through the tables, and the
+			// template is added without them so that the views are not written.
+			var responsibles = templ.ResponsibleList;
+			var steps = templ.ListOfSteps;
+			await _sphereContext.RatProcessTemplateXtResponsiblelist.AddRangeAsync(responsibles.Select(r => (RatProcessTemplateXtResponsiblelist)r), ct);
+			await _sphereContext.RatProcessTemplateXtStep.AddRangeAsync(steps.Select(s => (RatProcessTemplateXtStep)s), ct);
+			templ.ResponsibleList = null;
+			templ.ListOfSteps = null;
+
 			var entry = await _sphereContext.RatProcessTemplate.AddAsync(templ, ct);
 			await _sphereContext.SaveChangesAsync(ct);
+			_sphereContext.Entry(templ).State = EntityState.Detached;
+			templ.ResponsibleList = responsibles;
+			templ.ListOfSteps = steps;
 			return templ;
 		}
 		catch (Exception e)

@@ -130,23 +130,4 @@ public partial class RatificationRepository
             return null;
         }
     }
-    
-    /// <summary>
-    /// Получить процессы согласования по идентификатору объекта
-    /// </summary>
-    /// <param name="objUid">Идентификатор объекта</param>
-    /// <param name="ct">Отмена операции</param>
-    /// <returns>Процессы согласования</returns>
-    public async Task<IEnumerable<RatProcView>> GetRatProcsByObjId(Guid objUid, CancellationToken ct = default)
-    {
-        // This method has no try/catch, so database errors and cancellation reach the caller
-        // instead of being logged and turned into null.
-        var results = await _sphereContext.RatProcView
-            .Include(r => r.RatProcessXtResponsiblelist)
-            .AsNoTracking()
-            .Where(r => r.ObjUid == objUid)
-            .ToArrayAsync(ct);
-
-        return results;
-    }
 }

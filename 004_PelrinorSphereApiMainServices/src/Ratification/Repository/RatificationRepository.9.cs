@@ -72,26 +72,5 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
                 return null;
             }
         }
-
-        /// <summary>
-        /// Поиск нарушений согласований
-        /// </summary>
-        public async Task<IEnumerable<RatProcessDeadlockReport>?> FindRatProcessesViolationsAsync(CancellationToken ct)
-        {
-            try
-            {
-                var ratDocs = await _sphereContext.RatesDocumentWithDateRemain.AsNoTracking().ToArrayAsync(ct);
-
-
-                return null;
-            }
-            catch (Exception ex)
-            {
-                // Cancellation is logged here as an error too.
-                _logger.LogError(ex, "Ошибка поиска нарушений согласований");
-                return null;
-            }
-
-        }
     }
 }

@@ -68,43 +68,4 @@ public partial class RatificationRepository
             return null;
         }
     }
-
-    
-    /// <summary>
-    /// Finds the process whose responsible list holds the given step; null when no process has it
-    /// or the query fails.
-    /// </summary>
-    public async Task<RatProcView> GetByAction(Guid stepUid, CancellationToken ct = default)
-    {
-        try
-        {
-            return await _sphereContext.RatProcView
-                .AsNoTracking()
-                .Include(r=>r.RatProcessXtResponsiblelist)
-                .FirstOrDefaultAsync(x =>x.RatProcessXtResponsiblelist.Any(r=>r.RatProcessActionUid == stepUid), ct);
-        }
-        catch (Exception e)
-        {
-            _logger.LogError(e, $"Ошибка получения процесса согласования {stepUid}");
-            return null;
-        }
-    }
-
-    /// <summary>
-    /// Returns the planned work end date of the document at its current notify stage, or null when
-    /// none is set.
-    /// </summary>
-    public async Task<DateTime?> GetObjDocPlanEndWork(Guid ratObjUid, CancellationToken ct = default)
-    {
-        var stage = Pelrinor.Sphere.Api.Services.Documents.Helpers.GetStage4Notify(_sphereContext, ratObjUid);
-        // Without a stage to notify there is no plan date to look up, so null is returned before
-        // querying.
-        if (stage == null) return null;
-        
-        // Only a record for the same stage with the entered data type and a non-null plan date
-        // counts; the first such match wins.
-        var rdoc = await _sphereContext.RatDoc.FirstOrDefaultAsync(q => q.ObjUid == ratObjUid && q.Stage == stage && q.TypeData == (int)Enums.ActionDataType.Введен
-                                                                    && q.PlanDate != null, ct);
-        return rdoc?.PlanDate;
-    }
 }
