@@ -82,7 +82,12 @@ public partial class sphereContext
             .HasForeignKey(x => x.StepTemplUid);
         modelBuilder.Entity<RatProcessTemplateXtStep>().HasMany(x => x.StepResponsibleList).WithOne()
             .HasForeignKey(x => x.StepTemplUid);
-        // A process step is not continued until a new step continues it.
+        // A process step is not continued until a new step continues it; the step continuing it is
+        // added without its Uid: the database gives it.
         modelBuilder.Entity<RatProcessStep>().Property(x => x.Iscontinued).HasDefaultValue(false);
+        modelBuilder.Entity<RatProcessStep>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // A process is removed with its steps and admonitions.
+        modelBuilder.Entity<RatProcess>().HasMany(x => x.RatProcessStep).WithOne(x => x.ProcU).OnDelete(DeleteBehavior.Cascade);
+        modelBuilder.Entity<RatProcess>().HasMany(x => x.RatProcessAdmonition).WithOne(x => x.ProcU).OnDelete(DeleteBehavior.Cascade);
     }
 }
