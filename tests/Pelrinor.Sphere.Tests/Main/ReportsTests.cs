@@ -98,9 +98,11 @@ public class ReportsTests : IClassFixture<MainApiFactory>
         Assert.Equal((letterId, "R-2"), Assert.Single(await Reports(r => r.GetDocActionsExpiredCount(_responsible, _period, CancellationToken.None)))
             is var a ? (a.Actionid, a.DocRegNumber) : default);
 
-        var process = new RatProcView { Id = letterId, Uid = Guid.NewGuid(), Name = "Late process", DateAdd = _now.AddDays(-4) };
-        await Add(process, new RatProcStepView { Id = letterId, ProcUid = process.Uid, ResponsibleUid = _responsible, ResponsibleName = "Responsible",
-            DateStepReceived = _now.AddDays(-4), DateEnd = _now.AddDays(-2) });
+        // RatProcView and RatProcStepView are views of the process and step rows with their users' names
+        var process = new RatProcess { Uid = Guid.NewGuid(), Name = "Late process", DateAdd = _now.AddDays(-4) };
+        await Add(new SecUser { Uid = _responsible, Login = $"report-{_responsible:N}", Displaytxt = "Responsible" }, process,
+            new RatProcessStep { Uid = Guid.NewGuid(), ProcUid = process.Uid, ResponsibleUid = _responsible,
+                DateStepReceived = _now.AddDays(-4), DateEnd = _now.AddDays(-2) });
         var lateStep = Assert.Single(await Reports(r => r.GetRatProcessStepExpired(_responsible, _period, CancellationToken.None)));
         Assert.Equal(("Late process", "Responsible"), (lateStep.RatProcessName, lateStep.ResponsibleName));
     }
