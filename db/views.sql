@@ -82,6 +82,62 @@ SELECT n."Id", n."TaskId", n."SubscUid", n."TypeId", NULL::text AS "TypeName", u
 FROM "ProTaskNotify" n
 LEFT JOIN "SecUser" u ON u."Uid" = n."SubscUid";
 
+-- Views: approval processes (RatProcess) and their steps (RatProcessStep) with the names of their
+-- users and responsible unit; FavouriteAuthorUid, which GetFavoriteProcesses matches with the user
+-- whose favourites it reads, is the process's author.
+CREATE VIEW "RatProcView" AS
+SELECT p."Id", p."Uid", p."Name", p."DateAdd", p."AuthorUid", p."TypeId", p."StateId", p."Comment", p."TemplateUid",
+    a."Displaytxt" AS "AuthorName", p."IsArchive", p."ParentUid", p."PrevProcUid", p."PriorityId", p."UserCloseUid",
+    p."DateClose", p."UserCloseDisplaytxt", p."AuthorUid" AS "FavouriteAuthorUid", p."Isnewtypeprocess", p."WhatsNew",
+    p."DocVersionUid", p."IsProcessUrgent", p."ResponsibleOrgunitUid", o."Name" AS "ResponsibleOrgunitName",
+    p."ProcessCloseComment", p."UserRestartedContinuedProcess"
+FROM "RatProcess" p
+LEFT JOIN "SecUser" a ON a."Uid" = p."AuthorUid"
+LEFT JOIN "OrgUnit" o ON o."Uid" = p."ResponsibleOrgunitUid";
+
+CREATE VIEW "RatProcStepView" AS
+SELECT s."Id", s."Uid", s."ProcUid", s."DateAdd", s."AuthorUid", s."OrderFlow", s."Name", s."StateId", s."InitiatorUid",
+    s."ResponsibleUid", s."BlockTypeId", s."Resolution", s."DateClose", s."AcceptorUid", s."DateRead", s."DateEnd",
+    s."TypeId", a."Displaytxt" AS "AuthorName", i."Displaytxt" AS "InitiatorName", r."Displaytxt" AS "ResponsibleName",
+    c."Displaytxt" AS "AcceptorName", s."WaitForAll", s."UsersBefore", s."Iscontinued", s."ParentStepUid", s."StepTag",
+    s."IsLastStep", s."DateStepReceived", s."ToRatificationList", s."ActualUserHandledUid",
+    h."Displaytxt" AS "ActualUserHandledName", s."TempTimeLeftToRespond", s."TempTimePassedFromBeginning",
+    s."IsFromTemplate"
+FROM "RatProcessStep" s
+LEFT JOIN "SecUser" a ON a."Uid" = s."AuthorUid"
+LEFT JOIN "SecUser" i ON i."Uid" = s."InitiatorUid"
+LEFT JOIN "SecUser" r ON r."Uid" = s."ResponsibleUid"
+LEFT JOIN "SecUser" c ON c."Uid" = s."AcceptorUid"
+LEFT JOIN "SecUser" h ON h."Uid" = s."ActualUserHandledUid";
+
+-- Views: the responsible lists of processes and steps, and of templates and their steps with the
+-- names of their users.
+CREATE VIEW "RatProcessXtResponsiblelistView" AS
+SELECT x."Uid", x."ProcUid", x."ResponsibleUid", x."DisplayTxt", x."IsNotify"
+FROM "RatProcessXtResponsiblelist" x;
+
+CREATE VIEW "RatProcessStepXtResponsiblelistView" AS
+SELECT x."Uid", x."StepUid", x."ResponsibleUid", x."DisplayTxt", x."SubOrderFlow", x."DaysToRespond",
+    x."TimeToRespond", x."HoursToRespond", x."IsCurrentlyInWork"
+FROM "RatProcessStepXtResponsiblelist" x;
+
+CREATE VIEW "RatProcessTemplateXtResponsiblelistView" AS
+SELECT x."Uid", x."TemplUid", x."ResponsibleUid", u."Displaytxt" AS "DisplayTxt", x."IsNotify"
+FROM "RatProcessTemplateXtResponsiblelist" x
+LEFT JOIN "SecUser" u ON u."Uid" = x."ResponsibleUid";
+
+CREATE VIEW "RatProcessTemplateXtStepView" AS
+SELECT x."Uid", x."TemplUid", x."StepTag", x."TypeId", x."IsLastStep", x."OrderFlow", x."BlockTypeId",
+    x."ResponsibleUid", u."Displaytxt" AS "ResponsibleName", x."ToRatificationList"
+FROM "RatProcessTemplateXtStep" x
+LEFT JOIN "SecUser" u ON u."Uid" = x."ResponsibleUid";
+
+CREATE VIEW "RatProcessTemplateXtStepResponsiblelistView" AS
+SELECT x."Uid", x."StepTemplUid", x."ResponsibleUid", u."Displaytxt" AS "DisplayTxt", x."SubOrderFlow",
+    x."DaysToRespond", x."TimeToRespond", x."HoursToRespond", x."IsCurrentlyInWork"
+FROM "RatProcessTemplateXtStepResponsiblelist" x
+LEFT JOIN "SecUser" u ON u."Uid" = x."ResponsibleUid";
+
 -- A view: links of objects (ObjLink) with the names AppObject gives their two ends; the sub-types
 -- are kept by no table, so they stay empty.
 CREATE VIEW "ObjLinkView" AS
@@ -142,6 +198,108 @@ SELECT n."Id", n."Uid", n."ContractUid", n."Name", n."OkpdUid", k."Code" AS "Okp
     n."TaxTypeId", n."Amount", n."Comment", n."MispOk", NULL::integer AS "DocContractViewId"
 FROM "DocContractNomenclature" n
 LEFT JOIN "ManOkpd" k ON k."Uid" = n."OkpdUid";
+
+-- Views of labor protection. The place of an employment: its workplace with the org branch, the
+-- department and the department's domain; a PMO list takes the departments added to it.
+CREATE VIEW "LpUserEmploymentView" AS
+SELECT w."Id" AS "WorkplaceId", w."JobTitle" AS "WorkplaceJobTitle", w."IsHead" AS "WorkplaceIsHead",
+    w."Number" AS "WorkplaceNumber", w."PhoneNumber" AS "WorkplacePhoneNumber", w."OrgBranchId",
+    o."Name" AS "OrgBranchName", o."Address" AS "OrgBranchAddress", w."DepartmentId",
+    d."Code" AS "DepartmentCode", d."Name" AS "DepartmentName", w."DomainId" AS "DepDomainId",
+    dd."Code" AS "DepDomainCode", dd."Name" AS "DepDomainName", u."Id", u."FirstName", u."LastName",
+    u."MiddleName", u."IsMale", u."DateOfBirth", u."Snils", u."MedPolicyNumber", u."RegistrationAddress",
+    e."Id" AS "EmploymentId", e."PersonnelNumber" AS "EmploymentPersonnelNumber",
+    e."IsPrimary" AS "EmploymentIsPrimary", e."EmploymentDate"
+FROM "LpUser" u
+LEFT JOIN "LpUserEmployment" e ON e."UserId" = u."Id"
+LEFT JOIN "LpWorkplace" w ON w."Id" = e."WorkplaceId"
+LEFT JOIN "LpOrgBranch" o ON o."Id" = w."OrgBranchId"
+LEFT JOIN "LpDepartment" d ON d."Id" = w."DepartmentId"
+LEFT JOIN "LpDepDomain" dd ON dd."Id" = w."DomainId";
+
+-- SOUT of a workplace, one row for each employment on it (or one without an employee).
+CREATE VIEW "LpSoutView" AS
+SELECT s.*, w."JobTitle" AS "WorkplaceJobTitle", w."IsHead" AS "WorkplaceIsHead",
+    w."Number" AS "WorkplaceNumber", w."OldNumber" AS "WorkplaceOldNumber",
+    w."PhoneNumber" AS "WorkplacePhoneNumber", w."OrgBranchId", o."Name" AS "OrgBranchName",
+    o."Address" AS "OrgBranchAddress", w."DepartmentId", d."Code" AS "DepartmentCode",
+    d."Name" AS "DepartmentName", w."DomainId" AS "DepDomainId", dd."Code" AS "DepDomainCode",
+    dd."Name" AS "DepDomainName", u."Id" AS "UserId", u."FirstName" AS "UserFirstName",
+    u."LastName" AS "UserLastName", u."MiddleName" AS "UserMiddleName", u."IsMale" AS "UserIsMale",
+    u."DateOfBirth" AS "UserDateOfBirth", u."Snils" AS "UserSnils", u."MedPolicyNumber" AS "UserMedPolicyNumber",
+    u."RegistrationAddress" AS "UserRegistrationAddress", e."Id" AS "UserEmploymentId",
+    e."PersonnelNumber" AS "UserEmploymentPersonnelNumber", e."IsPrimary" AS "UserEmploymentIsPrimary",
+    e."EmploymentDate" AS "UserEmploymentDate"
+FROM "LpSout" s
+JOIN "LpWorkplace" w ON w."Id" = s."WorkplaceId"
+JOIN "LpOrgBranch" o ON o."Id" = w."OrgBranchId"
+JOIN "LpDepartment" d ON d."Id" = w."DepartmentId"
+LEFT JOIN "LpDepDomain" dd ON dd."Id" = w."DomainId"
+LEFT JOIN "LpUserEmployment" e ON e."WorkplaceId" = w."Id"
+LEFT JOIN "LpUser" u ON u."Id" = e."UserId";
+
+-- Training of an employment.
+CREATE VIEW "LpUserEmplTrainingView" AS
+SELECT t."Id", t."CertificationDate", w."Id" AS "WorkplaceId", w."JobTitle" AS "WorkplaceJobTitle",
+    w."IsHead" AS "WorkplaceIsHead", w."Number" AS "WorkplaceNumber", w."PhoneNumber" AS "WorkplacePhoneNumber",
+    w."OrgBranchId" AS "OrgId", o."Name" AS "OrgName", o."Address" AS "OrgBranchAddress", w."DepartmentId",
+    d."Code" AS "DepartmentCode", d."Name" AS "DepartmentName", w."DomainId" AS "DepDomainId",
+    dd."Code" AS "DepDomainCode", dd."Name" AS "DepDomainName", u."Id" AS "UserId",
+    u."FirstName" AS "UserFirstName", u."LastName" AS "UserLastName", u."MiddleName" AS "UserMiddleName",
+    u."IsMale" AS "UserIsMale", u."DateOfBirth" AS "UserDateOfBirth", u."Snils" AS "UserSnils",
+    u."MedPolicyNumber" AS "UserMedPolicyNumber", u."RegistrationAddress" AS "UserRegistrationAddress",
+    e."Id" AS "UserEmploymentId", e."PersonnelNumber" AS "UserEmploymentPersonnelNumber",
+    e."IsPrimary" AS "UserEmploymentIsPrimary", e."EmploymentDate" AS "UserEmploymentDate", t."HasChanges"
+FROM "LpUserEmplTraining" t
+JOIN "LpUserEmployment" e ON e."Id" = t."EmploymentId"
+JOIN "LpUser" u ON u."Id" = e."UserId"
+JOIN "LpWorkplace" w ON w."Id" = e."WorkplaceId"
+JOIN "LpOrgBranch" o ON o."Id" = w."OrgBranchId"
+JOIN "LpDepartment" d ON d."Id" = w."DepartmentId"
+LEFT JOIN "LpDepDomain" dd ON dd."Id" = w."DomainId";
+
+-- Every employment with its PMO (empty when it has none) and the PMO list of its department.
+CREATE VIEW "LpPmoView" AS
+SELECT p."Id", p."Uid", p."Comment", p."IsActive", p."WorkExp", p."MedContraindicationId",
+    p."NeedSpaTreatment", p."NeedAddMedExam", p."PmoOnceYear", p."NeedMedExam", e."Id" AS "EmploymentId",
+    p."PmoDates", p."NextPmoDate", w."Id" AS "WorkplaceId", w."JobTitle" AS "WorkplaceJobTitle",
+    w."IsHead" AS "WorkplaceIsHead", w."Number" AS "WorkplaceNumber", w."PhoneNumber" AS "WorkplacePhoneNumber",
+    w."OrgBranchId", o."Name" AS "OrgBranchName", o."Address" AS "OrgBranchAddress", w."DepartmentId",
+    d."Code" AS "DepartmentCode", d."Name" AS "DepartmentName", w."DomainId" AS "DepDomainId",
+    dd."Code" AS "DepDomainCode", dd."Name" AS "DepDomainName", u."Id" AS "UserId",
+    u."FirstName" AS "UserFirstName", u."LastName" AS "UserLastName", u."MiddleName" AS "UserMiddleName",
+    u."IsMale" AS "UserIsMale", u."DateOfBirth" AS "UserDateOfBirth", u."Snils" AS "UserSnils",
+    e."PersonnelNumber" AS "UserEmploymentPersonnelNumber", e."IsPrimary" AS "UserEmploymentIsPrimary",
+    e."EmploymentDate" AS "UserEmploymentDate", ld."ListId", l."StateId" AS "ListStateId"
+FROM "LpUserEmployment" e
+JOIN "LpUser" u ON u."Id" = e."UserId"
+JOIN "LpWorkplace" w ON w."Id" = e."WorkplaceId"
+JOIN "LpOrgBranch" o ON o."Id" = w."OrgBranchId"
+JOIN "LpDepartment" d ON d."Id" = w."DepartmentId"
+LEFT JOIN "LpDepDomain" dd ON dd."Id" = w."DomainId"
+LEFT JOIN "LpPmo" p ON p."EmploymentId" = e."Id"
+LEFT JOIN "LpPmoListDepartment" ld ON ld."LpDepartmentId" = d."Id"
+LEFT JOIN "LpPmoList" l ON l."Id" = ld."ListId";
+
+-- The harmful factors of a row of LpPmoView (by its employment).
+CREATE VIEW "LpPmoViewFactor" AS
+SELECT p."EmploymentId", l."FactorId"
+FROM "LpPmoLpPmoFactor" l
+JOIN "LpPmo" p ON p."Id" = l."PmoId";
+
+-- PMO lists with their author's name.
+CREATE VIEW "LpPmoListView" AS
+SELECT l."Id", l."Uid", l."Name", l."StateId", l."AuthorUid", u."Lastname" AS "UserLastname",
+    u."Firstname" AS "UserFirstname", u."Middlename" AS "UserMiddlename"
+FROM "LpPmoList" l
+LEFT JOIN "SecUser" u ON u."Uid" = l."AuthorUid";
+
+-- Changes of labor protection objects with their author's name.
+CREATE VIEW "LpChangeLogsView" AS
+SELECT c."Id", c."ObjId", c."ObjTypeId", c."PropertyName", c."OldValue", c."NewValue", c."AuthorUid",
+    c."DateAdd", c."ProviderTypeId", u."Displaytxt" AS "AuthorName"
+FROM "LpChangeLogs" c
+LEFT JOIN "SecUser" u ON u."Uid" = c."AuthorUid";
 
 -- Views: documents with each of their versions and the counts of the versions' actions
 -- (DocDocumentVersionViewBase), and letters the same way with the letter of the version

@@ -21,6 +21,8 @@ public partial class sphereContext
         modelBuilder.Entity<FavouriteDocs>().HasKey(x => new { x.UserUid, x.ObjUid });
         modelBuilder.Entity<GroupBoardProject>().HasKey(x => new { x.ProjectUid, x.GroupUid });
         modelBuilder.Entity<GroupSecUser>().HasKey(x => new { x.GroupUid, x.UserUid });
+        // A row of LpPmoView is an employment, with its PMO when it has one.
+        modelBuilder.Entity<LpPmoView>().HasKey(x => x.EmploymentId);
         modelBuilder.Entity<LpPmoListDepartment>().HasKey(x => new { x.ListId, x.LpDepartmentId });
         modelBuilder.Entity<RatProcessObject>().HasKey(x => new { x.ProcUid, x.ObjUid });
         modelBuilder.Entity<RatProcessStepXtResponsiblelist>().HasKey(x => x.Uid);
@@ -42,12 +44,25 @@ public partial class sphereContext
         modelBuilder.Entity<ProTaskNotifyView>().ToView("ProTaskNotifyView");
         modelBuilder.Entity<ProTaskResourceView>().ToView("ProTaskResourceView");
         modelBuilder.Entity<ProTaskView>().ToView("ProTaskView");
+        modelBuilder.Entity<RatProcStepView>().ToView("RatProcStepView");
+        modelBuilder.Entity<RatProcView>().ToView("RatProcView");
+        modelBuilder.Entity<RatProcessStepXtResponsiblelistView>().ToView("RatProcessStepXtResponsiblelistView").HasKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplateXtResponsiblelistView>().ToView("RatProcessTemplateXtResponsiblelistView").HasKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplateXtStepResponsiblelistView>().ToView("RatProcessTemplateXtStepResponsiblelistView").HasKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplateXtStepView>().ToView("RatProcessTemplateXtStepView").HasKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessXtResponsiblelistView>().ToView("RatProcessXtResponsiblelistView").HasKey(x => x.Uid);
         modelBuilder.Entity<DocContractNomenclatureView>().ToView("DocContractNomenclatureView");
         modelBuilder.Entity<DocContractPartyView>().ToView("DocContractPartyView");
         modelBuilder.Entity<DocContractView>().ToView("DocContractView");
         modelBuilder.Entity<DocFileApprovalView>().HasNoKey();
         modelBuilder.Entity<DocFileAuditView>().HasNoKey();
         modelBuilder.Entity<DocFileView>().HasNoKey();
+        modelBuilder.Entity<LpChangeLogsView>().ToView("LpChangeLogsView");
+        modelBuilder.Entity<LpPmoListView>().ToView("LpPmoListView");
+        modelBuilder.Entity<LpPmoView>().ToView("LpPmoView");
+        modelBuilder.Entity<LpSoutView>().ToView("LpSoutView");
+        modelBuilder.Entity<LpUserEmplTrainingView>().ToView("LpUserEmplTrainingView");
+        modelBuilder.Entity<LpUserEmploymentView>().ToView("LpUserEmploymentView");
         modelBuilder.Entity<DocLetterParticipantView>().ToView("DocLetterParticipantView");
         modelBuilder.Entity<DocLetterReceiveMarkView>().ToView("DocLetterReceiveMarkView");
         modelBuilder.Entity<DocLetterView>().HasNoKey().ToView("DocLetterView");
@@ -58,6 +73,14 @@ public partial class sphereContext
         modelBuilder.Entity<SecUserSubActualWithTypeView>().HasNoKey().ToView("SecUserSubActualWithTypeView");
         modelBuilder.Entity<SupportRequestView>().ToView("SupportRequestView");
         ConfigureRelations(modelBuilder);
+        // Harmful factors of a PMO, many to many through the table LpPmoLpPmoFactor; a row of
+        // LpPmoView reads those of its PMO through the view LpPmoViewFactor over that table.
+        modelBuilder.Entity<LpPmo>().HasMany(x => x.Factor).WithMany(x => x.Pmo);
+        modelBuilder.Entity<LpPmoView>().HasMany(x => x.Factor).WithMany().UsingEntity<Dictionary<string, object>>(
+            "LpPmoViewFactor",
+            r => r.HasOne<LpPmoFactor>().WithMany().HasForeignKey("FactorId"),
+            l => l.HasOne<LpPmoView>().WithMany().HasForeignKey("EmploymentId"),
+            j => j.ToView("LpPmoViewFactor"));
         // Board projects, tasks and groups are added without a Uid as well.
         modelBuilder.Entity<BoardProject>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<BoardTask>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
@@ -81,10 +104,8 @@ public partial class sphereContext
             counter.Property(x => x.MacroType).HasColumnName("macro_type");
             counter.Property(x => x.DateGenerated).HasColumnName("date_generated");
         });
-        // A contract is registered without the Uids of its document, version and parties: the database gives them.
+        // A contract is registered without the Uids of its parties (its document and version: above).
         modelBuilder.Entity<DocContractParty>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
-        modelBuilder.Entity<DocDocument>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
-        modelBuilder.Entity<DocDocumentVersion>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         // A file is registered without its Uid and folder: the database gives them.
         modelBuilder.Entity<DocFile>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocFile>().Property(x => x.Path).HasDefaultValueSql("to_char(now(), 'YYYY-MM')");
@@ -98,5 +119,27 @@ public partial class sphereContext
         // A partner and its employee are added without their Uid: the database gives it.
         modelBuilder.Entity<CrmPartner>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<CrmPartnerUser>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // The lists of processes, steps and templates are views of their rows, keyed by their owner's Uid.
+        modelBuilder.Entity<RatProcView>().HasMany(x => x.RatProcessXtResponsiblelist).WithOne()
+            .HasForeignKey(x => x.ProcUid).HasPrincipalKey(x => x.Uid);
+        modelBuilder.Entity<RatProcView>().HasMany(x => x.RatProcessSteps).WithOne()
+            .HasForeignKey(x => x.ProcUid).HasPrincipalKey(x => x.Uid);
+        modelBuilder.Entity<RatProcStepView>().HasMany(x => x.StepResponsibleList).WithOne()
+            .HasForeignKey(x => x.StepUid).HasPrincipalKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplate>().HasMany(x => x.ResponsibleList).WithOne()
+            .HasForeignKey(x => x.TemplUid).HasPrincipalKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplate>().HasMany(x => x.ListOfSteps).WithOne()
+            .HasForeignKey(x => x.TemplUid).HasPrincipalKey(x => x.Uid);
+        modelBuilder.Entity<RatProcessTemplateXtStepView>().HasMany(x => x.StepResponsibleList).WithOne()
+            .HasForeignKey(x => x.StepTemplUid);
+        modelBuilder.Entity<RatProcessTemplateXtStep>().HasMany(x => x.StepResponsibleList).WithOne()
+            .HasForeignKey(x => x.StepTemplUid);
+        // A process step is not continued until a new step continues it; the step continuing it is
+        // added without its Uid: the database gives it.
+        modelBuilder.Entity<RatProcessStep>().Property(x => x.Iscontinued).HasDefaultValue(false);
+        modelBuilder.Entity<RatProcessStep>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // A process is removed with its steps and admonitions.
+        modelBuilder.Entity<RatProcess>().HasMany(x => x.RatProcessStep).WithOne(x => x.ProcU).OnDelete(DeleteBehavior.Cascade);
+        modelBuilder.Entity<RatProcess>().HasMany(x => x.RatProcessAdmonition).WithOne(x => x.ProcU).OnDelete(DeleteBehavior.Cascade);
     }
 }
