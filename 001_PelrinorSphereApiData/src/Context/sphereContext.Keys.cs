@@ -85,8 +85,11 @@ public partial class sphereContext
         modelBuilder.Entity<BoardProject>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<BoardTask>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<Group>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
-        // Actions, and the participants and receive marks of letters, are added without a Uid: the
-        // database gives it (a copy of an action clears its Uid to get a new one).
+        // Documents, their versions and the participants and receive marks of letters are added
+        // without a Uid: the database gives it.
+        modelBuilder.Entity<DocDocument>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocDocumentVersion>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // Actions too: a copy clears its Uid to get a new one.
         modelBuilder.Entity<DocDocumentVersionAction>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocLetterParticipant>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<DocLetterReceiveMark>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
