@@ -51,13 +51,15 @@ public partial class sphereContext
                 var foreignKey = new[] { navigation.Name + "id", navigation.Name + "Id", navigation.Name + "Uid", navigation.Name.Replace("Navigation", "") }
                     .Select(x => type.GetProperty(x))
                     .FirstOrDefault(x => x != null && x != navigation);
-                if (foreignKey == null || principal.GetProperty(foreignKey.Name.EndsWith("Uid") ? "Uid" : "Id") == null)
+                string principalKey = foreignKey?.Name.EndsWith("Uid") == true ? "Uid" : "Id";
+                var key = principal.GetProperty(principalKey);
+                if (foreignKey == null || key == null)
                 {
                     unclaimed.Add((type, navigation.Name));
                     continue;
                 }
-                string principalKey = foreignKey.Name.EndsWith("Uid") ? "Uid" : "Id";
-                if (principalKey == "Id" && principal.GetProperty("Id")!.PropertyType != Nullable.GetUnderlyingType(foreignKey.PropertyType) && principal.GetProperty("Id")!.PropertyType != foreignKey.PropertyType)
+                // A Guid column named without "Uid" still points at the principal's Uid
+                if (principalKey == "Id" && key.PropertyType != foreignKey.PropertyType && key.PropertyType != Nullable.GetUnderlyingType(foreignKey.PropertyType))
                     principalKey = "Uid";
 
                 var inverse = new[] { type.Name + navigation.Name, type.Name, type.Name + "s", "Inverse" + navigation.Name }

@@ -59,7 +59,7 @@ namespace Pelrinor.Sphere.Api.Data.DocumentTemplates
             foreach (var (property, attribute) in GetValues(data.GetType()))
             {
                 string name = parentName == null ? property.Name : parentName + "." + property.Name;
-                object value = data.GetType().GetProperty(property.Name)?.GetValue(data) ?? property.GetValue(data);
+                object value = property.GetValue(data);
 
                 if (attribute.IsRequired && (value == null || value is string s && string.IsNullOrEmpty(s)))
                     throw new JsonDataException("Value '" + name + "' required, but not found");

@@ -32,18 +32,11 @@ namespace Pelrinor.Sphere.Api.Main
             });
             services.AddHealthChecks();
 
+            // Both contexts switch Npgsql to its legacy timestamps themselves (their static constructors).
             services.AddDbContextPool<sphereContext>(
-                opt =>
-                {
-                    AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
-                    opt.UseNpgsql(Configuration.GetConnectionString("SphereDB"));
-                }, Configuration.GetValue<int>("EFPoolSize"));
+                opt => opt.UseNpgsql(Configuration.GetConnectionString("SphereDB")), Configuration.GetValue<int>("EFPoolSize"));
             services.AddDbContextPool<sphere_auditContext>(
-                opt =>
-                {
-                    AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
-                    opt.UseNpgsql(Configuration.GetConnectionString("AuditDB"));
-                }, Configuration.GetValue<int>("EFPoolSize"));
+                opt => opt.UseNpgsql(Configuration.GetConnectionString("AuditDB")), Configuration.GetValue<int>("EFPoolSize"));
 
             services.AddSphereDataProtection(
                 Configuration.GetSection("ProtectedData").GetValue<bool>("SaveKeysToDB"));
