@@ -27,7 +27,9 @@ public class RabbitMqLogConfig
 /// <summary>
 /// Publishes each entry to <see cref="RabbitMqLogConfig.ExchangeName"/> as a camel-case JSON
 /// <see cref="LogMessage"/>, with the entry's category as routing key. Publishing runs off the
-/// caller's thread, and an entry that can't be sent is dropped.
+/// caller's thread, and an entry that can't be sent is dropped. The exchange (direct, durable) is
+/// declared when the provider is made, so that the client logs of the web and desktop clients can be
+/// published to it by their routing keys.
 /// </summary>
 public class RabbitMqLoggerProvider : ILoggerProvider
 {
@@ -39,23 +41,30 @@ public class RabbitMqLoggerProvider : ILoggerProvider
     {
         _pool = pool;
         _logConfig = logConfig;
+        // Where the broker is out of reach the program starts all the same, and its entries are lost.
+        UseChannel(model => model.ExchangeDeclare(_logConfig.ExchangeName, ExchangeType.Direct, durable: true));
     }
 
     public ILogger CreateLogger(string categoryName) => new RabbitMqLogger(this, categoryName);
 
     public void Dispose() => (_pool as IDisposable)?.Dispose();
 
-    private void Publish(string routingKey, LogMessage message)
+    private void Publish(string routingKey, LogMessage message) => UseChannel(model =>
+    {
+        var properties = model.CreateBasicProperties();
+        properties.Timestamp = new AmqpTimestamp(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        model.BasicPublish(_logConfig.ExchangeName, routingKey, false, properties,
+            JsonSerializer.SerializeToUtf8Bytes(message, JsonOptions));
+    });
+
+    private void UseChannel(Action<IModel> action)
     {
         IModel model = null;
         try
         {
             using var tokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             model = _pool.Rent(tokenSource.Token);
-            var properties = model.CreateBasicProperties();
-            properties.Timestamp = new AmqpTimestamp(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-            model.BasicPublish(_logConfig.ExchangeName, routingKey, false, properties,
-                JsonSerializer.SerializeToUtf8Bytes(message, JsonOptions));
+            action(model);
         }
         catch (Exception)
         {

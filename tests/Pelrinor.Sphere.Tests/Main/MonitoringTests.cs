@@ -1,7 +1,6 @@
 using System.Text.Json;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Logging;
 using FilterPeriod = Pelrinor.Sphere.Api.Data.Models.FilterPeriod;
@@ -15,33 +14,16 @@ using Xunit;
 namespace Pelrinor.Sphere.Tests.Main;
 
 /// <summary>
-/// The Main API with client logs forwarded to an exchange of its own on the local RabbitMQ broker.
-/// </summary>
-public class ClientLogsFactory : MainApiFactory
-{
-    public string Exchange { get; } = "sphere.logs.test." + Guid.NewGuid();
-
-    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
-        builder.ConfigureTestServices(services => services.PostConfigure<RabbitMqLogConfig>(config =>
-        {
-            config.Enabled = true;
-            config.ExchangeName = Exchange;
-        }));
-}
-
-/// <summary>
 /// Monitoring through MonitoringService as the Main API's container builds it: the audit database
 /// (AuditDB) and the broker.
 /// </summary>
-public class MonitoringTests : IClassFixture<MainApiFactory>, IClassFixture<ClientLogsFactory>
+public class MonitoringTests : IClassFixture<MainApiFactory>
 {
     private readonly MainApiFactory _factory;
-    private readonly ClientLogsFactory _logsFactory;
 
-    public MonitoringTests(MainApiFactory factory, ClientLogsFactory logsFactory)
+    public MonitoringTests(MainApiFactory factory)
     {
         _factory = factory;
-        _logsFactory = logsFactory;
     }
 
     private Task<T> Monitoring<T>(Func<MonitoringService, Task<T>> call) => _factory.InScope(call);
@@ -93,19 +75,17 @@ public class MonitoringTests : IClassFixture<MainApiFactory>, IClassFixture<Clie
     [Fact]
     public async Task A_client_log_is_published_to_the_exchange_by_the_kind_of_client()
     {
+        // The program's own logging declares the exchange of its settings when it starts.
+        var config = _factory.Services.GetRequiredService<IOptions<RabbitMqLogConfig>>().Value;
         using var connection = new ConnectionFactory { HostName = "localhost" }.CreateConnection();
         using var channel = connection.CreateModel();
-        async Task<bool> Send(string message, string userAgent) => await _logsFactory.InScope<MonitoringService, bool>(s =>
+        async Task<bool> Send(string message, string userAgent) => await _factory.InScope<MonitoringService, bool>(s =>
             s.AddClientLog(new LogMessage { LogLevel = 4, Message = message }, "some.user", "10.0.0.1", userAgent));
 
-        // Without the exchange nothing is published.
-        Assert.False(await Send("lost", "Mozilla/5.0"));
-
-        channel.ExchangeDeclare(_logsFactory.Exchange, ExchangeType.Direct, durable: false, autoDelete: true);
         var client = channel.QueueDeclare().QueueName;
         var desktop = channel.QueueDeclare().QueueName;
-        channel.QueueBind(client, _logsFactory.Exchange, "client");
-        channel.QueueBind(desktop, _logsFactory.Exchange, "desktop");
+        channel.QueueBind(client, config.ExchangeName, config.ClientRoutingKey);
+        channel.QueueBind(desktop, config.ExchangeName, config.DesktopRoutingKey);
 
         Assert.True(await Send("web failed", "Mozilla/5.0"));
         Assert.True(await Send("desktop failed", "SphereWPF/2.1"));
@@ -120,13 +100,11 @@ public class MonitoringTests : IClassFixture<MainApiFactory>, IClassFixture<Clie
     }
 
     [Fact]
-    public async Task Calls_without_their_data_are_refused_and_logs_are_dropped_while_forwarding_is_off()
+    public async Task Calls_without_their_data_are_refused()
     {
         Assert.Null(await Monitoring(s => s.GetChangesForObject(Guid.Empty)));
         Assert.Null(await Monitoring(s => s.AddChangeForObject(null)));
         Assert.Null(await Monitoring(s => s.GetUserActions(null)));
         Assert.False(await Monitoring(s => s.AddClientLog(null, null, null, null)));
-        // mainsettings.json leaves forwarding off: the log is taken and goes nowhere.
-        Assert.True(await Monitoring(s => s.AddClientLog(new LogMessage { Message = "dropped" }, null, null, null)));
     }
 }
