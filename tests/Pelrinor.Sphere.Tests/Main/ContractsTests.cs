@@ -2,6 +2,8 @@ using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Services.Contracts;
+using Pelrinor.Sphere.Api.Main.Services.Favorites;
+using Pelrinor.Sphere.Api.Main.Services.Manufacturing;
 using Xunit;
 
 namespace Pelrinor.Sphere.Tests.Main;
@@ -81,6 +83,63 @@ public class ContractsTests : IClassFixture<MainApiFactory>
         Assert.Equal(profit.Id, Assert.Single(await Contracts(s => s.GetProfitForContract(added.Uid))).Id);
         Assert.True(await Contracts(s => s.RemoveProfit(profit.Id)));
         Assert.Empty(await Contracts(s => s.GetProfitForContract(added.Uid)));
+    }
+
+    [Fact]
+    public async Task Searches_find_contracts_by_okpd_count_and_page_after_their_conditions_and_an_offer_and_update_go_by_parties()
+    {
+        var suffix = Guid.NewGuid().ToString("N");
+        var (user, customer, contractor) = await CreateUserAndPartners(suffix);
+        var okpd = await _factory.InScope<ManufacturingService, ManOkpd>(s =>
+            s.AddOkpd(new ManOkpd { Uid = Guid.NewGuid(), Name = $"Okpd {suffix}", Code = $"99.{suffix}" }));
+        var purchase = Random.Shared.Next(1_000_000, int.MaxValue);
+        // Three contracts of one purchase; the middle one has no OKPD, is no favourite and has the contractor's number
+        var added = new List<DocContractView>();
+        for (var i = 0; i < 3; i++)
+        {
+            var contract = NewContract($"{suffix}-{i}", customer.Uid, contractor.Uid);
+            contract.ZakupEPId = purchase;
+            if (i == 1)
+                (contract.Contractor.ContractNumber, contract.Contractor.ContractDate) = ($"C-{suffix}", DateTime.Today);
+            else
+                contract.Nomenclature[0].OkpdUid = okpd.Uid;
+            added.Add(await Contracts(s => s.AddContract(contract, user)));
+            if (i != 1)
+                await _factory.InScope<FavoritesService, bool>(s => s.AddToFavorites(user.Uid, added[i].Uid.Value, 2, default));
+        }
+        var found = new[] { added[0].VersId, added[2].VersId };
+        async Task<DocContractView[]> Pages(Func<ContractsService, LazyLoadArgs, Task<IEnumerable<DocContractView>>> list)
+        {
+            var pages = new List<DocContractView>();
+            for (var i = 0; i < 2; i++)
+                pages.Add(Assert.Single(await Contracts(s => list(s, new LazyLoadArgs { SortOrder = 1, Offset = i, Count = 1 }))));
+            return pages.ToArray();
+        }
+
+        var byOkpd = new DocContractFilter { PurchasePunkt = purchase, OkpdCode = okpd.Code };
+        Assert.Equal(found, (await Contracts(s => s.GetContracts(byOkpd, user.Uid))).Select(x => x.VersId).Order());
+        var pages = await Pages((s, args) => s.GetMyContractsLazy(args, byOkpd, user.Uid));
+        Assert.Equal(found, pages.Select(x => x.VersId));
+        Assert.All(pages, x => Assert.True(x.IsFavorite));
+        Assert.Equal(found, (await Pages((s, args) => s.GetFavoriteContractsForUserLazy(args, user.Uid))).Select(x => x.VersId));
+        // The count is not one page's
+        byOkpd.Limit = 1;
+        Assert.Equal(2, await Contracts(s => s.GetMyContractsCount(byOkpd, user.Uid)));
+        Assert.Equal(1, await Contracts(s => s.GetMyContractsCount(new DocContractFilter { DocId = $"{added[0].Id}" }, user.Uid)));
+        Assert.Equal(0, await Contracts(s => s.GetMyContractsCount(new DocContractFilter { DocId = "2000000000" }, user.Uid)));
+
+        // An offer whose number is on its contractor finds the middle contract
+        var offer = new DocContractView
+        {
+            ZakupEPId = purchase,
+            Contractor = new DocContractPartyView { OrgUid = contractor.Uid, ContractNumber = $"C-{suffix}", ContractDate = DateTime.Today }
+        };
+        Assert.Equal(added[1].VersId, Assert.Single(await Contracts(s => s.CheckOfferExists(offer))).VersId);
+
+        // A new party has no Id yet (the stored nomenclature line has no Uid to be matched by, so it is dropped)
+        (added[1].Customer, added[1].Nomenclature) = (new DocContractPartyView { OrgUid = contractor.Uid, Role = "Заказчик" }, new());
+        var updated = await Contracts(s => s.UpdateContract(added[1], user));
+        Assert.Equal(contractor.Name, updated.Customer.OrgName);
     }
 
     [Fact]

@@ -46,15 +46,14 @@ public partial class ContractsRepository
                 }
                 query = query.Where(x => userDomains.Contains((Guid)x.domainUid)); 
             }
-            // A DocId that parses as an integer makes the method return 1 immediately, before any
-            // other filter is applied. The lookup result is not checked, so the answer is 1 even
-            // when no matching contract is found. A DocId that doesn't parse is ignored and the
-            // rest of the filters apply.
+            // A DocId that parses as an integer makes the method return 1 or 0 immediately, as the
+            // contract is found or not, before any other filter is applied. A DocId that doesn't
+            // parse is ignored and the rest of the filters apply.
             if (!string.IsNullOrEmpty(filter.DocId) && int.TryParse(filter.DocId, out var docId))
             {
                 var contractByDoc = await query.Select(x => x.docContract)
                     .FirstOrDefaultAsync(x => x.Id == docId && x.VersId == x.ActualVersionId, ct);
-                return 1;
+                return contractByDoc != null ? 1 : 0;
             }
             if (filter.Project != Guid.Empty)
             {
@@ -274,7 +273,7 @@ public partial class ContractsRepository
                         if (!nomenclatureJoined)
                         {
                             query = query.Join(_sphereContext.DocContractNomenclatureView.AsNoTracking(),
-                                x => x.docContract.Uid,
+                                x => x.docContract.VersUid,
                                 nomenclature => nomenclature.ContractUid,
                                 (aggr, nomenclature) => new ContractFilterAggregator
                                 {
@@ -351,7 +350,7 @@ public partial class ContractsRepository
                 if (!nomenclatureJoined)
                 {
                     query = query.Join(_sphereContext.DocContractNomenclatureView.AsNoTracking(),
-                        x => x.docContract.Uid,
+                        x => x.docContract.VersUid,
                         nomenclature => nomenclature.ContractUid,
                         (aggr, nomenclature) => new ContractFilterAggregator()
                         {
@@ -380,12 +379,10 @@ public partial class ContractsRepository
                 query = query.Where(x => x.docContract!.Price == price);
             }
             
-            // Filtering, paging and the count are separate steps: FilterBuilder.Execute turns the
-            // filtered query into version ids using Limit and Offset, and those ids are then
-            // loaded again from DocContractView and counted in memory. The result therefore can't
-            // be larger than the page the limit allows, and duplicate rows produced by the joins
-            // above collapse to one row per version here.
-            var ids = FilterBuilder.Execute(query, filter.Limit, filter.Offset);
+            // FilterBuilder.Execute turns the filtered query into version ids without paging, and
+            // those ids are then loaded again from DocContractView and counted in memory, so
+            // duplicate rows produced by the joins above collapse to one row per version here.
+            var ids = FilterBuilder.Execute(query, 0, 0);
             var result = (await _sphereContext.DocContractView.AsNoTracking()
                     .Where(x => ids.Contains(x.VersId))
                     .ToArrayAsync())

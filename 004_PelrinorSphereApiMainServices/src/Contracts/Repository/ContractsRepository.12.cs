@@ -34,7 +34,6 @@ public partial class ContractsRepository
             // are always left out.
             IQueryable<ContractFilterAggregator> query =
                 _sphereContext.DocContractView
-                .HandleLazyArgs(args)
                 .AsNoTracking()
                 .Where(docContract => docContract.VersId == docContract.ActualVersionId && docContract.StateId != 16)
                 .Select(docContract => new ContractFilterAggregator
@@ -255,7 +254,7 @@ public partial class ContractsRepository
                             // at this point. The final reload by id returns each contract version
                             // only once.
                             query = query.Join(_sphereContext.DocContractNomenclatureView.AsNoTracking(),
-                        x => x.docContract.Uid,
+                        x => x.docContract.VersUid,
                         nomenclature => nomenclature.ContractUid,
                         (aggr, nomenclature) => new ContractFilterAggregator
                         {
@@ -314,7 +313,7 @@ public partial class ContractsRepository
                 if (!joinContractTable)
                 {
                     query = query.Join(_sphereContext.DocContractNomenclatureView.AsNoTracking(),
-                x => x.docContract.Uid,
+                x => x.docContract.VersUid,
                 nomenclature => nomenclature.ContractUid,
                 (aggr, nomenclature) => new ContractFilterAggregator
                 {
@@ -343,8 +342,9 @@ public partial class ContractsRepository
             // final result is built from the ids and not from the joined rows.
             IQueryable<int?> retIds = query.Execute(filter.Limit, filter.Offset);
             // retIds stays a query, so the Contains becomes a subquery in the same database round
-            // trip rather than a list of ids sent from memory.
-            DocContractView[] contracts = await _sphereContext.DocContractView.AsNoTracking().Where(x => retIds.Contains(x.VersId)).ToArrayAsync(ct);
+            // trip rather than a list of ids sent from memory. The lazy args shape only the found
+            // contracts.
+            DocContractView[] contracts = await _sphereContext.DocContractView.AsNoTracking().Where(x => retIds.Contains(x.VersId)).HandleLazyArgs(args).ToArrayAsync(ct);
             IEnumerable<DocContractView> filteredContracts = await FillContractData(contracts, ct, userUid);
 
             return filteredContracts;

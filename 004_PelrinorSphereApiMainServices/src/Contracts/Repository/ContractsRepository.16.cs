@@ -87,7 +87,7 @@ public partial class ContractsRepository
                     await _sphereContext.SaveChangesAsync(ct);
                     if (contract.Contractor is not null)
                     {
-                        if (contract.Contractor.Id <= 0)
+                        if (contract.Contractor.Id is null or <= 0)
                         {
                             var contractor = (DocContractParty)contract.Contractor;
                             contractor.ContractUid = (Guid)docContract.Uid!;
@@ -106,7 +106,7 @@ public partial class ContractsRepository
                     }
                     if (contract.Customer is not null)
                     {
-                        if (contract.Customer.Id <= 0)
+                        if (contract.Customer.Id is null or <= 0)
                         {
                             var customer = (DocContractParty)contract.Customer;
                             customer.ContractUid = (Guid)docContract.Uid!;

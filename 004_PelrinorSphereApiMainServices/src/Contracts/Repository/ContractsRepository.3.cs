@@ -49,7 +49,7 @@ public partial class ContractsRepository
                         x.docContract.StateId != (int)ContractState.Template
                         && x.docContract.ZakupEPId == offer.ZakupEPId
                         && x.contractor.ContractDate == offer.Contractor.ContractDate
-                        && x.contractor.ContractNumber == offer.ContractNumber
+                        && x.contractor.ContractNumber == offer.Contractor.ContractNumber
                         && x.contractor.OrgUid == offer.Contractor.OrgUid
                     ),
                 0,

@@ -18,7 +18,7 @@ public partial class ContractsRepository
             {
                 opt = _sphereContext.Favourites
                     .AsNoTracking()
-                    .Where(x => x.UserUid == isFavoritesForUser && x.ObjType == 1);
+                    .Where(x => x.UserUid == isFavoritesForUser && (x.ObjType == 1 || x.ObjType == 2));
             }
 
             // docs is enumerated several times here and in the loop, and the same sequence is
@@ -89,7 +89,7 @@ public partial class ContractsRepository
                     doc.Nomenclature = nomenclature[doc.VersUid.GetValueOrDefault()].ToList();
                 }
 
-                // Favourites match on doc.Uid with ObjType 1, unlike parties and nomenclature,
+                // Favourites match on doc.Uid with ObjType 1 or 2, unlike parties and nomenclature,
                 // which match on VersUid.
                 if (favIds != null && favIds.Contains(doc.Uid.GetValueOrDefault()))
                 {

@@ -153,7 +153,7 @@ public partial class ContractsRepository
                     {
                         // Inner join, unlike the party joins. Contracts with no nomenclature rows
                         // drop out, and a contract gets one row for each nomenclature line.
-                        query = query.Join(_sphereContext.DocContractNomenclatureView.AsNoTracking(), x => x.docContract.Uid, nomenclature => nomenclature.ContractUid, (aggr, nomenclature) => new ContractFilterAggregator
+                        query = query.Join(_sphereContext.DocContractNomenclatureView.AsNoTracking(), x => x.docContract.VersUid, nomenclature => nomenclature.ContractUid, (aggr, nomenclature) => new ContractFilterAggregator
                         {
                             docContract = aggr.docContract,
                             contractor = aggr.contractor,
@@ -200,7 +200,7 @@ public partial class ContractsRepository
                 {
                     // Same nomenclature join as in the text search. It is added here only if the
                     // text search did not already add it.
-                    query = query.Join(_sphereContext.DocContractNomenclatureView.AsNoTracking(), x => x.docContract.Uid, nomenclature => nomenclature.ContractUid, (aggr, nomenclature) => new ContractFilterAggregator
+                    query = query.Join(_sphereContext.DocContractNomenclatureView.AsNoTracking(), x => x.docContract.VersUid, nomenclature => nomenclature.ContractUid, (aggr, nomenclature) => new ContractFilterAggregator
                     {
                         docContract = aggr.docContract,
                         contractor = aggr.contractor,

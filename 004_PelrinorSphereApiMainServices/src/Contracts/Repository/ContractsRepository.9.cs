@@ -95,17 +95,15 @@ public partial class ContractsRepository
         try
         {
             var uids = _sphereContext.Favourites
-                .HandleLazyArgs(args)
                 .AsNoTracking()
                 .Where(x => x.UserUid == userUid && (x.ObjType == 1 || x.ObjType == 2) && x.ObjUid != null)
                 .Select(x => x.ObjUid);
 
-            // HandleLazyArgs is applied to both queries, so the favourite uid set and the contract
-            // set are each shaped by the same args before filtering.
+            // HandleLazyArgs shapes only the user's actual contracts, after the favourites filter.
             var contracts = await _sphereContext.DocContractView
-                .HandleLazyArgs(args)
                 .AsNoTracking()
                 .Where(x => uids.Contains(x.Uid) && x.VersId == x.ActualVersionId)
+                .HandleLazyArgs(args)
                 .ToArrayAsync(ct);
 
             contracts.AsParallel().ForAll(x => x.IsFavorite = true);
