@@ -83,8 +83,8 @@ FROM "ProTaskNotify" n
 LEFT JOIN "SecUser" u ON u."Uid" = n."SubscUid";
 
 -- Views: approval processes (RatProcess) and their steps (RatProcessStep) with the names of their
--- users and responsible unit; FavouriteAuthorUid, which GetFavoriteProcesses matches with the user
--- whose favourites it reads, is the process's author.
+-- users and responsible unit; FavouriteAuthorUid is the process's author (GetFavoriteProcesses reads
+-- the user's favourites from Favourites, not from it).
 CREATE VIEW "RatProcView" AS
 SELECT p."Id", p."Uid", p."Name", p."DateAdd", p."AuthorUid", p."TypeId", p."StateId", p."Comment", p."TemplateUid",
     a."Displaytxt" AS "AuthorName", p."IsArchive", p."ParentUid", p."PrevProcUid", p."PriorityId", p."UserCloseUid",

@@ -269,6 +269,18 @@ public class RatificationService
             $"Процесс «{procName}»: замечание «{data.AdmonitionText}» изменено", ct);
 
     /// <summary>
+    /// Уведомить ответственного, оставившего замечание, об изменении замечания автором процесса
+    /// </summary>
+    public async Task<bool> NotifyRespRatProcessAdmonitionUpdate(Guid procUid, string procName, RatProcessAdmonition data, CancellationToken ct)
+    {
+        if (data.AdmonitionAuthorUid == null)
+            return false;
+
+        return await _notificationsService.ProcessMessageNotification(data.AdmonitionResolverUid ?? Guid.Empty, data.AdmonitionAuthorUid.Value,
+            procUid, "Замечание изменено", $"Процесс «{procName}»: замечание «{data.AdmonitionText}» изменено", ct);
+    }
+
+    /// <summary>
     /// Уведомить автора и ответственных процесса о новом комментарии
     /// </summary>
     public async Task<bool> NotifyRatProcessCommentAdd(RatProcView proc, string authorName, CancellationToken ct)

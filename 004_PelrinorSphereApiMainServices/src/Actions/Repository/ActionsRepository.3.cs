@@ -118,7 +118,7 @@ public partial class ActionsRepository
             // Notifies only when the copy already applies today or earlier; DateBegin was set to
             // now above, so this normally holds when notify is true.
             if (notify && nAct is { DateBegin: not null } && nAct.DateBegin.Value.Date <= DateTime.Now.Date) 
-                await NotifyUpdateActionResponsible(nAct);
+                await NotifyAddActionResponsible(nAct);
             return nAct;
         }
         catch (Exception exception)

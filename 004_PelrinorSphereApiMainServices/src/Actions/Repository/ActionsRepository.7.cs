@@ -148,6 +148,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Actions.Repository
                         Doc = h.letter,
                         IsReady = h.action.IsReady,
                         IsRead = h.action.IsRead,
+                        IsDone = h.action.IsDone,
                         DocVersionId = h.action.DocVersionId,    
                         Marker = h.action.Marker,
                     });

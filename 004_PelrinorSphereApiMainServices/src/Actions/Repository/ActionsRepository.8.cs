@@ -68,7 +68,7 @@ public partial class ActionsRepository
                     letter,
                     action
                 })
-                .Where(item => item.action.IsDone != true && item.action.DateEnd != null && item.action.InitiatorUid !=null && withSubs.Contains(item.action.InitiatorUid.Value)).Select(item => new DocVersionActionView()
+                .Where(item => item.letter.IsReady == true && item.action.IsDone != true && item.action.DateEnd != null && item.action.InitiatorUid !=null && withSubs.Contains(item.action.InitiatorUid.Value)).Select(item => new DocVersionActionView()
                 {
                     Id = item.action.Id,
                     ControlTypeId = item.action.ControlTypeId,

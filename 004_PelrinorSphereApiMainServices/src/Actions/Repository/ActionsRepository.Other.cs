@@ -66,10 +66,11 @@ public partial class ActionsRepository
 
             // The loaded row was read with AsNoTracking, so it can be reused as the new row
             // without clashing with the attached stub that has the same key. Setting Id to 0 makes
-            // Add insert a new row instead of updating. The stub update and this insert go out in
-            // one SaveChanges.
+            // Add insert a new row instead of updating, and a cleared Uid gets a new one from the
+            // database. The stub update and this insert go out in one SaveChanges.
             var newInitiatorAction = action;
             newInitiatorAction.Id = 0;
+            newInitiatorAction.Uid = null;
             newInitiatorAction.IsDone = false;
             newInitiatorAction.DateDone = null;
             newInitiatorAction.DateSaved = DateTime.Now;

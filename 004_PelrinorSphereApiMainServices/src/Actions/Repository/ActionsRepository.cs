@@ -160,13 +160,12 @@ public partial class ActionsRepository
     }
 
     /// <summary>
-    /// Pagination runs before counting, so the result is at most the page size, not the total.
+    /// Counts the rows the filters of args keep, not only the page.
     /// </summary>
     public async Task<int?> GetActionsCount(LazyLoadArgs args, CancellationToken ct)
     {
         var act = await GetDocVersionActionViews()
-            .HandleLazyArgs(args)
-            .CountAsync(cancellationToken: ct);
+            .LazyGetCountAsync(args, ct);
         return act;
     }
     public async Task<int?> GetMyActionsCountLazy(LazyLoadArgs args, Guid userUid, bool? isDone, bool? isRead, CancellationToken ct)
@@ -183,11 +182,8 @@ public partial class ActionsRepository
             _act = _act.Where(x => x.IsRead == isRead);
         }
 
-        // Counts after pagination, so this is the size of the requested page, not the total number
-        // of matching tasks.
         var count = await _act
-            .HandleLazyArgs(args)
-            .CountAsync(cancellationToken: ct);
+            .LazyGetCountAsync(args, ct);
         return count;
     }
 
@@ -451,6 +447,7 @@ public partial class ActionsRepository
         var _act =  await _sphereContext.DocDocumentVersionAction
             .FirstOrDefaultAsync(x => x.Id == actionId, ct);
         _act.IsDone = true;
+        _act.DateDone = DateTime.Now;
         var state = await _sphereContext.SaveChangesAsync(ct);
 
         await foreach (var task in GetInvalidateRollUpTasks(_act))
@@ -537,12 +534,6 @@ public partial class ActionsRepository
     public async Task<bool> SetActionInitiator(int actionId, Guid userUid, CancellationToken ct)
     {
         var right = await _usersService.CheckUserLevel(SecRoleLevel.FullAdmin, ct);
-        // A task counts as the initiator's own when its initiator matches the version's author.
-        // If the version has none, the document's author is used.
-        bool isInitiator(DocDocumentVersionAction _act) => 
-                    _act.InitiatorUid == _act.DocumentVersion?.AuthorUid
-                    || (_act.DocumentVersion?.AuthorUid == null 
-                        && _act.InitiatorUid == _act.DocumentVersion?.Document?.AuthorUid);
         if (!right)
         {
             var docUid = await _sphereContext.DocDocumentVersionAction
@@ -575,10 +566,6 @@ public partial class ActionsRepository
         if (_act != null)
         {
             _act.InitiatorUid = userUid;
-            // When the new initiator is the document author, the method returns true without
-            // saving here. The change stays pending on the scoped context.
-            if (isInitiator(_act))
-                return true;
             var state = await _sphereContext.SaveChangesAsync(ct);
             if (state == 1)
             {

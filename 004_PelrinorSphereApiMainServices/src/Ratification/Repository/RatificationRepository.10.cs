@@ -42,12 +42,12 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
                         RatProcessIsArchive = r.IsArchive
                     };
 
-                // The 30 days run from the process's DateAdd, not from the step's close date, and
-                // are measured against local DateTime.Now. For example, a process added 40 days
-                // ago qualifies, and one added 29 days ago does not.
+                // The 30 days run from the date the step was returned (its close date), measured
+                // against local DateTime.Now. For example, a process returned 40 days ago
+                // qualifies, and one returned 29 days ago does not.
                 var query2 = from v in query
                     join r in this._sphereContext.RatProcess.AsNoTracking() on v.RatProcessUid equals r.Uid
-                    where DateTime.Now - v.RatProcessDateAdd > TimeSpan.FromDays(30)
+                    where DateTime.Now - v.RatProcessDateRedo > TimeSpan.FromDays(30)
                     select new RatProcessDeadlockReport
                     {
                         RatProcessName = v.RatProcessName,

@@ -24,16 +24,14 @@ public partial class RatificationRepository
     {
         try
         {
-            // A process appears only when it is in the user's favourites of this type and its
-            // FavouriteAuthorUid is the same user. Several matching favourite rows would repeat
-            // the process.
+            // A process appears when it is in the user's favourites of this type. Several
+            // matching favourite rows would repeat the process.
             var query = _sphereContext.RatProcView.AsNoTracking()
                 .Include(s => s.RatProcessXtResponsiblelist)
                 .Join(_sphereContext.Favourites.AsNoTracking(), rat => rat.Uid, fav => fav.ObjUid, (rat, fav) => new {rat, fav})
                 .Where(h =>
                     h.fav.UserUid == userUid &&
-                    h.fav.ObjType == favType &&
-                    h.rat.FavouriteAuthorUid == userUid)
+                    h.fav.ObjType == favType)
                 .Select(h => h.rat);
 
             // Without a positive limit the whole favourite set comes back unordered; with one,

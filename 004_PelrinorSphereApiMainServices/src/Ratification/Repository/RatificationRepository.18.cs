@@ -121,9 +121,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
                 foreach (var appFile in appFiles)
                 {
                     appFile.Id = 0;
-                    // The copy gets a new FileUid and points to the new process instead of the
-                    // source one.
-                    appFile.FileUid = Guid.NewGuid();
+                    // The copy keeps its FileUid (the same file) and points to the new process
+                    // instead of the source one.
                     appFile.ObjectUid = proc.Uid;
                 }
 

@@ -16,15 +16,16 @@ public partial class RatificationRepository
     /// <summary>
     /// Steps whose turn has come: the open steps (neither closed nor continued) of the lowest
     /// OrderFlow above afterOrderFlow (-1: from the first step); steps of one OrderFlow run side by side.
+    /// A step returned for revision (state 64) and not yet continued holds the queue at its OrderFlow.
     /// </summary>
     private static IEnumerable<RatProcessStep> DetectNextSteps(IEnumerable<RatProcessStep> steps, double afterOrderFlow)
     {
-        var open = steps.Where(x => x.DateClose == null && x.Iscontinued != true && (x.OrderFlow ?? 0) > afterOrderFlow).ToArray();
+        var open = steps.Where(x => (x.DateClose == null || x.StateId == 64) && x.Iscontinued != true && (x.OrderFlow ?? 0) > afterOrderFlow).ToArray();
         if (open.Length == 0)
             return open;
 
         var next = open.Min(x => x.OrderFlow ?? 0);
-        return open.Where(x => (x.OrderFlow ?? 0) == next).ToArray();
+        return open.Where(x => (x.OrderFlow ?? 0) == next && x.DateClose == null).ToArray();
     }
 
     /// <summary>

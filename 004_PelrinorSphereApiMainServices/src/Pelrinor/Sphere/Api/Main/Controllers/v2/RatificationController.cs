@@ -395,7 +395,7 @@ namespace Pelrinor.Sphere.Api.Main.Controllers.v2
         public async Task<ActionResult<bool>>
             NotifyRespRatProcessAdmonitionUpdate([FromQuery] Guid procUid, [FromQuery] string procName,
                 [FromBody] RatProcessAdmonition data, CancellationToken ct)
-            => await ControllersExt.GetResultAsync(this, _ratificationService.NotifyAuthorRatProcessAdmonitionUpdate(procUid, procName, data, ct));
+            => await ControllersExt.GetResultAsync(this, _ratificationService.NotifyRespRatProcessAdmonitionUpdate(procUid, procName, data, ct));
 
         [HttpPost]
         [Route("NotifyRatProcessAdmonitionAdd")]
