@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.EntityFrameworkCore;
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
@@ -41,9 +42,9 @@ public class ActionsTests : IClassFixture<MainApiFactory>
 
     private HttpClient Client(SecUser user) => SphereSignIn.CreateClient(_factory, user.Login);
 
-    private async Task<DocLetterView> AddLetter(SecUser initiator) => await _factory.InScope<LettersService, DocLetterView>(s => s.AddLetter(new DocLetterView
+    private async Task<DocLetterView> AddLetter(SecUser initiator, bool ready = true) => await _factory.InScope<LettersService, DocLetterView>(s => s.AddLetter(new DocLetterView
     {
-        Subject = $"Letter {Guid.NewGuid():N}", TypeId = 2, LetterDirection = 1, IsReady = true, NumberSend = $"N-{Guid.NewGuid():N}",
+        Subject = $"Letter {Guid.NewGuid():N}", TypeId = 2, LetterDirection = 1, IsReady = ready, NumberSend = $"N-{Guid.NewGuid():N}",
         DateSend = DateTime.Today
     }, initiator));
 
@@ -70,6 +71,7 @@ public class ActionsTests : IClassFixture<MainApiFactory>
     {
         var done = isDone == null ? "" : $"?isDone={isDone}";
         var list = await Ok<DocVersionActionView[]>(client.PostAsJsonAsync($"{Api}/GetAllMyActionsLazy{done}", Page));
+        Assert.All(list, x => Assert.Equal(isDone ?? x.IsDone, x.IsDone));
         Assert.Equal(list.Length, await Ok<int>(client.PostAsJsonAsync($"{Api}/GetMyActionsCountLazy{done}", Page)));
         return list.Select(x => x.Id.Value).ToArray();
     }
@@ -92,6 +94,10 @@ public class ActionsTests : IClassFixture<MainApiFactory>
         Assert.Equal((initiator.Uid, first.Uid, second.Uid), (one.AuthorUid.Value, one.ResponsibleUid.Value, two.ResponsibleUid.Value));
         Assert.Equal(new[] { two.Id, one.Id }, (await Ok<DocVersionActionView[]>(client.GetAsync($"{Api}/GetActions?docVersId={letter.VersId}")))
             .Select(x => x.Id).OrderByDescending(x => x));
+        // Counted over all pages; an action on a letter not yet ready is in no list of letters
+        var onLetter = new LazyLoadArgs { Count = 1, Filters = new() { ["docVersionId"] = new LazyLoadFilter { ConditionName = "equals", Value = letter.VersId } } };
+        Assert.Equal(2, await Ok<int>(client.PostAsJsonAsync($"{Api}/GetActionsCount", onLetter)));
+        await AddAction(client, await AddLetter(initiator, false), initiator, first);
 
         // Each responsible lists his own action, the initiator the letter's two not-done ones
         Assert.Equal(new[] { one.Id.Value }, await MyActions(Client(first)));
@@ -111,6 +117,7 @@ public class ActionsTests : IClassFixture<MainApiFactory>
         Assert.Empty(await MyActions(Client(second), false));
         var returned = Assert.Single(await MyActions(client));
         Assert.Empty(await LettersWithNotDoneActions(client));
+        Assert.Equal(3, (await Ok<DocVersionActionView[]>(client.GetAsync($"{Api}/GetActions?docVersId={letter.VersId}"))).Select(x => x.Uid).Distinct().Count());
         // A closed action is not returned twice
         Assert.Equal(HttpStatusCode.NotFound, (await Patch(client, $"ReturnToInitiatorNotDoneAction?actionId={two.Id}")).StatusCode);
 
@@ -148,6 +155,8 @@ public class ActionsTests : IClassFixture<MainApiFactory>
             DateTime.Today.AddDays(5)));
         Assert.Equal(("Again", responsible.Uid, false), (copy.Comment, copy.ResponsibleUid.Value, copy.IsRead.Value));
         Assert.Equal(new[] { copy.Id.Value }, await NotDone(responsible));
+        Assert.Equal("Новое поручение", await _factory.InScope<sphereContext, string>(db => db.MsgMessage
+            .Where(x => x.ObjectUid == copy.Uid && x.RecieverUid == responsible.Uid).Select(x => x.Name).SingleAsync()));
 
         // All of a user's not-done actions: handed on, closed, returned to their initiator
         Assert.Equal(1, await Ok<int>(Patch(client, $"TransferToUserNotDoneActionsForUser?fromUser={responsible.Uid}&toUser={other.Uid}")));
@@ -162,8 +171,8 @@ public class ActionsTests : IClassFixture<MainApiFactory>
 
         Assert.True(await Ok<bool>(client.DeleteAsync($"{Api}/DeleteAction?actionId={copy.Id}")));
         Assert.Equal(2, await Ok<int>(client.PutAsJsonAsync($"{Api}/DeleteActions", new[] { action.Id.Value, third.Id.Value })));
-        Assert.Equal(new[] { returned }, (await Ok<DocVersionActionView[]>(client.GetAsync($"{Api}/GetActions?docVersId={letter.VersId}")))
-            .Select(x => x.Id.Value));
+        var left = Assert.Single(await Ok<DocVersionActionView[]>(client.GetAsync($"{Api}/GetActions?docVersId={letter.VersId}")));
+        Assert.Equal((returned, true), (left.Id.Value, left.DateDone != null));
     }
 
     [Fact]
@@ -197,7 +206,11 @@ public class ActionsTests : IClassFixture<MainApiFactory>
             (await Patch(Client(responsible), $"SetActionInitiator?actionId={action.Id}&userUid={responsible.Uid}")).StatusCode);
         Assert.True(await Ok<bool>(Patch(Client(responsible), $"SetActionInitiator?actionId={action.Id}&userUid={domainAdmin.Uid}")));
         Assert.True(await Ok<bool>(Patch(Client(fullAdmin), $"SetActionInitiator?actionId={action.Id}&userUid={responsible.Uid}")));
-        var read = Assert.Single(await Ok<DocVersionActionView[]>(Client(initiator).GetAsync($"{Api}/GetActions?docVersId={action.DocVersionId}")));
-        Assert.Equal(responsible.Uid, read.InitiatorUid);
+        Task<Guid?> Initiator() => Ok<DocVersionActionView[]>(Client(initiator).GetAsync($"{Api}/GetActions?docVersId={action.DocVersionId}"))
+            .ContinueWith(x => Assert.Single(x.Result).InitiatorUid);
+        Assert.Equal(responsible.Uid, await Initiator());
+        // Back to the letter's author
+        Assert.True(await Ok<bool>(Patch(Client(fullAdmin), $"SetActionInitiator?actionId={action.Id}&userUid={initiator.Uid}")));
+        Assert.Equal(initiator.Uid, await Initiator());
     }
 }

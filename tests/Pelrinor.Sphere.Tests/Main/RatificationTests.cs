@@ -98,16 +98,17 @@ public class RatificationTests : IClassFixture<MainApiFactory>
         var (author, authorClient) = await NewUser("Автор");
         var (first, firstClient) = await NewUser("Первый согласующий");
         var (second, secondClient) = await NewUser("Второй согласующий");
+        var (third, thirdClient) = await NewUser("Третий согласующий");
         var (stranger, _) = await NewUser("Посторонний");
         var document = await NewDocument();
 
-        var template = await NewTemplate(authorClient, first, second);
-        Assert.Equal(new[] { "Первый согласующий", "Второй согласующий" },
+        var template = await NewTemplate(authorClient, first, second, third);
+        Assert.Equal(new[] { "Первый согласующий", "Второй согласующий", "Третий согласующий" },
             template.ListOfSteps.OrderBy(x => x.OrderFlow).Select(x => x.ResponsibleName));
         Assert.All(template.ListOfSteps, x => Assert.Equal(x.ResponsibleUid, Assert.Single(x.StepResponsibleList).ResponsibleUid));
 
         var process = await Post<RatProcView>(authorClient, "CreateRatProcess", ProcessFrom(template, author, document));
-        Assert.Equal(("Автор", 2), (process.AuthorName, process.RatProcessXtResponsiblelist.Count));
+        Assert.Equal(("Автор", 3), (process.AuthorName, process.RatProcessXtResponsiblelist.Count));
         Assert.Equal(1, await RatState(document.Uid));
         Assert.Equal(process.Uid, Assert.Single(await Get<RatProcView[]>(authorClient, $"GetRatProcessesByObj?objUid={document.Uid}")).Uid);
 
@@ -141,6 +142,10 @@ public class RatificationTests : IClassFixture<MainApiFactory>
         Assert.DoesNotContain(process.Uid, await Listed(firstClient, "GetRatProcessesMyCurrent", first.Uid));
         Assert.Contains(process.Uid, await Listed(firstClient, "GetRatProcessesMyAcceptedNoSubstep", first.Uid));
         Assert.Contains(process.Uid, await Listed(secondClient, "GetRatProcessesMyCurrent", second.Uid));
+        // ... who keeps it among his favourites
+        Assert.Equal(HttpStatusCode.OK,
+            (await secondClient.PostAsJsonAsync($"/api/Favorites/v2/AddToFavorites?favoriteObjUid={process.Uid}&favoriteObjType=3", true)).StatusCode);
+        Assert.Contains(process.Uid, await Listed(secondClient, "GetRatProcessesFavoriteMy", second.Uid));
 
         // The second returns it for revision with an admonition
         var admonition = await Post<RatProcessAdmonition>(secondClient, "AddRatProcessAdmonition", new RatProcessAdmonition
@@ -153,6 +158,13 @@ public class RatificationTests : IClassFixture<MainApiFactory>
         step.Resolution = "На доработку";
         step.DateClose = DateTime.Now;
         await Post<RatProcStepView>(secondClient, "UpdateRatProcessStep", step);
+        // The third waits for the revision
+        Assert.DoesNotContain(process.Uid, await Listed(thirdClient, "GetRatProcessesMyCurrent", third.Uid));
+        // The author's change of the admonition goes to the second who raised it
+        admonition.AdmonitionResolverUid = author.Uid;
+        Assert.True(await Post<bool>(authorClient, $"NotifyRespRatProcessAdmonitionUpdate?procUid={process.Uid}&procName={process.Name}", admonition));
+        Assert.True(await _factory.InScope<sphereContext, bool>(db => db.MsgMessage
+            .AnyAsync(x => x.ObjectUid == process.Uid && x.RecieverUid == second.Uid && x.Name == "Замечание изменено")));
 
         Assert.Equal("Уточнить сроки", Assert.Single(await Get<RatProcessAdmonition[]>(authorClient, $"GetRatProcessAdmonitions?procUid={process.Uid}")).AdmonitionText);
         Assert.Contains(process.Uid, await Listed(secondClient, "GetRatProcessesMyOnRevision", second.Uid));
@@ -174,6 +186,16 @@ public class RatificationTests : IClassFixture<MainApiFactory>
         Assert.True(await Post<bool>(authorClient, "ContinueRatProcessStepWithNewName", step));
         Assert.DoesNotContain(process.Uid, await Listed(authorClient, "GetRatProcessesFromMeReturned", author.Uid));
         Assert.Contains(process.Uid, await Listed(secondClient, "GetRatProcessesMyCurrent", second.Uid));
+        Assert.DoesNotContain(process.Uid, await Listed(thirdClient, "GetRatProcessesMyCurrent", third.Uid));
+
+        // No movement for 30 days is counted from the return, not from the making of the process
+        async Task<bool> Deadlocked() => (await Get<RatProcessDeadlockReport[]>(authorClient, "GetRatProcessesDeadlock")).Any(x => x.RatProcessUid == process.Uid);
+        await _factory.InScope<sphereContext, int>(db => db.RatProcess.Where(x => x.Uid == process.Uid)
+            .ExecuteUpdateAsync(x => x.SetProperty(p => p.DateAdd, DateTime.Now.AddDays(-40)).SetProperty(p => p.StateId, 4)));
+        Assert.False(await Deadlocked());
+        await _factory.InScope<sphereContext, int>(db => db.RatProcessStep.Where(x => x.Uid == steps[1].Uid)
+            .ExecuteUpdateAsync(x => x.SetProperty(p => p.DateClose, DateTime.Now.AddDays(-40))));
+        Assert.True(await Deadlocked());
     }
 
     [Fact]
@@ -209,13 +231,15 @@ public class RatificationTests : IClassFixture<MainApiFactory>
         var (author, authorClient) = await NewUser("Автор");
         var (responsible, responsibleClient) = await NewUser("Согласующий");
         var document = await NewDocument();
+        var process = await Post<RatProcView>(authorClient, "CreateRatProcess", ProcessFrom(await NewTemplate(authorClient, responsible), author, document));
+        // A new version, and a file linked to the process
         var version = new DocDocumentVersion { Uid = Guid.NewGuid(), DocumentId = document.Id, DateCreate = DateTime.Now };
+        var file = new DocFile { Uid = Guid.NewGuid(), Name = "Договор.docx", DateSaved = DateTime.Now };
         await _factory.InScope<sphereContext, int>(db =>
         {
-            db.Add(version);
+            db.AddRange(version, file, new AppObjectFile { ObjectUid = process.Uid, FileUid = file.Uid, DateCreate = DateTime.Now });
             return db.SaveChangesAsync();
         });
-        var process = await Post<RatProcView>(authorClient, "CreateRatProcess", ProcessFrom(await NewTemplate(authorClient, responsible), author, document));
 
         var restarted = await Get<RatProcView>(authorClient,
             $"ResetRatProcess?procUid={process.Uid}&docVersUid={version.Uid}&objUid={document.Uid}&userUid={author.Uid}");
@@ -223,6 +247,8 @@ public class RatificationTests : IClassFixture<MainApiFactory>
         var step = Assert.Single(await Get<RatProcStepView[]>(authorClient, $"GetRatProcessSteps?processUid={restarted.Uid}"));
         Assert.NotNull(step.DateStepReceived);
         Assert.Contains(restarted.Uid, await Listed(responsibleClient, "GetRatProcessesMyCurrent", responsible.Uid));
+        Assert.Equal(file.Uid, await _factory.InScope<sphereContext, Guid?>(db =>
+            db.AppObjectFile.Where(x => x.ObjectUid == restarted.Uid).Select(x => x.FileUid).SingleAsync()));
     }
 
     [Fact]
