@@ -27,14 +27,15 @@ public class AsppTests : IClassFixture<MainApiFactory>
     private static readonly Period Today = new(DateTimeOffset.Now.Date, DateTimeOffset.Now.Date);
 
     /// <summary>
-    /// A process with one material of its own, stored with their unit by the program's import;
-    /// the material comes back with its new id.
+    /// A process with one material of its own, each with its own unit, stored by the program's
+    /// import; the material comes back with its new id.
     /// </summary>
     private async Task<(AsppTechProcess Process, AsppMaterial Material)> ImportProcess(string suffix, bool customizable, double materialCount)
     {
         var unit = new AsppUnit { Code = $"U{suffix[..8]}", Name = $"Unit {suffix}" };
         var material = new AsppMaterial { Code = $"M-{suffix}", Name = $"Material {suffix}", Unit = new AsppUnit { Code = unit.Code, Name = unit.Name }, UnitCount = materialCount };
-        var process = new AsppTechProcess { Code = $"P-{suffix}", Name = $"Process {suffix}", Customizable = customizable, Unit = unit, Materials = new[] { material } };
+        var process = new AsppTechProcess { Code = $"P-{suffix}", Name = $"Process {suffix}", Customizable = customizable,
+            Unit = new AsppUnit { Code = $"P{suffix[..8]}", Name = $"Process unit {suffix}" }, Materials = new[] { material } };
         Assert.True(await Aspp(r => r.AddMaterialsAndProcessesAsync(new[] { process })));
         return (process, material);
     }
@@ -49,21 +50,13 @@ public class AsppTests : IClassFixture<MainApiFactory>
         await _factory.InScope<sphereContext, int>(db => { db.Add(user); return db.SaveChangesAsync(); });
 
         var (process, material) = await ImportProcess(suffix, false, 2);
-        // AddComponents stores every component with unit 1; the import above has used the units'
-        // key sequence, so a unit 1 put in here cannot clash with a later one.
-        await _factory.InScope<sphereContext, int>(async db =>
-        {
-            if (!await db.AsppUnits.AnyAsync(u => u.Id == 1))
-                db.AsppUnits.Add(new AsppUnits { Id = 1, Code = "1", Name = "Unit 1" });
-            return await db.SaveChangesAsync();
-        });
         Assert.True(await Aspp(r => r.AddComponents(new[]
         {
-            new AsppComponent { Code = $"C1-{suffix}", Name = $"Component 1 {suffix}", Materials = new[] { new AsppMaterial { Id = material.Id, UnitCount = 3 } } },
-            new AsppComponent { Code = $"C2-{suffix}", Name = $"Component 2 {suffix}", Materials = Array.Empty<AsppMaterial>() }
+            new AsppComponent { Code = $"C1-{suffix}", Name = $"Component 1 {suffix}", Unit = process.Unit, Materials = new[] { new AsppMaterial { Id = material.Id, UnitCount = 3 } } },
+            new AsppComponent { Code = $"C2-{suffix}", Name = $"Component 2 {suffix}", Unit = material.Unit, Materials = Array.Empty<AsppMaterial>() }
         })));
         var components = (await Aspp(r => r.FindDetailsAsync(null, suffix))).OrderBy(c => c.Code).ToArray();
-        Assert.Equal(2, components.Length);
+        Assert.Equal(new[] { $"Process unit {suffix}", $"Unit {suffix}" }, components.Select(c => c.Unit.Name));
         Assert.Equal(3.0, Assert.Single(await Aspp(r => r.GetComponentMaterials(components[0].Id, default))).UnitCount);
 
         var order = await AddOrder(suffix);
@@ -81,8 +74,11 @@ public class AsppTests : IClassFixture<MainApiFactory>
         var byNumber = new LazyLoadArgs { Filters = new() { ["number"] = new LazyLoadFilter { ConditionName = "equals", Value = order.Number } } };
         Assert.Equal(order.Id, Assert.Single(await Aspp(r => r.GetOrders(byNumber))).Id);
         Assert.Equal(1, await Aspp(r => r.GetOrdersCount(byNumber)));
-        Assert.Equal(doc.Id, Assert.Single(await Aspp(r => r.GetDocuments(order.Id, new LazyLoadArgs(), default))).Id);
-        Assert.Equal(1, await Aspp(r => r.GetDocumentsCount(order.Id, new LazyLoadArgs(), default)));
+        // A second document of the order: the filter on the number lists and counts only the first.
+        Assert.NotNull(await Aspp(r => r.AddDocument(new AsppDocument { Number = $"D2-{suffix}", Order = order, DateCreate = DateTime.Now }, default)));
+        var byDocNumber = new LazyLoadArgs { Filters = new() { ["number"] = new LazyLoadFilter { ConditionName = "equals", Value = doc.Number } } };
+        Assert.Equal(doc.Id, Assert.Single(await Aspp(r => r.GetDocuments(order.Id, byDocNumber, default))).Id);
+        Assert.Equal((1, 2), (await Aspp(r => r.GetDocumentsCount(order.Id, byDocNumber, default)), await Aspp(r => r.GetDocumentsCount(order.Id, new LazyLoadArgs(), default))));
         Assert.Equal(new[] { 4.0, 1.0 }, (await Aspp(r => r.GetComponents(doc.Id, default))).OrderBy(c => c.Code).Select(c => c.UnitCount.Value));
         Assert.Equal(5.0, Assert.Single(await Aspp(r => r.GetProcesses(doc.Id, default))).UnitCount);
         Assert.Equal(2.0, Assert.Single(Assert.Single(await Aspp(r => r.GetTechProcesses(doc.Id))).Materials).UnitCount);
@@ -116,7 +112,7 @@ public class AsppTests : IClassFixture<MainApiFactory>
         var suffix = Guid.NewGuid().ToString("N");
         var (process, own) = await ImportProcess(suffix, true, 7);
         var chosen = await Aspp(r => r.AddMaterial(new AsppMaterial { Code = $"MC-{suffix}", Name = $"Chosen {suffix}", Unit = new AsppUnit { Id = process.Unit.Id } }));
-        Assert.Equal($"Unit {suffix}", chosen.Unit.Name);
+        Assert.Equal($"Process unit {suffix}", chosen.Unit.Name);
 
         var order = await AddOrder(suffix);
         process.UnitCount = 2;
@@ -146,12 +142,5 @@ public class AsppTests : IClassFixture<MainApiFactory>
         Assert.Null(await Aspp(r => r.GetOrdersCount(null)));
         Assert.Null(await Aspp(r => r.GetOrderReport(new AsppOrderReportRequest { Order = missing, Period = Today }, default)));
         Assert.Null(await Aspp(r => r.GetMaterialReport(Today, -1, default)));
-
-        // A process whose unit no material brings is refused whole: its material's unit is not kept.
-        var unitCode = $"U{suffix[..8]}";
-        var process = new AsppTechProcess { Code = $"P-{suffix}", Name = suffix, Unit = new AsppUnit { Code = "other" },
-            Materials = new[] { new AsppMaterial { Code = $"M-{suffix}", Name = suffix, Unit = new AsppUnit { Code = unitCode } } } };
-        Assert.False(await Aspp(r => r.AddMaterialsAndProcessesAsync(new[] { process })));
-        Assert.False(await _factory.InScope<sphereContext, bool>(db => db.AsppUnits.AnyAsync(u => u.Code == unitCode)));
     }
 }

@@ -22,7 +22,7 @@ public partial class AsppRepository
 
     /// <summary>
     /// Stores every component and then all of their materials in one transaction. Returns false on
-    /// any failure, in which case nothing is committed. Every component is saved with UnitId 1.
+    /// any failure, in which case nothing is committed. Every component is saved with its own unit.
     /// </summary>
     public async Task<bool> AddComponents(IEnumerable<AsppComponent> components)
     {
@@ -31,7 +31,7 @@ public partial class AsppRepository
             await using var transaction = await _sphereContext.Database.BeginTransactionAsync();
 
             var allComponents = components
-                .Select(x => new AsppComponents { Id = x.Id, Code = x.Code, Name = x.Name, UnitId = 1 })
+                .Select(x => new AsppComponents { Id = x.Id, Code = x.Code, Name = x.Name, UnitId = x.Unit.Id })
                 .ToArray();
 
             // Rows are added and saved 2000 at a time. For example, 4500 rows give saves of 2000,

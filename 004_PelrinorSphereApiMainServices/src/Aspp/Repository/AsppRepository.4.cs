@@ -130,21 +130,21 @@ public partial class AsppRepository
         Dictionary<string, AsppUnit> units = new Dictionary<string, AsppUnit>();
         foreach (AsppTechProcess process in processes)
         {
-            foreach (AsppMaterial material in process.Materials)
+            foreach (AsppUnit materialUnit in process.Materials.Select(x => x.Unit).Append(process.Unit))
             {
                 // Code "011" is rewritten to "018" before the duplicate check, so both codes
                 // collapse into a single "018" unit. The rewrite also changes the caller's
-                // material object.
-                if (material.Unit.Code == "011")
+                // material or process object.
+                if (materialUnit.Code == "011")
                 {
-                    material.Unit.Code = "018";
+                    materialUnit.Code = "018";
                 }
-                if (!units.ContainsKey(material.Unit.Code))
+                if (!units.ContainsKey(materialUnit.Code))
                 {
                     AsppUnit unit = new AsppUnit
                     {
-                        Code = material.Unit.Code,
-                        Name = material.Unit.Name,
+                        Code = materialUnit.Code,
+                        Name = materialUnit.Name,
                     };
                     // A "018" unit always gets this fixed name, whatever name the first material
                     // carried.
@@ -176,8 +176,8 @@ public partial class AsppRepository
 
             foreach (AsppTechProcess process in processes)
             {
-                // The process takes the stored unit of its unit code. First throws when no collected
-                // unit has that code, which sends the whole batch to rollback.
+                // The process takes the stored unit of its unit code, collected above with the
+                // materials' units.
                 process.Unit.Id = units.Values.First(u => u.Code == process.Unit.Code).Id;
                 AsppProcesses novProcess = (AsppProcesses)process;
                 _sphereContext.AsppProcesses.Add(novProcess);

@@ -96,10 +96,9 @@ namespace Pelrinor.Sphere.Api.Main.Services.Aspp.Repository
 
         public async Task<int?> GetDocumentsCount(int orderId, LazyLoadArgs args, CancellationToken ct)
         {
-            var count = await _sphereContext.AsppDocs.AsNoTracking().CountAsync(doc => doc.OrderId == orderId, ct);
-
-            // Same rule as GetOrdersCount: the count is returned only when args is not null.
-            return args == null ? null : count;
+            // The documents are filtered by args as GetDocuments filters them. Same rule as
+            // GetOrdersCount: the count is returned only when args is not null.
+            return args == null ? null : await GetAsppDocumentsCountAsync(orderId, args, ct);
         }
 
         public async Task<IEnumerable<AsppDocument>> SearchDocuments(string searchPattern, int orderId,
