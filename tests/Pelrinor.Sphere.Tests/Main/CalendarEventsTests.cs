@@ -15,6 +15,7 @@ namespace Pelrinor.Sphere.Tests.Main;
 public class CalendarEventsTests : IClassFixture<MainApiFactory>
 {
     private const int Read = (int)EventCalendarRoleAccessModeTypes.Read;
+    private const int Edit = (int)EventCalendarRoleAccessModeTypes.Edit;
     private readonly MainApiFactory _factory;
 
     public CalendarEventsTests(MainApiFactory factory)
@@ -59,10 +60,13 @@ public class CalendarEventsTests : IClassFixture<MainApiFactory>
     }
 
     [Fact]
-    public async Task A_calendar_with_a_role_for_a_user_is_his_with_that_access_and_his_substitute_sees_it()
+    public async Task A_calendar_with_two_roles_for_a_user_is_his_once_with_both_accesses_and_his_substitute_sees_it()
     {
         var (holder, substitute) = (NewUser(), NewUser());
         var calendar = await CalendarFor(holder);
+        var editor = new SecRole { Uid = Guid.NewGuid(), Name = $"Calendar role {Guid.NewGuid()}" };
+        await Save(editor, new SecUserRole { UserUid = holder.Uid, RoleUid = editor.Uid });
+        Assert.NotNull(await Repo(r => r.AddOrUpdateCalendarRole(new CalCalendarRole { RoleUid = editor.Uid, AccessMode = Edit }, calendar.Id, default)));
         await Save(substitute);
         Assert.NotNull(await _factory.InScope<SubstitutionsService, SecUserSub>(s => s.AddSubstitution(new SecUserSub
         {
@@ -70,11 +74,11 @@ public class CalendarEventsTests : IClassFixture<MainApiFactory>
             TypeId = (int)SubstitutionTypes.Tasks
         })));
 
-        Assert.Equal(Read, Assert.Single(await Repo(r => r.GetRolesForCalendarAsync(calendar.Id, default))).AccessMode);
-        Assert.Contains(await Repo(r => r.GetCalendarListForUserAsync(holder.Uid, Read)), x => x.Id == calendar.Id && x.Name == calendar.Name);
+        Assert.Equal(new[] { Read, Edit }, (await Repo(r => r.GetRolesForCalendarAsync(calendar.Id, default))).Select(x => x.AccessMode).Order());
+        Assert.Single(await Repo(r => r.GetCalendarListForUserAsync(holder.Uid, Read | Edit)), x => x.Id == calendar.Id && x.Name == calendar.Name);
         Assert.Contains(await Repo(r => r.GetCalendarsForUser(holder.Uid, Read, default)), x => x.Id == calendar.Id);
-        Assert.Equal(Read, await Repo(r => r.GetAccessModeForCalendar(calendar.Id, holder.Uid, default)));
-        Assert.Equal(Read, await Repo(r => r.GetCalendarRoleAccessAsync(calendar.Id, holder.Uid, default)));
+        Assert.Equal(Read | Edit, await Repo(r => r.GetAccessModeForCalendar(calendar.Id, holder.Uid, default)));
+        Assert.Equal(Read | Edit, await Repo(r => r.GetCalendarRoleAccessAsync(calendar.Id, holder.Uid, default)));
         Assert.Contains(await Repo(r => r.GetCalendarListForUserAsync(substitute.Uid, Read)), x => x.Id == calendar.Id);
     }
 
@@ -94,7 +98,7 @@ public class CalendarEventsTests : IClassFixture<MainApiFactory>
     }
 
     [Fact]
-    public async Task An_event_with_two_members_and_a_subscriber_is_among_its_users_events_in_its_period()
+    public async Task An_event_with_two_members_and_a_subscriber_is_among_its_users_events_in_its_period_until_its_calendar_goes()
     {
         var (initiator, first, second, subscriber) = (NewUser(), NewUser(), NewUser(), NewUser());
         var calendar = await CalendarFor(initiator);
@@ -114,6 +118,9 @@ public class CalendarEventsTests : IClassFixture<MainApiFactory>
         // A subscriber follows the event but it is not among his own.
         Assert.Empty(await Repo(r => r.GetEventsAsync(subscriber.Uid, EventStateEnum.Open, Week, default)));
         Assert.Equal(added.Id, Assert.Single(await Repo(r => r.GetAsync(calendar.Id, EventStateEnum.Open, default))).Id);
+
+        Assert.True(await Repo(r => r.RemoveCalendar(calendar.Id, default)));
+        Assert.Empty(await Repo(r => r.GetEventsAsync(initiator.Uid, EventStateEnum.Open, Week, default)));
     }
 
     [Fact]

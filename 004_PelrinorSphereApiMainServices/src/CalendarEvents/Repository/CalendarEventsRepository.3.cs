@@ -103,11 +103,11 @@ public partial class CalendarEventsRepository
             // roles. The Contains on this list becomes an SQL IN.
             var roles = await _rolesService.GetRolesForUsers(
                 await _substitutionsService.GetForSubUsersList(userUid, SubstitutionTypes.CalendarRole, ct), ct);
-            // The strongest grant wins. For example, grants with AccessMode 1 and 3 give 3.
-            int accessMode = await _sphereContext.CalCalendarRole.AsNoTracking()
+            // The grants' flags are combined. For example, grants with AccessMode 1 and 2 give 3.
+            int accessMode = (await _sphereContext.CalCalendarRole.AsNoTracking()
                 .Where(x => x.CalendarId == calendarId && roles.Contains(x.RoleUid))
                 .Select(x => x.AccessMode)
-                .MaxAsync(ct);
+                .ToListAsync(ct)).Aggregate((a, b) => a | b);
             return accessMode;
         }
         catch (Exception e)

@@ -36,8 +36,8 @@ public partial class CalendarEventsRepository
 				.GetEnumList<EventCalendarRoleAccessModeTypes>(accessMode)
 				.Where(x => x != (int)EventCalendarRoleAccessModeTypes.None);
 
-			// The join yields one row per matching role, so a calendar reachable through several
-			// roles or access modes appears once per match; nothing here removes duplicates.
+			// The join yields one row per matching role; Distinct lists a calendar reachable through
+			// several roles or access modes once.
 			var calendars = await
 				(
 					from calendar in _sphereContext.CalCalendar
@@ -53,7 +53,7 @@ public partial class CalendarEventsRepository
 						Name = calendar.Name,
 						Comment = calendar.Comment
 					}
-				).ToArrayAsync(ct);
+				).Distinct().ToArrayAsync(ct);
 
 			return calendars;
 		}

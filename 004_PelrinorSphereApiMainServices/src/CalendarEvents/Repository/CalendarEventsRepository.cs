@@ -165,10 +165,11 @@ namespace Pelrinor.Sphere.Api.Main.Services.CalendarEvents.Repository
             _sphereContext.CalEventMember.Remove(m);
           foreach (var s in e.CalEventSubscriber)
             _sphereContext.CalEventSubscriber.Remove(s);
+          _sphereContext.CalEvent.Remove(e);
         }
         foreach (var e in cal.CalCalendarRole)
           _sphereContext.CalCalendarRole.Remove(e);
-        // The calendar is removed after its roles and the events' children, within the same save.
+        // The calendar is removed after its roles, its events and their children, within the same save.
         _sphereContext.CalCalendar.Remove(cal);
         await _sphereContext.SaveChangesAsync(ct);
         return true;
