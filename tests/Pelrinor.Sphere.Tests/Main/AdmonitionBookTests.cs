@@ -34,25 +34,30 @@ public class AdmonitionBookTests : IClassFixture<MainApiFactory>
         }));
         Assert.NotEqual(Guid.Empty, admonition.AdmonitionUid);
         Assert.Equal("Цех 1", Assert.Single(await Book(s => s.GetAllProducts()), x => x.ProductUid == productUid).Manufactory);
-        Assert.Equal(admonition.Id, Assert.Single(await Book(s => s.GetAdmonitions(productUid))).Id);
-        Assert.Equal(admonition.Id, Assert.Single(await Book(s => s.SearchAdmonition(new AdmBookAdmonitionFilterArgs
+        // What is read back names its author.
+        var listed = Assert.Single(await Book(s => s.GetAdmonitions(productUid)));
+        Assert.Equal((admonition.Id, user.Displaytxt), (listed.Id, listed.AuthorName));
+        var found = Assert.Single(await Book(s => s.SearchAdmonition(new AdmBookAdmonitionFilterArgs
         {
             AdmonitionName = admonition.AdmonitionName, IsExactlyName = true, Manufactory = "цех"
-        }))).Id);
+        })));
+        Assert.Equal((admonition.Id, user.Displaytxt), (found.Id, found.AuthorName));
 
         var decision = await Book(s => s.AddDecision(new AdmBookAdmonitionDecision
         {
             AdmonitionUid = admonition.AdmonitionUid, AuthorUid = user.Uid, DecisionTxt = "Заменить корпус"
         }));
-        Assert.Equal(decision.DecisionUid, Assert.Single(await Book(s => s.GetDecisions(admonition.AdmonitionUid))).DecisionUid);
-        await Book(s => s.AddComment(new AdmBookAdmonitionComment { AdmonitionUid = admonition.AdmonitionUid, Name = "Принято" }));
-        Assert.Equal("Принято", Assert.Single(await Book(s => s.GetComments(admonition.AdmonitionUid))).Name);
+        var decided = Assert.Single(await Book(s => s.GetDecisions(admonition.AdmonitionUid)));
+        Assert.Equal((decision.DecisionUid, user.Displaytxt), (decided.DecisionUid, decided.AuthorName));
+        await Book(s => s.AddComment(new AdmBookAdmonitionComment { AdmonitionUid = admonition.AdmonitionUid, Name = "Принято", AuthorUid = user.Uid }));
+        var comment = Assert.Single(await Book(s => s.GetComments(admonition.AdmonitionUid)));
+        Assert.Equal(("Принято", user.Displaytxt), (comment.Name, comment.AuthorName));
         var responsibles = await Book(s => s.UpdateResponsiblesForAdmonition(admonition.AdmonitionUid, new[] { user.Uid, user.Uid }));
         Assert.Equal(user.Uid, Assert.Single(responsibles).Uid);
 
         Assert.True(await Book(s => s.CloseAdmonition(admonition.Id, user.Uid)));
         var closed = await Book(s => s.GetAdmonition(admonition.AdmonitionUid));
-        Assert.Equal(user.Uid, closed.ClosedBy);
+        Assert.Equal((user.Uid, user.Displaytxt), (closed.ClosedBy, closed.AuthorName));
         Assert.NotNull((await Book(s => s.GetAdmonition(admonition.Id))).DateClosed);
     }
 

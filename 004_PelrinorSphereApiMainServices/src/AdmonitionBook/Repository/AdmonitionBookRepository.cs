@@ -76,7 +76,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
         {
             try
             {
-                return await _sphereContext.AdmBookAdmonition.AsNoTracking().FirstOrDefaultAsync(x => x.Id == admId, ct);
+                var admonition = await _sphereContext.AdmBookAdmonition.AsNoTracking().FirstOrDefaultAsync(x => x.Id == admId, ct);
+                return admonition == null ? null : (await FillAuthorNames(new[] { admonition }, x => x.AuthorUid, (x, name) => x.AuthorName = name, ct)).Single();
             }
             catch (Exception e)
             {
@@ -89,7 +90,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
         {
             try
             {
-                return await _sphereContext.AdmBookAdmonition.AsNoTracking().FirstOrDefaultAsync(x => x.AdmonitionUid == admUid, ct);
+                var admonition = await _sphereContext.AdmBookAdmonition.AsNoTracking().FirstOrDefaultAsync(x => x.AdmonitionUid == admUid, ct);
+                return admonition == null ? null : (await FillAuthorNames(new[] { admonition }, x => x.AuthorUid, (x, name) => x.AuthorName = name, ct)).Single();
             }
             catch (Exception e)
             {
@@ -102,10 +104,10 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
         {
             try
             {
-                return await _sphereContext.AdmBookAdmonition.AsNoTracking()
+                return await FillAuthorNames(await _sphereContext.AdmBookAdmonition.AsNoTracking()
                     .Where(x => x.ProductUid == prodUid)
                     .OrderBy(x => x.Id)
-                    .ToArrayAsync(ct);
+                    .ToArrayAsync(ct), x => x.AuthorUid, (x, name) => x.AuthorName = name, ct);
             }
             catch (Exception e)
             {
@@ -142,7 +144,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
                 query = query.OrderByDescending(x => x.Id).Skip(filter.Offset);
                 if (filter.Limit > 0)
                     query = query.Take(filter.Limit);
-                return await query.ToArrayAsync(ct);
+                return await FillAuthorNames(await query.ToArrayAsync(ct), x => x.AuthorUid, (x, name) => x.AuthorName = name, ct);
             }
             catch (Exception e)
             {
@@ -268,10 +270,10 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
         {
             try
             {
-                return await _sphereContext.AdmBookAdmonitionDecision.AsNoTracking()
+                return await FillAuthorNames(await _sphereContext.AdmBookAdmonitionDecision.AsNoTracking()
                     .Where(x => x.AdmonitionUid == admUid)
                     .OrderBy(x => x.DatePublish)
-                    .ToArrayAsync(ct);
+                    .ToArrayAsync(ct), x => x.AuthorUid, (x, name) => x.AuthorName = name, ct);
             }
             catch (Exception e)
             {
@@ -317,10 +319,10 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
         {
             try
             {
-                return await _sphereContext.AdmBookAdmonitionComment.AsNoTracking()
+                return await FillAuthorNames(await _sphereContext.AdmBookAdmonitionComment.AsNoTracking()
                     .Where(x => x.AdmonitionUid == admUid)
                     .OrderBy(x => x.DateSaved)
-                    .ToArrayAsync(ct);
+                    .ToArrayAsync(ct), x => x.AuthorUid, (x, name) => x.AuthorName = name, ct);
             }
             catch (Exception e)
             {
@@ -347,5 +349,18 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
         }
 
         #endregion
+
+        /// <summary>
+        /// Заполняет ФИО авторов по SecUser.Displaytxt, как ChatService заполняет имена авторов сообщений
+        /// </summary>
+        private async Task<T[]> FillAuthorNames<T>(T[] items, Func<T, Guid?> authorUid, Action<T, string> setAuthorName, CancellationToken ct)
+        {
+            var authorUids = items.Select(authorUid).Where(x => x.HasValue).Select(x => x.Value).Distinct().ToArray();
+            var names = await _sphereContext.SecUser.AsNoTracking().Where(x => authorUids.Contains(x.Uid))
+                .ToDictionaryAsync(x => x.Uid, x => x.Displaytxt, ct);
+            foreach (var item in items)
+                setAuthorName(item, authorUid(item).HasValue ? names.GetValueOrDefault(authorUid(item).Value) : null);
+            return items;
+        }
     }
 }
