@@ -26,8 +26,9 @@ public class FaqTests : IClassFixture<MainApiFactory>
         Assert.NotEqual(Guid.Empty, faq.Uid);
         var video = await Faq(s => s.AddVideo(new Video { ObjUid = faq.Uid, Path = "video/login.mp4" }));
 
-        faq.Content = "Нажмите «Вход»";
-        Assert.NotNull((await Faq(s => s.UpdateFAQ(faq))).EditDate);
+        // The date of an earlier edit, sent back by the client, moves on to this edit's.
+        (faq.Content, faq.EditDate) = ("Нажмите «Вход»", new DateTime(2020, 1, 1));
+        Assert.InRange((await Faq(s => s.UpdateFAQ(faq))).EditDate.Value, DateTime.Now.AddHours(-1), DateTime.Now.AddHours(1));
         var folderUid = Guid.NewGuid();
         Assert.True(await Faq(s => s.MoveFAQToFolder(faq.Uid, folderUid)));
         var stored = Assert.Single(await Faq(s => s.GetAllFAQ()), x => x.Uid == faq.Uid);

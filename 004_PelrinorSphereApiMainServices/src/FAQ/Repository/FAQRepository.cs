@@ -98,9 +98,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.FAQ.Repository
         /// <returns>Обновленный объект модели</returns>
         public Task<Data.Models.Faq> UpdateFAQ(Data.Models.Faq faq)
         {
-            // EditDate is filled with local server time only when the caller left it null; a value
-            // already set is kept as is.
-            faq.EditDate ??= DateTime.Now;
+            // EditDate is set to local server time on every edit, whatever date the caller sent back.
+            faq.EditDate = DateTime.Now;
 
             try
             {
