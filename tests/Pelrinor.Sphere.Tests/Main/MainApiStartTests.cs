@@ -39,6 +39,12 @@ public class MainApiStartTests : IClassFixture<MainApiFactory>
         }
 
         Assert.Equal(HttpStatusCode.OK, (await HealthWith(key.ApiKey)).StatusCode);
+        // The key's info is changed by a caller whose object holds no key: its token stays valid.
+        var apiKey = key.ApiKey;
+        (key.Name, key.ApiKey) = ($"renamed {key.Name}", null);
+        Assert.NotNull(await _factory.InScope<OpenApiService, OpenApiKey>(s => s.UpdateTokenInfo(key)));
+        Assert.Equal(HttpStatusCode.OK, (await HealthWith(apiKey)).StatusCode);
+        key.ApiKey = apiKey;
 
         // Another signature: the token no longer matches the one stored for the key.
         var changed = await HealthWith(key.ApiKey[..^4] + (key.ApiKey.EndsWith("AAAA") ? "BBBB" : "AAAA"));

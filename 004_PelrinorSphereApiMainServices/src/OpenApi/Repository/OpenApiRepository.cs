@@ -206,7 +206,9 @@ public class OpenApiRepository
             _sphereContext.Entry(tokenInfo).Property(x=>x.ApiKeyDateUpdate).IsModified = false;
             _sphereContext.Entry(tokenInfo).Property(x=>x.GeneratedByUserUid).IsModified = false;
             await _sphereContext.SaveChangesAsync(ct);
-            _sphereContext.Entry(tokenInfo).State = EntityState.Unchanged;
+            // The stored row is read back, so the cache gets the key, its date and issuer kept
+            // above rather than the caller's values (a caller's object holds no key).
+            await _sphereContext.Entry(tokenInfo).ReloadAsync(ct);
 
             await _cache.UpdateTokenInfo(tokenInfo);
             return tokenInfo;
