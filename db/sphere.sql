@@ -2361,7 +2361,7 @@ CREATE TABLE "CrmPartnerUser" (
     "Displaytxt" text,
     "Name" text,
     CONSTRAINT "PK_CrmPartnerUser" PRIMARY KEY ("Id"),
-    CONSTRAINT "FK_CrmPartnerUser_CrmPartner_PartnerUid" FOREIGN KEY ("PartnerUid") REFERENCES "CrmPartner" ("Uid")
+    CONSTRAINT "FK_CrmPartnerUser_CrmPartner_PartnerUid" FOREIGN KEY ("PartnerUid") REFERENCES "CrmPartner" ("Uid") ON DELETE CASCADE
 );
 
 

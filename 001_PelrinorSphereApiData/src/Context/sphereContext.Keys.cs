@@ -122,6 +122,8 @@ public partial class sphereContext
         // A partner and its employee are added without their Uid: the database gives it.
         modelBuilder.Entity<CrmPartner>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<CrmPartnerUser>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        // A partner is removed with its employees.
+        modelBuilder.Entity<CrmPartner>().HasMany(x => x.CrmPartnerUser).WithOne(x => x.PartnerU).OnDelete(DeleteBehavior.Cascade);
         // The lists of processes, steps and templates are views of their rows, keyed by their owner's Uid.
         modelBuilder.Entity<RatProcView>().HasMany(x => x.RatProcessXtResponsiblelist).WithOne()
             .HasForeignKey(x => x.ProcUid).HasPrincipalKey(x => x.Uid);

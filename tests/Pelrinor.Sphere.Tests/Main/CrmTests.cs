@@ -1,3 +1,5 @@
+using Microsoft.EntityFrameworkCore;
+using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Services.CRM;
@@ -53,15 +55,20 @@ public class CrmTests : IClassFixture<MainApiFactory>
         Assert.Equal(employee.Uid, Assert.Single(await Crm(s => s.GetPartnerUsersByPartner(partner.Uid.Value))).Uid);
         Assert.Equal(1, await Crm(s => s.GetPartnerUsersCountByPartner(partner.Uid)));
 
-        partner.Name = $"Лютик {suffix}";
-        Assert.Equal($"ООО Лютик {suffix}", (await Crm(s => s.UpdatePartner(partner))).NameView);
+        // An update that does not send the date it was added keeps it.
+        (partner.Name, partner.DateAdd) = ($"Лютик {suffix}", null);
+        var updated = await Crm(s => s.UpdatePartner(partner));
+        Assert.Equal(($"ООО Лютик {suffix}", true), (updated.NameView, updated.DateAdd.HasValue));
         // A type still held by a partner stays.
         Assert.False(await Crm(s => s.DeletePartnerType(type.Id)));
 
         Assert.True(await Crm(s => s.DeletePartnerUser(employee.Id)));
         Assert.Empty(await Crm(s => s.GetPartnerUsersByPartner(partner.Uid.Value)));
-        await Crm(s => s.DeletePartner(partner.Id.Value));
+        // The partner goes with its other employee, and out of the cache.
+        var other = await Crm(s => s.AddPartnerUser(new CrmPartnerUser { PartnerUid = partner.Uid, Lastname = $"Петров {suffix}" }));
+        Assert.True(await Crm(s => s.DeletePartners(new[] { partner.Id.Value })));
         Assert.Null(await Crm(s => s.GetPartner(partner.Uid.Value)));
+        Assert.False(await _factory.InScope<sphereContext, bool>(db => db.CrmPartnerUser.AnyAsync(x => x.Uid == other.Uid)));
         Assert.True(await Crm(s => s.CheckINN(inn)));
         Assert.True(await Crm(s => s.DeletePartnerType(type.Id)));
     }

@@ -71,10 +71,15 @@ public class ProTasksTests : IClassFixture<MainApiFactory>
         // Closing the task closes it for its executors too
         Assert.True(await Tasks(r => r.UpdateTaskStatus(task.Id.Value, user.Uid, 1, (int)TaskStatusEnum.Closed, default)));
         var closed = Assert.Single(await Tasks(r => r.GetTasks(new ProTaskFilter { ProjectId = project.Id, Status = (int)TaskStatusEnum.Closed }, default)));
-        Assert.Equal((task.Id, 100, user.Uid), (closed.Id, closed.Progress, closed.AcceptorUid));
+        Assert.Equal((task.Id, 100, user.Uid, true), (closed.Id, closed.Progress, closed.AcceptorUid, closed.IsDone));
         Assert.NotNull(closed.FactDateEnd);
         Assert.Equal(100, Assert.Single(closed.Resources).Progress);
         Assert.Empty(await Tasks(r => r.GetTasks(new ProTaskFilter { ProjectId = project.Id, Status = (int)TaskStatusEnum.Open }, default)));
+
+        // Reopened, it is not done and its progress starts again
+        Assert.True(await Tasks(r => r.UpdateTaskStatus(task.Id.Value, user.Uid, 1, (int)TaskStatusEnum.Open, default)));
+        var reopened = await Tasks(r => r.GetTask(taskUid, default));
+        Assert.Equal((false, 0), (reopened.IsDone, reopened.Progress));
 
         // The comment and the resource go with the task
         Assert.True(await Tasks(r => r.RemoveTask(task.Id.Value, default)));

@@ -46,14 +46,14 @@ public class ProductionPlanningTests : IClassFixture<MainApiFactory>
     };
 
     /// <summary>
-    /// Plan P of the order: its kit lists P itself, so the kit takes the plan's two components, C1
-    /// (5 in all, 2 a node, workshop 10) and C2 (4 in all, 1 a node, workshop 20).
+    /// Plan P of the order with C1 and C2: its kit lists its own C1 (5 in all, 2 a node, workshop 10)
+    /// in place of the plan's, and takes the plan's C2 (4 in all, 1 a node, workshop 20).
     /// </summary>
     private ProdPlan Plan(int kitNumber = 1) => new()
     {
         Order = Order, Code = Code("P"), Name = "Product", KitCount = 1,
-        Components = new[] { Component(Code("C1"), "10", 2, 5), Component(Code("C2"), "20", 1, 4) },
-        Kits = new[] { new ProdPlanKit { Number = kitNumber, Components = new[] { Component(Code("P"), "10", 1, 1) } } }
+        Components = new[] { Component(Code("C1"), "10", 1, 1), Component(Code("C2"), "20", 1, 4) },
+        Kits = new[] { new ProdPlanKit { Number = kitNumber, Components = new[] { Component(Code("C1"), "10", 2, 5) } } }
     };
 
     private Task<PpProdPlanKitComponent[]> KitComponents() => Db(db => db.PpProdPlanKitComponent.AsNoTracking()
@@ -63,11 +63,10 @@ public class ProductionPlanningTests : IClassFixture<MainApiFactory>
         .ToArrayAsync());
 
     /// <summary>
-    /// Rows whose field equals the value, sorted by that field (some projections have no Id to sort by).
+    /// Rows whose field equals the value.
     /// </summary>
     private static LazyLoadArgs Where(string field, string value) => new()
     {
-        SortField = field,
         Filters = new() { [field] = new LazyLoadFilter { ConditionName = "equals", Value = value } }
     };
 
@@ -88,6 +87,8 @@ public class ProductionPlanningTests : IClassFixture<MainApiFactory>
             comps.Select(x => (x.Product.Code, x.UnitCount, x.UnitCountPerNode, x.ResponsibleManufacturing)));
 
         // C1 needs 5 * 2 = 10 and 12 arrive: 10 are booked, 2 stay; X is in no plan and stays whole.
+        // C2 comes from a sender that the plan calls workshop 20.
+        await Db(db => { db.PpManufactoryComprasion.Add(new() { ParserManufactory = $"Цех 20 {_suffix}", PlanManufactory = "20" }); return db.SaveChangesAsync(); });
         var raport = new Raport
         {
             Additions = new()
@@ -95,7 +96,7 @@ public class ProductionPlanningTests : IClassFixture<MainApiFactory>
                 new RaportAddition
                 {
                     OrderNumber = Order,
-                    Components = new() { Arrival(Code("C1"), "10", 12), Arrival(Code("C2"), "20", 1), Arrival(Code("X"), "30", 7) }
+                    Components = new() { Arrival(Code("C1"), "10", 12), Arrival(Code("C2"), $"Цех 20 {_suffix}", 1), Arrival(Code("X"), "30", 7) }
                 }
             }
         };
@@ -137,12 +138,14 @@ public class ProductionPlanningTests : IClassFixture<MainApiFactory>
         {
             OrderNumber = Order, PlanCode = Code("P"), Number = 1,
             ComponentsAdd = new[] { new ProdPlanChangeComponent { Code = Code("C3"), Name = "C3", Node = "A", ForFullCount = 2, ForNodeCount = 1, RespManufacturing = "30", ProductionRoute = "R" } },
-            ComponentsRemove = new[] { new ProdPlanChangeComponent { Code = Code("C2"), RespManufacturing = "20" } },
+            // C3 and workshop 30 are each in a pair, but not together.
+            ComponentsRemove = new ProdPlanChangeComponent[] { new() { Code = Code("C2"), RespManufacturing = "20" },
+                new() { Code = Code("C3"), RespManufacturing = "37" }, new() { Code = Code("C9"), RespManufacturing = "30" } },
             ComponentsChange = new[]
             {
                 new ProdPlanChangeComponent
                 {
-                    Code = Code("C1"), Node = "A", OldNode = "A", RespManufacturing = "10", ProductionRoute = "R", OldProductionRoute = "R",
+                    Code = Code("C1"), Node = "A", OldNode = "A", RespManufacturing = "10", ProductionRoute = "R", OldProductionRoute = "R", Tp = 1,
                     ForFullCount = 6, OldForFullCount = 5, ForNodeCount = 2, OldForNodeCount = 2
                 }
             }
@@ -151,13 +154,28 @@ public class ProductionPlanningTests : IClassFixture<MainApiFactory>
         Assert.True(await Repo(r => r.AddProdPlanChangesAsync(changes, actionId, default)));
 
         var comps = await KitComponents();
-        Assert.Equal(new[] { (Code("C1"), 6, false), (Code("C2"), 4, true), (Code("C3"), 2, false) },
-            comps.Select(x => (x.Product.Code, x.UnitCount, x.IsDeleted)));
+        Assert.Equal(new[] { (Code("C1"), 6, false, 1), (Code("C2"), 4, true, 0), (Code("C3"), 2, false, 0) },
+            comps.Select(x => (x.Product.Code, x.UnitCount, x.IsDeleted, x.TypeId)));
         var c1 = new ProdComponentObject { Id = comps[0].Id };
-        var history = Assert.Single(await Repo(r => r.GetHistoryByComponentAsync(default, c1)));
-        Assert.Equal(("Количество", "5", "6"), (history.Field, history.OldValue, history.NewValue));
-        Assert.Equal(1, await Repo(r => r.GetHistoryCountByComponentAsync(default, c1)));
+        var history = await Repo(r => r.GetHistoryByComponentAsync(default, c1));
+        Assert.Equal(new[] { ("TypeId", "0", "1"), ("Количество", "5", "6") },
+            history.Select(x => (x.Field, x.OldValue, x.NewValue)).OrderBy(x => x.Field, StringComparer.Ordinal));
+        Assert.Equal(2, await Repo(r => r.GetHistoryCountByComponentAsync(default, c1)));
         Assert.Equal("Добавление", Assert.Single(await Repo(r => r.GetHistoryByComponentAsync(default, new ProdComponentObject { Id = comps[2].Id }))).Field);
+
+        // The removed C2 is added again (3 in all) and takes the arrival; the removed one counts no more.
+        var again = new PpPlanChange
+        {
+            OrderNumber = Order, PlanCode = Code("P"), Number = 1,
+            ComponentsRemove = Array.Empty<ProdPlanChangeComponent>(), ComponentsChange = Array.Empty<ProdPlanChangeComponent>(),
+            ComponentsAdd = new[] { new ProdPlanChangeComponent { Code = Code("C2"), Name = "C2", Node = "A", ForFullCount = 3, ForNodeCount = 1, RespManufacturing = "20", ProductionRoute = "R" } }
+        };
+        Assert.True(await Repo(r => r.AddProdPlanChangesAsync(again, actionId, default)));
+        var raport = new Raport { Additions = new() { new RaportAddition { OrderNumber = Order, Components = new() { Arrival(Code("C2"), "20", 1) } } } };
+        Assert.True(await Repo(r => r.ImportRaportAsync(actionId, raport, default)));
+        var summary = await Repo(r => r.GetProdPlanSummaryAsync(Where("mainProductCode", Code("P")), default));
+        var workshop20 = Assert.Single(summary.Components, x => x.RespManf == "20");
+        Assert.Equal((3, 1), (workshop20.Preset.Value, workshop20.Dones.Value));
     }
 
     [Fact]
@@ -180,6 +198,11 @@ public class ProductionPlanningTests : IClassFixture<MainApiFactory>
         var actionId = await NewAction();
         Assert.False(await Repo(r => r.AddProductionPlanAsync(Plan(kitNumber: 2), actionId, default)));
         Assert.StartsWith("Превышение кол-ва комплектов", await ActionComment(actionId));
+        // A kit listing one component twice fails; the comment outlives the rollback.
+        var twice = Plan();
+        twice.Kits.Single().Components = twice.Components.Concat(twice.Components);
+        Assert.False(await Repo(r => r.AddProductionPlanAsync(twice, actionId, default)));
+        Assert.StartsWith("Ошибка записи ПЗ", await ActionComment(actionId));
         Assert.Empty(await KitComponents());
 
         Assert.True(await Repo(r => r.AddProductionPlanAsync(Plan(), actionId, default)));
@@ -212,12 +235,14 @@ public class ProductionPlanningTests : IClassFixture<MainApiFactory>
             OrderNumber = Order, PlanCode = Code("P"), Number = 1,
             ComponentsAdd = new[] { new ProdPlanChangeComponent { Code = Code("C3"), Name = "C3", Node = "A", RespManufacturing = "30" } },
             ComponentsRemove = Array.Empty<ProdPlanChangeComponent>(),
-            ComponentsChange = new[] { new ProdPlanChangeComponent { Code = Code("C9"), Name = "C9", Node = "A", RespManufacturing = "10", OldForFullCount = 9 } }
+            // The old values are those of C1, of another product.
+            ComponentsChange = new[] { new ProdPlanChangeComponent { Code = Code("C9"), Name = "C9", Node = "A", OldNode = "A", RespManufacturing = "10",
+                OldProductionRoute = "R", OldForFullCount = 5, OldForNodeCount = 2 } }
         };
 
         Assert.False(await Repo(r => r.AddProdPlanChangesAsync(changes, actionId, default)));
 
-        Assert.Equal(9, (await Db(db => db.PpRawChange.SingleAsync(x => x.OrderNumber == Order))).OldForFullCount);
+        Assert.Equal(5, (await Db(db => db.PpRawChange.SingleAsync(x => x.OrderNumber == Order))).OldForFullCount);
         Assert.Equal(new[] { Code("C1"), Code("C2") }, (await KitComponents()).Select(x => x.Product.Code));
         Assert.Null(await ActionComment(actionId));
     }

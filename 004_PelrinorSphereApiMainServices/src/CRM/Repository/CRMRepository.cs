@@ -108,13 +108,12 @@ public class CRMRepository
                 return default;
 
             CrmPartner updatePartner = partner;
-            // DateAdd and AuthorUid are set when the partner is created and are excluded from the
-            // UPDATE, so values sent by the client for them are ignored.
+            // Update marks every property modified; DateAdd and AuthorUid are set when the partner
+            // is created and are then excluded from the UPDATE, so values sent by the client for
+            // them are ignored.
+            _sphereContext.CrmPartner.Update(updatePartner);
             _sphereContext.Entry(updatePartner).Property(x => x.DateAdd).IsModified = false;
             _sphereContext.Entry(updatePartner).Property(x => x.AuthorUid).IsModified = false;
-            // Update marks every property modified, but the two flags set just above are not reset
-            // by this call in EF Core, so DateAdd and AuthorUid stay out of the statement.
-            _sphereContext.CrmPartner.Update(updatePartner);
             await _sphereContext.SaveChangesAsync(ct);
 
 
@@ -167,11 +166,12 @@ public class CRMRepository
         try
         {
             // Each Id is saved separately, so an exception partway through leaves the earlier
-            // deletions committed. This method does not touch the cache.
+            // deletions committed. Each deleted partner is cleared from the cache, as DeletePartner does.
             foreach (int partnerId in partnersId)
             {
                 _sphereContext.CrmPartner.RemoveRange(_sphereContext.CrmPartner.Where(x => x.Id == partnerId));
                 await _sphereContext.SaveChangesAsync(ct);
+                await _cache.DeletePartner(partnerId);
             }
 
             return true;

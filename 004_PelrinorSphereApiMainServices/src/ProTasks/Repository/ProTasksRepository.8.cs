@@ -108,8 +108,9 @@ public partial class ProTasksRepository
             task.AcceptorUid = acceptorUid;
             task.ResolutionId = resolutionId;
             task.StatusId = statusId;
-            // Progress is set to 100 for every status, so reopening does not reset it either.
-            task.Progress = 100;
+            // Закрытая задача выполнена на 100%, переоткрытая начинается заново
+            task.IsDone = statusId == 4;
+            task.Progress = task.IsDone ? 100 : 0;
 
             // Своевременность исполнения
             if (statusId == 4)

@@ -97,7 +97,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
 
                     //Проверяем, что нового компонента нет ни в БД, ни каких-либо изменениях
                     var compInBase = await _sphereContext.PpProdPlanKitComponent
-                        .AnyAsync(x => x.KitId == newComp.KitId &&
+                        .AnyAsync(x => x.KitId == newComp.KitId && !x.IsDeleted &&
                                        x.ProductId == newComp.ProductId &&
                                        x.ResponsibleManufacturing == newComp.ResponsibleManufacturing &&
                                        x.Applicability == newComp.Applicability &&
@@ -158,15 +158,17 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
 
                 #region Компоненты для удаления
 
-                // The responsible manufacturing and the product code are matched as two separate
-                // lists, so a row is removed if its values appear anywhere in those lists, even
-                // from different entries. An empty removal list selects nothing.
-                var compsForRemove = await _sphereContext.PpProdPlanKitComponent.Where(x =>
+                // The database narrows the rows by the two lists; the pairs of product code and
+                // responsible manufacturing are then matched entry by entry. An empty removal list
+                // selects nothing.
+                var compsForRemove = (await _sphereContext.PpProdPlanKitComponent.Include(x => x.Product).Where(x =>
                         x.KitId == planKit.Id &&
                         changes.ComponentsRemove.Select(z => z.RespManufacturing).Contains(
                             x.ResponsibleManufacturing) &&
                         changes.ComponentsRemove.Select(z => z.Code).Contains(x.Product.Code))
-                    .ToArrayAsync(ct);
+                    .ToArrayAsync(ct))
+                    .Where(x => changes.ComponentsRemove.Any(z =>
+                        z.Code == x.Product.Code && z.RespManufacturing == x.ResponsibleManufacturing));
 
                 foreach (var pczc in compsForRemove)
                 {
@@ -193,6 +195,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
                     //Ищем изменяемый компонент в БД по старым значениям
                     var compInBase = await _sphereContext.PpProdPlanKitComponent.FirstOrDefaultAsync(
                         x => x.KitId == planKit.Id &&
+                             x.Product.Code == comp.Code.Trim() &&
                              x.ResponsibleManufacturing == comp.RespManufacturing &&
                              x.Applicability == comp.OldNode &&
                              x.ManufacturingRoute == comp.OldProductionRoute &&
@@ -245,12 +248,11 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
                         continue;
                     }
 
-                    // TypeId is copied from the stored row rather than taken from the notice, so
-                    // SetValues below never changes the type even though the match used OldTp.
+                    // The row was matched by OldTp; SetValues below writes the notice's new type.
                     var newPlanKitComp = new PpProdPlanKitComponent
                     {
                         Id = compInBase.Id,
-                        TypeId = compInBase.TypeId,
+                        TypeId = comp.Tp,
                         KitId = compInBase.KitId,
                         IsDeleted = compInBase.IsDeleted,
                         ProductId = compInBase.ProductId,
@@ -262,7 +264,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
                         DateComplete = null
                     };
 
-                    // Only the listed properties go into the history. DateComplete is always null
+                    // The listed properties go into the history under their titles, a changed type
+                    // under its property name. DateComplete is always null
                     // in the new values, so a component that had a completion date gets a "Дата
                     // сдачи" entry and its date cleared.
                     var chages = compInBase.GetChangedValues(newPlanKitComp,

@@ -24,8 +24,8 @@ public partial class ProductionPlanningRepository
         await using var transaction = await _sphereContext.Database.BeginTransactionAsync(ct);
         try
         {
-            // Products are gathered from the plan's components and all kit components, keyed by
-            // trimmed code. The first entry met for a code keeps its name.
+            // Products are gathered from the plan's components, all kit components and the plan's
+            // own product, keyed by trimmed code. The first entry met for a code keeps its name.
             var allProds = plan.Components
                 .Select(x => new PpProduct
                 {
@@ -39,6 +39,7 @@ public partial class ProductionPlanningRepository
                             Name = x.Name,
                             Code = x.Code.Trim()
                         }))
+                .Append(new PpProduct { Name = plan.Name, Code = plan.Code.Trim() })
                 .DistinctBy(x => x.Code).ToArray();
 
             // Only codes that are already stored are loaded. Untracked entities are enough because
@@ -61,8 +62,6 @@ public partial class ProductionPlanningRepository
             // no Id.
             await _sphereContext.SaveChangesAsync(ct);
 
-            // The plan's own code must appear among the collected component codes. Otherwise the
-            // lookup throws and the catch block reports the failure.
             var product = existsProds[plan.Code.Trim()];
             // The order number is matched case-insensitively through ILike.
             var prodPlan = await _sphereContext.PpProdPlan.AsNoTracking()
@@ -132,15 +131,15 @@ public partial class ProductionPlanningRepository
                         x.Node,
                         (int)x.TypeId,
                         x.RespManufacturing));
-                // Plan-level components are added to the kit only when the kit does not already
-                // list one with the same key.
-                foreach (var item in plan.Components)
+                // The kit's own components are added, and plan-level ones only when the kit does not
+                // already list one with the same key.
+                foreach (var item in kit.Components.Concat(plan.Components))
                 {
-                    if (!dictProdCopm.ContainsKey(new ProdPlanComponentKey(
+                    if (dictProdCopm.GetValueOrDefault(new ProdPlanComponentKey(
                             existsProds[item.Code].Id,
                             item.Node,
                             (int)item.TypeId,
-                            item.RespManufacturing)))
+                            item.RespManufacturing), item) == item)
                     {
                         var kitComponent = new PpProdPlanKitComponent
                         {
@@ -167,10 +166,10 @@ public partial class ProductionPlanningRepository
         }
         catch (Exception e)
         {
-            // This path does not commit, so disposing the transaction discards the uncommitted
-            // work.
+            // The uncommitted work is rolled back first, so the error comment below is kept.
             _logger.LogError(e,
                 "Ошибка записи ПЗ. Заказ {order} ПЗ {plan}", plan.Order, plan.Code);
+            await transaction.RollbackAsync();
             await LogParserError(actionId, $"Ошибка записи ПЗ. Заказ {plan.Order} ПЗ {plan.Code}", e);
             return false;
         }

@@ -22,19 +22,20 @@ public partial class ProductionPlanningRepository
                 var manufactories = await _sphereContext.PpManufactoryComprasion
                     .Where(x => orderAddition.Components.Select(y => y.CehSender).Contains(x.ParserManufactory))
                     .ToDictionaryAsync(x => x.ParserManufactory, x => x.PlanManufactory, ct);
-                // Entries are grouped by code, then keyed by sender workshop. A repeated sender
+                // Entries are grouped by code, then keyed by the plan's workshop of the sender (as
+                // PpManufactoryComprasion maps it, else the sender itself). A repeated workshop
                 // within one code makes ToDictionary throw, which the catch below logs, returning
                 // false.
                 var additionComponents = orderAddition.Components
                     .GroupBy(x => x.Code)
-                    .ToDictionary(x => x.Key, x => x.ToDictionary(y => y.CehSender));
+                    .ToDictionary(x => x.Key, x => x.ToDictionary(y => manufactories.GetValueOrDefault(y.CehSender, y.CehSender)));
                 foreach (var additionComponent in additionComponents)
                 {
                     // ILike matches the order number and product code without regard to case.
                     var kitComponents = await _sphereContext.PpProdPlanKitComponent
                         .AsNoTracking()
                         .Where(x => EF.Functions.ILike(x.Kit.ProdPlan.OrderNumber, orderAddition.OrderNumber)
-                            && EF.Functions.ILike(x.Product.Code, additionComponent.Key))
+                            && EF.Functions.ILike(x.Product.Code, additionComponent.Key) && !x.IsDeleted)
                         .OrderBy(x => x.Kit.Number)
                         .Select(x => new
                         {

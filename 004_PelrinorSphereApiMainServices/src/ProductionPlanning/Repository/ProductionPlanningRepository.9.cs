@@ -18,6 +18,7 @@ public partial class ProductionPlanningRepository
             // daily-report totals are computed in the database query and filtering acts on the
             // projected fields.
             var comps = await _sphereContext.PpProdPlanKitComponent.AsNoTracking()
+                .Where(item => !item.IsDeleted)
                 .Select(item => new ProdComponentObject
                 {
                     Id = item.Id,

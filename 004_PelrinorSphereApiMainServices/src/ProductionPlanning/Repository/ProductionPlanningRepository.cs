@@ -37,6 +37,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
 			return await _sphereContext.PpDailyRaport.AsNoTracking()
 				.Select(x => new Data.ProductionPlanning.PpReceipt
 				{
+					Id = x.Id,
 					Order = x.KitComp.Kit.ProdPlan.OrderNumber,
 					Code = x.KitComp.Product.Code,
 					Count = x.Count,
@@ -52,6 +53,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
 		{
 			return await _sphereContext.PpRawRaport.AsNoTracking().Select(x => new Data.ProductionPlanning.PpRemain
 			{
+				Id = x.Id,
 				Code = x.Code,
 				Count = x.Count,
 				Date = x.Date.ToDateTime(TimeOnly.MinValue)
