@@ -70,6 +70,11 @@ public class CrmTests : IClassFixture<MainApiFactory>
         Assert.Null(await Crm(s => s.GetPartner(partner.Uid.Value)));
         Assert.False(await _factory.InScope<sphereContext, bool>(db => db.CrmPartnerUser.AnyAsync(x => x.Uid == other.Uid)));
         Assert.True(await Crm(s => s.CheckINN(inn)));
+        // So does a partner removed alone.
+        var second = await Crm(s => s.AddPartner(new CrmPartnerView { Name = $"Василёк {suffix}", Inn = suffix[12..24], OrgTypeId = type.Id }));
+        await Crm(s => s.AddPartnerUser(new CrmPartnerUser { PartnerUid = second.Uid, Lastname = $"Сидоров {suffix}" }));
+        Assert.True(await Crm(s => s.DeletePartner(second.Id.Value)));
+        Assert.Null(await Crm(s => s.GetPartner(second.Uid.Value)));
         Assert.True(await Crm(s => s.DeletePartnerType(type.Id)));
     }
 
