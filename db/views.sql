@@ -301,6 +301,22 @@ SELECT c."Id", c."ObjId", c."ObjTypeId", c."PropertyName", c."OldValue", c."NewV
 FROM "LpChangeLogs" c
 LEFT JOIN "SecUser" u ON u."Uid" = c."AuthorUid";
 
+-- The names that GetDepartmentsForUser's SQL gives, unquoted (so lower case): the PMO lists with
+-- their author's uid as text (the SQL binds the uid as a string), the 1C uids of a list's
+-- departments, and LpDepartment with its 1C uid under that SQL's column name as well.
+CREATE VIEW hst_list AS
+SELECT l."Id" AS id, l."AuthorUid"::text AS user_uid
+FROM "LpPmoList" l;
+
+CREATE VIEW hst_list_object_rights AS
+SELECT ld."ListId" AS list_id, d."OneSUid" AS object_uid
+FROM "LpPmoListDepartment" ld
+JOIN "LpDepartment" d ON d."Id" = ld."LpDepartmentId";
+
+CREATE VIEW lp_department AS
+SELECT d.*, d."OneSUid" AS one_s_uid
+FROM "LpDepartment" d;
+
 -- Views: documents with each of their versions and the counts of the versions' actions
 -- (DocDocumentVersionViewBase), and letters the same way with the letter of the version
 -- (DocLetterView); a row's "Id" and "Uid" are the document's, its "Vers..." columns the version's.

@@ -224,7 +224,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection
         /// </summary>
         public async Task<Stream?> GetPmoReferralsForFilter(LazyLoadArgs args, SecUser user, CancellationToken ct = default)
         {
-            var pmos = await _pmoRepository.GetPmoAsync(args, ct);
+            var pmos = await _pmoRepository.GetPmoAsync(new LazyLoadArgs { Filters = args?.Filters, SortField = args?.SortField, SortOrder = args?.SortOrder }, ct);
             if (pmos is null)
                 return null;
 

@@ -27,15 +27,14 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository
                 BoardTask[] tasks = await _sphereContext.BoardTask.Where(x => x.RootId == closingTaskId).Include(x => x.State).ToArrayAsync(ct);
                 // If no task has closingTaskId, closingTask is null, this line throws, and the
                 // catch returns false.
-                BoardTaskState[] taskStates = await _sphereContext.BoardTaskState.Where(x => x.ProjectUid == closingTask.ProjectUid).ToArrayAsync(ct);
+                BoardTaskState[] taskStates = await _sphereContext.BoardTaskState.Where(x => x.ProjectUid == closingTask.ProjectUid).OrderBy(x => x.IndexNumber).ToArrayAsync(ct);
 
                 closingTask.IsClosed = true;
 
                 foreach (BoardTask boardTask in tasks)
                 {
-                    // The last element of taskStates is treated as the finished state. Nothing in
-                    // the query sets an order, so which state comes last is whatever order the
-                    // database returns the rows in.
+                    // The last element of taskStates, the last column by IndexNumber, is treated
+                    // as the finished state.
                     if (boardTask.StateId == taskStates[^1].Id)
                     {
                         boardTask.IsClosed = true;
@@ -78,7 +77,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository
             {
                 BoardTask? closingTask = await _sphereContext.BoardTask.FirstOrDefaultAsync(x => x.Id == closingTaskId);
                 BoardTask[] tasks = await _sphereContext.BoardTask.Where(x => x.RootId == closingTaskId).Include(x => x.State).ToArrayAsync(ct);
-                BoardTaskState[] taskStates = await _sphereContext.BoardTaskState.Where(x => x.ProjectUid == closingTask.ProjectUid).ToArrayAsync(ct);
+                BoardTaskState[] taskStates = await _sphereContext.BoardTaskState.Where(x => x.ProjectUid == closingTask.ProjectUid).OrderBy(x => x.IndexNumber).ToArrayAsync(ct);
 
                 closingTask.IsClosed = true;
 

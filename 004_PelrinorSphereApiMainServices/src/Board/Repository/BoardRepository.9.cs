@@ -15,10 +15,10 @@ public partial class BoardRepository
 {
     public async Task<string> GetRusTaskPropValue(object obj, string propName, CancellationToken ct)
     {
-        // A bool or DateTime value is turned into text before propName is checked, so any bool
-        // shows as "Открыто"/"Закрыто" whatever the property is. Dates come out as
+        // A bool or DateTime value is turned into text before propName is checked; the only bool
+        // logged is IsClosed, so true shows as "Закрыто" and false as "Открыто". Dates come out as
         // day.month.four-digit year.
-        if (obj is bool stateIo) return stateIo ? "Открыто" : "Закрыто";
+        if (obj is bool stateIo) return stateIo ? "Закрыто" : "Открыто";
         if (obj is DateTime date) return date.ToString("dd.MM.yyyy");
             
         switch (propName)
@@ -42,10 +42,9 @@ public partial class BoardRepository
                 try
                 {
                     if (obj == null) return string.Empty;
-                    // If no task has this close date, the nullable stays empty and ToString gives
-                    // an empty string.
-                    DateTimeOffset? closeDate = await _sphereContext.BoardTask.Where(x => x.CloseDate == (DateTimeOffset)obj).Select(x => x.CloseDate).FirstOrDefaultAsync(ct);
-                    return closeDate.ToString();
+                    // The deadline is the value itself (a new one is logged before it is stored),
+                    // written as the dates above.
+                    return ((DateTimeOffset)obj).ToString("dd.MM.yyyy");
                 } catch (Exception ex)
                 {
                     _logger.LogError(ex, "Срок выполнения не установлен");
@@ -219,7 +218,8 @@ public partial class BoardRepository
     {
         try
         {
-            var initStaff = await _sphereContext.SecUser.Where(x => x.Uid == projectUid).ToArrayAsync(ct);
+            var initStaff = await _sphereContext.SecUser.Where(x => _sphereContext.GroupBoardProject
+                .Any(y => y.ProjectUid == projectUid && y.GroupU.GroupSecUser.Any(z => z.UserUid == x.Uid))).ToArrayAsync(ct);
             return initStaff;
         } catch (Exception ex)
         {

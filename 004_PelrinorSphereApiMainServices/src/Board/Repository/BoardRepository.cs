@@ -118,15 +118,15 @@ public partial class BoardRepository
     [Obsolete("Использовать отдельно Add и Update методы")]
     public async Task<BoardProject> AddOrUpdateProject(BoardProject project, Guid userUid, CancellationToken ct)
     {
-        if (!CanEdit(project.Uid, userUid))
-        {
-            throw new Exception("У пользователя нет прав на редактирование");
-        }
-
         var findProject = await _sphereContext.BoardProject.AsNoTracking().FirstOrDefaultAsync(x => x.Uid == project.Uid, ct);
         if (findProject == null)
         {
             return await AddProject(project, userUid, ct);
+        }
+
+        if (!CanEdit(project.Uid, userUid))
+        {
+            throw new Exception("У пользователя нет прав на редактирование");
         }
 
         return await UpdateProject(project, userUid, ct);
@@ -238,6 +238,7 @@ public partial class BoardRepository
     public async Task<IEnumerable<BoardTask>> GetSprintsForProjectLazy(string projectName, LazyLoadArgs args, Guid userUid, CancellationToken ct)
     {
         var tasksq = _sphereContext.BoardTask.Where(x =>
+                                            x.IsClosed != true &&
                                             x.System == BoardTaskValue.SprintSystem &&
                                             x.ProjectU != null &&
                                             x.ProjectU.Name == projectName &&

@@ -175,10 +175,9 @@ public partial class LaborProtectionRepository
                     // CancellationToken.None keeps this flag write from being cancelled part-way,
                     // so it stays consistent with the change log written next.
                     await _sphereContext.SaveChangesAsync(CancellationToken.None);
-                    // The stub is detached from change tracking as Unchanged, so later
-                    // SaveChangesAsync calls do not re-send it. Another stub with the same key can
-                    // be attached afterwards.
-                    _sphereContext.Entry(soutChangeForDelete).State = EntityState.Unchanged;
+                    // The stub is detached from change tracking, so later SaveChangesAsync calls
+                    // do not re-send it. Another stub with the same key can be attached afterwards.
+                    _sphereContext.Entry(soutChangeForDelete).State = EntityState.Detached;
                     await AddSoutChangeLog(oldSoutView, oldSout, LpChangeProviderTypes.OneS);
                     soutChangeForDelete = null;
                 }
@@ -197,16 +196,17 @@ public partial class LaborProtectionRepository
                         .Property(x => x.HasChanges)
                         .IsModified = true;
                     await _sphereContext.SaveChangesAsync(CancellationToken.None);
-                    _sphereContext.Entry(delEmplTrain).State = EntityState.Unchanged;
+                    _sphereContext.Entry(delEmplTrain).State = EntityState.Detached;
                     await AddEmployeeTrainingChangeLog(oldEmpTrainView, oldTrain, LpChangeProviderTypes.OneS);
                     delEmplTrain = null;
                 }
             }
 
-            //Получаем ID Площадки
-            var orgBranchId = await _sphereContext.LpWorkplace.Where(x => x.Id == employment.WorkplaceId).Select(x => x.OrgBranchId).FirstAsync(ct);
-            // Widening to int? allows a null check. If orgBranchId is a non-nullable int, this
-            // branch never runs.
+            //Получаем ID Площадки: по адресу, как при найме; без адреса остаётся площадка старого рабочего места
+            var orgBranchId = string.IsNullOrEmpty(toDepartment.Address)
+                ? await _sphereContext.LpWorkplace.Where(x => x.Id == employment.WorkplaceId).Select(x => (int?)x.OrgBranchId).FirstAsync(ct)
+                : await _sphereContext.LpOrgBranch.AsNoTracking().Where(x => EF.Functions.ILike(x.Address, toDepartment.Address)).Select(x => (int?)x.Id).FirstOrDefaultAsync(ct);
+            // An address that no site has gives null, and the transfer stops here.
             int? orgBranchIdNull = orgBranchId;
             if (orgBranchIdNull == null)
             {
@@ -241,7 +241,7 @@ public partial class LaborProtectionRepository
                 soutNewWp.PrevWorkplaceId = employment.WorkplaceId;
                 _sphereContext.LpSout.Add(soutNewWp);
                 await _sphereContext.SaveChangesAsync(ct);
-                _sphereContext.Entry(soutNewWp).State = EntityState.Unchanged;
+                _sphereContext.Entry(soutNewWp).State = EntityState.Detached;
                 soutNewWp = null;
             }
             else
@@ -252,7 +252,7 @@ public partial class LaborProtectionRepository
                 {
                     soutByDeletedWpWillNotUsed.PrevWorkplaceId = employment.WorkplaceId;
                     await _sphereContext.SaveChangesAsync(ct);
-                    _sphereContext.Entry(soutByDeletedWpWillNotUsed).State = EntityState.Unchanged;
+                    _sphereContext.Entry(soutByDeletedWpWillNotUsed).State = EntityState.Detached;
                 }
                 soutByDeletedWpWillNotUsed = null;
             }
@@ -275,7 +275,7 @@ public partial class LaborProtectionRepository
             newEmplTrain.EmploymentId = employment2.Id;
             _sphereContext.LpUserEmplTraining.Add(newEmplTrain);
             await _sphereContext.SaveChangesAsync(ct);
-            _sphereContext.Entry(newEmplTrain).State = EntityState.Unchanged;
+            _sphereContext.Entry(newEmplTrain).State = EntityState.Detached;
 
             //Проверяем, нужно ли создать еще и Председателя Комиссии ПМО
             var isPmo = await HasPmoPso(toDepId.Value, toDepDomain?.Id, toDepartment.JobTitle, ct);

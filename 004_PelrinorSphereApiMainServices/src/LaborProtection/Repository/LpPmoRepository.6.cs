@@ -65,6 +65,14 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
                 try
                 {
                     var lst = new LpPmoList {AuthorUid = userUid, Name = name, StateId = LpPmoListState.Created};
+                    // A list's rows are read through its departments, so the list gets those of
+                    // its examinations' employments that no list holds yet (a department is in one
+                    // list at most). They are saved with the list.
+                    var employmentIds = pmos.Select(x => x.EmploymentId).ToArray();
+                    foreach (var departmentId in await _sphereContext.LpUserEmployment.Where(x => employmentIds.Contains(x.Id))
+                                 .Select(x => x.Workplace.DepartmentId).Distinct()
+                                 .Where(d => !_sphereContext.LpPmoListDepartment.Any(x => x.LpDepartmentId == d)).ToArrayAsync(ct))
+                        lst.LpPmoListDepartment.Add(new LpPmoListDepartment { LpDepartmentId = departmentId });
                     var list = _sphereContext.LpPmoList.Add(lst).Entity;
                     // This first save runs inside the transaction, so the list row is rolled back
                     // too if saving the examinations fails.

@@ -21,7 +21,7 @@ namespace Pelrinor.Sphere.Api.Data.DocumentTemplates.Models.TemplateModels.PmoPs
         public DateOnly UserDateOfBirth { get; set; }
 
         [TemplateValue]
-        public bool UserIsMale { get; set; }
+        public bool? UserIsMale { get; set; }
 
         [TemplateValue]
         public string? DepartmentCode { get; set; }
@@ -39,9 +39,9 @@ namespace Pelrinor.Sphere.Api.Data.DocumentTemplates.Models.TemplateModels.PmoPs
         public string Factors { get; set; } = "";
 
         /// <summary>
-        /// The null-forgiving operators mean the PMO view must supply birth date, sex and factors;
-        /// a null birth date or sex throws InvalidOperationException and a null factor list throws
-        /// ArgumentNullException.
+        /// The null-forgiving operators mean the PMO view must supply birth date and factors; a null
+        /// birth date throws InvalidOperationException and a null factor list throws
+        /// ArgumentNullException. A sex that 1C did not send stays empty.
         /// </summary>
         public PmoReferralTemplate(LpPmoView pmo, string responsibleName, string indexNumber)
         {
@@ -50,7 +50,7 @@ namespace Pelrinor.Sphere.Api.Data.DocumentTemplates.Models.TemplateModels.PmoPs
             UserLastName = pmo.UserLastName!;
             UserMiddleName = pmo.UserMiddleName!;
             UserDateOfBirth = pmo.UserDateOfBirth!.Value;
-            UserIsMale = pmo.UserIsMale!.Value;
+            UserIsMale = pmo.UserIsMale;
             ResponsibleName = responsibleName;
             // Local server time, with the date part only.
             PrintDate = DateOnly.FromDateTime(DateTime.Now);
