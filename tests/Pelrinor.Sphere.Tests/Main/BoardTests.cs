@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Models;
+using Pelrinor.Sphere.Api.Main.Services.Board.Repository;
 using Pelrinor.Sphere.Api.Main.Services.Notifications;
 using Xunit;
 
@@ -44,7 +45,7 @@ public class BoardTests : IClassFixture<MainApiFactory>
 
     private static async Task<(BoardProject, BoardTaskState, BoardTaskState)> NewProject(HttpClient client)
     {
-        var project = await Post<BoardProject>(client, "AddProject", new BoardProject { Name = $"Board {Guid.NewGuid():N}" });
+        var project = await Post<BoardProject>(client, "AddOrUpdateProject", new BoardProject { Uid = Guid.NewGuid(), Name = $"Board {Guid.NewGuid():N}" });
         var todo = await Post<BoardTaskState>(client, "AddOrUpdateTaskState", new BoardTaskState { Name = "Нужно сделать", ProjectUid = project.Uid });
         var done = await Post<BoardTaskState>(client, "AddOrUpdateTaskState",
             new BoardTaskState { Name = "Выполнено", ProjectUid = project.Uid, IndexNumber = 1, CanCloseTasks = true });
@@ -65,6 +66,8 @@ public class BoardTests : IClassFixture<MainApiFactory>
 
         first.StateId = done.Id;
         Assert.Equal(done.Id, (await Post<BoardTask>(client, "UpdateTask", first)).StateId);
+        // A renamed column is stored last, yet the finished one is the last by IndexNumber.
+        await Post<BoardTaskState>(client, "AddOrUpdateTaskState", todo);
         var closing = await client.PatchAsync($"{Api}/CloseSprint?closingTaskId={sprint.Id}&receivingTaskId={nextSprint.Id}", null);
         Assert.Equal(HttpStatusCode.OK, closing.StatusCode);
 
@@ -72,6 +75,7 @@ public class BoardTests : IClassFixture<MainApiFactory>
         Assert.Equal((second.Id, nextSprint.Id), (moved.Id, moved.ParentId));
         Assert.True((await client.GetFromJsonAsync<BoardTask>($"{Api}/GetTaskById?taskId={first.Id}")).IsClosed);
         Assert.Equal(nextSprint.Id, Assert.Single(await client.GetFromJsonAsync<BoardTask[]>($"{Api}/GetSprintsForProject?projectName={project.Name}")).Id);
+        Assert.Equal(nextSprint.Id, Assert.Single(await Post<BoardTask[]>(client, $"GetSprintsForProjectLazy?projectName={project.Name}", new { })).Id);
 
         var log = Assert.Single(await client.GetFromJsonAsync<BoardTaskLogs[]>($"{Api}/GetLogsForTaskById?taskId={first.Id}"));
         Assert.Equal(("Состояние", "Нужно сделать", "Выполнено", user.Uid), (log.PropertyName, log.OldValue, log.NewValue, log.AuthorU.Uid));
@@ -91,6 +95,7 @@ public class BoardTests : IClassFixture<MainApiFactory>
 
         Assert.Equal(member.Uid, Assert.Single(await client.GetFromJsonAsync<SecUser[]>($"{Api}/GetUsersForGroup?groupUid={group.Uid}")).Uid);
         Assert.Equal(member.Uid, Assert.Single(await client.GetFromJsonAsync<SecUser[]>($"{Api}/GetUsersForBoardProject?projectUid={project.Uid}")).Uid);
+        Assert.Equal(member.Uid, Assert.Single(await _factory.InScope<BoardRepository, IEnumerable<SecUser>>(r => r.GetUsersForProject(project.Uid, default))).Uid);
         Assert.Equal(group.Uid, Assert.Single(await client.GetFromJsonAsync<Group[]>($"{Api}/GetGroupsForProject?projectUid={project.Uid}")).Uid);
     }
 
@@ -106,7 +111,12 @@ public class BoardTests : IClassFixture<MainApiFactory>
         var quiet = await Post<BoardTask>(client, "AddTask", new BoardTask { Name = "Тихая", ProjectUid = project.Uid, StateId = todo.Id, ResponsibleUid = silent.Uid });
 
         task.StateId = done.Id;
+        task.IsClosed = true;
+        task.CloseDate = new DateTimeOffset(2027, 1, 15, 0, 0, 0, TimeSpan.Zero);
         await Post<BoardTask>(client, "UpdateTask", task);
+        var logs = await client.GetFromJsonAsync<BoardTaskLogs[]>($"{Api}/GetLogsForTaskById?taskId={task.Id}");
+        Assert.Equal(new[] { ("Закрыто", "", "Закрыто"), ("Состояние", "Нужно сделать", "Выполнено"), ("Срок выполнения", "", "15.01.2027") },
+            logs.Select(x => (x.PropertyName, x.OldValue, x.NewValue)).OrderBy(x => x.PropertyName.Length));
 
         var messages = await _factory.InScope<sphereContext, List<MsgMessage>>(db => db.MsgMessage
             .Where(x => x.ObjectUid == task.Uid || x.ObjectUid == quiet.Uid).OrderBy(x => x.Id).ToListAsync());

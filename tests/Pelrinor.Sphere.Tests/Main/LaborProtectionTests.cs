@@ -73,8 +73,8 @@ public class LaborProtectionTests : IClassFixture<DocTemplatesFixture>
     };
 
     /// <summary>
-    /// An org branch, a department that a 1C action adds, two employees that 1C actions hire there,
-    /// and a signed-in user.
+    /// An org branch, a department that a 1C action adds, two employees that 1C actions hire there
+    /// (1C sends no sex for the second), and a signed-in user.
     /// </summary>
     private async Task<Staff> DepartmentWithTwoEmployees()
     {
@@ -90,6 +90,7 @@ public class LaborProtectionTests : IClassFixture<DocTemplatesFixture>
         };
         Assert.True((await Sync(ActionObjTypes.Department, department)).IsChecked);
         var hires = new[] { Hire("Иванов-" + id, department, branch.Address), Hire("Петров-" + id, department, branch.Address) };
+        hires[1].IsMale = null;
         foreach (var hire in hires)
             Assert.True((await Sync(ActionObjTypes.User, hire)).IsChecked);
 
@@ -137,6 +138,32 @@ public class LaborProtectionTests : IClassFixture<DocTemplatesFixture>
     }
 
     [Fact]
+    public async Task A_1c_transfer_moves_the_employee_to_the_department_and_the_site_of_its_address()
+    {
+        var staff = await DepartmentWithTwoEmployees();
+        var other = await DepartmentWithTwoEmployees();
+        var employee = staff.Employees[0];
+        DepartmentInfo Info(LpDepartment d) => new() { Uid = d.OneSUid, Code = d.Code, Name = d.Name };
+        var transfer = new UserAction
+        {
+            Uid = employee.OneSUid, LastName = employee.LastName, FirstName = "Иван",
+            Actions = new List<UserChange>
+            {
+                new()
+                {
+                    ActionType = UsersActionTypes.Transfer,
+                    FromEmployment = new UserEmployment { Department = Info(staff.Department), JobTitle = "Слесарь" },
+                    ToEmployment = new UserEmployment { Department = Info(other.Department), JobTitle = "Токарь", Address = other.Branch.Address }
+                }
+            }
+        };
+
+        Assert.True((await Sync(ActionObjTypes.User, transfer)).IsChecked);
+        var sout = await Db(db => db.LpSoutView.AsNoTracking().SingleAsync(x => x.UserId == employee.Id));
+        Assert.Equal((other.Branch.Id, other.Department.Id, "Токарь"), (sout.OrgBranchId, sout.DepartmentId, sout.WorkplaceJobTitle));
+    }
+
+    [Fact]
     public async Task A_1c_hire_into_an_unknown_department_stays_open_with_the_error_as_its_comment()
     {
         var branch = new LpOrgBranch { Name = "Площадка", Address = "Адрес " + Guid.NewGuid() };
@@ -169,8 +196,11 @@ public class LaborProtectionTests : IClassFixture<DocTemplatesFixture>
 
         var list = await Post<LpPmoListView>(staff.Client, "CreateList?name=Список", Array.Empty<LpDepartment>());
         Assert.Equal(staff.User.Uid, list.AuthorUid);
+        Assert.False(await Get<bool?>(staff.Client, $"IsUserInList?listId={list.Id}"));
         var added = await Send<LpDepartment>(staff.Client, HttpMethod.Put, $"AddDepartmentToList?departmentId={staff.Department.Id}&listId={list.Id}");
         Assert.Equal(staff.Department.Id, added.Id);
+        // The department of a list the user made is the user's.
+        Assert.True(await Get<bool?>(staff.Client, $"IsUserInList?listId={list.Id}"));
         Assert.True(await Get<bool?>(staff.Client, $"HasPmoForDepartment?departmentId={staff.Department.Id}"));
 
         // Both employments of the department are rows of the list, without a PMO yet.
@@ -199,11 +229,21 @@ public class LaborProtectionTests : IClassFixture<DocTemplatesFixture>
     }
 
     [Fact]
-    public async Task A_pmo_referral_is_made_as_pdf_and_several_in_a_zip()
+    public async Task A_submitted_list_shows_its_pmos_whose_referrals_are_made_as_pdf_and_several_in_a_zip()
     {
         var staff = await DepartmentWithTwoEmployees();
-        var employment = await Db(db => db.LpUserEmployment.AsNoTracking().FirstAsync(x => x.UserId == staff.Employees[0].Id));
-        await Db(db => { db.LpPmo.Add(new LpPmo { EmploymentId = employment.Id, IsActive = true }); return db.SaveChangesAsync(); });
+        var ids = staff.Employees.Select(x => x.Id).ToArray();
+        var employments = await Db(db => db.LpUserEmployment.AsNoTracking().Where(x => ids.Contains(x.UserId)).ToArrayAsync());
+        var employment = employments.Single(x => x.UserId == staff.Employees[0].Id);
+        Assert.Equal(2, await Post<int?>(staff.Client, "SubmitList?name=Поданный", employments.Select(x => new LpPmo { EmploymentId = x.Id, IsActive = true })));
+        var listId = await Db(db => db.LpPmoList.Where(x => x.AuthorUid == staff.User.Uid).Select(x => x.Id).SingleAsync());
+        var rows = await Get<LpPmoView[]>(staff.Client, $"GetPmoForList?listId={listId}");
+        Assert.Equal(employments.Select(x => x.Id).Order(), rows.Where(x => x.Id != null).Select(x => x.EmploymentId!.Value).Order());
+
+        // All that the filter selects, not only its first page; the second employee has no sex.
+        var filter = new Dictionary<string, object>((Dictionary<string, object>)FilterEquals("departmentId", staff.Department.Id)) { ["rows"] = 1 };
+        using (var all = new ZipArchive(await (await staff.Client.PostAsJsonAsync($"{Api}/GetPmoReferralsForFilter", filter)).Content.ReadAsStreamAsync()))
+            Assert.Equal(2, all.Entries.Count);
 
         var response = await staff.Client.GetAsync($"{Api}/GetPmoReferral?employmentId={employment.Id}");
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
