@@ -46,9 +46,10 @@ public class BoardTests : IClassFixture<MainApiFactory>
     private static async Task<(BoardProject, BoardTaskState, BoardTaskState)> NewProject(HttpClient client)
     {
         var project = await Post<BoardProject>(client, "AddOrUpdateProject", new BoardProject { Uid = Guid.NewGuid(), Name = $"Board {Guid.NewGuid():N}" });
-        var todo = await Post<BoardTaskState>(client, "AddOrUpdateTaskState", new BoardTaskState { Name = "Нужно сделать", ProjectUid = project.Uid });
+        // The finished column is made first: the columns' order is IndexNumber, not that of their rows.
         var done = await Post<BoardTaskState>(client, "AddOrUpdateTaskState",
             new BoardTaskState { Name = "Выполнено", ProjectUid = project.Uid, IndexNumber = 1, CanCloseTasks = true });
+        var todo = await Post<BoardTaskState>(client, "AddOrUpdateTaskState", new BoardTaskState { Name = "Нужно сделать", ProjectUid = project.Uid });
         return (project, todo, done);
     }
 
@@ -66,8 +67,6 @@ public class BoardTests : IClassFixture<MainApiFactory>
 
         first.StateId = done.Id;
         Assert.Equal(done.Id, (await Post<BoardTask>(client, "UpdateTask", first)).StateId);
-        // A renamed column is stored last, yet the finished one is the last by IndexNumber.
-        await Post<BoardTaskState>(client, "AddOrUpdateTaskState", todo);
         var closing = await client.PatchAsync($"{Api}/CloseSprint?closingTaskId={sprint.Id}&receivingTaskId={nextSprint.Id}", null);
         Assert.Equal(HttpStatusCode.OK, closing.StatusCode);
 
