@@ -386,3 +386,25 @@ SELECT "ResponsibleName", "InitiatorName", "Id", "ResponsibleUid", "InitiatorUid
     "AuthorName", "Comment", "DateEnd", "TrackTypeId", "AcceptorUid", "AcceptorName", "Uid", "IsReady",
     "DateReady", "CommentReady", "ParentActionId", "ControlTypeId", "ResponsibleTypeId"
 FROM "DocVersionActionView";
+
+-- Views for the reports of expired documents and actions. DocActionsView: every action of a
+-- document version with its start, deadline and closing (DateBegin, DateEnd, DateDone), the name of
+-- its document (or the subject of its letter) and the number of its letter. Documents: a document
+-- on execution control, a row for each responsible of the open control actions (ControlTypeId 1, as
+-- for the letters on control) of its actual version, with their earliest deadline and start.
+CREATE VIEW "DocActionsView" AS
+SELECT a."Id" AS "DocActionId", a."ResponsibleUid", a."DateBegin" AS "Start", a."DateEnd" AS "DateExpired",
+    a."DateDone" AS "DateProgressClose", coalesce(d."Name", l."Subject") AS "DocName", l."NumberSend" AS "DocRegNumber"
+FROM "DocDocumentVersionAction" a
+LEFT JOIN "DocDocumentVersion" v ON v."Id" = a."DocumentVersionId"
+LEFT JOIN "DocDocument" d ON d."Id" = v."DocumentId"
+LEFT JOIN "DocLetter" l ON l."Id" = a."DocumentVersionId";
+
+CREATE VIEW "Documents" AS
+SELECT d."Id", min(a."DateEnd") AS "Document_EndExecDateTime", a."ResponsibleUid" AS "Document_ResponsibleUid",
+    min(a."DateBegin") AS "Document_ReceivedDate", d."DateCreate" AS "Document_DateAdd",
+    coalesce(d."Name", l."Subject") AS "Document_NamePreview", l."NumberSend" AS "Document_RegNumber"
+FROM "DocDocument" d
+JOIN "DocDocumentVersionAction" a ON a."DocumentVersionId" = d."ActualVersionId" AND a."ControlTypeId" = 1 AND NOT a."IsDone"
+LEFT JOIN "DocLetter" l ON l."Id" = d."ActualVersionId"
+GROUP BY d."Id", a."ResponsibleUid", d."DateCreate", d."Name", l."Subject", l."NumberSend";

@@ -16,7 +16,7 @@ public partial class sphereContext
         modelBuilder.Entity<AppObject>().HasKey(x => x.Uid);
         modelBuilder.Entity<BoardProjectBoardTaskState>().HasKey(x => new { x.ProjectUid, x.TaskStateId });
         modelBuilder.Entity<BoardTaskWatcher>().HasKey(x => new { x.BoardTaskUid, x.UserUid });
-        modelBuilder.Entity<DocActionsView>().HasKey(x => x.DocActionId);
+        modelBuilder.Entity<DocActionsView>().ToView("DocActionsView").HasKey(x => x.DocActionId);
         modelBuilder.Entity<Faq>().HasKey(x => x.Uid);
         modelBuilder.Entity<FavouriteDocs>().HasKey(x => new { x.UserUid, x.ObjUid });
         modelBuilder.Entity<GroupBoardProject>().HasKey(x => new { x.ProjectUid, x.GroupUid });
@@ -96,8 +96,8 @@ public partial class sphereContext
         // An event is added without its Uid and a comment without its date: the database gives them.
         modelBuilder.Entity<CalEvent>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<CalEventComment>().Property(x => x.DateAdd).HasDefaultValueSql("now()");
-        // The card of a document is kept in the document's row
-        modelBuilder.Entity<Documents>().OwnsOne(x => x.Document);
+        // The card of a document is kept in the document's row (of the view Documents)
+        modelBuilder.Entity<Documents>().ToView("Documents").OwnsOne(x => x.Document);
         // NumerationRepository locks a counter by SQL that names its table and columns so.
         modelBuilder.Entity<DocNumerationCounters>(counter =>
         {

@@ -338,7 +338,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters
                 _logger.LogInformation("Попытка получения списка писем с готовыми, но не закрытыми поручениями от пользователя без указания Guid пользователя");
                 return null;
             }
-            return await _repository.GetDoneLettersForUserAsync(directiveType, userUid, ct, limit, offset);
+            return await _repository.GetDoneLettersForUserAsync(directiveType, userUid, ct, limit, offset, fromUser: true);
         }
 
         /// <summary>

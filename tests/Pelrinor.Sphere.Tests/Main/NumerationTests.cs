@@ -39,6 +39,23 @@ public class NumerationTests : IClassFixture<MainApiFactory>
     }
 
     [Fact]
+    public async Task A_new_year_or_day_moves_the_counter_once_for_all_the_numbers_of_one_call()
+    {
+        // Yearly: starts again at 1; "Numbers": a new day skips two numbers, registered as skipped
+        foreach (var (macroType, numbers, skipped) in new[] { (1, "1 2 3", ""), (2, "3 4 5", "1 2") })
+        {
+            var orgUnit = Guid.NewGuid();
+            var type = Random.Shared.Next(1000, int.MaxValue);
+            await Numeration(s => s.AddDocNumeration(new DocNumeration(
+                new DocNumerationTemplates { TemplateName = $"Numerator {orgUnit}", Prefix = "", Type = type, Subtype = 2, Kind = 3, OrgUnitUid = orgUnit },
+                new DocNumerationCounters { Counter = "10", MacroType = macroType, DateGenerated = DateTime.Today.AddDays(-370) })));
+            Assert.Equal(numbers, string.Join(" ", await Numeration(s => s.GeneratedDocNumerations(Guid.NewGuid(), type, 2, 3, orgUnit, Guid.NewGuid(), "Author", 3))));
+            var registry = await Numeration(s => s.GetSkippedNumerationRegistry(type, 2, 3, null));
+            Assert.Equal(skipped, string.Join(" ", registry.Select(x => x.NumberGenerated).Order()));
+        }
+    }
+
+    [Fact]
     public async Task Without_a_numerator_nothing_is_numbered()
     {
         var orgUnit = Guid.NewGuid();

@@ -37,6 +37,8 @@ public class ReportsTests : IClassFixture<MainApiFactory>
         await Add(document);
         var version = new DocDocumentVersion { DocumentId = document.Id, DateCreate = _now, IsReady = true };
         await Add(version);
+        document.ActualVersionId = version.Id;
+        await _factory.InScope<sphereContext, int>(db => { db.Update(document); return db.SaveChangesAsync(); });
         return version;
     }
 
@@ -82,21 +84,20 @@ public class ReportsTests : IClassFixture<MainApiFactory>
     public async Task Expired_reports_list_the_late_documents_actions_and_steps_of_the_responsible()
     {
         var version = await AddReadyVersion();
-        var letterId = Random.Shared.Next(1_000_000, int.MaxValue);
-        await Add(new DocLetter { Id = version.Id, Uid = version.Uid, NumberSend = "L-1" },
-            new DocDocumentVersionAction { DocumentVersionId = version.Id, TrackTypeId = 2, ResponsibleUid = _responsible, DateSaved = _now,
-                DateBegin = _now.AddDays(-4), DateEnd = _now.AddDays(-3), DateReady = _now.AddDays(-1) },
-            new Documents { Document = new DocumentCard { ResponsibleUid = _responsible, EndExecDateTime = _now.AddDays(-1),
-                ReceivedDate = _now.AddDays(-5), NamePreview = "Late document", RegNumber = "R-1" } },
-            new DocActionsView { DocActionId = letterId, ResponsibleUid = _responsible, Start = _now.AddDays(-5),
-                DateExpired = _now.AddDays(-1), DocName = "Late action", DocRegNumber = "R-2" });
+        // A late directive, and a late open action on control: the document is late too (views DocActionsView, Documents)
+        var directive = new DocDocumentVersionAction { DocumentVersionId = version.Id, TrackTypeId = 2, ResponsibleUid = _responsible, DateSaved = _now,
+            DateBegin = _now.AddDays(-4), DateEnd = _now.AddDays(-3), DateReady = _now.AddDays(-1) };
+        var control = new DocDocumentVersionAction { DocumentVersionId = version.Id, ControlTypeId = 1, ResponsibleUid = _responsible, DateSaved = _now,
+            DateBegin = _now.AddDays(-5), DateEnd = _now.AddDays(-1) };
+        await Add(new DocLetter { Id = version.Id, Uid = version.Uid, NumberSend = "L-1" }, directive, control);
 
         var lateAction = Assert.Single(await Reports(r => r.GetDocActionsExpiredReport(2, _period, _responsible, CancellationToken.None)));
         Assert.Equal((version.DocumentId.Value, "L-1", _responsible), (lateAction.DocId, lateAction.DocNum, lateAction.ResponsibleUid));
         Assert.Equal(1, await Reports(r => r.GetDocExpiredCount(_responsible, _period, CancellationToken.None)));
-        Assert.Equal("R-1", Assert.Single(await Reports(r => r.GetDocExpired(_responsible, _period, CancellationToken.None))).DocRegNumber);
-        Assert.Equal((letterId, "R-2"), Assert.Single(await Reports(r => r.GetDocActionsExpiredCount(_responsible, _period, CancellationToken.None)))
-            is var a ? (a.Actionid, a.DocRegNumber) : default);
+        var lateDocument = Assert.Single(await Reports(r => r.GetDocExpired(_responsible, _period, CancellationToken.None)));
+        Assert.Equal(("Report document", "L-1", control.DateEnd?.Date), (lateDocument.DocName, lateDocument.DocRegNumber, lateDocument.DateExpired?.Date));
+        var lateActions = await Reports(r => r.GetDocActionsExpiredCount(_responsible, _period, CancellationToken.None));
+        Assert.Equal(new[] { (directive.Id, "L-1"), (control.Id, "L-1") }, lateActions.Select(a => (a.Actionid, a.DocRegNumber)).OrderBy(a => a.Item1));
 
         // RatProcView and RatProcStepView are views of the process and step rows with their users' names
         var process = new RatProcess { Uid = Guid.NewGuid(), Name = "Late process", DateAdd = _now.AddDays(-4) };

@@ -46,7 +46,8 @@ public partial class DocumentsRepository
                         .Select(x => new DocContractParty
                         {
                             Uid = x.Uid,
-                            Id = x.Id
+                            Id = x.Id,
+                            OrgUid = newOrgUid
                         }).ToArrayAsync(ct);
                     if (contractParticipants.Any())
                     {

@@ -58,8 +58,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
         }
 
         /// <summary>
-        /// Picks the version with the latest VersDateCreate among rows whose Uid equals docUid;
-        /// returns null when the document has no rows.
+        /// Picks the document's actual version (ActualVersionId) among rows whose Uid equals docUid;
+        /// returns null when the document has no such row.
         /// </summary>
         public async Task<DocDocumentVersionViewBase> GetActualVersionAsync(
             Guid docUid, 
@@ -69,8 +69,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
             {
                 return await _sphereContext.DocDocumentVersionViewBase
                     .AsNoTracking()
-                    .OrderBy(x => x.VersDateCreate)
-                    .LastOrDefaultAsync(x => x.Uid == docUid, ct);
+                    .FirstOrDefaultAsync(x => x.Uid == docUid && x.VersId == x.ActualVersionId, ct);
             }
             catch (Exception e)
             {

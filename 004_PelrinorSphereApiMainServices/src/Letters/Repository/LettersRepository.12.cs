@@ -36,14 +36,14 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
                     _query = _query.Where(x => userDomains.Contains((Guid)x.domainUid));
                 }
 
-                // A numeric DocId skips every other criterion, paging and version selection. Only
-                // the user's domain restriction still applies. A non-numeric DocId, such as "A12",
-                // is ignored and the full filter runs.
+                // A numeric DocId skips every other criterion and paging, and gives the actual
+                // version. Only the user's domain restriction still applies. A non-numeric DocId,
+                // such as "A12", is ignored and the full filter runs.
                 if (!string.IsNullOrEmpty(filter.DocId) && int.TryParse(filter.DocId, out var docId))
                 {
                     // This runs synchronously, does not pass the cancellation token, and yields at
                     // most one letter.
-                    var docLetter = _query.Select(x => x.docLetter).FirstOrDefault(x => x.Id == docId);
+                    var docLetter = _query.Select(x => x.docLetter).FirstOrDefault(x => x.Id == docId && x.VersId == x.ActualVersionId);
                     return await FillLetterData((docLetter == null) ? Array.Empty<DocLetterView>() : new[] { docLetter }, ct, userUid: userUid);
                 }
 
@@ -163,9 +163,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
                 _query = _query.Where(x => subs.Contains((Guid)x.docLetter.PreparerUserUid) || subs.Contains((Guid)x.docLetter.AuthorUid) || x.participant.RoleTypeId == 1 && subs.Contains((Guid)x.participant.EmployeeUid));
                 _query = _query.NumberSearch(filter.LetterNum, filter.IsExactly).BSOSearch(filter.BSONum, filter.IsExactly).TextSearch(filter.FindText, filter.IsExactly);
 
-                // The count is taken after Limit and Offset, so it never exceeds one page. For
-                // example, with Limit 20 and 50 matches, it returns 20.
-                IQueryable<int?>? _ = _query.Execute(filter.Limit, filter.Offset);
+                // The count is taken over all matching letters, without Limit and Offset.
+                IQueryable<int?>? _ = _query.Execute();
 
                 // On any failure the method returns null rather than zero, so callers can tell an
                 // error from an empty result.

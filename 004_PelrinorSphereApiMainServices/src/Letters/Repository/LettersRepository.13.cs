@@ -40,8 +40,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
                 query = FilterBuilder.BSOSearch(query, filter.BSONum, filter.IsExactly);
                 query = FilterBuilder.TextSearch(query, filter.FindText, filter.IsExactly);
 
-                // Paging is applied before the actual versions are resolved.
-                var sequence = FilterBuilder.Execute(query, filter.Limit, filter.Offset);
+                // All matching letters are counted: no paging here.
+                var sequence = FilterBuilder.Execute(query);
                 var actualVersions = await FilterBuilder.GetActualVersionsForLettersCount(_sphereContext.DocLetterView, sequence, ct);
 
                 // Null signals failure. Callers can tell it apart from a real count of zero.

@@ -84,8 +84,8 @@ public partial class LettersRepository
                     (withSubs!.Contains(t.action.ResponsibleUid!.Value))) // фильтр по подстановкам
                 .Select(t => t.letter);
 
-            // The count covers joined letter-action rows, the same rows that are paged.
-            return await baseLetters.AsNoTracking().CountAsync(ct);
+            // The count covers distinct letters, the same ids that are paged.
+            return await FilterBuilder.Execute(baseLetters).CountAsync(ct);
         }
         catch (Exception ex)
         {

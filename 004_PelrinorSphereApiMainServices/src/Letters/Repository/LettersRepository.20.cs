@@ -50,9 +50,7 @@ public partial class LettersRepository
                                       )
                                 select letter;
 
-            // Lazy-load arguments are applied before paging, so Limit and Offset count rows that
-            // remain after them.
-            versionsQuery = versionsQuery.HandleLazyArgs(args);
+            // Lazy-load arguments (filters, sort, page) are applied once, to the actual versions below.
             var versionIds = FilterBuilder.Execute(versionsQuery, filter.Limit, filter.Offset);
 
             // The paged version ids are resolved to letter views here; the earlier query only

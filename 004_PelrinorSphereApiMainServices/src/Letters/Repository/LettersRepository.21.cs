@@ -17,7 +17,7 @@ public partial class LettersRepository
 {
     /// <summary>
     /// Получение писем с готовыми, но не закрытыми поручениями для пользователя
-    /// (с учётом замещаемых пользователей)
+    /// (с учётом замещаемых пользователей), или от него (fromUser: он инициатор поручений)
     /// </summary>
     /// <param name="directiveType"></param>
     /// <param name="userUid"></param>
@@ -26,7 +26,7 @@ public partial class LettersRepository
     /// <param name="offset"></param>
     /// <returns></returns>
     public async Task<IEnumerable<DocLetterView>> GetDoneLettersForUserAsync(int? directiveType, Guid userUid,
-        CancellationToken ct, int limit, int offset)
+        CancellationToken ct, int limit, int offset, bool fromUser = false)
     {
         // A null directiveType disables the type filter and returns every directive type.
         try
@@ -51,7 +51,7 @@ public partial class LettersRepository
                     (directiveType == null || h.action.TrackTypeId == directiveType) &&
                     h.action.IsDone == false &&
                     h.action.IsReady == true &&
-                    (withSubs.Contains((Guid)h.action.ResponsibleUid)))
+                    (withSubs.Contains((Guid)(fromUser ? h.action.InitiatorUid : h.action.ResponsibleUid))))
                 .Select(h => h.letter);
 
             // Limit and offset are applied to the joined query before actual versions are loaded.

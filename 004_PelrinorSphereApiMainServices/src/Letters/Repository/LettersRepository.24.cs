@@ -59,7 +59,6 @@ public partial class LettersRepository
                                                                    && x.action.DateEnd.Value.Date <= filter.PeriodDates.End.Value.Date))
                                                            && x.action.ResponsibleUid == uid)
                                                 .Select(x => x.letter)
-                                                .HandleLazyArgs(args)
                                                 .Execute()
                                                 .ToArrayAsync(ct);
 
@@ -84,11 +83,11 @@ public partial class LettersRepository
                                                         && withSubs.Contains((Guid)x.action.InitiatorUid))
                                             .Select(x => x.letter);
 
-            var ret = await wit.HandleLazyArgs(args).Execute().ToArrayAsync(ct);
+            var ret = await wit.Execute().ToArrayAsync(ct);
             // Letters the user is responsible for, minus those already assigned onward.
             var retIds = docIdsWhereUserResponsible.Except(ret);
             // Read again without the action join, so each letter comes back once instead of once
-            // per action, and only in its actual version.
+            // per action, and only in its actual version; the lazy args page this result only.
             var servedLetters = await _sphereContext.DocLetterView.AsNoTracking()
                     .Where(x => retIds.Contains(x.Id)
                                 && x.VersId == x.ActualVersionId).HandleLazyArgs(args).ToArrayAsync(ct);

@@ -79,10 +79,11 @@ public partial class LettersRepository
                     var receiveMarks = letter.ReceiveMarks.Select(x => (DocLetterReceiveMark)x).ToArray();
                     receiveMarks.AsParallel().ForAll(x => x.LetterUid = docLetter.Uid!.Value);
                     var oldRecMarks = _sphereContext.DocLetterReceiveMark.Where(x => x.LetterUid == docLetter.Uid).AsNoTracking().ToArray();
-                    // Marks are matched by Id and Uid. Matches are updated, new ones inserted, and
-                    // stored marks missing from the request are deleted.
+                    // Marks are matched by Id and Uid. Matches are updated, new ones inserted (each of
+                    // them, though new marks match one another), and stored marks missing from the
+                    // request are deleted.
                     var toUpdate = receiveMarks.Intersect(oldRecMarks, new ReceiveMarkByIdAndUidComparer()).ToArray();
-                    var toInsert = receiveMarks.Except(oldRecMarks, new ReceiveMarkByIdAndUidComparer()).ToArray();
+                    var toInsert = receiveMarks.Where(x => !oldRecMarks.Contains(x, new ReceiveMarkByIdAndUidComparer())).ToArray();
                     var toDelete = oldRecMarks.Except(receiveMarks, new ReceiveMarkByIdAndUidComparer()).ToArray();
 
                     _sphereContext.DocLetterReceiveMark.UpdateRange(toUpdate);

@@ -441,11 +441,11 @@ namespace Pelrinor.Sphere.Api.Main.Services.Numeration.Repository
                     }
 
                     counter.Counter = counterText;
+                    counter.DateGenerated = DateTime.Now;
 
                     listNumbers.Add($"{template.Prefix}{counterText}");
                 }
 
-                counter.DateGenerated = DateTime.Now;
                 await UpdateDocNumerationCounter(counter, CancellationToken.None);
 
                 await transaction.CommitAsync(ct);
