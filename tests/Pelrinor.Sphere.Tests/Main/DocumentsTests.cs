@@ -1,6 +1,7 @@
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.Main.Services.Actions;
+using Pelrinor.Sphere.Api.Main.Services.Contracts;
 using Pelrinor.Sphere.Api.Main.Services.Documents.Repository;
 using Pelrinor.Sphere.Api.Main.Services.Domains;
 using Xunit;
@@ -54,7 +55,10 @@ public class DocumentsTests : IClassFixture<MainApiFactory>
 
         Assert.Equal(actual.Id, (await Documents(r => r.GetActualVersion(document.Id, default))).VersId);
         Assert.Equal(actual.Id, (await Documents(r => r.GetDocDocumentVersionViewBaseActualVersionByDocUidAsync(document.Uid))).VersId);
-        Assert.Equal(2, await Documents(r => r.GetVersionsCountAsync(document.Uid)));
+        // A newer version that is not the actual one
+        await Save(new DocDocumentVersion { DocumentId = document.Id, DateCreate = DateTime.Now.AddMinutes(1) });
+        Assert.Equal(actual.Id, (await Documents(r => r.GetActualVersionAsync(document.Uid))).VersId);
+        Assert.Equal(3, await Documents(r => r.GetVersionsCountAsync(document.Uid)));
         Assert.Equal(first.Uid, (await Documents(r => r.GetDocVersion(first.Id))).VersUid);
 
         var action = await _factory.InScope<ActionsService, DocVersionActionView>(s => s.AddAction(new DocVersionActionView
@@ -111,5 +115,22 @@ public class DocumentsTests : IClassFixture<MainApiFactory>
         Assert.False(await Documents(r => r.ChangeDocRatState(Guid.NewGuid(), 1, default)));
         Assert.Null(await Documents(r => r.GetActualVersion(-1, default)));
         Assert.False(await Documents(r => r.RemoveDocument(-1, default)));
+    }
+
+    [Fact]
+    public async Task The_party_of_a_contract_moves_to_the_new_organisation()
+    {
+        var user = new SecUser { Uid = Guid.NewGuid(), Login = $"documents-{Guid.NewGuid():N}", DomainUid = Guid.NewGuid() };
+        var (customer, contractor, other) = (new CrmPartner { Uid = Guid.NewGuid(), Name = "Customer" },
+            new CrmPartner { Uid = Guid.NewGuid(), Name = "Contractor" }, new CrmPartner { Uid = Guid.NewGuid(), Name = "Other" });
+        await Save(user, customer, contractor, other);
+        var contract = await _factory.InScope<ContractsService, DocContractView>(s => s.AddContract(new DocContractView
+        {
+            Name = "Contract", TypeId = 3, Customer = new DocContractPartyView { OrgUid = customer.Uid }, Contractor = new DocContractPartyView { OrgUid = contractor.Uid }
+        }, user));
+
+        Assert.True(await Documents(r => r.ChangeOfDocOrg(contract.Uid, customer.Uid, other.Uid, null, default)));
+        var moved = await _factory.InScope<ContractsService, DocContractView>(s => s.GetActualVersionForContract(contract.Id.Value));
+        Assert.Equal((other.Uid, contractor.Uid), (moved.Customer?.OrgUid, moved.Contractor?.OrgUid));
     }
 }

@@ -5,6 +5,7 @@ using Pelrinor.Sphere.Api.Main.Services.Actions;
 using Pelrinor.Sphere.Api.Main.Services.Documents.Repository;
 using Pelrinor.Sphere.Api.Main.Services.Favorites;
 using Pelrinor.Sphere.Api.Main.Services.Letters;
+using Pelrinor.Sphere.Api.Main.Services.Letters.Repository;
 using Xunit;
 
 namespace Pelrinor.Sphere.Tests.Main;
@@ -67,12 +68,13 @@ public class LettersTests : IClassFixture<MainApiFactory>
         Assert.Equal(0, await Letters(s => s.GetLettersForUserCount(filter, stranger.Uid, null, null)));
 
         added.Subject = "Updated " + added.Subject;
-        added.ReceiveMarks.Add(new DocLetterReceiveMarkView { NumberReceive = "R-1", DateReceive = DateTime.Today, ReceiverName = receiver.Displaytxt });
+        foreach (var number in new[] { "R-1", "R-2" })
+            added.ReceiveMarks.Add(new DocLetterReceiveMarkView { NumberReceive = number, DateReceive = DateTime.Today, ReceiverName = receiver.Displaytxt });
         var updated = await Letters(s => s.UpdateLetter(added, creator));
 
         Assert.NotNull(updated);
         Assert.Equal(added.Subject, updated.Subject);
-        Assert.Equal("R-1", Assert.Single(updated.ReceiveMarks).NumberReceive);
+        Assert.Equal(new[] { "R-1", "R-2" }, updated.ReceiveMarks.Select(x => x.NumberReceive).Order());
         Assert.Equal(receiver.Uid, Assert.Single(updated.Receivers).EmployeeUid);
         var read = await Letters(s => s.GetActualVersionForLetter(added.Uid.Value));
         Assert.Equal(added.Subject, read.Subject);
@@ -147,6 +149,8 @@ public class LettersTests : IClassFixture<MainApiFactory>
         Assert.Equal(version.VersId, (await Letters(s => s.GetLetterVersion(version.VersUid.Value))).VersId);
         Assert.Equal(version.VersUid, (await Letters(s => s.GetLetterVersion(version.VersId.Value))).VersUid);
         var actual = await Letters(s => s.GetActualVersionForLetter(added.Uid.Value));
+        var byNumber = new DocLetterFilter { DocId = added.Id.ToString() };
+        Assert.Equal(actual.VersId, Assert.Single(await Letters(s => s.GetLettersForSimpleFilter(byNumber))).VersId);
 
         var action = await _factory.InScope<ActionsService, DocVersionActionView>(s => s.AddAction(new DocVersionActionView
         {
@@ -155,6 +159,13 @@ public class LettersTests : IClassFixture<MainApiFactory>
         }, false));
         Assert.Equal(actual.VersId, (await Letters(s => s.GetLetterByAction(action.Id.Value))).VersId);
         Assert.Equal(actual.VersId, (await Letters(s => s.GetLetterByAction(action.Uid.Value))).VersId);
+        // An action of type 21 leads to no letter, by its id as by its Uid
+        var typed = await _factory.InScope<ActionsService, DocVersionActionView>(s => s.AddAction(new DocVersionActionView
+        {
+            DocVersionId = actual.VersId, TypeId = 21, InitiatorUid = Guid.NewGuid(), ResponsibleUid = Guid.NewGuid(), DateBegin = DateTime.Today
+        }, false));
+        Assert.Null(await Letters(s => s.GetLetterByAction(typed.Id.Value)));
+        Assert.Null(await Letters(s => s.GetLetterByAction(typed.Uid.Value)));
 
         var filter = new DocLetterFilter();
         var page = new LazyLoadArgs { Count = 10 };
@@ -172,5 +183,37 @@ public class LettersTests : IClassFixture<MainApiFactory>
         var favourite = Assert.Single(await Letters(s => s.GetFavoriteLettersForUser(creator.Uid)));
         Assert.True(favourite.IsFavorite);
         Assert.Equal(added.Uid, Assert.Single(await Letters(s => s.GetFavoriteLettersForUserLazy(page, creator.Uid))).Uid);
+    }
+
+    [Fact]
+    public async Task Counts_and_pages_take_each_letter_of_the_user_once()
+    {
+        var (creator, sender, receiver) = await AddUsers(3) is var u ? (u[0], u[1], u[2]) : default;
+        var letters = new List<DocLetterView>();
+        foreach (var _ in new[] { 1, 2 })
+        {
+            var letter = NewLetter(sender, receiver);
+            letter.IsReady = true;
+            letters.Add(await Letters(s => s.AddLetter(letter, creator)));
+        }
+        // Open actions on control that the sender gave the receiver, two on the first letter; a ready one on the second
+        foreach (var (versId, controlType, ready) in new[] { (letters[0].VersId, 1, false), (letters[0].VersId, 1, false), (letters[1].VersId, 1, false), (letters[1].VersId, 0, true) })
+            await _factory.InScope<ActionsService, DocVersionActionView>(s => s.AddAction(new DocVersionActionView
+            {
+                DocVersionId = versId, InitiatorUid = sender.Uid, ResponsibleUid = receiver.Uid, TrackTypeId = 2, ControlTypeId = controlType,
+                IsReady = ready, DateBegin = DateTime.Today
+            }, false));
+
+        var onePerPage = new DocLetterFilter { Limit = 1 };
+        Assert.Equal(2, await Letters(s => s.GetLettersForUserCount(onePerPage, receiver.Uid, null, null)));
+        Assert.Equal(2, await _factory.InScope<LettersRepository, int?>(r => r.GetCountWaiterLetter(onePerPage, receiver.Uid, default)));
+        var (filter, second) = (new DocLetterFilter(), new LazyLoadArgs { Offset = 1, Count = 1 });
+        Assert.Equal(2, await Letters(s => s.GetOnControlLettersForUserCount(receiver.Uid, filter)));
+        Assert.Single(await Letters(s => s.GetOnControlLettersForUserLazy(second, receiver.Uid, filter)));
+        Assert.Single(await Letters(s => s.GetUnassignedLettersForUserLazy(second, receiver.Uid, filter)));
+
+        // Ready letters "from" a user are those of the actions he initiated
+        Assert.Equal(letters[1].Uid, Assert.Single(await Letters(s => s.GetReadyLettersFromUser(sender.Uid, null))).Uid);
+        Assert.Empty(await Letters(s => s.GetReadyLettersFromUser(receiver.Uid, null)));
     }
 }
