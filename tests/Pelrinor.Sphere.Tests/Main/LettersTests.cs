@@ -148,6 +148,8 @@ public class LettersTests : IClassFixture<MainApiFactory>
         Assert.Equal((added.Id, sender.Uid), (version.Id, version.Sender.EmployeeUid));
         Assert.Equal(version.VersId, (await Letters(s => s.GetLetterVersion(version.VersUid.Value))).VersId);
         Assert.Equal(version.VersUid, (await Letters(s => s.GetLetterVersion(version.VersId.Value))).VersUid);
+        // Updated, the new version becomes the actual one: the first is the older version now
+        Assert.Equal(version.VersId, (await Letters(s => s.UpdateLetter(version, creator))).ActualVersionId);
         var actual = await Letters(s => s.GetActualVersionForLetter(added.Uid.Value));
         var byNumber = new DocLetterFilter { DocId = added.Id.ToString() };
         Assert.Equal(actual.VersId, Assert.Single(await Letters(s => s.GetLettersForSimpleFilter(byNumber))).VersId);
