@@ -110,8 +110,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
             try
             {
                 // The join matches the action's document version to the letter's version; actions
-                // of type 21 lead to no letter, as by Uid. FirstOrDefaultAsync gives null if the action or its letter is missing, and that
-                // null is passed to FillLetterData.
+                // of type 21 lead to no letter, as by Uid. FirstOrDefaultAsync gives null if the
+                // action or its letter is missing, and that null is passed to FillLetterData.
                 var letter = await _sphereContext.DocDocumentVersionAction.AsNoTracking()
                     .Join(_sphereContext.DocLetterView.AsNoTracking(),
                         actions => actions.DocumentVersionId,
