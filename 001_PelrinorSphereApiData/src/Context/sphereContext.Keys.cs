@@ -96,6 +96,15 @@ public partial class sphereContext
         // An event is added without its Uid and a comment without its date: the database gives them.
         modelBuilder.Entity<CalEvent>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         modelBuilder.Entity<CalEventComment>().Property(x => x.DateAdd).HasDefaultValueSql("now()");
+        // Tags, copies of users, OKPD codes, PMO lists, PMOs, list snapshots and contract lines are
+        // added without a Uid (or with Guid.Empty) as well.
+        modelBuilder.Entity<AppListTag>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<SecUser>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<ManOkpd>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<LpPmoList>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<LpPmo>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<LpPmoListSnapshot>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
+        modelBuilder.Entity<DocContractNomenclature>().Property(x => x.Uid).HasDefaultValueSql("gen_random_uuid()");
         // The card of a document is kept in the document's row
         modelBuilder.Entity<Documents>().OwnsOne(x => x.Document);
         // NumerationRepository locks a counter by SQL that names its table and columns so.

@@ -261,7 +261,7 @@ namespace Pelrinor.Sphere.Api.Data.Models
                 Uid = contractView.VersUid.GetValueOrDefault(),
                 DocumentId = contractView.Id,
                 HasRat = contractView.RatState,
-                StateId = contractView.StateId,
+                StateId = contractView.VersStateId,
                 DateBegin = contractView.VersDateBegin,
                 DateEnd = contractView.VersDateEnd,
                 DateCreate = contractView.VersDateCreate.GetValueOrDefault(),

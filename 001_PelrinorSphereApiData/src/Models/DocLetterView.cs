@@ -97,7 +97,7 @@ public class DocLetterView
 			LetterDirection = letterView.LetterDirection,
 			NumberSend = letterView.NumberSend,
 			TempNumberSend = letterView.TempNumberSend,
-			StateId = letterView.StateId,
+			StateId = letterView.VersStateId,
 			DateBegin = letterView.VersDateBegin,
 			DateEnd = letterView.VersDateEnd,
 			PreparerName = letterView.PreparerUserName,

@@ -34,13 +34,13 @@ public struct Period
 				End = DateTime.Today;
 				break;
 			case FilterPeriod.НЕДЕЛЯ:
-				// On a Wednesday (3) the shift is -2, so the range starts on Monday.
-				int diff1 = -1 * ((int)DateTime.Today.DayOfWeek - 1);
+				// On a Wednesday (3) the shift is -2, on a Sunday (0) -6, so the range starts on Monday.
+				int diff1 = -1 * (((int)DateTime.Today.DayOfWeek + 6) % 7);
 				Start = DateTime.Today.AddDays(diff1);
 				End = DateTime.Today;
 				break;
 			case FilterPeriod.НЕДЕЛЯ_прошлая:
-				int diff2 = -1 * ((int)DateTime.Today.DayOfWeek + 6);
+				int diff2 = -1 * (((int)DateTime.Today.DayOfWeek + 6) % 7 + 7);
 				Start = DateTime.Today.AddDays(diff2);
 				End = DateTime.Today;
 				break;
@@ -71,15 +71,15 @@ public struct Period
 	public TimeSpan? Interval { get => End - Start; }
 
 	/// <summary>
-	/// A null Start counts as the earliest possible value, so the other range's start wins. Returns
-	/// null only when both ends are set and Start is later than End.
+	/// A null Start counts as the earliest possible value and a null End as the latest, so the
+	/// other range's bound wins. Returns null only when both ends are set and Start is later than End.
 	/// </summary>
 	public static Period? IntersectMax(Period range1, Period range2)
 	{
 		Period result = new()
 		{
 			Start = range1.Start.GetValueOrDefault() < range2.Start.GetValueOrDefault() ? range2.Start : range1.Start,
-			End = range1.End.GetValueOrDefault() < range2.End.GetValueOrDefault() ? range1.End : range2.End,
+			End = range1.End.GetValueOrDefault(DateTimeOffset.MaxValue) < range2.End.GetValueOrDefault(DateTimeOffset.MaxValue) ? range1.End : range2.End,
 		};
 
 		if (result.Start.HasValue && result.End.HasValue && result.Start > result.End)

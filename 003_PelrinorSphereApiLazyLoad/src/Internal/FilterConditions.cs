@@ -223,16 +223,16 @@ namespace Pelrinor.Sphere.Api.LazyLoad.Internal
 
             // The "as double?" cast gives null unless the property's type is double or double?.
             var doubleValue = Utils.Deserialize(value, type) as double?;
-            // A whole number covers values up to that number plus 0.9. For example, 3 matches 3
-            // through 3.9, but 3.95 is excluded. A fractional value matches only itself.
-            var upper = doubleValue % 1 == 0 ? doubleValue + 0.9 : doubleValue;
+            // A whole number covers values from that number up to, not including, the next one. For
+            // example, 3 matches 3 through 3.95 but not 4. A fractional value matches only itself.
+            var whole = doubleValue % 1 == 0;
+            var upper = ExpressionExtensions.Variable(whole ? doubleValue + 1 : doubleValue);
             
             return ExpressionExtensions.Lambda<Func<T, bool>>(
                 ExpressionExtensions.Variable(doubleValue)
                     .LessThanOrEqual(property)
                     .And(
-                        property
-                            .LessThanOrEqual(ExpressionExtensions.Variable(upper))
+                        whole ? property.LessThan(upper) : property.LessThanOrEqual(upper)
                     ),
                 parameter
             );

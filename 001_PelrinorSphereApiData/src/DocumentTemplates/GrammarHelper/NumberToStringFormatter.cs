@@ -76,16 +76,16 @@ namespace Pelrinor.Sphere.Api.Data.DocumentTemplates.GrammarHelper
 			rez.Insert(0, StringifyValue(rest, false, "тысяча", "тысячи", "тысяч"));
 			rest /= 1000;
 
-			rez.Insert(0, StringifyValue(rest, false, "миллион", "миллиона", "миллионов"));
+			rez.Insert(0, StringifyValue(rest, true, "миллион", "миллиона", "миллионов"));
 			rest /= 1000;
 
-			rez.Insert(0, StringifyValue(rest, false, "миллиард", "миллиарда", "миллиардов"));
+			rez.Insert(0, StringifyValue(rest, true, "миллиард", "миллиарда", "миллиардов"));
 			rest /= 1000;
 
-			rez.Insert(0, StringifyValue(rest, false, "триллион", "триллиона", "триллионов"));
+			rez.Insert(0, StringifyValue(rest, true, "триллион", "триллиона", "триллионов"));
 			rest /= 1000;
 
-			rez.Insert(0, StringifyValue(rest, false, "триллиард", "триллиарда", "триллиардов"));
+			rez.Insert(0, StringifyValue(rest, true, "триллиард", "триллиарда", "триллиардов"));
 
 			if (isNegative)
 				rez.Insert(0, "минус ");
@@ -99,7 +99,7 @@ namespace Pelrinor.Sphere.Api.Data.DocumentTemplates.GrammarHelper
 			// This array is rebuilt on each call because the feminine branch overwrites entries 1
 			// and 2.
 			var retstr = new[] { "", "один ", "два ", "три ", "четыре ", "пять ", "шесть ", "семь ", "восемь ", "девять ",
-									"десять ", "одиннадцать ", "двенадцать ", "тринадцать ", "четырнадцать ",		"пятнадцать ", "шестнадцать ", "семьнадцать ", "восемьнадцать ", "девятнадцать " };
+									"десять ", "одиннадцать ", "двенадцать ", "тринадцать ", "четырнадцать ",		"пятнадцать ", "шестнадцать ", "семнадцать ", "восемнадцать ", "девятнадцать " };
 			if (number % 1000 == 0) return string.Empty;
 			// With male false, 1 and 2 take feminine forms, so 2021 reads "две тысячи двадцать
 			// один".

@@ -101,7 +101,7 @@ public class FileControllerService
                     using (var file = new FileStream(source.FullName, FileMode.Open, FileAccess.Read,
                                FileShare.Read))
                     {
-                        preview = await _convertingService.ConvertToPdf(file, extension, ct);
+                        preview = await _convertingService.ConvertToPdf(file, extension.TrimStart('.'), ct);
                     }
 
                     // A null conversion result yields null for the whole preview; nothing is

@@ -58,35 +58,30 @@ public class FilesRepository
         return await _db.DocFile.Where(x =>
                 x.Deleted != true && !x.IsOtherObject && x.IsReady == true && x.IsArchived != true &&
                 x.AppObjectFiles.Any(z => z.ObjectTypeId == objectType))
-            .HandleLazyArgs(args)
-            .CountAsync(cancellationToken: ct);
+            .LazyGetCountAsync(args, ct);
     }
 
     // Метод для получения файлов по объекту
     public async Task<IEnumerable<DocFile>> GetFilesForObject(Guid objUid, AppFileTypes? fileTypeId, CancellationToken ct)
     {
-        var ids = await _db.AppObjectFile.Where(x => x.ObjectUid == objUid).Select(x => (Guid) x.FileUid).ToArrayAsync(cancellationToken: ct);
+        // The file type is kept on the link (AddFileInfo), so the filter reads it there.
+        var ids = await _db.AppObjectFile.Where(x => x.ObjectUid == objUid && (fileTypeId == null || x.FileTypeId == fileTypeId))
+            .Select(x => (Guid) x.FileUid).ToArrayAsync(cancellationToken: ct);
 
         var files = new List<DocFile>();
         foreach (var fileUid in ids)
         {
-            // A cache hit is taken as is, so the file is listed even when it is not ready; only
-            // the database path below applies the readiness filter.
             var docfile = await _cache.GetEntry(fileUid, ct);
 
             if (docfile is not null)
             {
-                //объект был удален?
-                if (docfile.Deleted is true)
+                //объект был удален или файл не готов?
+                if (docfile.Deleted is true || !docfile.IsReady)
                 {
                     continue;
                 }
                 
-                //фильтр по типу книги
-                if (fileTypeId is null || docfile.KindId == (int)fileTypeId)
-                {
-                    files.Add(docfile);
-                }
+                files.Add(docfile);
             }
             else
             {
@@ -96,12 +91,6 @@ public class FilesRepository
                 
                 //файл не готов - пропускаем
                 if (docFile is null)
-                {
-                    continue;
-                }
-                
-                //фильтр по типу книги
-                if (fileTypeId is not null && docFile.KindId != (int)fileTypeId)
                 {
                     continue;
                 }
@@ -119,7 +108,9 @@ public class FilesRepository
     // Метод для получения файлов по объекту
     public async Task<IEnumerable<DocFile>> GetFilesForObjectWithDeleted(Guid objUid, AppFileTypes? fileTypeId, CancellationToken ct)
     {
-        var ids = await _db.AppObjectFile.Where(x => x.ObjectUid == objUid).Select(x => (Guid) x.FileUid).ToArrayAsync(cancellationToken: ct);
+        // The file type is kept on the link (AddFileInfo), so the filter reads it there.
+        var ids = await _db.AppObjectFile.Where(x => x.ObjectUid == objUid && (fileTypeId == null || x.FileTypeId == fileTypeId))
+            .Select(x => (Guid) x.FileUid).ToArrayAsync(cancellationToken: ct);
 
         var files = new List<DocFile>();
         foreach (var fileUid in ids)
@@ -128,11 +119,7 @@ public class FilesRepository
 
             if (docfile is not null)
             {
-                //фильтр по типу книги
-                if (fileTypeId is null || docfile.KindId == (int)fileTypeId)
-                {
-                    files.Add(docfile);
-                }
+                files.Add(docfile);
             }
             else
             {
@@ -141,12 +128,6 @@ public class FilesRepository
                 var docFile = await GetFileInfo(fileUid, null, ct);
 
                 if (docFile is null)
-                {
-                    continue;
-                }
-
-                //фильтр по типу книги
-                if (fileTypeId is not null && docFile.KindId != (int)fileTypeId)
                 {
                     continue;
                 }
@@ -164,9 +145,8 @@ public class FilesRepository
     {
         try
         {
-            // Guid.Empty is passed as the user, and the link below also records Guid.Empty as its
-            // creator; the user returned only supplies the organization.
-            var user = await _usersService.GetUser(Guid.Empty, ct);
+            // The file's author is the link's creator; the user supplies the organization.
+            var user = await _usersService.GetUser(fileInfo.AuthorUid, ct);
             
             // The file row and its object link are committed together, so a failure on the link
             // leaves no file without an owner object.
@@ -180,7 +160,7 @@ public class FilesRepository
             _db.AppObjectFile.Add(new AppObjectFile
             {
                 FileUid = fileInfo.Uid, ObjectUid = objUid, CreatedByMap = 1, DateCreate = DateTime.Now,
-                AuthorUid = Guid.Empty, ObjectTypeId = objectTypeId, FileTypeId = fileTypeId,
+                AuthorUid = fileInfo.AuthorUid, ObjectTypeId = objectTypeId, FileTypeId = fileTypeId,
                 OrganizationUid = user?.MainOrg
             });
             
@@ -234,11 +214,9 @@ public class FilesRepository
 
             file.Comment = comment;
 
-            // The result of UpdateFileInfo is ignored; a failed save is logged there but this
-            // method still returns true.
             var res = await UpdateFileInfo(file, ct);
             
-            return true;
+            return res is not null;
         }
         catch (Exception e)
         {
@@ -247,7 +225,7 @@ public class FilesRepository
         }
     }
 
-    public async Task<bool> UpdateStatus(Guid fileUid, bool isReady, CancellationToken ct)
+    public async Task<bool> UpdateStatus(Guid fileUid, bool isReady, CancellationToken ct, bool? deleted = null)
     {
         _logger.LogInformation($"Обновление статуса готовности файла {fileUid} - {isReady}");
 
@@ -265,9 +243,11 @@ public class FilesRepository
             
             _db.Attach(file);
             file.IsReady = isReady;
+            // Deleted is written only when given: the stub's null stays unchanged otherwise.
+            file.Deleted = deleted;
 
-            // Marks only IsReady as modified, so the UPDATE leaves every other column of the row
-            // as it is in the database.
+            // Marks IsReady as modified (Deleted only when it was given), so the UPDATE leaves every
+            // other column of the row as it is in the database.
             _db.Entry(file).Property(x => x.IsReady).IsModified = true;
             await _db.SaveChangesAsync(ct);
 
@@ -298,9 +278,8 @@ public class FilesRepository
 
     public async Task<bool> MarkAsDeleted(Guid fileUid, CancellationToken ct)
     {
-        // Deletion here only clears IsReady; the Deleted flag is not set, so lists that read
-        // straight from the database skip the file because it is not ready.
-        return (await UpdateStatus(fileUid, false, ct));
+        // Deletion clears IsReady and sets the Deleted flag.
+        return (await UpdateStatus(fileUid, false, ct, true));
     }
 
     public async Task<IEnumerable<DocFileAudit>> GetFileActions(Guid fileUid, CancellationToken ct)

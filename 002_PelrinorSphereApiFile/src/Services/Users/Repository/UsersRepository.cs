@@ -35,14 +35,15 @@ public class UsersRepository
         
         try
         {
-            // Only Uid and Login are read, so every other SecUser member keeps its default.
+            // Only Uid, Login and MainOrg are read, so every other SecUser member keeps its default.
             var value = await _sphereContext.SecUser
                 .AsNoTracking()
                 .Where(x => x.Uid == userUid)
                 .Select(x => new SecUser
                 {
                     Uid = x.Uid,
-                    Login = x.Login
+                    Login = x.Login,
+                    MainOrg = x.MainOrg
                 })
                 .FirstOrDefaultAsync(ct);
 

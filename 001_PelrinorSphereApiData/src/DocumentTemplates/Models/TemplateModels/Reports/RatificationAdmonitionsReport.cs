@@ -57,9 +57,9 @@ namespace Pelrinor.Sphere.Api.Data.DocumentTemplates.Models.TemplateModels.Repor
             // Max throws on an empty steps sequence, so at least one step is needed; if every
             // DateEnd is null, the result is DateTime.MinValue.
             EndDate = steps.Max(x => x.DateEnd).GetValueOrDefault();
-            // As with FileName, the contract number is used first and the letter number is the
+            // As with FileName, the letter number is used first and the contract number is the
             // fallback.
-            Number = processContract?.ContractNumber ?? processLetter?.NumberSend;
+            Number = processLetter?.NumberSend ?? processContract?.ContractNumber;
             if (processContract != null)
             {
                 // Expense contracts show the contractor and every other subtype shows the
