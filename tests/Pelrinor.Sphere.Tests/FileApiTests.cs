@@ -8,6 +8,8 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Pelrinor.Sphere.Api.Data.Context;
+using Pelrinor.Sphere.Api.Data.DataExtensions;
+using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.File;
 using Pelrinor.Sphere.Stubs;
@@ -27,9 +29,19 @@ public class FileApiFixture : IAsyncLifetime
 
     public string Login { get; } = "file-api-test-" + Guid.NewGuid();
 
+    public SecUser User { get; private set; }
+
+    /// <summary>The names of the files the converting stand-in was sent.</summary>
+    public List<string> Converted { get; } = new();
+
     public async Task InitializeAsync()
     {
         _converter = ConvertingServer.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        _converter.Use(async (context, next) =>
+        {
+            Converted.Add((await context.Request.ReadFormAsync()).Files[0].FileName);
+            await next();
+        });
         await _converter.StartAsync();
         Factory = new WebApplicationFactory<Startup>().WithWebHostBuilder(builder =>
             builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(
@@ -37,7 +49,8 @@ public class FileApiFixture : IAsyncLifetime
 
         using var scope = Factory.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<sphereContext>();
-        db.SecUser.Add(new SecUser { Uid = Guid.NewGuid(), Login = Login });
+        User = new SecUser { Uid = Guid.NewGuid(), Login = Login, MainOrg = Guid.NewGuid() };
+        db.SecUser.Add(User);
         await db.SaveChangesAsync();
     }
 
@@ -60,11 +73,11 @@ public class FileApiTests : IClassFixture<FileApiFixture>
         _client = SphereSignIn.CreateClient(fixture.Factory, fixture.Login);
     }
 
-    private async Task<DocFile> AddFileInfo(Guid objUid, string name, byte[] content, string hash = null)
+    private async Task<DocFile> AddFileInfo(Guid objUid, string name, byte[] content, string hash = null, string types = "")
     {
-        var response = await _client.PostAsJsonAsync($"{Api}/{objUid}/AddFileInfo", new DocFile
+        var response = await _client.PostAsJsonAsync($"{Api}/{objUid}/AddFileInfo{types}", new DocFile
         {
-            Name = name, FileSize = content.Length, DateSaved = DateTime.Now,
+            Name = name, FileSize = content.Length, DateSaved = DateTime.Now, AuthorUid = _fixture.User.Uid,
             FileHash = hash ?? DocFile.CreateHash(new MemoryStream(content))
         });
         response.EnsureSuccessStatusCode();
@@ -75,9 +88,9 @@ public class FileApiTests : IClassFixture<FileApiFixture>
         _client.PutAsync($"{Api}/{fileUid}/AddFileChunk/?position={position}",
             new MultipartFormDataContent { { new ByteArrayContent(chunk), "fileChunk", "fileChunk" } });
 
-    private async Task<DocFile> Upload(Guid objUid, string name, byte[] content)
+    private async Task<DocFile> Upload(Guid objUid, string name, byte[] content, string types = "")
     {
-        var file = await AddFileInfo(objUid, name, content);
+        var file = await AddFileInfo(objUid, name, content, null, types);
         (await AddFileChunk(file.Uid, 0, content)).EnsureSuccessStatusCode();
         return file;
     }
@@ -95,6 +108,31 @@ public class FileApiTests : IClassFixture<FileApiFixture>
         Assert.True(info.IsReady);
         Assert.Equal("chunks.txt", info.Name);
         Assert.Equal(content, await _client.GetByteArrayAsync($"{Api}/{file.Uid}"));
+
+        Assert.Equal(HttpStatusCode.OK, (await _client.PutAsJsonAsync($"{Api}/{file.Uid}/Comment", "note")).StatusCode);
+        // A comment PostgreSQL cannot store is not saved, and the call says so
+        Assert.Equal(HttpStatusCode.NotFound, (await _client.PutAsJsonAsync($"{Api}/{file.Uid}/Comment", "bad\0")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Typed_files_are_listed_by_their_type_counted_whole_and_linked_to_their_author()
+    {
+        var objUid = Guid.NewGuid();
+        var prefix = "typed-" + Guid.NewGuid().ToString("N");
+        var types = $"WithType?objectTypeId={(int)AppObjectTypes.Pmo}&fileTypeId={(int)AppFileTypes.PmoResults}";
+        await Upload(objUid, prefix + "-1.txt", "1"u8.ToArray(), types);
+        await Upload(objUid, prefix + "-2.txt", "2"u8.ToArray(), types);
+
+        Assert.Equal(2, (await _client.GetFromJsonAsync<DocFile[]>($"{Api}/Object/{objUid}?fileTypeId={(int)AppFileTypes.PmoResults}")).Length);
+        Assert.Empty(await _client.GetFromJsonAsync<DocFile[]>($"{Api}/Object/{objUid}?fileTypeId={(int)AppFileTypes.PmoReferrals}"));
+
+        var args = new LazyLoadArgs { Count = 1, Filters = new() { ["name"] = new LazyLoadFilter { ConditionName = "startsWith", Value = prefix } } };
+        var count = await _client.PostAsJsonAsync($"{Api}/LazyCount?objectType={(int)AppObjectTypes.Pmo}", args);
+        Assert.Equal(2, await count.Content.ReadFromJsonAsync<int>());
+
+        using var scope = _fixture.Factory.Services.CreateScope();
+        var links = scope.ServiceProvider.GetRequiredService<sphereContext>().AppObjectFile.Where(x => x.ObjectUid == objUid).ToArray();
+        Assert.All(links, x => Assert.Equal((_fixture.User.Uid, _fixture.User.MainOrg), (x.AuthorUid, x.OrganizationUid)));
     }
 
     [Fact]
@@ -119,6 +157,7 @@ public class FileApiTests : IClassFixture<FileApiFixture>
 
         var pdf = await _client.GetByteArrayAsync($"{Api}/{file.Uid}/Preview");
         Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
+        Assert.Contains("file.docx", _fixture.Converted);
     }
 
     [Fact]
@@ -143,6 +182,7 @@ public class FileApiTests : IClassFixture<FileApiFixture>
 
         Assert.Empty(await _client.GetFromJsonAsync<DocFile[]>($"{Api}/Object/{objUid}"));
         Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"{Api}/{file.Uid}/Info")).StatusCode);
+        Assert.True(Assert.Single(await _client.GetFromJsonAsync<DocFile[]>($"{Api}/Object/{objUid}/WithDeleted")).Deleted);
     }
 
     [Fact]
@@ -157,9 +197,12 @@ public class FileApiTests : IClassFixture<FileApiFixture>
     public async Task Chunk_that_does_not_match_the_hash_is_refused()
     {
         var content = "content"u8.ToArray();
-        var file = await AddFileInfo(Guid.NewGuid(), "bad.txt", content, DocFile.CreateHash(new MemoryStream("other"u8.ToArray())));
+        var objUid = Guid.NewGuid();
+        var file = await AddFileInfo(objUid, "bad.txt", content, DocFile.CreateHash(new MemoryStream("other"u8.ToArray())));
 
         Assert.Equal(HttpStatusCode.NotFound, (await AddFileChunk(file.Uid, 0, content)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"{Api}/{file.Uid}/Info")).StatusCode);
+        // Nor is it listed with the object's files (nor zipped with them)
+        Assert.Empty(await _client.GetFromJsonAsync<DocFile[]>($"{Api}/Object/{objUid}"));
     }
 }
