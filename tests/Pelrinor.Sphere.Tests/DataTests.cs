@@ -1,6 +1,8 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Pelrinor.Sphere.Api.Data.Context;
+using Pelrinor.Sphere.Api.Data.DocumentTemplates.GrammarHelper;
+using Pelrinor.Sphere.Api.Data.DocumentTemplates.Models.TemplateModels.Reports;
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 using Pelrinor.Sphere.Api.LazyLoad;
@@ -56,5 +58,45 @@ public class DataTests
             Assert.Empty(await context.AppTag.LazyLoadAsync(none));
             Assert.Equal(0, await context.AppTag.LazyGetCountAsync(none));
         }
+    }
+
+    [Fact]
+    public void WholePartFilterTakesTheWholeUnit()
+    {
+        var rows = new double?[] { 2.99, 3, 3.95, 4 }.Select(x => new LpSout { ClassOfConditions = x }).AsQueryable();
+        var filter = new Dictionary<string, LazyLoadFilter> { ["classOfConditions"] = new() { ConditionName = "wholePartEqualCondition", Value = 3 } };
+        Assert.Equal(new double?[] { 3, 3.95 }, rows.LazyFilter(filter).Select(x => x.ClassOfConditions));
+    }
+
+    [Fact]
+    public void WeeksStartOnMondayAndAnOpenEndLeavesTheOtherOne()
+    {
+        // (Sunday is the day that showed the fault: the week then began on the next Monday)
+        var week = new Period(FilterPeriod.НЕДЕЛЯ).Start!.Value;
+        Assert.Equal(DayOfWeek.Monday, week.DayOfWeek);
+        Assert.InRange((DateTime.Today - week.Date).Days, 0, 6);
+        Assert.Equal(week.AddDays(-7), new Period(FilterPeriod.НЕДЕЛЯ_прошлая).Start);
+
+        var jan31 = new DateTimeOffset(2025, 1, 31, 0, 0, 0, TimeSpan.Zero);
+        Assert.Equal(jan31, Period.IntersectMax(new Period(null, null), new Period(null, jan31))!.Value.End);
+    }
+
+    [Fact]
+    public void NumbersInWordsAreFeminineOnlyInThousands()
+    {
+        var words = new NumberToStringFormatter();
+        Assert.Equal("два миллиона одна тысяча семнадцать", words.Format(2_001_017));
+        Assert.Equal("один миллиард восемнадцать", words.Format(1_000_000_018L));
+    }
+
+    [Fact]
+    public void AdmonitionsReportOfALetterAndAContractNamesAndNumbersTheLetter()
+    {
+        var report = new RatificationAdmonitionsReport(new RatProcView(), new[] { new RatProcStepView() },
+            new DocLetterView { SubtypeId = 1, NumberSend = "L-1" },
+            new DocContractView { ContractNumber = "C-1", Customer = new DocContractPartyView(), PriceCurrencyId = 1 },
+            Array.Empty<RatProcessAdmonition>(), "user");
+        Assert.Contains("№L-1", report.FileName);
+        Assert.Equal("L-1", report.Number);
     }
 }
