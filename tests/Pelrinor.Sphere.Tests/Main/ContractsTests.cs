@@ -50,8 +50,11 @@ public class ContractsTests : IClassFixture<MainApiFactory>
         var suffix = Guid.NewGuid().ToString("N");
         var (user, customer, contractor) = await CreateUserAndPartners(suffix);
 
-        var added = await Contracts(s => s.AddContract(NewContract(suffix, customer.Uid, contractor.Uid), user));
+        var contract = NewContract(suffix, customer.Uid, contractor.Uid);
+        (contract.StateId, contract.VersStateId) = (1, 2);
+        var added = await Contracts(s => s.AddContract(contract, user));
         Assert.Equal((customer.Name, contractor.Name), (added.Customer.OrgName, added.Contractor.OrgName));
+        Assert.Equal((1, 2), (added.StateId, added.VersStateId));
         Assert.Equal($"Item {suffix}", Assert.Single(added.Nomenclature).Name);
 
         var args = new LazyLoadArgs
@@ -81,6 +84,11 @@ public class ContractsTests : IClassFixture<MainApiFactory>
         Assert.Equal(profit.Id, Assert.Single(await Contracts(s => s.GetProfitForContract(added.Uid))).Id);
         Assert.True(await Contracts(s => s.RemoveProfit(profit.Id)));
         Assert.Empty(await Contracts(s => s.GetProfitForContract(added.Uid)));
+
+        // A new line is added beside the stored one; each has a Uid of its own
+        added.Nomenclature.Add(new DocContractNomenclatureView { Name = $"Second {suffix}", Amount = 100, ContractUid = added.Nomenclature[0].ContractUid });
+        var updated = await Contracts(s => s.UpdateContract(added, user));
+        Assert.Equal(2, updated.Nomenclature.Select(x => x.Uid).Where(x => x != null && x != Guid.Empty).Distinct().Count());
     }
 
     [Fact]

@@ -169,6 +169,7 @@ public class LaborProtectionTests : IClassFixture<DocTemplatesFixture>
 
         var list = await Post<LpPmoListView>(staff.Client, "CreateList?name=Список", Array.Empty<LpDepartment>());
         Assert.Equal(staff.User.Uid, list.AuthorUid);
+        Assert.NotEqual(Guid.Empty, list.Uid!.Value);
         var added = await Send<LpDepartment>(staff.Client, HttpMethod.Put, $"AddDepartmentToList?departmentId={staff.Department.Id}&listId={list.Id}");
         Assert.Equal(staff.Department.Id, added.Id);
         Assert.True(await Get<bool?>(staff.Client, $"HasPmoForDepartment?departmentId={staff.Department.Id}"));
@@ -180,6 +181,7 @@ public class LaborProtectionTests : IClassFixture<DocTemplatesFixture>
 
         var pmo = await Post<LpPmoView>(staff.Client, "AddPmo", new LpPmo { EmploymentId = rows[0].EmploymentId!.Value, WorkExp = 3, IsActive = true, Factor = { factor } });
         Assert.Equal(list.Id, pmo.ListId);
+        Assert.NotEqual(Guid.Empty, pmo.Uid!.Value);
         Assert.Equal(factor.Code, Assert.Single(pmo.Factor).Code);
         Assert.Single(await Get<LpPmoView[]>(staff.Client, $"GetPmoForList?listId={list.Id}"), x => x.Id == pmo.Id);
         pmo.WorkExp = 5;
@@ -196,6 +198,11 @@ public class LaborProtectionTests : IClassFixture<DocTemplatesFixture>
         var log = await Get<LpChangeLogsView[]>(staff.Client, $"GetChangeLog?objId={list.Id}&objTypeId={(int)LpChangeType.PmoLists}");
         Assert.Contains(log, x => x.PropertyName == "Название" && x.NewValue == "Список цеха" && x.AuthorName == "Охрана Труда");
         Assert.Contains(log, x => x.PropertyName == "Состояние" && x.NewValue == "Доработать");
+
+        // A completed list is kept as a snapshot
+        await Post<LpPmoListView>(staff.Client, "UpdatePmoList",
+            new LpPmoList { Id = list.Id!.Value, Name = "Список цеха", StateId = LpPmoListState.Completion, AuthorUid = staff.User.Uid });
+        Assert.NotEqual(Guid.Empty, await Db(db => db.LpPmoListSnapshot.Where(x => x.ListId == list.Id).Select(x => x.Uid).SingleAsync()));
     }
 
     [Fact]

@@ -49,9 +49,12 @@ public class LettersTests : IClassFixture<MainApiFactory>
     public async Task A_letter_is_added_listed_for_its_participants_marked_received_updated_published_and_removed()
     {
         var (creator, sender, receiver, stranger) = await AddUsers(4) is var u ? (u[0], u[1], u[2], u[3]) : default;
-        var added = await Letters(s => s.AddLetter(NewLetter(sender, receiver), creator));
+        var letter = NewLetter(sender, receiver);
+        (letter.StateId, letter.VersStateId) = (1, 2);
+        var added = await Letters(s => s.AddLetter(letter, creator));
 
         Assert.NotNull(added);
+        Assert.Equal(2, added.VersStateId);
         Assert.Equal(sender.Uid, added.Sender.EmployeeUid);
         Assert.Equal(receiver.Uid, Assert.Single(added.Receivers).EmployeeUid);
         Assert.Equal(added.VersId, added.ActualVersionId);
@@ -74,6 +77,7 @@ public class LettersTests : IClassFixture<MainApiFactory>
         Assert.Equal(added.Subject, updated.Subject);
         Assert.Equal("R-1", Assert.Single(updated.ReceiveMarks).NumberReceive);
         Assert.Equal(receiver.Uid, Assert.Single(updated.Receivers).EmployeeUid);
+        Assert.Equal(2, updated.VersStateId);
         var read = await Letters(s => s.GetActualVersionForLetter(added.Uid.Value));
         Assert.Equal(added.Subject, read.Subject);
 

@@ -26,9 +26,10 @@ public class ManufacturingTests : IClassFixture<MainApiFactory>
         var suffix = Guid.NewGuid().ToString("N");
         var okpd = await Service(s => s.AddOkpd(new ManOkpd
         {
-            Id = 77, Uid = Guid.NewGuid(), Name = $"Трубы стальные {suffix}", Code = $"24.20.{suffix}", IsSelect = true
+            Id = 77, Name = $"Трубы стальные {suffix}", Code = $"24.20.{suffix}", IsSelect = true
         }));
         Assert.NotEqual(77, okpd.Id);
+        Assert.NotEqual(Guid.Empty, okpd.Uid.Value);
 
         Assert.Contains(await Service(s => s.FindActiveOkpd($"Трубы стальные {suffix}")), x => x.Id == okpd.Id);
         Assert.Equal(okpd.Name, (await Service(s => s.GetOkpdByUid(okpd.Uid.Value))).Name);

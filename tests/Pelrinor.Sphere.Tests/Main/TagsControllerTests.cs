@@ -34,8 +34,9 @@ public class TagsControllerTests : IClassFixture<MainApiFactory>
         var client = SphereSignIn.CreateClient(_factory, user.Login);
         var objUid = Guid.NewGuid();
 
-        var added = await client.PostAsJsonAsync($"{Api}/AddTag", new AppListTag { Uid = Guid.NewGuid(), Name = $"Tag {objUid}" });
+        var added = await client.PostAsJsonAsync($"{Api}/AddTag", new AppListTag { Name = $"Tag {objUid}" });
         var tag = await added.Content.ReadFromJsonAsync<AppListTag>();
+        Assert.NotEqual(Guid.Empty, tag.Uid.Value);
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync($"{Api}/AddTagToObject?tagUid={tag.Uid}", objUid)).StatusCode);
 
         Assert.Equal(tag.Uid, Assert.Single(await client.GetFromJsonAsync<AppListTag[]>($"{Api}/GetTagsForObject?objUid={objUid}")).Uid);
@@ -44,6 +45,7 @@ public class TagsControllerTests : IClassFixture<MainApiFactory>
 
         Assert.Equal(HttpStatusCode.OK, (await client.PatchAsJsonAsync($"{Api}/RemoveTagFromObject?tagUid={tag.Uid}", objUid)).StatusCode);
         Assert.Empty(await client.GetFromJsonAsync<AppListTag[]>($"{Api}/GetTagsForObject?objUid={objUid}"));
+        Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync($"{Api}/RemoveTag?tagUid={tag.Uid}")).StatusCode);
     }
 
     [Fact]

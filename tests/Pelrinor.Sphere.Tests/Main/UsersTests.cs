@@ -44,4 +44,24 @@ public class UsersTests : IClassFixture<MainApiFactory>
         Assert.Null(await _factory.InScope<UsersService, SecUser>(s => s.GetUser(sub.Uid)));
         Assert.Empty(await _factory.InScope<SubstitutionsService, IEnumerable<SecUserSub>>(s => s.GetAllUserSubstitutions(main.Uid)));
     }
+
+    [Fact]
+    public async Task Clones_and_a_transferred_copy_of_a_user_get_uids_of_their_own()
+    {
+        var (user, sample) = (new SecUser { Uid = Guid.NewGuid(), Login = $"clone-{Guid.NewGuid():N}", Displaytxt = "clone" },
+            new SecUser { Uid = Guid.NewGuid(), DomainUid = Guid.NewGuid() });
+        await _factory.InScope<sphereContext, int>(db =>
+        {
+            db.AddRange(user, sample);
+            return db.SaveChangesAsync();
+        });
+
+        var first = await _factory.InScope<UsersService, SecUser>(s => s.CloneUser(user.Uid, sample.Uid));
+        var second = await _factory.InScope<UsersService, SecUser>(s => s.CloneUser(user.Uid, sample.Uid));
+        var moved = await _factory.InScope<UsersService, SecUser>(s => s.TransferUserToSubdivision(user.Uid, sample.Uid, true));
+
+        var uids = new[] { user.Uid, first.Uid, second.Uid, moved.Uid, Guid.Empty };
+        Assert.Equal(uids.Length, uids.Distinct().Count());
+        Assert.Equal(moved.Uid, (await _factory.InScope<UsersService, SecUser>(s => s.GetUser(moved.Uid))).Uid);
+    }
 }
