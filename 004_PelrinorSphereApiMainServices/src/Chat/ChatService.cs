@@ -88,13 +88,6 @@ public class ChatService
         }
     }
 
-    private async Task<IEnumerable<ChatMessage>> FillAuthorNames(ChatMessage[] messages)
-    {
-        var authorUids = messages.Where(x => x.AuthorUid.HasValue).Select(x => x.AuthorUid.Value).Distinct().ToArray();
-        var names = (await _usersService.GetUsers(authorUids) ?? Enumerable.Empty<SecUser>())
-            .ToDictionary(x => x.Uid, x => x.Displaytxt);
-        foreach (var message in messages)
-            message.AuthorName = message.AuthorUid.HasValue ? names.GetValueOrDefault(message.AuthorUid.Value) : null;
-        return messages;
-    }
+    private async Task<IEnumerable<ChatMessage>> FillAuthorNames(ChatMessage[] messages) =>
+        await _usersService.FillAuthorNames(messages, x => x.AuthorUid, (x, name) => x.AuthorName = name);
 }

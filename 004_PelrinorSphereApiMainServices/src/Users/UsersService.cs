@@ -215,6 +215,25 @@ public class UsersService
     }
 
     /// <summary>
+    /// Заполняет имена авторов (SecUser.Displaytxt по Guid автора; null, где автора нет)
+    /// </summary>
+    /// <param name="items">Записи</param>
+    /// <param name="authorUid">Guid автора записи</param>
+    /// <param name="setAuthorName">Запись имени автора</param>
+    /// <param name="ct">Токен задачи</param>
+    /// <returns>Те же записи</returns>
+    public async Task<T[]> FillAuthorNames<T>(T[] items, Func<T, Guid?> authorUid, Action<T, string?> setAuthorName,
+        CancellationToken ct = default)
+    {
+        var authorUids = items.Select(authorUid).Where(x => x.HasValue).Select(x => x.Value).Distinct().ToArray();
+        var names = (await GetUsers(authorUids, ct) ?? Enumerable.Empty<SecUser>())
+            .ToDictionary(x => x.Uid, x => x.Displaytxt);
+        foreach (var item in items)
+            setAuthorName(item, authorUid(item) is { } uid ? names.GetValueOrDefault(uid) : null);
+        return items;
+    }
+
+    /// <summary>
     /// Получить количество пользователей по данным отображения списка
     /// </summary>
     /// <param name="args">Параметры отображения пользователей</param>

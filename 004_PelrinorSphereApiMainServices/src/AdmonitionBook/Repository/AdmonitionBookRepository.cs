@@ -1,5 +1,6 @@
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Models;
+using Pelrinor.Sphere.Api.Main.Services.Users;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -13,11 +14,13 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
     public class AdmonitionBookRepository
     {
         private readonly sphereContext _sphereContext;
+        private readonly UsersService _usersService;
         private readonly ILogger<AdmonitionBookRepository> _logger;
 
-        public AdmonitionBookRepository(sphereContext sphereContext, ILogger<AdmonitionBookRepository> logger)
+        public AdmonitionBookRepository(sphereContext sphereContext, UsersService usersService, ILogger<AdmonitionBookRepository> logger)
         {
             _sphereContext = sphereContext;
+            _usersService = usersService;
             _logger = logger;
         }
 
@@ -77,7 +80,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
             try
             {
                 var admonition = await _sphereContext.AdmBookAdmonition.AsNoTracking().FirstOrDefaultAsync(x => x.Id == admId, ct);
-                return admonition == null ? null : (await FillAuthorNames(new[] { admonition }, x => x.AuthorUid, (x, name) => x.AuthorName = name, ct)).Single();
+                return admonition == null ? null : (await _usersService.FillAuthorNames(new[] { admonition }, x => x.AuthorUid, (x, name) => x.AuthorName = name, ct)).Single();
             }
             catch (Exception e)
             {
@@ -91,7 +94,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
             try
             {
                 var admonition = await _sphereContext.AdmBookAdmonition.AsNoTracking().FirstOrDefaultAsync(x => x.AdmonitionUid == admUid, ct);
-                return admonition == null ? null : (await FillAuthorNames(new[] { admonition }, x => x.AuthorUid, (x, name) => x.AuthorName = name, ct)).Single();
+                return admonition == null ? null : (await _usersService.FillAuthorNames(new[] { admonition }, x => x.AuthorUid, (x, name) => x.AuthorName = name, ct)).Single();
             }
             catch (Exception e)
             {
@@ -104,7 +107,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
         {
             try
             {
-                return await FillAuthorNames(await _sphereContext.AdmBookAdmonition.AsNoTracking()
+                return await _usersService.FillAuthorNames(await _sphereContext.AdmBookAdmonition.AsNoTracking()
                     .Where(x => x.ProductUid == prodUid)
                     .OrderBy(x => x.Id)
                     .ToArrayAsync(ct), x => x.AuthorUid, (x, name) => x.AuthorName = name, ct);
@@ -144,7 +147,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
                 query = query.OrderByDescending(x => x.Id).Skip(filter.Offset);
                 if (filter.Limit > 0)
                     query = query.Take(filter.Limit);
-                return await FillAuthorNames(await query.ToArrayAsync(ct), x => x.AuthorUid, (x, name) => x.AuthorName = name, ct);
+                return await _usersService.FillAuthorNames(await query.ToArrayAsync(ct), x => x.AuthorUid, (x, name) => x.AuthorName = name, ct);
             }
             catch (Exception e)
             {
@@ -270,7 +273,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
         {
             try
             {
-                return await FillAuthorNames(await _sphereContext.AdmBookAdmonitionDecision.AsNoTracking()
+                return await _usersService.FillAuthorNames(await _sphereContext.AdmBookAdmonitionDecision.AsNoTracking()
                     .Where(x => x.AdmonitionUid == admUid)
                     .OrderBy(x => x.DatePublish)
                     .ToArrayAsync(ct), x => x.AuthorUid, (x, name) => x.AuthorName = name, ct);
@@ -319,7 +322,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
         {
             try
             {
-                return await FillAuthorNames(await _sphereContext.AdmBookAdmonitionComment.AsNoTracking()
+                return await _usersService.FillAuthorNames(await _sphereContext.AdmBookAdmonitionComment.AsNoTracking()
                     .Where(x => x.AdmonitionUid == admUid)
                     .OrderBy(x => x.DateSaved)
                     .ToArrayAsync(ct), x => x.AuthorUid, (x, name) => x.AuthorName = name, ct);
@@ -349,18 +352,5 @@ namespace Pelrinor.Sphere.Api.Main.Services.AdmonitionBook.Repository
         }
 
         #endregion
-
-        /// <summary>
-        /// Заполняет ФИО авторов по SecUser.Displaytxt, как ChatService заполняет имена авторов сообщений
-        /// </summary>
-        private async Task<T[]> FillAuthorNames<T>(T[] items, Func<T, Guid?> authorUid, Action<T, string> setAuthorName, CancellationToken ct)
-        {
-            var authorUids = items.Select(authorUid).Where(x => x.HasValue).Select(x => x.Value).Distinct().ToArray();
-            var names = await _sphereContext.SecUser.AsNoTracking().Where(x => authorUids.Contains(x.Uid))
-                .ToDictionaryAsync(x => x.Uid, x => x.Displaytxt, ct);
-            foreach (var item in items)
-                setAuthorName(item, authorUid(item).HasValue ? names.GetValueOrDefault(authorUid(item).Value) : null);
-            return items;
-        }
     }
 }
