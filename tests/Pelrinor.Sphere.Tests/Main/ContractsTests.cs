@@ -87,9 +87,13 @@ public class ContractsTests : IClassFixture<MainApiFactory>
         Assert.True(await Contracts(s => s.RemoveProfit(profit.Id)));
         Assert.Empty(await Contracts(s => s.GetProfitForContract(added.Uid)));
 
-        // A new line is added beside the stored one; each has a Uid of its own
-        added.Nomenclature.Add(new DocContractNomenclatureView { Name = $"Second {suffix}", Amount = 100, ContractUid = added.Nomenclature[0].ContractUid });
-        var updated = await Contracts(s => s.UpdateContract(added, user));
+        // A new line, sent without its contract's Uid as a client sends it, is added beside the stored one; each has a Uid of its own
+        (added.Subject, added.Price) = ("Ремонт", 400);
+        added.Nomenclature.Add(new DocContractNomenclatureView { Name = $"Second {suffix}", Amount = 100 });
+        var contractId = added.Id.Value;
+        Assert.NotNull(await Contracts(s => s.UpdateContract(added, user)));
+        var updated = await Contracts(s => s.GetActualVersionForContract(contractId));
+        Assert.Equal(("Ремонт", 400d), (updated.Subject, updated.Price));
         Assert.Equal(2, updated.Nomenclature.Select(x => x.Uid).Where(x => x != null && x != Guid.Empty).Distinct().Count());
     }
 

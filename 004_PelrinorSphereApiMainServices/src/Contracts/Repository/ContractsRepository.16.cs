@@ -121,6 +121,7 @@ public partial class ContractsRepository
                     }
                     void exec(DocContractNomenclature item)
                     {
+                        item.ContractUid = docContract.Uid!.Value;
                     }
                     var arrContract = contract.Nomenclature.Select(x => (DocContractNomenclature)x).ToArray();
                     arrContract.AsParallel().ForAll(exec);
