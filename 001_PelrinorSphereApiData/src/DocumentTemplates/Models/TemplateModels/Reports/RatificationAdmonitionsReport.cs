@@ -89,9 +89,9 @@ namespace Pelrinor.Sphere.Api.Data.DocumentTemplates.Models.TemplateModels.Repor
                 Counteragent = counteragent;
 
                 var currency = string.Empty;
-                // Casting a null currency id throws; an id not listed below leaves the symbol
+                // A null currency id or an id not listed below leaves the symbol
                 // empty, so the price is shown without a sign.
-                switch ((ContractCurrency)processContract.PriceCurrencyId!)
+                switch ((ContractCurrency?)processContract.PriceCurrencyId)
                 {
                     case ContractCurrency.Рубли:
                         currency = "₽";
