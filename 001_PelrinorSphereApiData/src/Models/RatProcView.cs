@@ -99,9 +99,9 @@ namespace Pelrinor.Sphere.Api.Data.Models
                 RatificationObjectUid = view.RatificationObjectUid
             };
 
-            // Unlike the steps below, the responsible list is dereferenced without a null check,
-            // so a view without it throws ArgumentNullException from Select.
-            result.RatProcessXtResponsiblelist = view.RatProcessXtResponsiblelist.Select(r => (RatProcessXtResponsiblelist)r)
+            // Unlike the steps below, a view without the responsible list
+            // yields an empty list on the entity.
+            result.RatProcessXtResponsiblelist = (view.RatProcessXtResponsiblelist ?? new List<RatProcessXtResponsiblelistView>()).Select(r => (RatProcessXtResponsiblelist)r)
                                                                           .ToList();
 
             result.ResponsibleOrgunitUid = view.ResponsibleOrgunitUid;
