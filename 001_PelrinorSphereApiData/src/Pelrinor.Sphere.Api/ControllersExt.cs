@@ -85,6 +85,7 @@ namespace Pelrinor.Sphere.Api
                 return controller.NotFound();
             }
 
+            operationResult = operationResult.ToList();
             (operationResult as IEnumerable<IContainsPrivateData>)?.AsParallel().ForAll(x => x?.ClearPrivateData());
             // The same sequence is serialized, so cleared items are what the client receives.
             return controller.Ok(operationResult);
@@ -172,6 +173,7 @@ namespace Pelrinor.Sphere.Api
                 return controller.NotFound();
             }
 
+            operationResult = operationResult.ToList();
             (operationResult as IEnumerable<IContainsPrivateData>)?.AsParallel().ForAll(x => x?.ClearPrivateData());
 
             var list = new List<TOld>();
