@@ -103,6 +103,11 @@ public class FileApiTests : IClassFixture<FileApiFixture>
 
         Assert.True(await (await AddFileChunk(file.Uid, 0, content[..12])).Content.ReadFromJsonAsync<bool>());
         Assert.True(await (await AddFileChunk(file.Uid, 12, content[12..])).Content.ReadFromJsonAsync<bool>());
+        // Chunks that arrive out of order are merged once all of them are there.
+        var late = await AddFileInfo(Guid.NewGuid(), "late.txt", content);
+        Assert.True(await (await AddFileChunk(late.Uid, 12, content[12..])).Content.ReadFromJsonAsync<bool>());
+        Assert.True(await (await AddFileChunk(late.Uid, 0, content[..12])).Content.ReadFromJsonAsync<bool>());
+        Assert.Equal(content, await _client.GetByteArrayAsync($"{Api}/{late.Uid}"));
 
         var info = await _client.GetFromJsonAsync<DocFile>($"{Api}/{file.Uid}/Info");
         Assert.True(info.IsReady);

@@ -111,21 +111,24 @@ public class FileControllerService
 
                     using (preview)
                     {
+                        var tempName = $"{fileName}.{Guid.NewGuid():N}.tmp";
                         try
                         {
                             // The PDF is written completely and closed before it is reopened
                             // read-only for the caller. The caller owns and must dispose the
                             // returned stream.
-                            using (var file3 = new FileStream(fileName, FileMode.Create))
+                            using (var file3 = new FileStream(tempName, FileMode.Create))
                             {
                                 await preview.CopyToAsync(file3, ct);
                             }
 
+                            System.IO.File.Move(tempName, fileName, true);
                             result = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
                         }
                         catch (Exception ex)
                         {
                             _logger.LogError(ex, "Ошибка при записи PDF файла");
+                            System.IO.File.Delete(tempName);
                             return null;
                         }
                     }
@@ -164,11 +167,10 @@ public class FileControllerService
                 await fileChunk.CopyToAsync(file, ct);
             }
 
-            // Completion is judged only by the last chunk reaching the declared size, not by every
-            // earlier chunk having arrived; if chunks arrive out of order, the merge can run with
-            // gaps. Example: FileSize 10000, chunk at 8000 of length 2000 gives 10000 and triggers
-            // the merge.
-            if (position + fileChunk.Length >= info.FileSize)
+            // Completion is judged by the stored chunks together reaching the declared size, so the
+            // merge runs only once every chunk has arrived, in whatever order. Example: FileSize
+            // 10000, chunks of 8000 and 2000 give 10000 and trigger the merge.
+            if (AllChunksSaved(dir, info.Uid, info.FileSize))
             {
                 return await MergeFile(info.Path, info.Uid, info.FileHash);
             }
@@ -180,6 +182,11 @@ public class FileControllerService
             _logger.LogError(ex, $"Ошибка сохранения фрагмента файла {info.Uid}");
             return null;
         }
+    }
+
+    private static bool AllChunksSaved(string dir, Guid fileUid, long? fileSize)
+    {
+        return Directory.GetFiles(dir, $"{fileUid}_*").Sum(x => new FileInfo(x).Length) >= fileSize;
     }
 
     private async Task<bool> MergeFile(string pathName, Guid fileUid, string fileHash)
@@ -199,8 +206,8 @@ public class FileControllerService
         _logger.LogInformation($"Сборка файла {Path.Combine(_serviceOptions.WorkingDirPath,
             pathName, fileUid.ToString())}, фрагментов - {files.Count()}");
 
-        // FileMode.Create truncates any earlier merge result for the same uid, so a repeated final
-        // chunk rebuilds the file from whatever chunks are still in the temp directory.
+        // FileMode.Create truncates any earlier merge result for the same uid; the merge runs only
+        // once the stored chunks cover the whole file.
         using (var file = new FileStream(Path.Combine(path, fileUid.ToString()), FileMode.Create))
         {
             foreach (var chunk in files)
@@ -254,7 +261,7 @@ public class FileControllerService
                 await fileChunk.CopyToAsync(file);
             }
 
-            if (position + fileChunk.Length >= info.FileSize)
+            if (AllChunksSaved(dir, info.Uid, info.FileSize))
             {
                 return await MergeFileWithoutHash(info.Path, info.Uid);
             }
