@@ -288,12 +288,12 @@ namespace Pelrinor.Sphere.Api.File.Services.File
             }
             
             // The file is marked deleted before its record is read back. Auditing and removal of
-            // stored content happen only if that read still finds the record.
+            // stored content happen only if the mark succeeded and that read still finds the record.
             var resultFileDelete = await _repository.MarkAsDeleted(fileUid, ct);
 
             var resultFileInfo = await _repository.GetFileInfo(fileUid, false);
 
-            if (resultFileInfo != null)
+            if (resultFileDelete && resultFileInfo != null)
             {
                 await _repository.AuditCreate(resultFileInfo.Uid, user.Uid, clientIp, DateTime.Now, FileActionType.Delete);
                 
