@@ -18,7 +18,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Aspp.Repository {
             int? offset = null,
             CancellationToken ct = default
         ) {
-            searchPattern = searchPattern.Trim();
+            searchPattern = searchPattern?.Trim() ?? string.Empty;
 
             try {
                 // The query is deferred, so database errors surface at ToArrayAsync inside this
