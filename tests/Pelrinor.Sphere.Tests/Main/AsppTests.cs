@@ -123,6 +123,12 @@ public class AsppTests : IClassFixture<MainApiFactory>
         Assert.Equal((chosen.Id, 3.0), (reported.Id, reported.UnitCount));
         Assert.Empty((await Aspp(r => r.GetMaterialReport(Today, own.Id, default))).Orders);
         Assert.Equal(doc.Id, Assert.Single(Assert.Single((await Aspp(r => r.GetMaterialReport(Today, chosen.Id, default))).Orders).Documents).Id);
+
+        // The document drops the chosen material: the report no longer counts it.
+        process.Materials = Array.Empty<AsppMaterial>();
+        doc.Processes = new[] { process };
+        Assert.NotNull(await Aspp(r => r.UpdateDocument(doc, default)));
+        Assert.Empty((await Aspp(r => r.GetOrderReport(new AsppOrderReportRequest { Order = order, Period = Today }, default))).Materials);
     }
 
     [Fact]

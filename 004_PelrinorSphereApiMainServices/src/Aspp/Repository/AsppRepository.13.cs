@@ -35,9 +35,8 @@ public partial class AsppRepository
                 // list deletes every process row of the document.
                 if (document.Processes is not null)
                 {
-                    // Only the process ids are compared; custom-material rows of a process that
-                    // stays listed are never removed here, and a material dropped from the list
-                    // keeps its old row.
+                    // Only the process ids are compared here; the custom-material rows of removed
+                    // processes go with them, and dropped materials are removed in the loop below.
                     var existsProcesses = document.Processes.Select(x => x.Id);
                     
                     // Deletions are saved before the upsert loop so the per-process lookups below
@@ -45,6 +44,10 @@ public partial class AsppRepository
                     _sphereContext.AsppDocProcesses.RemoveRange(_sphereContext.AsppDocProcesses
                                                                               .Where(x => x.DocId == dbDoc.Id
                                                                                        && !existsProcesses.Contains(x.ProcessId)));
+
+                    _sphereContext.AsppDocCustomMaterials.RemoveRange(_sphereContext.AsppDocCustomMaterials
+                                                                                    .Where(x => x.DocId == dbDoc.Id
+                                                                                             && !existsProcesses.Contains(x.ProcessId)));
 
                     await _sphereContext.SaveChangesAsync(ct);
                     
@@ -72,6 +75,13 @@ public partial class AsppRepository
                         // other processes are left as they are in the database.
                         if (process.Customizable is not true || process.Materials is null)
                             continue;
+
+                        var existsMaterials = process.Materials.Select(x => x.Id);
+
+                        _sphereContext.AsppDocCustomMaterials.RemoveRange(_sphereContext.AsppDocCustomMaterials
+                                                                                        .Where(x => x.DocId     == dbDoc.Id
+                                                                                                 && x.ProcessId == process.Id
+                                                                                                 && !existsMaterials.Contains(x.MaterialId)));
 
                         foreach (var material in process.Materials)
                         {
