@@ -126,7 +126,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board.Repository
                 {
                     // A missing right throws into the outer catch, so the caller receives null,
                     // the same as any other failure.
-                    if (!CanEdit(project.Uid, userUid))
+                    if (!CanEdit(dbProject.Uid, userUid))
                         throw new Exception("У пользователя нет прав на редактирование");
 
                     // Copies the incoming values onto the tracked row, so only the columns that
