@@ -169,7 +169,10 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contract
 
             // Steps are synced before the update loop, so a step added here is passed to
             // UpdateContractStep as well and the result lists every step that still exists.
-            await StepCheck(contractExt);
+            if (contractExt.Steps != null)
+            {
+                await StepCheck(contractExt);
+            }
             
             var steps = new List<ContractStep>();
             
@@ -202,8 +205,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contract
             var stepsInBD = (await _repository.GetContractSteps(contractExt.Uid)).ToList();
 
             // Steps in the request whose entries equal a stored step under the type's equality are
-            // kept; the stored steps not matched are deleted by Id. Except throws if
-            // contractExt.Steps is null.
+            // kept; the stored steps not matched are deleted by Id.
             var forDell = stepsInBD.Except(contractExt.Steps);
             
             if (forDell != null && forDell.Any())

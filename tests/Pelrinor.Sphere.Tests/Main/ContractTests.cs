@@ -57,6 +57,10 @@ public class ContractTests : IClassFixture<MainApiFactory>
         Assert.Equal(new[] { (1, 2), (2, 0) }, updated.Steps.Select(x => (x.Number, x.State)).Order());
 
         var second = updated.Steps.Single(x => x.Number == 2);
+        // An update that sends no steps keeps the stored ones.
+        updated.Steps = null;
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"{Api}/UpdateContractExt", updated)).StatusCode);
+        Assert.Equal(2, Assert.Single(await Lazy()).Steps.Count);
         Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync($"{Api}/RemoveContractStep?id={second.Id}")).StatusCode);
         Assert.Equal(1, Assert.Single(Assert.Single(await Lazy()).Steps).Number);
 
