@@ -169,6 +169,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contract.Repository
             catch (Exception e)
             {
                 _logger.LogError(e, "Ошибка добавления этапа контракта");
+                _sphereContext.Entry(contractStep).State = EntityState.Detached;
                 return Task.FromResult<Data.Models.ContractStep>(null);
             }
         }
@@ -192,6 +193,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contract.Repository
             catch (Exception e)
             {
                 _logger.LogError(e, $"Ошибка обновления этапа контракта {contractStep.Id}");
+                _sphereContext.Entry(contractStep).State = EntityState.Detached;
                 return Task.FromResult<Data.Models.ContractStep>(null);
             }
         }
