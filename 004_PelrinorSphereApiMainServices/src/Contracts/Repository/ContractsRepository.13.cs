@@ -34,13 +34,13 @@ namespace Pelrinor.Sphere.Api.Main.Services.Contracts.Repository
             try
             {
                 // Only items whose contract is in the requested ready state, is not rejected, has
-                // the exact classification code and has a report period count. The period is
+                // a classification code starting with okpdCode and has a report period count. The period is
                 // compared by date part, so both ends are inclusive whole days; a null dateBegin
                 // or dateEnd makes that comparison false and no rows match.
                 var amount = await CreateContractsQuery()
                     .Where(x => x.docContract.IsReady == isApproved &&
                                 x.docContract.StateId != (int) Статусы_договора_enum.Отклонен &&
-                                x.nomenclature.OkpdCode == okpdCode && 
+                                x.nomenclature.OkpdCode.StartsWith(okpdCode) && 
                                 x.docContract.ReportPeriod != null &&
                                 x.docContract.ReportPeriod.Value.Date >= dateBegin &&
                                 x.docContract.ReportPeriod != null &&
