@@ -77,6 +77,12 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                                 party.EditedBy = UserUid;
                                 party.EditedDate = DateTime.Now;
                             });
+                            foreach (var party in parties)
+                            {
+                                var entry = _sphereContext.Entry(party);
+                                entry.Property(x => x.PersonUid).IsModified = true;
+                                entry.Property(x => x.PersonGroupUid).IsModified = true;
+                            }
                         }
                     }
                     //Для письма^
@@ -107,6 +113,17 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                                 participant.DocVersionUid = default;
                                 participant.DocObjectUid = default;
                             });
+                            foreach (var participant in letterParticipants)
+                            {
+                                var entry = _sphereContext.Entry(participant);
+                                entry.Property(x => x.PersonUid).IsModified = true;
+                                entry.Property(x => x.PersonGroupUid).IsModified = true;
+                                entry.Property(x => x.StampedPerson).IsModified = true;
+                                entry.Property(x => x.CopyType).IsModified = true;
+                                entry.Property(x => x.DocUid).IsModified = true;
+                                entry.Property(x => x.DocVersionUid).IsModified = true;
+                                entry.Property(x => x.DocObjectUid).IsModified = true;
+                            }
                         }
                     }
                 }
