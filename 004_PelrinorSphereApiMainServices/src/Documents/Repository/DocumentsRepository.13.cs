@@ -52,7 +52,10 @@ public partial class DocumentsRepository
                     if (contractParticipants.Any())
                     {
                         _sphereContext.AttachRange(contractParticipants);
-                        contractParticipants.AsParallel().ForAll(x => _sphereContext.Entry(x).Property(y => y.OrgUid).IsModified = true);
+                        foreach (var x in contractParticipants)
+                        {
+                            _sphereContext.Entry(x).Property(y => y.OrgUid).IsModified = true;
+                        }
                     }
                 }
                 else
@@ -80,7 +83,14 @@ public partial class DocumentsRepository
                                     // A contact counts as already present in the new organisation
                                     // only if all of these fields match exactly; any difference
                                     // creates another copy.
-                                    employee = await _sphereContext.CrmPartnerUser.AsNoTracking().FirstOrDefaultAsync(p =>
+                                    employee = _sphereContext.CrmPartnerUser.Local.FirstOrDefault(p =>
+                                        p.PartnerUid == newOrgUid &&
+                                        p.Firstname == oldPerson.Firstname &&
+                                        p.Lastname == oldPerson.Lastname &&
+                                        p.Middlename == oldPerson.Middlename &&
+                                        p.JobRole == oldPerson.JobRole &&
+                                        p.Displaytxt == oldPerson.Displaytxt)
+                                        ?? await _sphereContext.CrmPartnerUser.AsNoTracking().FirstOrDefaultAsync(p =>
                                         p.PartnerUid == newOrgUid &&
                                         p.Firstname == oldPerson.Firstname &&
                                         p.Lastname == oldPerson.Lastname &&
