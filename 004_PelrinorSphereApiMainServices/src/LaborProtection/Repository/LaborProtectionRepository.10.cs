@@ -36,6 +36,7 @@ public partial class LaborProtectionRepository
             //СОУТ
             var newSout = (LpSout)newView;
             var oldSout = await _sphereContext.LpSout.FirstAsync(x => x.Id == newSout.Id, ct);
+            var storedWorkplaceId = oldSout.WorkplaceId;
             var trackedOldEntry = _sphereContext.Entry(oldSout);
             
             trackedOldEntry.CurrentValues.SetValues(newSout);
@@ -48,7 +49,7 @@ public partial class LaborProtectionRepository
             trackedOldEntry.State = EntityState.Detached;
         
             //рабочее место
-            var oldWp = await _sphereContext.LpWorkplace.AsNoTracking().FirstAsync(x => x.Id == newSout.WorkplaceId, ct);
+            var oldWp = await _sphereContext.LpWorkplace.AsNoTracking().FirstAsync(x => x.Id == storedWorkplaceId, ct);
             //тут мы снова трекаем сущность
             _sphereContext.LpWorkplace.Attach(oldWp);
             // Only differing fields are flagged, so an unchanged workplace produces an UPDATE with
