@@ -91,6 +91,7 @@ public class LaborProtectionTests : IClassFixture<DocTemplatesFixture>
         Assert.True((await Sync(ActionObjTypes.Department, department)).IsChecked);
         var hires = new[] { Hire("Иванов-" + id, department, branch.Address), Hire("Петров-" + id, department, branch.Address) };
         hires[1].IsMale = null;
+        hires[1].DateOfBirth = new DateTimeOffset(1981, 3, 1, 0, 0, 0, TimeSpan.FromHours(3));
         foreach (var hire in hires)
             Assert.True((await Sync(ActionObjTypes.User, hire)).IsChecked);
 
@@ -127,6 +128,8 @@ public class LaborProtectionTests : IClassFixture<DocTemplatesFixture>
         var employee = staff.Employees[0];
         Assert.Equal("Иван", employee.FirstName);
         Assert.Equal(new DateOnly(1980, 5, 17), employee.DateOfBirth);
+        // A date sent at midnight with another offset keeps its day.
+        Assert.Equal(new DateOnly(1981, 3, 1), staff.Employees[1].DateOfBirth);
         var sout = await Db(db => db.LpSoutView.AsNoTracking().SingleAsync(x => x.UserId == employee.Id));
         Assert.Equal(staff.Branch.Id, sout.OrgBranchId);
         Assert.Equal(staff.Department.Id, sout.DepartmentId);

@@ -44,7 +44,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
                             FirstName = userInfo.FirstName,
                             LastName = userInfo.LastName,
                             MiddleName = userInfo.MiddleName,
-                            DateOfBirth = DateOnly.FromDateTime(userInfo.DateOfBirth.LocalDateTime),
+                            DateOfBirth = DateOnly.FromDateTime(userInfo.DateOfBirth.DateTime),
                             IsMale = userInfo.IsMale,
                             Snils = userInfo.Snils
                         };
@@ -200,7 +200,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
                     var employment = new LpUserEmployment
                     {
                         EmploymentDate = toDepartment.EmploymentDate != default(DateTimeOffset)
-                            ? DateOnly.FromDateTime(toDepartment.EmploymentDate.LocalDateTime)
+                            ? DateOnly.FromDateTime(toDepartment.EmploymentDate.DateTime)
                             : null, 
                         IsPrimary = toDepartment.IsPrimary,
                         PersonnelNumber = toDepartment.PersonnelNumber,
