@@ -28,9 +28,9 @@ public partial class LettersRepository
                 && !filter.SearchInSendersReceivers)
                 filter.SearchInAll = true;
 
-            // The left joins can yield one row per participant and receive mark, so a letter may
-            // appear several times in the raw result.
-            var query = new StringBuilder("SELECT doc_letter_view.* " +
+            // The left joins can yield one row per participant and receive mark, so the rows are
+            // made distinct to return each letter once.
+            var query = new StringBuilder("SELECT DISTINCT doc_letter_view.* " +
                                           "FROM doc_letter_view " +
                                           "LEFT JOIN doc_letter_participant ON doc_letter_participant.letter_uid = doc_letter_view.vers_uid " +
                                           "LEFT JOIN doc_letter_receive_mark ON doc_letter_receive_mark.letter_uid = doc_letter_view.vers_uid " +
