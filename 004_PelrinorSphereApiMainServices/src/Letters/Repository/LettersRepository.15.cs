@@ -66,6 +66,10 @@ public partial class LettersRepository
                     Expression.Call(null, LinqExtensions.GetMethodInfo(() => Enumerable.Contains((IEnumerable<Guid>) null!, Guid.Empty)), caseAgreementLetterIds.ToConstant(), UidParameter)
                 );
                 break;
+            default: break;
+        }
+        switch (isDone)
+        {
             // Grant-prof pending states are ORed in here. The lookup loads Letter, Grant, User and
             // Document.Status so that the visa, sign and to-work flags can be evaluated.
             case true when filter.NoBlock && isRead is true && await Host.GetIdsAsync<GrantProfView, DocLetterView>(args with
@@ -108,6 +112,10 @@ public partial class LettersRepository
                     Expression.Not(Expression.Call(null, LinqExtensions.GetMethodInfo(() => Enumerable.Contains((IEnumerable<Guid>) null!, Guid.Empty)), grantProfLetterIds1.ToConstant(), UidParameter))
                 );
                 break;
+            default: break;
+        }
+        switch (isDone)
+        {
             // Letters with an outgoing-document binding that is unread but not still open are
             // removed. The Bindings.User include lets the Any run inside the lookup.
             case false when filter.NoBlock && isRead is true && await Host.GetIdsAsync<DocOutView, DocLetterView>(args with
@@ -122,6 +130,10 @@ public partial class LettersRepository
                     Expression.Not(Expression.Call(null, LinqExtensions.GetMethodInfo(() => Enumerable.Contains((IEnumerable<Guid>) null!, Guid.Empty)), docOutViewIds.ToConstant(), UidParameter))
                 );
                 break;
+            default: break;
+        }
+        switch (isDone)
+        {
             // Letters whose agreement case is still in an open state are removed from the not-done
             // set.
             case false when filter.NoBlock && isRead is true && await Host.GetIdsAsync<CaseAgreementLetter, DocLetterView>(args with
@@ -137,6 +149,8 @@ public partial class LettersRepository
                     Expression.Not(Expression.Call(null, LinqExtensions.GetMethodInfo(() => Enumerable.Contains((IEnumerable<Guid>) null!, Guid.Empty)), caseAgreementLetterIds1.ToConstant(), UidParameter))
                 );
                 break;
+            case true when filter.NoBlock:
+                break;
             // Without NoBlock, or when isDone is null, results are limited to filter.Letters. An
             // empty list therefore yields no letters.
             default:
@@ -146,8 +160,8 @@ public partial class LettersRepository
                 );
                 break;
         }
-        // This second switch runs on the query the first one produced. Its id lookups filter with
-        // that already-changed filterQuery, so swapping the two switches would change which ids
+        // The switches below run on the query the ones above produced. Their id lookups filter with
+        // that already-changed filterQuery, so swapping the switches would change which ids
         // are found.
         switch (isRead)
         {
@@ -170,6 +184,10 @@ public partial class LettersRepository
                     Expression.Call(null, LinqExtensions.GetMethodInfo(() => Enumerable.Contains((IEnumerable<Guid>) null!, Guid.Empty)), grantProfLetterIds2.ToConstant(), UidParameter)
                 );
                 break;
+            default: break;
+        }
+        switch (isRead)
+        {
             
             // Grant-prof letters whose visa, sign or to-work step is complete are excluded here.
             case true when filter.NoBlock && isDone is true && await Host.GetIdsAsync<GrantProfView, DocLetterView>(args with
@@ -192,6 +210,10 @@ public partial class LettersRepository
                     Expression.Not(Expression.Call(null, LinqExtensions.GetMethodInfo(() => Enumerable.Contains((IEnumerable<Guid>) null!, Guid.Empty)), grantProfLetterIds3.ToConstant(), UidParameter))
                 );
                 break;
+            default: break;
+        }
+        switch (isRead)
+        {
             // Letters whose outgoing bindings are all read and still flagged not-closed are
             // excluded. All is true for a letter with no bindings, so such letters are excluded
             // too.
@@ -207,6 +229,10 @@ public partial class LettersRepository
                     Expression.Not(Expression.Call(null, LinqExtensions.GetMethodInfo(() => Enumerable.Contains((IEnumerable<Guid>) null!, Guid.Empty)), docOutViewIds3.ToConstant(), UidParameter))
                 );
                 break;
+            default: break;
+        }
+        switch (isRead)
+        {
             // Letters whose agreement case is Closed or Rejected are excluded.
             case true when filter.NoBlock && isDone is true && await Host.GetIdsAsync<CaseAgreementLetter, DocLetterView>(args with
             {
