@@ -443,6 +443,8 @@ public partial class LettersRepository
                     letter.SenderUserUid!.Value,
                     letter.ResponsibleUser!.ParticipantUserUid!.Value);
 
+            await dbContext.SaveChangesAsync(ct);
+
             await using var actionRepo = new ActionsRepository();
             await actionRepo.RunJustForThis(new ActionHistory()
             {
@@ -484,6 +486,7 @@ public partial class LettersRepository
         try
         {
             await using var dbContext = new DbContext();
+            await using var transaction = await dbContext.Database.BeginTransactionAsync(ct);
 
             var oldUser = await dbContext.SecUsers.FirstOrDefaultAsync(x => x.Uid == oldUid, ct);
             var newUser = await dbContext.SecUsers.FirstOrDefaultAsync(x => x.Uid == newUid, ct);
@@ -525,10 +528,10 @@ public partial class LettersRepository
             await dbContext.SecUserMandatePowers.Where(x => x.BossUser!.Uid == oldUid).BulkDeleteAsync(cancellationToken: ct);
             
             await dbContext.SecUserAccesses.Where(x => x.UserUid == oldUid).BulkDeleteAsync(cancellationToken: ct);
-            // These two deletes filter on newUid, not oldUid. The new user's existing records are
+            // The first delete filters on newUid, not oldUid. The new user's existing records are
             // removed so the rows moved over from the old user below take their place.
             await dbContext.DocOrKadruMetas.Where(x => x.ResponsibleUserUid == newUid).BulkDeleteAsync(cancellationToken: ct);
-            await dbContext.SecUserAccessRoles.Where(x => x.User.Uid == newUid).BulkDeleteAsync(cancellationToken: ct);
+            await dbContext.SecUserAccessRoles.Where(x => x.User.Uid == oldUid).BulkDeleteAsync(cancellationToken: ct);
 
             // обновление основных ссылок на новый пользователя (в том числе в нетерминальных записях таблиц)
             await dbContext.DocOrKadruMetas
@@ -574,14 +577,16 @@ public partial class LettersRepository
             
             // удаление основной записи из таблицы
             await dbContext.SecUsers.Where(x => x.Uid == oldUid).BulkDeleteAsync(cancellationToken: ct);
+
+            await transaction.CommitAsync(ct);
             
             return true;
 
         }
         finally
         {
-            // There is no transaction, so a failure partway leaves the earlier bulk deletes and
-            // updates in place.
+            // A failure partway leaves the transaction uncommitted, so the earlier bulk deletes and
+            // updates are rolled back.
             if (isConnectionClose) MainApp.CloseConnection();
         }
     }
@@ -627,11 +632,11 @@ public partial class LettersRepository
         var result = enumerable.Select(x =>
         {
             // Participants are split by RoleTypeId: 1 is the single user, 2 are co-responsibles
-            // and 4 are other participants. First throws when a letter has participants but none
+            // and 4 are other participants. User is null when a letter has participants but none
             // with role 1. When a favourites user is given, all three lists are left null and only
             // the receive mark is filled.
             x.User = isFavoritesForUser is null 
-                ? user.GetValueOrDefault(x.VersUid.GetValueOrDefault())?.First(z => z.RoleTypeId == 1)
+                ? user.GetValueOrDefault(x.VersUid.GetValueOrDefault())?.FirstOrDefault(z => z.RoleTypeId == 1)
                 : null;
             x.CoResponsibles = isFavoritesForUser is null 
                 ? user.GetValueOrDefault(x.VersUid.GetValueOrDefault())?.Where(z => z.RoleTypeId == 2)
