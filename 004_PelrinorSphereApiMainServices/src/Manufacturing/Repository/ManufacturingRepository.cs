@@ -96,7 +96,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Manufacturing.Repository
             catch (Exception e)
             {
                 _logger.LogError(e, "Ошибка получения списка ОКПД");
-                return null;
+                return Task.FromResult<IEnumerable<ManOkpd>>(null);
             }
         }
         
