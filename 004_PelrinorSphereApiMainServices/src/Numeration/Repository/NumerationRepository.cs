@@ -344,6 +344,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Numeration.Repository
             catch (Exception e)
             {
                 _logger.LogError(e, "Ошибка регистрации номера документа");
+                _sphereContext.Entry(numerationRegistry).State = EntityState.Detached;
                 return null;
             }
         }
@@ -429,7 +430,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Numeration.Repository
                         {
                             var appRegister0 = CreateAppNumerationRegistry(template, counterNum - n);
 
-                            await AddNumerationRegistry(appRegister0, CancellationToken.None);
+                            if (await AddNumerationRegistry(appRegister0, CancellationToken.None) == null)
+                                return null;
                         }
                     }
 
@@ -437,7 +439,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Numeration.Repository
                     {
                         var appRegister1 = CreateAppNumerationRegistry(template, counterNum, docUID, userName, userUid);
 
-                        await AddNumerationRegistry(appRegister1, CancellationToken.None);
+                        if (await AddNumerationRegistry(appRegister1, CancellationToken.None) == null)
+                            return null;
                     }
 
                     counter.Counter = counterText;
@@ -446,7 +449,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Numeration.Repository
                     listNumbers.Add($"{template.Prefix}{counterText}");
                 }
 
-                await UpdateDocNumerationCounter(counter, CancellationToken.None);
+                if (await UpdateDocNumerationCounter(counter, CancellationToken.None) == null)
+                    return null;
 
                 await transaction.CommitAsync(ct);
 
