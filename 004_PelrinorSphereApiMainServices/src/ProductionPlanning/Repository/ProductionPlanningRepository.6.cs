@@ -40,7 +40,7 @@ public partial class ProductionPlanningRepository
                         .Select(x => new
                         {
                             x.Id,
-                            x.Product.Code,
+                            Code = additionComponent.Key,
                             x.ResponsibleManufacturing,
                             AllNeedest = x.UnitCount * x.UnitCountPerNode,
                             ExistsCount = x.PpDailyRaport.Select(y => y.Count).Sum(),
