@@ -292,8 +292,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
                         (!isArchive.HasValue || (r.IsArchive == isArchive)) &&
                         (r.DateAdd >= begin && r.DateAdd <= end) &&
                         ((r.Author == userUid || subst.Contains(r.Author.Value)) ||
-                        ((orgsubst.Contains(r.ResponsibleUnitId))) &&
-                        r.ProcessStep.RatProcessStepView.StateOperTask == 1));
+                        ((orgsubst.Contains(r.ResponsibleUnitId)))) &&
+                        r.ProcessStep.RatProcessStepView.StateOperTask == 1);
 
                 if (searchLimit > 0)
                 {
@@ -323,8 +323,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
                         (!isArchive.HasValue || (r.IsArchive == isArchive)) &&
                         (r.DateAdd >= begin && r.DateAdd <= end) &&
                         ((r.Author == userUid || subst.Contains(r.Author.Value)) ||
-                        ((orgsubst.Contains(r.ResponsibleUnitId))) &&
-                        r.ProcessStep.RatProcessStepView.StateOperTask == 1));
+                        ((orgsubst.Contains(r.ResponsibleUnitId)))) &&
+                        r.ProcessStep.RatProcessStepView.StateOperTask == 1);
 
                 // TryLazyLoad receives the same key and DateAdd arguments as the other performer
                 // overload without a limit.
@@ -422,8 +422,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
 
                 var query = _sphereContext.RatProcView.AsNoTracking()
                     .Where(r =>
-                    (r.Author == userUid || subst.Contains(r.Author.Value)) ||
-                    ((orgsubst.Contains(r.ResponsibleUnitId))) &&
+                    ((r.Author == userUid || subst.Contains(r.Author.Value)) ||
+                    ((orgsubst.Contains(r.ResponsibleUnitId)))) &&
                     (r.ProcessStep.OrderId < r.RatProcessObject.WorkflowStateProcessObject.OrderId) &&
                     (r.ProcessStep.RatProcessStepView.StateAddEl == 1 ||
                     r.ProcessStep.RatProcessStepView.StateAddProc == 1));
@@ -458,8 +458,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
 
                 var query = _sphereContext.RatProcView.AsNoTracking()
                     .Where(r =>
-                        (r.Author == userUid || subst.Contains(r.Author.Value)) ||
-                        ((orgsubst.Contains(r.ResponsibleUnitId))) &&
+                        ((r.Author == userUid || subst.Contains(r.Author.Value)) ||
+                        ((orgsubst.Contains(r.ResponsibleUnitId)))) &&
                         (r.ProcessStep.OrderId < r.RatProcessObject.WorkflowStateProcessObject.OrderId) &&
                         (r.ProcessStep.RatProcessStepView.StateAddEl == 1 ||
                         r.ProcessStep.RatProcessStepView.StateAddProc == 1));
@@ -493,8 +493,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
 
                 var query = _sphereContext.RatProcView.AsNoTracking()
                     .Where(r =>
-                        (r.Author == userUid || subst.Contains(r.Author.Value)) ||
-                        ((orgsubst.Contains(r.ResponsibleUnitId))) &&
+                        ((r.Author == userUid || subst.Contains(r.Author.Value)) ||
+                        ((orgsubst.Contains(r.ResponsibleUnitId)))) &&
                         (r.ProcessStep.OrderId < r.RatProcessObject.WorkflowStateProcessObject.OrderId) &&
                         (r.ProcessStep.RatProcessStepView.StateAddEl == 1 ||
                         r.ProcessStep.RatProcessStepView.StateAddProc == 1) &&
