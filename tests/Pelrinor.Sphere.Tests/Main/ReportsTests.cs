@@ -66,6 +66,8 @@ public class ReportsTests : IClassFixture<MainApiFactory>
         var steps = await Reports(r => r.GetRatificationsDisciplineReport(_responsible, _period, CancellationToken.None));
         Assert.Equal((2, 1, 1, 1, 30.0), (steps.RatProcessesTotal, steps.RatProcessesDone, steps.RatProcessesNotDone,
             steps.RatProcessesNotDoneExpired, steps.RatProcessesMeanProcessingTime));
+        // A period open at both ends covers every step.
+        Assert.Equal(2, (await Reports(r => r.GetRatificationsDisciplineReport(_responsible, new Period(null, null), CancellationToken.None))).RatProcessesTotal);
         Assert.Equal(1, await Reports(r => r.GetRatificationsCreatedCountAsync(_responsible, _period, CancellationToken.None)));
 
         // A task done late and one given to someone else

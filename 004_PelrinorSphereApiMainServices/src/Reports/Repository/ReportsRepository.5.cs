@@ -34,7 +34,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Reports.Repository
                 var query = _sphereContext.RatProcessStep.AsNoTracking()
                     .Where(ratsSteps => ratsSteps.ResponsibleUid == responsibleUid 
                                         && ratsSteps.OrderFlow != 100 &&
-                                        ratsSteps.DateAdd >= period.Start && ratsSteps.DateAdd <= period.End)
+                                        (period.Start == null || ratsSteps.DateAdd >= period.Start) &&
+                                        (period.End == null || ratsSteps.DateAdd <= period.End))
                     .Select(ratsSteps => new
                         { ratsSteps.StateId, ratsSteps.BlockTypeId, ratsSteps.DateAdd, ratsSteps.DateClose, ratsSteps.DateRead, ratsSteps.DateEnd})
                     .Distinct().ToArrayAsync(ct);
