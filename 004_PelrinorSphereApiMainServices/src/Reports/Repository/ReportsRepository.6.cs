@@ -35,6 +35,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Reports.Repository
                                     taskTypes.Contains(tasks.tasks.TypeId) && tasks.tasks.StatusId != taskStatus)
                     .Select(tasks => new
                     {
+                        TaskId = tasks.tasks.Id,
                         BaseDateEnd = tasks.tasks.BaseDateEnd.HasValue ? (DateTime?)tasks.tasks.BaseDateEnd.Value : null,
                         FactDateEnd = tasks.tasks.FactDateEnd.HasValue ? (DateTime?)tasks.tasks.FactDateEnd.Value : null,
                         ResourceUid = tasks.resources.ResourceUid,
@@ -56,7 +57,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Reports.Repository
                     TasksNotDoneExpired = tasks.Where(task => task.FactDateEnd == null && task.BaseDateEnd < DateTime.UtcNow && (!task.InitiatorUid.HasValue || task.ResourceUid == task.InitiatorUid)).Count(),
                     TasksDone = tasks.Where(task => task.FactDateEnd != null && (!task.InitiatorUid.HasValue || task.ResourceUid == task.InitiatorUid)).Count(),
                     TasksDoneExpired = tasks.Where(task => task.FactDateEnd > task.BaseDateEnd && (!task.InitiatorUid.HasValue || task.ResourceUid == task.InitiatorUid)).Count(),
-                    TasksEntrusted = tasks.Where(task => task.ResourceUid != task.InitiatorUid).Count(),
+                    TasksEntrusted = tasks.Where(task => task.InitiatorUid.HasValue && task.ResourceUid != task.InitiatorUid).Count(),
                 };
 
                 return report;
