@@ -95,7 +95,7 @@ public partial class ReportsRepository
             // count. With 4 h and 6 h over a count of 2, the mean is 5.0.
             result.DocActionsMeanProcessingTimeSelf = result.DocActionsDoneSelfCount > 0
                 ? actions
-                    .Where(x => Percision.LessOrEqual(x.DateDone, period.End) && x.ResponsibleUid == responsibleUid)
+                    .Where(x => x.IsDone == true && Percision.LessOrEqual(x.DateDone, period.End) && x.ResponsibleUid == responsibleUid)
                     .Sum(x => (x.DateDone - x.DateBegin)?.TotalHours).GetValueOrDefault() /
                   result.DocActionsDoneSelfCount
                 : 0;
@@ -103,7 +103,7 @@ public partial class ReportsRepository
             // guarded so that a zero count yields 0.
             result.DocActionsMeanProcessingTimeSubstitute = result.DocActionsDoneSubstituteCount > 0
                 ? actions
-                    .Where(x => Percision.LessOrEqual(x.DateDone, period.End) && x.AcceptorUid == responsibleUid)
+                    .Where(x => x.IsDone == true && Percision.LessOrEqual(x.DateDone, period.End) && x.AcceptorUid == responsibleUid)
                     .Sum(x => (x.DateDone - x.DateBegin)?.TotalHours).GetValueOrDefault() /
                   result.DocActionsDoneSubstituteCount
                 : 0;
