@@ -300,15 +300,15 @@ public class UsersService
     /// <returns>Признак обновления</returns>
     public async Task<bool> UpdateUserPwd(Guid userUid, string? currPwd, string? newPwd, CancellationToken ct = default)
     {
-        // Both passwords are trimmed before checking, so leading and trailing spaces never take
-        // part in the comparison or in the stored new password. For example, "  abc " is compared
-        // and saved as "abc".
-        currPwd = currPwd?.Trim();
-        newPwd = newPwd?.Trim();
+        // Trimmed copies of both passwords are used only for the empty check; the comparison and
+        // the stored new password use the values exactly as given. For example, "  abc " is
+        // compared and saved as "  abc ".
+        var trimmedCurrPwd = currPwd?.Trim();
+        var trimmedNewPwd = newPwd?.Trim();
 
         // The empty check follows the trim, so a value made only of spaces counts as empty and the
         // change is refused.
-        if (string.IsNullOrEmpty(newPwd) || string.IsNullOrEmpty(currPwd))
+        if (string.IsNullOrEmpty(trimmedNewPwd) || string.IsNullOrEmpty(trimmedCurrPwd))
             return false;
 
         // The service's own GetUser is used, so an empty userUid returns null here and the method
