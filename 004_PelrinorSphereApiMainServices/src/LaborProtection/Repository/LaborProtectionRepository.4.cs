@@ -260,7 +260,7 @@ public partial class LaborProtectionRepository
             //Создаем новое трудоустройство
             var employment2 = new LpUserEmployment()
             {
-                EmploymentDate = toDepartment.EmploymentDate == default ? null : DateOnly.FromDateTime(toDepartment.EmploymentDate.LocalDateTime),
+                EmploymentDate = toDepartment.EmploymentDate == default ? null : DateOnly.FromDateTime(toDepartment.EmploymentDate.DateTime),
                 IsPrimary = toDepartment.IsPrimary,
                 PersonnelNumber = toDepartment.PersonnelNumber,
                 UserId = user.Id,

@@ -231,7 +231,7 @@ public partial class LaborProtectionRepository
             user.FirstName = userInfo.FirstName;
             user.LastName = userInfo.LastName;
             user.MiddleName = userInfo.MiddleName;
-            user.DateOfBirth = DateOnly.FromDateTime(userInfo.DateOfBirth.LocalDateTime);
+            user.DateOfBirth = DateOnly.FromDateTime(userInfo.DateOfBirth.DateTime);
             user.IsMale = userInfo.IsMale;
             user.Snils = userInfo.Snils;
             await _sphereContext.SaveChangesAsync(ct);
