@@ -103,7 +103,7 @@ public partial class BoardRepository
 
     public async Task<BoardProject> UpdateProject(BoardProject project, Guid userUid, CancellationToken ct)
     {
-        if (!CanEdit(project.Uid, userUid))
+        if (!CanEdit(_sphereContext.BoardProject.Where(x => x.Id == project.Id).Select(x => (Guid?)x.Uid).FirstOrDefault() ?? project.Uid, userUid))
         {
             throw new Exception("У пользователя нет прав на редактирование");
         }
