@@ -1,9 +1,9 @@
 // Members of LettersService whose only repository copy stays out of the build (README, "Left out of
 // the build"): written against another data model than sphereContext's (LettersRepository.OutOfBuild.cs,
-// LettersRepository.2.cs) - the versions of a letter, the letters of a user with their read and done
+// LettersRepository.AddUpdateReplace.cs) - the versions of a letter, the letters of a user with their read and done
 // marks, the letters with actions from a user, the defective letters, the simple filter over typed
 // documents, the registration-mark check and the replacement of a partner's employee - or not
-// compiling (LettersRepository.19.cs) - the simple filter with substitutions.
+// compiling (LettersRepository.SubUser.cs) - the simple filter with substitutions.
 using Pelrinor.Sphere.Api.Data.Extensions;
 using Pelrinor.Sphere.Api.Data.Models;
 

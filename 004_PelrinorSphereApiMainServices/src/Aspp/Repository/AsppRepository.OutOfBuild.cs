@@ -1,5 +1,5 @@
 // Kept out of the build (README, "Left out of the build"): members of AsppRepository that read what
-// sphereContext and the schema do not hold. GetAsppMaterialsAsync (of AsppRepository.6.cs) counts a
+// sphereContext and the schema do not hold. GetAsppMaterialsAsync (of AsppRepository.Documents.cs) counts a
 // component's materials through its spot's order, supplies, deliveries with their signatories and
 // mounting operations; FillProcessesData (of AsppRepository.cs) reads the work centre, profession
 // and shop of a process. A component's materials are given by GetComponentMaterials.

@@ -269,7 +269,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.CalendarEvents.Repository
 
     #endregion
 
-    // From CalendarEventsRepository.4.cs: the event with its calendar's name, over yet another
+    // From CalendarEventsRepository.CalendarListAndComments.cs: the event with its calendar's name, over yet another
     // event model (Title, Description, Time*, Displaytxt*, EvenStatus, EventCode, Place*).
     /// <summary>
     /// Возвращает событие по ID

@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Contracts.Repository;
 
-// The collection query that GetOfferAsync (.3) and GetPriceByOkpdAsync (.13) call and no piece holds.
+// The collection query that GetOfferAsync (.Offer.cs) and GetPriceByOkpdAsync (.Prices.cs) call and no piece holds.
 public partial class ContractsRepository
 {
     /// <summary>

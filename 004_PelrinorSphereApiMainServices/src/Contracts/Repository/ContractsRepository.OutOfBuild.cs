@@ -1,10 +1,10 @@
 // Members of ContractsRepository written against another contract model than sphereContext's
 // DocContractView: a view with ManagerUid, QualityManagerUid, DetailsUid, Stage, DeleteMark,
 // Parties and nomenclatures that know their contract, OblProfit's plan fields (ContractsRepository.cs);
-// a contract card with the bosses of both sides, payment and transfer terms and extra files (.3);
-// party views that know the contractor and customer (.4); a filter applier and a StatusDt (.6);
-// a `_dataManager` with contracts, companies and persons (.11); B2bProjectManagerView and contract
-// kinds (.14); a document with Number, Version, JsonData and party links (.15). They stay out of the
+// a contract card with the bosses of both sides, payment and transfer terms and extra files (.Offer.cs);
+// party views that know the contractor and customer (.NewVersion.cs); a filter applier and a StatusDt (.Get.cs);
+// a `_dataManager` with contracts, companies and persons (a piece that is gone); B2bProjectManagerView and contract
+// kinds (.Versions.cs); a document with Number, Version, JsonData and party links (.DeleteOblProfit.cs). They stay out of the
 // build (the project's Compile Remove list); the jobs they name run through the built members:
 // Get, GetActual, GetContractVersionsAsync, CountContractsAsync, CreateNewVersion, GetAsync and
 // GetCountAsync, SelectDocsByFilter, FindContacts, ContractsSearch, GetFavouritesContractsAsync,

@@ -964,7 +964,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
         }
         #endregion
 
-        // From DocumentsRepository.4.cs: documents by a filter of domains, domain types, subjects, series,
+        // From DocumentsRepository.VersionViewBase.cs: documents by a filter of domains, domain types, subjects, series,
         // inventory and document numbers, responsible persons and places, and links by the versions of
         // their documents, which neither DocFilter nor the views of sphereContext hold.
         /// <summary>
@@ -1110,10 +1110,10 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
             }
         }
 
-        // From DocumentsRepository.7.cs: the versions of an organisation (AppObjectOrganization) and the
+        // From DocumentsRepository.RestrictedByDomain.cs: the versions of an organisation (AppObjectOrganization) and the
         // publication through workflow stages, form elements, work plans and repositories of versions,
         // access rights and actions that sphereContext and this program do not hold; Publish
-        // (DocumentsRepository.8.cs) publishes a version.
+        // (DocumentsRepository.Publish.cs) publishes a version.
         /// <inheritdoc/>
         public async Task<IEnumerable<DocDocumentVersionViewBase>> GetActualVersionListRestrictedByUser(Guid orgUid, int limit = 0,
             int offset = 0, CancellationToken ct = default)
@@ -1438,7 +1438,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
             }
         }
 
-        // From DocumentsRepository.8.cs: the link of documents kept on their obligation (PDocUid,
+        // From DocumentsRepository.Publish.cs: the link of documents kept on their obligation (PDocUid,
         // LinkTypeId), which OblObligation does not hold.
         /// <summary>
         /// Публикация связи между документами по Uid документов
@@ -1479,7 +1479,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
             }
         }
 
-        // From DocumentsRepository.11.cs: the contractor of contracts over references, relations and
+        // From DocumentsRepository.Unpublish.cs: the contractor of contracts over references, relations and
         // cached object ids that sphereContext does not hold.
         /// <summary>
         /// Replaces orgUid with newOrgUid in the contract's parties and in the participants of its

@@ -904,7 +904,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
             return retList;
         }
 
-        // From LettersRepository.4.cs: the favourites by AppObjectUid, IsFavourites and the approval
+        // From LettersRepository.NewVersion.cs: the favourites by AppObjectUid, IsFavourites and the approval
         // sets (ForApprovement) that sphereContext does not hold; FillLetterData runs through
         // JoinLettersWithParticipantsAsync (LettersRepository.Join.cs).
         /// <summary>
@@ -988,7 +988,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
             return docs;
         }
 
-        // From LettersRepository.5.cs: the letters waiting for a signature, read through
+        // From LettersRepository.GetLetter.cs: the letters waiting for a signature, read through
         // FilterBuilder.GetLetterIdsForSign and the participants' InfoChange and DateGetSign, which
         // sphereContext does not hold.
         /// <summary>
@@ -1033,7 +1033,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
             }
         }
 
-        // From LettersRepository.13.cs: the summary table, over a letter's RegDate, IsRead and IsDone,
+        // From LettersRepository.GetAsync.cs: the summary table, over a letter's RegDate, IsRead and IsDone,
         // which DocLetterView does not hold.
         public async Task<IEnumerable<DocLetterView>> Summary(DocLetterFilter filter, Guid userUid, CancellationToken ct, bool? isRead = null, bool? isDone = null)
         {

@@ -12,7 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Pelrinor.Sphere.Api.Main.Services.OpenApi.Security
 {
     /// <summary>
-    /// Вторая часть OpenApiSecurityService (основная в OpenApiSecurityService.2.cs)
+    /// Вторая часть OpenApiSecurityService (основная в OpenApiSecurityService.JwtAndCrypto.cs)
     /// </summary>
     public partial class OpenApiSecurityService
     {

@@ -1462,7 +1462,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
             return result;
         }
 
-        // from RatificationRepository.2.cs
+        // from RatificationRepository.AddStep.cs
 
     public async Task<bool?> RatProcessNewStepAsync(RatProcStepView newStepData, CancellationToken ct)
     {
@@ -1667,7 +1667,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
         return result;
     }
 
-        // from RatificationRepository.8.cs
+        // from RatificationRepository.ProcLists.cs
     
     /// <summary>
     /// Получить процессы согласования по идентификатору объекта
@@ -1688,7 +1688,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
         return results;
     }
 
-        // from RatificationRepository.9.cs
+        // from RatificationRepository.Processes.cs
 
         /// <summary>
         /// Поиск нарушений согласований
@@ -1711,7 +1711,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
 
         }
 
-        // from RatificationRepository.10.cs
+        // from RatificationRepository.DeadlockReports.cs
 
         /// <summary>
         /// Поиск процессов по фильтру и признакам избранного.
@@ -1797,7 +1797,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
             return null;
         }
 
-        // from RatificationRepository.17.cs
+        // from RatificationRepository.Delete.cs
 
     /// <summary>
     /// Старт процесса согласования
@@ -1908,7 +1908,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
 	    }
     }
 
-        // from RatificationRepository.19.cs
+        // from RatificationRepository.Close.cs
 
         public async Task CreateProcStepsSuperLoop(
             IEnumerable<RatProcessStep> steps,
@@ -1934,7 +1934,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
             }
         }
 
-        // from RatificationRepository.24.cs
+        // from RatificationRepository.PartialUpdate.cs
         /// <summary>
         /// Finds the template mapped to a goods category; if the category has no mapping, the
         /// template coded "default" is used. Both lookups skip global query filters, and each

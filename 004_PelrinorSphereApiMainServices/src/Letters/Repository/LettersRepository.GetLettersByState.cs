@@ -39,8 +39,8 @@ public partial class LettersRepository
         // lookup and into the final query. All queries therefore share the caller's paging and
         // order, and the Filter is null until a step sets it.
         var args = new LazyLoadArgs(filter.Skip, filter.Take, filter.OrderDescending, filter.OrderBy, null);
-        // This starts as the caller's own condition. Each matched case below grows it, and line
-        // 194 requires it to be non-null by the end.
+        // This starts as the caller's own condition. Each matched case below grows it, and the
+        // final filter requires it to be non-null by the end.
         Expression? filterQuery = filter.FilterQuery;
         // Case guards are tested top to bottom. Each guard awaits its id lookup as part of the
         // test, so a lookup only runs if every earlier guard failed. Because "is var" always

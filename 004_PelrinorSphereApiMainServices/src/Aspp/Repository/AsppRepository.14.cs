@@ -1,4 +1,0 @@
-namespace Pelrinor.Sphere.Api.Main.Services.Aspp.Repository;
-
-public partial class AsppRepository {
-}

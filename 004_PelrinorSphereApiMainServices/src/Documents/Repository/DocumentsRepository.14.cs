@@ -1,5 +1,0 @@
-namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository;
-
-public partial class DocumentsRepository
-{
-}
