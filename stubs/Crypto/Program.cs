@@ -6,7 +6,7 @@
 //   GET /api/Crypto/ExtractSourceFile/?filePath=&fileUid=&targetFileUid= writes the signed content
 //     beside the file under targetFileUid and answers its size in bytes.
 // 404 for a missing file, 422 for one that is not a signed message or whose signature is wrong.
-// Usage: dotnet run --project stubs/Crypto -- --urls http://localhost:5030 --FilesRoot ../../002_PelrinorSphereApiFile/files/work
+// Usage: dotnet run --project stubs/Crypto -- --urls http://localhost:5030 --FilesRoot ../../Pelrinor.Sphere.Api.File/files/work
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;

@@ -2,7 +2,7 @@
 // login in with the key ring of AddSphereDataProtection, as a program's settings file sets it up,
 // and prints the Sphere sign-in cookie as "name=value", for a request's Cookie header.
 // Usage, from the repository root: dotnet run --project stubs/SignIn -- LOGIN [SETTINGS_FILE]
-// (SETTINGS_FILE defaults to 002_PelrinorSphereApiFile/filesettings.json).
+// (SETTINGS_FILE defaults to Pelrinor.Sphere.Api.File/filesettings.json).
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
@@ -14,7 +14,7 @@ using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.DataProtection;
 
 var config = new ConfigurationBuilder()
-    .AddJsonFile(Path.GetFullPath(args.Length > 1 ? args[1] : "002_PelrinorSphereApiFile/filesettings.json"))
+    .AddJsonFile(Path.GetFullPath(args.Length > 1 ? args[1] : "Pelrinor.Sphere.Api.File/filesettings.json"))
     .Build();
 var services = new ServiceCollection().AddLogging();
 services.AddDbContext<sphere_auditContext>(opt => opt.UseNpgsql(config.GetConnectionString("AuditDB")));
