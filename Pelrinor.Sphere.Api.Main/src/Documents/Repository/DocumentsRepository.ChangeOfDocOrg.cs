@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using Pelrinor.Sphere.Api.Data.DataExtensions;
 using Pelrinor.Sphere.Api.Data.Models;
 
 namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository;
@@ -37,9 +38,9 @@ public partial class DocumentsRepository
 
             foreach (var docVersion in docVersions)
             {
-                // Type 3 documents are handled through contract parties; every other type through
+                // Contracts are handled through contract parties; every other type through
                 // letter participants.
-                if (docVersion.TypeId == 3)
+                if (docVersion.TypeId == (int)DocumentTypeEnum.Contract)
                 {
                     var contractParticipants = await _sphereContext.DocContractParty.AsNoTracking()
                         .Where(x => x.ContractUid == docVersion.VersUid && x.OrgUid == orgUid)
