@@ -24,14 +24,14 @@ public partial class ProTasksRepository
     {
         // Resources are loaded for the responsible filters and the caller. There's no tracking
         // because the result is read-only.
-        var qw1 = _sphereContext.ProTaskView
+        var query = _sphereContext.ProTaskView
             .Include(x => x.Resources)
             .AsNoTracking();
 
         #region filters
 
         if (filter.ProjectId != null)
-            qw1 = qw1.Where(x => x.ProjectId != null && x.ProjectId == filter.ProjectId.Value);
+            query = query.Where(x => x.ProjectId != null && x.ProjectId == filter.ProjectId.Value);
 
         if (filter.ResponsibleUid is { } && filter.ResponsibleUid != Guid.Empty)
         {
@@ -45,11 +45,11 @@ public partial class ProTasksRepository
                     await _substitutionsService.GetForSubUsersList(filter.ResponsibleUid.Value,
                         SubstitutionTypes.PRO_TASKS);
 
-                qw1 = qw1.Where(x => x.Resources.Any(y => y.ResourceUid != null && y.ResourceType == resType &&
+                query = query.Where(x => x.Resources.Any(y => y.ResourceUid != null && y.ResourceType == resType &&
                                                           responsibleSubs.Contains(y.ResourceUid!.Value)));
             }
             else
-                qw1 = qw1.Where(x => x.Resources.Any(y => y.ResourceUid != null && y.ResourceType == resType &&
+                query = query.Where(x => x.Resources.Any(y => y.ResourceUid != null && y.ResourceType == resType &&
                                                           y.ResourceUid == filter.ResponsibleUid!.Value));
         }
 
@@ -61,11 +61,11 @@ public partial class ProTasksRepository
                     await _substitutionsService.GetForSubUsersList(filter.InitiatorUid.Value,
                         SubstitutionTypes.PRO_TASKS);
 
-                qw1 = qw1.Where(x =>
+                query = query.Where(x =>
                     x.InitiatorUid != null && initiatorSubs.Contains(x.InitiatorUid!.Value));
             }
             else
-                qw1 = qw1.Where(x =>
+                query = query.Where(x =>
                     x.InitiatorUid != null && x.InitiatorUid == filter.InitiatorUid);
         }
 
@@ -74,46 +74,46 @@ public partial class ProTasksRepository
             // The Status value is turned into a list of statuses with GetEnumList. A task matches
             // if its status is any one of them.
             var statuses = EnumExt.GetEnumList<TaskStatusEnum>(filter.Status);
-            qw1 = qw1.Where(x => x.StatusId != null && statuses.Contains(x.StatusId.Value));
+            query = query.Where(x => x.StatusId != null && statuses.Contains(x.StatusId.Value));
         }
 
         // A progress of 0 means no filter, so tasks at zero progress can't be selected on their
         // own.
         if (filter.Progress > 0)
-            qw1 = qw1.Where(x => x.Progress != null && x.Progress == filter.Progress);
+            query = query.Where(x => x.Progress != null && x.Progress == filter.Progress);
 
         if (filter.Type > 0)
         {
             var types = EnumExt.GetEnumList<TaskTypeEnum>(filter.Type);
-            qw1 = qw1.Where(x => x.TypeId != null && types.Contains(x.TypeId.Value));
+            query = query.Where(x => x.TypeId != null && types.Contains(x.TypeId.Value));
         }
 
         if (filter.State > 0)
         {
             var types = EnumExt.GetEnumList<TaskStateEnum>(filter.State);
-            qw1 = qw1.Where(x => x.StateId != null && types.Contains(x.StateId.Value));
+            query = query.Where(x => x.StateId != null && types.Contains(x.StateId.Value));
         }
 
         if (filter.PeriodDates.Start.HasValue)
-            qw1 = qw1.Where(x => x.FactDateEnd != null && x.FactDateEnd >= filter.PeriodDates.Start);
+            query = query.Where(x => x.FactDateEnd != null && x.FactDateEnd >= filter.PeriodDates.Start);
 
         // One day is added so the end date counts in full: an end of 10 March keeps tasks finished
         // at any time on the 10th, and also those at exactly midnight on the 11th.
         if (filter.PeriodDates.End.HasValue)
-            qw1 = qw1.Where(x =>
+            query = query.Where(x =>
                 x.FactDateEnd != null && x.FactDateEnd <= filter.PeriodDates.End.Value.AddDays(1));
 
         if (filter.IsDone.HasValue)
-            qw1 = qw1.Where(x => x.IsDone == filter.IsDone);
+            query = query.Where(x => x.IsDone == filter.IsDone);
 
         // ILike does the name search without regard to case on PostgreSQL. Tasks with a null name
         // never match.
         if (!string.IsNullOrEmpty(filter.FindText))
-            qw1 = qw1.Where(x =>
+            query = query.Where(x =>
                 EF.Functions.ILike(x.Name!, string.Format(CultureInfo.InvariantCulture, "%{0}%", filter.FindText)));
 
         #endregion
 
-        return qw1;
+        return query;
     }
 }

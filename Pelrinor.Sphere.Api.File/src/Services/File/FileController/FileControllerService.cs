@@ -117,9 +117,9 @@ public class FileControllerService
                             // The PDF is written completely and closed before it is reopened
                             // read-only for the caller. The caller owns and must dispose the
                             // returned stream.
-                            using (var file3 = new FileStream(tempName, FileMode.Create))
+                            using (var pdfFile = new FileStream(tempName, FileMode.Create))
                             {
-                                await preview.CopyToAsync(file3, ct);
+                                await preview.CopyToAsync(pdfFile, ct);
                             }
 
                             System.IO.File.Move(tempName, fileName, true);
