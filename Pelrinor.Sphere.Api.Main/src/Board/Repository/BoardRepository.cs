@@ -103,7 +103,8 @@ public partial class BoardRepository
 
     public async Task<BoardProject> UpdateProject(BoardProject project, Guid userUid, CancellationToken ct)
     {
-        if (!CanEdit(_sphereContext.BoardProject.Where(x => x.Id == project.Id).Select(x => (Guid?)x.Uid).FirstOrDefault() ?? project.Uid, userUid))
+        var storedUid = await _sphereContext.BoardProject.Where(x => x.Id == project.Id).Select(x => (Guid?)x.Uid).FirstOrDefaultAsync(ct);
+        if (!CanEdit(storedUid ?? project.Uid, userUid))
         {
             throw new Exception("У пользователя нет прав на редактирование");
         }

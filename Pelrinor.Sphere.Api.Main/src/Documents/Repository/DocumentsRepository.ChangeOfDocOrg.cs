@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Pelrinor.Sphere.Api.Data.DataExtensions;
@@ -84,20 +85,17 @@ public partial class DocumentsRepository
                                     // A contact counts as already present in the new organisation
                                     // only if all of these fields match exactly; any difference
                                     // creates another copy.
-                                    employee = _sphereContext.CrmPartnerUser.Local.FirstOrDefault(p =>
+                                    // Copies added earlier in this loop are not saved yet, so
+                                    // the tracked ones are searched before the database.
+                                    Expression<Func<CrmPartnerUser, bool>> sameContact = p =>
                                         p.PartnerUid == newOrgUid &&
                                         p.Firstname == oldPerson.Firstname &&
                                         p.Lastname == oldPerson.Lastname &&
                                         p.Middlename == oldPerson.Middlename &&
                                         p.JobRole == oldPerson.JobRole &&
-                                        p.Displaytxt == oldPerson.Displaytxt)
-                                        ?? await _sphereContext.CrmPartnerUser.AsNoTracking().FirstOrDefaultAsync(p =>
-                                        p.PartnerUid == newOrgUid &&
-                                        p.Firstname == oldPerson.Firstname &&
-                                        p.Lastname == oldPerson.Lastname &&
-                                        p.Middlename == oldPerson.Middlename &&
-                                        p.JobRole == oldPerson.JobRole &&
-                                        p.Displaytxt == oldPerson.Displaytxt, ct);
+                                        p.Displaytxt == oldPerson.Displaytxt;
+                                    employee = _sphereContext.CrmPartnerUser.Local.AsQueryable().FirstOrDefault(sameContact)
+                                        ?? await _sphereContext.CrmPartnerUser.AsNoTracking().FirstOrDefaultAsync(sameContact, ct);
                                     if (employee is null)
                                     {
                                         // Added entity is tracked and inserted by the single
