@@ -215,10 +215,9 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board
         /// Закрывает проект. 
         /// Он не отображается в активных проектах, а только в закрытых
         /// </summary>
-        public async Task<bool> CloseProject(Guid projectUid, CancellationToken ct)
+        public async Task<bool> CloseProject(Guid projectUid, Guid userUid, CancellationToken ct)
         {
-            // No user UID is passed, so closing a project takes only its UID.
-            return await _repository.CloseProject(projectUid, ct);
+            return await _repository.CloseProject(projectUid, userUid, ct);
         }
 
         /// <summary>
@@ -373,27 +372,27 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board
         /// </summary>
         public async Task<Group?> AddGroup(Group group, CancellationToken ct)
         {
-            // Group changes take no user UID, unlike the task and project methods.
+            // A new group takes no user UID; linking and deleting groups check the current user.
             return await _repository.AddGroup(group, ct);
         }
 
         /// <summary>
         /// Добавляет пользователя в группу
         /// </summary>
-        public async Task<bool> AddUserToGroup(Guid groupUid, Guid userUid, CancellationToken ct)
+        public async Task<bool> AddUserToGroup(Guid groupUid, Guid userUid, Guid currentUserUid, CancellationToken ct)
         {
             // A user is linked to a group by the two UIDs, in the order group first, then user.
-            return await _repository.AddUserToGroup(groupUid, userUid, ct);
+            return await _repository.AddUserToGroup(groupUid, userUid, currentUserUid, ct);
         }
 
         /// <summary>
         /// Добавляет группу к проекту
         /// </summary>
-        public async Task<bool> AddGroupToProject(Guid groupUid, Guid projectUid, CancellationToken ct)
+        public async Task<bool> AddGroupToProject(Guid groupUid, Guid projectUid, Guid userUid, CancellationToken ct)
         {
             // The argument order is group first, then project. Swapping the two Guid values would
             // still compile.
-            return await _repository.AddGroupToProject(groupUid, projectUid, ct);
+            return await _repository.AddGroupToProject(groupUid, projectUid, userUid, ct);
         }
 
 
@@ -408,10 +407,9 @@ namespace Pelrinor.Sphere.Api.Main.Services.Board
         /// <summary>
         /// Удаляет группу
         /// </summary>
-        public async Task<bool> DeleteGroup(Guid groupUid, CancellationToken ct)
+        public async Task<bool> DeleteGroup(Guid groupUid, Guid userUid, CancellationToken ct)
         {
-            // The group is given only by its UID.
-            return await _repository.DeleteGroup(groupUid, ct);
+            return await _repository.DeleteGroup(groupUid, userUid, ct);
         }
 
         /// <summary>

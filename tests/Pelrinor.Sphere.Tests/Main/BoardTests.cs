@@ -99,6 +99,25 @@ public class BoardTests : IClassFixture<MainApiFactory>
     }
 
     [Fact]
+    public async Task An_outsider_neither_closes_a_groups_project_nor_joins_links_or_deletes_its_group()
+    {
+        var (owner, outsider) = (await NewUser(), await NewUser());
+        var (client, stranger) = (SphereSignIn.CreateClient(_factory, owner.Login), SphereSignIn.CreateClient(_factory, outsider.Login));
+        var group = await Post<Group>(client, "AddGroup", new Group { Name = $"Group {Guid.NewGuid():N}" });
+        Assert.Equal(HttpStatusCode.OK, (await client.PatchAsync($"{Api}/AddUserToGroup?groupUid={group.Uid}&userUid={owner.Uid}", null)).StatusCode);
+        var project = await Post<BoardProject>(client, "AddProject", new BoardProject { Name = $"Board {Guid.NewGuid():N}", GroupUid = group.Uid });
+        var own = await Post<Group>(stranger, "AddGroup", new Group { Name = $"Group {Guid.NewGuid():N}" });
+
+        await Assert.ThrowsAnyAsync<Exception>(() => stranger.PatchAsync($"{Api}/CloseProject?projectUid={project.Uid}", null));
+        await Assert.ThrowsAnyAsync<Exception>(() => stranger.PatchAsync($"{Api}/AddUserToGroup?groupUid={group.Uid}&userUid={outsider.Uid}", null));
+        await Assert.ThrowsAnyAsync<Exception>(() => stranger.PatchAsync($"{Api}/AddGroupToProject?groupUid={own.Uid}&projectUid={project.Uid}", null));
+        await Assert.ThrowsAnyAsync<Exception>(() => stranger.PatchAsync($"{Api}/DeleteGroup?groupUid={group.Uid}", null));
+
+        Assert.Equal(owner.Uid, Assert.Single(await client.GetFromJsonAsync<SecUser[]>($"{Api}/GetUsersForBoardProject?projectUid={project.Uid}")).Uid);
+        Assert.True(await (await client.PatchAsync($"{Api}/CloseProject?projectUid={project.Uid}", null)).Content.ReadFromJsonAsync<bool>());
+    }
+
+    [Fact]
     public async Task A_task_change_is_stored_as_a_message_to_its_responsible_unless_its_settings_turn_the_app_off()
     {
         var user = await NewUser();

@@ -134,8 +134,13 @@ public partial class BoardRepository
     }
 
 
-    public async Task<bool> CloseProject(Guid projectUid, CancellationToken ct)
+    public async Task<bool> CloseProject(Guid projectUid, Guid userUid, CancellationToken ct)
     {
+        if (!CanEdit(projectUid, userUid))
+        {
+            throw new Exception("У пользователя нет прав на редактирование");
+        }
+
         var badTask = await _sphereContext.BoardTask
             .Where(x => x.ProjectUid == projectUid && x.IsClosed != true)
             .FirstOrDefaultAsync(cancellationToken: ct);
@@ -420,6 +425,15 @@ public partial class BoardRepository
         return !projectUid.HasValue || GetProjectsQuery(userUid).Any(x => x.Uid == projectUid.Value);
     }
 
+    /// <summary>
+    /// A group is changed by those who can edit every project it is linked to.
+    /// </summary>
+    private bool CanEditGroup(Guid groupUid, Guid userUid)
+    {
+        var projects = GetProjectsQuery(userUid);
+        return _sphereContext.GroupBoardProject.Where(x => x.GroupUid == groupUid).All(x => projects.Any(y => y.Uid == x.ProjectUid));
+    }
+
     public async Task<bool> CloseSprint(int closingTaskId, int receivingTaskId, Guid userUid, CancellationToken ct)
     {
         if (receivingTaskId <= 0)
@@ -638,8 +652,13 @@ public partial class BoardRepository
         return entry.Entity;
     }
 
-    public async Task<bool> AddUserToGroup(Guid groupUid, Guid userUid, CancellationToken ct)
+    public async Task<bool> AddUserToGroup(Guid groupUid, Guid userUid, Guid currentUserUid, CancellationToken ct)
     {
+        if (!CanEditGroup(groupUid, currentUserUid))
+        {
+            throw new Exception("У пользователя нет прав на редактирование");
+        }
+
         if (_sphereContext.GroupSecUser.Any(x => x.UserUid == userUid && x.GroupUid == groupUid))
             return true;
 
@@ -654,8 +673,13 @@ public partial class BoardRepository
         return true;
     }
 
-    public async Task<bool> AddGroupToProject(Guid groupUid, Guid projectUid, CancellationToken ct)
+    public async Task<bool> AddGroupToProject(Guid groupUid, Guid projectUid, Guid userUid, CancellationToken ct)
     {
+        if (!CanEdit(projectUid, userUid))
+        {
+            throw new Exception("У пользователя нет прав на редактирование");
+        }
+
         if (_sphereContext.GroupBoardProject.Any(x => x.ProjectUid == projectUid && x.GroupUid == groupUid))
             return true;
 
@@ -670,8 +694,13 @@ public partial class BoardRepository
         return true;
     }
 
-    public async Task<bool> DeleteGroup(Guid groupUid, CancellationToken ct)
+    public async Task<bool> DeleteGroup(Guid groupUid, Guid userUid, CancellationToken ct)
     {
+        if (!CanEditGroup(groupUid, userUid))
+        {
+            throw new Exception("У пользователя нет прав на редактирование");
+        }
+
         var boardProjectGroups = await _sphereContext.GroupBoardProject
             .Where(x => x.GroupUid == groupUid)
             .ToListAsync();
@@ -694,7 +723,7 @@ public partial class BoardRepository
         {
             foreach (var childGroup in childGroups)
             {
-                var isDelete = await DeleteGroup(childGroup, ct);
+                var isDelete = await DeleteGroup(childGroup, userUid, ct);
                 if (!isDelete)
                     return false;
             }

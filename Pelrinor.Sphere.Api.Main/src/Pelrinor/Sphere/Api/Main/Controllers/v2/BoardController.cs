@@ -258,7 +258,7 @@ public class BoardController : ControllerBase
             return Unauthorized();
         }
 
-        var result = await this.GetResultAsync(_boardService.CloseProject(projectUid, ct));
+        var result = await this.GetResultAsync(_boardService.CloseProject(projectUid, user.Uid, ct));
         return result;
     }
 
@@ -419,14 +419,26 @@ public class BoardController : ControllerBase
     [HttpPatch, Route("AddUserToGroup")]
     public async Task<ActionResult<bool>> AddUserToGroup([FromQuery]Guid groupUid, [FromQuery]Guid userUid, CancellationToken ct)
     {
-        var result = await this.GetResultAsync(_boardService.AddUserToGroup(groupUid, userUid, ct));
+        var user = await _usersService.GetUser(HttpContext!.User?.Identity?.Name, default);
+        if (user == null)
+        {
+            return Unauthorized();
+        }
+
+        var result = await this.GetResultAsync(_boardService.AddUserToGroup(groupUid, userUid, user.Uid, ct));
         return result;
     }
 
     [HttpPatch, Route("AddGroupToProject")]
     public async Task<ActionResult<bool>> AddGroupToProject([FromQuery]Guid groupUid, [FromQuery]Guid projectUid, CancellationToken ct)
     {
-        var result = await this.GetResultAsync(_boardService.AddGroupToProject(groupUid, projectUid, ct));
+        var user = await _usersService.GetUser(HttpContext!.User?.Identity?.Name, default);
+        if (user == null)
+        {
+            return Unauthorized();
+        }
+
+        var result = await this.GetResultAsync(_boardService.AddGroupToProject(groupUid, projectUid, user.Uid, ct));
         return result;
     }
 
@@ -440,7 +452,13 @@ public class BoardController : ControllerBase
     [HttpPatch, Route("DeleteGroup")]
     public async Task<ActionResult<bool>> DeleteGroup([FromQuery]Guid groupUid, CancellationToken ct)
     {
-        var result = await this.GetResultAsync(_boardService.DeleteGroup(groupUid, ct));
+        var user = await _usersService.GetUser(HttpContext!.User?.Identity?.Name, default);
+        if (user == null)
+        {
+            return Unauthorized();
+        }
+
+        var result = await this.GetResultAsync(_boardService.DeleteGroup(groupUid, user.Uid, ct));
         return result;
     }
 
