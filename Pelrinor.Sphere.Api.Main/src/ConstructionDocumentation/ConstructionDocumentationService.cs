@@ -111,15 +111,15 @@ public class ConstructionDocumentationService
     }
 
     /// <summary>
-    /// Удаляет проект с его папками и информацией об их файлах.
+    /// Удаляет проект своего автора с его папками и информацией об их файлах.
     /// </summary>
-    public async Task<bool> DeleteProject(CdaProject item, CancellationToken ct = default)
+    public async Task<bool> DeleteProject(CdaProject item, Guid userUid, CancellationToken ct = default)
     {
         try
         {
-            var folderUids = await _sphereContext.CdaFolder.Where(x => x.ProjectId == item.Id).Select(x => x.Uid).ToArrayAsync(ct);
+            var folderUids = await FoldersForUser(item.Id, userUid).Select(x => x.Uid).ToArrayAsync(ct);
             await DeleteFileInfos(folderUids, ct);
-            return await _sphereContext.CdaProject.Where(x => x.Id == item.Id).ExecuteDeleteAsync(ct) > 0;
+            return await ProjectsForUser(userUid).Where(x => x.Id == item.Id).ExecuteDeleteAsync(ct) > 0;
         }
         catch (Exception e)
         {

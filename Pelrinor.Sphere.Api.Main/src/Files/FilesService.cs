@@ -112,9 +112,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Files
                 //Получение фрагмента файла в размере буфера.
                 var bytesLength = (int)Math.Min(FILE_BUFFER_SIZE, fileStream.Length - fileStream.Position);
                 var bytes = new byte[bytesLength];
-                // The number of bytes read is not checked, so the loop relies on one read filling
-                // the whole buffer.
-                await fileStream.ReadAsync(bytes, ct);
+                await fileStream.ReadExactlyAsync(bytes, ct);
                 // Each chunk is a multipart form with field and file name "fileChunk", the form
                 // field the file server binds the chunk from.
                 using var formDataContent = new MultipartFormDataContent
@@ -176,7 +174,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Files
                 //Получение фрагмента файла в размере буфера.
                 var bytesLength = (int)Math.Min(FILE_BUFFER_SIZE, fileStream.Length - fileStream.Position);
                 var bytes = new byte[bytesLength];
-                await fileStream.ReadAsync(bytes, ct);
+                await fileStream.ReadExactlyAsync(bytes, ct);
                 using var formDataContent = new MultipartFormDataContent
                 {
                     { new StreamContent(new MemoryStream(bytes)), "fileChunk", "fileChunk" }
@@ -232,7 +230,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Files
                 //Получение фрагмента файла в размере буфера.
                 var bytesLength = (int)Math.Min(FILE_BUFFER_SIZE, fileStream.Length - fileStream.Position);
                 var bytes = new byte[bytesLength];
-                await fileStream.ReadAsync(bytes, ct);
+                await fileStream.ReadExactlyAsync(bytes, ct);
                 using var formDataContent = new MultipartFormDataContent
                 {
                     { new StreamContent(new MemoryStream(bytes)), "fileChunk", "fileChunk" }

@@ -52,7 +52,16 @@ public class ConstructionDocumentationFixture : IAsyncLifetime
         scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext =
             new DefaultHttpContext { Request = { Headers = { Cookie = cookie } } };
         return await scope.ServiceProvider.GetRequiredService<FilesService>()
-            .UploadFile(new MemoryStream(content), Author.Uid, name, folderUid);
+            .UploadFile(new ShortReadStream(content), Author.Uid, name, folderUid);
+    }
+
+    /// <summary>
+    /// Hands out at most 4 bytes a read, as a request or network stream may.
+    /// </summary>
+    private class ShortReadStream(byte[] content) : MemoryStream(content)
+    {
+        public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default) =>
+            base.ReadAsync(buffer[..Math.Min(4, buffer.Length)], ct);
     }
 }
 
@@ -176,6 +185,15 @@ public class ConstructionDocumentationTests : IClassFixture<ConstructionDocument
         Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"{Api}/GetFileInfo?id={info.Id}")).StatusCode);
 
         await AddFolder(project, 2);
+        // Another user's delete leaves the project as it is
+        var other = new SecUser { Uid = Guid.NewGuid(), Login = $"cda-other-{Guid.NewGuid():N}" };
+        using (var scope = _fixture.Main.Services.CreateScope())
+        {
+            scope.ServiceProvider.GetRequiredService<sphereContext>().SecUser.Add(other);
+            await scope.ServiceProvider.GetRequiredService<sphereContext>().SaveChangesAsync();
+        }
+        Assert.Equal(HttpStatusCode.NotFound, (await SphereSignIn.CreateClient(_fixture.Main, other.Login).PostAsJsonAsync($"{Api}/DeleteProject", project)).StatusCode);
+        Assert.Single(await Get<CdaFolder[]>($"GetFolders?projectId={project.Id}"));
         Assert.True(await Post<bool>("DeleteProject", project));
         Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"{Api}/GetProject?id={project.Id}")).StatusCode);
         Assert.Empty(await Get<CdaFolder[]>($"GetFolders?projectId={project.Id}"));

@@ -116,7 +116,14 @@ public class ConstructionDocumentationController : ControllerBase
     [Route(nameof(DeleteProject))]
     public async Task<ActionResult<bool>> DeleteProject(CdaProject item)
     {
-        return await ControllersExt.GetResultAsync(this, _service.DeleteProject(item));
+        var user = await _usersService.GetUser(HttpContext.User?.Identity?.Name);
+        
+        if (user == null)
+        {
+            return Unauthorized();
+        }
+        
+        return await ControllersExt.GetResultAsync(this, _service.DeleteProject(item, user.Uid));
     }
     
     // Папки Пространственных разделов
