@@ -272,6 +272,10 @@ public class LaborProtectionTests : IClassFixture<DocTemplatesFixture>
         var staff = await DepartmentWithTwoEmployees();
         var role = await _factory.InScope<RolesService, SecRole>(s => s.AddRole(new SecRole { Uid = Guid.NewGuid(), Name = "СОУТ " + Guid.NewGuid() }));
         Assert.True(await _factory.InScope<RolesService, bool>(s => s.AddUserToRole(role.Uid, staff.User.Uid)));
+        // Only a full admin gives, changes or removes rights
+        Assert.Equal(HttpStatusCode.Forbidden, (await staff.Client.PostAsJsonAsync($"{Api}/AddSoutRight?roleUid={role.Uid}", new SoutRight { OrgBranch = staff.Branch, CanRead = true })).StatusCode);
+        var admin = await _factory.InScope<RolesService, SecRole>(s => s.AddRole(new SecRole { Uid = Guid.NewGuid(), Name = "Full " + Guid.NewGuid(), Alias = "FullAdmin" }));
+        Assert.True(await _factory.InScope<RolesService, bool>(s => s.AddUserToRole(admin.Uid, staff.User.Uid)));
 
         var right = await Post<SoutRight>(staff.Client, $"AddSoutRight?roleUid={role.Uid}", new SoutRight { OrgBranch = staff.Branch, CanRead = true });
         Assert.Equal(staff.Branch.Name, right.OrgBranch.Name);

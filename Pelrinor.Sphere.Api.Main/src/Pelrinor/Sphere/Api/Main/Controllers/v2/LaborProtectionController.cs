@@ -12,6 +12,7 @@ using Pelrinor.Sphere.Api.Data.LaborProtection;
 using Pelrinor.Sphere.Api.Data.LaborProtection.Sout;
 using Pelrinor.Sphere.Api.Main.Controllers;
 using Pelrinor.Sphere.Api.Main.Services.LaborProtection;
+using Pelrinor.Sphere.Api.Main.Services.Roles;
 using Pelrinor.Sphere.Api.Main.Services.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -299,18 +300,33 @@ namespace Pelrinor.Sphere.Api.Main.Controllers.v2
 
         [HttpPost]
         [Route(nameof(AddSoutRight))]
-        public async Task<ActionResult<SoutRight>> AddSoutRight([FromQuery] Guid roleUid, [FromBody] SoutRight right, CancellationToken ct = default) =>
-            await this.GetResultAsync(_laborProtectionService.AddSoutRight(roleUid, right, ct));
+        public async Task<ActionResult<SoutRight>> AddSoutRight([FromQuery] Guid roleUid, [FromBody] SoutRight right, CancellationToken ct = default)
+        {
+            if (!await _usersService.CheckUserLevel(SecRoleLevel.FullAdmin, ct))
+                return Forbid();
+
+            return await this.GetResultAsync(_laborProtectionService.AddSoutRight(roleUid, right, ct));
+        }
 
         [HttpPut]
         [Route(nameof(UpdateSoutRight))]
-        public async Task<ActionResult<SoutRight>> UpdateSoutRight([FromBody] SoutRight right, CancellationToken ct = default) =>
-           await this.GetResultAsync(_laborProtectionService.UpdateSoutRight(right, ct));
+        public async Task<ActionResult<SoutRight>> UpdateSoutRight([FromBody] SoutRight right, CancellationToken ct = default)
+        {
+            if (!await _usersService.CheckUserLevel(SecRoleLevel.FullAdmin, ct))
+                return Forbid();
+
+            return await this.GetResultAsync(_laborProtectionService.UpdateSoutRight(right, ct));
+        }
 
         [HttpDelete]
         [Route(nameof(RemoveSoutRight))]
-        public async Task<ActionResult<bool>> RemoveSoutRight([FromQuery] int soutRightId, CancellationToken ct = default) =>
-            await this.GetResultAsync(_laborProtectionService.RemoveSoutRight(soutRightId, ct));
+        public async Task<ActionResult<bool>> RemoveSoutRight([FromQuery] int soutRightId, CancellationToken ct = default)
+        {
+            if (!await _usersService.CheckUserLevel(SecRoleLevel.FullAdmin, ct))
+                return Forbid();
+
+            return await this.GetResultAsync(_laborProtectionService.RemoveSoutRight(soutRightId, ct));
+        }
 
         [HttpGet]
         [Route(nameof(GetChangeLog))]
