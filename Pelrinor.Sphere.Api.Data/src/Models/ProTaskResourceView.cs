@@ -26,14 +26,14 @@ namespace Pelrinor.Sphere.Api.Data.Models
 
         /// <summary>
         /// Missing ids, progress and uids become 0 or Guid.Empty, while ResourceType, StateId,
-        /// DateRead and WhoRead stay nullable. The names are not copied.
+        /// InitiatorUid, DateRead and WhoRead stay nullable. The names are not copied.
         /// </summary>
         public static explicit operator ProTaskResource(ProTaskResourceView view) =>
             new ProTaskResource
             {
                 Id = view.Id.GetValueOrDefault(),
                 DateRead = view.DateRead,
-                InitiatorUid = view.InitiatorUid.GetValueOrDefault(),
+                InitiatorUid = view.InitiatorUid,
                 Progress = view.Progress.GetValueOrDefault(),
                 ResourceType = view.ResourceType,
                 ResourceUid = view.ResourceUid.GetValueOrDefault(),

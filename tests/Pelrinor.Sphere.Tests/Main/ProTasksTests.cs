@@ -111,7 +111,8 @@ public class ProTasksTests : IClassFixture<MainApiFactory>
         Assert.False(await Tasks(r => r.CheckTasksExists(parent.Id, default)));
 
         var first = await AddTask(user, project);
-        var second = await AddTask(user, project);
+        // A resource given without an initiator is saved without one
+        var second = await AddTask(user, project, new ProTaskResourceView { ResourceUid = user.Uid, ResourceType = 1, RoleId = 1 });
         first.CatId = child.Id;
         await Tasks(r => r.UpdateTask(first, user.Uid, default));
         Assert.True(await Tasks(r => r.CheckTasksExists(parent.Id, default)));
