@@ -109,10 +109,10 @@ public partial class ActionsRepository
             .AsNoTracking()
             .Include(x => x.Types)
             .FirstOrDefaultAsync(x => x.Id == actionId, ct);
-        // With types present, the name becomes "<responsible org role>: <comment>". Without types,
+        // With types present, the name becomes "<responsible role>: <comment>". Without types,
         // the comment goes on a new line under the old name.
         var name = (_act.Types != null && _act.Types.Count > 0) ?
-                _act.ResponsibleOrgRole + ": " + comment
+                _act.ResponsibleRole + ": " + comment
                 : _act.Name + System.Environment.NewLine + comment;
         DocDocumentVersionAction newAct = new DocDocumentVersionAction()
         {

@@ -752,6 +752,9 @@ public partial class ContractsRepository
         };
 
         await _sphereContext.DocDocumentVersion.AddAsync(res, cancellationToken: ct);
+        // The version row is saved first so that its generated Id exists before the contract and
+        // party rows need it.
+        await _sphereContext.SaveChangesAsync(ct);
 
         // The notes document is regenerated unless the existing one is already Ready. The new
         // contract reuses this document.
@@ -857,8 +860,7 @@ public partial class ContractsRepository
         };
 
         await _sphereContext.DocContractParty.AddAsync(party, ct);
-        // A single SaveChanges writes the version, contract and party together. Nothing is
-        // persisted before this point.
+        // This SaveChanges writes the contract and party together; the version was saved above.
         await _sphereContext.SaveChangesAsync(ct);
 
         #endregion
@@ -1023,11 +1025,8 @@ public partial class ContractsRepository
                                             join cType in _dataManager.ContractTypes on c.IdType equals cType.Id
                                             join legal in _dataManager.Companies on c.IdClient equals legal.Id
                                             join contr in _dataManager.Companies on c.IdContractor equals contr.Id
-                                            join p in _dataManager.Persons on new { IdCompany = c.IdContractor, IdUser = userUid } equals new { IdCompany = p.IdCompany, IdUser = (Guid?) p.IdUser }
-                                            where !p.IsDeleted
-                                            join p1 in _dataManager.Persons on new { IdCompany = c.IdClient, IdUser = userUid } equals new { IdCompany = p1.IdCompany, IdUser = (Guid?) p1.IdUser }
-                                            where !p1.IsDeleted
-                                            select new { c, cType, legal, contr, p, p1 } ).Select ( ag => new ContractFilterAggregator { Contract = ag.c, ContractType = ag.cType, Legal = ag.legal, Contractor = ag.contr } ).ToArrayAsync ( ct );
+                                            where _dataManager.Persons.Any ( p => !p.IsDeleted && (Guid?) p.IdUser == userUid && ( p.IdCompany == c.IdContractor || p.IdCompany == c.IdClient ) )
+                                            select new { c, cType, legal, contr } ).Select ( ag => new ContractFilterAggregator { Contract = ag.c, ContractType = ag.cType, Legal = ag.legal, Contractor = ag.contr } ).ToArrayAsync ( ct );
             // а еще получили все контракты в которых юзер указан как контактное лицо
             var contacts =
                 from c in _dataManager.Contracts
@@ -1078,15 +1077,9 @@ public partial class ContractsRepository
                                             join cType in _dataManager.ContractTypes on c.IdType equals cType.Id
                                             join legal in _dataManager.Companies on c.IdClient equals legal.Id
                                             join contr in _dataManager.Companies on c.IdContractor equals contr.Id
-                                            join p in _dataManager.Persons on
-                                            new { IdCompany = c.IdContractor, IdUser = userUid } equals
-                                            new { IdCompany = p.IdCompany, IdUser = (Guid?)p.IdUser }
-                                            where !p.IsDeleted
-                                            join p1 in _dataManager.Persons on
-                                            new { IdCompany = c.IdClient, IdUser = userUid } equals
-                                            new { IdCompany = p1.IdCompany, IdUser = (Guid?)p1.IdUser }
-                                            where !p1.IsDeleted
-                                            select new { c, cType, legal, contr, p, p1 }
+                                            where _dataManager.Persons.Any(p => !p.IsDeleted && (Guid?)p.IdUser == userUid &&
+                                                (p.IdCompany == c.IdContractor || p.IdCompany == c.IdClient))
+                                            select new { c, cType, legal, contr }
                                             ).Select(ag => new ContractFilterAggregator() { Contract = ag.c, ContractType = ag.cType, Legal = ag.legal, Contractor = ag.contr }).ToArrayAsync(ct);
             // а еще получили все контракты в которых юзер указан как контактное лицо
             var contacts =

@@ -744,7 +744,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
 
             if (version != null && orgcard != null && org != null)
             {
-                version.Author = orgcard;
+                version.Author = org;
+                await _sphereContext.SaveChangesAsync(ct);
 
                 return true;
             }
@@ -765,7 +766,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
             {
                 var personV = await _sphereContext.PrsVersions.SingleOrDefaultAsync(s => s.prs_uid == newPersonUid.Value, ct);
 
-                version.Author = orgcard;
+                version.Author = org;
 
                 var the = _sphereContext.PrsVersions.Any(s => s.prs_uid == newPersonUid.Value && s.opv_uid == newOrgUid && s.prs_uid == (version.AuthorPersonUid ?? Guid.Empty));
 

@@ -326,10 +326,10 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
             if (prevWorkplace == null || oldWorkplace.Id == prevWorkplace.Id)
                 return await UpdateSout(sout.CopyProperties<LpSoutView>(), Guid.Empty, ct);
 
-            // Check if an sout already exists for new workplace.
+            // Check if an sout already exists for new workplace. It is tracked, so it is the same
+            // instance as existing below, and Update turns its removal into an in-place update.
             var alreadyExistedNewSout = await _sphereContext.LpSout
                 .Where(x => x.WorkplaceId == prevWorkplace.Id)
-                .AsNoTracking()
                 .FirstOrDefaultAsync(ct);
 
             var oldWorkplacefields = await _sphereContext.LpSout

@@ -293,7 +293,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
         /// <param name="offset">Страница при пагинации </param>
         public async Task<IEnumerable<DocLetterView>> GetExpiredLettersForUser(Guid userUid, int limit, int offset, CancellationToken ct)
         {
-            var result = await _sphereContext.ExpiredLettersViews.Skip(offset).Take(limit).ToListAsyncSafe(ct);
+            var result = await _sphereContext.ExpiredLettersViews.Where(v => v.UserUid == userUid).Skip(offset * limit).Take(limit).ToListAsyncSafe(ct);
             return result; 
         }
 
@@ -389,6 +389,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
         public async Task<IEnumerable<DocLetterView>> GetReadyLettersForUser(Guid userUid, int? directiveType, int limit, int offset, CancellationToken ct)
         {
             var git = await _sphereContext.LettersApprovalViews.Where(c => c.IsReady == true && c.Done == false)
+                     .Where(c => c.UserUid == userUid && (directiveType == null || c.LetterTypeDoc == directiveType))
                      .Skip(offset * limit).Take(limit)
                      .ToListAsyncSafe(ct);
 
@@ -481,7 +482,9 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
         public async Task<IEnumerable<DocLetterView>> GetExpiredLettersFromUser(Guid userUid, int? directiveType, 
             bool? onControl, int limit, int offset, CancellationToken ct)
         {
-            var result = await _sphereContext.ExpiredLettersFromUserViews.Skip(offset).Take(limit).ToListAsyncSafe(ct);
+            var result = await _sphereContext.ExpiredLettersFromUserViews
+                .Where(v => v.InitialAssignedUserUid == userUid && (directiveType == null || v.LetterTypeDoc == directiveType) && (onControl == null || v.HaveTask == onControl))
+                .Skip(offset * limit).Take(limit).ToListAsyncSafe(ct);
             return result;
         }
 
@@ -496,6 +499,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
             int limit, int offset, CancellationToken ct)
         {
             var result = await _sphereContext.LettersApprovalViews.Where(c => c.IsReady == true && c.Done == false)
+                     .Where(c => c.InitialAssignedUserUid == userUid && (directiveType == null || c.LetterTypeDoc == directiveType))
                      .Skip(offset * limit).Take(limit)
                      .ToListAsyncSafe(ct);
 
