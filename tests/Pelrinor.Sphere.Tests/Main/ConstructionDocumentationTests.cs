@@ -189,8 +189,9 @@ public class ConstructionDocumentationTests : IClassFixture<ConstructionDocument
         var other = new SecUser { Uid = Guid.NewGuid(), Login = $"cda-other-{Guid.NewGuid():N}" };
         using (var scope = _fixture.Main.Services.CreateScope())
         {
-            scope.ServiceProvider.GetRequiredService<sphereContext>().SecUser.Add(other);
-            await scope.ServiceProvider.GetRequiredService<sphereContext>().SaveChangesAsync();
+            var db = scope.ServiceProvider.GetRequiredService<sphereContext>();
+            db.SecUser.Add(other);
+            await db.SaveChangesAsync();
         }
         Assert.Equal(HttpStatusCode.NotFound, (await SphereSignIn.CreateClient(_fixture.Main, other.Login).PostAsJsonAsync($"{Api}/DeleteProject", project)).StatusCode);
         Assert.Single(await Get<CdaFolder[]>($"GetFolders?projectId={project.Id}"));
