@@ -75,7 +75,8 @@ public class AsppTests : IClassFixture<MainApiFactory>
         Assert.Equal(order.Id, Assert.Single(await Aspp(r => r.GetOrders(byNumber))).Id);
         Assert.Equal(1, await Aspp(r => r.GetOrdersCount(byNumber)));
         // A second document of the order: the filter on the number lists and counts only the first.
-        Assert.NotNull(await Aspp(r => r.AddDocument(new AsppDocument { Number = $"D2-{suffix}", Order = order, DateCreate = DateTime.Now }, default)));
+        var second = await Aspp(r => r.AddDocument(new AsppDocument { Number = $"D2-{suffix}", Order = order, DateCreate = DateTime.Now }, default));
+        Assert.NotNull(second);
         var byDocNumber = new LazyLoadArgs { Filters = new() { ["number"] = new LazyLoadFilter { ConditionName = "equals", Value = doc.Number } } };
         Assert.Equal(doc.Id, Assert.Single(await Aspp(r => r.GetDocuments(order.Id, byDocNumber, default))).Id);
         Assert.Equal((1, 2), (await Aspp(r => r.GetDocumentsCount(order.Id, byDocNumber, default)), await Aspp(r => r.GetDocumentsCount(order.Id, new LazyLoadArgs(), default))));
@@ -86,6 +87,10 @@ public class AsppTests : IClassFixture<MainApiFactory>
         // The document changes: the first component's volume grows and the second one goes.
         doc.Components = new[] { new AsppComponent { Id = components[0].Id, UnitCount = 6 } };
         doc = await Aspp(r => r.UpdateDocument(doc, default));
+        Assert.Equal(6.0, Assert.Single(await Aspp(r => r.GetDocComponents(doc.Id, default))).UnitCount);
+        // The second document takes the component and lets it go again: the first keeps it.
+        Assert.True(await Aspp(r => r.AddComponent(second.Id, new AsppComponent { Id = components[0].Id, UnitCount = 1 }, default)));
+        Assert.True(await Aspp(r => r.RemoveComponent(second.Id, components[0].Id, default)));
         Assert.Equal(6.0, Assert.Single(await Aspp(r => r.GetDocComponents(doc.Id, default))).UnitCount);
         Assert.True(await Aspp(r => r.AuditUpdatedDocument(user.Uid, doc, default)));
         // The database dates each entry.

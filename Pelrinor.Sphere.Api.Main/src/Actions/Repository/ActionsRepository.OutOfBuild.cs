@@ -230,6 +230,7 @@ public partial class ActionsRepository
         var version = await _sphereContext.DocVersion
             .AsNoTracking()
             .Include(x => x.Doc.LifeCycleStatus)
+            .Include(x => x.Doc.Register.RegFolder)
             .FirstOrDefaultAsync(x => x.Id == docVersionId, ct);
 
         if (version == null)
@@ -250,7 +251,7 @@ public partial class ActionsRepository
         // For archived documents the start date falls back from the register folder date, to the
         // document's registration date, to now.
         var dateBegin = version.Doc?.LifeCycleStatusId == (int)LifeCycleStatus.Archive
-            ? version.Doc?.Register.RegFolder?.RegDate ?? version.Doc.RegDate ?? DateTime.Now
+            ? version.Doc?.Register?.RegFolder?.RegDate ?? version.Doc.RegDate ?? DateTime.Now
             : DateTime.Now;
 
         return await UpdateActionsForRoles(docVersionId, dateBegin, ct);
@@ -307,7 +308,8 @@ public partial class ActionsRepository
 
     /// <summary>
     /// Pages over distinct document uids of last-version type-23 letters where the user started
-    /// open, dated and undeleted tasks. One representative task is then loaded for each letter.
+    /// open, dated and undeleted tasks on versions with VersionStatusId 1. One representative task
+    /// is then loaded for each letter.
     /// </summary>
     public async Task<IEnumerable<DocVersionActionView>> GetLettersWithNotDoneActionsFromUserLazy(LazyLoadArgs args, Guid userUid, CancellationToken ct)
     {
@@ -315,6 +317,7 @@ public partial class ActionsRepository
             .Where(x => x.DateBegin != null && x.DateEnd == null && !x.IsDeleted && x.InitiatorUid == userUid)
             .Where(x => x.DocVers.TypeId == 23)
             .Where(x => x.DocVers.Doc.IsLastVersion == true)
+            .Where(x => x.DocVers.VersionStatusId == 1)
             .GroupBy(x => x.DocVers.DocUid)
             .Select(x => x.Key)
             .Paginate(args)
@@ -440,6 +443,7 @@ public partial class ActionsRepository
             .Where(x => x.DateBegin != null && x.DateEnd == null && !x.IsDeleted && x.InitiatorUid == userUid)
             .Where(x => x.DocVers.TypeId == 23)
             .Where(x => x.DocVers.Doc.IsLastVersion == true)
+            .Where(x => x.DocVers.VersionStatusId == 1)
             .GroupBy(x => x.DocVers.DocUid)
             .Paginate(args)
             .CountAsync();

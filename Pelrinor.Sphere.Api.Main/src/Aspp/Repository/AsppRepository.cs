@@ -132,8 +132,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Aspp.Repository
         #region Components
 
         /// <summary>
-        /// Removes both the link between the document and the component and the component row
-        /// itself, not just the link. Either one may be missing, and the call still saves and
+        /// Removes the link between the document and the component, and the component row itself
+        /// when that link was its last one. Either one may be missing, and the call still saves and
         /// returns true.
         /// </summary>
         public async Task<bool> RemoveComponent(int docId, int componentId, CancellationToken ct)
@@ -144,7 +144,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Aspp.Repository
             if(docCompEntity != null)
                 _sphereContext.AsppDocComponents.Remove(docCompEntity);
 
-            if(compEntity != null)
+            if(compEntity != null && docCompEntity != null
+               && !await _sphereContext.AsppDocComponents.AnyAsync(dc => dc.ComponentId == componentId && dc.DocId != docId, ct))
                 _sphereContext.AsppComponents.Remove(compEntity);
 
             await _sphereContext.SaveChangesAsync(ct);

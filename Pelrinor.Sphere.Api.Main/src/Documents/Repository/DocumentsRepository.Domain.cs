@@ -20,12 +20,13 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
         {
             try
             {
-                // Pages are cut on the server. For example, offset 20 and limit 10 skip the first
-                // 20 matching rows and return at most the next 10.
+                // Pages are cut on the server in version order. For example, offset 20 and limit 10
+                // skip the first 20 matching rows and return at most the next 10.
                 var queryable = _sphereContext.DocDocumentVersionViewBase.AsNoTracking();
                 // If the offset is past the last row, an empty array comes back, not null.
                 var versions = await queryable
                     .Where(x => x.DocUidOwner == domainUid)
+                    .OrderBy(x => x.VersId)
                     .Skip(offset)
                     .Take(limit)
                     .ToArrayAsync();

@@ -1392,8 +1392,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                         // Инициатор
                         ["subjectUid"] = publisher?.UserUid.ToString(),
                         ["userPosition"] = publisher?.Person?.ShortFullName,
-                        ["subjectOrgUid"] = (await _systemRepository.GetUserOrgUid(publisher.UserUid, ct)).ToString(),
-                        ["subjectDepUid"] = (await _systemRepository.GetUserDepUid(publisher.UserUid, ct)).ToString()
+                        ["subjectOrgUid"] = publisher == null ? null : (await _systemRepository.GetUserOrgUid(publisher.UserUid, ct)).ToString(),
+                        ["subjectDepUid"] = publisher == null ? null : (await _systemRepository.GetUserDepUid(publisher.UserUid, ct)).ToString()
                     }
                 };
                 await _actionRepository.RunAction(logActionData, ct);

@@ -385,7 +385,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
             {
                 sout.UserUid = null;
                 sout.UpdateDatetime = DateTime.Now;
-                _sphereContext.LpSout.Add(sout);
+                // sout is tracked with its Id: it moves to the previous workplace.
+                _sphereContext.LpSout.Update(sout);
             }
 
             await _sphereContext.SaveChangesAsync(ct);

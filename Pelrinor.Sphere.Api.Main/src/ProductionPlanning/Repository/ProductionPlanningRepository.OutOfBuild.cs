@@ -193,7 +193,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
 				}
 			}
 
-			var plan = new Data.Models.ProdPlan();
+			var plan = new Data.Models.ProdPlan { OrderNumber = changes.OrderNumber };
 
 			if (changes.Kits != null)
 			{
@@ -348,6 +348,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
 
 				plan.ProdPlanKit = new()
 				{
+					OrderNumber = changes.OrderNumber,
 					PriorityName = changes.Components.First(x => x.Code == changes.Product.Code).PriorityName,
 					CeTypeCode = changes.OrderInfo.NozzleType,
 					CreateUserId = (int)Data.Models.staticContent.SystemUsers.ParserUser,

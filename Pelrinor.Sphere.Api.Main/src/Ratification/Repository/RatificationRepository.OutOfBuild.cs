@@ -772,8 +772,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
         /// <returns></returns>
         public async Task<int?> GetClosedRatProcessesCount(Guid forUserUid, CancellationToken ct)
         {
-            // The count repeats the CTE chain of GetClosedRatProcessesLazy and differs in that two
-            // of its tasks-table branches keep only rows with no matching defect-event row.
+            // The count repeats the CTE chain of GetClosedRatProcessesLazy; like the list, no
+            // tasks-table branch leaves out a task that has a defect-event row.
             // COUNT(DISTINCT RatProcUid) collapses the several rows one process gets from the
             // UNION ALL branches, so a process with three refusal units counts once.
             var sql = @"
@@ -891,8 +891,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
                         LEFT JOIN [dbo].[Ratification24e1TaskObjectDefectEvent24e1] b ON a.ratification24e1TaskV24e1UIDZad = b.Ratification24e1TaskObjectDefectEvent24e1TaskUid
                         INNER JOIN [dbo].[Unit] u ON a.ratification24e1TaskV24e1InitiatorOrg = u.[UnitUid]
                         INNER JOIN [step_unit] su ON a.ratification24e1TaskV24e1RatProcUid = su.[RatProcUid]
-                      WHERE b.Ratification24e1TaskObjectDefectEvent24e1TaskUid IS NULL
-                            AND a.ratification24e1TaskV24e1IsInPack = 1
+                      WHERE a.ratification24e1TaskV24e1IsInPack = 1
 
                       UNION ALL
                       SELECT
@@ -972,8 +971,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
                         LEFT JOIN [dbo].[Ratification24e1TaskObjectDefectEvent24e1] b ON a.ratification24e1TaskV24e1UIDZad = b.Ratification24e1TaskObjectDefectEvent24e1TaskUid
                         INNER JOIN [dbo].[Unit] u ON a.ratification24e1TaskV24e1Sig2Org = u.[UnitUid]
                         INNER JOIN [step_unit] su ON a.ratification24e1TaskV24e1RatProcUid = su.[RatProcUid]
-                      WHERE b.Ratification24e1TaskObjectDefectEvent24e1TaskUid IS NULL
-                            AND a.ratification24e1TaskV24e1IsInPack = 1
+                      WHERE a.ratification24e1TaskV24e1IsInPack = 1
 
                       UNION ALL
                       SELECT
@@ -1070,7 +1068,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
         public async Task<IEnumerable<RatProcView>> GetClosedRatProcessesLazy(Guid forUserUid, LazyLoadArgs args, CancellationToken ct)
         {
             // The list and the count must return the same process set; the list differs in that
-            // its tasks-table branches have no defect-event join or filter, and step_unit also
+            // its tasks-table branches have no defect-event join, and step_unit also
             // carries RatProcGxpUnitUid. A change to one query's CTEs without the other makes the
             // page totals disagree with the rows shown.
             var sql = @"
@@ -1517,7 +1515,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
                         
                         if (createdStep != null)
                         {
-                            var usersKeys = createdStep.StepResponsibleList.Select(r => r.UserKey).ToArray();
+                            // The new step has no responsible rows yet: the users are those the request names.
+                            var usersKeys = newStepData.Responsible.ToArray();
                             // Добавляем каждый взаимодейтсвующий юзер в лист ответственных, чтобы за ним закрепился
                             foreach (var userId in usersKeys)
                             {
@@ -1642,6 +1641,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
                                     }
                                 }
                             }
+                            result = true;
 
                         }
                         else

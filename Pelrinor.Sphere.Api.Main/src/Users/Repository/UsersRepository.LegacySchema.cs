@@ -344,6 +344,7 @@ public partial class UsersRepository
                 .FirstOrDefaultAsync(x => x.Uid == userUid, ct);
 
             var sampleUser = await _sphereContext.SecUsers
+                .Include(j => j.IdOrgUnitNavigation)
                 .Include(j => j.IdDepartmentNavigation)
                 .FirstOrDefaultAsync(x => x.Uid == sampleUserUid, ct);
 
