@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
 using Pelrinor.Sphere.Api.Data.Context;
 using Pelrinor.Sphere.Api.Data.Models;
+using Pelrinor.Sphere.Api.Main.Services.Ratification.Repository;
 using Xunit;
 
 namespace Pelrinor.Sphere.Tests.Main;
@@ -220,6 +221,10 @@ public class RatificationTests : IClassFixture<MainApiFactory>
         Assert.Equal((0, null, null), (restored.IsArchive, restored.UserCloseUid, restored.ProcessCloseComment));
         Assert.Equal(0, await Get<int>(authorClient, "GetClosedRatProcessesCount"));
         Assert.True(await Get<bool>(authorClient, $"CanEditCloseProcess?userUid={author.Uid}&procUid={process.Uid}"));
+
+        // A partial update changes only the fields that it fills.
+        var commented = await _factory.InScope<RatificationRepository, RatProcView?>(r => r.PartialUpdate(new RatProcView { Uid = process.Uid, Comment = "Частично" }));
+        Assert.Equal((process.Name, process.AuthorUid, "Частично"), (commented?.Name, commented?.AuthorUid, commented?.Comment));
 
         Assert.True(await Get<bool>(authorClient, $"RemoveRatProcess?procUid={process.Uid}"));
         Assert.Equal(HttpStatusCode.NotFound, (await authorClient.GetAsync($"{Api}/GetRatProcess?uid={process.Uid}")).StatusCode);

@@ -229,9 +229,10 @@ public partial class ContractsRepository
     public async Task<IEnumerable<DocContractView>> GetFavoriteContractsForUser(Guid userUid, CancellationToken ct)
     {
         var result = await _sphereContext.DocContractView.Where(x =>
-            x.ManagerUid != null && x.QualityManagerUid != null && x.DetailsUid != null && x.DetailsUid != Guid.Empty)
+            x.ManagerUid != null && x.QualityManagerUid != null && x.DetailsUid != null && x.DetailsUid != Guid.Empty
+            && _sphereContext.Favourites.Any(f => f.AuthorUid == userUid && f.ObjectUid == x.Uid))
             .ToListAsync(ct);
-        // Every returned row is flagged as a favourite. The rows are not filtered by userUid.
+        // Only the user's favourites are loaded, so every returned row is flagged as a favourite.
         result.ForEach(x => x.IsFavorite = true);
         return await FillContractData(result, ct);
     }
@@ -239,7 +240,8 @@ public partial class ContractsRepository
     public async Task<IEnumerable<DocContractView>> GetFavoriteContractsForUserLazy(LazyLoadArgs args, Guid userUid, CancellationToken ct)
     {
         var result = await _sphereContext.DocContractView.Where(x =>
-            x.ManagerUid != null && x.QualityManagerUid != null && x.DetailsUid != null && x.DetailsUid != Guid.Empty)
+            x.ManagerUid != null && x.QualityManagerUid != null && x.DetailsUid != null && x.DetailsUid != Guid.Empty
+            && _sphereContext.Favourites.Any(f => f.AuthorUid == userUid && f.ObjectUid == x.Uid))
             .ToListAsync(ct);
         result.ForEach(x => x.IsFavorite = true);
         // Paging runs in memory after all matching rows are loaded, with VersUid as the key.
@@ -250,7 +252,8 @@ public partial class ContractsRepository
     public async Task<int?> GetFavoriteContractsForUserCount(Guid userUid, CancellationToken ct)
     {
         var result = await _sphereContext.DocContractView.Where(x =>
-            x.ManagerUid != null && x.QualityManagerUid != null && x.DetailsUid != null && x.DetailsUid != Guid.Empty)
+            x.ManagerUid != null && x.QualityManagerUid != null && x.DetailsUid != null && x.DetailsUid != Guid.Empty
+            && _sphereContext.Favourites.Any(f => f.AuthorUid == userUid && f.ObjectUid == x.Uid))
             .ToListAsync(ct);
         result.ForEach(x => x.IsFavorite = true);
         // The count covers all loaded rows, the same set the favourite list returns.
@@ -443,9 +446,9 @@ public partial class ContractsRepository
         return conflicts;
 
         // A record conflicts when the new begin date or the new end date falls inside an existing
-        // [DateBegin, DateEnd], bounds included. A missing date counts as DateTimeOffset.MinValue.
-        // For example, a new offer from 10 to 20 conflicts with an existing one from 15 to 30,
-        // because 20 lies inside 15..30.
+        // [DateBegin, DateEnd], bounds included, or when the new period encloses it. A missing date
+        // counts as DateTimeOffset.MinValue. For example, a new offer from 10 to 20 conflicts with
+        // an existing one from 15 to 30, because 20 lies inside 15..30, and one from 10 to 40 does too.
         DocContractView[] Filter(DateTimeOffset? offerDateBegin, DateTimeOffset? offerDateEnd, IEnumerable<DocContractNomenclatureView> alreadyExistent)
         {
             var result = new List<DocContractView>();
@@ -463,6 +466,14 @@ public partial class ContractsRepository
                 //new offer end lies within existent range
                 if (offerDateEnd.GetValueOrDefault() <= docNomenclature.DateEnd.GetValueOrDefault()
                     && offerDateEnd.GetValueOrDefault() >= docNomenclature.DateBegin.GetValueOrDefault())
+                {
+                    if (!result.Contains(docNomenclature.Contract))
+                        result.Add(docNomenclature.Contract);
+                }
+
+                //new offer encloses existent range
+                if (offerDateBegin.GetValueOrDefault() <= docNomenclature.DateBegin.GetValueOrDefault()
+                    && offerDateEnd.GetValueOrDefault() >= docNomenclature.DateEnd.GetValueOrDefault())
                 {
                     if (!result.Contains(docNomenclature.Contract))
                         result.Add(docNomenclature.Contract);
@@ -593,8 +604,9 @@ public partial class ContractsRepository
             if (document == null)
                 throw new Exception($"Документ договора {profit.ContractUid} не найден");
 
+            // Footprint records are left out of the total, as in UpdateProfit.
             var allProfits = _sphereContext.OblProfit
-                .Where(x => x.ContractUid == profit.ContractUid)
+                .Where(x => x.ContractUid == profit.ContractUid && x.IsFootprint == false)
                 .ToArray();
 
             // DistinctBy keeps the first record of each nomenclature, so only one ExecutionSumma
@@ -663,7 +675,7 @@ public partial class ContractsRepository
             if (document == null)
                 throw new Exception($"Документ договора {profit.ContractUid} не найден");
 
-            // Unlike AddProfit, footprint records are left out of the total here.
+            // As in AddProfit, footprint records are left out of the total.
             var allProfits = _sphereContext.OblProfit
                 .Where(x => x.ContractUid == profit.ContractUid && x.IsFootprint == false)
                 .ToArray();
@@ -708,10 +720,9 @@ public partial class ContractsRepository
         if (document == null)
             throw new Exception($"Документ договора {profit.ContractUid} не найден");
 
-        // The stage is checked against the ExecutionPart stored before the subtraction below. An
-        // Executed contract drops back to Executing only if that stored part was already below
-        // ContractSumma.
-        document.Stage = document.Stage == Stage.Executed && document.ExecutionPart < document.ContractSumma
+        // The stage is checked against the ExecutionPart that is left after the subtraction below.
+        // An Executed contract drops back to Executing when that part is below ContractSumma.
+        document.Stage = document.Stage == Stage.Executed && document.ExecutionPart - profit.ExecutionSumma < document.ContractSumma
             ? Stage.Executing
             : document.Stage;
         // The removed record's sum is taken off the stored total rather than recalculated from the

@@ -186,8 +186,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
         public async Task<IEnumerable<DocDocumentVersionViewBase>> GetVersionsForOrgazation(Guid orgUid, int limit, int offset, CancellationToken ct)
         {
             // The first query collects the domain ids linked to the organisation as object type
-            // 42. The second query lists objects of type 51 in those domains. An organisation with
-            // no domains yields an empty array.
+            // 42. The second query lists a page of the objects of type 51 in those domains (offset
+            // rows skipped, at most limit taken). An organisation with no domains yields an empty array.
             var versions = await _sphereContext.AppObjectDomains
                 .Where(s => s.ObjectUid == orgUid && s.ObjectTypeId == 42)
                 .Select(s => s.DomainId)
@@ -196,10 +196,11 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
             return await _sphereContext.AppObjectDomains
                 .Where(s => versions.Contains(s.DomainId))
                 .Where(s => s.ObjectTypeId == 51)
+                .Skip(offset).Take(limit)
                 .Select(s => s.ObjectUid)
                 .SelectMany(key => _sphereContext.DocDocumentVersionStates.Where(ddv => ddv.DocVerUID == key && ddv.DateValue == null).Take(10))
                 .Select(s => new DocDocumentVersionViewBase() { Version = s.DocVersion, Flags = new ApiDocumentFlags(s.IsDraft == true, s.IsArchive == true, s.IsExpired == true) })
-                .ToArrayAsync();
+                .ToArrayAsync(ct);
         }
 
         public async Task<IEnumerable<DocDocumentVersionViewBase>> GetVersionsForOrgazationLazy(Guid orgUid, LazyLoadArgs args, CancellationToken ct)
@@ -294,8 +295,9 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
         public async Task<IEnumerable<DocDocumentVersionViewBase>> GetVersionsForDomain(Guid domainUid, int limit, int offset, CancellationToken ct)
         {
             // The domain set is the children, the parents and the domain itself, so documents of
-            // related domains are listed too. Because the list is changed with AddRange and Add,
-            // GetChildsForDomain must return a list the caller is allowed to modify.
+            // related domains are listed too, a page at a time (offset rows skipped, at most limit
+            // taken). Because the list is changed with AddRange and Add, GetChildsForDomain must
+            // return a list the caller is allowed to modify.
             var docs = _domainsService.GetChildsForDomain(domainUid);
             docs.AddRange(_domainsService.GetParentsForDomain(domainUid));
             docs.Add(domainUid);
@@ -303,6 +305,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
             return await _sphereContext.AppObjectDomains
                 .Where(s => docs.Contains(s.DomainId))
                 .Where(s => s.ObjectTypeId == 51)
+                .Skip(offset).Take(limit)
                 .Select(s => s.ObjectUid)
                 .SelectMany(key => _sphereContext.DocDocumentVersionStates.Where(ddv => ddv.DocVerUID == key && ddv.DateValue == null).Take(10))
                 .Select(s => new DocDocumentVersionViewBase() { Version = s.DocVersion, Flags = new ApiDocumentFlags(s.IsDraft == true, s.IsArchive == true, s.IsExpired == true) })
@@ -446,13 +449,13 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
             }
             else
             {
-                // This takes the first state row of type 1002 for the same document and closes it
-                // by setting its DateValue. The null-forgiving accesses below throw
-                // NullReferenceException if the document has no such row yet. Closing it matters
-                // because GetActualVersion picks the row whose DateValue is null with
-                // SingleOrDefaultAsync, which throws if more than one open row exists.
-                var goodState = await _sphereContext.DocDocumentVersionStates.FirstOrDefaultAsync(s => s.TypeValueEnumId == 1002 && s.DocID == documentVersion.Version.DocID, ct);
-                goodState!.DateValue = publishDate;
+                // This takes the open state row of type 1002 for the same document and closes it
+                // by setting its DateValue, to now when no publish date is given. The null-forgiving
+                // accesses below throw NullReferenceException if the document has no such row yet.
+                // Closing it matters because GetActualVersion picks the row whose DateValue is null
+                // with SingleOrDefaultAsync, which throws if more than one open row exists.
+                var goodState = await _sphereContext.DocDocumentVersionStates.FirstOrDefaultAsync(s => s.TypeValueEnumId == 1002 && s.DocID == documentVersion.Version.DocID && s.DateValue == null, ct);
+                goodState!.DateValue = publishDate ?? DateTime.Now;
                 goodState!.UID_UserValue = publisher.UserID;
 
                 // This is the new current state row. DateValue and UID_UserValue stay null so
@@ -817,7 +820,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                 var link2 = new DocDocumentDocumentLink()
                 {
                     CreateDate = DateTime.Now,
-                    DocDocument_DocVersion = pDoc,
+                    DocDocument_DocVersion = cDoc,
                     DocDocument_DocVersionUid = cDoc.DocVersUID,
                     LinkType = type,
                     LinkTypeId = (int)linkTypeId
@@ -1151,8 +1154,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
         public async Task<DocDocumentVersionViewBase> PublishVersion(Int32 docVersionId, SecUser publisher = null, Boolean silent = false,
             DateTime? publishDate = null, CancellationToken ct = default)
         {
-            // Form code used to look up the active workflow stage for publishing; the same number
-            // is compared against FormUid, not against the document's VId.
+            // Stage code of publishing; the active stage with this code is looked up in the workflow
+            // of the document's kind (FormUid equal to its VId).
             const Int32 publishedStageCode = 5;
 
             // Поиск версии
@@ -1160,9 +1163,9 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
 
             // Поиск этапа публикации вида документов
             var vId = searchVersion.VId;
-            // SingleOrDefaultAsync throws if more than one active stage has this form code; no
+            // SingleOrDefaultAsync throws if the kind has more than one active publishing stage; no
             // active stage gives null, which leaves stageId and skipApprove null as well.
-            var formStage = await _sphereContext.FormWorkflowStage.SingleOrDefaultAsync(w => w.FormUid == publishedStageCode && w.Activity, ct);
+            var formStage = await _sphereContext.FormWorkflowStage.SingleOrDefaultAsync(w => w.FormUid == vId && w.StageId == publishedStageCode && w.Activity, ct);
             var stageId = formStage != null ? formStage.StageId : (Int32?)null;
             var skipApprove = formStage?.SkipApprove;
 
@@ -1212,7 +1215,9 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
 
                     // A user may map to several person rows; organisation names are joined and
                     // de-duplicated, while positions are joined without de-duplication.
-                    var persons = await _sphereContext.SecUser.Where(x => x.UserUid == publisher.UserUid).Select(s => s.Person).ToArrayAsync(ct);
+                    // Without a publisher (a silent publish) no person is found.
+                    var publisherUid = publisher?.UserUid;
+                    var persons = await _sphereContext.SecUser.Where(x => x.UserUid == publisherUid).Select(s => s.Person).ToArrayAsync(ct);
 
                     // Blank combined names are dropped; for example "Org A 2" and a second "Org A
                     // 2" become a single "Org A 2".
@@ -1225,7 +1230,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                     {
                         // One message task per user uid flagged for signing notifications; a
                         // duplicate uid in the list sends a duplicate message.
-                        SendMessageTasks.Add(AllActionsForSentMessages.CreateMessageDocumentIsPublished(document, publisher.Person.ShortFullName, orgName, positions, _messageSender, formSiging, ct));
+                        SendMessageTasks.Add(AllActionsForSentMessages.CreateMessageDocumentIsPublished(document, publisher?.Person?.ShortFullName, orgName, positions, _messageSender, formSiging, ct));
                     }
                 }
 
@@ -1328,7 +1333,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                                 {
                                     ReportDefId = signReportDef.RepDefId,
                                     ControlId = signTask.ControlId,
-                                    UserUid = publisher.UserUid,
+                                    UserUid = publisher?.UserUid,
                                     ReportItemText = "ЭП проставлена автоматически в соответствии с настройками 'Без согласования'",
                                 };
                                 // Added to the context only; these reports and the task changes
@@ -1409,14 +1414,15 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                 if (approver == null)
                 {
                     // Falls back to the publisher when no approval task was created or its
-                    // performer was not found.
+                    // performer was not found. A silent publish without a publisher then sends
+                    // the message without a user.
                     approver = publisher;
                 }
                 // The cancellation token is not passed here, so this send is not cancelled
                 // together with the request.
                 await _messageSender.SendMessageAsync(
                                  MessageSenderConstants.Consumers.Name.Sphere,
-                                 new MessageDocumentVersionIsChange(version.VersId, approver.UserUid), default);
+                                 new MessageDocumentVersionIsChange(version.VersId, approver?.UserUid), default);
 
                 // Any failed notification faults WhenAll, which lands in the catch block and rolls
                 // back a publish whose other steps already succeeded.

@@ -123,20 +123,17 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
         {
             var q = _sphereContext.LpOrgBranch.AsNoTracking();
 
-            // Offset and limit are applied before the search Where. So they page over all
-            // branches, and the pattern then narrows that page. For example, offset 20 and limit
-            // 10 take rows 21–30 and then keep those that match.
+            if (!string.IsNullOrEmpty(searchPattern))
+                q = q.Where(x => x.Name!.Contains(searchPattern) || x.ShortName!.Contains(searchPattern) || x.Code!.Contains(searchPattern));
+
+            // Offset and limit are applied after the search Where, so they page over the matching
+            // branches. For example, offset 20 and limit 10 take matches 21–30.
             if (offset is not null)
                 q = q.Skip(offset.Value);
             if (limit is not null)
                 q = q.Take(limit.Value);
 
-            if (string.IsNullOrEmpty(searchPattern))
-                return await q.ToArrayAsync(ct);
-
-            return await q
-                .Where(x => x.Name!.Contains(searchPattern) || x.ShortName!.Contains(searchPattern) || x.Code!.Contains(searchPattern))
-                .ToArrayAsync(ct);
+            return await q.ToArrayAsync(ct);
         }
         public async Task<IEnumerable<LpSoutView>?> GetSoutLazy(IEnumerable<int> orgBranches, LazyLoadArgs args, CancellationToken ct)
         {
@@ -151,7 +148,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
                     .AsNoTracking()
                     .ApplyLazyParams(new List<string> { nameof(LpSoutView.WorkplaceName) }, args)
                     .ApplyFilters(new LpSoutCommonFilter(), args)
-                    .Where(x => isUserJoinedList.HasValue && isUserJoinedList.Value ? orgBranches.Contains(x.OrgBranchId) : orgBranches.Contains(x.OrgBranchId) && x.SoutGroupOneSu == null || x.SoutGroupOneSu.HasValue && args.AdditionalFilters[nameof(LpUser.SoutGroupOneSu)].Contains(x.SoutGroupOneSu.ToString()!))
+                    .Where(x => isUserJoinedList.HasValue && isUserJoinedList.Value ? orgBranches.Contains(x.OrgBranchId) : orgBranches.Contains(x.OrgBranchId) && (x.SoutGroupOneSu == null || x.SoutGroupOneSu.HasValue && args.AdditionalFilters[nameof(LpUser.SoutGroupOneSu)].Contains(x.SoutGroupOneSu.ToString()!)))
                     .Include(x => x.Workplace)
                     .Include(x => x.OrgBranch)
                     .Skip(args.GetSkip())
@@ -181,7 +178,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
                     .AsNoTracking()
                     .ApplyLazyParams(new List<string> { nameof(LpSoutView.WorkplaceName) }, args)
                     .ApplyFilters(new LpSoutCommonFilter(), args)
-                    .Where(x => isUserJoinedList.HasValue && isUserJoinedList.Value ? orgBranches.Contains(x.OrgBranchId) : orgBranches.Contains(x.OrgBranchId) && x.SoutGroupOneSu == null || x.SoutGroupOneSu.HasValue && args.AdditionalFilters[nameof(LpUser.SoutGroupOneSu)].Contains(x.SoutGroupOneSu.ToString()!))
+                    .Where(x => isUserJoinedList.HasValue && isUserJoinedList.Value ? orgBranches.Contains(x.OrgBranchId) : orgBranches.Contains(x.OrgBranchId) && (x.SoutGroupOneSu == null || x.SoutGroupOneSu.HasValue && args.AdditionalFilters[nameof(LpUser.SoutGroupOneSu)].Contains(x.SoutGroupOneSu.ToString()!)))
                     .Count();
             }
 
@@ -208,7 +205,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
                     .AsNoTracking()
                     .ApplyLazyParams(new List<string> { nameof(LpSoutView.WorkplaceName) }, args)
                     .ApplyFilters(new LpSoutCommonFilter(), args)
-                    .Where(x => isUserJoinedList.HasValue && isUserJoinedList.Value ? orgBranches.Contains(x.OrgBranchId) : orgBranches.Contains(x.OrgBranchId) && x.SoutGroupOneSu == null || x.SoutGroupOneSu.HasValue && args.AdditionalFilters[nameof(LpUser.SoutGroupOneSu)].Contains(x.SoutGroupOneSu.ToString()!))
+                    .Where(x => isUserJoinedList.HasValue && isUserJoinedList.Value ? orgBranches.Contains(x.OrgBranchId) : orgBranches.Contains(x.OrgBranchId) && (x.SoutGroupOneSu == null || x.SoutGroupOneSu.HasValue && args.AdditionalFilters[nameof(LpUser.SoutGroupOneSu)].Contains(x.SoutGroupOneSu.ToString()!)))
                     .Select(x => new LpSoutTotals
                     {
                         AverageSoutSign1 = _sphereContext.LpSoutView
@@ -333,7 +330,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
                 .FirstOrDefaultAsync(ct);
 
             var oldWorkplacefields = await _sphereContext.LpSout
-                .Where(x => x.Id == oldWorkplace.Id)
+                .Where(x => x.WorkplaceId == oldWorkplace.Id)
                 .FirstOrDefaultAsync(ct);
 
             if (oldWorkplacefields != null)
@@ -550,6 +547,12 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
                             return 
                                 LpUserEmplTrainingRules.Values.Any(rule => rule(newView).Result)?
                                     newView: null;
+                        // A training that now meets the rule is highlighted.
+                        else if (newhighlightedInstruction)
+                        {
+                            newView.IsHighlightedInstruction = true;
+                            return newView;
+                        }
                         else
                             return null;
                     }

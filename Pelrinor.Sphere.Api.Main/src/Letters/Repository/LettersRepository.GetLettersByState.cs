@@ -35,10 +35,9 @@ public partial class LettersRepository
         // is combined with the status conditions below, so it narrows every branch.
         userFilter = UserParameter.ToLambda<DocLetterView>(userFilter);
 
-        // Skip, Take and sort settings are built once and then copied with "with" into every id
-        // lookup and into the final query. All queries therefore share the caller's paging and
-        // order, and the Filter is null until a step sets it.
-        var args = new LazyLoadArgs(filter.Skip, filter.Take, filter.OrderDescending, filter.OrderBy, null);
+        // The id lookups take all matching ids: these args are copied with "with" into each of them
+        // without the caller's paging. The Filter is null until a step sets it.
+        var args = new LazyLoadArgs(0, int.MaxValue, filter.OrderDescending, filter.OrderBy, null);
         // This starts as the caller's own condition. Each matched case below grows it, and the
         // final filter requires it to be non-null by the end.
         Expression? filterQuery = filter.FilterQuery;
@@ -256,9 +255,8 @@ public partial class LettersRepository
         // result.
         if (filter.Filter is not null)
             resultFilter = resultFilter.AndAlso(filter.Filter.Filter);
-        // The final filter replaces any lookup filter that args carried; paging and order stay the
-        // same.
-        args = args with { Filter = resultFilter.ToLambda<DocLetterView>() };
+        // The final query takes the caller's paging and order, with the final filter.
+        args = new LazyLoadArgs(filter.Skip, filter.Take, filter.OrderDescending, filter.OrderBy, resultFilter.ToLambda<DocLetterView>());
         // Every navigation used by DocLetterView is included here. Leaving one out leaves that
         // part of the view unloaded.
         return await Host.GetAsync<Letter, DocLetterView>(args with

@@ -530,11 +530,13 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
             {
                 var tree = await _sphereContext.TreesDepartments.Where(x => x.Uid == filter.TreeDepartmentUid).FirstOrDefaultAsyncSafe(ct);
 
+                // Letters carry the tree node of their department, so the node uids of the subtree are collected.
                 var departments = new List<Guid>();
-                departments.Add(tree.DepartmentUid);
+                departments.Add(tree.Uid);
 
                 var currentTrees = await _sphereContext.TreesDepartments.Where(v => v.ParentUid == tree.Uid)
                     .ToListAsync(ct);
+                departments.AddRange(currentTrees.Select(v => v.Uid));
 
                 do
                 {
@@ -546,7 +548,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
 
                         if (newTree.Count > 0)
                         {
-                            var ww = newTree.Select(v => v.DepartmentUid).ToList();
+                            var ww = newTree.Select(v => v.Uid).ToList();
                             departments.AddRange(ww);
 
                             temp.AddRange(newTree);
@@ -576,6 +578,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
 
                 var currentTrees = await _sphereContext.TreesDepartments.Where(v => v.ParentUid == tree.Uid)
                     .ToListAsync(ct);
+                departments.AddRange(currentTrees);
 
                 do
                 {

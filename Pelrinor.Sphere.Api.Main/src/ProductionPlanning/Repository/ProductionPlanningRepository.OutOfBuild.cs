@@ -361,9 +361,9 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
 					QtyShip = (double)changes.OrderInfo.QtyShip,
 					QtyExpend = changes.OrderInfo.QtyCenter
 				};
-				// The new plan holds the components of all newly built kits flattened into one
-				// list; components of matched kits are not carried over.
-				plan.ProdPlanKit.PpProdPlanKitComponent = newProdPlanKits.SelectMany(x => x.PpProdPlanKitComponent).ToList();
+				// The new plan holds the newly built kits with their components; components of
+				// matched kits are not carried over.
+				plan.ProdPlanKit.PpProdPlanKits = newProdPlanKits;
 				_sphereContext.PpProdPlans.Add(plan.ProdPlanKit);
 
 				// Queued components are removed in the same save as the new plan, inside the
@@ -705,9 +705,11 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
 					ReceiptProdManProvider = x.pc.ProductsPlanKit.Name
 				})
 				.LazyLoadAsync(args, ct);
+			// Only changes of components in a plan of this order.
 			var newChanges = await _sphereContext.PpRaportHistory
 				.Join(_sphereContext.PpPlanChangeLog, ph => ph.ComPlanLogId, pcl => pcl.Id,
 					(ph, pcl) => new { ph, pcl })
+				.Where(x => _sphereContext.PpProdPlan.Any(pp => pp.Code == x.pcl.Component.ProdPlanKit.Code && pp.OrderNumber == comp.OrderNumber))
 				.Join(_sphereContext.PpProducts, pcl => pcl.pcl.Code, p => p.Code,
 					(phpcl, p) => new { phpcl, p })
 				.Select(x => new PlanComponentLog()

@@ -17,9 +17,12 @@ namespace Pelrinor.Sphere.Api.Main.Services.Ratification.Repository
             {
                 var oldProc = await _sphereContext.RatProcess.FirstAsync(p => p.Uid == process.Uid, ct);
 
-                // SetValues copies every scalar property of the converted view onto the tracked
-                // entity, so fields left unset in the view overwrite stored values too.
-                _sphereContext.Entry<RatProcess>(oldProc).CurrentValues.SetValues((RatProcess)process);
+                // Only the view's filled (non-null) fields that are columns of the process are copied
+                // onto the tracked entity; every other stored value stays.
+                var entry = _sphereContext.Entry<RatProcess>(oldProc);
+                entry.CurrentValues.SetValues(typeof(RatProcView).GetProperties()
+                    .Where(p => entry.Metadata.FindProperty(p.Name) != null && p.GetValue(process) != null)
+                    .ToDictionary(p => p.Name, p => p.GetValue(process)));
                 await _sphereContext.SaveChangesAsync(ct);
 
                 // The process is read back through the view with its responsible list so the
