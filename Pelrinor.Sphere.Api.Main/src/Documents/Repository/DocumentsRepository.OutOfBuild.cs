@@ -256,7 +256,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                     .Skip(args.PageNum * args.PageSize)
                     .Take(args.PageSize)
                     .Select(s => s.ObjectUid)
-                    .Select(key => (DocDocumentVersionState)_sphereContext.DocDocumentVersionStates.Where(ddv => ddv.DocVerUID == key && ddv.DateValue == null)
+                    .SelectMany(key => _sphereContext.DocDocumentVersionStates.Where(ddv => ddv.DocVerUID == key && ddv.DateValue == null)
                         .Include(s => s.Document.RefDCKind)
                         .Include(s => s.Document.RefMeaning)
                         .Include(s => s.DocVersion.Author))
@@ -280,7 +280,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                 .Where(s => versions.Contains(s.DomainId))
                 .Where(s => s.ObjectTypeId == 51)
                 .Select(s => s.ObjectUid)
-                .Select(key => _sphereContext.DocDocumentVersionStates.Where(ddv => ddv.DocVerUID == key && ddv.DateValue == null))
+                .SelectMany(key => _sphereContext.DocDocumentVersionStates.Where(ddv => ddv.DocVerUID == key && ddv.DateValue == null))
                 .CountAsync();
         }
 
@@ -327,7 +327,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                 .Where(s => docs.Contains(s.DomainId))
                 .Where(s => s.ObjectTypeId == 51)
                 .Select(s => s.ObjectUid)
-                .Select(key => _sphereContext.DocDocumentVersionStates.Where(ddv => ddv.DocVerUID == key && ddv.DateValue == null))
+                .SelectMany(key => _sphereContext.DocDocumentVersionStates.Where(ddv => ddv.DocVerUID == key && ddv.DateValue == null))
                 .CountAsync();
         }
 
@@ -379,7 +379,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.Documents.Repository
                     .Take(args.PageSize)
 
                     .Select(s => s.ObjectUid)
-                    .Select(key => (DocDocumentVersionState?)_sphereContext.DocDocumentVersionStates.Where(ddv => ddv.DocVerUID == key && ddv.DateValue == null)
+                    .SelectMany(key => _sphereContext.DocDocumentVersionStates.Where(ddv => ddv.DocVerUID == key && ddv.DateValue == null)
                     .Include(s => s.Document.RefDCKind)
                     .Include(s => s.Document.RefMeaning)
                     .Include(s => s.DocVersion.Author))

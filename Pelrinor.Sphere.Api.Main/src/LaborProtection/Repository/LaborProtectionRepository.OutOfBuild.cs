@@ -58,8 +58,7 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
 
         public async Task<IEnumerable<LpDepartment>?> GetDepartmentsForList(int listId, CancellationToken ct)
         {
-            // The second join matches every view row that shares the list id. Each department
-            // repeats once per such employment, and the result is empty when no employment belongs
+            // The departments linked to the list are listed, whether or not employments belong
             // to the list. Only Id, Code and Name are filled.
             return await _sphereContext.HstListObjectRights
                 .AsNoTracking()
@@ -68,12 +67,6 @@ namespace Pelrinor.Sphere.Api.Main.Services.LaborProtection.Repository
                 {
                     Department = dep,
                     ListRight = lr
-                })
-                .Join(_sphereContext.LpUserEmploymentView, x => x.ListRight.ListId, u => u.ListId, (x, u) => new
-                {
-                    x.Department,
-                    x.ListRight,
-                    User = u
                 })
                 .Select(x => new LpDepartment()
                 {

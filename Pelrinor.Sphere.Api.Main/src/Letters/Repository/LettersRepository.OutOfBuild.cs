@@ -602,7 +602,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
                 var letters_simple = _sphereContext.DocLetterViews
                 .FromSqlInterpolated($"EXEC [sec].[GetAvaibleLetterVersions] {userUid}");
 
-                letters_simple = letters_simple.Distinct().Where(x => departments.Any(y => y.Uid == (Guid)x.TreeDepartmentUid));
+                var departmentUids = departments.Select(y => y.Uid).ToList();
+                letters_simple = letters_simple.Distinct().Where(x => departmentUids.Contains((Guid)x.TreeDepartmentUid));
 
                 if (filter == null) return letters_simple;
 
@@ -883,10 +884,10 @@ namespace Pelrinor.Sphere.Api.Main.Services.Letters.Repository
         /// <param name="userUid">Пользователь, для которого выбираются письма</param>
         public async Task<IEnumerable<DocLetterView>> GetFavoriteLettersForUser(Guid userUid, CancellationToken ct)
         {
-            var tempList = await _sphereContext.FavoritesLettersViews
+            var tempList = (await _sphereContext.FavoritesLettersViews
                 .Where(v => v.CreatorUserUid == userUid)
-                .DistinctBy(v => v.DocUid)
-                .ToListAsyncSafe(ct);
+                .ToListAsyncSafe(ct))
+                .DistinctBy(v => v.DocUid);
 
             var retList = new List<DocLetterView>();
 

@@ -868,10 +868,10 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
 					ChangeType = x.c.ppcp.ChangeType,
 				})
 				.LazyLoadAsync(args, ct);
-			// The last two lists come from the same rows and differ only in the count field,
-			// holding the new count and the old count respectively, so every plan change appears
-			// twice.
-			return oldHistory.Concat(newChanges).Concat(newRaports);
+			// The last two lists come from the same rows and differ only in the count field
+			// (new count, old count), so each plan change is listed once, with its new count, as
+			// the count takes those rows once.
+			return oldHistory.Concat(newChanges);
 		}
 	}
 }
