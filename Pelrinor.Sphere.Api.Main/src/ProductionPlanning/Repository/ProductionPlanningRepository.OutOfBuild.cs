@@ -843,34 +843,8 @@ namespace Pelrinor.Sphere.Api.Main.Services.ProductionPlanning.Repository
 					ChangeType = x.c.ppcp.ChangeType,
 				})
 				.LazyLoadAsync(args, ct);
-			var newRaports = await _sphereContext.PpProdPlanChange
-				.Join(_sphereContext.PpProdPlanKitComponent, ppcp => ppcp.ProdPlanKitCompId, ppc => ppc.Id,
-					(ppcp, ppc) => new { ppcp, ppc })
-				.Join(_sphereContext.PpProdPlan, ppcp => ppcp.ppc.ProdPlanKit.Code, ppc => ppc.Code,
-					(c, pp) => new { c, pp })
-				.Where(x => x.pp.OrderNumber == comp.OrderNumber)
-				.Select(x => new Data.Models.PpChangeHistory
-				{
-					Id = x.c.ppcp.Id,
-					ProductName = x.c.ppcp.ProdPlanKitComp.Product.Name,
-					Code = x.c.ppcp.ProdPlanKitComp.Code,
-					Count = x.c.ppcp.OldCount,
-					ComponentChangeDate = x.c.ppcp.ChangeDate.Value,
-					ComponentChangeId = x.c.ppcp.ChangeTypeId,
-					ConsCount = 0,
-					ConsNumber = x.c.ppcp.ProdPlanKitComp.ConsNumber,
-					CurrentDate = null,
-					Description = x.c.ppcp.ProdPlanKitComp.ProdPlanKit.ProdPlan.HeadManufactory.Name,
-					OrderNumber = x.c.ppcp.ProdPlanKitComp.ProdPlanKit.ProdPlan.OrderNumber,
-					OrderPriority = null,
-					ReceiptCountFact = x.c.ppcp.ProdPlanKitComp.ReceiptCountFact,
-					ResponsibleManufactory = x.c.ppcp.ProdPlanKitComp.RespManufactory.Name,
-					ChangeType = x.c.ppcp.ChangeType,
-				})
-				.LazyLoadAsync(args, ct);
-			// The last two lists come from the same rows and differ only in the count field
-			// (new count, old count), so each plan change is listed once, with its new count, as
-			// the count takes those rows once.
+			// Each plan change is listed once, with its new count, as the count takes those rows
+			// once.
 			return oldHistory.Concat(newChanges);
 		}
 	}
